@@ -1,0 +1,4 @@
+namespace LocalInference.RuntimeSelection;
+
+/// <summary>Describes one structural or semantic policy validation problem.</summary>
+public sealed record PolicyValidationError(string Path, string Code, string Message);

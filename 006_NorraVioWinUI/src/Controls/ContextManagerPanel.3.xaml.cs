@@ -1,0 +1,1025 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using NorraVio.WinUI;
+using NorraVio.WinUI.Models;
+using NorraVio.WinUI.Services;
+using NorraVio.WinUI.ViewModels;
+using Windows.Storage;
+using Windows.System;
+using Windows.UI.Text;
+using ModelContextType = NorraVio.WinUI.Models.ContextType;
+using ModelContextScopeKind = NorraVio.WinUI.Models.ContextScopeKind;
+using ModelContextProcessingState = NorraVio.WinUI.Models.ContextProcessingState;
+using UiColor = Windows.UI.Color;
+using UiBrush = Microsoft.UI.Xaml.Media.Brush;
+using NorraVio.WinUI.Services.Import;
+using NorraVio.WinUI.Services.DiskUsage;
+using ContextAttachmentKind = NorraVio.Domain.Context.ContextAttachmentKind;
+using ContextResourceResolverService = NorraVio.Application.Context.ContextResourceResolverService;
+using ResolvedContextResource = NorraVio.Domain.Context.ResolvedContextResource;
+using DiskUsageOperationRequest = NorraVio.WinUI.Services.DiskUsage.DiskUsageOperationRequest;
+using DiskUsageOperationResult = NorraVio.WinUI.Services.DiskUsage.DiskUsageOperationResult;
+using DiskUsageOperationType = NorraVio.WinUI.Services.DiskUsage.DiskUsageOperationType;
+using WinRT.Interop;
+
+namespace NorraVio.WinUI.Controls;
+
+public sealed partial class ContextManagerPanel : UserControl
+{
+    /// <summary>
+    /// Maps the teacher-chosen placement to a section target; Workspace uses the default target and
+    /// any unlisted placement returns the caller's fallback unchanged.
+    /// </summary>
+    private ContextAddTarget ResolveTargetForPlacement(ImportedResourcePlacement placement, ContextAddTarget fallback)
+        => placement switch
+        {
+            ImportedResourcePlacement.Workspace => ViewModel.GetDefaultAddTarget(),
+            ImportedResourcePlacement.Classroom => ViewModel.GetAddTargetForSection("classroom"),
+            ImportedResourcePlacement.Sequence => ViewModel.GetAddTargetForSection("sequence"),
+            ImportedResourcePlacement.Lesson => ViewModel.GetAddTargetForSection("lesson"),
+            ImportedResourcePlacement.Materials => ViewModel.GetAddTargetForSection("materials"),
+            ImportedResourcePlacement.Evaluation => ViewModel.GetAddTargetForSection("evaluation"),
+            _ => fallback
+        };
+
+    private ContextAddTarget ResolveSafeScanTarget(ContextAddTarget requestedTarget)
+    {
+        // Scan imports never land in Evaluation or a student-work route, and never in a Classroom,
+        // Sequence or Lesson scope whose active id is empty; any of these falls back to the
+        // default add target instead of failing.
+        if (requestedTarget.ScopeKind == ContextScopeKind.Evaluation ||
+            ContainsStudentWorkRoute(requestedTarget) ||
+            requestedTarget.ScopeKind == ContextScopeKind.Classroom && string.IsNullOrWhiteSpace(ActiveTeachingContextService.ActiveClassroomId) ||
+            requestedTarget.ScopeKind == ContextScopeKind.Sequence && string.IsNullOrWhiteSpace(ActiveTeachingContextService.ActiveSequenceId) ||
+            requestedTarget.ScopeKind == ContextScopeKind.Lesson && string.IsNullOrWhiteSpace(ActiveTeachingContextService.ActiveLessonId))
+        {
+            return ViewModel.GetDefaultAddTarget();
+        }
+
+        return requestedTarget;
+    }
+
+    /// <summary>
+    /// Matches "student work" or "student-work" anywhere in the key, display name or rubric key,
+    /// ignoring case. A target whose name only mentions student work is treated as a student-work
+    /// route too.
+    /// </summary>
+    private static bool ContainsStudentWorkRoute(ContextAddTarget target)
+    {
+        var value = $"{target.Key} {target.DisplayName} {target.RubricKey}";
+        return value.Contains("student work", StringComparison.OrdinalIgnoreCase) ||
+               value.Contains("student-work", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Scope kinds without a matching placement, including the default scope, map to Workspace.
+    /// </summary>
+    private static ImportedResourcePlacement GetDefaultPlacement(ContextAddTarget target)
+        => target.ScopeKind switch
+        {
+            ContextScopeKind.Classroom => ImportedResourcePlacement.Classroom,
+            ContextScopeKind.Sequence => ImportedResourcePlacement.Sequence,
+            ContextScopeKind.Lesson => ImportedResourcePlacement.Lesson,
+            ContextScopeKind.Material => ImportedResourcePlacement.Materials,
+            ContextScopeKind.Evaluation => ImportedResourcePlacement.Evaluation,
+            _ => ImportedResourcePlacement.Workspace
+        };
+
+    /// <summary>
+    /// Guesses a resource type from the target's key, display name and rubric key. Order matters:
+    /// the first match wins, so "student work rubric" becomes StudentWork and "assessment standard"
+    /// becomes AssessmentStandard rather than AssessmentTemplate. Anything unmatched is Source.
+    /// </summary>
+    private static ImportedResourceType GetDefaultResourceType(ContextAddTarget target)
+    {
+        // Lowercasing is redundant with the case-insensitive Contains calls below, but it does not
+        // change the result.
+        var value = $"{target.Key} {target.DisplayName} {target.RubricKey}".ToLowerInvariant();
+        if (value.Contains("student work", StringComparison.OrdinalIgnoreCase) ||
+            value.Contains("student-work", StringComparison.OrdinalIgnoreCase))
+        {
+            return ImportedResourceType.StudentWork;
+        }
+
+        if (value.Contains("rubric", StringComparison.OrdinalIgnoreCase))
+        {
+            return ImportedResourceType.Rubric;
+        }
+
+        // This check must stay ahead of "assessment", or assessment standards would be typed as
+        // templates.
+        if (value.Contains("standard", StringComparison.OrdinalIgnoreCase))
+        {
+            return ImportedResourceType.AssessmentStandard;
+        }
+
+        // This check also runs before "assessment", so "assessment solution" becomes
+        // SolutionOrExpectation.
+        if (value.Contains("solution", StringComparison.OrdinalIgnoreCase) ||
+            value.Contains("expectation", StringComparison.OrdinalIgnoreCase))
+        {
+            return ImportedResourceType.SolutionOrExpectation;
+        }
+
+        if (value.Contains("assessment", StringComparison.OrdinalIgnoreCase) ||
+            value.Contains("assignment", StringComparison.OrdinalIgnoreCase))
+        {
+            return ImportedResourceType.AssessmentTemplate;
+        }
+
+        if (value.Contains("curriculum", StringComparison.OrdinalIgnoreCase) ||
+            value.Contains("curricula", StringComparison.OrdinalIgnoreCase))
+        {
+            return ImportedResourceType.Curriculum;
+        }
+
+        if (value.Contains("activity", StringComparison.OrdinalIgnoreCase))
+        {
+            return ImportedResourceType.Activity;
+        }
+
+        if (value.Contains("background", StringComparison.OrdinalIgnoreCase) ||
+            value.Contains("general notes", StringComparison.OrdinalIgnoreCase))
+        {
+            return ImportedResourceType.BackgroundInformation;
+        }
+
+        return ImportedResourceType.Source;
+    }
+
+    /// <summary>
+    /// Shows the auto-categorized type and placement plus the projection review. Cancelling still
+    /// leaves the resource imported, with only the status changed; confirming calls
+    /// ConfirmImportedResourceAsync with true.
+    /// </summary>
+    private async Task ShowImportReviewAsync(
+        ImportedResource resource,
+        ImportedActivityMaterialProjectionResult projectionResult)
+    {
+        var content = new StackPanel { Spacing = 8 };
+        content.Children.Add(CreateReviewLine("Resource", resource.DisplayName));
+        content.Children.Add(CreateReviewLine("Type", FormatType(resource.ResourceType)));
+        content.Children.Add(CreateReviewLine("Placement", FormatPlacement(resource.Placement)));
+        AddProjectionReview(content, projectionResult);
+
+        var dialog = new ContentDialog
+        {
+            Title = "Import completed",
+            Content = content,
+            PrimaryButtonText = "Confirm import",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = XamlRoot
+        };
+
+        // Any result except Primary, including the dialog being dismissed, counts as a cancel
+        // here.
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary)
+        {
+            ViewModel.StatusText = $"{AppLanguageService.Current.T("ContextManager.Status.Imported")} {resource.DisplayName}.";
+            return;
+        }
+
+        var confirmation = await ViewModel.ConfirmImportedResourceAsync(resource, true);
+        // When confirmation fails without an error message, a generic sidecar text is shown
+        // instead.
+        ViewModel.StatusText = confirmation.Success
+            ? $"Imported {resource.DisplayName}. Auto-categorized: {FormatType(resource.ResourceType)} / {FormatPlacement(resource.Placement)}."
+            : confirmation.ErrorMessage ?? "Imported, but the sidecar analysis did not complete.";
+    }
+
+    /// <summary>
+    /// There are three cases. A privacy skip shows only the service message. No attempt and nothing
+    /// detected shows a fixed note. Otherwise the message, the previews for the detected parts and
+    /// the confidence are shown.
+    /// </summary>
+    private static void AddProjectionReview(
+        StackPanel content,
+        ImportedActivityMaterialProjectionResult projectionResult)
+    {
+        if (projectionResult.SkippedForPrivacy)
+        {
+            content.Children.Add(CreateReviewLine("Material projection", projectionResult.Message));
+            return;
+        }
+
+        if (!projectionResult.ProjectionAttempted &&
+            !projectionResult.Detection.HasStudentPage &&
+            !projectionResult.Detection.HasSolutions)
+        {
+            content.Children.Add(CreateReviewLine("Material projection", "No activity/solution structure detected."));
+            return;
+        }
+
+        content.Children.Add(CreateReviewLine("Material projection", projectionResult.Message));
+
+        if (projectionResult.Detection.HasStudentPage)
+        {
+            content.Children.Add(CreateReviewLine("Student Page preview", CreateReviewPreview(projectionResult.Detection.StudentPageText)));
+        }
+
+        if (projectionResult.Detection.HasSolutions)
+        {
+            content.Children.Add(CreateReviewLine("Solutions preview", CreateReviewPreview(projectionResult.Detection.SolutionText)));
+        }
+
+        // Confidence is formatted with the invariant culture and two decimals, so 0.8 shows as
+        // "0.80" in every locale.
+        content.Children.Add(CreateReviewLine(
+            "Detection confidence",
+            projectionResult.Detection.Confidence.ToString("0.00", CultureInfo.InvariantCulture)));
+    }
+
+    private static TextBlock CreateReviewLine(string label, string value)
+        => new()
+        {
+            Text = $"{label}: {value}",
+            TextWrapping = TextWrapping.Wrap
+        };
+
+    /// <summary>
+    /// Collapses every whitespace run to one space, then cuts at 700 characters. A 1000-character
+    /// text becomes its first 700 characters plus "...", 703 in all.
+    /// </summary>
+    private static string CreateReviewPreview(string text)
+    {
+        // A null separator array makes Split break on any whitespace character; RemoveEmptyEntries
+        // drops the empty pieces.
+        var normalized = string.Join(" ", text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+        return normalized.Length <= 700 ? normalized : normalized[..700] + "...";
+    }
+
+    /// <summary>
+    /// Only the multi-word types get friendly labels; the rest use their enum names.
+    /// </summary>
+    private static string FormatType(ImportedResourceType type)
+        => type switch
+        {
+            ImportedResourceType.BackgroundInformation => "Background information",
+            ImportedResourceType.StudentWork => "Student work",
+            ImportedResourceType.AssessmentTemplate => "Assessment template",
+            ImportedResourceType.SolutionOrExpectation => "Solution or expectation",
+            ImportedResourceType.AssessmentStandard => "Assessment standard",
+            _ => type.ToString()
+        };
+
+    private static string FormatPlacement(ImportedResourcePlacement placement)
+        => placement == ImportedResourcePlacement.Materials
+            ? "Materials"
+            : placement.ToString();
+
+    private void IncludeContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.IncludeSelectedItem();
+    }
+
+    private void UseOnlyContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.UseOnlySelectedItem();
+    }
+
+    private void IgnoreContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.IgnoreSelectedItem();
+    }
+
+    private async void PauseResumeContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        await ViewModel.TogglePauseOrResumeSelectedItemAsync();
+    }
+
+    private void CreateMaterialsFromSourceContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.CreateMaterialsFromSelectedSource();
+    }
+
+    /// <summary>
+    /// Prepares an imported resource for sequence use. It imports the master file, confirms the
+    /// session, lets the teacher review the role of each evidence segment, and promotes a complete
+    /// activity only for source-activity evidence. Only InvalidOperationException is handled here;
+    /// any other exception escapes this async void handler.
+    /// </summary>
+    private async void PrepareForSequenceUse_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: ImportPreparationResult prepared })
+        {
+            return;
+        }
+
+        try
+        {
+            // The file name without its extension becomes the context name, so "week3.pdf" becomes
+            // "week3".
+            var originalName = Path.GetFileNameWithoutExtension(prepared.Resource.OriginalFilename);
+            using Stream stream = File.OpenRead(prepared.Resource.DeterministicMasterPath);
+            var context = await App.TeachingSessionService.ImportCompleteTeachingSequenceContextAsync(
+                $"default-{AppOperator.Id}",
+                originalName,
+                prepared.Resource.OriginalQuestion,
+                prepared.Resource.OriginalFilename,
+                prepared.Resource.SourceReliability,
+                stream);
+            await App.TeachingSessionService.ConfirmCompleteTeachingSequenceAsync(context.TeachingSessionId!);
+            var segments = new List<CorpusSegment>();
+            // Segments are reviewed one at a time, in the order the service returns them, each
+            // with its own modal dialog.
+            foreach (var evidenceSegment in await App.TeachingSessionService.GetEvidenceSegmentsAsync(context.TeachingSessionId!, context.PreparedMaterial!.Id))
+            {
+                var segment = evidenceSegment;
+                var defaultRole = ProposePreparedSegmentRole(segment.Text);
+                var selection = await ImportPreparationSegmentRoleDialog.ShowAsync(XamlRoot, prepared.Resource.OriginalFilename, segment, defaultRole);
+                // The role is re-assigned only when the teacher changes it. An unchanged choice
+                // keeps the stored segment, and the selected learning objective is then not sent.
+                if (selection.Role != defaultRole)
+                {
+                    segment = await App.TeachingSessionService.AssignEvidenceSegmentRoleAsync(segment.Id, selection.Role, selection.LearningObjectiveId);
+                }
+
+                segments.Add(segment);
+            }
+
+            ContextItemId? activityContextItemId = null;
+            // For source-activity evidence, at least one segment must be eligible as a complete
+            // activity and the promotion must yield exercise segments. Otherwise the method stops
+            // with the save-error status and skips scope selection, even though the session was
+            // already confirmed.
+            if (prepared.Resource.EvidenceClass == ResourceEvidenceClass.SourceActivity)
+            {
+                if (segments.Any(segment => segment.IsEligibleAsCompleteActivity))
+                {
+                    var sourceMaterial = await App.TeachingSessionService.PromoteCompleteSourceActivityAsync(context.TeachingSessionId! , prepared.Resource.Id, segments);
+                    if (!sourceMaterial.ExerciseSegmentIds.Any())
+                    {
+                        ViewModel.StatusText = App.TeachingLanguage.T("Import.Workflow.SaveError");
+                        return;
+                    }
+                }
+                else
+                {
+                    ViewModel.StatusText = App.TeachingLanguage.T("Import.Workflow.SaveError");
+                    return;
+                }
+            }
+            ViewModel.StatusText = prepared.Resource.EvidenceClass == ResourceEvidenceClass.SourceActivity
+                ? $"{prepared.Resource.OriginalFilename} prepared: {segments.Count(segment => segment.IsEligibleAsCompleteActivity)} explicit exercise pool(s) and {segments.Count(segment => segment.IsProcessClean)} clean method segment(s)."
+                : $"{prepared.Resource.OriginalFilename} prepared: {segments.Count(segment => segment.IsProcessClean)} process-clean segment(s). No complete activity was promoted.";
+            // The Materials scope is selected only after a successful preparation.
+            App.ActiveTeachingContextService.SelectScope(
+                ActiveScopeLevel.Materials,
+                $"{prepared.Resource.OriginalFilename} ready",
+                prepared.Resource.OriginalFilename,
+                "Preparation approved for sequence/tutor use",
+                contextItemId: activityContextItemId);
+        }
+        catch (InvalidOperationException ex)
+        {
+            ViewModel.StatusText = "Preparation rejected and no evidence was saved.";
+            await ShowErrorDialogAsync(e, "Preparation could not be saved", ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Maps a role to the dialog's role index. Metadata and Exclude both map to 3, and every other
+    /// role maps to 0.
+    /// </summary>
+    private static int ToTeacherRoleIndex(PreparedSegmentRole role)
+        => role switch
+        {
+            PreparedSegmentRole.ExistingExercise => 1,
+            PreparedSegmentRole.Solution => 2,
+            PreparedSegmentRole.Metadata or PreparedSegmentRole.Exclude => 3,
+            _ => 0
+        };
+
+    /// <summary>
+    /// This mapping is lossy when paired with ToTeacherRoleIndex: index 3 always returns Exclude
+    /// and index 0 returns ContentSource, so Metadata, MethodGuidance and Example do not
+    /// round-trip.
+    /// </summary>
+    private static PreparedSegmentRole FromTeacherRoleIndex(int index)
+        => index switch
+        {
+            1 => PreparedSegmentRole.ExistingExercise,
+            2 => PreparedSegmentRole.Solution,
+            3 => PreparedSegmentRole.Exclude,
+            _ => PreparedSegmentRole.ContentSource
+        };
+
+    /// <summary>
+    /// Keyword heuristic in English and German. The first match wins, so a segment mentioning both
+    /// "solution" and "exercise" is proposed as Solution.
+    /// </summary>
+    private static PreparedSegmentRole ProposePreparedSegmentRole(string text)
+    {
+        if (text.Contains("solution", StringComparison.OrdinalIgnoreCase) ||
+            text.Contains("lösung", StringComparison.OrdinalIgnoreCase) ||
+            text.Contains("answer key", StringComparison.OrdinalIgnoreCase))
+        {
+            return PreparedSegmentRole.Solution;
+        }
+
+        if (text.Contains("exercise", StringComparison.OrdinalIgnoreCase) ||
+            text.Contains("aufgabe", StringComparison.OrdinalIgnoreCase) ||
+            text.Contains("questions", StringComparison.OrdinalIgnoreCase))
+        {
+            return PreparedSegmentRole.ExistingExercise;
+        }
+
+        if (text.Contains("method", StringComparison.OrdinalIgnoreCase) ||
+            text.Contains("methode", StringComparison.OrdinalIgnoreCase))
+        {
+            return PreparedSegmentRole.MethodGuidance;
+        }
+
+        if (text.Contains("example", StringComparison.OrdinalIgnoreCase) ||
+            text.Contains("beispiel", StringComparison.OrdinalIgnoreCase))
+        {
+            return PreparedSegmentRole.Example;
+        }
+
+        return PreparedSegmentRole.ContentSource;
+    }
+
+    private void AddToWorksheetContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.AddSelectedItemToCurrentWorksheet();
+    }
+
+    private void AttachToLessonPhaseContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.AttachSelectedItemToCurrentLessonPhase();
+    }
+
+    private void CopyToContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.StatusText = "Copy to another lesson/sequence is planned. Original items are not moved.";
+    }
+
+    private void RemoveContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.EjectSelectedItem();
+    }
+
+    private void UndoPendingRemoval_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is Button { DataContext: ContextItem item })
+        {
+            ViewModel.UndoPendingRemoval(item.Id);
+        }
+    }
+
+    private async void DeleteContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (await ConfirmDeleteSelectedItemAsync())
+        {
+            ViewModel.DeleteSelectedItem();
+        }
+    }
+
+    /// <summary>
+    /// The status text here uses the image-first key even though renaming applies to any item.
+    /// </summary>
+    private async void RenameContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var selectedItem = ViewModel.SelectedItem;
+        if (selectedItem is null)
+        {
+            ViewModel.StatusText = AppLanguageService.Current.T("ContextManager.Status.SelectImageFirst");
+            return;
+        }
+
+        await ViewModel.RenameSelectedItemAsync();
+    }
+
+    private void DetailsContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        OpenSelectedContextItemDetails("Details");
+    }
+
+    private async void ProcessContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var item = ViewModel.SelectedItem;
+        if (item is null)
+        {
+            ViewModel.StatusText = "Select an image first.";
+            return;
+        }
+
+        await OpenCropSelectionWindowAsync(item);
+    }
+
+    private async void ReprocessContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        await ReprocessSelectedItemWithConfirmationAsync();
+    }
+
+    /// <summary>
+    /// The item must be selected first. The confirmation dialog appears only when an existing
+    /// processed transcript would be replaced.
+    /// </summary>
+    private async Task ReprocessSelectedItemWithConfirmationAsync()
+    {
+        if (ViewModel.SelectedItem is null)
+        {
+            ViewModel.StatusText = AppLanguageService.Current.T("ContextManager.Status.SelectItemFirst");
+            return;
+        }
+
+        if (!await ConfirmTeacherReviewedReprocessAsync())
+        {
+            return;
+        }
+
+        await ViewModel.ReprocessSelectedItemAsync();
+    }
+
+    /// <summary>
+    /// Opens Details only when every check passes: the item is still the selected one (ids compared
+    /// without regard to case), it is Processed and it has a transcript. Unless the caller forces
+    /// it, an item that already had a transcript does not reopen.
+    /// </summary>
+    private void OpenDetailsAfterSuccessfulTranscriptProcessing(
+        ContextItem? item,
+        bool hadTranscriptBeforeProcessing,
+        bool openEvenIfTranscriptAlreadyExisted = false)
+    {
+        if (item is null ||
+            ViewModel.SelectedItem is not { } selectedItem ||
+            !string.Equals(item.Id, selectedItem.Id, StringComparison.OrdinalIgnoreCase) ||
+            selectedItem.ProcessingState != ModelContextProcessingState.Processed ||
+            string.IsNullOrWhiteSpace(selectedItem.TranscriptText) ||
+            !openEvenIfTranscriptAlreadyExisted && hadTranscriptBeforeProcessing)
+        {
+            return;
+        }
+
+        OpenSelectedContextItemDetails("Details");
+    }
+
+    /// <summary>
+    /// The route depends on the item. Discussion sessions go to Details, audio candidates go to the
+    /// audio dialog, and only the four image types reach crop selection.
+    /// </summary>
+    private async Task OpenCropSelectionWindowAsync(ContextItem item)
+    {
+        if (item.Type == ModelContextType.DiscussionSession)
+        {
+            ViewModel.StatusText = "Discussion details still use the teacher Details view until the discussion-source review workspace is opened.";
+            OpenSelectedContextItemDetails("Details");
+            return;
+        }
+
+        if (NorraVio.WinUI.ViewModels.ContextManagerViewModel.IsTeacherContextAudioCandidate(item))
+        {
+            await OpenAudioProcessingDialogAsync(item, "ContextMenu:Details");
+            return;
+        }
+
+        if (item.Type is not (ModelContextType.ClassroomImage or ModelContextType.ScenarioImage or ModelContextType.MaterialImage or ModelContextType.RubricImage))
+        {
+            ViewModel.StatusText = "Double-click is available only for image files.";
+            return;
+        }
+
+        // When no crop session can be created, the status explains why. Classroom images get their
+        // own message first, then items with no manual method, then display-only previews.
+        if (!ViewModel.TryCreateCropSession(item, out var session) || session is null)
+        {
+            if (item.Type is ModelContextType.ClassroomImage)
+            {
+                ViewModel.StatusText =
+                    "Flagged concern regions need manual processing before OCR, and Classroom Image Context contains only Concern Source segments.";
+                return;
+            }
+
+            if (HasNoManualTranscriptProcessingMethods(item))
+            {
+                ViewModel.StatusText = $"No manual transcript processing is available yet for {item.DisplayName}.";
+                return;
+            }
+
+            ViewModel.StatusText = ViewModel.IsDisplayOnlyPreview(item)
+                ? "This file opens in a native Windows 11 viewer. Manual transcript processing is available only for image files."
+                : "Manual transcript processing is currently available only for supported image files.";
+            return;
+        }
+
+        try
+        {
+            var dialog = new ContentDialog
+            {
+                Title = "Crop Selection",
+                PrimaryButtonText = "Save",
+                CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Close,
+                XamlRoot = XamlRoot,
+                Content = new ManualCropSelectionDialogContent(session),
+                Foreground = (UiBrush)Microsoft.UI.Xaml.Application.Current.Resources["AppTextBrush"],
+                Background = (UiBrush)Microsoft.UI.Xaml.Application.Current.Resources["AppSurfaceBrush"]
+            };
+
+            var dialogResult = await dialog.ShowAsync();
+            if (dialogResult != ContentDialogResult.Primary)
+            {
+                ViewModel.StatusText = "Crop selection canceled.";
+                return;
+            }
+
+            // Saving with no rectangle drawn reports a status and leaves the dialog closed without
+            // processing anything.
+            if (!session.TryBuildProcessedSelection(out var selection) || selection is null)
+            {
+                ViewModel.StatusText = "Draw a crop rectangle before saving one or more transcript areas.";
+                return;
+            }
+
+            await ViewModel.OpenProcessingPreviewAsync(item, selection);
+        }
+        catch (InvalidOperationException ex)
+        {
+            ViewModel.StatusText = "Crop selection could not be opened. Please check that the image still exists and try again.";
+            App.LogicLog.Warning($"[{nameof(ContextManagerPanel)}] Crop selection session creation failed: {ex.Message}");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException or System.Runtime.InteropServices.COMException)
+        {
+            ViewModel.StatusText = "Crop selection could not be opened. Please check that the image still exists and try again.";
+            App.LogicLog.Warning($"[{nameof(ContextManagerPanel)}] Crop selection session creation failed: {ex.Message}");
+        }
+    }
+
+    /// <summary>
+    /// The checks run in order: the item must be an audio candidate, the file must exist on disk,
+    /// and the speech pipeline must be ready. Only then is the dialog created.
+    /// </summary>
+    private async Task OpenAudioProcessingDialogAsync(ContextItem item, string commandSource)
+    {
+        if (!NorraVio.WinUI.ViewModels.ContextManagerViewModel.IsTeacherContextAudioCandidate(item))
+        {
+            await ShowAudioProcessingOpenFailureAsync(
+                "Audio processing is available only for teacher-side WAV, MP3, M4A, FLAC, OGG, or WebM audio files.",
+                item,
+                commandSource,
+                null,
+                false);
+            return;
+        }
+
+        if (string.IsNullOrWhiteSpace(item.FilePath) || !File.Exists(item.FilePath))
+        {
+            await ShowAudioProcessingOpenFailureAsync(
+                "Audio processing could not be opened. Please check that the audio file still exists and try again.",
+                item,
+                commandSource,
+                null,
+                false);
+            return;
+        }
+
+        if (!await EnsureSpeechPipelineVerifiedAsync(item))
+        {
+            return;
+        }
+
+        try
+        {
+            var dialog = new Views.Windows.AudioProcessingDialog(item.Id, item.FilePath, item.DisplayName, App.CurrentWindow);
+            var result = await dialog.ShowForProcessingAsync(async (processingResult, reportStatus, cancellationToken) =>
+            {
+                // This value is captured inside the callback, just before processing, so it
+                // reflects the transcript state at the moment the dialog runs.
+                var hadTranscriptBeforeProcessing = !string.IsNullOrWhiteSpace(item.TranscriptText);
+                var succeeded = await ViewModel.ProcessTeacherAudioAsync(item, processingResult, reportStatus, cancellationToken);
+                if (succeeded)
+                {
+                    try
+                    {
+                        // The override is true, so Details opens even when a transcript existed
+                        // before.
+                        OpenDetailsAfterSuccessfulTranscriptProcessing(
+                            item,
+                            hadTranscriptBeforeProcessing,
+                            openEvenIfTranscriptAlreadyExisted: true);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        const string detailsRecovery = "Audio transcript was saved. Details could not be opened automatically; open Details manually from the item menu.";
+                        ViewModel.StatusText = detailsRecovery;
+                        reportStatus(detailsRecovery);
+                    }
+                }
+
+                return succeeded;
+            });
+
+            // A null result means the teacher cancelled the audio dialog.
+            if (result is null)
+            {
+                ViewModel.StatusText = "Audio processing canceled.";
+            }
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException or System.Runtime.InteropServices.COMException)
+        {
+            await ShowAudioProcessingOpenFailureAsync(
+                "Audio processing could not be opened. Please check that the file still exists and try again.",
+                item,
+                commandSource,
+                ex,
+                true);
+        }
+    }
+
+    /// <summary>
+    /// Returns true only when the pipeline is ready and its files are marked verified, or when
+    /// automatic setup succeeds. Every other path shows a failure dialog and returns false.
+    /// </summary>
+    private async Task<bool> EnsureSpeechPipelineVerifiedAsync(ContextItem item)
+    {
+        var preflight = App.SpeechPipelinePreflightService.Check();
+        if (preflight.IsReady)
+        {
+            if (App.SpeechPipelinePreflightService.MarkConfiguredFilesVerified())
+            {
+                return true;
+            }
+
+            // The preflight reported ready but the verify mark failed, so the result is turned
+            // into a setup-needed state with its own reason.
+            preflight = preflight with
+            {
+                SetupNeeded = true,
+                Reason = "Speech files could not be marked ready. Open settings and select local files."
+            };
+        }
+
+        var blockingReasons = preflight.BlockingIssues
+            .Select(issue => issue.Reason)
+            .Where(reason => !string.IsNullOrWhiteSpace(reason))
+            .ToList();
+        // When there are no blocking issues, the top-level reason is used as the single reason.
+        if (blockingReasons.Count == 0 &&
+            !string.IsNullOrWhiteSpace(preflight.Reason))
+        {
+            blockingReasons.Add(preflight.Reason);
+        }
+
+        // Automatic setup runs only when every reason is a missing or unconfigured file. An empty
+        // reason list also qualifies, because All returns true for an empty sequence.
+        var autoSetupStarted = preflight.SetupNeeded &&
+                               blockingReasons.All(reason =>
+                                   reason.Contains("not configured", StringComparison.OrdinalIgnoreCase) ||
+                                   reason.Contains("file is missing", StringComparison.OrdinalIgnoreCase));
+        try
+        {
+            if (autoSetupStarted)
+            {
+                ViewModel.StatusText = "Opening Settings so you can browse to the required Whisper runtime.";
+                var setupResult = await App.SpeechPipelinePreflightService.EnsureReadyAsync();
+                if (setupResult.IsReady)
+                {
+                    return true;
+                }
+
+                blockingReasons = setupResult.BlockingIssues
+                    .Select(issue => issue.Reason)
+                    .Where(reason => !string.IsNullOrWhiteSpace(reason))
+                    .ToList();
+                if (blockingReasons.Count == 0 &&
+                    !string.IsNullOrWhiteSpace(setupResult.Reason))
+                {
+                    blockingReasons.Add(setupResult.Reason);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            ViewModel.StatusText = DescribeAutomaticSpeechSetupFailure(ex);
+            blockingReasons =
+            [
+                ex.Message,
+                "Open Settings to configure the runtime, then try again."
+            ];
+        }
+
+        // Reasons are separated by blank lines; with no reasons at all, a generic settings hint is
+        // shown.
+        var reasons = blockingReasons.Count == 0
+            ? "Open Settings to configure your whisper.cpp executable and model file."
+            : string.Join(Environment.NewLine + Environment.NewLine, blockingReasons);
+
+        await ShowAudioProcessingOpenFailureAsync(
+            $"Audio transcription is not ready yet.{Environment.NewLine}{Environment.NewLine}{reasons}{Environment.NewLine}{Environment.NewLine}Readiness is checked again after you update Settings.",
+            item,
+            "SpeechReadinessGate",
+            null,
+            true);
+        return false;
+    }
+
+    private static string DescribeAutomaticSpeechSetupFailure(Exception exception)
+    {
+        return exception switch
+        {
+            FileNotFoundException or DirectoryNotFoundException => "Files not found on this computer. Select the whisper.cpp executable and model file in Settings.",
+            HttpRequestException => "Network error. The required speech files could not be reached. Open settings and select local files.",
+            UnauthorizedAccessException => "Files are not accessible on this computer. Check the file permissions or select different local files in Settings.",
+            _ => "The local Whisper runtime could not be configured or verified. Open Settings and select a whisper.cpp executable and speech model."
+        };
+    }
+
+    /// <summary>
+    /// Always sets the status and logs the error, wrapped in an InvalidOperationException. The
+    /// dialog is best effort: any failure showing it is swallowed, for example when another
+    /// ContentDialog is already open. The exception and fileExists parameters are not used here.
+    /// </summary>
+    private async Task ShowAudioProcessingOpenFailureAsync(
+        string message,
+        ContextItem item,
+        string commandSource,
+        Exception? exception,
+        bool fileExists)
+    {
+        ViewModel.StatusText = message;
+        App.LogicLog.Error(
+            $"[{nameof(ContextManagerPanel)}] Audio processing open failed item={item.Id}; type={item.Type}",
+            new InvalidOperationException(message));
+
+        try
+        {
+            var content = new StackPanel { Spacing = 10 };
+            content.Children.Add(new TextBlock
+            {
+                Text = message,
+                TextWrapping = TextWrapping.WrapWholeWords
+            });
+            content.Children.Add(new TextBlock
+            {
+                Text = "Expected text may still be saved later if a transcription backend is enabled.",
+                TextWrapping = TextWrapping.WrapWholeWords,
+                Opacity = 0.72
+            });
+
+            var dialog = new ContentDialog
+            {
+                Title = "Audio processing unavailable",
+                Content = content,
+                CloseButtonText = "OK",
+                DefaultButton = ContentDialogButton.Close,
+                XamlRoot = XamlRoot
+            };
+            await dialog.ShowAsync();
+        }
+        catch
+        {
+            return;
+        }
+    }
+
+    /// <summary>
+    /// Returns true without asking when there is no processed transcript to replace.
+    /// </summary>
+    private async Task<bool> ConfirmTeacherReviewedReprocessAsync()
+    {
+        if (ViewModel.SelectedItem?.ProcessingState != ModelContextProcessingState.Processed ||
+            string.IsNullOrWhiteSpace(ViewModel.SelectedItem.TranscriptText))
+        {
+            return true;
+        }
+
+        var dialog = new ContentDialog
+        {
+            Title = "Reprocess transcript?",
+            Content = "Reprocessing will replace the existing transcript with a new one from the original file. Generated Context Explanation, generated method analysis, generated misconceptions, generated safety/scaffolding decision notes, and generated linked segment-tag suggestions linked to the replaced transcript will be marked historical and hidden from default active LLM/bundle use. Manual teacher/source findings and integrity-protected source facts will not be replaced. Previous transcript attempts are preserved.",
+            PrimaryButtonText = "Reprocess",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Close,
+            XamlRoot = XamlRoot
+        };
+
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
+    }
+
+    /// <summary>
+    /// Only Primary leads to a delete. The Secondary "Preserved audit" button, which is offered
+    /// only for direct evidence examples, preserves the item for audit and returns false, so the
+    /// caller does not delete it.
+    /// </summary>
+    private async Task<bool> ConfirmDeleteSelectedItemAsync()
+    {
+        if (ViewModel.SelectedItem is not { } item)
+        {
+            return false;
+        }
+
+        var isDirectEvidenceExample = item.Type == ModelContextType.DirectEvidenceExample;
+        var dialog = new ContentDialog
+        {
+            Title = AppLanguageService.Current.T("ContextManager.Delete.Title"),
+            Content = isDirectEvidenceExample
+                ? new StackPanel
+                {
+                    Spacing = 10,
+                    Children =
+                    {
+                        new TextBlock
+                        {
+                            Text = "Delete will use the normal removal path and remove this direct evidence example from active context.",
+                            TextWrapping = TextWrapping.WrapWholeWords
+                        },
+                        new TextBlock
+                        {
+                            Text = "Preserved audit will hide it from normal use while keeping the row with an audit reason. Restore may return it to review when its source binding is still healthy."
+                        },
+                        new TextBlock
+                        {
+                            Text = "Original source file: protected and not deleted."
+                        }
+                    }
+                }
+                : new TextBlock
+                {
+                    Text = AppLanguageService.Current.Format("ContextManager.Delete.Prompt", item.DisplayName),
+                    TextWrapping = TextWrapping.WrapWholeWords
+                },
+            PrimaryButtonText = isDirectEvidenceExample
+                ? "Delete Normally"
+                : AppLanguageService.Current.T("ContextManager.Action.Delete"),
+            SecondaryButtonText = isDirectEvidenceExample ? "Preserved audit" : null,
+            CloseButtonText = AppLanguageService.Current.T("ContextManager.Action.Cancel"),
+            DefaultButton = ContentDialogButton.Close,
+            XamlRoot = XamlRoot
+        };
+
+        var result = await dialog.ShowAsync();
+        if (result == ContentDialogResult.Secondary)
+        {
+            ViewModel.PreserveAudit(item);
+            return false;
+        }
+
+        return result == ContentDialogResult.Primary;
+    }
+
+    /// <summary>
+    /// Clears the stored element after hiding so a second call does nothing.
+    /// </summary>
+    private void HideActiveDetailFlyout()
+    {
+        if (_activeDetailFlyoutElement is null)
+        {
+            return;
+        }
+
+        FlyoutBase.GetAttachedFlyout(_activeDetailFlyoutElement)?.Hide();
+        _activeDetailFlyoutElement = null;
+    }
+
+    /// <summary>
+    /// The DataContext match is tried first. A MenuFlyoutItem is a FrameworkElement, so its
+    /// CommandParameter is used only when its DataContext is not a T.
+    /// </summary>
+    private static T? ResolveCommandParameter<T>(object sender) where T : class
+    {
+        return sender switch
+        {
+            FrameworkElement { DataContext: T parameter } => parameter,
+            MenuFlyoutItem { CommandParameter: T parameter } => parameter,
+            _ => null
+        };
+    }
+
+    /// <summary>
+    /// Tag takes precedence over DataContext.
+    /// </summary>
+    private static SessionDraftItem? ResolveDraftFromSender(object sender)
+        => sender switch
+        {
+            FrameworkElement { Tag: SessionDraftItem draft } => draft,
+            FrameworkElement { DataContext: SessionDraftItem draft } => draft,
+            _ => null
+        };
+
+    private async Task<bool> ConfirmDiscardDraftAsync(SessionDraftItem draft)
+    {
+        var dialog = new ContentDialog
+        {
+            Title = "Discard draft?",
+            Content = $"Discard \"{draft.DisplayName}\"? This removes the draft item from Context Management.",
+            PrimaryButtonText = "Discard",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Close,
+            XamlRoot = XamlRoot
+        };
+
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
+    }
+}

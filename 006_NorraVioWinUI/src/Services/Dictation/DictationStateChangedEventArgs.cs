@@ -1,0 +1,11 @@
+using System;
+
+namespace NorraVio.WinUI.Services.Dictation;
+
+/// <summary>
+/// Carries the dictation state after a change.
+/// </summary>
+public sealed class DictationStateChangedEventArgs(DictationState state) : EventArgs
+{
+    public DictationState State { get; } = state;
+}

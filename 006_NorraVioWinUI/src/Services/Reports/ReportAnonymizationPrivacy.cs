@@ -1,0 +1,17 @@
+using NorraVio.Models;
+using NorraVio.WinUI.Models.Security;
+using NorraVio.WinUI.Services.Export;
+using NorraVio.WinUI.Services.Privacy;
+using NorraVio.WinUI.Services.Providers;
+
+namespace NorraVio.WinUI.Services.Reports;
+
+/// <summary>
+/// Removes identifying details of the given student from the text.
+/// </summary>
+public interface IStudentIdentityRedactor { string Redact(string text, StudentProfile student); }
+
+/// <summary>
+/// Asks for authorization before report content for one student is processed.
+/// </summary>
+public interface IReportPrivacyService { Task<ReportPrivacyDecision> AuthorizeAsync(ReportProject project, ReportStudentEntry entry, ReportEvidenceSnapshot snapshot, CancellationToken cancellationToken); }

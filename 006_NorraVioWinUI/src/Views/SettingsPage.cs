@@ -1,0 +1,1076 @@
+using Microsoft.UI.Xaml;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using NorraVio.Models;
+using NorraVio.WinUI.Services;
+using NorraVio.WinUI.Services.Ai;
+using NorraVio.WinUI.Services.Ai.LlamaCpp;
+using NorraVio.WinUI.Services.Ai.Logging;
+using NorraVio.WinUI.Services.Ai.Runtime;
+using NorraVio.WinUI.Services.Ai.StandardModels;
+using NorraVio.WinUI.Services.Audio;
+using NorraVio.WinUI.Services.Startup;
+using NorraVio.WinUI.Services.Platform;
+using NorraVio.WinUI.Services.Privacy;
+using NorraVio.WinUI.ViewModels;
+using System.Threading;
+using System.Threading.Tasks;
+using NorraVio.WinUI.Models.Ai.Runtime;
+using NorraVio.WinUI.Models.Startup;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.Extensions.DependencyInjection;
+using NorraVio.WinUI.Models.Platform;
+using NorraVio.WinUI.Models.Backup;
+using NorraVio.WinUI.Services.Persistence;
+using System.Collections.ObjectModel;
+using NorraVio.WinUI.ModelHub.Diagnostics;
+using NorraVio.WinUI.Services.ModelHubs;
+using NorraVio.WinUI.Views.Windows;
+
+namespace NorraVio.WinUI.Views;
+
+/// <summary>
+/// Full settings page for application-wide backup, AI, startup, and evaluation preferences.
+/// </summary>
+public sealed partial class SettingsPage : Page
+{
+    // Applies to destructive database transfer and recovery actions. Read-only backup verification has a separate unlock.
+    private async Task<bool> EnsureVaultTransferUnlockedAsync(string purpose)
+        => await App.Services.GetRequiredService<ProtectedContentUnlockDialogService>()
+            .EnsureUnlockedAsync(XamlRoot, purpose);
+
+    // Returns null when the user cancels.
+    private async Task<(string Password, string ExportNote)?> PromptTransferPasswordAsync(
+        string title,
+        bool confirmationRequired)
+    {
+        var passwordBox = new PasswordBox { Header = "Transfer password" };
+        var confirmationBox = confirmationRequired ? new PasswordBox { Header = "Confirm password" } : null;
+        var exportNoteBox = new TextBox
+        {
+            Header = "Plain-text export note, such as roster/administrator contact information",
+            TextWrapping = TextWrapping.Wrap,
+            AcceptsReturn = true,
+            Height = 120,
+            PlaceholderText = "Shown without unlocking a roster protected by this transfer."
+        };
+        var panel = new StackPanel { Spacing = 10 };
+        // The restore-side explanation is shown only when no confirmation box is used, which is
+        // the restore prompt.
+        if (!confirmationRequired)
+        {
+            panel.Children.Add(new TextBlock
+            {
+                Text = "This protects restoration on another computer without this Windows account, or after the administrator or computer-lifecycle recovery path. It does not replace a private backup destination.",
+                Opacity = .75,
+                TextWrapping = TextWrapping.Wrap
+            });
+        }
+        panel.Children.Add(passwordBox);
+        if (confirmationBox is not null) panel.Children.Add(confirmationBox);
+        panel.Children.Add(exportNoteBox);
+        var dialog = new ContentDialog
+        {
+            Title = title,
+            Content = panel,
+            PrimaryButtonText = "Continue",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = XamlRoot
+        };
+        // Cancel, a blank password or a mismatched confirmation all return null, so callers treat
+        // every one of them as an abort.
+        if ((await dialog.ShowAsync()) != ContentDialogResult.Primary) return null;
+        if (string.IsNullOrWhiteSpace(passwordBox.Password))
+        {
+            await ShowVaultTransferMessageAsync(title, "Enter a transfer password.");
+            return null;
+        }
+        // Ordinal comparison: the confirmation must match exactly, including case and
+        // culture-sensitive characters.
+        if (confirmationBox is not null && !string.Equals(passwordBox.Password, confirmationBox.Password, StringComparison.Ordinal))
+        {
+            await ShowVaultTransferMessageAsync(title, "Password confirmation does not match.");
+            return null;
+        }
+        // Whitespace-only passwords are rejected above, but a non-blank password is returned as
+        // typed, including leading or trailing spaces.
+        return (passwordBox.Password, exportNoteBox.Text);
+    }
+
+    private async Task<(bool Accepted, bool ReplacePersonalData, bool AcceptLossyImport)?> ConfirmVaultImportAsync(
+        StudentVaultImportPreviewResult preview)
+    {
+        var personalDataWillBeReplaced = preview.PersonalDataModuleInstalled;
+        var compatibility = preview.CompatibilityRequired
+            ? "Compatibility architecture changes are required, so each unsupported artifact will require specific confirmation."
+            : "No compatibility architecture change was identified.";
+        var module = preview.PersonalDataModuleInstalled
+            ? "Personal database protection is installed on this computer."
+            : "Personal database protection is not installed here. Only non-destructive content can be restored.";
+        var classProfiles = preview.ClassCount == 0
+            ? "The archive contains no class scope; application and unscoped evaluation settings will be preserved."
+            : $"The archive contains {preview.ClassCount} class scope(s) and {preview.PersonalClassProfileCount} classroom profile(s).";
+        // ReplacesPersonalPageData decides whether rows are replaced; PersonalDataModuleInstalled
+        // only picks which "not replaced" explanation is shown.
+        var personalDataMessage = preview.ReplacesPersonalPageData
+            ? "Personal database rows and vault state will be replaced atomically after staging succeeds."
+            : (personalDataWillBeReplaced
+                ? "The archive contains no personal rows, so this computer's personal database rows will be preserved."
+                : "Personal rows will not be restored until this computer has the matching local database encryption support.");
+        var panel = new StackPanel
+        {
+            Width = 500,
+            Spacing = 10
+        };
+        panel.Children.Add(new TextBlock { Text = $"Schema compatibility v{preview.MinimumReaderSchemaVersion} and writer v{preview.WriterSchemaVersion}.", TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = compatibility, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = module, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = classProfiles, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = personalDataMessage, TextWrapping = TextWrapping.Wrap });
+        var acceptLossyImportCheckBox = preview.CompatibilityRequired
+            ? new CheckBox
+            {
+                Content = "I understand that unsupported artifacts will be marked offline/inactive and no private row data or executable capability will be altered.",
+                IsChecked = false
+            }
+            : null;
+        if (acceptLossyImportCheckBox is not null) panel.Children.Add(acceptLossyImportCheckBox);
+        var replacePersonalDataCheckBox = preview.ReplacesPersonalPageData
+            ? new CheckBox
+            {
+                Content = "I understand that current personal rows and the affected class Evaluation Workflow config will be replaced from this archive.",
+                IsChecked = false
+            }
+            : null;
+        if (replacePersonalDataCheckBox is not null) panel.Children.Add(replacePersonalDataCheckBox);
+
+        var dialog = new ContentDialog
+        {
+            Title = "Confirm protected-vault import",
+            Content = panel,
+            PrimaryButtonText = "Import",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Close,
+            XamlRoot = XamlRoot
+        };
+        // Import starts disabled and is re-evaluated on every Checked/Unchecked event, so it can
+        // only be pressed once each shown acknowledgement is ticked.
+        dialog.IsPrimaryButtonEnabled = false;
+        void ValidateImportConfirmation()
+        {
+            // A missing checkbox counts as accepted, so Import is gated only on the
+            // acknowledgements that apply to this preview; with neither present it enables at
+            // once.
+            dialog.IsPrimaryButtonEnabled = (replacePersonalDataCheckBox?.IsChecked ?? true)
+                && (acceptLossyImportCheckBox?.IsChecked ?? true);
+        }
+        if (replacePersonalDataCheckBox is not null) replacePersonalDataCheckBox.Checked += (_, _) => ValidateImportConfirmation();
+        if (replacePersonalDataCheckBox is not null) replacePersonalDataCheckBox.Unchecked += (_, _) => ValidateImportConfirmation();
+        if (acceptLossyImportCheckBox is not null) acceptLossyImportCheckBox.Checked += (_, _) => ValidateImportConfirmation();
+        if (acceptLossyImportCheckBox is not null) acceptLossyImportCheckBox.Unchecked += (_, _) => ValidateImportConfirmation();
+        // The returned flags are read from the checkboxes at close time; an absent checkbox gives
+        // false, so a caller never sees consent that was not offered.
+        return (await dialog.ShowAsync()) == ContentDialogResult.Primary
+            ? (true, replacePersonalDataCheckBox?.IsChecked == true, acceptLossyImportCheckBox?.IsChecked == true)
+            : null;
+    }
+
+    private async Task ShowVaultTransferMessageAsync(string title, string message)
+    {
+        var dialog = new ContentDialog
+        {
+            Title = title,
+            Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
+            CloseButtonText = "OK",
+            XamlRoot = XamlRoot
+        };
+        await dialog.ShowAsync();
+    }
+
+    private async void Save_Click(object sender, RoutedEventArgs e)
+    {
+        // The theme is applied after saving so it reflects the preference that was just persisted.
+        await ViewModel.SaveAsync();
+        App.ApplyThemePreference(ViewModel.PreferredTheme);
+    }
+
+    private void RestoreDefaults_Click(object sender, RoutedEventArgs e) => ViewModel.RestoreDefaults();
+
+    private async void TestEldeNorConnection_Click(object sender, RoutedEventArgs e) => await ViewModel.TestEldeNorConnectionAsync();
+
+    private void PipelineMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        => ViewModel.SetStatus("Pipeline mode changed. Click Save to apply.");
+
+    private void PipelineProvider_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // Combo boxes raise SelectionChanged when ItemsSource is rebound. Ignore those
+        // programmatic clears; user picks always carry a non-null selected item.
+        if (!ViewModel.PreferencesLoaded) return;
+
+        if ((sender as FrameworkElement)?.DataContext is AiPipelineCardViewModel card
+            && (sender as ComboBox)?.SelectedItem is string provider)
+        {
+            ViewModel.SetPipelineConcreteProvider(card, provider);
+        }
+    }
+
+    private async void PipelinePrimaryAction_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: string kindText })
+        {
+            return;
+        }
+
+        // Tag must hold an AiPipelineKind member name; any other text throws from Enum.Parse
+        // inside this async void handler.
+        var kind = Enum.Parse<AiPipelineKind>(kindText);
+        var module = ViewModel.PreferredModuleForPipelineKind(kind);
+        // Cloud providers and kinds with no preferred module go to the AI settings dialog instead
+        // of selecting a local installation.
+        if (module is null || ViewModel.UsesCloudProvider(kind))
+        {
+            await ShowAiSettingsAsync();
+            return;
+        }
+
+        var candidate = GetInstalledCandidate(module);
+        // With no installed candidate, module management opens so the user can install one.
+        if (candidate is null)
+        {
+            await ShowModuleManagementDialogAsync(kind);
+            return;
+        }
+
+        try
+        {
+            if (module.CommunicationContract == AiConnectorCommunicationContract.OpenAiCompatibleHttp)
+            {
+                // Only OpenAI-compatible HTTP modules carry a llama.cpp default device; when the
+                // store drops a device that does not fit the candidate, the view model's copy is
+                // cleared to match.
+                var changed = await NorraVio.WinUI.Services.Ai.LlamaCpp.LlamaCppManagedRuntimeStore
+                    .DiscardWrongModelDefaultDeviceForCandidateAsync(candidate, ViewModel.LlamaCppDefaultDevice, default);
+                if (changed) ViewModel.ClearLlamaCppDefaultDevice();
+            }
+            // The candidate is selected before the reload so that the reloaded text configuration
+            // picks up the new version.
+            NorraVio.WinUI.Services.Ai.Runtime.AiInstalledModuleRegistry.SelectPreferredCandidateForModule(
+                module.Kind, candidate.ModuleVersion);
+            await ViewModel.ReloadTextAiConfigurationAsync();
+        }
+        catch (Exception error)
+        {
+            ViewModel.SetStatus("Installation selection failed: " + error.Message);
+        }
+    }
+
+    private async void PipelineSettings_Click(object sender, RoutedEventArgs e) => await ShowAiSettingsAsync();
+
+    private void PipelineSetupAssistant_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not AiPipelineCardViewModel card)
+        {
+            return;
+        }
+
+        if (card.Kind == AiPipelineKind.LlmTextGeneration)
+        {
+            ShowLlmSetupAssistantWindow();
+            return;
+        }
+
+        if (card.Kind == AiPipelineKind.AudioSpeech)
+        {
+            ShowAudioSetupAssistantWindow();
+            return;
+        }
+
+        if (card.Kind == AiPipelineKind.ImageVision)
+        {
+            ShowVisionSetupAssistantWindow();
+            return;
+        }
+
+        if (card.Kind is AiPipelineKind.ImageGeneration or AiPipelineKind.VideoGeneration or AiPipelineKind.SpeechGeneration)
+        {
+            // Creative setup runs fire-and-forget; any exception it throws is not observed here.
+            _ = ShowCreativeSetupAssistantAsync(card.Kind);
+        }
+    }
+
+    private async void OpenModuleManagement_Click(object sender, RoutedEventArgs e)
+        => await ShowModuleManagementDialogAsync();
+
+    private async void ChangeStandardModelFolder_Click(object sender, RoutedEventArgs e)
+    {
+        var folder = await PickFolderAsync();
+        if (folder is not null)
+        {
+            await ViewModel.SetModelLibraryFolderAsync(folder);
+        }
+    }
+
+    private void OpenStandardModelFolder_Click(object sender, RoutedEventArgs e)
+        => OpenExistingPath(ViewModel.LlamaCppModelFolder, "The selected Standard model folder does not exist.");
+
+    private async void CreateStandardModelFolders_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.CreateMissingModelLibraryFoldersAsync();
+
+    private void LocalModelSetup_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not LocalModelSettingsCardViewModel card)
+        {
+            return;
+        }
+
+        if (card.Kind == AiPipelineKind.LlmTextGeneration)
+        {
+            ShowTextAiSetupWindow(preserveDetection: false);
+            return;
+        }
+
+        OpenSetupAssistant(card.Kind);
+    }
+
+    private async void LocalModelAdvanced_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: string kindText })
+        {
+            var kind = Enum.Parse<AiPipelineKind>(kindText);
+            // Pending text-role edits are committed first so module management opens on the saved
+            // state.
+            await ViewModel.CommitPendingTextLlmRoleDraftAsync();
+            await ShowModuleManagementDialogAsync(kind);
+        }
+    }
+
+    private async void OpenInstallationManager_Click(object sender, RoutedEventArgs e)
+        => await OpenInstallationManagerFromShellAsync();
+
+    private async void ChangeDatabaseLocation_Click(object sender, RoutedEventArgs e)
+    {
+        var folder = await PickFolderAsync();
+        if (!string.IsNullOrWhiteSpace(folder) && await ConfirmDatabaseMoveAsync(folder))
+        {
+            await ViewModel.RelocateDatabaseAsync(TeachingDatabaseStorageScope.Custom, folder);
+        }
+    }
+
+    private async void DatabaseStorageScope_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // Programmatic selection changes during setup or an ongoing relocation are ignored, so
+        // reloading the view model cannot start a second move.
+        if (!_databaseStorageUiReady || ViewModel.IsDatabaseRelocating || e.AddedItems.Count == 0)
+        {
+            return;
+        }
+
+        var label = e.AddedItems[0]?.ToString();
+        if (label is null)
+        {
+            return;
+        }
+
+        // Scope comes from matching the displayed label text; any label not listed falls back to
+        // Personal, so renaming a combo item silently changes which scope it picks.
+        var scope = label switch
+        {
+            "Only me" => TeachingDatabaseStorageScope.Personal,
+            "All users on this computer" => TeachingDatabaseStorageScope.SharedMachine,
+            "Custom location" => TeachingDatabaseStorageScope.Custom,
+            _ => TeachingDatabaseStorageScope.Personal
+        };
+
+        if (scope == TeachingDatabaseStorageScope.Custom)
+        {
+            var folder = await PickFolderAsync();
+            if (string.IsNullOrWhiteSpace(folder))
+            {
+                // The scope selection control is intentionally one-way; reload restores the service's truth
+                // if a user opens the picker and cancels without moving the database.
+                await ViewModel.LoadAsync();
+                return;
+            }
+            if (await ConfirmDatabaseMoveAsync(folder))
+            {
+                await ViewModel.RelocateDatabaseAsync(scope, folder);
+            }
+            return;
+        }
+        var locationName = scope == TeachingDatabaseStorageScope.Personal
+            ? "your personal NorraVio location"
+            : "the shared NorraVio location";
+        // After a declined move, the reload puts the combo back to the actual stored scope, since
+        // the control does not undo the selection by itself.
+        if (!await ConfirmDatabaseMoveAsync(locationName))
+        {
+            await ViewModel.LoadAsync();
+            return;
+        }
+        // Personal and shared scopes pass no folder; only Custom relocation supplies a target
+        // path.
+        await ViewModel.RelocateDatabaseAsync(scope);
+    }
+
+    private async Task<bool> ConfirmDatabaseMoveAsync(string newLocation)
+    {
+        // wasLocked is also set by the inline button handler below, so the second dialog's own
+        // lock button appears only when no lock has happened yet.
+        var wasLocked = false;
+        // Only an active disclosure state needs a lock first; a lock that cannot be authorized
+        // blocks the move entirely.
+        if (ViewModel.EvaluationDisclosureState == RerunDisclosureState.Active)
+        {
+            var lockDialog = new ContentDialog
+            {
+                Title = "Lock protected personal data before moving?",
+                Content = "The move will proceed with no grace period. New and subsequent rows will be protected only if the current personal-data setup remains usable; data the operating system copies before that point remains outside the application's ability to delete.",
+                PrimaryButtonText = "Lock and continue",
+                CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Primary,
+                XamlRoot = XamlRoot
+            };
+            if (await lockDialog.ShowAsync() != ContentDialogResult.Primary)
+            {
+                return false;
+            }
+
+            // A null password means the reveal prompt was cancelled, which cancels the move.
+            var lockPassword = await PromptForReveal.Forget(XamlRoot);
+            if (lockPassword is null) return false;
+            if (await App.Services.GetRequiredService<SoldeRen.Repository.Contracts.IEvaluationTransparencyRepository>()
+                    .ForgetPeriodAsync(lockPassword))
+            {
+                ViewModel.ClearEvaluationDisclosure();
+                wasLocked = true;
+            }
+            else
+            {
+                var passwordDialog = new ContentDialog
+                {
+                    Title = "Personal data was not locked",
+                    Content = "The password did not authorize locking this roster.",
+                    PrimaryButtonText = "OK",
+                    DefaultButton = ContentDialogButton.Primary,
+                    XamlRoot = XamlRoot
+                };
+                await passwordDialog.ShowAsync();
+                return false;
+            }
+        }
+
+        var oldLocation = ViewModel.CurrentDatabaseLocation;
+        var actions = new StackPanel { Spacing = 10 };
+        if (!wasLocked)
+        {
+            actions.Children.Add(new Button
+            {
+                Content = "Lock personal data for this move",
+                HorizontalAlignment = HorizontalAlignment.Stretch
+            });
+        }
+
+        var dialog = new ContentDialog
+        {
+            Title = "Move NorraVio database?",
+            Content = new StackPanel
+            {
+                Spacing = 12,
+                Children =
+                {
+                    new TextBlock
+                    {
+                        Text = $"NorraVio will close the original database, copy it to {newLocation}, and reconnect there only after verification. No data is deleted from the old location.",
+                        TextWrapping = TextWrapping.Wrap
+                    },
+                    actions
+                }
+            },
+            PrimaryButtonText = "Move and restart",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = XamlRoot
+        };
+        if (!wasLocked)
+        {
+            // The button is added above only when !wasLocked, so Single() always finds exactly one
+            // button here.
+            actions.Children.OfType<Button>().Single().Click += async (_, _) =>
+            {
+                var password = await PromptForReveal.Forget(XamlRoot);
+                if (password is null) return;
+                if (await App.Services.GetRequiredService<SoldeRen.Repository.Contracts.IEvaluationTransparencyRepository>().ForgetPeriodAsync(password))
+                {
+                    ViewModel.ClearEvaluationDisclosure();
+                    wasLocked = true;
+                    // A successful lock hides the move dialog, and ShowAsync then returns None
+                    // rather than Primary, so the user has to start the move again with the data
+                    // now locked.
+                    if (dialog.XamlRoot is not null) dialog.Hide();
+                }
+                else
+                {
+                    var passwordDialog = new ContentDialog
+                    {
+                        Title = "Personal data was not locked",
+                        Content = "The password did not authorize locking this roster.",
+                        PrimaryButtonText = "OK",
+                        DefaultButton = ContentDialogButton.Primary,
+                        XamlRoot = XamlRoot
+                    };
+                    await passwordDialog.ShowAsync();
+                }
+            };
+        }
+        // Only the primary button confirms the move; closing or hiding the dialog means no
+        // relocation.
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
+    }
+
+    private async void ChangeBackupRepository_Click(object sender, RoutedEventArgs e)
+    {
+        var folder = await PickFolderAsync();
+        if (string.IsNullOrWhiteSpace(folder))
+        {
+            return;
+        }
+        try
+        {
+            // The saved provider is written back into the selection before saving, so changing the
+            // local repository leaves the cloud choice as it was.
+            ViewModel.SelectedCloudBackupProvider = ViewModel.CloudBackupProvider;
+            ViewModel.SaveBackupSettings(
+                folder,
+                ViewModel.CloudBackupEnabled ? ViewModel.CloudBackupFolder : null);
+            ViewModel.SetStatus("Backup repository updated. Existing validated backups were copied safely.");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException)
+        {
+            ViewModel.SetStatus(ex.Message);
+        }
+    }
+
+    private async void ConfigureCloudBackup_Click(object sender, RoutedEventArgs e)
+    {
+        // "Off" is compared ordinally as the sentinel provider value; no folder is asked for in
+        // that state.
+        if (string.Equals(ViewModel.SelectedCloudBackupProvider, "Off", StringComparison.Ordinal))
+        {
+            await ShowMessageDialogAsync(
+                "Cloud Backup",
+                "Choose a synchronized-folder provider, then select its local folder. NorraVio does not sign in to or upload through provider APIs.");
+            return;
+        }
+
+        // A detected provider root in the list is used directly; the folder picker appears only
+        // when none is selected.
+        var folder = DetectedCloudFoldersList.SelectedItem is CloudSyncProviderRoot provider
+            ? provider.Path
+            : await PickFolderAsync();
+        if (string.IsNullOrWhiteSpace(folder))
+        {
+            return;
+        }
+        try
+        {
+            ViewModel.SaveBackupSettings(ViewModel.BackupRepositoryPath, folder);
+            ViewModel.SetStatus("Cloud backup is configured for the selected synchronized folder.");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException)
+        {
+            ViewModel.SetStatus(ex.Message);
+        }
+    }
+
+    private void CheckCloudBackupFolder_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.RefreshCloudDestinationStatus();
+        // Only the exact status string "Available" counts as reachable.
+        ViewModel.SetStatus(ViewModel.CloudDestinationStatus == "Available"
+            ? "Cloud backup folder is available."
+            : "Cloud backup folder is not currently available. Local backups remain available.");
+    }
+
+    private async void BackUpNow_Click(object sender, RoutedEventArgs e) => await ViewModel.BackUpNowAsync();
+
+    private async void ManageBackups_Click(object sender, RoutedEventArgs e)
+    {
+        var panel = new StackPanel { Spacing = 8 };
+        panel.Children.Add(new TextBlock
+        {
+            Text = "Choose an archive, then verify it or validate/restore it to a different empty folder. Restoration never overwrites NorraVio.db.",
+            TextWrapping = TextWrapping.Wrap
+        });
+        // The list is bound to a copy so the placeholder row can be added without altering
+        // ViewModel.BackupItems.
+        var backups = new ObservableCollection<MaintenanceBackup>(ViewModel.BackupItems);
+        var list = new ListView
+        {
+            ItemsSource = backups,
+            SelectionMode = ListViewSelectionMode.Single,
+            Height = 260,
+            BorderBrush = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["CardStrokeColorDefaultBrush"],
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8)
+        };
+        if (backups.Count > 0)
+        {
+            list.SelectedIndex = 0;
+        }
+        else
+        {
+            // An explicit empty item avoids leaving the modal list focused with no visible guidance.
+            backups.Add(new MaintenanceBackup(
+                "No validated backups were found in the selected repository.",
+                string.Empty,
+                DateTimeOffset.MinValue.ToUniversalTime().ToString("O"),
+                DateTimeOffset.MinValue.ToUniversalTime().ToString("O"),
+                0));
+            list.SelectedIndex = 0;
+        }
+        panel.Children.Add(list);
+        // A separate explicit button avoids overloading the default button with
+        // two destructive operations whose trusted-target scopes differ.
+        var otherFolderButton = new Button { Content = "Validate/restore into another empty folder…", HorizontalAlignment = HorizontalAlignment.Stretch };
+        panel.Children.Add(otherFolderButton);
+        var dialog = new ContentDialog
+        {
+            Title = "Manage NorraVio backups",
+            Content = panel,
+            PrimaryButtonText = "Verify selected",
+            CloseButtonText = "Close",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = XamlRoot
+        };
+        dialog.PrimaryButtonClick += async (_, args) =>
+        {
+            // When the repository has no backups, the list holds only the placeholder row, so
+            // indexing BackupItems would fail; the click is swallowed and the dialog stays open.
+            if (ViewModel.BackupItems.Count == 0)
+            {
+                args.Cancel = true;
+                return;
+            }
+            // Cancel is set before any await so the dialog stays open while verification runs;
+            // ContentDialog only reads the flag synchronously, so setting it after an await would
+            // let the dialog close. Results and errors are shown in follow-up dialogs instead.
+            args.Cancel = true;
+            // BackupItems and the bound list share order because the list was seeded from
+            // BackupItems. A negative SelectedIndex (nothing selected) falls back to the first
+            // archive.
+            var selected = ViewModel.BackupItems[list.SelectedIndex < 0 ? 0 : list.SelectedIndex];
+            var unlockConfirmed = await App.Services.GetRequiredService<ProtectedContentUnlockDialogService>()
+                .EnsureUnlockedAsync(XamlRoot, "Verify backup", selected.IsEncrypted
+                    ? "This archive is encrypted. Unlocking opens it for read-only verification only; it neither restores nor changes the live database."
+                    : null);
+            if (!unlockConfirmed) return;
+            try
+            {
+                int studentRows;
+                int teacherRows;
+                if (selected.IsEncrypted)
+                {
+                    var password = await PromptForPasswordAsync(
+                        "Verify encrypted backup",
+                        "Enter this encrypted archive's password. The password is not remembered or stored as supplied; byte-for-byte verification and a read-only snapshot check run first.");
+                    if (password is null) return;
+                    (studentRows, teacherRows) = ViewModel.VerifyEncryptedBackup(selected, password);
+                }
+                else
+                {
+                    (studentRows, teacherRows) = ViewModel.VerifyBackup(selected);
+                }
+                var titlePrefix = selected.IsEncrypted ? "Encrypted backup verified" : "Backup verified";
+                var status = selected.IsEncrypted
+                    ? "Encrypted backup verified without writing to the live database."
+                    : "Backup verified without writing to the live database.";
+                ViewModel.SetStatus(status);
+                await ShowMessageDialogAsync(titlePrefix,
+                    $"The archive matches its recorded SHA-256 hash and contains a complete verified database snapshot with {studentRows} students, {teacherRows} teachers, and {ViewModel.ClassCount} classes.");
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                await ShowMessageDialogAsync("Backup could not be decrypted", ex.Message);
+            }
+            catch (InvalidDataException ex)
+            {
+                // Distinguish wrong password from tampered/incomplete archives for locked zips
+                string reason = string.Equals(
+                    Path.GetExtension(selected.Path), ".zip", StringComparison.OrdinalIgnoreCase)
+                    && ex.Message.Contains("encrypted", StringComparison.OrdinalIgnoreCase)
+                    ? "The encrypted archive could not be decrypted. Check the password and try again."
+                    : $"Backup failed verification: {ex.Message}";
+                await ShowMessageDialogAsync("Backup not verified", reason);
+            }
+            catch (Exception ex) when (ex is IOException or InvalidOperationException)
+            {
+                await ShowMessageDialogAsync("Backup could not be verified", ex.Message);
+            }
+        };
+        otherFolderButton.Click += async (_, _) =>
+        {
+            // Same guard as verification: with no real backups the only selectable row is the
+            // placeholder, which has no path.
+            if (ViewModel.BackupItems.Count == 0)
+            {
+                return;
+            }
+            var selected = ViewModel.BackupItems[list.SelectedIndex < 0 ? 0 : list.SelectedIndex];
+            // Password-based restore stays available without device unlock because the
+            // archive itself carries a password wrap. Plaintext restore needs a Protected
+            // Content session because it would surface encrypted-at-rest rows in the flat
+            // SQLite file.
+            if (!selected.IsEncrypted && !await EnsureVaultTransferUnlockedAsync("Restore backup"))
+            {
+                return;
+            }
+            string? restorePassword = null;
+            // Any .zip archive is handled as a protected-vault transfer and goes through
+            // RestoreVaultTransferAsync, whatever IsEncrypted says; other files use
+            // RestoreBackupAsync.
+            if (String.Equals(System.IO.Path.GetExtension(selected.Path), ".zip", StringComparison.OrdinalIgnoreCase))
+            {
+                var transfer = await PromptTransferPasswordAsync(
+                    "Restore a protected-vault archive",
+                    confirmationRequired: false);
+                if (transfer is null)
+                {
+                    return;
+                }
+                restorePassword = transfer.Value.Password;
+            }
+            var confirmation = new ContentDialog
+            {
+                Title = "Restore to a new validated copy?",
+                Content = "Select an empty folder. NorraVio will stage a fully validated database copy and only switch AppState after both the staged database and destination database verify successfully. Invalid database artifacts are never copied.",
+                PrimaryButtonText = "Choose empty folder",
+                CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Primary,
+                XamlRoot = XamlRoot
+            };
+            if (await confirmation.ShowAsync()!=ContentDialogResult.Primary)
+            {
+                return;
+            }
+            var destination = await PickFolderAsync();
+            if (string.IsNullOrWhiteSpace(destination))
+            {
+                return;
+            }
+            try
+            {
+                    // The vault path returns straight away without the success dialog, so any
+                    // feedback for that route comes from RestoreVaultTransferAsync itself.
+                    if (restorePassword is not null)
+                    {
+                        // overwriteLiveDatabase is false, so the vault archive is restored only
+                        // into the chosen folder, matching the dialog's promise that the live
+                        // database is not overwritten.
+                        await ViewModel.RestoreVaultTransferAsync(selected.Path, restorePassword, overwriteLiveDatabase: false, destination);
+                        return;
+                    }
+                var restored = await ViewModel.RestoreBackupAsync(selected, destination);
+                await ShowMessageDialogAsync("Another copy restored",
+                    $"A validated copy was verified at {restored}. No live database file was overwritten.");
+            }
+            catch (Exception ex) when (ex is InvalidDataException or IOException or InvalidOperationException)
+            {
+                await ShowMessageDialogAsync("Another copy was not restored", ex.Message);
+            }
+        };
+        await dialog.ShowAsync();
+    }
+
+    private async void OpenAiSettings_Click(object sender, RoutedEventArgs e)
+    {
+        // Inherited standard-folder paths are applied before the window opens so it shows the
+        // resolved paths.
+        await ViewModel.ApplyStandardFolderInheritedPathsAsync();
+        ShowAiSettingsWindow();
+    }
+
+    public async Task OpenInstallationManagerFromShellAsync()
+    {
+        Func<string, Task> reloadTextAvailability = ViewModel.ReloadTextAiConfigurationAsync;
+        AiInstallationManagerWindowHost.Show(null, reloadTextAvailability, () => ShowTextAiSetupWindow(preserveDetection: false));
+        // The rescan runs after the installation manager window is shown, picking up models it may
+        // have installed.
+        await ViewModel.RefreshLocalModelScanAsync(LocalModelScanReason.ReturnedFromInstallationManager);
+    }
+
+    private async void CheckForApplicationUpdates_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.CheckForApplicationUpdatesAsync();
+
+    private void CopySettingsDiagnostics_Click(object sender, RoutedEventArgs e)
+    {
+        var package = new global::Windows.ApplicationModel.DataTransfer.DataPackage();
+        package.SetText(
+            $"StandardModelFolder={ViewModel.LlamaCppModelFolder}\n" +
+            $"TextModels={ViewModel.LocalTextModelCount}\n" +
+            $"VisionModels={ViewModel.LocalVisionModelCount}\n" +
+            $"VisionProjectors={ViewModel.LocalVisionProjectorCount}\n" +
+            $"WhisperModels={ViewModel.LocalWhisperModelCount}\n" +
+            $"CreativeModels={ViewModel.LocalCreativeModelCount}\n" +
+            $"ScanStatus={ViewModel.LocalModelScanStatusText}\n" +
+            $"HardwareRecommendation={ViewModel.HardwareRecommendationText}");
+        global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+        ViewModel.SetStatus("Settings diagnostics copied to clipboard.");
+    }
+
+    private async void ManualRefreshLocalModelScan_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.RefreshLocalModelScanAsync(LocalModelScanReason.ManualDiagnosticsRefresh);
+
+    private async void OpenSupportFolder_Click(object sender, RoutedEventArgs e)
+    {
+        // The snapshot is written first so the opened folder holds a current configuration file.
+        await ViewModel.WriteSupportConfigurationSnapshotAsync();
+        OpenExistingPath(await ViewModel.GetSupportFolderPathAsync(), "The support folder could not be opened.");
+    }
+
+    private async void CopySupportConfiguration_Click(object sender, RoutedEventArgs e)
+    {
+        var package = new global::Windows.ApplicationModel.DataTransfer.DataPackage();
+        package.SetText(await ViewModel.GetSupportConfigurationClipboardTextAsync());
+        global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+        ViewModel.SetStatus("Support configuration copied to clipboard.");
+    }
+
+    private async void RegenerateSupportConfiguration_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.WriteSupportConfigurationSnapshotAsync();
+
+    private async void RunHardwareCheck_Click(object sender, RoutedEventArgs e)
+        => await ShowHardwareCheckDialogAsync();
+
+    private async void TestLlamaCppRuntime_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.TestLlamaCppRuntimeAsync();
+
+    private async void TestLlamaCppCompletion_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.TestLlamaCppCompletionAsync();
+
+    private async void TestLlamaCppAudioRuntime_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.TestAudioRuntimeAsync();
+
+    private void CopyAudioDiagnostics_Click(object sender, RoutedEventArgs e)
+    {
+        var package = new global::Windows.ApplicationModel.DataTransfer.DataPackage();
+        package.SetText(ViewModel.GetAudioDiagnosticsClipboardText());
+        global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+        ViewModel.SetStatus("Audio diagnostics copied to clipboard.");
+    }
+
+    private void CopyVisionDiagnostics_Click(object sender, RoutedEventArgs e)
+    {
+        // The pairing state is computed once and used both for the clipboard text and the logged
+        // event, keeping the two consistent.
+        var pairing = CheckVisionProjectorPairing(
+            ViewModel.LlamaCppVisionModelPath,
+            ViewModel.LlamaCppMmprojPath);
+        var package = new global::Windows.ApplicationModel.DataTransfer.DataPackage();
+        package.SetText(
+            "VisionSetupDiagnostics; " +
+            $"ModelFolderConfigured={!string.IsNullOrWhiteSpace(ViewModel.LlamaCppModelFolder)}; " +
+            $"VisionFolderExists={Directory.Exists(GetVisionModelFolderPath())}; " +
+            $"VisionModelFileName={Path.GetFileName(ViewModel.LlamaCppVisionModelPath)}; " +
+            $"VisionModelExists={File.Exists(ViewModel.LlamaCppVisionModelPath)}; " +
+            $"MmprojFileName={Path.GetFileName(ViewModel.LlamaCppMmprojPath)}; " +
+            $"MmprojExists={File.Exists(ViewModel.LlamaCppMmprojPath)}; " +
+            $"PairingState={pairing.State}; " +
+            $"DetailLevel={ViewModel.LlamaCppVisionDetailLevel}; " +
+            $"DescriptionPreset={ViewModel.LlamaCppDefaultImageDescriptionVisionProfileId}; " +
+            $"OcrPreset={ViewModel.LlamaCppDefaultOcrVisionProfileId}; " +
+            $"AllowUnverifiedPairing={ViewModel.LlamaCppAllowUnverifiedVisionProjectorPairing}; " +
+            "rawImagesLogged=false; ocrTranscriptLogged=false; promptsLogged=false; " +
+            "rawModelOutputLogged=false; studentDataLogged=false");
+        global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+        ViewModel.LogVisionSetupAssistantEvent("VisionSetupAssistantPairingState", "State=" + pairing.State);
+        ViewModel.SetStatus("Vision diagnostics copied to clipboard.");
+    }
+
+    private void CopyWhisperProbeCommand_Click(object sender, RoutedEventArgs e)
+    {
+        var package = new global::Windows.ApplicationModel.DataTransfer.DataPackage();
+        package.SetText(ViewModel.GetWhisperProbeCommandClipboardText());
+        global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+        ViewModel.SetStatus("Whisper probe command copied to clipboard.");
+    }
+
+    private void ClearSavedAudioRuntimeVerification_Click(object sender, RoutedEventArgs e)
+        => ViewModel.ClearSavedAudioRuntimeVerification();
+
+    private void OpenLocalRuntimeStoreFolder_Click(object sender, RoutedEventArgs e)
+        => OpenExistingPath(ViewModel.GetLocalRuntimeStoreFolderPath(), "The local runtime store folder could not be opened.");
+
+    private async void StartLlamaCppRuntime_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.StartLlamaCppDefaultAsync();
+
+    private async void StopLlamaCppRuntime_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.StopLlamaCppRuntimeAsync();
+
+    private async void RestartLlamaCppRuntime_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.RestartLlamaCppRuntimeAsync();
+
+    private async void RefreshLlamaCppRuntimeStatus_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.RefreshLlamaCppRuntimeStatusAsync();
+
+    private async void RefreshLlamaCppDevices_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.RefreshLlamaCppDevicesAsync();
+
+    private void OpenLlamaCppLogsFolder_Click(object sender, RoutedEventArgs e)
+    {
+        OpenExistingPath(
+            ViewModel.GetLlamaCppLogsFolderPath(),
+            "No runtime log has been written yet. Enable Runtime logging or run a request that fails/times out.");
+    }
+
+    private void OpenLlamaCppRuntimeLog_Click(object sender, RoutedEventArgs e)
+    {
+        OpenExistingPath(
+            ViewModel.GetLlamaCppRuntimeLogPath(),
+            "No runtime log has been written yet. Enable Runtime logging or run a request that fails/times out.");
+    }
+
+    private void OpenLlamaCppRequestLog_Click(object sender, RoutedEventArgs e)
+    {
+        OpenExistingPath(
+            ViewModel.GetLlamaCppRequestLogPath(),
+            "No request metadata log has been written yet. Enable Request metadata logging and run a request.");
+    }
+
+    private void OpenLlamaCppOcrDiagnosticsLog_Click(object sender, RoutedEventArgs e)
+    {
+        OpenExistingPath(
+            ViewModel.GetLlamaCppOcrDiagnosticsLogPath(),
+            "No OCR diagnostics log has been written yet. Run a controlled llama.cpp OCR or vision request.");
+    }
+
+    private void OpenLlamaCppAudioDiagnosticsLog_Click(object sender, RoutedEventArgs e)
+    {
+        OpenExistingPath(
+            ViewModel.GetLlamaCppAudioDiagnosticsLogPath(),
+            "No audio diagnostics log has been written yet. Enable Audio diagnostics metadata logging and run Test audio runtime.");
+    }
+
+    private void OpenAudioProcessTraceLog_Click(object sender, RoutedEventArgs e)
+    {
+        // The log file is created first so the folder open can succeed before any audio processing
+        // has run.
+        AudioProcessTraceLogger.EnsureLogFile();
+        OpenExistingPath(
+            ViewModel.GetAudioProcessTraceLogPath(),
+            "No audio process trace log has been written yet. Click Process in the audio dialog to create one.");
+    }
+
+    private async void BrowseLlamaCppExecutable_Click(object sender, RoutedEventArgs e)
+    {
+        await BrowsePathAsync(
+            nameof(SettingsViewModel.LlamaCppExecutablePath),
+            new[] { ".exe" },
+            path => ViewModel.LlamaCppExecutablePath = path,
+            source => ViewModel.LlamaCppExecutablePathSource = source);
+    }
+
+    private void LocalModelVerify_Click(object sender, RoutedEventArgs e) => ShowTextAiSetupWindow(preserveDetection: true);
+
+    private async void BrowseManualTextRuntime_Click(object sender, RoutedEventArgs e)
+    {
+        var file = await PickFileFromActiveSettingsWindowAsync(new[] { ".exe" });
+        if (file is not null) ViewModel.ManualTextRuntimePath = file;
+    }
+
+    private async void BrowseManualTextModel_Click(object sender, RoutedEventArgs e)
+    {
+        var file = await PickFileFromActiveSettingsWindowAsync(new[] { ".gguf" });
+        if (file is not null) ViewModel.ManualTextModelPath = file;
+    }
+
+    private async void VerifyAndUseManualTextAi_Click(object sender, RoutedEventArgs e)
+        => await ViewModel.VerifyAndUseManualTextAiAsync();
+
+    private async void BrowseLlamaCppLightModel_Click(object sender, RoutedEventArgs e)
+    {
+        await BrowsePathAsync(
+            nameof(SettingsViewModel.LlamaCppLightModelPath),
+            new[] { ".gguf" },
+            path => ViewModel.LlamaCppLightModelPath = path,
+            source => ViewModel.LlamaCppLightModelPathSource = source);
+    }
+
+    private async void BrowseLlamaCppDefaultModel_Click(object sender, RoutedEventArgs e)
+    {
+        await BrowsePathAsync(
+            nameof(SettingsViewModel.LlamaCppDefaultModelPath),
+            new[] { ".gguf" },
+            path => ViewModel.LlamaCppDefaultModelPath = path,
+            source => ViewModel.LlamaCppDefaultModelPathSource = source);
+    }
+
+    private async void BrowseLlamaCppPerformanceModel_Click(object sender, RoutedEventArgs e)
+    {
+        await BrowsePathAsync(
+            nameof(SettingsViewModel.LlamaCppPerformanceModelPath),
+            new[] { ".gguf" },
+            path => ViewModel.LlamaCppPerformanceModelPath = path,
+            source => ViewModel.LlamaCppPerformanceModelPathSource = source);
+    }
+
+    private async void BrowseLlamaCppVisionModel_Click(object sender, RoutedEventArgs e)
+    {
+        await BrowsePathAsync(
+            nameof(SettingsViewModel.LlamaCppVisionModelPath),
+            new[] { ".gguf" },
+            path => ViewModel.LlamaCppVisionModelPath = path,
+            source => ViewModel.LlamaCppVisionModelPathSource = source);
+    }
+
+    private async void BrowseLlamaCppMmproj_Click(object sender, RoutedEventArgs e)
+    {
+        await BrowsePathAsync(
+            nameof(SettingsViewModel.LlamaCppMmprojPath),
+            new[] { ".gguf" },
+            path => ViewModel.LlamaCppMmprojPath = path,
+            source => ViewModel.LlamaCppMmprojPathSource = source);
+    }
+
+    private async void BrowseLlamaCppAudioModel_Click(object sender, RoutedEventArgs e)
+    {
+        var file = await PickFileAsync(new[] { ".gguf" });
+        if (file is not null)
+        {
+            ViewModel.LlamaCppAudioModelPath = file;
+        }
+    }
+
+    private async void BrowseLlamaCppAudioMtmdCli_Click(object sender, RoutedEventArgs e)
+    {
+        var file = await PickFileAsync(new[] { ".exe" });
+        if (file is not null)
+        {
+            ViewModel.LlamaCppAudioMtmdCliExecutablePath = file;
+        }
+    }
+
+    private async void BrowseLlamaCppWhisperExecutable_Click(object sender, RoutedEventArgs e)
+    {
+        await BrowsePathAsync(
+            nameof(SettingsViewModel.LlamaCppWhisperExecutablePath),
+            new[] { ".exe" },
+            path => ViewModel.LlamaCppWhisperExecutablePath = path,
+            source => ViewModel.LlamaCppWhisperExecutablePathSource = source);
+    }
+
+    private async void BrowseLlamaCppWhisperModel_Click(object sender, RoutedEventArgs e)
+    {
+        var file = await PickFileAsync(new[] { ".gguf", ".bin" });
+        if (file is not null)
+        {
+            // Whisper models accept .bin as well as .gguf and are set through
+            // TrySetWhisperModelPath, marked as a manual override, instead of direct assignment.
+            ViewModel.TrySetWhisperModelPath(file, LocalPathSource.ManualOverride);
+        }
+    }
+}
