@@ -5,7 +5,6 @@ using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using LocalInference.RuntimeSelection.Core;
 
 namespace LocalInference.RuntimeSelection.Windows;
 
