@@ -85,6 +85,38 @@ public sealed partial class HardwareCapabilityMatcher : IHardwareCapabilityMatch
     }
     private sealed class Missing { public static readonly Missing Value = new(); }
     /// <summary>
+    /// An absent fact never matches, whatever the operator; "in" lists compare item by item with Equal.
+    /// </summary>
+    private static bool Predicate(HostSnapshot host, ComputeDeviceSnapshot? device, HardwareMatchPredicate predicate)
+    {
+        if (!TryValue(host, device, predicate.Field, out var actual)) return false;
+        var expected = Scalar(predicate.Value);
+        return predicate.Op switch
+        {
+            "equals" => Equal(actual, expected),
+            "notEquals" => !Equal(actual, expected),
+            "in" => predicate.Value.EnumerateArray().Any(x => Equal(actual, Scalar(x))),
+            "notIn" => !predicate.Value.EnumerateArray().Any(x => Equal(actual, Scalar(x))),
+            "startsWith" => Text(actual).StartsWith(Text(expected), StringComparison.OrdinalIgnoreCase),
+            "contains" => Text(actual).Contains(Text(expected), StringComparison.OrdinalIgnoreCase),
+            "gt" => Number(actual) > Number(expected),
+            "gte" => Number(actual) >= Number(expected),
+            "lt" => Number(actual) < Number(expected),
+            "lte" => Number(actual) <= Number(expected),
+            "exists" => true,
+            _ => false
+        };
+    }
+    private static object? Scalar(JsonElement value) => value.ValueKind switch
+    {
+        JsonValueKind.String => value.GetString(),
+        JsonValueKind.Number => value.GetDouble(),
+        JsonValueKind.True => true,
+        JsonValueKind.False => false,
+        _ => null
+    };
+    private static string Text(object? value) => Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
+    /// <summary>
     /// Numbers compare by double value, so int 8 equals long 8; everything else compares as
     /// invariant text ignoring case.
     /// </summary>

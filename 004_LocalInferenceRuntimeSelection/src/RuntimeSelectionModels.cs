@@ -29,7 +29,7 @@ public enum RuntimeBenchmarkStatus
     /// Stale results are a separate value from Completed, so consumers can tell old data from fresh
     /// data.
     /// </summary>
-    Completed,Failed,NotRun,Stale
+    Completed,Passed,Failed,NotRun,Stale
 }
 
 /// <summary>

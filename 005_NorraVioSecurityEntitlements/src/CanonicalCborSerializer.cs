@@ -12,13 +12,13 @@ namespace NorraVio.Security.Entitlements;
 /// </summary>
 public static class CanonicalCborSerializer
 {
-    public static byte[] SerializeIssuerCertificate(IssuerCertificate certificate, bool includeSignature)
+    public static byte[] SerializeIssuerCertificate(IssuerCertificate certificate, bool includeRootSignature)
     {
         ArgumentNullException.ThrowIfNull(certificate);
         var writer = new CborWriter(CborConformanceMode.Canonical);
         // Field 11 (the root signature) is left out when producing the bytes that get signed. The
         // signed form therefore has 10 fields and the stored form has 11.
-        writer.WriteStartMap(includeSignature ? 11 : 10);
+        writer.WriteStartMap(includeRootSignature ? 11 : 10);
         WriteInt(writer, 1, certificate.CertificateSchemaVersion);
         WriteText(writer, 2, certificate.ProductId);
         WriteText(writer, 3, certificate.IssuerKeyId);
@@ -34,7 +34,7 @@ public static class CanonicalCborSerializer
         // Field 10 is the encoding profile, fixed at 1. DeserializeIssuerCertificate rejects any
         // other value.
         writer.WriteInt32(1);
-        if (includeSignature)
+        if (includeRootSignature)
         {
             writer.WriteInt32(11);
             writer.WriteByteString(certificate.RootSignature);

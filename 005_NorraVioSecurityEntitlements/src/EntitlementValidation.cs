@@ -597,7 +597,9 @@ public static class RepositoryProofSerialization
 public enum DeviceBindingMode : byte
 {
     None = 0,
-    VersionedMachine = 1
+    VersionedMachine = 1,
+    Unbound = None,
+    SingleInstallationId = VersionedMachine
 }
 public enum ActivationCodeFamily
 {
@@ -642,5 +644,40 @@ public enum EntitlementFailureCategory
     ClockRollbackDetected,
     ProtectedStoreFailure,
     ImportInterrupted,
-    CommercialProviderUnavailable
+    CommercialProviderUnavailable,
+    AuthenticationFailed,
+    AuthenticationTagInvalid,
+    BadSignature,
+    BetaProgramConstraintFailure,
+    ClockMovedBackwards,
+    ContainerInvalid,
+    DerivedKeyInvalid,
+    DeviceBindingFailure,
+    EntitlementExpired,
+    EntitlementNotYetValid,
+    FamilyMismatch,
+    FeatureUnavailable,
+    InvalidCanonicalCbor,
+    IssuerCertificateExpired,
+    IssuerCertificateNotYetValid,
+    KeyDerivationFailed,
+    LicenceEntitlementCodeMismatch,
+    LimitExceeded,
+    MultipleMatchingOfflineFiles,
+    NoMatchingOfflineFile,
+    NotFound,
+    OnlineActivationUnavailable,
+    PolicyConstraintFailure,
+    ProductMismatch,
+    ResourceLimit,
+    RootKeyRevoked,
+    SignatureInvalid,
+    UnrecognizedContainerFormat,
+    UnrecognizedFormat,
+    UnsupportedAppVersion,
+    UnsupportedEntitlementFamily,
+    UnsupportedParameterSet,
+    UnsupportedPayloadSchema,
+    UnsupportedVersion,
+    WrongProductOrPrefix
 }

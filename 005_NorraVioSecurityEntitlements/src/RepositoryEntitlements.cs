@@ -15,6 +15,8 @@ public enum OfflineEntitlementFamily : byte
     Professional = 2,
     Developer = 3,
     SubjectModule = 4,
+    Beta2026Public = Beta,
+    SubjectModuleAddingOn = SubjectModule,
 }
 
 public enum RepositoryEntitlementPortfolio : byte

@@ -11,4 +11,5 @@ public enum RootTrustState
     Retiring,
     RetiredForNewIssuance,
     Rejected,
+    Quarantined,
 }

@@ -2,6 +2,7 @@ namespace NorraVio.WinUI.Models;
 
 /// <summary>
 /// Lifecycle of a generated transcript, from generation through review, rejection or reprocessing.
+/// The domain rules and the app name some states differently; the second names stand for the same values.
 /// </summary>
 public enum TranscriptLifecycleState
 {
@@ -12,7 +13,15 @@ public enum TranscriptLifecycleState
     Rejected,
     ReprocessRequested,
     Processing,
-    ProcessingFailed
+    ProcessingFailed,
+    Absent = NotGenerated,
+    Unprocessed = NotGenerated,
+    ProcessingRequested = ReprocessRequested,
+    GenerationPending = Processing,
+    GenerationFailed = ProcessingFailed,
+    Failed = ProcessingFailed,
+    EditedByTeacher = EditedAccepted,
+    RejectedByTeacher = Rejected
 }
 
 /// <summary>
@@ -26,5 +35,9 @@ public enum TranscriptTransitionKind
     Accept,
     AcceptEdited,
     Reject,
-    ProcessingFailed
+    ProcessingFailed,
+    StartGeneration = StartProcessing,
+    CompleteGeneration = CompleteGenerated,
+    Edit = AcceptEdited,
+    MarkProcessingFailed = ProcessingFailed
 }
