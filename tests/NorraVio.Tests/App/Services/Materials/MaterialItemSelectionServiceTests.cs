@@ -30,16 +30,16 @@ public sealed class MaterialItemSelectionServiceTests
         const string student = "1. Beantworte die Fragen.\nWann beginnt der Unterricht?\n2. Uebe Vokabeln.";
         const string solution = "1. erste Antwort\nMehrzeilig\n\n2. zweite Antwort";
 
-        // A limit of 2 keeps the first two detected items. "Wann beginnt" is an unnumbered
+        // A limit of 1 keeps the first detected item. "Wann beginnt" is an unnumbered
         // continuation line, so it stays attached to item 1.
-        var result = MaterialItemSelectionService.ApplySelection(student, solution, 2, null);
+        var result = MaterialItemSelectionService.ApplySelection(student, solution, 1, null);
 
         Assert.DoesNotContain("Uebe Vokabeln", result.StudentContent, StringComparison.Ordinal);
         Assert.Contains("Wann beginnt der Unterricht", result.StudentContent, StringComparison.Ordinal);
         // The blank line between solution items does not end item 1, so "Mehrzeilig" must survive
         // as part of it.
         Assert.Contains("Mehrzeilig", result.SolutionContent, StringComparison.Ordinal);
-        Assert.Contains("zweite Antwort", result.SolutionContent, StringComparison.Ordinal);
+        Assert.DoesNotContain("zweite Antwort", result.SolutionContent, StringComparison.Ordinal);
         Assert.True(result.SolutionSubsetApplied);
     }
 
@@ -55,9 +55,8 @@ public sealed class MaterialItemSelectionServiceTests
 
         Assert.DoesNotContain("\n...", result.StudentContent, StringComparison.Ordinal);
         Assert.DoesNotContain("\n...", result.SolutionContent, StringComparison.Ordinal);
-        // The warning comes from the solution side: student items number 1 and 2 are selected, and
-        // the count check still adds text, so the list is never empty here.
-        Assert.NotEmpty(result.Warnings);
+        // Items 1 and 2 are found on both sides, so nothing is reported.
+        Assert.Empty(result.Warnings);
     }
 
     [Fact]
