@@ -1,4 +1,3 @@
-using NorraVio.Application.UseCases.Materials.BuildVocabularyIntentRoutingPlan;
 
 namespace NorraVio.WinUI.Models
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using Microsoft.UI.Xaml;
 using NorraVio.Models;
 using NorraVio.WinUI.Services.DocumentOutput;
+using NorraVio.WinUI.Infrastructure;
 
 namespace NorraVio.WinUI.Models;
 

@@ -1,5 +1,4 @@
 using NorraVio.WinUI.Models;
-using NorraVio.WinUI.Models.Content;
 
 namespace NorraVio.WinUI.Models.Ai
 {

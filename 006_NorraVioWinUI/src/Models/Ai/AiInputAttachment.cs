@@ -1,4 +1,3 @@
-using NorraVio.WinUI.Infrastructure.AI;
 
 namespace NorraVio.WinUI.Models.Ai;
 

@@ -1,4 +1,3 @@
-using NorraVio.Application.Contracts.Ai;
 using NorraVio.WinUI.Services.Ai;
 
 namespace NorraVio.WinUI.Models.Ai;

@@ -1,4 +1,3 @@
-using LocalInference.RuntimeSelection.Core;
 
 namespace NorraVio.WinUI.Models.Ai;
 

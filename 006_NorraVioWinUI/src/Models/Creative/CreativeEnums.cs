@@ -1,5 +1,8 @@
 namespace NorraVio.WinUI.Models.Creative;
 
+/// <summary>
+/// Two generations of names; the later ones stand for the same values as the first eight.
+/// </summary>
 public enum CreativeAddonAvailability
 {
     Ready,
@@ -10,6 +13,13 @@ public enum CreativeAddonAvailability
     InstallationIncomplete,
     VerificationFailed,
     UnavailableOnThisDevice,
+    BackendAvailable = Ready,
+    ModelAvailable = Ready,
+    ModelMissing = InstallationRequired,
+    DownloadRequired = InstallationRequired,
+    BackendMissing = RuntimeRequired,
+    RuntimePackMissing = RuntimeRequired,
+    FeatureNotDetected = UnavailableOnThisDevice,
 }
 
 /// <summary>

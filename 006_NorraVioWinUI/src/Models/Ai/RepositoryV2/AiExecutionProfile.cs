@@ -1,6 +1,3 @@
-using NorraVio.Domain.Models;
-using NorraVio.Domain.Models.Ai;
-using NorraVio.Domain.Models.LocalInference;
 
 namespace NorraVio.WinUI.Models.Ai.RepositoryV2;
 

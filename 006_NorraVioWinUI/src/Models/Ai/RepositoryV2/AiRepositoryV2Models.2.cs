@@ -5,7 +5,6 @@ using System.Text.Json.Serialization;
 
 namespace NorraVio.WinUI.Models.Ai.RepositoryV2;
 
-public enum AiRepositoryChannel { Stable }
 public enum AiSnapshotState { Loading, Fallback, Validating, Valid, NoEligibleProfiles, SchemaUnsupported, TrustFailed, TransportFailed, DeltaUnavailable }
 public enum AiFallbackReason { None, LkgValid, Baseline, SchemaUnsupported, TrustFailed, TransportFailed, IntegrityFailed }
 
@@ -55,11 +54,9 @@ public sealed record AiDeltaOperation(string Type,int ChunkIndex,long Offset,lon
 public sealed record AiDeltaIndex(string SchemaVersion,long BaselineSequence,long TargetSequence,IReadOnlyList<AiPayloadFile> Files,string IntegrityDigest);
 public sealed record AiRepositoryInfo(string RepositoryId,string Visibility,string SupportUrl,string PrivacyUrl, string? Name=null,string? Summary=null);
 public sealed record AiCatalogComponent(string ComponentId,string DisplayName,string ProjectUrl,string LicenseName,string LicenseUrl,string Notes);
-public sealed record AiLifecycle(IReadOnlyList<string> ActiveProfileIds,IReadOnlyList<string> DeprecatedProfileIds,IReadOnlyList<string> RetiredProfileIds,IReadOnlyList<string> ArtifactReleaseIds);
 public sealed record AiPayloadManifest(string SchemaVersion,long Sequence,DateTimeOffset GeneratedAt,AiRepositoryInfo Repository,AiPublicKeyHistory KeyHistory,IReadOnlyList<AiChannelSnapshotV2> Channels,IReadOnlyList<AiBaseRuntime> BaseRuntimes,IReadOnlyList<AiBaseRuntimeSet> BaseRuntimeSets,IReadOnlyList<AiComponent> Components,IReadOnlyList<AiCatalogComponent> Catalog,IReadOnlyList<AiModelAsset> ModelAssets,IReadOnlyList<AiHardwareCompatibilityRule> HardwareRules,IReadOnlyList<AiCompatibilityRule> CompatibilityRules);
 public sealed record AiPayloadBundle(AiPayloadManifest Manifest,IReadOnlyList<AiExecutionProfile> ExecutionProfiles,IReadOnlyList<AiArtifactRelease> ArtifactReleases,AiInstallRecommendationPolicy InstallRecommendationPolicy);
 
-public sealed record AiRecommendationGroup(string RuntimeEngine,string CapabilityClass,string Role);
 
 /// <summary>
 /// Decimal weights keep the arithmetic exact, so weights such as 0.1 sum without binary rounding.
@@ -99,16 +96,6 @@ public sealed record AiComponent(string ComponentId,string SchemaVersion,string 
 public sealed record AiModelAsset(string Id,string Name,decimal SizeGb,AiLifecycle Lifecycle);
 public sealed record AiHardwareCompatibilityRule(string Id,string Subject,string SubjectId,int MinimumRamGb,int MinimumFreeStorageGb,bool Compatible,string Message);
 public sealed record AiCompatibilityRule(string Id,string Kind,string SourceId,string TargetId,bool Allowed,string Message);
-/// <summary>
-/// Record value equality over these five strings lets an identity act as a lookup key, for example
-/// when matching a ProfileAdjustment to a profile.
-/// </summary>
-public sealed record AiExecutionProfileIdentity(string ArtifactReleaseId, string RuntimeEngine, string RuntimeVersion, string Platform, string Architecture);
-public sealed record AiExecutionProfile(AiExecutionProfileIdentity Identity,string Id,string DisplayName,string Description,string AcceleratorPackId,string MinimumVendorDriverSchemaVersion,string MaximumVendorDriverSchemaVersion,IReadOnlyList<string>? VendorDriverOperatingSystemVersions,int MinimumRamGb,int MinimumFreeStorageGB,int ApproximateInferenceMemoryGb,int ApproximateTemporaryInstallationMemoryGb,bool SupportsContext8192,bool SupportsContext32768,bool SupportsBuiltInTranslation,bool SupportsExternalLocalAccess,bool SupportsStructuredCall,bool RequiresCustomCallHandler,bool RequiresSourceAcquisition,string? RecommendationNotes,AiLifecycle Lifecycle);
-/// <summary>
-/// TotalSizeGb is null when the size is unknown, which is distinct from zero.
-/// </summary>
-public sealed record AiArtifactRelease(string Id,string ArtifactType,string RuntimeEngine,string RuntimeVersion,string Platform,string Architecture,string PackagingModel,IReadOnlyList<string> ModelIds,IReadOnlyList<string> ComponentIds,IReadOnlyList<string> RequiredComponents,decimal? TotalSizeGb,AiLifecycle Lifecycle);
 
 public sealed record AiRepositoryCredentialOptions(string? RepositoryLocator);
 public readonly record struct AiRepositoryAccessResult(

@@ -219,6 +219,10 @@ public enum MachineAiComponentState
     Disabled,
     UpdateAvailable,
     ValidationInProgress,
+    Unknown = NotConfigured,
+    NotInstalled = NotConfigured,
+    Configured = ConfiguredUnverified,
+    Failed = Broken,
 }
 
 public enum MachineAiRuntimeMode

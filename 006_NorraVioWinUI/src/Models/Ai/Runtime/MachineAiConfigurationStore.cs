@@ -1,8 +1,6 @@
 using System.Text.Json;
 using Microsoft.Win32;
 using System.Security.Cryptography;
-using LocalInference.RuntimeSelection.Core;
-using NorraVio.Domain.Ai.Runtime;
 using NorraVio.WinUI.Models.Ai.Runtime;
 
 namespace NorraVio.WinUI.Models.Ai.Runtime;

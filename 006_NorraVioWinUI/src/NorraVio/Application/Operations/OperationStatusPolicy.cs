@@ -49,6 +49,26 @@ public sealed record OperationStatusSnapshot
     public string SafeErrorCategory { get; init; } = string.Empty;
 
     public string SafeErrorMessage { get; init; } = string.Empty;
+
+    public TimeSpan ElapsedDuration { get; init; }
+
+    public bool IsCancellable { get; init; }
+
+    /// <summary>
+    /// Set by the coordinator that began the operation, so an older scope can tell it no longer
+    /// owns the current slot.
+    /// </summary>
+    public int OwnerToken { get; init; }
+
+    public bool IsActive => !string.IsNullOrEmpty(OperationId)
+        && State is OperationExecutionState.Pending or OperationExecutionState.Running or OperationExecutionState.Paused;
+
+    public static OperationStatusSnapshot Empty { get; } = new()
+    {
+        OperationId = string.Empty,
+        OperationCategory = string.Empty,
+        DisplayName = string.Empty
+    };
 }
 
 public static class OperationStatusPolicy

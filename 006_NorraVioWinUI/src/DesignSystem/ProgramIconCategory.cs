@@ -1,0 +1,8 @@
+namespace NorraVio.WinUI.DesignSystem;
+
+public enum ProgramIconCategory
+{
+    Main,
+    Button,
+    MiniButton
+}

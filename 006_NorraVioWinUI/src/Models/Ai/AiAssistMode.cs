@@ -1,0 +1,9 @@
+namespace NorraVio.WinUI.Models.Ai;
+
+public enum AiAssistMode
+{
+    FieldAssist,
+    SelectionAssist,
+    ArtifactTransform,
+    StructuredArtifactTransform
+}

@@ -1,0 +1,8 @@
+namespace NorraVio.WinUI.Models.Ai;
+
+public enum AiInputAttachmentKind
+{
+    Image,
+    PdfPageImage,
+    Audio
+}

@@ -1,0 +1,7 @@
+namespace NorraVio.WinUI.Models.Ai;
+
+public enum AiPromptVerbosity
+{
+    Detailed,
+    Lean
+}

@@ -1,0 +1,7 @@
+namespace NorraVio.WinUI.Models.Ai;
+
+public enum ArtifactPedagogicalRole
+{
+    Material,
+    Exercise
+}

@@ -1,0 +1,6 @@
+namespace NorraVio.WinUI.Models.Ai;
+
+public enum AudioRuntimeRequestShape
+{
+    WhisperCppCliTranscription
+}

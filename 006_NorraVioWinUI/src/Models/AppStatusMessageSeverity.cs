@@ -1,0 +1,9 @@
+namespace NorraVio.WinUI.Models;
+
+public enum AppStatusMessageSeverity
+{
+    Info,
+    Success,
+    Warning,
+    Error
+}

@@ -1,0 +1,7 @@
+namespace NorraVio.WinUI.Models;
+
+public enum ContextAvailabilityState
+{
+    Active,
+    Paused
+}

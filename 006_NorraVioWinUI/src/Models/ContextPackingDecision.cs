@@ -1,0 +1,9 @@
+namespace NorraVio.WinUI.Models;
+
+public enum ContextPackingDecision
+{
+    Included,
+    Shortened,
+    MetadataOnly,
+    Omitted
+}

@@ -1,0 +1,12 @@
+namespace NorraVio.WinUI.Models;
+
+public enum GuardrailFailureBehavior
+{
+    NotApplicable,
+    Reject,
+    Repair,
+    RegenerateOnce,
+    SafeRetry,
+    FallbackToSimpler,
+    Hybrid
+}

@@ -1,0 +1,11 @@
+namespace NorraVio.WinUI.Models;
+
+public enum ImportedResourcePlacement
+{
+    Workspace,
+    Classroom,
+    Sequence,
+    Lesson,
+    Materials,
+    Evaluation
+}

@@ -1,0 +1,14 @@
+namespace NorraVio.WinUI.Models;
+
+public enum ImportedResourceStatus
+{
+    Created,
+    Imported,
+    Extracted,
+    ExtractedWithText,
+    ExtractedNoText,
+    Partial,
+    NeedsReview,
+    Ready,
+    Failed
+}

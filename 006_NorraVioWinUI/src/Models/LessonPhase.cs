@@ -1,0 +1,16 @@
+namespace NorraVio.WinUI.Models;
+
+public enum LessonPhase
+{
+    Activation,
+    Diagnosis,
+    PreTeaching,
+    Development,
+    Practice,
+    Application,
+    Deepening,
+    Consolidation,
+    Transfer,
+    Reflection,
+    Homework
+}

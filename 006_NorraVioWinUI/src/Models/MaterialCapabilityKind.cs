@@ -1,0 +1,10 @@
+namespace NorraVio.WinUI.Models;
+
+public enum MaterialCapabilityKind
+{
+    MaterialGenerator,
+    MaterialPreset,
+    UtilityTool,
+    CompatibilityRoute,
+    RoadmapItem
+}

@@ -1,0 +1,10 @@
+namespace NorraVio.WinUI.Models;
+
+public enum ParsingContractKind
+{
+    SectionText,
+    StructuredJson,
+    GapPlanJson,
+    SpecializedParser,
+    UtilityResult
+}

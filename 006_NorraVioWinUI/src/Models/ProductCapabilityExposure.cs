@@ -1,0 +1,10 @@
+namespace NorraVio.WinUI.Models;
+
+public enum ProductCapabilityExposure
+{
+    UserAccessible,
+    Visible,
+    HiddenDiagnostic,
+    InternalServiceOnly,
+    NotWired
+}

@@ -1,0 +1,10 @@
+namespace NorraVio.WinUI.Models;
+
+public enum ProductCapabilityKind
+{
+    UserWorkflow,
+    Infrastructure,
+    SafetyBoundary,
+    Diagnostic,
+    InternalTool
+}

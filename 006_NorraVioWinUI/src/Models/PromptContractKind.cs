@@ -1,0 +1,9 @@
+namespace NorraVio.WinUI.Models;
+
+public enum PromptContractKind
+{
+    LegacyBuilder,
+    MaterialSkeleton,
+    Hybrid,
+    UtilityPipeline
+}

@@ -1,0 +1,9 @@
+namespace NorraVio.WinUI.Models;
+
+public enum RepairContractKind
+{
+    None,
+    GenericRepair,
+    DedicatedRepair,
+    LocalStage
+}

@@ -1,0 +1,11 @@
+namespace NorraVio.WinUI.Models;
+
+public enum SessionDraftContextCategory
+{
+    Workspace,
+    Classroom,
+    Sequence,
+    Lesson,
+    Materials,
+    Worksheets
+}

@@ -1,0 +1,10 @@
+namespace NorraVio.WinUI.Models;
+
+public enum SessionDraftKind
+{
+    Material,
+    Worksheet,
+    Lesson,
+    Chat,
+    Resource
+}

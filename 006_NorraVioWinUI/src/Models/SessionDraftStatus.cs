@@ -1,0 +1,13 @@
+namespace NorraVio.WinUI.Models;
+
+public enum SessionDraftStatus
+{
+    Unsaved,
+    Dirty,
+    DirtyInSession,
+    Saving,
+    Saved,
+    SaveFailed,
+    RecoverySnapshotAvailable,
+    Discarded
+}

@@ -1,0 +1,10 @@
+namespace NorraVio.WinUI.Models;
+
+public enum SourceRepresentationProcessingState
+{
+    NotStarted,
+    NotApplicable,
+    Completed,
+    GeneratedNeedsReview,
+    Failed
+}

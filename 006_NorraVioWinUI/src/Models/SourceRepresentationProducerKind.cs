@@ -1,0 +1,11 @@
+namespace NorraVio.WinUI.Models;
+
+public enum SourceRepresentationProducerKind
+{
+    Original,
+    Extractor,
+    Deterministic,
+    EldeNor,
+    Teacher,
+    Legacy
+}

@@ -1,0 +1,11 @@
+namespace NorraVio.WinUI.Models;
+
+public enum SourceRepresentationReviewState
+{
+    NotReviewed,
+    ReviewRequired,
+    InReview,
+    Accepted,
+    EditedAccepted,
+    Rejected
+}

@@ -1,0 +1,8 @@
+namespace NorraVio.WinUI.Models;
+
+public enum SourceRequirementLevel
+{
+    Required,
+    Relevant,
+    Background
+}

@@ -1,0 +1,6 @@
+namespace NorraVio.WinUI.Models;
+
+public enum SourceUsageExtent
+{
+    EntireSource
+}

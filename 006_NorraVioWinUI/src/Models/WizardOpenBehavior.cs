@@ -1,0 +1,13 @@
+namespace NorraVio.WinUI.Models;
+
+public enum WizardOpenBehavior
+{
+    None,
+    OpenLiveWizard,
+    OpenLiveWizardWithPreset,
+    MetadataOnly,
+    TechnicalPlaceholder,
+    Deferred,
+    NotStarted,
+    Unavailable
+}

@@ -1,0 +1,8 @@
+namespace NorraVio.Models;
+
+public enum ModelModality
+{
+    TextOnly,
+    Vision,
+    Audio
+}

@@ -1,0 +1,11 @@
+namespace NorraVio.Models;
+
+public enum VisionDetailLevel
+{
+    Standard,
+    Fast,
+    BalancedImages,
+    AccurateText,
+    FineOcr,
+    Custom
+}

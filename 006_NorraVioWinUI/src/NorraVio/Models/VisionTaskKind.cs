@@ -1,0 +1,10 @@
+namespace NorraVio.Models;
+
+public enum VisionTaskKind
+{
+    GeneralVision,
+    ImageDescription,
+    OcrTranscription,
+    DocumentScreenshot,
+    VisionAnalysis
+}
