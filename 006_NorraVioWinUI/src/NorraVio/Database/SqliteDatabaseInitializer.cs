@@ -686,6 +686,18 @@ public static class SqliteDatabaseInitializer
     last_workspace_tag TEXT NULL,
     last_used_at TEXT NOT NULL
 );",
+        "CREATE TABLE IF NOT EXISTS context_item_exclusions (\n    id TEXT PRIMARY KEY COLLATE NOCASE\n);",
+        @"CREATE TABLE IF NOT EXISTS report_projects (
+    id TEXT PRIMARY KEY,
+    report_type TEXT NOT NULL,
+    classroom_id TEXT NOT NULL,
+    report_date TEXT NOT NULL,
+    encrypted_payload_ref TEXT NOT NULL,
+    created_at TEXT NOT NULL,
+    updated_at TEXT NOT NULL,
+    FOREIGN KEY (classroom_id) REFERENCES classrooms(id) ON DELETE RESTRICT
+);",
+        "CREATE INDEX IF NOT EXISTS ix_report_projects_classroom_updated ON report_projects(classroom_id, updated_at DESC);",
         @"CREATE TABLE IF NOT EXISTS layout_templates (
     id TEXT PRIMARY KEY,
     name TEXT NOT NULL,
@@ -999,6 +1011,19 @@ public static class SqliteDatabaseInitializer
         EnsureColumn(connection, transaction, "app_preferences", "ai_max_tokens_lesson", "INTEGER");
         EnsureColumn(connection, transaction, "app_preferences", "ai_request_timeout_seconds", "INTEGER");
         EnsureColumn(connection, transaction, "app_preferences", "allow_only_eldenor_endpoints", "INTEGER");
+        EnsureColumn(connection, transaction, "app_preferences", "preferred_name", "TEXT");
+        EnsureColumn(connection, transaction, "app_preferences", "local_http_api_supports_image_understanding", "INTEGER");
+        EnsureColumn(connection, transaction, "app_preferences", "local_http_context_window", "INTEGER");
+        EnsureColumn(connection, transaction, "app_preferences", "local_http_gpu_offload_layers", "INTEGER");
+        EnsureColumn(connection, transaction, "app_preferences", "local_http_top_p", "REAL");
+        EnsureColumn(connection, transaction, "app_preferences", "local_http_repeat_penalty", "REAL");
+        EnsureColumn(connection, transaction, "app_preferences", "local_http_seed", "INTEGER");
+        EnsureColumn(connection, transaction, "app_preferences", "ai_processing_mode", "TEXT");
+        EnsureColumn(connection, transaction, "app_preferences", "ai_connection_status", "TEXT");
+        EnsureColumn(connection, transaction, "app_preferences", "llama_cpp_settings_json", "TEXT");
+        EnsureColumn(connection, transaction, "app_preferences", "ai_pipeline_preferences_json", "TEXT");
+        EnsureColumn(connection, transaction, "app_preferences", "require_privacy_pass_for_api_student_ai", "INTEGER");
+        EnsureColumn(connection, transaction, "app_preferences", "require_privacy_pass_for_controlled_local_runner_student_ai", "INTEGER");
         EnsureColumn(connection, transaction, "app_preferences", "updated_at", "TEXT");
         EnsureColumn(connection, transaction, "recent_teaching_contexts", "classroom_id", "TEXT NULL");
         EnsureColumn(connection, transaction, "recent_teaching_contexts", "classroom_name", "TEXT NULL");

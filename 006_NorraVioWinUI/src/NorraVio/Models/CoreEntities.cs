@@ -1,5 +1,3 @@
-using LocalInference.RuntimeSelection.Models;
-
 namespace NorraVio.Models;
 
 /// <summary>

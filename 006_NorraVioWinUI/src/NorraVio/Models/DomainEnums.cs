@@ -18,7 +18,8 @@ public enum AiContentOrigin
     Unknown,
     Human,
     AiAssisted,
-    AiGenerated
+    AiGenerated,
+    AiSpecific
 }
 
 public enum AiTaskModality

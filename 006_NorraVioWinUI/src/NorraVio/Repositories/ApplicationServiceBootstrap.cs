@@ -62,7 +62,7 @@ ORDER BY created_at_utc ASC, entity_id ASC;
         return references;
     }
 
-    internal static void Upsert(SqliteConnection connection, string entityKind, string entityId, string vaultReference, string? scopeAId, string? scopeBId)
+    internal static void Upsert(SqliteConnection connection, string entityKind, string entityId, string vaultReference, string? scopeAId, string? scopeBId = null)
     {
         EnsureSchema(connection);
         using var command = connection.CreateCommand();

@@ -106,7 +106,7 @@ public sealed class LessonRepository : RepositoryBase
             Checkpoint("Lesson.SaveAggregate", RepositoryStorageFaultPoint.AfterPrimaryWrite);
             // Runs after the lesson write, so a new lesson's row already exists in this
             // transaction when its items are written.
-            LessonPlanItemRepository.ReplaceForLesson(connection, transaction, lesson.Id, items, touchUpdatedAt: true);
+            LessonPlanItemRepository.ReplaceForLesson(connection, transaction, lesson.Id, items, includeAttachments: true);
             Checkpoint("Lesson.SaveAggregate", RepositoryStorageFaultPoint.BeforeCommit);
             transaction.Commit();
         });

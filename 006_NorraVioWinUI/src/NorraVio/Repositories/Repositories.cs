@@ -115,7 +115,7 @@ public sealed class EvaluationRepository : RepositoryBase
 			.ToList();
 		// Work item references owned by this evaluation go too, so deleting an evaluation also
 		// removes its student work payloads.
-		references.AddRange(StudentVaultReferenceStore.Delete(connection, "StudentWorkItem", ownerEntityId: id.Trim()));
+		references.AddRange(StudentVaultReferenceStore.Delete(connection, "StudentWorkItem", scopeAId: id.Trim()));
 		// Ordinal de-duplication keeps a blob listed twice from being deleted twice.
 		foreach (var reference in references.Distinct(StringComparer.Ordinal))
 		{

@@ -115,7 +115,7 @@ public static class OperationStatusPolicy
             CanResume = snapshot.State == OperationExecutionState.Paused
                 && snapshot.CanResume,
             CanCancel = snapshot.State is
-                    OperationExecutionState.Queued
+                    OperationExecutionState.Pending
                     or OperationExecutionState.Running
                     or OperationExecutionState.Paused &&
                 snapshot.CanCancel,

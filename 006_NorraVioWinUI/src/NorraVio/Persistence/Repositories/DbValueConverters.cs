@@ -94,6 +94,8 @@ public static class DbValueConverters
         return value?.ToString();
     }
 
+    public static string EnumToDb<TEnum>(TEnum value) where TEnum : struct, Enum => value.ToString();
+
     public static TEnum EnumFromDb<TEnum>(object? value, TEnum fallback = default)
         where TEnum : struct, Enum
     {

@@ -1,0 +1,6 @@
+namespace NorraVio.Models;
+
+public enum EvaluationTemplateType
+{
+    ExpectationHorizon
+}

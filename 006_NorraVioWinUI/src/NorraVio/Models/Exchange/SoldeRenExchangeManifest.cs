@@ -1,0 +1,5 @@
+namespace NorraVio.Models.Exchange;
+
+public sealed class SoldeRenExchangeManifest
+{
+}

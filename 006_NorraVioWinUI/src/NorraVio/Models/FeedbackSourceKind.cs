@@ -1,0 +1,8 @@
+namespace NorraVio.Models;
+
+public enum FeedbackSourceKind
+{
+    Manual,
+    Word,
+    Excel
+}

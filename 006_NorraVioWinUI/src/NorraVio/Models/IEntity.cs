@@ -1,0 +1,6 @@
+namespace NorraVio.Models;
+
+public interface IEntity
+{
+    string Id { get; set; }
+}

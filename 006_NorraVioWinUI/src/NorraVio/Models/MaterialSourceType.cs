@@ -1,0 +1,8 @@
+namespace NorraVio.Models;
+
+public enum MaterialSourceType
+{
+    Manual,
+    Upload,
+    UploadedFile
+}

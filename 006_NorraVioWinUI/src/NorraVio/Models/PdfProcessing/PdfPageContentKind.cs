@@ -1,0 +1,12 @@
+namespace NorraVio.Models.PdfProcessing;
+
+public enum PdfPageContentKind
+{
+    SelectableText,
+    Mixed,
+    ImageOnly,
+    Scanned,
+    ScannedOrImageOnly,
+    Unsupported,
+    InspectionFailed
+}

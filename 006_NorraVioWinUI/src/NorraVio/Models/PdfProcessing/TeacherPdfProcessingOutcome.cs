@@ -1,0 +1,9 @@
+namespace NorraVio.Models.PdfProcessing;
+
+public enum TeacherPdfProcessingOutcome
+{
+    Completed,
+    CompletedWithWarnings,
+    Partial,
+    Failed
+}

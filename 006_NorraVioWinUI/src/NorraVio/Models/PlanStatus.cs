@@ -1,0 +1,7 @@
+namespace NorraVio.Models;
+
+public enum PlanStatus
+{
+    Draft,
+    Archived
+}

@@ -1,0 +1,9 @@
+namespace NorraVio.Models.Planning;
+
+public enum SequencePlanRowLessonLinkState
+{
+    NoLesson,
+    Linked,
+    Unlinked,
+    Missing
+}

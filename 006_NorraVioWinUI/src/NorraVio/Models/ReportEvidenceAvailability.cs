@@ -1,0 +1,10 @@
+namespace NorraVio.Models;
+
+public enum ReportEvidenceAvailability
+{
+    None,
+    NoEvidence,
+    TeacherNotesOnly,
+    EvaluationOnly,
+    Complete
+}

@@ -1,0 +1,7 @@
+namespace NorraVio.Models;
+
+public enum ReportEvidenceSourceType
+{
+    Evaluation,
+    Feedback
+}

@@ -1,0 +1,5 @@
+namespace NorraVio.Models;
+
+public enum SeverityLevel
+{
+}

@@ -1,0 +1,9 @@
+namespace NorraVio.Models;
+
+public enum StudentPronounSet
+{
+    Unspecified,
+    Masculine,
+    Feminine,
+    Neutral
+}

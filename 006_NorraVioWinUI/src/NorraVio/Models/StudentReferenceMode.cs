@@ -1,0 +1,8 @@
+namespace NorraVio.Models;
+
+public enum StudentReferenceMode
+{
+    PreferredFirstNameOrDisplayName,
+    NameOnly,
+    PronounSet
+}

@@ -1,0 +1,7 @@
+namespace NorraVio.Persistence.Repositories;
+
+public enum RepositoryStorageFaultPoint
+{
+    AfterPrimaryWrite,
+    BeforeCommit
+}

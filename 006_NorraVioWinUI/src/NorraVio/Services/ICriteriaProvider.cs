@@ -1,0 +1,6 @@
+namespace NorraVio.Services;
+
+public interface ICriteriaProvider
+{
+    EvaluationCriteriaResult Get(EvaluationCriteriaRequest request);
+}
