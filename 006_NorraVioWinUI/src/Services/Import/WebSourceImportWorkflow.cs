@@ -15,11 +15,6 @@ public sealed class WebImportResult
     public static WebImportResult Failure(WebImportErrorCategory error,string message)=>new(){Error=error,Message=message};
 }
 
-public interface IWebSourceRefreshService
-{
-    Task<WebImportResult> LoadCandidateAsync(ContextItem item,CancellationToken cancellationToken=default);
-}
-
 public sealed class WebSourceImportWorkflow : IWebSourceImportWorkflow
 {
     private readonly IWebPageFetcher _fetcher; private readonly IWebContentExtractor _extractor;

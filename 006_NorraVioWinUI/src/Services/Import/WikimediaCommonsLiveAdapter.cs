@@ -4,13 +4,6 @@ using System.Text.Json;
 
 namespace NorraVio.WinUI.Services.Import;
 
-public enum WikimediaCommonsMediaFilter
-{
-    Any,
-    Audio,
-    Video
-}
-
 /// <summary>
 /// Defaults request English metadata and up to 20 results.
 /// </summary>

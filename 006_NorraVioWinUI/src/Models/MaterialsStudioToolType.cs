@@ -1,0 +1,8 @@
+namespace NorraVio.WinUI.Models;
+
+public enum MaterialsStudioToolType
+{
+    TaskWizard,
+    TechnicalTool,
+    TransformTool
+}

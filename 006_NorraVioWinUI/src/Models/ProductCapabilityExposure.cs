@@ -1,0 +1,10 @@
+namespace NorraVio.WinUI.Models;
+
+public enum ProductCapabilityExposure
+{
+    HiddenDiagnostic,
+    InternalServiceOnly,
+    NotWired,
+    UserAccessible,
+    Visible
+}

@@ -1,0 +1,10 @@
+namespace NorraVio.WinUI.Models;
+
+public enum ProductCapabilityKind
+{
+    Diagnostic,
+    Infrastructure,
+    InternalTool,
+    SafetyBoundary,
+    UserWorkflow
+}

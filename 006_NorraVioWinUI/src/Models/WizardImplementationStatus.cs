@@ -1,0 +1,13 @@
+namespace NorraVio.WinUI.Models;
+
+public enum WizardImplementationStatus
+{
+    Beta,
+    Hidden,
+    Implemented,
+    Legacy,
+    Planned,
+    PreviewImplemented,
+    Prototype,
+    Stable
+}

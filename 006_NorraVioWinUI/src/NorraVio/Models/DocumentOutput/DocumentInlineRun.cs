@@ -1,0 +1,3 @@
+namespace NorraVio.Models.DocumentOutput;
+
+public sealed record DocumentInlineRun(string Text, bool Bold, bool Italic);

@@ -1,0 +1,3 @@
+namespace NorraVio.Models.DocumentOutput;
+
+public sealed record DocumentPreviewPageMetadata(int PageNumber, double WidthPoints, double HeightPoints);

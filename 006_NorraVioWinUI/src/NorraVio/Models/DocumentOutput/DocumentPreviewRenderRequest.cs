@@ -1,0 +1,3 @@
+namespace NorraVio.Models.DocumentOutput;
+
+public sealed record DocumentPreviewRenderRequest(uint DestinationWidth, uint DestinationHeight);
