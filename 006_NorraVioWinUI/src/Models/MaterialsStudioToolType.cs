@@ -1,8 +1,0 @@
-namespace NorraVio.WinUI.Models;
-
-public enum MaterialsStudioToolType
-{
-    TaskWizard,
-    TechnicalTool,
-    TransformTool
-}
