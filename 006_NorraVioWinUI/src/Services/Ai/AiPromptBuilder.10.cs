@@ -1,11 +1,6 @@
 using System.Text;
 using System.Text.Json;
-using NorraVio.Application.Localization;
-using NorraVio.Domain.Models;
-using NorraVio.Domain.Planning;
 using NorraVio.WinUI.Models.Ai;
-using NorraVio.WinUI.Models.LocalLlm;
-using NorraVio.WinUI.Services.LocalLlm;
 
 namespace NorraVio.WinUI.Services.Ai;
 public sealed partial class AiPromptBuilder

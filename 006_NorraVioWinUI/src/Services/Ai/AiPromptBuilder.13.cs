@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using NorraVio.Domain.AiLiteracy;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Models;
 

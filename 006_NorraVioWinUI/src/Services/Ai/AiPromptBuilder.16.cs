@@ -1,6 +1,4 @@
 using NorraVio.Application;
-using NorraVio.Shared.Import;
-using NorraVio.WinUI.Services.Gemini;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services.Materials;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using NorraVio.WinUI.Models.Ai;
-using NorraVio.WinUI.Models.Generation;
 
 namespace NorraVio.WinUI.Services.Ai;
 

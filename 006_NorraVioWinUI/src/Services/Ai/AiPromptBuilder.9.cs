@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using NorraVio.Application.Models.Requirements;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
 using WinUIModels = NorraVio.WinUI.Models;

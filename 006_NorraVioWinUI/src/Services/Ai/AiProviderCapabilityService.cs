@@ -1,5 +1,4 @@
 using NorraVio.Models;
-using NorraVio.Models.Updates;
 using NorraVio.WinUI.Services.Ai.Runtime;
 using NorraVio.WinUI.Models.Ai;
 

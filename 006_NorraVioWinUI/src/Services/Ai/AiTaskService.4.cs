@@ -1,6 +1,5 @@
 using System.Text.Json;
 using NorraVio.Application.Ai;
-using NorraVio.Application.Parsing;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services;

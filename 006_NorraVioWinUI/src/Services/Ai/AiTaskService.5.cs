@@ -1,23 +1,8 @@
 using System.Text.Json;
-using NorraVio.Application.Services;
 using NorraVio.Domain;
-using NorraVio.WinUI.Contracts;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
-using NorraVio.WinUI.Services.Ai.BrowsingGuidance;
-using NorraVio.WinUI.Services.Ai.Contracts;
-using NorraVio.WinUI.Services.Ai.Output;
-using NorraVio.WinUI.Services.Ai.Packing;
-using NorraVio.WinUI.Services.Ai.PracticeProfile;
 using NorraVio.WinUI.Services.Ai.Prompting;
-using NorraVio.WinUI.Services.Ai.ReviewFlow;
-using NorraVio.WinUI.Services.Ai.Revision;
-using NorraVio.WinUI.Services.Ai.SingleLessonPlanning;
-using NorraVio.WinUI.Services.Ai.Speech;
-using NorraVio.WinUI.Services.Ai.StructuredDrafts;
-using NorraVio.WinUI.Services.Ai.VocabularyGrammar;
-using NorraVio.WinUI.Services.Ai.Wave4;
-using NorraVio.WinUI.Services.AiHealth;
 
 namespace NorraVio.WinUI.Services.Ai;
 

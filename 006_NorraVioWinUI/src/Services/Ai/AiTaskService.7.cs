@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using NorraVio.Application.Abstractions.Ai;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.ViewModels;

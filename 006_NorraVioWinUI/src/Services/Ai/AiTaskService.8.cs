@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
-using NorraVio.WinUI.Services.LocalInference;
-using NorraVio.WinUI.Services.Settings;
 
 namespace NorraVio.WinUI.Services.Ai
 {

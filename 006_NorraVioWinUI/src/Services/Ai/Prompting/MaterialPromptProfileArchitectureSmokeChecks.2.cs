@@ -1,7 +1,6 @@
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services.Ai.Prompting.Profiles;
-using NorraVio.WinUI.Services.Ai.Settings;
 
 namespace NorraVio.WinUI.Services.Ai.Prompting;
 

@@ -7,7 +7,6 @@ using NorraVio.WinUI.Models.Ai.Validation;
 using NorraVio.WinUI.Services.Ai.Parsing;
 using NorraVio.WinUI.Services.Ai.Runtime;
 using NorraVio.WinUI.Services.Ai.Validation;
-using NorraVio.WinUI.Services.Exercises;
 using NorraVio.WinUI.Services.Materials;
 
 namespace NorraVio.WinUI.Services.Ai.Prompting;

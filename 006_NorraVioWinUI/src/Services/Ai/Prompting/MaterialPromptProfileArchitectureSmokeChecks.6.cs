@@ -1,27 +1,17 @@
 using System.Collections.Generic;
 using System;
 using System.Linq;
-using NorraVio.Domain.ApiContracts.Ai;
 using NorraVio.Models;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services.Ai.Prompting.Profiles;
 using System.Text.Json;
-using NorraVio.Data;
 using Microsoft.Web.WebView2.Core;
-using NorraVio.WinUI.Examples;
-using NorraVio.WinUI.Models.MaterialSelfMarkingExport;
-using NorraVio.WinUI.Models.Practice;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services;
-using NorraVio.WinUI.Services.Export;
 using Microsoft.UI.Dispatching;
 using AngleSharp.Css;
 using AngleSharp.Dom;
-using NorraVio.WinUI.Services.Export.Contracts;
-using NorraVio.WinUI.Services.Pdf;
-using NorraVio.WinUI.Services.SelfMarking;
-using NorraVio.Infrastructure.Messaging;
 
 namespace NorraVio.WinUI.Services.Ai.Prompting;
 

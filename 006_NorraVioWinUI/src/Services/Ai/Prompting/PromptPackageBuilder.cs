@@ -2,7 +2,6 @@ using System.Linq;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services.Ai.Prompting.Profiles;
-using NorraVio.WinUI.Services.Ai.Prompting.Rendering;
 
 namespace NorraVio.WinUI.Services.Ai.Prompting;
 

@@ -1,9 +1,3 @@
-using NorraVio.WinUI.Services.Ai.AssistantContent;
-using NorraVio.WinUI.Services.Ai.Catalog;
-using NorraVio.WinUI.Services.Ai.Protocol;
-using NorraVio.WinUI.Services.Ai.Providers;
-using NorraVio.WinUI.Services.Ai.Routing;
-using NorraVio.WinUI.Services.Ai.Schemas;
 
 namespace NorraVio.WinUI.Services.Ai.RepositoryContracts;
 

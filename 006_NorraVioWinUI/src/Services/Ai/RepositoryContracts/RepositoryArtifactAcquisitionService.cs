@@ -7,7 +7,6 @@ using SoldeRen.Repository.Contracts.Catalog;
 using SoldeRen.Repository.Contracts.Models;
 using SoldeRen.Repository.Contracts.Runtimes;
 using SoldeRen.Repository.Contracts.Serialization;
-using NorraVio.WinUI.Services.FileSystem;
 
 namespace NorraVio.WinUI.Services.Ai.RepositoryContracts;
 

@@ -1,7 +1,6 @@
 using NorraVio.WinUI.Models.Ai;
 using System.Security.Cryptography;
 using System.Text;
-using NorraVio.WinUI.Models.Ai.Execution;
 using NorraVio.WinUI.Models.Ai.Runtime;
 
 namespace NorraVio.WinUI.Services.Ai.Runtime;

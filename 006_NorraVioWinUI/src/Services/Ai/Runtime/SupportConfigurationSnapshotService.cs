@@ -4,7 +4,6 @@ using NorraVio.Repositories;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai.Runtime;
 using NorraVio.WinUI.Models.Startup;
-using NorraVio.WinUI.Services.Preferences;
 using NorraVio.WinUI.Services.Privacy;
 using NorraVio.WinUI.Services.Startup;
 

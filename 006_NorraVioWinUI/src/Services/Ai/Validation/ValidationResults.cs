@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using System.Linq;
 using System;
 
-using NorraVio.WinUI.Configuration.WritingQuality;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Models.Ai.Structured;
 using NorraVio.WinUI.Models.Ai.Validation;

@@ -1,6 +1,5 @@
 using NorraVio.Domain;
 using NorraVio.WinUI.Services.Ai;
-using NorraVio.WinUI.Services.PedagogicalCoach;
 
 namespace NorraVio.WinUI.Services.Ai.Validation;
 

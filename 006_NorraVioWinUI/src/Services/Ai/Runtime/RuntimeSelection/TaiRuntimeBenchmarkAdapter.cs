@@ -19,11 +19,11 @@ public sealed class TaiRuntimeBenchmarkAdapter : IRuntimeBenchmarkProvider
         // Cancellation is checked once before the lookup, which then runs synchronously.
         ct.ThrowIfCancellationRequested();
         var record = SelectRecord(_measurements.GetMeasurements(), family, deviceId, workload?.ModelClass, _identityContext.Current);
-        // With no matching record the result is Mismatched with no value and the current time, not
+        // With no matching record the result is NotRun with no value and the current time, not
         // an error.
         return ValueTask.FromResult(record is null
-            ? new RuntimeBenchmarkResult(family, deviceId, workload?.ModelClass, "tokensPerSecond", null, null, null, DateTimeOffset.UtcNow, RuntimeBenchmarkStatus.Mismatched, "TAI.BENCHMARK_IDENTITY_INSUFFICIENT")
-            : new RuntimeBenchmarkResult(family, deviceId, workload?.ModelClass, "tokensPerSecond", record.OutputTokensPerSecond, null, null, record.CompletedAtUtc, RuntimeBenchmarkStatus.Fresh, "TAI.PERSISTED_BENCHMARK"));
+            ? new RuntimeBenchmarkResult(family, deviceId, workload?.ModelClass, "tokensPerSecond", null, null, null, DateTimeOffset.UtcNow, RuntimeBenchmarkStatus.NotRun, "TAI.BENCHMARK_IDENTITY_INSUFFICIENT")
+            : new RuntimeBenchmarkResult(family, deviceId, workload?.ModelClass, "tokensPerSecond", record.OutputTokensPerSecond, null, null, record.CompletedAtUtc, RuntimeBenchmarkStatus.Passed, "TAI.PERSISTED_BENCHMARK"));
     }
     public static LocalHardwareBenchmarkRecord? SelectRecord(IReadOnlyList<LocalHardwareBenchmarkRecord> records, string family, string physicalOrRuntimeDeviceId, string? modelClass, TaiRuntimeIdentityContext context)
     {

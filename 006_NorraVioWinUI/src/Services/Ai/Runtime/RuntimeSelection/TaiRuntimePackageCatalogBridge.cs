@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
-using LocalInference.RuntimeSelection.Core;
 using NorraVio.WinUI.Models.Ai.RepositoryV2;
 using NorraVio.WinUI.Services.Ai.RepositoryContracts;
 using NorraVio.WinUI.Services.Ai.RepositoryV2;
