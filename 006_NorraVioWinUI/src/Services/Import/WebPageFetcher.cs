@@ -30,7 +30,7 @@ public sealed class WebPageFetcher : IWebPageFetcher
     public async Task<WebFetchResult> FetchAsync(string address,CancellationToken cancellationToken=default)
     {
         if(!Uri.TryCreate(address.Trim(),UriKind.Absolute,out var uri)) return Fail(WebImportErrorCategory.InvalidUrl,"Enter a valid website address.");
-        var validation=_policy.Validate(uri); if(!validation.Succeeded) return Fail(validation.Error,validation.Message);
+        var validation=_policy.Validate(uri); if(validation.Error!=WebImportErrorCategory.None) return Fail(validation.Error,validation.Message);
         try
         {
             // Runs at most six requests: the first plus five redirects; a sixth redirect response
@@ -50,7 +50,7 @@ public sealed class WebPageFetcher : IWebPageFetcher
                 // A 3xx without a Location header falls through to the success check and fails
                 // there as an HTTP error. Relative locations are resolved against the current
                 // address before validation.
-                if(status is>=300 and<400 && response.Headers.Location is{} location) { if(redirect==5) return Fail(WebImportErrorCategory.TooManyRedirects,"The website redirected too many times."); uri=location.IsAbsoluteUri?location:new Uri(uri,location); validation=_policy.Validate(uri); if(!validation.Succeeded) return Fail(validation.Error,validation.Message); continue; }
+                if(status is>=300 and<400 && response.Headers.Location is{} location) { if(redirect==5) return Fail(WebImportErrorCategory.TooManyRedirects,"The website redirected too many times."); uri=location.IsAbsoluteUri?location:new Uri(uri,location); validation=_policy.Validate(uri); if(validation.Error!=WebImportErrorCategory.None) return Fail(validation.Error,validation.Message); continue; }
                 if(!response.IsSuccessStatusCode) return Fail(WebImportErrorCategory.HttpError,$"The website returned an error ({(int)response.StatusCode}).");
                 var type=response.Content.Headers.ContentType?.MediaType?.ToLowerInvariant();
                 if(type=="application/pdf") return Fail(WebImportErrorCategory.UnsupportedContentType,"This address points to a PDF document. Download or import it through the PDF source workflow.");

@@ -1,4 +1,3 @@
-using NorraVio.WinUI.Infrastructure.Security;
 
 namespace NorraVio.WinUI.Services.Privacy;
 

@@ -1,4 +1,3 @@
-using NorraVio.WinUI.Infrastructure.Security;
 
 namespace NorraVio.WinUI.Services.Privacy;
 
@@ -70,5 +69,8 @@ public enum ProtectedContentSessionState
     /// </summary>
     Cooldown,
     Relocking,
-    Unavailable
+    Unavailable,
+    PortableTransferInProgress,
+    Failed,
+    Forfeited
 }

@@ -223,7 +223,7 @@ public sealed class StudentDataVault : IStudentDataVault, IStudentVaultAvailabil
             // profile is caught here rather than on the first Read or Store.
             VerifyKeyAccess();
             _availability=new StudentVaultAvailability(
-                existed ? StudentVaultAvailabilityState.Available : StudentVaultAvailabilityState.Created,
+                existed ? StudentVaultAvailabilityState.Available : StudentVaultAvailabilityState.FirstRunCreated,
                 "Student Vault is available.");
         }
         catch (SqliteException ex)

@@ -850,13 +850,13 @@ ORDER BY reference;
     }
 
     /// <summary>
-    /// SessionNotConfigured is let through along with Unlocked.
+    /// PasswordNotConfigured is let through along with Unlocked.
     /// </summary>
     private void EnsureProtectedSession()
     {
         var state = _session.CurrentState;
         if (state is not ProtectedContentSessionState.Unlocked
-            and not ProtectedContentSessionState.SessionNotConfigured)
+            and not ProtectedContentSessionState.PasswordNotConfigured)
             throw new StudentVaultTransferException(
                 "StudentVaultTransfer.ProtectedSessionRequired",
                 "Unlock protected content before transferring the Student Vault.");

@@ -52,8 +52,8 @@ public sealed class WindowsProtectedContentLifecycleAdapter : IProtectedContentL
             ProtectiveEvent?.Invoke(
                 this,
                 e.Mode == PowerModes.Resume
-                    ? ProtectedContentLockReason.WindowsResumedFromSuspend
-                    : ProtectedContentLockReason.WindowsSuspended);
+                    ? ProtectedContentLockReason.ResumeProtection
+                    : ProtectedContentLockReason.SystemSuspend);
         }
     }
 

@@ -1,0 +1,3 @@
+namespace NorraVio.WinUI.Services.Privacy;
+
+public sealed record ProtectedContentCooldownStatus(bool IsActive, int FailedAttemptCount, DateTimeOffset? CooldownUntilUtc);

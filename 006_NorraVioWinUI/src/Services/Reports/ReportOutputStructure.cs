@@ -1,0 +1,8 @@
+namespace NorraVio.WinUI.Services.Reports;
+
+public enum ReportOutputStructure
+{
+    Prose,
+    StructuredSections,
+    BulletSections
+}
