@@ -71,6 +71,7 @@ public enum AiRecommendationTierV1
     Preferred,
     Alternative,
     Specialized,
+    Recommended = Preferred
 }
 
 public enum AiRuntimeBackendV1

@@ -20,6 +20,7 @@ public enum AiArtifactIntegrityState
     Missing,
     HashMismatch,
     InvalidReceipt,
+    Corrupt = HashMismatch
 }
 
 public enum AiConcurrencyMode
@@ -97,6 +98,9 @@ public enum AiProfileInstallActionKind
     RepairArtifact,
     OptionalArtifactNotSelected,
     BlockingIssue,
+    Install = DownloadArtifact,
+    InstallArtifact = DownloadArtifact,
+    Repair = RepairArtifact
 }
 
 public enum AiProfileInstallationState

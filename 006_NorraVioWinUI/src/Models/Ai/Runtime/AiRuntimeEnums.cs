@@ -114,6 +114,8 @@ public enum AiPipelineKind
     /// </summary>
     Vision = ImageVision,
     SpeechToText = AudioSpeech,
+    LlmTextGeneration = LargeLanguageModel,
+    SpeechGeneration = TextToSpeech
 }
 
 public enum AiPipelineMode
@@ -181,6 +183,8 @@ public enum EldeNorWorkloadKind
     ImageGeneration,
     TextToSpeech,
     MusicGeneration,
+    AiGeneration = TextGeneration,
+    VisionIngestion = VisionUnderstanding
 }
 
 public enum MachineAiBackend
@@ -229,6 +233,10 @@ public enum MachineAiRuntimeMode
 {
     Managed,
     Manual,
+    Auto = Managed,
+    Bundled = Managed,
+    BuiltIn = Managed,
+    Custom = Manual
 }
 
 public enum ModelTier
@@ -237,6 +245,7 @@ public enum ModelTier
     Light,
     Default,
     Performance,
+    Unspecified = Auto
 }
 
 public enum StandardAiAssetId
