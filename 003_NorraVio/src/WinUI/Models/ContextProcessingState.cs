@@ -2,7 +2,8 @@ namespace NorraVio.WinUI.Models;
 
 /// <summary>
 /// Failed does not hide older usable content; readiness rules still accept it.
-/// The app names some states differently; the second names stand for the same values.
+/// The app names some states differently; the second names stand for the same values. A missing
+/// runtime counts as a failed run, so the item can be processed again once the runtime is there.
 /// </summary>
 public enum ContextProcessingState
 {
@@ -13,7 +14,6 @@ public enum ContextProcessingState
     ProcessedWithWarnings,
     MetadataOnly,
     Blocked,
-    NeedsRuntimeLicence,
     Needed = Unprocessed,
     Pending = Unprocessed,
     NotProcessed = Unprocessed,
@@ -22,6 +22,7 @@ public enum ContextProcessingState
     Imported = Unprocessed,
     InProgress = Processing,
     Running = Processing,
+    NeedsRuntimeLicence = Failed,
     Ready = Processed,
     Completed = Processed,
     Succeeded = Processed,
