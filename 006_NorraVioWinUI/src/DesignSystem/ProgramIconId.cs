@@ -3,6 +3,7 @@ namespace NorraVio.WinUI.DesignSystem;
 public enum ProgramIconId
 {
     Home,
+    Settings,
     Classroom,
     Sequence,
     Lesson,
@@ -11,14 +12,13 @@ public enum ProgramIconId
     Evaluation,
     StudentEvaluation,
     Report,
+    ContextManager,
+    Library,
     FreeChat,
     CreativeTools,
-    Settings,
-    Library,
-    ContextManager,
     Generate,
     Regenerate,
+    AcceptAi,
     AiAssist,
-    AiTransform,
-    AcceptAi
+    AiTransform
 }

@@ -1,28 +1,33 @@
 namespace NorraVio.WinUI.Models.Ai;
 
+/// <summary>
+/// Declared in the order of ArtifactSemanticCatalog, whose positions callers cast to (10 is
+/// TeacherNote, 17 GenericProse). The studio pages' own names stand for the catalog entry they
+/// read, since every value needs a catalog spec.
+/// </summary>
 public enum AiArtifactSemanticType
 {
-    GenericProse,
-    SourceText,
-    ImportedText,
-    Transcript,
-    TeacherNote,
-    DidacticRemark,
-    LessonPlanElement,
-    LessonPlanningNote,
-    WorksheetSection,
-    StructuredMaterialPackage,
     GeneratedStudentContent,
     GeneratedStudentInstruction,
     GeneratedQuestionSet,
     GeneratedSolution,
     GeneratedTeacherNote,
     GeneratedDidacticRemarks,
-    GeneratedVocabulary,
     GeneratedWarning,
-    EvaluationNarrative,
-    ReportText,
+    GeneratedVocabulary,
+    SourceText,
+    Transcript,
+    TeacherNote,
     CommunicationStudent,
     CommunicationParent,
-    CommunicationColleague
+    CommunicationColleague,
+    ReportText,
+    EvaluationNarrative,
+    ImportedText,
+    GenericProse,
+    StructuredMaterialPackage,
+    DidacticRemark = GeneratedDidacticRemarks,
+    LessonPlanElement = TeacherNote,
+    LessonPlanningNote = TeacherNote,
+    WorksheetSection = GeneratedStudentContent
 }

@@ -1,30 +1,34 @@
 namespace NorraVio.WinUI.Models.Ai;
 
+/// <summary>
+/// Every value needs a FieldSemanticCatalog entry; Unknown and ReviewerNotes stand for the entries
+/// with the same purpose.
+/// </summary>
 public enum AiAssistFieldType
 {
-    Unknown,
+    MaterialIdeas,
     Title,
     LearningObjective,
     LessonObjective,
     SuccessCriteria,
     EvaluationObjective,
-    AssessmentCriterion,
-    ActivityDescription,
-    Method,
-    TaskInstruction,
-    StudentInstruction,
-    TeacherInstruction,
-    DidacticRemark,
-    DifferentiationNote,
-    PlanningNote,
-    PlanningCell,
-    MaterialIdeas,
     GenerationBrief,
     GenerationPrompt,
     ImagePrompt,
+    StudentInstruction,
+    TeacherInstruction,
+    TaskInstruction,
+    Method,
+    ActivityDescription,
+    DidacticRemark,
+    DifferentiationNote,
+    AssessmentCriterion,
     FeedbackNote,
+    PlanningNote,
+    PlanningCell,
     TeacherEvaluationComment,
     TeacherReportComment,
-    ReviewerNotes,
-    GenericShortText
+    GenericShortText,
+    Unknown = GenericShortText,
+    ReviewerNotes = FeedbackNote
 }

@@ -3,16 +3,16 @@ namespace NorraVio.WinUI.Models.Ai;
 public enum AiTextTransform
 {
     Improve,
+    GrammarSpelling,
+    Rephrase,
+    Simplify,
     Shorten,
     Expand,
-    Simplify,
-    Rephrase,
-    GrammarSpelling,
-    Translate,
     MakeEasier,
     MakeHarder,
-    AdaptToLearningLevel,
-    Differentiate,
+    Translate,
+    Evaluate,
     Vary,
-    Evaluate
+    Differentiate,
+    AdaptToLearningLevel
 }
