@@ -33,14 +33,14 @@ public sealed class StudentDataRedactionService
     {
         var filtered = text ?? string.Empty;
         var counts = new Dictionary<string, int>(StringComparer.Ordinal);
-        if (!string.IsNullOrWhiteSpace(studentAlias))
-        {
-            filtered = Replace(filtered, new Regex(@"(?<!\w)" + Regex.Escape(studentAlias.Trim()) + @"(?!\w)", RegexOptions.IgnoreCase), "Student", "[STUDENT]", counts);
-        }
-
         foreach (var (category, placeholder, pattern) in Rules)
         {
             filtered = Replace(filtered, pattern, category, placeholder, counts);
+        }
+
+        if (!string.IsNullOrWhiteSpace(studentAlias))
+        {
+            filtered = Replace(filtered, new Regex(@"(?<!\w)" + Regex.Escape(studentAlias.Trim()) + @"(?!\w)", RegexOptions.IgnoreCase), "Student", "[STUDENT]", counts);
         }
 
         return new StudentDataRedactionResult(filtered, counts, SensitiveSupportPattern.IsMatch(text ?? string.Empty));

@@ -7,7 +7,7 @@ public sealed class DocumentOutputSection
     public string Title { get; set; } = string.Empty;
     public string Content { get; set; } = string.Empty;
     public int SortOrder { get; set; }
-    public double? Points { get; set; }
+    public int? Points { get; set; }
     public string? SourceId { get; set; }
     public string? SourceKind { get; set; }
     public bool StudentVisible { get; set; } = true;
