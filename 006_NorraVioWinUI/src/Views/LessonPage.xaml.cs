@@ -44,7 +44,7 @@ public sealed partial class LessonPage : Page
         ViewModel.Deactivate();
     }
 
-    private void OtherSequence_Expanded(object sender, RoutedEventArgs e)
+    private void OtherSequence_Expanded(Expander sender, ExpanderExpandingEventArgs e)
     {
         // Both type tests must pass; an expander bound to anything else loads nothing.
         if (sender is Expander expander &&

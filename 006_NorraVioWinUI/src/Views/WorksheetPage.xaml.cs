@@ -48,7 +48,7 @@ public sealed partial class WorksheetPage : Page
         ViewModel.Deactivate();
     }
 
-    private void OtherSequence_Expanded(object sender, RoutedEventArgs e)
+    private void OtherSequence_Expanded(Expander sender, ExpanderExpandingEventArgs e)
     {
         if (sender is Expander expander &&
             expander.DataContext is OtherSequenceListGroup<WorksheetListItem> group)
