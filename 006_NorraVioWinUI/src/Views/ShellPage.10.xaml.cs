@@ -259,42 +259,6 @@ public sealed partial class ShellPage : Page
         }
     }
 
-    private async Task ShowTeachingDataMessageAsync(string title, string message)
-    {
-        await new ContentDialog
-        {
-            XamlRoot = XamlRoot,
-            Title = title,
-            Content = message,
-            CloseButtonText = "OK"
-        }.ShowAsync();
-    }
-
-    private async Task<string?> ImportStudentVaultAsync()
-    {
-        try
-        {
-            var picker = new global::Windows.Storage.Pickers.FileOpenPicker
-            {
-                SuggestedStartLocation = global::Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary
-            };
-            picker.FileTypeFilter.Add(".taivault");
-            if (App.CurrentWindow is not null)
-            {
-                // A picker created from a desktop WinUI window needs the window handle before it
-                // is shown; without a window it is shown uninitialised.
-                WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.CurrentWindow));
-            }
-
-            return (await picker.PickSingleFileAsync())?.Path;
-        }
-        catch
-        {
-            await ShowStudentVaultMessageAsync("Student Vault import", "The file picker could not be opened.");
-            return null;
-        }
-    }
-
     /// <summary>
     /// async void, so exceptions cannot reach a caller; the catch below is the only place a failed
     /// pick or registration is reported.

@@ -434,7 +434,7 @@ public sealed partial class ShellPage : Page
     private async void NavigationService_QuickTeachingContextRequested(
         object? sender,
         EventArgs e)
-        => await ShowQuickTeachingContextAsync(false);
+        => await PromptForActiveContextIfNeededAsync(false);
 
     private void OpenQuickContextBrowser_Click(object sender, RoutedEventArgs e)
     {

@@ -8,26 +8,8 @@ namespace NorraVio.WinUI.Views
     /// <summary>
     /// ShellPage.
     /// </summary>
-    partial class ShellPage : global::Microsoft.UI.Xaml.Controls.Page, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+    partial class ShellPage : global::Microsoft.UI.Xaml.Controls.Page
     {
-        /// <summary>
-        /// Shows a single-button dialog rooted in this page's XamlRoot; the page must be in the
-        /// visual tree or ShowAsync fails.
-        /// </summary>
-        private async Task ShowMessageAsync(string title, string message)
-        {
-            ContentDialog dialog = new()
-            {
-                XamlRoot = XamlRoot,
-                Title = title,
-                Content = message,
-                CloseButtonText = "Close",
-            };
-
-            // The result is discarded because the only button is Close.
-            _ = await dialog.ShowAsync();
-        }
-
         /// <summary>
         /// Available responsive command-bar overflow modes.
         /// </summary>

@@ -101,7 +101,7 @@ namespace NorraVio.WinUI.Views;
 /// <summary>
 /// Persistent main window – contains the Frame used for page navigation.
 /// </summary>
-public sealed partial class ShellPage : Page, IComponentConnector
+public sealed partial class ShellPage : Page
 {
     private const string ContextItemIdDragFormat = "NorraVio.ContextItemId";
     private const string MaterialSourcesDropTargetTag = "MaterialSourcesDropTarget";
@@ -163,122 +163,6 @@ public sealed partial class ShellPage : Page, IComponentConnector
             : "Generate; Alt+Down opens generation options");
     }
 
-    internal async System.Threading.Tasks.Task ShowQuickTeachingContextAsync(bool continueAfterActivation)
-    {
-        QuickTeachingFamily family = ActiveTeachingContextService.SelectedFamily;
-        await ContextManager.EnsureListLoadedAsync();
-
-        Grid form = new()
-        {
-            RowSpacing = 10,
-            ColumnSpacing = 12,
-        };
-        form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-
-        ComboBox classroom = EditableCombo("Classroom / Theme");
-        ComboBox subClassroom = EditableCombo("Sub-theme");
-        ComboBox topic = EditableCombo("Unit / Topic");
-        ComboBox subTopic = EditableCombo("Chapter / Sub-topic");
-        ComboBox section = EditableCombo("Section");
-
-        int row = 0;
-        AddLevel(form, row, "Theme", classroom, subClassroom);
-        // Each level uses two rows, a heading and the input pair. Row advances by 2, giving rows
-        // 0, 2 and 4.
-        AddLevel(form, row += 2, "Unit / Topic", topic, subTopic);
-        if (family == QuickTeachingFamily.CoursePlanning)
-        {
-            // An empty Border fills the second column so the section combo keeps the same
-            // half-width layout as the other levels.
-            AddLevel(form, row += 2, "Section", section, new Border());
-        }
-
-        classroom.ItemsSource = ContextManager.AllClassRooms;
-        classroom.DisplayMemberPath = "ClassName";
-        // Prefer the list instance with the same IRI so the selection matches an item in
-        // ItemsSource. If none matches, the current object itself is used.
-        if (ActiveTeachingContextService.CurrentClassRoom is not null)
-            classroom.SelectedItem = ContextManager.AllClassRooms.FirstOrDefault(item => item.IRI == ActiveTeachingContextService.CurrentClassRoom.IRI)
-                ?? ActiveTeachingContextService.CurrentClassRoom;
-        else classroom.Text = ActiveTeachingContextService.CurrentClassRoomName;
-        // Sub-level suggestions follow the parent. A parent picked by selection or typed as an
-        // exact name (ignoring case) supplies its children, and an unknown name clears them.
-        classroom.SelectionChanged += (_, _) => subClassroom.ItemsSource = (classroom.SelectedItem as ClassRoom
-            ?? ContextManager.AllClassRooms.FirstOrDefault(item => item.ClassName.Equals(classroom.Text?.Trim(), StringComparison.CurrentCultureIgnoreCase)))?.SubClassRooms;
-        subClassroom.ItemsSource = ActiveTeachingContextService.CurrentClassRoom?.SubClassRooms;
-        subClassroom.DisplayMemberPath = "SubClassName";
-        if (ActiveTeachingContextService.CurrentSubClassRoom is not null)
-            subClassroom.SelectedItem = ActiveTeachingContextService.CurrentClassRoom?.SubClassRooms.FirstOrDefault(item => item.IRI == ActiveTeachingContextService.CurrentSubClassRoom.IRI)
-                ?? ActiveTeachingContextService.CurrentSubClassRoom;
-        else subClassroom.Text = ActiveTeachingContextService.CurrentSubClassName;
-
-        topic.ItemsSource = ContextManager.AllSubClassRoomTopics;
-        topic.DisplayMemberPath = "Title";
-        if (ActiveTeachingContextService.CurrentTopic is not null)
-            topic.SelectedItem = ContextManager.AllSubClassRoomTopics.FirstOrDefault(item => item.IRI == ActiveTeachingContextService.CurrentTopic.IRI)
-                ?? ActiveTeachingContextService.CurrentTopic;
-        else topic.Text = ActiveTeachingContextService.CurrentTopicTitle;
-        topic.SelectionChanged += (_, _) => subTopic.ItemsSource = (topic.SelectedItem as SubClassRoomTopic
-            ?? ContextManager.AllSubClassRoomTopics.FirstOrDefault(item => item.Title.Equals(topic.Text?.Trim(), StringComparison.CurrentCultureIgnoreCase)))?.SubTopic;
-        subTopic.ItemsSource = ActiveTeachingContextService.CurrentTopic?.SubTopic;
-        subTopic.DisplayMemberPath = "Title";
-        if (ActiveTeachingContextService.CurrentSubTopic is not null)
-            subTopic.SelectedItem = ActiveTeachingContextService.CurrentTopic?.SubTopic.FirstOrDefault(item => item.IRI == ActiveTeachingContextService.CurrentSubTopic.IRI)
-                ?? ActiveTeachingContextService.CurrentSubTopic;
-        else subTopic.Text = ActiveTeachingContextService.CurrentSubTopicTitle;
-        section.DisplayMemberPath = "Title";
-        section.Text = ActiveTeachingContextService.CurrentSection;
-        // The text is set before ItemsSource. The section is stored as plain text, not matched by
-        // IRI.
-        section.ItemsSource = ContextManager.AllSequenceContexts;
-
-        ContentDialog dialog = new()
-        {
-            Title = "Quick Context",
-            Content = form,
-            PrimaryButtonText = "Save",
-            CloseButtonText = null,
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = XamlRoot,
-        };
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary)
-            return;
-
-        // The lists are loaded again after the dialog closes. Each level then uses an existing
-        // entry when its typed text matches, and registers a new one otherwise.
-        await ContextManager.EnsureListLoadedAsync();
-        // A selected item counts only if the combo text still matches its name, ignoring case and
-        // surrounding spaces. Typing over a selection registers the typed name instead.
-        ClassRoom selectedClassRoom = ExactSelection(classroom, item => item.ClassName)
-            ?? await ContextManager.RegisterClassRoomAsync(classroom.Text);
-        SubClassRoom? selectedSubClassRoom = selectedClassRoom.SubClassRooms.FirstOrDefault(item => item.SubClassName.Equals(subClassroom.Text?.Trim(), StringComparison.CurrentCultureIgnoreCase))
-            ?? ContextManager.RegisterSubClassRoom(subClassroom.Text ?? string.Empty, string.Empty, string.Empty);
-        // The classroom is registered again with the chosen sub-classroom. Its result replaces the
-        // earlier one, so later steps use the linked instance.
-        selectedClassRoom = ContextManager.RegisterClassRoomSubClassRoom(selectedClassRoom.ClassName, selectedSubClassRoom);
-        SubClassRoomTopic? selectedTopic = ExactSelection(topic, item => item.Title)
-            ?? await ContextManager.AddSubClassRoomTopicAsync(selectedSubClassRoom, topic.Text ?? string.Empty, string.Empty, SubClassTopicType.TopicSetup, string.Empty);
-        SubClassRoomSubTopic? selectedSubTopic = selectedTopic.SubTopic.FirstOrDefault(item => item.Title.Equals(subTopic.Text?.Trim(), StringComparison.CurrentCultureIgnoreCase))
-            ?? ContextManager.RegisterSubClassRoomSubTopic(subTopic.Text ?? string.Empty, string.Empty, SubClassTopicType.TopicSetup, string.Empty);
-        ContextManager.RegisterClassRoomSubClassRoomTopic(selectedClassRoom.ClassName, selectedSubClassRoom.SubClassName, selectedTopic.Title);
-        ContextManager.RegisterClassRoomSubClassRoomTopicSubTopic(selectedClassRoom.ClassName, selectedSubClassRoom.SubClassName, selectedTopic.Title, selectedSubTopic.Title);
-        if (family == QuickTeachingFamily.CoursePlanning)
-            await ContextManager.RegisterSequenceContextAsync(section.Text ?? string.Empty, string.Empty);
-
-        await ActiveTeachingContextService.SetCurrentSequenceContextAsync(
-            selectedClassRoom,
-            selectedSubClassRoom,
-            selectedTopic,
-            selectedSubTopic,
-            family == QuickTeachingFamily.CoursePlanning ? section.Text ?? string.Empty : ActiveTeachingContextService.CurrentSection,
-            CancellationToken.None);
-        await RefreshContextDisplayAsync();
-
-        if (continueAfterActivation)
-            ViewModel.NavigateToAskTiaRequested(ActiveTeachingContextService.CreateQuickTeachingActivationRequest());
-    }
-
     static ComboBox EditableCombo(string header)
         => new()
         {
@@ -303,19 +187,10 @@ public sealed partial class ShellPage : Page, IComponentConnector
         form.Children.Add(secondary);
     }
 
-    /// <summary>
-    /// Returns null when nothing is selected, when the selection has a different type, or when the
-    /// text was edited away from the selected item's label.
-    /// </summary>
-    static T? ExactSelection<T>(ComboBox combo, Func<T, string> label) where T : class
-        => combo.SelectedItem is T item && string.Equals(label(item), combo.Text?.Trim(), StringComparison.CurrentCultureIgnoreCase)
-            ? item
-            : null;
-
     async void QuickTeachingContext_Click(object sender, RoutedEventArgs e)
     {
         QuickContextFlyout.Hide();
-        await ShowQuickTeachingContextAsync(false);
+        await PromptForActiveContextIfNeededAsync(false);
     }
 
     private void OpenInstallationManagerMenu_Click(object sender, RoutedEventArgs e)
