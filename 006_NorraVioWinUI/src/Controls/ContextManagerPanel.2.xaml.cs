@@ -305,49 +305,6 @@ public sealed partial class ContextManagerPanel : UserControl
         return string.Equals(section.Key, "materials", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static async Task<IReadOnlyList<string>> GetDroppedFilePathsAsync(DragEventArgs e)
-    {
-        var paths = new List<string>();
-        DataPackageView dataView = e.DataView;
-        if (!HasStorageItems(dataView))
-        {
-            return paths;
-        }
-
-        IReadOnlyList<IStorageItem> storageItems;
-        try
-        {
-            storageItems = await dataView.GetStorageItemsAsync();
-        }
-        catch
-        {
-            // If the storage items cannot be read, the result is an empty list. The import step
-            // then reports "No file selected."
-            return paths;
-        }
-
-        foreach (IStorageItem item in storageItems)
-        {
-            if (item is StorageFile file && !string.IsNullOrWhiteSpace(file.Path))
-            {
-                paths.Add(file.Path);
-                continue;
-            }
-
-            if (item is StorageFolder folder && !string.IsNullOrWhiteSpace(folder.Path))
-            {
-                paths.Add(folder.Path);
-            }
-        }
-
-        // File.Exists returns false for folders and for files that have since disappeared, so only
-        // existing files pass. Case-insensitive Distinct folds "A.pdf" and "a.PDF" into one entry.
-        return paths
-            .Where(File.Exists)
-            .Distinct(StringComparer.OrdinalIgnoreCase)
-            .ToArray();
-    }
-
     private void OpenTeacherNoteWindow(ContextAddTarget target)
     {
         var window = new Views.Windows.TeacherNoteWindow(target);
@@ -591,62 +548,6 @@ public sealed partial class ContextManagerPanel : UserControl
         return result == ContentDialogResult.Primary;
     }
 
-    private async Task ImportFilePathsToTargetAsync(IReadOnlyList<string> filePaths, ContextAddTarget requestedTarget)
-    {
-        if (filePaths.Count == 0)
-        {
-            ViewModel.StatusText = "No file selected.";
-            return;
-        }
-
-        // The class, sequence or lesson home is confirmed once, before the loop, not for each
-        // file.
-        if (!await EnsureDropTargetReadyAsync(requestedTarget))
-        {
-            ViewModel.StatusText = "Import canceled until this context item has a class, section, or lesson home.";
-            return;
-        }
-
-        int importedCount = 0;
-        foreach (string path in filePaths)
-        {
-            var request = new ImportedResourceRequest
-            {
-                FilePath = path,
-                Type = ImportedResourceType.Source,
-                Placement = GetDefaultPlacement(requestedTarget),
-                Sensitivity = ImportedResourceSensitivity.TeacherMaterial,
-                IncludeMediaAssets = true
-            };
-            string? fallbackMessage = ApplyUnavailablePlacementFallback(request);
-            ApplyActiveContextIds(request);
-
-            ImportedResource imported = await ResourceImportService.ImportAsync(request);
-            if (imported.Status == ImportedResourceStatus.Failed)
-            {
-                // A failure only updates the status and moves on. A later success overwrites that
-                // message.
-                ViewModel.StatusText = imported.Warnings.FirstOrDefault() ?? Path.GetFileName(path) + " could not be imported.";
-                continue;
-            }
-
-            ContextAddTarget resultTarget = ResolveTargetForPlacement(imported.Placement, requestedTarget);
-            ViewModel.AddImportedResourceToTarget(imported, resultTarget);
-            importedCount++;
-            // The count covers successes so far. For example, after the third of three files with
-            // one failure, the status reads "Imported 2 of 3 selected files."
-            ViewModel.StatusText = string.IsNullOrWhiteSpace(fallbackMessage)
-                ? (filePaths.Count == 1 ? "Imported " + Path.GetFileName(path) + "." : "Imported " + importedCount + " of " + filePaths.Count + " selected files.")
-                : fallbackMessage;
-        }
-
-        // When every file fails, this replaces the last per-file warning.
-        if (importedCount == 0)
-        {
-            ViewModel.StatusText = "No files were imported.";
-        }
-    }
-
     public async Task<bool> ProcessImportedItemAsync(ContextItem item, string commandSource)
     {
         string scopeSuffix = item.ScopeKind switch
@@ -751,32 +652,6 @@ public sealed partial class ContextManagerPanel : UserControl
         }
 
         return true;
-    }
-
-    private async Task<bool> EnsureSequenceDropTargetReadyAsync()
-    {
-        ContextContainerChoice choice = await ActiveTeachingContextService.ChooseSequenceForClassImportAsync(XamlRoot);
-        if (choice.ChoiceKind == ContextContainerChoiceKind.Created || choice.ChoiceKind == ContextContainerChoiceKind.OpenedExisting)
-        {
-            ViewModel.StatusText = "Imported into " + choice.DisplayName + ".";
-            return true;
-        }
-
-        // Any choice other than Canceled lets the import go ahead. Only Created and OpenedExisting
-        // set the "Imported into" status.
-        return choice.ChoiceKind != ContextContainerChoiceKind.Canceled;
-    }
-
-    private async Task<bool> EnsureLessonDropTargetReadyAsync()
-    {
-        ContextContainerChoice choice = await ActiveTeachingContextService.ChooseLessonForLessonImportAsync(XamlRoot);
-        if (choice.ChoiceKind == ContextContainerChoiceKind.Created || choice.ChoiceKind == ContextContainerChoiceKind.OpenedExisting)
-        {
-            ViewModel.StatusText = "Imported into " + choice.DisplayName + ".";
-            return true;
-        }
-
-        return choice.ChoiceKind != ContextContainerChoiceKind.Canceled;
     }
 
     private async Task ShowMessageDialogAsync(string title, string body)

@@ -158,47 +158,6 @@ public sealed partial class ContextManagerPanel : UserControl
     }
 
     /// <summary>
-    /// Shows the auto-categorized type and placement plus the projection review. Cancelling still
-    /// leaves the resource imported, with only the status changed; confirming calls
-    /// ConfirmImportedResourceAsync with true.
-    /// </summary>
-    private async Task ShowImportReviewAsync(
-        ImportedResource resource,
-        ImportedActivityMaterialProjectionResult projectionResult)
-    {
-        var content = new StackPanel { Spacing = 8 };
-        content.Children.Add(CreateReviewLine("Resource", resource.DisplayName));
-        content.Children.Add(CreateReviewLine("Type", FormatType(resource.ResourceType)));
-        content.Children.Add(CreateReviewLine("Placement", FormatPlacement(resource.Placement)));
-        AddProjectionReview(content, projectionResult);
-
-        var dialog = new ContentDialog
-        {
-            Title = "Import completed",
-            Content = content,
-            PrimaryButtonText = "Confirm import",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = XamlRoot
-        };
-
-        // Any result except Primary, including the dialog being dismissed, counts as a cancel
-        // here.
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary)
-        {
-            ViewModel.StatusText = $"{AppLanguageService.Current.T("ContextManager.Status.Imported")} {resource.DisplayName}.";
-            return;
-        }
-
-        var confirmation = await ViewModel.ConfirmImportedResourceAsync(resource, true);
-        // When confirmation fails without an error message, a generic sidecar text is shown
-        // instead.
-        ViewModel.StatusText = confirmation.Success
-            ? $"Imported {resource.DisplayName}. Auto-categorized: {FormatType(resource.ResourceType)} / {FormatPlacement(resource.Placement)}."
-            : confirmation.ErrorMessage ?? "Imported, but the sidecar analysis did not complete.";
-    }
-
-    /// <summary>
     /// There are three cases. A privacy skip shows only the service message. No attempt and nothing
     /// detected shows a fixed note. Otherwise the message, the previews for the detected parts and
     /// the confidence are shown.
@@ -460,11 +419,6 @@ public sealed partial class ContextManagerPanel : UserControl
         ViewModel.AttachSelectedItemToCurrentLessonPhase();
     }
 
-    private void CopyToContextMenuItem_Click(object sender, RoutedEventArgs e)
-    {
-        ViewModel.StatusText = "Copy to another lesson/sequence is planned. Original items are not moved.";
-    }
-
     private void RemoveContextMenuItem_Click(object sender, RoutedEventArgs e)
     {
         ViewModel.EjectSelectedItem();
@@ -484,21 +438,6 @@ public sealed partial class ContextManagerPanel : UserControl
         {
             ViewModel.DeleteSelectedItem();
         }
-    }
-
-    /// <summary>
-    /// The status text here uses the image-first key even though renaming applies to any item.
-    /// </summary>
-    private async void RenameContextMenuItem_Click(object sender, RoutedEventArgs e)
-    {
-        var selectedItem = ViewModel.SelectedItem;
-        if (selectedItem is null)
-        {
-            ViewModel.StatusText = AppLanguageService.Current.T("ContextManager.Status.SelectImageFirst");
-            return;
-        }
-
-        await ViewModel.RenameSelectedItemAsync();
     }
 
     private void DetailsContextMenuItem_Click(object sender, RoutedEventArgs e)
@@ -1007,19 +946,4 @@ public sealed partial class ContextManagerPanel : UserControl
             FrameworkElement { DataContext: SessionDraftItem draft } => draft,
             _ => null
         };
-
-    private async Task<bool> ConfirmDiscardDraftAsync(SessionDraftItem draft)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = "Discard draft?",
-            Content = $"Discard \"{draft.DisplayName}\"? This removes the draft item from Context Management.",
-            PrimaryButtonText = "Discard",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = XamlRoot
-        };
-
-        return await dialog.ShowAsync() == ContentDialogResult.Primary;
-    }
 }

@@ -39,51 +39,6 @@ public sealed partial class ContextManagerPanel : UserControl
 {
     private bool _pendingRemovalSnapshotVisible;
 
-    private async void UndoPendingRemoval_Click(object sender, RoutedEventArgs e)
-    {
-        // The snapshot is only checked for presence; the restore call below can still yield null,
-        // which gets the same message.
-        if (ViewModel.PendingRemoval is not { } snapshot)
-        {
-            ViewModel.StatusText = "There is no recently removed file to restore.";
-            return;
-        }
-
-        var restored = ViewModel.RestorePendingRemoval();
-        if (restored is null)
-        {
-            ViewModel.StatusText = "There is no recently removed file to restore.";
-            return;
-        }
-
-        // Source folders get a re-validation notice, and every other item type is reported as
-        // republished; the item type is compared without regard to case.
-        PendingRemovalText.Text =
-            string.Equals(restored.ItemType, "Source Folder", StringComparison.OrdinalIgnoreCase)
-                ? $"Restored {restored.DisplayName}. StudyPilot will re-validate the folder before using it."
-                : $"Restored {restored.DisplayName}. I republished it automatically to reconcile the filtered contexts and RAG index. Always verify the current context state before using it for decisions.";
-        // The flag keeps the restored notice visible through the refresh; the transient display
-        // may then hide it again.
-        _pendingRemovalSnapshotVisible = true;
-        RefreshPendingRemovalUi();
-        await ShowTransientPendingRemovalIfApplicableAsync();
-    }
-
-    private async void AddNoteToSectionButton_Click(object sender, RoutedEventArgs e)
-        => await AddResourceToSectionAsync(ContextAddResourceKind.Note);
-
-    private async void AddFileToSectionButton_Click(object sender, RoutedEventArgs e)
-        => await AddResourceToSectionAsync(ContextAddResourceKind.File);
-
-    private async void AddScanToSectionButton_Click(object sender, RoutedEventArgs e)
-        => await AddResourceToSectionAsync(ContextAddResourceKind.Scan);
-
-    private async void AddWebsiteToSectionButton_Click(object sender, RoutedEventArgs e)
-        => await AddResourceToSectionAsync(ContextAddResourceKind.Website);
-
-    private async void AddWikipediaToSectionButton_Click(object sender, RoutedEventArgs e)
-        => await AddResourceToSectionAsync(ContextAddResourceKind.Wikipedia);
-
     private async Task AddResourceToSectionAsync(ContextAddResourceKind kind)
     {
         if (!PrepareNavigationIfAllowed("Continue"))
@@ -269,13 +224,6 @@ public sealed partial class ContextManagerPanel : UserControl
         // Without recommendations the Wikipedia draft falls through to the generic create-or-queue
         // dialog, whatever the section style.
         return await ShowCreateOrQueueDialogAsync(draft, style, targetLabel);
-    }
-
-    private async void UndoButton_Click(object sender, RoutedEventArgs e)
-    {
-        var result = await ViewModel.UndoLastOperationAsync();
-        ViewModel.StatusText = result.StatusMessage;
-        await PublishShellChangedAsync();
     }
 
     private async Task ShowContextDetailsDialogAsync(ContextResourceViewModel resource)

@@ -52,7 +52,7 @@ namespace NorraVio.WinUI.Controls;
 
 using Microsoft.UI.Xaml.Input;
 
-    public sealed partial class ContextManagerPanel : UserControl, IComponentConnector
+    public sealed partial class ContextManagerPanel : UserControl
     {
         private static async Task<IReadOnlyList<string>> GetDroppedFilePathsAsync(DragEventArgs e)
         {
