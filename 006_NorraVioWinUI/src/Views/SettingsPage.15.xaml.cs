@@ -91,17 +91,6 @@ public sealed partial class SettingsPage
         return await dialog.ShowAsync();
     }
 
-    private async Task ShowMessageDialogAsync(string title, string message)
-    {
-        _ = await new ContentDialog
-        {
-            Title = title,
-            Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
-            CloseButtonText = "Close",
-            XamlRoot = XamlRoot
-        }.ShowAsync();
-    }
-
     /// <summary>
     /// Carries out one repair and then always re-verifies; every path ends in either a success
     /// dialog or the failure prompt.

@@ -34,6 +34,13 @@ public sealed partial class SettingsPage : Page
 {
     public SettingsViewModel ViewModel { get; }
 
+    public SettingsPage()
+    {
+        InitializeComponent();
+        ViewModel = App.Services.GetRequiredService<SettingsViewModel>();
+        DataContext = ViewModel;
+    }
+
     private string BuildLlmSetupStatus()
     {
         // For the controlled llama.cpp runtime, only an exact, case-sensitive "Ready" verification

@@ -25,8 +25,6 @@ namespace NorraVio.WinUI.Views;
 
 public sealed partial class SettingsPage : Page
 {
-    public SettingsViewModel ViewModel { get; }
-
     private StackPanel CreateWhisperSettingsPanel()
     {
         var panel = CreateSettingsPanel("whisper.cpp Settings", "Local whisper.cpp CLI transcription settings.");

@@ -183,10 +183,6 @@ namespace NorraVio.WinUI.Views
                    || fileName.Contains("projector", StringComparison.OrdinalIgnoreCase);
         }
 
-        private static void LogModelLibraryEvent(string eventName, string metadata = "")
-        {
-        }
-
         private static StackPanel CreateDisabledPerformanceTestPanel()
         {
             var panel = new StackPanel { Spacing = 6 };

@@ -238,34 +238,6 @@ public sealed partial class SettingsPage : Page
         }
     }
 
-    private void OpenExistingPath(string path, string missingMessage)
-    {
-        // Accepts a file or a directory; a missing path shows a message instead of starting a
-        // process.
-        if (!Directory.Exists(path) && !File.Exists(path))
-        {
-            // The dialog task is discarded because this method is synchronous; a failure when
-            // showing it is not observed.
-            _ = ShowMessageDialogAsync("Local Model Folder", missingMessage);
-            return;
-        }
-
-        try
-        {
-            // UseShellExecute opens the path with its associated shell handler, such as Explorer
-            // for folders; on .NET 8 it defaults to false.
-            Process.Start(new ProcessStartInfo
-            {
-                FileName = path,
-                UseShellExecute = true
-            });
-        }
-        catch (Exception ex)
-        {
-            _ = ShowMessageDialogAsync("Local Model Folder", ex.Message);
-        }
-    }
-
     private async void ModelLibraryOpenFolder_Click(object sender, RoutedEventArgs e)
     {
         // Blank or missing folders get the message directly, without going through

@@ -10,13 +10,6 @@ namespace NorraVio.WinUI.Views;
 
 public sealed partial class SettingsPage
 {
-    private enum AudioVerificationFailureAction
-    {
-        Cancel,
-        AutomaticRepair,
-        AskAi,
-        ManualSetup
-    }
 
     private async Task<AudioVerificationFailureAction> ShowInstalledAudioFailureDialogAsync(string headline, string detail)
     {

@@ -36,23 +36,4 @@ public sealed partial class SettingsPage
         ("downloads/", "downloads", "future downloads"),
         ("manifests/", "manifests", "future manifests")
     };
-
-    private sealed class TextSetupDraft
-    {
-        /// <summary>
-        /// Setup starts in manual mode with a local endpoint filled in, while runtime, folder and
-        /// model stay empty until the user picks them.
-        /// </summary>
-        public string Route = "Manual";
-        public string Runtime = string.Empty;
-        public string Folder = string.Empty;
-        public string Endpoint = "http://localhost:1234/v1";
-        public string Model = string.Empty;
-        public List<TextAiModelAssignment> Models = new();
-    }
-
-    /// <summary>
-    /// Sizes and hints are kept as display text, not numbers.
-    /// </summary>
-    private sealed record DetectedLlmModel(string FilePath, string FileName, string SizeText, string SizeHint, string QuantHint, string SuggestedProfile);
 }
