@@ -487,7 +487,7 @@ public sealed partial class ShellPage
             // the target is worked out from it.
             if (plan is not null)
             {
-                ViewModel.ImportedResourceAssistantService.UpdatePlan(plan, request.ResourceType.ToLabel(), request.Placement);
+                ViewModel.ImportedResourceAssistantService.UpdatePlan(plan, request.Type.ToLabel(), request.Placement);
             }
 
             // A plan in Workspace mode always sends later files to the requested target. Otherwise
@@ -510,12 +510,12 @@ public sealed partial class ShellPage
                 // Every successful import is added to the context manager under the resolved
                 // target, whatever the placement. The Materials branch below also records a
                 // separate trial material.
-                var workspaceResource = ContextManager.AddImportedResource(result.Value, target, request.ResourceType);
+                var workspaceResource = ContextManager.AddImportedResource(result.Value, target, request.Type);
                 // The plan is created from the first success only, using the placement after any
                 // fallback. A Classroom choice that fell back to Workspace therefore starts a
                 // Workspace plan.
                 plan ??= ViewModel.ImportedResourceAssistantService.CreatePlan(
-                    request.ResourceType.ToLabel(),
+                    request.Type.ToLabel(),
                     request.Placement,
                     workspaceResource.Id);
 
@@ -600,6 +600,19 @@ public sealed partial class ShellPage
             }
         }
     }
+
+    private bool TryGetActiveContextIds(out string classroomId, out string sequenceId, out string lessonId)
+    {
+        classroomId = ActiveTeachingContextService.ActiveClassroomId ?? string.Empty;
+        sequenceId = ActiveTeachingContextService.ActiveSequenceId ?? string.Empty;
+        lessonId = ActiveTeachingContextService.ActiveLessonId ?? string.Empty;
+        return !string.IsNullOrWhiteSpace(classroomId)
+            && !string.IsNullOrWhiteSpace(sequenceId)
+            && !string.IsNullOrWhiteSpace(lessonId);
+    }
+
+    private void SetActiveContextFromCatalogSelection(ContextCatalogSelection selection)
+        => ActiveTeachingContextService.SetActiveContext(selection.ClassroomId, selection.SequenceId, selection.LessonId);
 
     private void ApplyActiveContextIds(ImportedResourceRequest request)
     {

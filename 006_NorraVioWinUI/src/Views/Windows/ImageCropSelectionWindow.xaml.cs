@@ -512,11 +512,3 @@ public sealed partial class ImageCropSelectionWindow : Window
             _completion.SetResult(results?.FirstOrDefault());
     }
 }
-
-public sealed class ImageSegmentListItem
-{
-    public string Id { get; set; } = "";
-    public string OrderText { get; set; } = "";
-    public string Label { get; set; } = "";
-    public SolidColorBrush ColorBrush { get; set; } = new(Microsoft.UI.Colors.White);
-}

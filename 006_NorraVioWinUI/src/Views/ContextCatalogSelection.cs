@@ -1,0 +1,3 @@
+namespace NorraVio.WinUI.Views;
+
+public sealed record ContextCatalogSelection(string ClassroomId, string SequenceId, string LessonId);
