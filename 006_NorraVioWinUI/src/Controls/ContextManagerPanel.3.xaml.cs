@@ -419,6 +419,11 @@ public sealed partial class ContextManagerPanel : UserControl
         ViewModel.AttachSelectedItemToCurrentLessonPhase();
     }
 
+    private void CopyToContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.StatusText = "Copy to another lesson/sequence is planned. Original items are not moved.";
+    }
+
     private void RemoveContextMenuItem_Click(object sender, RoutedEventArgs e)
     {
         ViewModel.EjectSelectedItem();
@@ -438,6 +443,21 @@ public sealed partial class ContextManagerPanel : UserControl
         {
             ViewModel.DeleteSelectedItem();
         }
+    }
+
+    /// <summary>
+    /// The status text here uses the image-first key even though renaming applies to any item.
+    /// </summary>
+    private async void RenameContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        var selectedItem = ViewModel.SelectedItem;
+        if (selectedItem is null)
+        {
+            ViewModel.StatusText = AppLanguageService.Current.T("ContextManager.Status.SelectImageFirst");
+            return;
+        }
+
+        await ViewModel.RenameSelectedItemAsync();
     }
 
     private void DetailsContextMenuItem_Click(object sender, RoutedEventArgs e)

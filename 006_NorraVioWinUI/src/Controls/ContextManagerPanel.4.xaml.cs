@@ -379,16 +379,6 @@ public sealed partial class ContextManagerPanel : UserControl
         await PublishShellChangedAsync();
     }
 
-    private async void CopyToContextMenuItem_Click(object sender, RoutedEventArgs e)
-    {
-        if (!PrepareCopyDestinationPlanningIfAllowed() || sender is not MenuFlyoutItem { Tag: ContextAddResourceViewModel resource })
-        {
-            return;
-        }
-
-        await ShowDuplicateContextDialogAsync(resource);
-    }
-
     private async Task ShowDuplicateContextDialogAsync(ContextAddResourceViewModel resource)
     {
         if (XamlRoot is null)
@@ -476,64 +466,6 @@ public sealed partial class ContextManagerPanel : UserControl
 
         // The rebuild is queued unless the teacher picked "Copy, defer rebuild".
         var result = await ViewModel.CopyResourceAsync(resource, plan, queueRebuild: response != ContentDialogResult.Secondary);
-        ViewModel.StatusText = result.StatusMessage;
-        await PublishShellChangedAsync();
-    }
-
-    private async void RenameContextMenuItem_Click(object sender, RoutedEventArgs e)
-    {
-        // Metadata editing is checked before the sender, and nothing happens when the panel is not
-        // attached to a XAML tree.
-        if (!PrepareMetadataEditingIfAllowed() || sender is not MenuFlyoutItem { Tag: ContextAddResourceViewModel resource } || XamlRoot is null)
-        {
-            return;
-        }
-
-        var input = new TextBox
-        {
-            Text = resource.EditableTitle,
-            PlaceholderText = "Active context title"
-        };
-        var panel = new StackPanel
-        {
-            Spacing = 10,
-            Children =
-            {
-                new TextBlock
-                {
-                    Text = $"Type: {resource.TypeBadge}",
-                    Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["CaptionTextBlockStyle"],
-                    Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"]
-                },
-                new TextBlock
-                {
-                    Text = "The source URL, file path, and stored content will stay unchanged.",
-                    Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["CaptionTextBlockStyle"],
-                    Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"],
-                    TextWrapping = TextWrapping.WrapWholeWords
-                },
-                input
-            }
-        };
-
-        var dialog = new ContentDialog
-        {
-            XamlRoot = XamlRoot,
-            Title = "Rename context",
-            Content = panel,
-            PrimaryButtonText = "Save",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary
-        };
-
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary)
-        {
-            return;
-        }
-
-        // The text is passed as typed, including empty or whitespace; any validation happens in
-        // the view model.
-        var result = await ViewModel.RenameResourceAsync(resource, input.Text);
         ViewModel.StatusText = result.StatusMessage;
         await PublishShellChangedAsync();
     }

@@ -323,7 +323,20 @@ public sealed partial class ContextManagerPanel : UserControl
 
     private async Task AddWikipediaToTargetAsync(ContextAddTarget target)
     {
-        await WebSourceImportWorkflow.ImportWikipediaArticleAsync(target, CancellationToken.None);
+        await OpenWikipediaArticleImportAsync(target);
+    }
+
+    private async Task AddWebsiteToTargetAsync(ContextAddTarget target)
+    {
+        var dialog = new Views.WebsiteImportDialog(WebSourceImportWorkflow, GetDefaultPlacement(target))
+        {
+            XamlRoot = XamlRoot
+        };
+
+        if (await dialog.ShowAsync() == ContentDialogResult.Primary && dialog.Resource is not null)
+        {
+            ViewModel.AddImportedResourceToTarget(dialog.Resource, ResolveTargetForPlacement(dialog.Resource.Placement, target));
+        }
     }
 
     private async void AddScanButton_Click(object sender, RoutedEventArgs e)
