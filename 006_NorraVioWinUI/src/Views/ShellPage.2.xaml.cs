@@ -147,7 +147,7 @@ public sealed partial class ShellPage : Page
             ApplicationLifecycleDiagnostics.Write("shell-context-manager-end");
             ApplicationLifecycleDiagnostics.Write("initial-home-navigation-requested");
             // addToHistory is false so that Back cannot return to a blank page before Home.
-            if (!NavigationService.NavigateTo("home", addToHistory: false))
+            if (!NavigationService.NavigateTo("home", false))
                 throw new InvalidOperationException(
                     "Initial Home navigation failed.");
             ApplicationLifecycleDiagnostics.Write("initial-home-navigation-completed");
@@ -425,7 +425,7 @@ public sealed partial class ShellPage : Page
         }
 
         // Only "material" navigations from the menu are added to back history.
-        NavigationService.NavigateTo(tag, addToHistory: tag == "material");
+        NavigationService.NavigateTo(tag, tag == "material");
     }
 
     private void ContextButton_Click(object sender, RoutedEventArgs e)
@@ -440,7 +440,7 @@ public sealed partial class ShellPage : Page
     {
         // The flyout is hidden before navigating so it does not stay open over the classroom page.
         QuickContextFlyout.Hide();
-        NavigationService.NavigateTo("classroom", addToHistory: true);
+        NavigationService.NavigateTo("classroom", true);
     }
 
     private void ShellTopBar_SizeChanged(object sender, SizeChangedEventArgs e)

@@ -269,7 +269,7 @@ public sealed partial class ShellPage : Page
             return;
         }
 
-        NavigationService.NavigateTo("classroom", animate: true);
+        NavigationService.NavigateTo("classroom", true);
     }
 
     private void NewClassroomContext_Click(object sender, RoutedEventArgs e)
@@ -287,7 +287,7 @@ public sealed partial class ShellPage : Page
             return;
         }
 
-        NavigationService.NavigateTo("sequence", animate: true);
+        NavigationService.NavigateTo("sequence", true);
     }
 
     private void NewSequenceContext_Click(object sender, RoutedEventArgs e)
@@ -307,7 +307,7 @@ public sealed partial class ShellPage : Page
             return;
         }
 
-        NavigationService.NavigateTo("lesson", animate: true);
+        NavigationService.NavigateTo("lesson", true);
     }
 
     private void NewLessonContext_Click(object sender, RoutedEventArgs e)
@@ -318,7 +318,7 @@ public sealed partial class ShellPage : Page
 
     private void OpenAiSettings_Click(object sender, RoutedEventArgs e)
     {
-        NavigationService.NavigateTo("settings", animate: true);
+        NavigationService.NavigateTo("settings", true);
     }
 
     private async void PowerOpenImport_Click(object sender, RoutedEventArgs e)
@@ -342,7 +342,7 @@ public sealed partial class ShellPage : Page
                 NavigationService.NavigateToNewLesson(activeClassroomId: ViewModel.ActiveClassroomId, activeSequenceId: ViewModel.ActiveSequenceId);
                 return;
             case "material":
-                NavigationService.NavigateTo("material", animate: true);
+                NavigationService.NavigateTo("material", true);
                 return;
             case "worksheet":
                 // When the worksheet studio is already shown, it resets to a blank worksheet in
@@ -471,7 +471,7 @@ public sealed partial class ShellPage : Page
             return;
         }
 
-        NavigationService.NavigateTo("material", animate: true);
+        NavigationService.NavigateTo("material", true);
     }
 
     private async void PowerSave_Click(object sender, RoutedEventArgs e)

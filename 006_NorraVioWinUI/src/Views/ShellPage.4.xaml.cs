@@ -771,22 +771,22 @@ public sealed partial class ShellPage
     {
         // These views replace the current page without adding to the back stack. Materials uses
         // the default back-stack behaviour.
-        NavigationService.NavigateTo("home", addToBackStack: false);
+        NavigationService.NavigateTo("home", false);
     }
 
     private void ViewClassroomsMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        NavigationService.NavigateTo("classroom", addToBackStack: false);
+        NavigationService.NavigateTo("classroom", false);
     }
 
     private void ViewSequencesMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        NavigationService.NavigateTo("sequence", addToBackStack: false);
+        NavigationService.NavigateTo("sequence", false);
     }
 
     private void ViewLessonsMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        NavigationService.NavigateTo("lesson", addToBackStack: false);
+        NavigationService.NavigateTo("lesson", false);
     }
 
     private void ViewMaterialsMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
@@ -796,12 +796,12 @@ public sealed partial class ShellPage
 
     private void ViewWorksheetsMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        NavigationService.NavigateTo("worksheet", addToBackStack: false);
+        NavigationService.NavigateTo("worksheet", false);
     }
 
     private void ViewEvaluationMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        NavigationService.NavigateTo("evaluation", addToBackStack: false);
+        NavigationService.NavigateTo("evaluation", false);
     }
 
     private void ToggleContextManagerMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
