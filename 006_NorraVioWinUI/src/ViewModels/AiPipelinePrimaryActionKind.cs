@@ -1,4 +1,3 @@
-using NorraVio.WinUI.Services.AiSetup;
 using Microsoft.UI.Xaml.Media;
 
 namespace NorraVio.WinUI.ViewModels;

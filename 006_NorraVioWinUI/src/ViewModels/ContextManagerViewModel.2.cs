@@ -2,7 +2,6 @@ using System.Linq;
 using System.Text.Json;
 using SoldeRen.Repository.Contracts;
 using NorraVio.Models;
-using NorraVio.WinUI.Converters;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services;
 using NorraVio.Repositories;

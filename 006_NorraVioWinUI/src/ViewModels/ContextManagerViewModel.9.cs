@@ -4,7 +4,6 @@ using System.Threading;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Creative;
 using NorraVio.WinUI.Services;
-using NorraVio.WinUI.Services.ContextPackages;
 using NorraVio.WinUI.Services.Creative;
 using Windows.Storage.Pickers;
 using WinRT.Interop;

@@ -1,15 +1,10 @@
 using System.Collections.ObjectModel;
 using System.Text.Json;
 using Microsoft.UI.Xaml;
-using NorraVio.WinUI.Library;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Audio;
 using NorraVio.WinUI.Services.Import;
-using NorraVio.WinUI.Services.Planning.ContextPlanner;
-using NorraVio.WinUI.Services.Planning.ContextPlanner.InformationTheoreticCampaign.AdaptiveWeightedChunk;
-using NorraVio.WinUI.Services.Processing;
-using NorraVio.WinUI.ViewModels.Messages;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 

@@ -1,21 +1,13 @@
 using System.Text.Json;
 using Microsoft.UI.Xaml;
-using NorraVio.Contracts;
 using NorraVio.Models;
-using NorraVio.Text;
 using NorraVio.WinUI.Services;
-using NorraVio.WinUI.Services.AI;
-using NorraVio.WinUI.Services.AI.Debugging;
-using NorraVio.WinUI.Services.Export;
 using NorraVio.WinUI.Services.Evaluation;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
-using NorraVio.WinUI.Services.Tasks;
-using NorraVio.WinUI.Util;
 using System.Linq;
 using System;
 using System.Threading.Tasks;
-using NorraVio.Application.UseCases.TeachingMaterialReview;
 
 namespace NorraVio.WinUI.ViewModels;
 

@@ -1,8 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using NorraVio.Models;
 using NorraVio.Models.DocumentOutput;
-using NorraVio.Repository.Contracts.Interfaces;
-using NorraVio.WinUI.Commands;
 using NorraVio.WinUI.Infrastructure;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services;

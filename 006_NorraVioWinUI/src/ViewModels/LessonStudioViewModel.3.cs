@@ -5,7 +5,6 @@ using NorraVio.WinUI.Models.Ai.Structured;
 using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.DocumentOutput;
-using NorraVio.WinUI.Services.Ai.Repair;
 using NorraVio.WinUI.Services.Ai.Runtime;
 using LessonPlanModelItem = NorraVio.Models.LessonPlanItem;
 using LessonPlanItemMaterialAttachment = NorraVio.Models.LessonPlanItemMaterialAttachment;

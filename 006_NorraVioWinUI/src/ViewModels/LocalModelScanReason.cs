@@ -7,15 +7,8 @@ using Windows.Graphics.Display;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using NorraVio.Models;
-using NorraVio.Repository.Contracts;
 using NorraVio.WinUI.Services;
-using NorraVio.WinUI.Services.AiSetup;
-using NorraVio.WinUI.Services.Diagnostics;
-using NorraVio.WinUI.Services.Navigation;
-using NorraVio.WinUI.Services.NativeAi;
-using NorraVio.WinUI.Services.Pdf;
 using NorraVio.WinUI.Services.Startup;
-using LocalInference.RuntimeSelection.Core;
 
 namespace NorraVio.WinUI.ViewModels;
 

@@ -1,13 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
-using NorraVio.Application.Services.Teaching;
 using NorraVio.Models;
-using NorraVio.WinUI.Helpers.Input;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services;
-using NorraVio.WinUI.Services.Ai.TaskExecution;
-using NorraVio.WinUI.Services.AppNavigation;
-using NorraVio.WinUI.Services.Aufgaben;
 using NorraVio.WinUI.Services.Materials;
 
 namespace NorraVio.WinUI.ViewModels;

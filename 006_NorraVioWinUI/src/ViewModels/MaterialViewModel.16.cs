@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using Microsoft.UI.Dispatching;
 using NorraVio.WinUI.Models.Ai;
-using NorraVio.WinUI.Models.Ai.HealthChecks;
 using NorraVio.WinUI.Models.Ai.Structured;
 using NorraVio.WinUI.Models.Ai.Validation;
 using NorraVio.WinUI.Services;

@@ -26,6 +26,11 @@ public sealed partial class MaterialViewModel : ViewModelBase
         string Reason,
         bool TrueFalseRulesIncluded,
         bool QuestionsToTextRulesIncluded);
+    /// <summary>
+    /// Positional record, so two snapshots compare equal only when every field matches. Parts is a
+    /// List, which compares by reference and can still be mutated after capture, so the snapshot is
+    /// not deeply immutable.
+    /// </summary>
     private sealed partial record MaterialDraftSnapshot(
         string Title,
         string Topic,

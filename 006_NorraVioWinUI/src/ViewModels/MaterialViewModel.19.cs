@@ -1,10 +1,5 @@
 using Microsoft.Data.Sqlite;
-using NorraVio.Application.Capabilities;
-using NorraVio.Application.Formatting;
-using NorraVio.Domain.Materials;
-using NorraVio.Domain.Models;
 using NorraVio.Security.Entitlements;
-using NorraVio.WinUI.AppServices;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Models.Ai.Structured;
 using NorraVio.WinUI.Models.Ai.Validation;
@@ -12,7 +7,6 @@ using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Ai.Capabilities;
 using NorraVio.WinUI.Services.Ai.Validation;
-using NorraVio.WinUI.UiAutomation;
 using NorraVio.WinUI.Views;
 using RepositoryLocalModelManifest = SoldeRen.Repository.Contracts.Ai.DownloadableLocalModelManifest;
 using RepositoryLocalModelRecord = SoldeRen.Repository.Contracts.Ai.RepositoryModelRecord;

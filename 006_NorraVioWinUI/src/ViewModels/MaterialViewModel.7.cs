@@ -12,7 +12,6 @@ using NorraVio.WinUI.Models.Ai.Validation;
 using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Ai.Parsing;
-using NorraVio.WinUI.Services.Ai.PromptBuilding;
 using NorraVio.WinUI.Services.Ai.Validation;
 using System.Linq;
 using Windows.ApplicationModel.Resources;

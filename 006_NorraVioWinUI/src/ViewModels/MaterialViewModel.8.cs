@@ -3,17 +3,8 @@ using System.Text.Json;
 using NorraVio.WinUI.Helpers;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services;
-using NorraVio.WinUI.Services.Exports;
-using NorraVio.WinUI.Services.EldeNor;
-using NorraVio.WinUI.Services.MaterialSkeletons;
-using NorraVio.WinUI.Services.Sources;
-using NorraVio.Models.MaterialSkeletons;
-using NorraVio.Models.Sources;
-using NorraVio.MaterialSkeletons;
-using NorraVio.WinUI.Services.Prompts;
 using NorraVio.Models;
 using SettingsModel = NorraVio.Models.SoldeRenSettings;
-using NorraVio.Contracts.Prompts;
 
 namespace NorraVio.WinUI.ViewModels;
 

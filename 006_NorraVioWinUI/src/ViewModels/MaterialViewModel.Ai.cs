@@ -2,27 +2,12 @@ using System.Linq;
 using System.Text.Json;
 using NorraVio.Models;
 using NorraVio.WinUI.Models.Ai;
-using NorraVio.WinUI.Models.Ai.Capabilities;
-using NorraVio.WinUI.Models.Ai.Catalog;
 using NorraVio.WinUI.Models.Ai.Structured;
 using NorraVio.WinUI.Models.Ai.Validation;
-using NorraVio.WinUI.Models.Ai.WorkflowPlans;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Ai.Capabilities;
-using NorraVio.WinUI.Services.Ai.WorkflowOrchestration;
-using NorraVio.WinUI.Services.Ai.WorkflowExecutors;
-using NorraVio.WinUI.Services.Ai.WorkflowPlanning;
-using NorraVio.WinUI.Services.Ai.WorkflowValidation;
-using NorraVio.WinUI.Services.Ai.Structured;
 using NorraVio.WinUI.Services.Ai.Validation;
 using NorraVio.WinUI.Services.Privacy;
-using NorraVio.WinUI.Services.Privacy.Idor;
-using NorraVio.WinUI.Services.Security.IdentityBinding;
-using NorraVio.WinUI.Services.Security.SecurityAudit;
-using NorraVio.WinUI.Services.Security.TrustBoundary;
-using NorraVio.WinUI.Services.Security.Security122BEmbedded;
-using NorraVio.WinUI.Services.Security.Security122BEmbedded.SubjectAlignment;
-using NorraVio.WinUI.ViewModels.DebugCards;
 
 namespace NorraVio.WinUI.ViewModels;
 

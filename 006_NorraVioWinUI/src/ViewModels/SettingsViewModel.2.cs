@@ -5,10 +5,7 @@ using System.Linq;
 using NorraVio.Models;
 using NorraVio.WinUI.Models.Startup;
 using NorraVio.WinUI.Services.Startup;
-using NorraVio.WinUI.Services.InstalledContent;
 using NorraVio.WinUI.Services.Privacy;
-using NorraVio.WinUI.Services.Security;
-using NorraVio.WinUI.Services.UpdateAdmin;
 
 namespace NorraVio.WinUI.ViewModels;
 

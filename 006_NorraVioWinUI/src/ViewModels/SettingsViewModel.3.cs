@@ -11,25 +11,14 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.Win32;
 using SoldeRen.Repository.Contracts;
 using SoldeRen.Repository.Contracts.Models;
-using NorraVio.Application.AiPipeline;
-using NorraVio.Application.AuthoringModels;
-using NorraVio.Infrastructure.LlamaCpp;
 using NorraVio.Infrastructure.Entitlements;
 using NorraVio.Models;
 using NorraVio.Security.Entitlements;
 using NorraVio.WinUI.Models.ModelCatalog;
 using NorraVio.WinUI;
-using NorraVio.WinUI.Models.RuntimeSelection;
 using NorraVio.WinUI.Models.Startup;
-using NorraVio.WinUI.Services.AiPipeline;
-using NorraVio.WinUI.Services.Diagnostics;
-using NorraVio.WinUI.Services.LlamaCpp;
 using NorraVio.WinUI.Services.ModelCatalog;
-using NorraVio.WinUI.Services.Security;
 using NorraVio.WinUI.Services.Startup;
-using NorraVio.WinUI.Services.Scripting;
-using NorraVio.WinUI.Services.TeachingPackages;
-using NorraVio.WinUI.Services.Windows;
 
 namespace NorraVio.WinUI.ViewModels;
 

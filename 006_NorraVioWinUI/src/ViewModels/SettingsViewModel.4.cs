@@ -2,9 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using NorraVio.Models;
 using NorraVio.Security.Entitlements;
 using NorraVio.WinUI.Models.ModelCatalog;
-using NorraVio.WinUI.Services.AssetManagement;
 using System.IO;
-using NorraVio.WinUI.Models.Diagnostics;
 using NorraVio.WinUI.Services.Ai.Runtime;
 using NorraVio.WinUI.Models.Ai.Runtime;
 

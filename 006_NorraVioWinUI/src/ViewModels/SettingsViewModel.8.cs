@@ -4,7 +4,6 @@ using System.Text.Json;
 using NorraVio.Models;
 using NorraVio.WinUI.Models.Ai.Runtime;
 using NorraVio.WinUI.Services.Ai.Runtime;
-using NorraVio.WinUI.Services.Services;
 
 namespace NorraVio.WinUI.ViewModels;
 

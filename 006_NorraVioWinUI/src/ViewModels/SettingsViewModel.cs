@@ -74,7 +74,6 @@ namespace NorraVio.WinUI.ViewModels
         private bool _llamaCppEnableRuntimeLogging;
         private bool _llamaCppEnableRequestMetadataLogging;
         private bool _llamaCppAllowAutomaticPerformanceModelRouting;
-        private bool _isTestingAiConnection;
         private string? _selectedAvailableAiModel;
         private bool _isDatabaseRelocating;
         private bool _cloudBackupEnabled;

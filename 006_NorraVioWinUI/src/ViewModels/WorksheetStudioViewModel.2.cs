@@ -8,7 +8,6 @@ using NorraVio.Models;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services;
-using NorraVio.WinUI.Services.Infrastructure;
 
 namespace NorraVio.WinUI.ViewModels;
 

@@ -7,13 +7,10 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
 using NorraVio.Models;
-using NorraVio.Data.Database;
-using NorraVio.Domain.Exceptions;
 using NorraVio.Repositories;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services;
-using NorraVio.WinUI.Services.Export;
 using NorraVio.WinUI.Controls;
 using NorraVio.WinUI.Services.Materials;
 

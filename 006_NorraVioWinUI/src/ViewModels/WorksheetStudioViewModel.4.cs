@@ -2,7 +2,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Extensions.DependencyInjection;
-using NorraVio.Domain.Abstractions;
 using NorraVio.Models;
 using NorraVio.Repositories;
 using NorraVio.WinUI.Controls;

@@ -3,13 +3,8 @@ using System.Text.Json;
 using Microsoft.UI.Xaml;
 using NorraVio.Models;
 using NorraVio.Services;
-using NorraVio.WinUI.Commands;
-using NorraVio.WinUI.DialogServices;
-using NorraVio.WinUI.LocalGeneration;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
-using NorraVio.WinUI.Models.Provisioning.Profiles;
-using NorraVio.WinUI.NavigationParameters;
 using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Ai;
 

@@ -3,14 +3,11 @@ using Microsoft.Win32;
 using NorraVio.Models;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Materials;
-using NorraVio.WinUI.Services.StudentActivities;
 using DomainStudentActivity = NorraVio.Models.StudentActivity;
 using Microsoft.UI.Xaml.Input;
 using System.Diagnostics;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using NorraVio.WinUI.Services.Export;
-using NorraVio.WinUI.Services.Assets;
 
 namespace NorraVio.WinUI.ViewModels;
 

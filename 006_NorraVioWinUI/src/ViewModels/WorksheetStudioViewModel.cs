@@ -12,13 +12,10 @@ using NorraVio.Models;
 using NorraVio.Repositories;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
-using NorraVio.WinUI.Models.LessonPlanning.Catalog;
-using NorraVio.WinUI.Models.LessonPlanning.Enums;
 using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.DocumentOutput;
 using NorraVio.WinUI.Services.Materials;
-using NorraVio.WinUI.Utilities;
 using NorraVio.WinUI.Views;
 
 namespace NorraVio.WinUI.ViewModels;

@@ -1,0 +1,9 @@
+namespace NorraVio.WinUI.Models;
+
+public enum WorksheetToLessonPlanCreationMode
+{
+    NewDraft,
+    UseLinkedEmptyLesson,
+    ReplaceLinkedLessonPlan,
+    Cancelled
+}
