@@ -2,15 +2,15 @@ namespace NorraVio.WinUI.Models;
 
 public enum CompetenceGoal
 {
+    SubjectKnowledgeAndConcepts,
+    ReceptionAndComprehension,
     AnalysisAndInterpretation,
     ApplicationAndTransfer,
-    CommunicationAndDiscourse,
-    CultureSocietyAndCitizenship,
-    JudgmentAndEvaluation,
-    MediaDataAndAICompetence,
     ProceduresAndMethods,
     ProductionAndDesign,
-    ReceptionAndComprehension,
+    CommunicationAndDiscourse,
+    JudgmentAndEvaluation,
     ReflectionAndLearningToLearn,
-    SubjectKnowledgeAndConcepts
+    MediaDataAndAICompetence,
+    CultureSocietyAndCitizenship
 }

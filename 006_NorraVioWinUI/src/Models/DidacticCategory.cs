@@ -2,16 +2,16 @@ namespace NorraVio.WinUI.Models;
 
 public enum DidacticCategory
 {
-    AnalysisAndInterpretation,
-    AssessmentFeedbackAndEvaluationBlocks,
-    ComprehensionAndEvaluation,
-    CreativeGameAndMotivation,
-    DifferentiationAndSupport,
-    ExplanationAndConsolidation,
-    MediaVisualizationAndTechnicalPreparation,
-    PracticeAndReinforcement,
-    SpeakingAndInteraction,
-    SubjectSpecific,
     TransformAndAdapt,
-    WritingAndProduction
+    PracticeAndReinforcement,
+    ComprehensionAndEvaluation,
+    AnalysisAndInterpretation,
+    WritingAndProduction,
+    SpeakingAndInteraction,
+    ExplanationAndConsolidation,
+    DifferentiationAndSupport,
+    AssessmentFeedbackAndEvaluationBlocks,
+    CreativeGameAndMotivation,
+    MediaVisualizationAndTechnicalPreparation,
+    SubjectSpecific
 }

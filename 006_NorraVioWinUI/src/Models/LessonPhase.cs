@@ -3,14 +3,14 @@ namespace NorraVio.WinUI.Models;
 public enum LessonPhase
 {
     Activation,
-    Application,
-    Consolidation,
-    Deepening,
-    Development,
     Diagnosis,
-    Homework,
-    Practice,
     PreTeaching,
+    Development,
+    Practice,
+    Application,
+    Deepening,
+    Consolidation,
+    Transfer,
     Reflection,
-    Transfer
+    Homework
 }

@@ -2,22 +2,22 @@ namespace NorraVio.WinUI.Models;
 
 public enum MaterialInputType
 {
-    AudioScript,
-    Data,
-    Diagram,
-    Dialogue,
-    ExistingDocument,
-    ExistingMaterial,
+    TopicOnly,
+    Text,
     ExistingText,
     FactualText,
-    HistoricalSource,
-    Image,
     LiteraryText,
-    StudentWork,
-    Table,
-    Text,
-    TopicOnly,
+    HistoricalSource,
+    Dialogue,
     Transcript,
     VideoTranscript,
-    VisualInput
+    AudioScript,
+    Image,
+    VisualInput,
+    Diagram,
+    Table,
+    Data,
+    ExistingMaterial,
+    ExistingDocument,
+    StudentWork
 }

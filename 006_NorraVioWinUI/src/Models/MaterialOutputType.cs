@@ -2,17 +2,17 @@ namespace NorraVio.WinUI.Models;
 
 public enum MaterialOutputType
 {
-    DidacticRemarks,
-    ExpectationHorizon,
+    StudentTask,
+    SolutionKey,
     ExpectedAnswer,
-    Focus,
-    HelpCard,
     ModelAnswer,
-    RawPreparationMaterial,
+    ExpectationHorizon,
     Rubric,
     Scaffold,
-    SolutionKey,
-    StudentTask,
+    HelpCard,
+    Focus,
     TeacherNotes,
+    DidacticRemarks,
+    RawPreparationMaterial,
     TechnicalArtifact
 }

@@ -3,6 +3,6 @@ namespace NorraVio.WinUI.Models;
 public enum MaterialsStudioToolType
 {
     TaskWizard,
-    TechnicalTool,
-    TransformTool
+    TransformTool,
+    TechnicalTool
 }

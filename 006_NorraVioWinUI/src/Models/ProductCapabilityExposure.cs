@@ -2,9 +2,9 @@ namespace NorraVio.WinUI.Models;
 
 public enum ProductCapabilityExposure
 {
+    UserAccessible,
+    Visible,
     HiddenDiagnostic,
     InternalServiceOnly,
-    NotWired,
-    UserAccessible,
-    Visible
+    NotWired
 }

@@ -2,9 +2,9 @@ namespace NorraVio.WinUI.Models;
 
 public enum ProductCapabilityKind
 {
-    Diagnostic,
+    UserWorkflow,
     Infrastructure,
-    InternalTool,
     SafetyBoundary,
-    UserWorkflow
+    Diagnostic,
+    InternalTool
 }

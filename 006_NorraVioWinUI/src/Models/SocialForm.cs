@@ -2,15 +2,15 @@ namespace NorraVio.WinUI.Models;
 
 public enum SocialForm
 {
-    Debate,
-    GroupWork,
-    Homework,
     IndividualWork,
     PairWork,
-    PeerFeedback,
+    GroupWork,
     Plenary,
-    Presentation,
+    Stations,
     RolePlay,
+    Debate,
+    Presentation,
+    PeerFeedback,
     SelfCheck,
-    Stations
+    Homework
 }

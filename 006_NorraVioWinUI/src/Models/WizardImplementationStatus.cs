@@ -2,12 +2,12 @@ namespace NorraVio.WinUI.Models;
 
 public enum WizardImplementationStatus
 {
-    Beta,
-    Hidden,
+    Stable,
     Implemented,
+    PreviewImplemented,
+    Beta,
+    Prototype,
     Legacy,
     Planned,
-    PreviewImplemented,
-    Prototype,
-    Stable
+    Hidden
 }

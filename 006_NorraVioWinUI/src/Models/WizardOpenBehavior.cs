@@ -3,11 +3,11 @@ namespace NorraVio.WinUI.Models;
 public enum WizardOpenBehavior
 {
     None,
-    Deferred,
-    MetadataOnly,
-    NotStarted,
     OpenLiveWizard,
     OpenLiveWizardWithPreset,
+    MetadataOnly,
     TechnicalPlaceholder,
+    Deferred,
+    NotStarted,
     Unavailable
 }
