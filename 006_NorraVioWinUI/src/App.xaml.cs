@@ -16,9 +16,20 @@ using NorraVio.Persistence.Repositories;
 
 namespace NorraVio.WinUI;
 
-public partial class App : Application
+public partial class App : Microsoft.UI.Xaml.Application
 {
     public static Window? CurrentWindow { get; private set; }
+    public static MainWindow? MainWindow { get; private set; }
+
+    /// <summary>
+    /// Finds the app window whose content is shown in the given XamlRoot.
+    /// </summary>
+    public static bool TryGetWindow(XamlRoot? xamlRoot, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out Window? window)
+    {
+        window = new Window?[] { CurrentWindow, MainWindow }
+            .FirstOrDefault(candidate => xamlRoot is not null && candidate?.Content?.XamlRoot == xamlRoot);
+        return window is not null;
+    }
 
     public static void ApplyThemePreference(string? preference)
     {
@@ -435,6 +446,7 @@ public partial class App : Application
             var mainWindow = new MainWindow();
             _window = mainWindow;
             CurrentWindow = mainWindow;
+            MainWindow = mainWindow;
             ApplicationLifecycleDiagnostics.Write("window-created", null, null, nameof(MainWindow));
             WriteStartupStage("main-window-constructed");
             ApplyThemePreference(Services!.GetRequiredService<AppPreferencesRepository>().Get().PreferredTheme);

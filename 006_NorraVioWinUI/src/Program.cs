@@ -15,7 +15,7 @@ public static class Program
         StartupDiagnostics.Write("managed-main-entered");
         // COM wrappers must be set up before Application.Start makes any WinRT calls.
         ComWrappersSupport.InitializeComWrappers();
-        Application.Start(_ =>
+        Microsoft.UI.Xaml.Application.Start(_ =>
         {
             StartupDiagnostics.Write("xaml-start-callback-entered");
             var dispatcherQueue = DispatcherQueue.GetForCurrentThread();

@@ -68,6 +68,8 @@ public enum PersonalizationState
     Missing,
     Partial,
     Skipped,
+    NotStarted,
+    NeedsClassroom,
 }
 
 public enum OnboardingSessionStatus

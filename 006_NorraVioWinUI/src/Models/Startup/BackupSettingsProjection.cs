@@ -1,19 +1,6 @@
 namespace NorraVio.WinUI.Models.Startup;
 
 /// <summary>
-/// Canonical local or future cloud copy endpoint family recognized by ADR-0023.
-/// </summary>
-public enum CloudBackupProviderType
-{
-    None = 0,
-    LocalFolderFuture = 1,
-    OneDriveFuture = 2,
-    GoogleDriveFuture = 3,
-    AmazonDriveFuture = 4,
-    IcloudFuture = 5
-}
-
-/// <summary>
 /// Encrypted settings document shape for V1.0.1 backup preferences.
 /// </summary>
 /// <param name="AutomaticLocalBackupEnabled">User permits daily encrypted local backup attempts.</param>

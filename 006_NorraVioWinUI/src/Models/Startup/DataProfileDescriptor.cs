@@ -3,49 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 namespace NorraVio.WinUI.Models.Startup;
 
 /// <summary>
-/// Availability of a known-physical database path from the desktop lifecycle perspective.
-/// </summary>
-public enum DataProfileAvailabilityState
-{
-    Available = 0,
-
-    MissingFile = 1,
-
-    InaccessibleFile = 2,
-
-    IncompatibleSchema = 3,
-
-    NotYetValidated = 4
-}
-
-/// <summary>
-/// Provenance of a registry entry for wording and recovery prompts.
-/// </summary>
-public enum DataProfileSourceKind
-{
-    CommittedPath = 0,
-
-    CustomerSelectedPath = 1,
-
-    BackupRecovery = 2
-}
-
-/// <summary>
-/// Database surface vocabulary shared between metadata and future runtime router wiring.
-/// </summary>
-public enum TeachingDatabaseStorageScope
-{
-    /// <summary>Classroom roster and schedule tables.</summary>
-    ClassroomRoster = 0,
-
-    /// <summary>Future ADR-0016 lesson assist tables in same file.</summary>
-    ClassroomAssist = 1,
-
-    /// <summary>Encrypted session transcript rows.</summary>
-    SessionTranscript = 2
-}
-
-/// <summary>
 /// One registry row in data-profiles.json.
 /// </summary>
 /// <param name="ProfileId">Stable GUID string.</param>
@@ -94,5 +51,5 @@ public sealed record DataProfileDescriptor
     public DataProfileSourceKind SourceKind { get; init; }
 
     public TeachingDatabaseStorageScope StorageScope { get; init; } =
-        TeachingDatabaseStorageScope.ClassroomRoster;
+        TeachingDatabaseStorageScope.Personal;
 }

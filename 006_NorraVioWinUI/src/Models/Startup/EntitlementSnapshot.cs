@@ -41,12 +41,12 @@ public sealed record EntitlementSnapshot
 
     /// <summary>
     /// Excluded from JSON because it is derived from Status, Edition and Provider. Active or
-    /// OfflineGrace always allows use; a Free edition also allows it, except when Provider is
+    /// ActiveOfflineGrace always allows use; a Free edition also allows it, except when Provider is
     /// exactly "PublicBeta", compared case-sensitively.
     /// </summary>
     [JsonIgnore]
     public bool AllowsNormalLocalUse =>
-        Status is EntitlementStatus.Active or EntitlementStatus.OfflineGrace ||
+        Status is EntitlementStatus.Active or EntitlementStatus.ActiveOfflineGrace ||
         (Edition == EntitlementEdition.Free && Provider != "PublicBeta");
 
     /// <summary>

@@ -41,6 +41,15 @@ public enum EntitlementStatus
     ServerUnavailable,
     Invalid,
     Missing,
+    Verifying,
+    Inactive,
+    Forbidden,
+    DeviceNotRegisteredOrRevoked,
+    AuthenticationExpired,
+    InternalValidation,
+    LastSuccessfulSnapshot,
+    Beta,
+    Trial,
 }
 
 /// <summary>

@@ -1,4 +1,3 @@
-using NorraVio.Domain.Operations;
 
 namespace NorraVio.WinUI.Models.Startup;
 

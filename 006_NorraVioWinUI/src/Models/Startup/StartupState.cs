@@ -14,6 +14,7 @@ public enum StartupStepKind
     EntitlementAttention,
     AiProfileSetup,
     ValidateManualAiSetup,
+    RestoreManagedAiDeferred,
     TeacherPersonalization,
     ResumeInterruptedOperation,
     ApplicationUpdateAttention,

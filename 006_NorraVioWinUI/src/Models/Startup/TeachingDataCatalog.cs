@@ -43,4 +43,5 @@ public enum DataProfileAvailabilityState
     MigrationFailed,
     NeedsMigration,
     Corrupt,
+    MigrationAttentionRequired,
 }

@@ -1,66 +1,6 @@
 namespace NorraVio.WinUI.Models.Startup;
 
 /// <summary>
-/// Semantic reason encoded in a backup filename and catalog row.
-/// </summary>
-public enum TeachingDatabaseBackupType
-{
-    /// <summary>Nightly local protection independent of cloud policy.</summary>
-    AutomaticLocal = 0,
-
-    /// <summary>Student profile and course structure milestone.</summary>
-    Setup = 1,
-
-    /// <summary>End of school year or curriculum-safe boundary.</summary>
-    YearBoundary = 2,
-
-    /// <summary>Pre-import safety point before destructive merges.</summary>
-    PreImport = 3,
-
-    /// <summary>Manual administrator-initiated copy.</summary>
-    Manual = 4,
-
-    /// <summary>Post-restore checkpoint after replacing the live catalog.</summary>
-    PostRestore = 5
-}
-
-/// <summary>
-/// Ordering relationship to the last opened boundary used for cloud eligibility.
-/// </summary>
-public enum TeachingDatabaseBackupBoundaryState
-{
-    /// <summary>Backup is after the in-scope curriculum boundary.</summary>
-    BoundaryCurrent = 0,
-
-    /// <summary>Backup predates the boundary but remains restorable.</summary>
-    PrecedesBoundary = 1,
-
-    /// <summary>Integrity or validation failed for this artifact.</summary>
-    InvalidOrCorrupt = 2,
-
-    /// <summary>Restore operation is in progress.</summary>
-    RestoreInProgress = 3
-}
-
-/// <summary>
-/// Cloud copy workflow state without implying transport has occurred.
-/// </summary>
-public enum CloudBackupCopyState
-{
-    /// <summary>Destination configured but copy not attempted.</summary>
-    NotCopied = 0,
-
-    /// <summary>Copy or sync in progress.</summary>
-    CopyInProgress = 1,
-
-    /// <summary>Verified copy reported success.</summary>
-    CopyReported = 2,
-
-    /// <summary>Copy reported failed after verification step.</summary>
-    CopyFailedReported = 3
-}
-
-/// <summary>
 /// Authoritative metadata written beside every encrypted backup artifact.
 /// </summary>
 /// <param name="BackupId">Stable GUID without braces in lowercase hex segments.</param>
@@ -95,7 +35,7 @@ public sealed record TeachingDatabaseBackupDescriptor
     /// </summary>
     public required DateTimeOffset CreatedUtc { get; init; }
 
-    public TeachingDatabaseBackupType Type { get; init; } = TeachingDatabaseBackupType.AutomaticLocal;
+    public TeachingDatabaseBackupType Type { get; init; } = TeachingDatabaseBackupType.Daily;
 
     /// <summary>
     /// Zero when not set, and zero is below any real schema generation, so restore logic should not
@@ -129,10 +69,10 @@ public sealed record TeachingDatabaseBackupDescriptor
     /// </summary>
     public string? Sha256 { get; init; }
 
-    public CloudBackupCopyState CloudCopyState { get; init; } = CloudBackupCopyState.NotCopied;
+    public CloudBackupCopyState CloudCopyState { get; init; } = CloudBackupCopyState.NotConfigured;
 
     /// <summary>
-    /// Should be set only alongside CopyReported. In the other copy states it is expected to stay
+    /// Should be set only alongside Copied. In the other copy states it is expected to stay
     /// null.
     /// </summary>
     public DateTimeOffset? CloudCopiedUtc { get; init; }

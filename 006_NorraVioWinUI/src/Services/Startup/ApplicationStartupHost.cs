@@ -25,15 +25,12 @@ public static class ApplicationStartupHost
         // Evidence passed in by the caller wins; otherwise it is built here, with the marker and
         // profile flags read only when the store came up Ready.
         var evidence = processStartEvidence ?? new StartupProcessEvidence(
-            ExistingInstallationRecordAtProcessStart: existingInstallationStore,
+            BootstrapStoreExistedAtProcessStart: existingInstallationStore,
             SuccessfulInstallationMarkerExistedAtProcessStart: initialization.State == BootstrapState.Ready && store.GetInstallation() is not null,
-            PreferredProfileExistedAtProcessStart: initialization.State == BootstrapState.Ready && store.GetDefaultDataProfile() is not null,
+            ProfileExistedAtProcessStart: initialization.State == BootstrapState.Ready && store.GetDefaultDataProfile() is not null,
             ProfileCreatedDuringCurrentLaunch: false,
             LegacyDatabaseFound: false,
             LegacyDatabasePath: null,
-            NewDatabaseCreated: false,
-            ExistingSchemaVersion: null,
-            TargetSchemaVersion: null,
             ConfiguredDatabasePath: null,
             DatabaseFileExistsAfterStartup: null);
         // Blank or whitespace falls back to the default data path; either way the path is made

@@ -1,6 +1,3 @@
-using NorraVio.WinUI.Infrastructure.Json;
-using NorraVio.WinUI.Infrastructure.Logging;
-using NorraVio.WinUI.Infrastructure.Security;
 using NorraVio.WinUI.Models.Startup;
 
 namespace NorraVio.WinUI.Services.Startup;

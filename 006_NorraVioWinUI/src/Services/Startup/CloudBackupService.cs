@@ -176,7 +176,7 @@ public sealed class CloudBackupService : ICloudBackupService
     {
         BackupSettingsProjection settings = _store.GetBackupSettings();
         if (!settings.CloudBackupEnabled
-            || settings.CloudProviderType == CloudBackupProviderType.NotConfigured)
+            || settings.CloudProviderType == CloudBackupProviderType.None)
         {
             _store.SaveTeachingDatabaseBackup(backup with
             {

@@ -102,7 +102,7 @@ public sealed class DeveloperEntitlementProvider(
         {
             status = document.OfflineGraceUntil is { } grace &&
                      context.NowUtc <= grace
-                ? EntitlementStatus.GracePeriod
+                ? EntitlementStatus.ActiveOfflineGrace
                 : EntitlementStatus.Expired;
         }
         // This check runs after the expiry status is computed, but it still returns Invalid before
@@ -143,7 +143,7 @@ public sealed class DeveloperEntitlementProvider(
         await source.ImportAsync(request.EntitlementDocumentPath, cancellationToken);
         var evaluated = await EvaluateAsync(context, cancellationToken);
         // Expired counts as a failed activation, so the previous file is restored.
-        if (evaluated.Status is EntitlementStatus.Active or EntitlementStatus.GracePeriod)
+        if (evaluated.Status is EntitlementStatus.Active or EntitlementStatus.ActiveOfflineGrace)
             return evaluated;
 
         // The rejected file is always removed. The original is rewritten only when there was one,

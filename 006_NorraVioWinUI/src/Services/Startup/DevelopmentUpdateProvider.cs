@@ -27,7 +27,7 @@ public sealed class DevelopmentUpdateProvider : IApplicationUpdateProvider
             Channel = "Development",
             LastCheckUtc = DateTimeOffset.UtcNow,
             AvailableVersion = available ? simulatedVersion : null,
-            DownloadState = available ? ApplicationUpdateState.Verified : ApplicationUpdateState.Unknown,
+            DownloadState = available ? ApplicationUpdateState.UpdateAvailable : ApplicationUpdateState.Idle,
         };
         return Task.FromResult(new ApplicationUpdateCheckResult(
             projection,

@@ -81,7 +81,7 @@ public sealed class DirectDownloadUpdateProvider : IApplicationUpdateProvider
             // unparseable and lower versions, so this comparison only separates equal from newer.
             var newer = Version.TryParse(available.Version, out var candidate)
                 && Version.TryParse(context.CurrentVersion, out var current) && candidate > current;
-            return Result(context, newer ? ApplicationUpdateState.Available : ApplicationUpdateState.UpToDate,
+            return Result(context, newer ? ApplicationUpdateState.UpdateAvailable : ApplicationUpdateState.Idle,
                 newer ? available.Version : null, newer ? packageUri : null, null,
                 newer ? "A signed application update is available." : "NorraVio is up to date.");
         }

@@ -31,7 +31,7 @@ public static class EffectiveEntitlementProjection
         // it.
         var source = SourceOf(snapshot);
         var localUse = snapshot.AllowsNormalLocalUse;
-        var entitlementIsActive = snapshot.Status is EntitlementStatus.Valid or EntitlementStatus.Beta;
+        var entitlementIsActive = snapshot.Status is EntitlementStatus.Active or EntitlementStatus.Beta;
         // The Free edition needs no online account, so it gets updates and perpetual use whatever
         // its status or update date.
         var noOnlineAccountRequired = snapshot.Edition == EntitlementEdition.Free;

@@ -49,7 +49,7 @@ public sealed class EntitlementActivationRegistry : IEntitlementActivationRegist
         // registered ones; family and issuer fingerprint are not compared in this case.
         if (string.Equals(
             activated.EntitlementFamily,
-            Security.Entitlements.OfflineEntitlementFamily.StudentModuleKey.ToString(),
+            nameof(Security.Entitlements.OfflineEntitlementFamily.SubjectModule),
             StringComparison.Ordinal))
         {
             return activated.ActiveSubjectModules.Count > 0

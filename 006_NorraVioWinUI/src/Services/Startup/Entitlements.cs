@@ -162,9 +162,9 @@ public sealed class EntitlementActivationCoordinator : IEntitlementActivationCoo
             new EntitlementActivationRequest(preview.CandidatePath, activationCode),
             evaluationContext,
             cancellationToken);
-        // Only Activated or Trial results are registered; other statuses are handed back
+        // Only Active or Trial results are registered; other statuses are handed back
         // unchanged.
-        if (activation.Status is not (EntitlementStatus.Activated or EntitlementStatus.Trial))
+        if (activation.Status is not (EntitlementStatus.Active or EntitlementStatus.Trial))
         {
             return activation;
         }

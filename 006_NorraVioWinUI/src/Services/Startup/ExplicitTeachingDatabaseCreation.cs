@@ -27,7 +27,7 @@ public static class ExplicitTeachingDatabaseCreation
         {
             // Created without switching the default, so the previous profile stays default until
             // schema, activation and profile checks pass.
-            created = profiles.CreateNew(chosen, "My teaching data", switchDefault: false);
+            created = profiles.CreateNew(chosen, "My teaching data", makeDefault: false);
             if (TeachingDatabaseInspector.Inspect(chosen).State != TeachingDatabaseStartupState.Available)
                 throw new InvalidDataException("The new teaching database failed schema validation.");
             activateAndVerify(created);

@@ -1,6 +1,4 @@
 using System.Security.Cryptography;
-using NorraVio.WinUI.Infrastructure.Json;
-using NorraVio.WinUI.Infrastructure.Logging;
 using NorraVio.WinUI.Models.Startup;
 
 namespace NorraVio.WinUI.Services.Startup;

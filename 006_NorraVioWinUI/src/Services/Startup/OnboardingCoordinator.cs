@@ -2,25 +2,6 @@ using NorraVio.WinUI.Models.Startup;
 
 namespace NorraVio.WinUI.Services.Startup;
 
-public interface IOnboardingCoordinator
-{
-    OnboardingFlowSnapshot StartOrResume(StartupRoutePlan routePlan);
-
-    OnboardingFlowSnapshot CompleteCurrentStep(OnboardingFlowSnapshot flow);
-
-    OnboardingFlowSnapshot GoBack(OnboardingFlowSnapshot flow);
-
-    OnboardingFlowSnapshot Suspend(OnboardingFlowSnapshot flow, string? safeErrorCategory = null);
-
-    OnboardingFlowSnapshot Abandon(OnboardingFlowSnapshot flow);
-
-    OnboardingFlowSnapshot UpdateSelection(
-        OnboardingFlowSnapshot flow,
-        EntitlementEdition? edition = null,
-        string? modelFolder = null,
-        string? setupMode = null);
-}
-
 public sealed class OnboardingCoordinator : IOnboardingCoordinator
 {
     private readonly IApplicationBootstrapStore _store;

@@ -148,7 +148,7 @@ public sealed class PublicBetaGuard
         // Beta entitlements are never perpetual or signed; blocked states map to Expired.
         return EntitlementSnapshot.Free(PublicBetaPolicy.Provider) with
         {
-            Status = validity.MayUseApplication ? EntitlementStatus.Free : EntitlementStatus.Expired,
+            Status = validity.MayUseApplication ? EntitlementStatus.Active : EntitlementStatus.Expired,
             PerpetualUse = false,
             IsSignatureValid = false,
             EntitlementFamily = PublicBetaPolicy.Provider,

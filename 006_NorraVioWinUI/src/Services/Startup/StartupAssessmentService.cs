@@ -40,84 +40,61 @@ public sealed class StartupAssessmentService : IStartupAssessmentService
     public async Task<StartupAssessment> AssessAsync(
         CancellationToken cancellationToken = default)
     {
-        var assessmentUtc = DateTimeOffset.UtcNow;
         // Every later query depends on this result; profile, teaching-data, recovery and
-        // distribution checks run only when the store reports Initialized.
-        var bootstrapResult = _bootstrapStore.GetOrInitialize(assessmentUtc);
+        // distribution checks run only when the store is Ready.
+        var bootstrapResult = _bootstrapStore.Initialize();
 
-        var profile = bootstrapResult.State == BootstrapStoreInitializationState.Initialized
+        var profile = bootstrapResult.State == BootstrapState.Ready
             ? _teachingData.GetDefaultProfile()
             : null;
         // A store that was never created means no data yet, while a failed store means the data
         // cannot be reached.
         var teachingData = bootstrapResult.State switch
         {
-            BootstrapStoreInitializationState.Initialized => _teachingData.GetState(profile),
-            BootstrapStoreInitializationState.Missing => TeachingDataState.Missing,
-            BootstrapStoreInitializationState.InitializationFailed => TeachingDataState.Unavailable,
+            BootstrapState.Ready => _teachingData.GetState(profile),
+            BootstrapState.Missing => TeachingDataState.Missing,
             _ => TeachingDataState.Unavailable,
         };
 
-        var recovery = bootstrapResult.State == BootstrapStoreInitializationState.Initialized
+        var recovery = bootstrapResult.State == BootstrapState.Ready
             ? _recovery.GetState()
             : StartupRecoveryState.None;
 
         EntitlementSnapshot? entitlement = null;
-        // The entitlement check keys off IsAvailable rather than Initialized, so it can run even
-        // when the checks above were skipped.
-        if (bootstrapResult.IsAvailable)
+        if (bootstrapResult.State == BootstrapState.Ready)
         {
-            entitlement = await _entitlement.GetSnapshotAsync(
-                    includeDetailedPolicy: false,
-                    cancellationToken)
+            entitlement = await _entitlement.EvaluateAsync(cancellationToken)
                 .ConfigureAwait(false);
         }
 
-        // Read even when the store did not initialise, unlike the recovery check above.
-        var onboarding = _bootstrapStore.GetResumableOnboardingSession();
+        // The choices of the last onboarding session record the edition and AI setup decisions.
+        var onboarding = bootstrapResult.State == BootstrapState.Ready
+            ? _bootstrapStore.GetLatestOnboardingSession()
+            : null;
 
         return new StartupAssessment
         {
-            Gate = new StartupGateState
+            Distribution = bootstrapResult.State == BootstrapState.Ready
+                ? _distribution.Detect()
+                : DistributionState.Unknown,
+            Bootstrap = bootstrapResult.State,
+            Entitlement = entitlement ?? new EntitlementSnapshot
             {
-                FirstRunAiConfigurationCompleted = _bootstrapStore.IsFirstRunAiConfigurationCompleted(),
-                BootstrapStoreState = bootstrapResult.State,
-                DistributionState = bootstrapResult.State == BootstrapStoreInitializationState.Initialized
-                    ? _distribution.Detect()
-                    : DistributionState.Unknown,
-                Distribution = bootstrapResult.State == BootstrapStoreInitializationState.Initialized
-                    ? _distribution.Current
-                    : null,
-                ProcessStart = _processStartEvidence?.Value,
-                MachineAi = ProjectMachineAi(),
-                ModelSetup = ProjectModelSetup(),
-                ApplicationUpdate = ProjectApplicationUpdate()
+                Provider = "Unavailable",
+                Status = EntitlementStatus.Missing,
+                SafeFailureCategory = "BootstrapStoreUnavailable"
             },
-            TeachingData = new TeachingDataEvidence
-            {
-                State = teachingData,
-                Profile = profile,
-                RequiresMigration = teachingData == TeachingDataState.NeedsMigration
-            },
-            Personalization = new PersonalizationEvidence
-            {
-                State = _personalization.GetState(profile)
-            },
-            Entitlement = new EntitlementEvidence
-            {
-                State = entitlement?.State ?? EntitlementState.Unknown,
-                AccessSource = entitlement?.AccessSource,
-                IsRefreshing = entitlement?.IsRefreshing
-            },
-            Recovery = new RecoveryEvidence
-            {
-                State = recovery
-            },
-            OnboardingResume = new ResumableOnboardingState
-            {
-                State = onboarding?.SessionState ?? OnboardingSessionState.NotStarted,
-                Session = onboarding
-            }
+            TeachingData = teachingData,
+            MachineAi = ProjectMachineAi(),
+            ModelSetup = ProjectModelSetup(),
+            Personalization = _personalization.GetState(profile),
+            ApplicationUpdate = ProjectApplicationUpdate(),
+            Recovery = recovery,
+            ActiveTeachingDataProfileId = profile?.ProfileId,
+            ActiveTeachingDataSourceKind = profile?.SourceKind,
+            EntitlementDecisionRecorded = onboarding?.SelectedEdition is not null,
+            EldeNorSetupExplicitlySkipped = onboarding?.SelectedSetupMode == "WithoutEldeNor",
+            EldeNorSetupDecisionRecorded = onboarding?.SelectedSetupMode is not null
         };
     }
 

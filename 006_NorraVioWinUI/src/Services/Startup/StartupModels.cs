@@ -1,5 +1,4 @@
 using System.Text.Json;
-using NorraVio.WinUI.Infrastructure.Json;
 using NorraVio.WinUI.Models.Startup;
 
 namespace NorraVio.WinUI.Services.Startup;

@@ -52,7 +52,7 @@ public sealed class StartupRoutePlanner : IStartupRoutePlanner
         ICollection<StartupBlockingReason> blockers,
         ISet<StartupFallback> fallbacks)
     {
-        if (assessment.Bootstrap is BootstrapState.Corrupt or BootstrapState.WriteFailed)
+        if (assessment.Bootstrap is BootstrapState.Corrupt or BootstrapState.RecoveryRequired)
         {
             required.Add(StartupStepKind.BootstrapRecovery);
             blockers.Add(StartupBlockingReason.BootstrapStoreCorrupt);
@@ -116,7 +116,7 @@ public sealed class StartupRoutePlanner : IStartupRoutePlanner
         // choice until that decision is recorded.
         var requiresChoice = !assessment.EntitlementDecisionRecorded &&
                              assessment.Entitlement.Edition == EntitlementEdition.Free &&
-                             assessment.Entitlement.Status is EntitlementStatus.Active or EntitlementStatus.LapsedWithinGracePeriod;
+                             assessment.Entitlement.Status is EntitlementStatus.Active or EntitlementStatus.ActiveOfflineGrace;
         if (requiresChoice)
         {
             required.Add(StartupStepKind.WelcomeAndEditionSelection);
@@ -132,7 +132,7 @@ public sealed class StartupRoutePlanner : IStartupRoutePlanner
             case EntitlementStatus.Forbidden:
             case EntitlementStatus.DeviceNotRegisteredOrRevoked:
             case EntitlementStatus.AuthenticationExpired:
-            case EntitlementStatus.ProviderUnavailable:
+            case EntitlementStatus.ServerUnavailable:
                 required.Add(StartupStepKind.EntitlementAttention);
                 fallbacks.Add(StartupFallback.ContinueWithFree);
                 break;
@@ -238,7 +238,7 @@ public sealed class StartupRoutePlanner : IStartupRoutePlanner
             return;
         }
 
-        if (assessment.ActiveTeachingDataSourceKind is DataProfileSourceKind.FirstRunWizard or DataProfileSourceKind.ExplicitCreate or DataProfileSourceKind.GuidedImport)
+        if (assessment.ActiveTeachingDataSourceKind is DataProfileSourceKind.CreatedLocally or DataProfileSourceKind.Imported)
         {
             optional.Add(StartupStepKind.TeacherPersonalization);
             return;

@@ -20,18 +20,19 @@ public static class StudentDataBoundaryStartupGate
             return null;
 
         var result = migration.RecoverPending(profile.DatabasePath, vault);
-        // Completed or previously completed becomes Available. The listed partial or stalled
-        // states need attention, and any other result counts as a failed migration.
+        // Completed or previously completed (NotRequired) becomes Available. The states blocked by
+        // the vault or a conflict need attention, and any other result counts as a failed migration.
         var updatedProfile = profile with
         {
             AvailabilityState = result.State
                 is StudentDataBoundaryMigrationState.Completed
-                or StudentDataBoundaryMigrationState.PreviouslyCompleted
+                or StudentDataBoundaryMigrationState.NotRequired
                 ? Models.Startup.DataProfileAvailabilityState.Available
-                : result.State is StudentDataBoundaryMigrationState.RequiresAttention
-                    or StudentDataBoundaryMigrationState.Stalled
-                    or StudentDataBoundaryMigrationState.CorruptState
-                    or StudentDataBoundaryMigrationState.MissingDatabaseWithPartialState
+                : result.State is StudentDataBoundaryMigrationState.BlockedByVault
+                    or StudentDataBoundaryMigrationState.BlockedByMissingVault
+                    or StudentDataBoundaryMigrationState.BlockedByCorruptVault
+                    or StudentDataBoundaryMigrationState.BlockedByVaultKeyUnavailable
+                    or StudentDataBoundaryMigrationState.MigrationConflict
                     ? Models.Startup.DataProfileAvailabilityState.MigrationAttentionRequired
                     : Models.Startup.DataProfileAvailabilityState.MigrationFailed
         };

@@ -120,7 +120,7 @@ public static class TeachingDatabaseInspector
 
         try
         {
-            using var connection = TeachingDatabaseConnectionPolicy.Create(Path.GetFullPath(path!), SqliteOpenMode.ReadOnly, poolingEnabled: false);
+            using var connection = TeachingDatabaseConnectionPolicy.Create(Path.GetFullPath(path!), SqliteOpenMode.ReadOnly, pooling: false);
             connection.Open();
             using var command = connection.CreateCommand();
             // The logical id is the id of the earliest created user profile; an empty table yields

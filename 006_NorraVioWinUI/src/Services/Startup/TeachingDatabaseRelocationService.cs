@@ -278,7 +278,7 @@ public sealed class TeachingDatabaseRelocationService : ITeachingDatabaseRelocat
             ? TeachingDatabaseInspector.MatchesLogicalDatabaseId(destination, profile.LogicalDatabaseId)
                 ? TeachingDatabaseRelocationConflict.DestinationContainsSameDatabase
                 : TeachingDatabaseRelocationConflict.DestinationContainsDifferentDatabase
-            : TeachingDatabaseRelocationConflict.IncompatibleDestination;
+            : TeachingDatabaseRelocationConflict.DestinationContainsInvalidFile;
         var message = conflict switch
         {
             TeachingDatabaseRelocationConflict.DestinationContainsSameDatabase => "The destination already contains this logical database.",
@@ -290,8 +290,8 @@ public sealed class TeachingDatabaseRelocationService : ITeachingDatabaseRelocat
 
     private static void Snapshot(string sourcePath, string stagedPath)
     {
-        using var sourceConnection = TeachingDatabaseConnectionPolicy.Create(sourcePath, SqliteOpenMode.ReadOnly, poolingEnabled: false);
-        using var destinationConnection = TeachingDatabaseConnectionPolicy.Create(stagedPath, SqliteOpenMode.ReadWriteCreate, poolingEnabled: false);
+        using var sourceConnection = TeachingDatabaseConnectionPolicy.Create(sourcePath, SqliteOpenMode.ReadOnly, pooling: false);
+        using var destinationConnection = TeachingDatabaseConnectionPolicy.Create(stagedPath, SqliteOpenMode.ReadWriteCreate, pooling: false);
         sourceConnection.Open();
         destinationConnection.Open();
 

@@ -35,7 +35,7 @@ public sealed class BetaExpiryWindow : Window
         });
 
         var status = new TextBlock { TextWrapping = TextWrapping.WrapWholeWords };
-        var website = new Button { Content = "Visit NorraVio", Style = Application.Current.Resources["AccentButtonStyle"] as Style };
+        var website = new Button { Content = "Visit NorraVio", Style = Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"] as Style };
         // An empty status clears an earlier failure message once the action succeeds.
         website.Click += async (_, _) => status.Text = await actions.VisitWebsiteAsync() ? "" : "The website could not be opened. Please visit beta-portal.example in your browser.";
         var uninstall = new Button { Content = "Uninstall NorraVio" };
