@@ -585,7 +585,7 @@ public sealed partial class ContextManagerPanel : UserControl
             return true;
         }
 
-        string? filePath = GetItemFilePath(item);
+        string? filePath = item.FilePath;
         if (string.IsNullOrWhiteSpace(filePath))
         {
             ViewModel.StatusText = "This item needs a local file path before it can be processed.";

@@ -343,7 +343,7 @@ public sealed partial class ContextManagerPanel : UserControl
         catch (InvalidOperationException ex)
         {
             ViewModel.StatusText = "Preparation rejected and no evidence was saved.";
-            await ShowErrorDialogAsync(e, "Preparation could not be saved", ex.Message);
+            await ShowMessageDialogAsync("Preparation could not be saved", ex.Message);
         }
     }
 

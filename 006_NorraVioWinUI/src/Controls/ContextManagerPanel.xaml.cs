@@ -694,6 +694,32 @@ public sealed partial class ContextManagerPanel : UserControl
     }
 
     /// <summary>
+    /// Imports the files of a drop into the given target once it is ready. Folders and other
+    /// non-file items are skipped; a drop without files only reports that it is not supported.
+    /// </summary>
+    private async Task ImportDroppedItemsAsync(DataPackageView dataView, ContextAddTarget target)
+    {
+        var filePaths = dataView.Contains(StandardDataFormats.StorageItems)
+            ? (await dataView.GetStorageItemsAsync())
+                .OfType<StorageFile>()
+                .Select(file => file.Path)
+                .Where(path => !string.IsNullOrWhiteSpace(path))
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList()
+            : [];
+        if (filePaths.Count == 0)
+        {
+            ViewModel.StatusText = "This drop type is not supported yet.";
+            return;
+        }
+
+        if (await EnsureDropTargetReadyAsync(target))
+        {
+            await ImportFilePathsToTargetAsync(filePaths, target);
+        }
+    }
+
+    /// <summary>
     /// A left press only arms a possible drag: it records the item, pointer id and start points,
     /// and captures the pointer. Dragging begins later, once the pointer has moved past
     /// InternalDragStartThreshold (6), so a plain click still just selects.
