@@ -118,10 +118,10 @@ public sealed partial class ShellPage
         string inheritedLessonObjective = string.Empty;
         var classrooms = classroomRepository.GetAll().OrderBy(item => item.Name).ToList();
         classroomName.ItemsSource = classrooms;
-        classroomName.DisplayMemberPath = nameof(Models.Classroom.Name);
+        classroomName.DisplayMemberPath = nameof(NorraVio.Models.Classroom.Name);
         classroomName.SelectionChanged += (_, _) =>
         {
-            if (classroomName.SelectedItem is not Models.Classroom selected)
+            if (classroomName.SelectedItem is not NorraVio.Models.Classroom selected)
                 return;
             classroomName.Text = selected.Name;
             subject.Text = subjectRepository.GetById(selected.SubjectId)?.DisplayName ?? selected.SubjectId;
@@ -223,6 +223,41 @@ public sealed partial class ShellPage
             }
         };
 
+        // A classroom counts as resolved when it is selected, or when exactly one classroom has the
+        // typed name (trimmed, ignoring case).
+        bool ActiveClassroomId(NorraVio.Repositories.ClassroomRepository repository, string? typedName, out string classroomId)
+        {
+            if (classroomName.SelectedItem is NorraVio.Models.Classroom selected)
+            {
+                classroomId = selected.Id;
+                return true;
+            }
+
+            var matches = repository.GetAll().Where(item => item.Name.Equals(typedName?.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
+            classroomId = matches.Count == 1 ? matches[0].Id : string.Empty;
+            return matches.Count == 1;
+        }
+
+        void RefreshSequenceOptions(NorraVio.Models.Classroom classroom)
+        {
+            sequenceName.ItemsSource = sequenceRepository.GetByClassroom(classroom.Id);
+            sequenceName.DisplayMemberPath = nameof(NorraVio.Models.Sequence.Title);
+        }
+
+        void RefreshLessonOptions(NorraVio.Models.Sequence sequence)
+        {
+            lessonName.ItemsSource = lessonRepository.GetBySequenceId(sequence.Id);
+            lessonName.DisplayMemberPath = nameof(NorraVio.Models.TeachingLesson.Title);
+        }
+
+        // Written under the guard, so the TextChanged handler does not count it as a manual edit.
+        void AssignLessonObjectiveControl(string? objective)
+        {
+            applyingInheritedObjective = true;
+            try { lessonObjective.Text = objective ?? string.Empty; }
+            finally { applyingInheritedObjective = false; }
+        }
+
         // The current context is restored in order: classroom, then sequence, then lesson. Each
         // level refreshes the options of the next, so changing the order would leave the lower
         // lists empty or stale.
@@ -296,7 +331,7 @@ public sealed partial class ShellPage
                 // marshalled through the DispatcherQueue before touching any controls.
                 completion = await continuationService.CreateOrActivateAsync(new(
                     classroomName.Text,
-                    (classroomName.SelectedItem as Models.Classroom)?.Id,
+                    (classroomName.SelectedItem as NorraVio.Models.Classroom)?.Id,
                     subject.Text,
                     sequenceName.Text,
                     (sequenceName.SelectedItem as NorraVio.Models.Sequence)?.Id,
@@ -333,7 +368,7 @@ public sealed partial class ShellPage
                     // the teacher can find those records again.
                     if (completion.Stage == QuickTeachingContextCompletionStage.RollbackFailed)
                     {
-                        if (classroomName.SelectedItem is Models.Classroom rc)
+                        if (classroomName.SelectedItem is NorraVio.Models.Classroom rc)
                             ((StackPanel)recovery.Content).Children.Add(new TextBlock { Text = AppLocalizationService.Current.Format("Workflow.ReferenceClassroom", rc.Name), TextWrapping = TextWrapping.Wrap });
                         if (sequenceName.SelectedItem is NorraVio.Models.Sequence rs)
                             ((StackPanel)recovery.Content).Children.Add(new TextBlock { Text = AppLocalizationService.Current.Format("Workflow.ReferenceSequence", rs.Title), TextWrapping = TextWrapping.Wrap });

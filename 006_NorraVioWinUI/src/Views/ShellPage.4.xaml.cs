@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
@@ -9,6 +10,7 @@ using NorraVio.WinUI.Infrastructure;
 using NorraVio.WinUI.Localization;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services;
+using NorraVio.WinUI.Services.Import;
 using NorraVio.WinUI.ViewModels;
 using Windows.System;
 
@@ -371,6 +373,22 @@ public sealed partial class ShellPage
         }
 
         await ShowInfoDialogAsync(Loc.Get("Shell.AddWikipediaToContext"), Loc.Get("Power.InstructionOnlyNotice"));
+    }
+
+    /// <summary>
+    /// Loads the page at the address and adds it as a locally saved source to the target; a page
+    /// that cannot be loaded only reports why.
+    /// </summary>
+    private async Task ImportWebContextAsync(string url, ContextAddTarget target)
+    {
+        var result = await App.Services.GetRequiredService<IWebSourceImportWorkflow>().LoadPreviewAsync(url);
+        if (!result.Succeeded || result.Resource is null)
+        {
+            ContextManager.StatusText = result.Message;
+            return;
+        }
+
+        ContextManager.AddImportedResourceToTarget(result.Resource, target);
     }
 
     private async Task AddFileToDefaultContextAsync()
