@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
@@ -9,6 +10,7 @@ using NorraVio.WinUI.Infrastructure;
 using NorraVio.WinUI.Localization;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services;
+using NorraVio.WinUI.Services.Import;
 using NorraVio.WinUI.ViewModels;
 using Windows.System;
 
@@ -373,6 +375,22 @@ public sealed partial class ShellPage
         await ShowInfoDialogAsync(Loc.Get("Shell.AddWikipediaToContext"), Loc.Get("Power.InstructionOnlyNotice"));
     }
 
+    /// <summary>
+    /// Loads the page at the address and adds it as a locally saved source to the target; a page
+    /// that cannot be loaded only reports why.
+    /// </summary>
+    private async Task ImportWebContextAsync(string url, ContextAddTarget target)
+    {
+        var result = await App.Services.GetRequiredService<IWebSourceImportWorkflow>().LoadPreviewAsync(url);
+        if (!result.Succeeded || result.Resource is null)
+        {
+            ContextManager.StatusText = result.Message;
+            return;
+        }
+
+        ContextManager.AddImportedResourceToTarget(result.Resource, target);
+    }
+
     private async Task AddFileToDefaultContextAsync()
     {
         var target = ContextManager.GetDefaultAddTarget();
@@ -487,7 +505,7 @@ public sealed partial class ShellPage
             // the target is worked out from it.
             if (plan is not null)
             {
-                ViewModel.ImportedResourceAssistantService.UpdatePlan(plan, request.ResourceType.ToLabel(), request.Placement);
+                ViewModel.ImportedResourceAssistantService.UpdatePlan(plan, request.Type.ToLabel(), request.Placement);
             }
 
             // A plan in Workspace mode always sends later files to the requested target. Otherwise
@@ -510,12 +528,12 @@ public sealed partial class ShellPage
                 // Every successful import is added to the context manager under the resolved
                 // target, whatever the placement. The Materials branch below also records a
                 // separate trial material.
-                var workspaceResource = ContextManager.AddImportedResource(result.Value, target, request.ResourceType);
+                var workspaceResource = ContextManager.AddImportedResource(result.Value, target, request.Type);
                 // The plan is created from the first success only, using the placement after any
                 // fallback. A Classroom choice that fell back to Workspace therefore starts a
                 // Workspace plan.
                 plan ??= ViewModel.ImportedResourceAssistantService.CreatePlan(
-                    request.ResourceType.ToLabel(),
+                    request.Type.ToLabel(),
                     request.Placement,
                     workspaceResource.Id);
 
@@ -600,6 +618,19 @@ public sealed partial class ShellPage
             }
         }
     }
+
+    private bool TryGetActiveContextIds(out string classroomId, out string sequenceId, out string lessonId)
+    {
+        classroomId = ActiveTeachingContextService.ActiveClassroomId ?? string.Empty;
+        sequenceId = ActiveTeachingContextService.ActiveSequenceId ?? string.Empty;
+        lessonId = ActiveTeachingContextService.ActiveLessonId ?? string.Empty;
+        return !string.IsNullOrWhiteSpace(classroomId)
+            && !string.IsNullOrWhiteSpace(sequenceId)
+            && !string.IsNullOrWhiteSpace(lessonId);
+    }
+
+    private void SetActiveContextFromCatalogSelection(ContextCatalogSelection selection)
+        => ActiveTeachingContextService.SetActiveContext(selection.ClassroomId, selection.SequenceId, selection.LessonId);
 
     private void ApplyActiveContextIds(ImportedResourceRequest request)
     {
@@ -758,22 +789,22 @@ public sealed partial class ShellPage
     {
         // These views replace the current page without adding to the back stack. Materials uses
         // the default back-stack behaviour.
-        NavigationService.NavigateTo("home", addToBackStack: false);
+        NavigationService.NavigateTo("home", false);
     }
 
     private void ViewClassroomsMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        NavigationService.NavigateTo("classroom", addToBackStack: false);
+        NavigationService.NavigateTo("classroom", false);
     }
 
     private void ViewSequencesMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        NavigationService.NavigateTo("sequence", addToBackStack: false);
+        NavigationService.NavigateTo("sequence", false);
     }
 
     private void ViewLessonsMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        NavigationService.NavigateTo("lesson", addToBackStack: false);
+        NavigationService.NavigateTo("lesson", false);
     }
 
     private void ViewMaterialsMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
@@ -783,12 +814,12 @@ public sealed partial class ShellPage
 
     private void ViewWorksheetsMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        NavigationService.NavigateTo("worksheet", addToBackStack: false);
+        NavigationService.NavigateTo("worksheet", false);
     }
 
     private void ViewEvaluationMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        NavigationService.NavigateTo("evaluation", addToBackStack: false);
+        NavigationService.NavigateTo("evaluation", false);
     }
 
     private void ToggleContextManagerMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
