@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using NorraVio.WinUI.Models.Startup;
@@ -6,171 +5,106 @@ using NorraVio.WinUI.Models.Startup;
 namespace NorraVio.WinUI.Services.Startup;
 
 /// <summary>
-/// Takes consistent copies of the teaching database with SQLite's online backup, records each
-/// copy in the bootstrap store, and restores a copy only after its hash and integrity check pass.
-/// A restore never overwrites an existing database file.
+/// Copies the teaching database with SQLite's online backup into the backup folder from the
+/// backup settings, inspects the copy and records it in the bootstrap store. Only copies that
+/// inspect as Available count as validated, and only validated copies are restored.
 /// </summary>
 public sealed class TeachingDatabaseBackupService : ITeachingDatabaseBackupService
 {
     private readonly IApplicationBootstrapStore _store;
-    private readonly string _backupRoot;
 
-    public TeachingDatabaseBackupService(IApplicationBootstrapStore store, string? backupRoot = null)
+    public TeachingDatabaseBackupService(IApplicationBootstrapStore store)
     {
         _store = store;
-        _backupRoot = backupRoot ?? ApplicationDataPaths.BackupsDirectory;
     }
 
-    public TeachingDatabaseBackupDescriptor CreateAutomaticBackup(DataProfileDescriptor profile, DateTimeOffset? now = null)
-        => CreateBackup(profile, TeachingDatabaseBackupType.AutomaticLocal, now);
+    /// <summary>
+    /// At most one automatic backup a day: a validated daily backup from the same UTC day is
+    /// returned instead of writing another.
+    /// </summary>
+    public TeachingDatabaseBackupDescriptor CreateAutomaticBackup(
+        DataProfileDescriptor profile,
+        DateTimeOffset? now = null)
+    {
+        var at = now ?? DateTimeOffset.UtcNow;
+        return _store.GetTeachingDatabaseBackups(profile.LogicalDatabaseId)
+                   .FirstOrDefault(backup => backup.Type == TeachingDatabaseBackupType.Daily
+                       && backup.IsValidated
+                       && backup.CreatedUtc.UtcDateTime.Date == at.UtcDateTime.Date
+                       && File.Exists(backup.BackupPath))
+               ?? CreateBackup(profile, TeachingDatabaseBackupType.Daily, at);
+    }
 
-    public TeachingDatabaseBackupDescriptor CreateBackup(DataProfileDescriptor profile, TeachingDatabaseBackupType type, DateTimeOffset? now = null)
+    public TeachingDatabaseBackupDescriptor CreateBackup(
+        DataProfileDescriptor profile,
+        TeachingDatabaseBackupType type,
+        DateTimeOffset? now = null)
     {
         ArgumentNullException.ThrowIfNull(profile);
-        if (!File.Exists(profile.DatabasePath))
+        var at = now ?? DateTimeOffset.UtcNow;
+        var folder = _store.GetBackupSettings().LocalBackupRepositoryPath;
+        if (string.IsNullOrWhiteSpace(folder))
         {
-            throw new FileNotFoundException("The teaching database to back up was not found.", profile.DatabasePath);
+            folder = ApplicationDataPaths.BackupsDirectory;
         }
 
-        var created = now ?? DateTimeOffset.UtcNow;
+        Directory.CreateDirectory(folder);
         var backupId = Guid.NewGuid().ToString("D");
-        var directory = Path.Combine(_backupRoot, SafeSegment(profile.LogicalDatabaseId));
-        Directory.CreateDirectory(directory);
-        var backupPath = Path.Combine(directory,
-            $"{created.UtcDateTime.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture)}-{type}-{backupId[..8]}.db");
-        var temporaryPath = backupPath + ".tmp";
-        try
+        var backupPath = Path.GetFullPath(Path.Combine(folder, $"{type}-{at.UtcDateTime:yyyyMMdd-HHmmss}-{backupId[..8]}.db"));
+        Copy(profile.DatabasePath, backupPath);
+
+        var inspection = TeachingDatabaseInspector.Inspect(backupPath);
+        var backup = new TeachingDatabaseBackupDescriptor
         {
-            Copy(profile.DatabasePath, temporaryPath);
-            var validated = IntegrityCheck(temporaryPath);
-            File.Move(temporaryPath, backupPath);
-            var descriptor = new TeachingDatabaseBackupDescriptor
-            {
-                BackupId = backupId,
-                LogicalDatabaseId = profile.LogicalDatabaseId,
-                SourceDatabasePath = Path.GetFullPath(profile.DatabasePath),
-                BackupPath = backupPath,
-                CreatedUtc = created,
-                Type = type,
-                SchemaVersion = ReadSchemaVersion(backupPath),
-                ApplicationVersion = typeof(TeachingDatabaseBackupService).Assembly.GetName().Version?.ToString() ?? "0.0",
-                IsValidated = validated,
-                FileSizeBytes = new FileInfo(backupPath).Length,
-                BoundaryState = validated ? TeachingDatabaseBackupBoundaryState.BoundaryCurrent : TeachingDatabaseBackupBoundaryState.InvalidOrCorrupt,
-                Sha256 = HashFile(backupPath)
-            };
-            _store.SaveTeachingDatabaseBackup(descriptor);
-            return descriptor;
-        }
-        finally
-        {
-            if (File.Exists(temporaryPath))
-            {
-                File.Delete(temporaryPath);
-            }
-        }
+            BackupId = backupId,
+            LogicalDatabaseId = profile.LogicalDatabaseId,
+            SourceDatabasePath = Path.GetFullPath(profile.DatabasePath),
+            BackupPath = backupPath,
+            CreatedUtc = at,
+            Type = type,
+            SchemaVersion = inspection.SchemaVersion,
+            ApplicationVersion = typeof(TeachingDatabaseBackupService).Assembly.GetName().Version?.ToString() ?? "0.0.0",
+            IsValidated = inspection.State == TeachingDatabaseStartupState.Available,
+            FileSizeBytes = new FileInfo(backupPath).Length,
+            Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(backupPath))).ToLowerInvariant()
+        };
+        _store.SaveTeachingDatabaseBackup(backup);
+        return backup;
     }
 
-    public TeachingDatabaseBackupDescriptor? GetLatestValidatedBackup(string logicalDatabaseId)
-        => _store.GetTeachingDatabaseBackups(logicalDatabaseId)
-            .Where(backup => backup.IsValidated && Verify(backup))
+    public TeachingDatabaseBackupDescriptor? GetLatestValidatedBackup(string logicalDatabaseId) =>
+        _store.GetTeachingDatabaseBackups(logicalDatabaseId)
+            .Where(backup => backup.IsValidated && File.Exists(backup.BackupPath))
             .OrderByDescending(backup => backup.CreatedUtc)
             .FirstOrDefault();
 
     /// <summary>
-    /// True when the backup file still exists, still has the recorded hash, and passes SQLite's
-    /// integrity check.
+    /// The backup must still inspect as Available and belong to the target's logical database
+    /// before it replaces the target's content.
     /// </summary>
-    public static bool Verify(TeachingDatabaseBackupDescriptor backup)
-    {
-        ArgumentNullException.ThrowIfNull(backup);
-        if (!File.Exists(backup.BackupPath) || string.IsNullOrWhiteSpace(backup.Sha256) ||
-            !string.Equals(HashFile(backup.BackupPath), backup.Sha256, StringComparison.OrdinalIgnoreCase))
-        {
-            return false;
-        }
-
-        return IntegrityCheck(backup.BackupPath);
-    }
-
-    public void Restore(TeachingDatabaseBackupDescriptor backup, DataProfileDescriptor targetProfile)
+    public void Restore(
+        TeachingDatabaseBackupDescriptor backup,
+        DataProfileDescriptor targetProfile)
     {
         ArgumentNullException.ThrowIfNull(backup);
         ArgumentNullException.ThrowIfNull(targetProfile);
-        if (!Verify(backup))
+        if (!backup.IsValidated
+            || TeachingDatabaseInspector.Inspect(backup.BackupPath).State != TeachingDatabaseStartupState.Available
+            || !string.Equals(backup.LogicalDatabaseId, targetProfile.LogicalDatabaseId, StringComparison.Ordinal))
         {
-            throw new InvalidDataException("The backup failed verification and was not restored.");
+            throw new InvalidDataException("The backup is not a validated copy of this teaching database.");
         }
 
-        var target = Path.GetFullPath(targetProfile.DatabasePath);
-        if (File.Exists(target))
-        {
-            throw new IOException("A database already exists at the restore location.");
-        }
-
-        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-        var temporaryPath = target + ".restore.tmp";
-        try
-        {
-            Copy(backup.BackupPath, temporaryPath);
-            if (!IntegrityCheck(temporaryPath))
-            {
-                throw new InvalidDataException("The restored database failed its integrity check.");
-            }
-
-            File.Move(temporaryPath, target);
-        }
-        finally
-        {
-            if (File.Exists(temporaryPath))
-            {
-                File.Delete(temporaryPath);
-            }
-        }
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetProfile.DatabasePath))!);
+        Copy(backup.BackupPath, targetProfile.DatabasePath);
     }
 
-    private static void Copy(string sourcePath, string destinationPath)
+    private static void Copy(string sourcePath, string targetPath)
     {
-        using (var source = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = sourcePath, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString()))
-        using (var destination = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = destinationPath, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false }.ToString()))
-        {
-            source.Open();
-            destination.Open();
-            source.BackupDatabase(destination);
-        }
+        using var source = TeachingDatabaseConnectionPolicy.Create(sourcePath, SqliteOpenMode.ReadOnly, pooling: false);
+        using var target = TeachingDatabaseConnectionPolicy.Create(targetPath, SqliteOpenMode.ReadWriteCreate, pooling: false);
+        source.Open();
+        target.Open();
+        source.BackupDatabase(target);
     }
-
-    private static bool IntegrityCheck(string path)
-    {
-        try
-        {
-            using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = "PRAGMA integrity_check;";
-            return string.Equals(command.ExecuteScalar() as string, "ok", StringComparison.Ordinal);
-        }
-        catch (SqliteException)
-        {
-            return false;
-        }
-    }
-
-    private static int ReadSchemaVersion(string path)
-    {
-        using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "PRAGMA user_version;";
-        return Convert.ToInt32(command.ExecuteScalar(), CultureInfo.InvariantCulture);
-    }
-
-    private static string HashFile(string path)
-    {
-        using var stream = File.OpenRead(path);
-        return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
-    }
-
-    private static string SafeSegment(string value) =>
-        NorraVio.WinUI.Services.FileSystem.SafeFileNamePolicy.SanitizeSegment(value, "database");
 }
