@@ -177,7 +177,7 @@ public sealed partial class AiPromptBuilder
         string Id,
         string FragmentId,
         string RulesIncludedSummary);
-    private sealed partial record SectionedPlainTextSourceCandidate(
+    private sealed record SectionedPlainTextSourceCandidate(
         string Kind,
         string Text,
         string Note);

@@ -6,8 +6,6 @@ namespace NorraVio.WinUI.Services.Ai;
 
 public sealed partial class AiPromptBuilder
 {
-    private sealed record SectionedPlainTextSourceCandidate(string Kind, string Text, string Note);
-
     /// <summary>
     /// Keeps the supporting summaries that were kept along with how many were dropped for lacking a
     /// summary, being duplicates or exceeding the budget.

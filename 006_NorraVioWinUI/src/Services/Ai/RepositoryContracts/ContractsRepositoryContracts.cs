@@ -7,19 +7,6 @@ namespace NorraVio.WinUI.Services.Ai.RepositoryContracts;
 /// </summary>
 public enum ContractsRepositorySource { Cache, LastKnownGood, Remote }
 
-public sealed record ContractsMetadataRequestObservation(
-    string Path,
-    int? StatusCode,
-    TimeSpan Elapsed,
-    bool AuthorizationStripped,
-    bool ReusedCorrelation);
-
-public sealed record ContractsRepositoryCredentialObservation(
-    string Stage,
-    string State,
-    string? FailureCategory,
-    int? HttpStatus);
-
 public sealed record ContractsRepositoryAcquisitionDiagnostic(
     IReadOnlyList<ContractsRepositoryCredentialObservation> Credentials,
     IReadOnlyList<ContractsMetadataRequestObservation> Requests,

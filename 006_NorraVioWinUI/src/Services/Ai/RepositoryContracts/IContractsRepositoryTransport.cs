@@ -24,10 +24,6 @@ public interface IContractsRepositoryTransport { Task<ContractsTransportResult> 
 /// </summary>
 public interface IContractsRepositoryTrustStore { bool TryResolve(string keyId, string algorithm, long catalogRevision, DateTimeOffset now, out byte[] publicKey); }
 /// <summary>
-/// LastKnownGood means the remote fetch failed and stored data was used instead.
-/// </summary>
-public enum ContractsRepositorySource { Remote, LastKnownGood }
-/// <summary>
 /// Failure causes, one per stage: transport, catalog envelope and signature, rollback, manifest and
 /// policy hashes, then storage.
 /// </summary>

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using SmartReader;
 using SoldeRen.Repository.Contracts.Artifacts;
 using SoldeRen.Repository.Contracts.Models;
 using SoldeRen.Repository.Contracts.Runtimes;

@@ -25,6 +25,7 @@ public sealed partial class LlamaCppRuntimeService : ILlamaCppRuntimeService, ID
     private readonly Queue<string> _stdoutTail = new();
     private readonly Queue<string> _stderrTail = new();
     private readonly HashSet<string> _activeGenerations = new(StringComparer.Ordinal);
+    private readonly LlamaProcessJob _processJob = new();
     private LlamaCppRuntimeStatus _status = new() { State = LlamaCppRuntimeState.Idle, Message = "llama.cpp runtime is not running." };
     private Process? _process;
     private string _activeOcrDiagnosticRequestId = string.Empty;
@@ -291,6 +292,7 @@ public sealed partial class LlamaCppRuntimeService : ILlamaCppRuntimeService, ID
         }
 
         _healthClient.Dispose();
+        _processJob.Dispose();
     }
 
     private async Task<LlamaCppRuntimeStartResult> StartCoreAsync(
@@ -411,6 +413,7 @@ public sealed partial class LlamaCppRuntimeService : ILlamaCppRuntimeService, ID
             return new LaunchOutcome(LlamaCppRuntimeState.Failed, null, null, string.Empty, "llama-server could not be started: " + ex.Message);
         }
 
+        _processJob.TryAssign(process);
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         lock (_statusGate)

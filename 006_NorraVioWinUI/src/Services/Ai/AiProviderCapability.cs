@@ -1,0 +1,8 @@
+namespace NorraVio.WinUI.Services.Ai;
+
+public enum AiProviderCapability
+{
+    TextGeneration,
+    ImageUnderstanding,
+    AudioUnderstanding
+}
