@@ -31,14 +31,14 @@ public static class MagicControlVisuals
             if (node is Grid grid)
             {
                 // The cast throws if MagicGlassBrush is missing or is not a Brush.
-                grid.Background = (Brush)Application.Current.Resources["MagicGlassBrush"];
+                grid.Background = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["MagicGlassBrush"];
             }
         }
 
         if (node is Button { Name: "SecondaryButton" } splitAccent)
         {
-            splitAccent.Background = (Brush)Application.Current.Resources["MagicGlassBrush"];
-            splitAccent.Foreground = (Brush)Application.Current.Resources["MagicInkBrush"];
+            splitAccent.Background = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["MagicGlassBrush"];
+            splitAccent.Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["MagicInkBrush"];
             // Rounds only the right-hand corners so the secondary part closes off the right end of
             // the split button.
             splitAccent.CornerRadius = new CornerRadius(0, 23, 23, 0);
