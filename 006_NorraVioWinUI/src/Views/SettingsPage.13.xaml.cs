@@ -302,6 +302,42 @@ public sealed partial class SettingsPage : Page
         }
     }
 
+    private static async Task<string?> PickFileAsync(
+        params string[] extensions)
+    {
+        var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
+        foreach (var extension in extensions)
+        {
+            picker.FileTypeFilter.Add(extension);
+        }
+
+        // A picker that cannot be initialized returns null, the same result as when the user
+        // cancels.
+        if (!InitializePicker(picker))
+        {
+            return null;
+        }
+
+        // PickSingleFileAsync gives null on cancel, so null means nothing was picked.
+        var file = await picker.PickSingleFileAsync();
+        return file?.Path;
+    }
+
+    private static async Task<string?> PickFolderAsync()
+    {
+        var folder = new FolderPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
+        // FolderPicker needs at least one filter before it is shown, so the wildcard is added.
+        folder.FileTypeFilter.Add("*");
+
+        if (!InitializePicker(folder))
+        {
+            return null;
+        }
+
+        var selected = await folder.PickSingleFolderAsync();
+        return selected?.Path;
+    }
+
     /// <summary>
     /// This overload initializes the picker against the given window rather than the default.
     /// </summary>

@@ -73,11 +73,6 @@ public sealed partial class SettingsPage : Page
         }
     }
 
-    private static async Task<string?> PickFileAsync(params string[] extensions)
-    {
-        return await WindowFilePickerService.PickFileAsync(extensions);
-    }
-
     private static async Task<string?> PickFileForWindowAsync(Window owner, params string[] extensions)
     {
         return await WindowFilePickerService.PickFileAsync(owner, extensions);
@@ -136,11 +131,6 @@ public sealed partial class SettingsPage : Page
         {
             ViewModel.SetStatus("Selected file could not be assigned to this settings field.");
         }
-    }
-
-    private static async Task<string?> PickFolderAsync()
-    {
-        return await PickFolderForWindowAsync(App.CurrentWindow);
     }
 
     private static async Task<string?> PickFolderForWindowAsync(Window? owner)

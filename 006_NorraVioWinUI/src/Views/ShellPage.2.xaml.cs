@@ -159,8 +159,8 @@ public sealed partial class ShellPage : Page
             await initialHome.StartupReady;
             _startupReady.TrySetResult();
             ApplicationLifecycleDiagnostics.Write("shell-home-ready");
-            await ShowMissingStudentVaultNoticeIfRequiredAsync();
-            await ShowStudentVaultExportReminderIfDueAsync();
+            await PromptForStudentVaultFastStartAsync();
+            await ShowStartupVaultReminderIfNeededAsync();
             await StartupFileIntakeService.IntakePendingFilesAsync();
         }
         catch (Exception exception)
