@@ -258,8 +258,9 @@ public sealed partial class ShellPage : Page
             };
             savePicker.FileTypeChoices.Add("SoldeRen teaching data", [".taiteaching", ".zip"]);
             savePicker.SuggestedFileName = NorraVio.WinUI.Services.Privacy.TeachingDataPackageInspector.SuggestedFileName();
-            var identifyDestination = savePicker.IdentifyDestinationAsync();
-            var destination = await identifyDestination;
+            InitializePickerWithCurrentWindow(savePicker);
+            var identifyDestination = savePicker.PickSaveFileAsync();
+            var destination = (await identifyDestination)?.Path;
             // A null destination means the save picker was cancelled.
             if (destination is null)
                 return;
@@ -412,8 +413,70 @@ public sealed partial class ShellPage : Page
         var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
         picker.FileTypeFilter.Add(StudentVaultPackageFormat.FileExtension);
         picker.FileTypeFilter.Add(StudentVaultPackageFormat.LegacyFileExtension);
+        InitializePickerWithCurrentWindow(picker);
         // A cancelled picker returns null, so the caller stops.
-        return await picker.IdentifyFileAsync() is global::Windows.Storage.StorageFile file ? file.Path : null;
+        return await picker.PickSingleFileAsync() is global::Windows.Storage.StorageFile file ? file.Path : null;
+    }
+
+    async System.Threading.Tasks.Task<string?> PickTeachingDataPackageAsync()
+    {
+        var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
+        picker.FileTypeFilter.Add(TeachingDataPackageFormat.FileExtension);
+        picker.FileTypeFilter.Add(".zip");
+        InitializePickerWithCurrentWindow(picker);
+        return await picker.PickSingleFileAsync() is global::Windows.Storage.StorageFile file ? file.Path : null;
+    }
+
+    /// <summary>
+    /// Returns null when cancelled. With confirm the password is typed twice and the dialog stays
+    /// open until both match; an empty password is never returned.
+    /// </summary>
+    async System.Threading.Tasks.Task<string?> PromptTeachingDataPasswordAsync(bool confirm, bool exportSafetyWarning = false, bool retry = false)
+    {
+        var password = new PasswordBox { Header = "Package password", PasswordRevealMode = PasswordRevealMode.Peek };
+        var repeat = new PasswordBox { Header = "Repeat password", PasswordRevealMode = PasswordRevealMode.Peek };
+        var validation = new TextBlock { TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        var panel = new StackPanel { Spacing = 12 };
+        if (retry)
+            panel.Children.Add(new TextBlock { Text = "The package could not be written with that password. Enter it again.", TextWrapping = TextWrapping.Wrap });
+        if (exportSafetyWarning)
+            panel.Children.Add(new TextBlock { Text = "Keep this password safe. The exported Teaching Data cannot be opened without it.", TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(password);
+        if (confirm)
+            panel.Children.Add(repeat);
+        panel.Children.Add(validation);
+
+        var dialog = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            Title = "Teaching Data package password",
+            Content = panel,
+            PrimaryButtonText = "Continue",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary
+        };
+        dialog.PrimaryButtonClick += (_, args) =>
+        {
+            string? problem = string.IsNullOrEmpty(password.Password) ? "Enter a password."
+                : confirm && password.Password != repeat.Password ? "The passwords do not match."
+                : null;
+            if (problem is null)
+                return;
+            validation.Text = problem;
+            validation.Visibility = Visibility.Visible;
+            args.Cancel = true;
+        };
+        return await dialog.ShowAsync() == ContentDialogResult.Primary ? password.Password : null;
+    }
+
+    /// <summary>
+    /// A picker in a desktop WinUI app needs its owner window's handle; without a current window it
+    /// is shown uninitialised.
+    /// </summary>
+    static void InitializePickerWithCurrentWindow(object picker)
+    {
+        if (App.CurrentWindow is not null)
+            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.CurrentWindow));
     }
 
     async System.Threading.Tasks.Task<string?> PromptStudentVaultPasswordAsync()
