@@ -22,4 +22,5 @@ public enum ContextPromptReadinessReason
     UnprocessedNoUsableContent,
     MetadataOnly,
     NoUsableContent,
+    TranscriptUntitled,
 }

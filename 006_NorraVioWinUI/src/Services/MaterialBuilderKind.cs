@@ -1,8 +1,6 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using NorraVio.WinUI.Models;
-using NorraVio.Data;
-using NorraVio.WinUI.Services.Account;
 
 namespace NorraVio.WinUI.Services;
 

@@ -45,7 +45,7 @@ public static class PreviewImageLayoutCalculator
             return Skipped(displayMode, naturalWidth, naturalHeight, viewportWidth, viewportHeight, "image dimensions unavailable");
         }
 
-        if (displayMode is PreviewImageDisplayMode.FitToPage or PreviewImageDisplayMode.Fill)
+        if (displayMode is PreviewImageDisplayMode.Fit or PreviewImageDisplayMode.Fill)
         {
             // Only Fit and Fill depend on the viewport. ActualSize and Manual size from the image
             // alone, so an unmeasured viewport does not block them.
@@ -60,7 +60,7 @@ public static class PreviewImageLayoutCalculator
             // to the next Fit/Fill transition.
             return new PreviewImageLayoutState(
                 displayMode,
-                displayMode == PreviewImageDisplayMode.FitToPage ? PreviewImageStretchMode.Uniform : PreviewImageStretchMode.UniformToFill,
+                displayMode == PreviewImageDisplayMode.Fit ? PreviewImageStretchMode.Uniform : PreviewImageStretchMode.UniformToFill,
                 naturalWidth,
                 naturalHeight,
                 viewportWidth,

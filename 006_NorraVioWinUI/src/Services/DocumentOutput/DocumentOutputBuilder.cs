@@ -1,6 +1,7 @@
 using System.Text;
 using NorraVio.Models;
 using NorraVio.Models.DocumentOutput;
+using NorraVio.WinUI.Infrastructure;
 
 namespace NorraVio.WinUI.Services.DocumentOutput;
 
@@ -590,7 +591,7 @@ public sealed class DocumentOutputBuilder
         // visibility flags are.
         var profileResult = DocumentStructuredRenderer.DetectProfile(section, null);
         section.Title = DocumentStructuredRenderer.FormatTitle(section.Title, section.Kind);
-        section.Content = DocumentStructuredRenderer.CleanForDisplay(section.Content, profileResult.Profile, isStudentFacing: true);
+        section.Content = DocumentStructuredRenderer.CleanForDisplay(section.Content, profileResult.Profile, preserveMarkdown: true);
         section.DocumentRenderProfile = profileResult.Profile;
         section.DocumentRenderProfileSource = profileResult.Source;
         section.DocumentStructuredRendererUsed = profileResult.StructuredRendererUsed;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using NorraVio.Domain.DocumentOutput;
 using NorraVio.Models.DocumentOutput;
 using NorraVio.WinUI;
 using NorraVio.WinUI.Services.DocumentOutput;

@@ -13,7 +13,6 @@ using NorraVio.WinUI.Models.Evaluation;
 using NorraVio.WinUI.Models.Ai.Structured;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services.Ai;
-using NorraVio.WinUI.Services.Ai.Prompting.Common;
 
 namespace NorraVio.WinUI.Services.Evaluation;
 

@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
+using NorraVio.WinUI.Models;
 
 namespace NorraVio.WinUI.Services.Import;
 

@@ -1,11 +1,4 @@
-using NorraVio.Application.AI;
-using NorraVio.Application.Import;
-using NorraVio.Application.Resources;
-using NorraVio.Application.Services;
 using NorraVio.Models;
-using NorraVio.Repository.Contracts;
-using NorraVio.Repository.Contracts.MaterialAssets;
-using NorraVio.Repository.Contracts.Resources;
 using NorraVio.WinUI.Models;
 
 namespace NorraVio.WinUI.Services.Import;

@@ -1,6 +1,5 @@
 namespace NorraVio.WinUI.Services.Import;
 using NorraVio.WinUI.Models;
-using NorraVio.WinUI.Services.Shell;
 
 public sealed class WebSourceRefreshDispatchResult
 {

@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using NorraVio.WinUI.Models.Material;
 using NorraVio.WinUI.Services.Materials;
-using NorraVio.WinUI.Services.Providers;
 
 namespace NorraVio.WinUI.Services.Import;
 

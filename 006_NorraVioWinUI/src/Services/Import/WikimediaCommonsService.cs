@@ -97,7 +97,7 @@ public sealed class WikimediaCommonsService : IWikimediaCommonsService {
      var pageUri=new Uri("https://commons.wikimedia.org/wiki/"+Uri.EscapeDataString(fileTitle));
      // A MIME type outside the image, audio and video families is classed as PDF; that holds only
      // because IsSupported has already limited the type.
-     var kind=mime.StartsWith("image/",StringComparison.OrdinalIgnoreCase)?WikimediaCommonsMediaKind.Image:mime.StartsWith("audio/",StringComparison.OrdinalIgnoreCase)?WikimediaCommonsMediaKind.Audio:mime.StartsWith("video/",StringComparison.OrdinalIgnoreCase)?WikimediaCommonsMediaKind.Video:WikimediaCommonsMediaKind.Pdf;
+     var kind=mime.StartsWith("image/",StringComparison.OrdinalIgnoreCase)?WikimediaCommonsMediaKind.Image:mime.StartsWith("audio/",StringComparison.OrdinalIgnoreCase)?WikimediaCommonsMediaKind.Audio:mime.StartsWith("video/",StringComparison.OrdinalIgnoreCase)?WikimediaCommonsMediaKind.Video:WikimediaCommonsMediaKind.Document;
      var fileSize=info.GetProperty("size").GetInt64();
      // A zero or negative size is rejected with the same error as an oversized file.
      if(fileSize<=0||fileSize>WikimediaCommonsPolicy.MaximumFileSizeBytes) return new WikimediaCommonsMediaResult { Error = WikimediaCommonsError.FileTooLarge };

@@ -63,9 +63,9 @@ public sealed class WikipediaSourceRefreshService
         if (stored.RevisionMetadataAvailable && service.Article.RevisionMetadataAvailable)
             return stored.RevisionId == service.Article.RevisionId
                 ? new WikipediaRefreshCheckResult { State = WikipediaRefreshState.UnchangedRevision, ServiceResult = service, Candidate = candidate, Current = stored }
-                : new WikipediaRefreshCheckResult { State = textChanged ? WikipediaRefreshState.ChangedRevision : WikipediaRefreshState.UnchangedRevision, ServiceResult = service, Candidate = candidate, Current = stored };
+                : new WikipediaRefreshCheckResult { State = textChanged ? WikipediaRefreshState.ChangedRevisionAndChangedText : WikipediaRefreshState.UnchangedRevision, ServiceResult = service, Candidate = candidate, Current = stored };
         // Reached only when one side lacks revision metadata, so the final
-        // UnavailableRevisionStatus branch of the outer condition never applies.
-        return new WikipediaRefreshCheckResult { State = !stored.RevisionMetadataAvailable || !service.Article.RevisionMetadataAvailable ? (textChanged ? WikipediaRefreshState.ChangedWithoutRevisionMetadata : WikipediaRefreshState.UnavailableRevisionStatus) : WikipediaRefreshState.UnavailableRevisionStatus, ServiceResult = service, Candidate = candidate, Current = stored };
+        // RevisionUnavailableAndUnchangedText branch of the outer condition never applies.
+        return new WikipediaRefreshCheckResult { State = !stored.RevisionMetadataAvailable || !service.Article.RevisionMetadataAvailable ? (textChanged ? WikipediaRefreshState.RevisionUnavailableAndChangedText : WikipediaRefreshState.RevisionUnavailableAndUnchangedText) : WikipediaRefreshState.RevisionUnavailableAndUnchangedText, ServiceResult = service, Candidate = candidate, Current = stored };
     }
 }

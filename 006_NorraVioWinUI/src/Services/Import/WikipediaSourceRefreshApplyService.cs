@@ -13,7 +13,7 @@ public sealed class WikipediaSourceRefreshApplyService
     /// </summary>
     public bool Apply(ContextItem current, WikipediaRefreshCheckResult check, WikipediaRefreshDecision decision)
     {
-        if (decision == WikipediaRefreshDecision.Cancel) return true;
+        if (decision == WikipediaRefreshDecision.KeepSavedVersion) return true;
         if (check.Candidate?.WebPage is null || check.ServiceResult?.Article is null) return false;
         var updated = Clone(current); var candidate = check.Candidate; var useWikipedia = decision == WikipediaRefreshDecision.ReplaceWithWikipediaVersion;
         if (useWikipedia) updated.ExtractedText = candidate.ExtractedText;

@@ -8,8 +8,8 @@ namespace NorraVio.WinUI.Services.Materials;
 public sealed class WorksheetMaterialClassificationService
 {
     public WorksheetMaterialClassification Classify(
-        Models.Material material,
-        IReadOnlyList<Models.MaterialPart> parts,
+        NorraVio.Models.Material material,
+        IReadOnlyList<NorraVio.Models.MaterialPart> parts,
         string studentExcerpt,
         string solutionExcerpt,
         string vocabularyExcerpt)

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using LocalInference.RuntimeSelection.Core;
-using NorraVio.WinUI.Infrastructure.Logging;
 using NorraVio.WinUI.Models.ModelCatalog;
 
 namespace NorraVio.WinUI.Services.ModelCatalog;

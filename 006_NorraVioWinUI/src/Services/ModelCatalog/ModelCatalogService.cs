@@ -1,5 +1,4 @@
 using NorraVio.WinUI.Models.ModelCatalog;
-using NorraVio.WinUI.Services.Setup;
 
 namespace NorraVio.WinUI.Services.ModelCatalog;
 

@@ -1,4 +1,3 @@
-using NorraVio.WinUI.Infrastructure.Json;
 
 namespace NorraVio.WinUI.Services.Privacy;
 

@@ -1,5 +1,3 @@
-using NorraVio.WinUI.Models.History;
-using NorraVio.WinUI.Services.History;
 using NorraVio.WinUI.Services.Reports;
 
 namespace NorraVio.WinUI.Services.Privacy;

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using NorraVio.WinUI.Infrastructure.Json;
 using NorraVio.WinUI.Models.Startup;
 
 namespace NorraVio.WinUI.Services.Privacy;

@@ -1,7 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using NorraVio.WinUI.Infrastructure.FileSystem;
-using NorraVio.WinUI.Infrastructure.Json;
 using NorraVio.WinUI.Models.Startup;
 
 namespace NorraVio.WinUI.Services.Privacy;

@@ -2,8 +2,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using NorraVio.WinUI.Infrastructure.FileSystem;
-using NorraVio.WinUI.Infrastructure.Json;
 using NorraVio.WinUI.Models.Startup;
 
 namespace NorraVio.WinUI.Services.Privacy;

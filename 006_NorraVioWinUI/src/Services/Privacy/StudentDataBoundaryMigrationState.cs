@@ -1,5 +1,4 @@
 using System.Text.Json;
-using NorraVio.WinUI.Infrastructure.FileSystem;
 
 namespace NorraVio.WinUI.Services.Privacy;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using NorraVio.WinUI.Infrastructure.FileSystem;
 using NorraVio.WinUI.Models.Startup;
 
 namespace NorraVio.WinUI.Services.Privacy;

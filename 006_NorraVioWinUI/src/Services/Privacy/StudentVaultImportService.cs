@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Text.Json;
-using NorraVio.Application.Privacy;
 using NorraVio.Domain;
 
 namespace NorraVio.WinUI.Services.Privacy;

@@ -756,6 +756,26 @@ ORDER BY reference;
             File.Exists(_rollbackPath));
     }
 
+    /// <summary>
+    /// Binds an unbound teaching database to the local Vault at startup. A database bound to a
+    /// different Vault is reported, never rebound.
+    /// </summary>
+    public StudentVaultStartupBindingResult EnsureStartupBinding()
+    {
+        if (!_vault.Availability.IsAvailable)
+            return new(false, false, _vault.Availability.SafeMessage);
+        var vaultId = ReadDestinationState().VaultId;
+        var binding = ReadBinding();
+        if (string.IsNullOrEmpty(binding.ExpectedVaultId))
+        {
+            UpdateBinding(vaultId);
+            return new(true, true, "The teaching database is now bound to this Student Vault.");
+        }
+        return string.Equals(binding.ExpectedVaultId, vaultId, StringComparison.Ordinal)
+            ? new(true, false, "The teaching database matches this Student Vault.")
+            : new(false, false, "The teaching database is bound to a different Student Vault.");
+    }
+
     public StudentVaultActivationRecoveryResult RecoverIncompleteActivation()
     {
         var journal = ReadJournal();

@@ -1,6 +1,4 @@
 using NorraVio.Models;
-using NorraVio.WinUI.Infrastructure.Json;
-using NorraVio.WinUI.Services.History;
 using NorraVio.WinUI.Services.Privacy;
 
 namespace NorraVio.WinUI.Services.Reports;

@@ -1,4 +1,3 @@
-using NorraVio.WinUI.Models.History;
 
 namespace NorraVio.WinUI.Services.Reports;
 

@@ -1,6 +1,5 @@
 using NorraVio.Models;
 using NorraVio.Models.DocumentOutput;
-using NorraVio.WinUI.Infrastructure.Json;
 using NorraVio.WinUI.Services.DocumentOutput;
 
 namespace NorraVio.WinUI.Services.Reports;

@@ -1,15 +1,6 @@
 using NorraVio.Models;
-using NorraVio.WinUI.Infrastructure.CloudSync;
-using NorraVio.WinUI.Infrastructure.Json;
-using NorraVio.WinUI.Infrastructure.Logging;
-using NorraVio.WinUI.Models.Config;
-using NorraVio.WinUI.Models.Security;
-using NorraVio.WinUI.Services.Export;
-using NorraVio.WinUI.Services.History;
-using NorraVio.WinUI.Services.Orchestration;
 using NorraVio.WinUI.Services.Privacy;
 using NorraVio.WinUI.Services.Provenance;
-using NorraVio.WinUI.Services.Refinement;
 using NorraVio.WinUI.Services.Startup;
 
 namespace NorraVio.WinUI.Services.Reports;

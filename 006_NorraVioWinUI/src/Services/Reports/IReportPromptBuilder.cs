@@ -1,5 +1,4 @@
 using NorraVio.WinUI.Models.Ai;
-using NorraVio.WinUI.Models.Security;
 using NorraVio.WinUI.Services.Privacy;
 
 namespace NorraVio.WinUI.Services.Reports;

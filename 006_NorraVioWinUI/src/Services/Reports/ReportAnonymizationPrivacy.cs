@@ -1,8 +1,5 @@
 using NorraVio.Models;
-using NorraVio.WinUI.Models.Security;
-using NorraVio.WinUI.Services.Export;
 using NorraVio.WinUI.Services.Privacy;
-using NorraVio.WinUI.Services.Providers;
 
 namespace NorraVio.WinUI.Services.Reports;
 

@@ -1,6 +1,5 @@
 using Microsoft.UI.Xaml;
 using NorraVio.Models;
-using NorraVio.WinUI.Services.History;
 
 namespace NorraVio.WinUI.Services.Reports;
 

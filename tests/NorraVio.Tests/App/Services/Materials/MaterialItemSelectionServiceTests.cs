@@ -1,7 +1,7 @@
 using NorraVio.WinUI.Services.Materials;
 using Xunit;
 
-namespace NorraVio.WinUI.Tests.Services.Materials;
+namespace NorraVio.Tests.App.Services.Materials;
 
 /// <summary>
 /// Tests pin the public contract of the selection service: fallbacks to full text, number-based
