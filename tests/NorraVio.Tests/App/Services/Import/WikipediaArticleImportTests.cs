@@ -10,7 +10,7 @@ public sealed class WikipediaArticleImportTests
          "latest": {"id": 987654, "timestamp": "2026-11-02T08:15:00Z"},
          "content_model": "wikitext",
          "license": {"url": "https://creativecommons.org/licenses/by-sa/4.0/", "title": "Creative Commons Attribution-Share Alike 4.0", "id": "CC-BY-SA-4.0", "name": "CC BY-SA 4.0"},
-         "html": "<h2>Ablauf</h2><p>Pflanzen nutzen Licht, um Zucker aufzubauen.<sup class=\"reference\">[1]</sup></p><ol class=\"references\"><li>Lehrbuch Biologie</li></ol>"}
+         "html": "<h2>Ablauf</h2><p>Pflanzen nutzen Licht, um Zucker aufzubauen.<sup class=\"reference\">[1]</sup></p><div class=\"reflist\"><ol class=\"references\"><li>Lehrbuch Biologie</li></ol></div>"}
         """;
 
     [Fact]
