@@ -6,7 +6,19 @@ public enum EldeNorCapability
     ImageDescription,
     ImageTranscription,
     ScannedPageTranscription,
-    AudioTranscription
+    AudioTranscription,
+    SpeechTranscription,
+    DraftGeneration,
+    HelpBot,
+    Generation,
+    TextRewriting,
+    ImageUnderstanding,
+    ImageTextExtraction,
+    ImageOcrTranscription,
+    PdfPageVisionTranscription,
+    VisionUnderstanding,
+    DocumentExtraction,
+    VideoUnderstanding
 }
 
 public enum EldeNorCapabilityFailureKind
@@ -23,7 +35,16 @@ public enum EldeNorCapabilityFailureKind
     Busy,
     Canceled,
     RuntimeUnavailable,
-    ExecutionFailed
+    ExecutionFailed,
+    InputInvalid,
+    PolicyBlocked,
+    Conflict,
+    Failed,
+    UnsupportedCapability,
+    RuntimeProbeRequired,
+    RuntimeMissing,
+    RuntimeSelectionMissing,
+    ModelMissing
 }
 
 public enum EldeNorCapabilityPhase
@@ -37,7 +58,9 @@ public enum EldeNorCapabilityPhase
     Completed,
     Canceled,
     Failed,
-    Blocked
+    Blocked,
+    Checking,
+    ReleasingMemory
 }
 
 public sealed record EldeNorCapabilityPreparationResult(

@@ -32,7 +32,7 @@ public sealed class LlamaCppSettings
     public LocalPathSource MmprojPathSource { get; set; }
     public string DefaultImageDescriptionVisionProfileId { get; set; } = "default-vision";
     public string DefaultOcrVisionProfileId { get; set; } = "default-vision";
-    public VisionDetailLevel VisionDetailLevel { get; set; } = VisionDetailLevel.Standard;
+    public VisionDetailLevel? VisionDetailLevel { get; set; } = global::NorraVio.Models.VisionDetailLevel.Standard;
     public bool VisionDetailOverrideEnabled { get; set; }
     public int VisionImageMinTokens { get; set; } = 560;
     public int VisionImageMaxTokens { get; set; } = 560;
@@ -84,6 +84,7 @@ public sealed class LlamaCppSettings
     public bool UseMmap { get; set; } = true;
     public bool UseMlock { get; set; }
     public string ExtraArguments { get; set; } = string.Empty;
+    public string LogsFolder { get; set; } = string.Empty;
     public bool EnableRuntimeLogging { get; set; }
     public bool EnableRequestMetadataLogging { get; set; }
     public bool AllowAutomaticPerformanceModelRouting { get; set; }
@@ -150,6 +151,8 @@ public sealed class LlamaCppSettings
             _ => "Default"
         };
         ExtraArguments = ExtraArguments?.Trim() ?? string.Empty;
+        LogsFolder = string.IsNullOrWhiteSpace(LogsFolder) ? ApplicationDataPaths.LogsDirectory : LogsFolder.Trim();
+        VisionDetailLevel ??= global::NorraVio.Models.VisionDetailLevel.Standard;
         return this;
     }
 

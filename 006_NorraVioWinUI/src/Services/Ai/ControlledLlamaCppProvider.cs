@@ -215,7 +215,7 @@ public sealed class ControlledLlamaCppProvider : IAiProvider
         => options.WorkloadLeaseOwnedByCapabilityBroker ? Task.FromResult<IDisposable?>(null) : AcquireWorkloadLeaseAsync(options, cancellationToken);
 
     private async Task<IDisposable?> AcquireWorkloadLeaseAsync(AiProviderOptions options, CancellationToken cancellationToken)
-        => await _workloadOrchestrator.BeginWorkloadAsync(options.IsVisionRequest ? EldeNorWorkloadKind.VisionIngestion : EldeNorWorkloadKind.AiGeneration,
+        => await _workloadOrchestrator.BeginWorkloadAsync(options.IsVisionRequest ? EldeNorWorkloadKind.VisionUnderstanding : EldeNorWorkloadKind.TextGeneration,
              options.IsVisionRequest ? "Controlled llama.cpp vision request" : "Controlled llama.cpp text generation", cancellationToken);
 
     public Task<IReadOnlyList<string>> GetAvailableModelsAsync(

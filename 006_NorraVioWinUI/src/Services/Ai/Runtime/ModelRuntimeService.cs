@@ -451,9 +451,9 @@ public sealed class ModelRuntimeService : IModelRuntimeService
             };
         }
 
-        // Resolved tier wins, then requested tier; Unspecified in both resolves to Default.
-        var tier = requirement.ResolvedModelTier == ModelTier.Unspecified
-            ? requirement.ModelTier == ModelTier.Unspecified ? ModelTier.Default : requirement.ModelTier
+        // Resolved tier wins, then requested tier; Auto in both resolves to Default.
+        var tier = requirement.ResolvedModelTier == ModelTier.Auto
+            ? requirement.ModelTier == ModelTier.Auto ? ModelTier.Default : requirement.ModelTier
             : requirement.ResolvedModelTier;
         var path = tier switch
         {

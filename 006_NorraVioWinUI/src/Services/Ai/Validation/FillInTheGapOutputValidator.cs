@@ -157,8 +157,8 @@ public static class FillInTheGapOutputValidator
         {
             IsValid = isValid,
             Severity = isValid
-                ? warnings.Count > 0 ? FillInTheGapValidationSeverity.MinorWarning : FillInTheGapValidationSeverity.Valid
-                : FillInTheGapValidationSeverity.BlockingFailure,
+                ? warnings.Count > 0 ? FillInTheGapValidationSeverity.Warning : FillInTheGapValidationSeverity.None
+                : FillInTheGapValidationSeverity.Invalid,
             Reasons = reasons,
             BlockingReasons = blocking.Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
             WarningReasons = warnings.Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
