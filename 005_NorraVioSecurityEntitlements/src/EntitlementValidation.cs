@@ -679,5 +679,7 @@ public enum EntitlementFailureCategory
     UnsupportedParameterSet,
     UnsupportedPayloadSchema,
     UnsupportedVersion,
-    WrongProductOrPrefix
+    WrongProductOrPrefix,
+    VerificationUnavailable,
+    DataPathOrCopyMismatch
 }
