@@ -343,11 +343,11 @@ public sealed class RuntimeSelectionInstallRecommendationService
 
         public ValueTask<GateEvaluationResult> EvaluateAsync(RuntimeGate gate, RuntimeCandidateGateContext context, CancellationToken cancellationToken = default)
         {
-            // Health, smoke-test and benchmark gates are reported as Unknown rather than Failed.
+            // Health, smoke-test and benchmark gates are reported as NotEvaluated rather than Failed.
             // They are not run here and must not disqualify a candidate.
             if (gate.Type is "runtimeHealth" or "smokeTest" or "benchmark")
                 return ValueTask.FromResult(new GateEvaluationResult(
-                    GateEvaluationState.Unknown,
+                    GateEvaluationState.NotEvaluated,
                     "INSTALL_RECOMMENDATION.RUNTIME_TEST_DEFERRED",
                     "Runtime readiness checks run only after an explicit user action."));
             // A candidate with no signed package fails here before the metadata gates run.

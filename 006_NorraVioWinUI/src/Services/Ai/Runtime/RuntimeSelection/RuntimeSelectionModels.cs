@@ -31,7 +31,8 @@ public enum RuntimePackageCoverageStatus
     AmbiguousMapping,
     MetadataInsufficient,
     UnsupportedByCurrentRepository,
-    RepositoryEvidenceUnavailable
+    RepositoryEvidenceUnavailable,
+    MissingMapping
 }
 
 /// <summary>
@@ -103,5 +104,9 @@ public enum ShadowComparisonCategory
     NewSelectorPolicyUnavailable,
     NewSelectorError,
     DeviceMappingAmbiguous,
-    ManualSelectionActive
+    ManualSelectionActive,
+    ValidationRejected,
+    Error,
+    SafetyRecoveryDominant,
+    RuntimeFamilyConflict
 }

@@ -91,7 +91,7 @@ public sealed class TaiRuntimePackageCatalogBridge
             // managed "runtime" receipt matches package id, version and SHA-256 (case-insensitive)
             // and passes ReceiptMatchesRuntime. The "== true" treats a null managed list as not
             // installed.
-            return new[] { new TaiRuntimePackageEvidence(family, runtime.PackageId, runtime.RuntimeVersion, runtime.Architecture, installedByIdentity.Contains(identity) || managed?.Any(x => x.IsIntact && x.Receipt.PackageType == "runtime" && x.Receipt.PackageId == runtime.PackageId && x.Receipt.PackageVersion == runtime.RuntimeVersion && string.Equals(x.Receipt.ExpectedSha256, runtime.Artifact.Sha256, StringComparison.OrdinalIgnoreCase) && RepositoryArtifactAcquisitionService.ReceiptMatchesRuntime(runtime, x.Receipt)) == true, selectable, catalogEntry.LifecycleStatus.ToString().ToLowerInvariant(), backend: runtime.Backend, sourceChannel: "authenticated-contracts") };
+            return new[] { new TaiRuntimePackageEvidence(family, runtime.PackageId, runtime.RuntimeVersion, runtime.Architecture, installedByIdentity.Contains(identity) || managed?.Any(x => x.IsIntact && x.Receipt.PackageType == "runtime" && x.Receipt.PackageId == runtime.PackageId && x.Receipt.PackageVersion == runtime.RuntimeVersion && string.Equals(x.Receipt.ExpectedSha256, runtime.Artifact.Sha256, StringComparison.OrdinalIgnoreCase) && RepositoryArtifactAcquisitionService.ReceiptMatchesRuntime(runtime, x.Receipt)) == true, selectable, catalogEntry.LifecycleStatus.ToString().ToLowerInvariant(), Backend: runtime.Backend, Channel: "authenticated-contracts") };
         }).ToList();
         AddInstalledOnlyEvidence(result, installed);
         return result;
@@ -104,7 +104,7 @@ public sealed class TaiRuntimePackageCatalogBridge
         {
             // catalog is non-null here because a null catalog yields no artifacts to iterate.
             var state = catalog!.Lifecycle.ArtifactState(artifact.Identity);
-            return new TaiRuntimePackageEvidence(family, artifact.Identity.PackageId, artifact.Identity.PackageVersion, artifact.Identity.Architecture.ToString(), installedByIdentity.Contains(artifact.Identity), state != AiLifecycleState.Revoked, state.ToString().ToLowerInvariant(), backend: artifact.Compatibility.BackendIds.FirstOrDefault(), sourceChannel: artifact.SourceChannel.ToString().ToLowerInvariant());
+            return new TaiRuntimePackageEvidence(family, artifact.Identity.PackageId, artifact.Identity.PackageVersion, artifact.Identity.Architecture.ToString(), installedByIdentity.Contains(artifact.Identity), state != AiLifecycleState.Revoked, state.ToString().ToLowerInvariant(), Backend: artifact.Compatibility.BackendIds.FirstOrDefault(), Channel: artifact.SourceChannel.ToString().ToLowerInvariant());
         })).GroupBy(x => $"{x.RuntimeFamilyId}|{x.PackageId}|{x.PackageVersion}|{x.Architecture}", StringComparer.OrdinalIgnoreCase).Select(x => x.First()).ToList();
         AddInstalledOnlyEvidence(result, installed);
         return result;
@@ -114,7 +114,7 @@ public sealed class TaiRuntimePackageCatalogBridge
     /// They are marked unselectable with status "installed-local". Receipts whose legacy package id
     /// maps to no family are skipped.
     /// </summary>
-    private static void AddInstalledOnlyEvidence(List<TaiRuntimePackageEvidence> result, IReadOnlyList<AiInstalledArtifact> installed) { foreach (var item in installed.Where(x => x.IsReusable && x.Receipt.InstallCategory == AiInstallCategory.Runtime)) { var arch = item.Receipt.Architecture == AiArchitecture.Arm64 ? "arm64" : "x64"; if (TaiRuntimeFamily.TryFromLegacyPackageId(item.Receipt.PackageId, arch, out var family) && !result.Any(x => x.RuntimeFamilyId == family && x.PackageId == item.Receipt.PackageId && x.PackageVersion == item.Receipt.PackageVersion && x.Installed)) result.Add(new TaiRuntimePackageEvidence(family, item.Receipt.PackageId, item.Receipt.PackageVersion, arch, true, false, "installed-local", backend: TaiRuntimeFamily.Backend(family), sourceChannel: item.Receipt.SourceChannel.ToString().ToLowerInvariant())); } }
+    private static void AddInstalledOnlyEvidence(List<TaiRuntimePackageEvidence> result, IReadOnlyList<AiInstalledArtifact> installed) { foreach (var item in installed.Where(x => x.IsReusable && x.Receipt.InstallCategory == AiInstallCategory.Runtime)) { var arch = item.Receipt.Architecture == AiArchitecture.Arm64 ? "arm64" : "x64"; if (TaiRuntimeFamily.TryFromLegacyPackageId(item.Receipt.PackageId, arch, out var family) && !result.Any(x => x.RuntimeFamilyId == family && x.PackageId == item.Receipt.PackageId && x.PackageVersion == item.Receipt.PackageVersion && x.Installed)) result.Add(new TaiRuntimePackageEvidence(family, item.Receipt.PackageId, item.Receipt.PackageVersion, arch, true, false, "installed-local", Backend: TaiRuntimeFamily.Backend(family), Channel: item.Receipt.SourceChannel.ToString().ToLowerInvariant())); } }
     public static TaiRuntimePackageEvidenceSnapshot BuildContractsSnapshot(ContractsRepositoryResult acquired, IReadOnlyList<AiInstalledArtifact> installed, IReadOnlyList<RepositoryArtifactInventoryItem>? managed = null)
     {
         var snapshot = acquired.Snapshot;
