@@ -323,7 +323,20 @@ public sealed partial class ContextManagerPanel : UserControl
 
     private async Task AddWikipediaToTargetAsync(ContextAddTarget target)
     {
-        await WebSourceImportWorkflow.ImportWikipediaArticleAsync(target, CancellationToken.None);
+        await OpenWikipediaArticleImportAsync(target);
+    }
+
+    private async Task AddWebsiteToTargetAsync(ContextAddTarget target)
+    {
+        var dialog = new Views.WebsiteImportDialog(WebSourceImportWorkflow, GetDefaultPlacement(target))
+        {
+            XamlRoot = XamlRoot
+        };
+
+        if (await dialog.ShowAsync() == ContentDialogResult.Primary && dialog.Resource is not null)
+        {
+            ViewModel.AddImportedResourceToTarget(dialog.Resource, ResolveTargetForPlacement(dialog.Resource.Placement, target));
+        }
     }
 
     private async void AddScanButton_Click(object sender, RoutedEventArgs e)
@@ -678,6 +691,32 @@ public sealed partial class ContextManagerPanel : UserControl
         }
 
         e.Handled = true;
+    }
+
+    /// <summary>
+    /// Imports the files of a drop into the given target once it is ready. Folders and other
+    /// non-file items are skipped; a drop without files only reports that it is not supported.
+    /// </summary>
+    private async Task ImportDroppedItemsAsync(DataPackageView dataView, ContextAddTarget target)
+    {
+        var filePaths = dataView.Contains(StandardDataFormats.StorageItems)
+            ? (await dataView.GetStorageItemsAsync())
+                .OfType<StorageFile>()
+                .Select(file => file.Path)
+                .Where(path => !string.IsNullOrWhiteSpace(path))
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList()
+            : [];
+        if (filePaths.Count == 0)
+        {
+            ViewModel.StatusText = "This drop type is not supported yet.";
+            return;
+        }
+
+        if (await EnsureDropTargetReadyAsync(target))
+        {
+            await ImportFilePathsToTargetAsync(filePaths, target);
+        }
     }
 
     /// <summary>
