@@ -13,7 +13,10 @@ public enum EvidenceDimension
     ManualUI,
     RealDevice,
     SecurityPrivacy,
-    Distribution
+    Distribution,
+    ActivationActiveLoopback,
+    VerificationActivation,
+    ChannelProof
 }
 
 public enum EvidenceResult
