@@ -57,7 +57,7 @@ public sealed class BrokerRepositoryReadCredentialProvider : IRepositoryReadCred
         var result=await _broker.AcquireRepositoryReadCredentialAsync(request,cancellationToken).ConfigureAwait(false);
         // A Succeeded status is not enough: the credential must also pass the bounded check, or
         // null is returned and the broker's failure reason is recorded.
-        if(result.Status!=RepositoryCredentialBrokerStatus.Succeeded || !IsBoundedReadCredential(result.Credential,_utcNow()))
+        if(result.Status!=RepositoryCredentialBrokerStatus.Acquired || !IsBoundedReadCredential(result.Credential,_utcNow()))
         {
             var diagnosticEvent="failure";
             ContractsRepositoryCredentialDiagnostics.Record(new ContractsRepositoryCredentialObservation(diagnosticEvent,null,"CredentialUnavailable","BrokerAccess",null,result.SafeFailureReason)); return null;

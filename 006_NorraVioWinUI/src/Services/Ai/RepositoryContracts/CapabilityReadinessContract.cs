@@ -12,6 +12,7 @@ public enum TaiAbility
     CreateImages,
     CreateSpeech,
     CreateMusic,
+    EvaluateStudentWorkImages,
 }
 
 /// <summary>

@@ -1,9 +1,3 @@
-using NorraVio.WinUI.Services.Ai.AssistantContent;
-using NorraVio.WinUI.Services.Ai.Catalog;
-using NorraVio.WinUI.Services.Ai.Protocol;
-using NorraVio.WinUI.Services.Ai.Providers;
-using NorraVio.WinUI.Services.Ai.Routing;
-using NorraVio.WinUI.Services.Ai.Schemas;
 
 namespace NorraVio.WinUI.Services.Ai.RepositoryContracts;
 
@@ -12,19 +6,6 @@ namespace NorraVio.WinUI.Services.Ai.RepositoryContracts;
 /// LastKnownGood as a fallback.
 /// </summary>
 public enum ContractsRepositorySource { Cache, LastKnownGood, Remote }
-
-public sealed record ContractsMetadataRequestObservation(
-    string Path,
-    int? StatusCode,
-    TimeSpan Elapsed,
-    bool AuthorizationStripped,
-    bool ReusedCorrelation);
-
-public sealed record ContractsRepositoryCredentialObservation(
-    string Stage,
-    string State,
-    string? FailureCategory,
-    int? HttpStatus);
 
 public sealed record ContractsRepositoryAcquisitionDiagnostic(
     IReadOnlyList<ContractsRepositoryCredentialObservation> Credentials,

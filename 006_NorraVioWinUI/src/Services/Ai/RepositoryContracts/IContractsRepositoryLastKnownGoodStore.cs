@@ -4,16 +4,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using NorraVio.Security.Entitlements.Cryptography;
 
 namespace NorraVio.WinUI.Services.Ai.RepositoryContracts;
-using SoldeRen.Repository.Contracts.Json;
-using SoldeRen.Repository.Contracts.RepositoryIndex;
-using SoldeRen.Repository.Contracts.Snapshots;
 using SoldeRen.Repository.Contracts.Artifacts;
 using SoldeRen.Repository.Contracts.Models;
 using SoldeRen.Repository.Contracts.Runtimes;
-using SoldeRen.Repository.Contracts.Install;
 using SoldeRen.Repository.Contracts.Validation;
 using NorraVio.WinUI;
 

@@ -5,16 +5,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using NorraVio.Security.Entitlements.Cryptography;
 
 namespace NorraVio.WinUI.Services.Ai.RepositoryContracts;
-using SoldeRen.Repository.Contracts.Json;
-using SoldeRen.Repository.Contracts.RepositoryIndex;
-using SoldeRen.Repository.Contracts.Snapshots;
 using SoldeRen.Repository.Contracts.Artifacts;
 using SoldeRen.Repository.Contracts.Models;
 using SoldeRen.Repository.Contracts.Runtimes;
-using SoldeRen.Repository.Contracts.Install;
 using SoldeRen.Repository.Contracts.Validation;
 using NorraVio.WinUI;
 
@@ -28,10 +23,6 @@ public interface IContractsRepositoryTransport { Task<ContractsTransportResult> 
 /// out-of-range key yields UnknownSigningKey.
 /// </summary>
 public interface IContractsRepositoryTrustStore { bool TryResolve(string keyId, string algorithm, long catalogRevision, DateTimeOffset now, out byte[] publicKey); }
-/// <summary>
-/// LastKnownGood means the remote fetch failed and stored data was used instead.
-/// </summary>
-public enum ContractsRepositorySource { Remote, LastKnownGood }
 /// <summary>
 /// Failure causes, one per stage: transport, catalog envelope and signature, rollback, manifest and
 /// policy hashes, then storage.

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using NorraVio.Security.Entitlements.Cryptography;
 using NorraVio.WinUI.Services.Startup;
 
 namespace NorraVio.WinUI.Services.Ai.RepositoryContracts;

@@ -21,6 +21,9 @@ public enum RepositoryAccessClass
     Beta,
     Developer,
     Institutional,
+    SoldeRenFreeTrial,
+    SoldeRenLimitedFreeTier,
+    BaselineFree,
 }
 
 public interface IRepositoryAccessAuthorizationService

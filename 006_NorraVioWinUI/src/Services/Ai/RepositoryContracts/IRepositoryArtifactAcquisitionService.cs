@@ -5,14 +5,9 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using SmartReader;
-using SoldeRen.Repository.Contracts.ArtifactPolicies;
 using SoldeRen.Repository.Contracts.Artifacts;
-using SoldeRen.Repository.Contracts.Checksums;
-using SoldeRen.Repository.Contracts.Json;
 using SoldeRen.Repository.Contracts.Models;
 using SoldeRen.Repository.Contracts.Runtimes;
-using SoldeRen.Repository.Contracts.Service;
 using SoldeRen.Repository.Contracts.Validation;
 using NorraVio.WinUI.Services.Ai.Runtime;
 

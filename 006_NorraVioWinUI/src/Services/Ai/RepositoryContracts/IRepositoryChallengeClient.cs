@@ -2,8 +2,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using NorraVio.Security.Entitlements.Cryptography;
-using NorraVio.Security.Entitlements.Transport;
 using NorraVio.WinUI.Services.Startup;
 
 namespace NorraVio.WinUI.Services.Ai.RepositoryContracts;

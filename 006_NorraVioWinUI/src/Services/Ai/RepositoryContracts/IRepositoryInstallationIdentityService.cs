@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using NorraVio.Security.Entitlements.Cryptography;
 
 namespace NorraVio.WinUI.Services.Ai.RepositoryContracts;
 

@@ -2,11 +2,8 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using SoldeRen.Repository.Contracts.ArtifactPolicies;
-using SoldeRen.Repository.Contracts.Json;
 using SoldeRen.Repository.Contracts.Models;
 using SoldeRen.Repository.Contracts.Runtimes;
-using SoldeRen.Repository.Contracts.Service;
 using SoldeRen.Repository.Contracts.Validation;
 using NorraVio.WinUI.Services.Ai.Runtime;
 

@@ -86,7 +86,7 @@ public sealed class OfflineEntitlementRepositoryProofService : IOfflineEntitleme
 
         // Several stored ProOffline records may exist; each is tried in turn and the first whose
         // public entitlement matches the requested id wins.
-        foreach (var item in _store.Enumerate(OfflineEntitlementFamily.ProOffline))
+        foreach (var item in _store.Enumerate(OfflineEntitlementFamily.Professional))
         {
             // Held outside the try so the finally block can wipe the decrypted key whether the
             // container check succeeds, throws or is skipped.
@@ -98,7 +98,7 @@ public sealed class OfflineEntitlementRepositoryProofService : IOfflineEntitleme
                 var record = await _store.ReadAsync(item, cancellationToken).ConfigureAwait(false);
                 key = record.Item2;
                 var material = _containers.CreateV2RepositoryProof(
-                    record.Item1, OfflineEntitlementFamily.ProOffline, key,
+                    record.Item1, OfflineEntitlementFamily.Professional, key,
                     new EntitlementEvaluationPolicy
                     {
                         NowUtc = DateTimeOffset.UtcNow,

@@ -1,5 +1,3 @@
-using LocalInference.RuntimeSelection.Core.Abstractions;
-using LocalInference.RuntimeSelection.Core.Models;
 using SoldeRen.Repository.Contracts.Models;
 
 namespace NorraVio.WinUI.Services.Ai.RepositoryContracts;

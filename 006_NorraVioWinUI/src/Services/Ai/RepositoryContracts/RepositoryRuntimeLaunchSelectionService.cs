@@ -2,7 +2,6 @@ using System.Diagnostics;
 using SoldeRen.Repository.Contracts;
 using SoldeRen.Repository.Contracts.Artifacts;
 using SoldeRen.Repository.Contracts.Catalog;
-using SoldeRen.Repository.Contracts.Hardware;
 using SoldeRen.Repository.Contracts.Models;
 using SoldeRen.Repository.Contracts.Runtimes;
 using NorraVio.WinUI.Services.Ai.Runtime;

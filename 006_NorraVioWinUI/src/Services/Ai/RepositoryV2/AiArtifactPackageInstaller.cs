@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using NorraVio.WinUI.Models.Ai.Repository;
 using NorraVio.WinUI.Models.Ai.RepositoryV2;
 
 namespace NorraVio.WinUI.Services.Ai.RepositoryV2;
