@@ -1,6 +1,4 @@
 using NorraVio.Application;
-using NorraVio.Shared.Import;
-using NorraVio.WinUI.Services.Gemini;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services.Materials;
 
@@ -8,8 +6,6 @@ namespace NorraVio.WinUI.Services.Ai;
 
 public sealed partial class AiPromptBuilder
 {
-    private sealed record SectionedPlainTextSourceCandidate(string Kind, string Text, string Note);
-
     /// <summary>
     /// Keeps the supporting summaries that were kept along with how many were dropped for lacking a
     /// summary, being duplicates or exceeding the budget.
