@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using System;
 using System.Collections.Generic;
@@ -226,6 +227,27 @@ public sealed partial class SettingsViewModel : ViewModelBase
 		  LastSuccessfulLocalBackupUtc = _cloudBackups.GetSettings().LastSuccessfulLocalBackupUtc, LastSuccessfulCloudCopyUtc = _cloudBackups.GetSettings().LastSuccessfulCloudCopyUtc }, true);
 		RefreshBackupSettings();
 		RefreshCloudDestinationStatus();
+	}
+	public string GetBackupsFolder()
+	{
+		// The folder is created on demand so that "Open Folder" works before the first backup.
+		System.IO.Directory.CreateDirectory(NorraVio.WinUI.Services.ApplicationDataPaths.BackupsDirectory);
+		return NorraVio.WinUI.Services.ApplicationDataPaths.BackupsDirectory;
+	}
+	public async System.Threading.Tasks.Task CheckForApplicationUpdatesAsync()
+	{
+		StatusText = "Checking for application updates…";
+		try
+		{
+			var result = await App.Services!.GetRequiredService<IApplicationUpdateService>().CheckAsync("Stable");
+			var available = result.Projection.DownloadState == ApplicationUpdateState.UpdateAvailable;
+			StatusText = (available ? "Application update available" + (string.IsNullOrWhiteSpace(result.Projection.AvailableVersion) ? "." : ": " + result.Projection.AvailableVersion + ".") : result.SafeMessage ?? "The update check completed.")
+				+ (result.UserActionUri is null ? string.Empty : " " + result.UserActionUri);
+		}
+		catch (Exception)
+		{
+			StatusText = "Application updates could not be checked. Model and runtime setup was not changed.";
+		}
 	}
 	public IReadOnlyList<TeachingDatabaseBackupDescriptor> GetBackupInventory()
 	{
