@@ -583,13 +583,13 @@ public sealed class ClassroomEditorViewModel : ViewModelBase
         // active classroom.
         PersistActiveClassroom(classroom);
         StatusText = "Classroom saved.";
-        _navigationService.NavigateTo("classroom", replaceCurrent: true);
+        _navigationService.NavigateTo("classroom", forceReload: true);
         return Task.FromResult(true);
     }
 
     public void Cancel()
     {
-        _navigationService.NavigateTo("classroom", replaceCurrent: false);
+        _navigationService.NavigateTo("classroom", forceReload: false);
     }
 
     public void ClonePlaceholder()
@@ -649,7 +649,7 @@ public sealed class ClassroomEditorViewModel : ViewModelBase
         }
 
         StatusText = "Classroom deleted.";
-        _navigationService.NavigateTo("classroom", replaceCurrent: true);
+        _navigationService.NavigateTo("classroom", forceReload: true);
         return Task.CompletedTask;
     }
 
@@ -686,7 +686,7 @@ public sealed class ClassroomEditorViewModel : ViewModelBase
 
         if (result.Success)
         {
-            _navigationService.NavigateTo("classroom", replaceCurrent: true);
+            _navigationService.NavigateTo("classroom", forceReload: true);
         }
 
         return result;

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System;
 using System.IO;
 using System.Linq;
@@ -621,4 +622,68 @@ public sealed partial class SettingsViewModel : ViewModelBase
             _machineAiConfiguration.Current.ApplyTo(preferences);
             return preferences;
         }
+
+    private static readonly string[] KnownAiProcessingModes =
+    [
+        AppPreferences.AiProcessingModeControlledLocalRunner,
+        AppPreferences.AiProcessingModeLocalHttpApi,
+        AppPreferences.AiProcessingModeControlledLlamaCppServer,
+        AppPreferences.AiProcessingModeSoldeRenCloudService,
+        AppPreferences.AiProcessingModePrivateApi
+    ];
+
+    private static double Clamp(double value, double minimum, double maximum) => Math.Min(maximum, Math.Max(minimum, value));
+
+    /// <summary>
+    /// Returns the listed option that matches the value ignoring case, or the fallback when the
+    /// value is not one of the options.
+    /// </summary>
+    private static string EnsureOption(ObservableCollection<string> options, string? value, string fallback) =>
+        options.FirstOrDefault(option => string.Equals(option, value?.Trim(), StringComparison.OrdinalIgnoreCase)) ?? fallback;
+
+    private static bool ContainsOption(ObservableCollection<string> options, string? value) =>
+        options.Any(option => string.Equals(option, value, StringComparison.OrdinalIgnoreCase));
+
+    private static void Replace(ObservableCollection<string> options, IEnumerable<string> values)
+    {
+        options.Clear();
+        foreach (var value in values)
+        {
+            options.Add(value);
+        }
+    }
+
+    private static string EmptyToDefault(string? value, string fallback) =>
+        string.IsNullOrWhiteSpace(value) ? fallback : value.Trim();
+
+    private static string? EmptyToNull(string? value) =>
+        string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+
+    private static string? FirstNonEmpty(params string?[] values) =>
+        values.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))?.Trim();
+
+    /// <summary>
+    /// Unknown or blank modes fall back to the default Local HTTP API mode.
+    /// </summary>
+    private static string NormalizeAiProcessingMode(string? mode) =>
+        KnownAiProcessingModes.FirstOrDefault(known => string.Equals(known, mode?.Trim(), StringComparison.OrdinalIgnoreCase))
+        ?? AppPreferences.DefaultAiProcessingMode;
+
+    private static string FormatPathSourceHint(string? path, LocalPathSource source)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            return "Not set";
+        }
+
+        return source switch
+        {
+            LocalPathSource.InheritedFromStandardFolder => "From the standard AI model folder",
+            LocalPathSource.ManagedRepository => "Installed by NorraVio",
+            LocalPathSource.ManualOverride => "Manual override",
+            LocalPathSource.ExplicitPath => "Explicit path",
+            LocalPathSource.UserSelected => "Selected by you",
+            _ => "Not set"
+        };
+    }
 }
