@@ -4,15 +4,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.Storage.Pickers;
-using LocalInference.RuntimeSelection.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
-using NorraVio.Application.Abstractions;
-using NorraVio.Application.Abstractions.Ai;
 using NorraVio.Domain;
 using NorraVio.Models;
 using NorraVio.Repositories;
@@ -21,10 +18,7 @@ using NorraVio.WinUI.Models.Ai.Runtime;
 using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Ai.Runtime;
-using NorraVio.WinUI.Services.Entitlements;
-using NorraVio.WinUI.Services.Parsing.Doc;
 using NorraVio.WinUI.ViewModels;
-using NorraVio.WinUI.Windows;
 
 namespace NorraVio.WinUI.Controls
 {

@@ -1,12 +1,9 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using System.Runtime.InteropServices.WindowsRuntime;
-using NorraVio.Application.Security.Entitlements;
-using NorraVio.Infrastructure.Security.Entitlements;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai.Runtime;
 using NorraVio.WinUI.ViewModels;
-using NorraVio.WinUI.ViewModels.Ai.Search;
 
 namespace NorraVio.WinUI.Views;
 

@@ -1,8 +1,6 @@
 using System.Net.Http.Json;
 using NorraVio.WinUI.Models.Ai.Runtime;
-using NorraVio.WinUI.Models.Settings.Core;
 using NorraVio.WinUI.Services.Ai;
-using NorraVio.WinUI.Services.Ai.Llm.LocalInference;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;

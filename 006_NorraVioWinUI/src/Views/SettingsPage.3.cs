@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using NorraVio.WinUI.Models.Ai.Runtime;
 using NorraVio.WinUI.Models;
-using NorraVio.WinUI.Models.Settings;
 using NorraVio.WinUI.Services.Ai.Runtime;
 using NorraVio.WinUI.ViewModels;
 using NorraVio.WinUI.Services;

@@ -17,7 +17,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai.Runtime;
-using NorraVio.WinUI.Models.Ai.Models;
 using System.Runtime.InteropServices;
 using Windows.Storage.Pickers;
 

@@ -2,7 +2,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Models.Ai.Runtime;
-using NorraVio.WinUI.Services.Ai.Catalog;
 using NorraVio.WinUI.Services.Ai.Runtime;
 
 namespace NorraVio.WinUI.Views;

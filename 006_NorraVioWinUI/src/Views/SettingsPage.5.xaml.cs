@@ -1,11 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using NorraVio.Application.Persistence;
-using NorraVio.Domain.Content;
-using NorraVio.WinUI.Models.Ai.Host;
-using NorraVio.WinUI.Models.Ai.Local;
 using NorraVio.WinUI.Models.Ai.Runtime;
-using NorraVio.WinUI.Models.Resources;
 using Microsoft.UI.Xaml.Data;
 using NorraVio.WinUI.Services.Ai.Runtime;
 using NorraVio.WinUI.ViewModels;

@@ -5,27 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using NorraVio.Application.Models.Dialogues;
-using NorraVio.Application.Models.Responses;
-using NorraVio.Domain.Llm;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services.Audio;
-using NorraVio.WinUI.Services.Commands;
-using NorraVio.WinUI.Services.Dialogues;
-using NorraVio.WinUI.Services.Entitlements;
-using NorraVio.WinUI.Services.Llm;
-using NorraVio.WinUI.Services.Llm.Runtime;
-using NorraVio.WinUI.Services.Llm.Settings;
-using NorraVio.WinUI.Services.Llm.Setup;
-using NorraVio.WinUI.Services.Llm.Updates;
-using NorraVio.WinUI.Services.Ocr;
-using NorraVio.WinUI.Services.Presentations.Style;
-using NorraVio.WinUI.Services.Sources;
-using NorraVio.WinUI.Services.Text;
-using NorraVio.WinUI.Services.Updates;
 using NorraVio.WinUI.Models.Ai.Runtime;
-using NorraVio.WinUI.Services.Ai.Registry;
-using NorraVio.WinUI.Services.Ai.Downloads;
 
 namespace NorraVio.WinUI.Views;
 

@@ -13,14 +13,9 @@ using Windows.Storage.Pickers;
 using LlmModuleKind = NorraVio.WinUI.Models.Ai.Runtime.AiModuleKind;
 using RuntimeLlmModuleKind = NorraVio.WinUI.Services.Ai.Runtime.EldeNorModuleKind;
 using NorraVio.WinUI.Models.Ai.Runtime;
-using NorraVio.Domain.Documents;
 using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Ai.Runtime;
-using NorraVio.WinUI.Services.Entitlements;
-using NorraVio.WinUI.Services.Plugins;
-using NorraVio.WinUI.Services.Autonomy;
-using NorraVio.WinUI.Services.Ai.Runtime.AssistantWorkers;
 using WinRT.Interop;
 
 namespace NorraVio.WinUI.Views;

@@ -14,8 +14,6 @@ using System.Threading.Tasks;
 using NorraVio.WinUI.Models.Ai.Runtime;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Ai.Runtime;
-using NorraVio.WinUI.Services.Navigation;
-using NorraVio.WinUI.Services.Preferences;
 using NorraVio.WinUI.ViewModels;
 using Windows.Storage.Pickers;
 

@@ -1,12 +1,6 @@
 using Microsoft.UI.Xaml.Controls;
-using PasswordStrength = NorraVio.WinUI.Services.Privacy.PasswordStrength;
 using ProtectedContentAccessService = NorraVio.WinUI.Services.Privacy.ProtectedContentAccessService;
-using SensitiveContentSanitizer = NorraVio.WinUI.Services.Privacy.SensitiveContentSanitizer;
-using StudentVaultImportResult = NorraVio.WinUI.Services.Privacy.StudentVaultImportResult;
 using StudentVaultTransferProgress = NorraVio.WinUI.Services.Privacy.StudentVaultTransferProgress;
-using StudentVaultTransferService = NorraVio.WinUI.Services.Privacy.StudentVaultTransferService;
-using StandardFileOperationError = NorraVio.WinUI.Services.IO.FileSystemSafety.StandardFileOperationError;
-using StandardFileOperationException = NorraVio.WinUI.Services.IO.FileSystemSafety.StandardFileOperationException;
 
 namespace NorraVio.WinUI.Views;
 

@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Input;
 using Windows.System;
 using Windows.UI;
 using DataPackageOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation;
-using NorraVio.Domain.Models;
 using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Ai.Runtime;

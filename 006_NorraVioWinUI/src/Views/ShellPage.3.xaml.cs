@@ -14,7 +14,6 @@ using Windows.Storage.Pickers;
 using Windows.System;
 using NorraVio.WinUI.Controls;
 using NorraVio.WinUI.Models;
-using NorraVio.WinUI.Navigation;
 using NorraVio.WinUI.Services;
 
 namespace NorraVio.WinUI.Views;

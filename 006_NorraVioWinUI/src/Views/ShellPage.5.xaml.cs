@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services;
-using NorraVio.WinUI.Services.Skills;
 using NorraVio.WinUI.ViewModels;
 using NorraVio.WinUI.Views.Windows;
 using WinRT.Interop;

@@ -18,7 +18,6 @@ using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Audio;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Import;
-using NorraVio.WinUI.Services.Preferences;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.ViewModels;
 
