@@ -23,13 +23,6 @@ using ModelContextProcessingState = NorraVio.WinUI.Models.ContextProcessingState
 using UiColor = Windows.UI.Color;
 using UiBrush = Microsoft.UI.Xaml.Media.Brush;
 using NorraVio.WinUI.Services.Import;
-using NorraVio.WinUI.Services.DiskUsage;
-using ContextAttachmentKind = NorraVio.Domain.Context.ContextAttachmentKind;
-using ContextResourceResolverService = NorraVio.Application.Context.ContextResourceResolverService;
-using ResolvedContextResource = NorraVio.Domain.Context.ResolvedContextResource;
-using DiskUsageOperationRequest = NorraVio.WinUI.Services.DiskUsage.DiskUsageOperationRequest;
-using DiskUsageOperationResult = NorraVio.WinUI.Services.DiskUsage.DiskUsageOperationResult;
-using DiskUsageOperationType = NorraVio.WinUI.Services.DiskUsage.DiskUsageOperationType;
 using WinRT.Interop;
 
 namespace NorraVio.WinUI.Controls;
@@ -260,91 +253,6 @@ public sealed partial class ContextManagerPanel : UserControl
     private void CreateMaterialsFromSourceContextMenuItem_Click(object sender, RoutedEventArgs e)
     {
         ViewModel.CreateMaterialsFromSelectedSource();
-    }
-
-    /// <summary>
-    /// Prepares an imported resource for sequence use. It imports the master file, confirms the
-    /// session, lets the teacher review the role of each evidence segment, and promotes a complete
-    /// activity only for source-activity evidence. Only InvalidOperationException is handled here;
-    /// any other exception escapes this async void handler.
-    /// </summary>
-    private async void PrepareForSequenceUse_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is not Button { Tag: ImportPreparationResult prepared })
-        {
-            return;
-        }
-
-        try
-        {
-            // The file name without its extension becomes the context name, so "week3.pdf" becomes
-            // "week3".
-            var originalName = Path.GetFileNameWithoutExtension(prepared.Resource.OriginalFilename);
-            using Stream stream = File.OpenRead(prepared.Resource.DeterministicMasterPath);
-            var context = await App.TeachingSessionService.ImportCompleteTeachingSequenceContextAsync(
-                $"default-{AppOperator.Id}",
-                originalName,
-                prepared.Resource.OriginalQuestion,
-                prepared.Resource.OriginalFilename,
-                prepared.Resource.SourceReliability,
-                stream);
-            await App.TeachingSessionService.ConfirmCompleteTeachingSequenceAsync(context.TeachingSessionId!);
-            var segments = new List<CorpusSegment>();
-            // Segments are reviewed one at a time, in the order the service returns them, each
-            // with its own modal dialog.
-            foreach (var evidenceSegment in await App.TeachingSessionService.GetEvidenceSegmentsAsync(context.TeachingSessionId!, context.PreparedMaterial!.Id))
-            {
-                var segment = evidenceSegment;
-                var defaultRole = ProposePreparedSegmentRole(segment.Text);
-                var selection = await ImportPreparationSegmentRoleDialog.ShowAsync(XamlRoot, prepared.Resource.OriginalFilename, segment, defaultRole);
-                // The role is re-assigned only when the teacher changes it. An unchanged choice
-                // keeps the stored segment, and the selected learning objective is then not sent.
-                if (selection.Role != defaultRole)
-                {
-                    segment = await App.TeachingSessionService.AssignEvidenceSegmentRoleAsync(segment.Id, selection.Role, selection.LearningObjectiveId);
-                }
-
-                segments.Add(segment);
-            }
-
-            ContextItemId? activityContextItemId = null;
-            // For source-activity evidence, at least one segment must be eligible as a complete
-            // activity and the promotion must yield exercise segments. Otherwise the method stops
-            // with the save-error status and skips scope selection, even though the session was
-            // already confirmed.
-            if (prepared.Resource.EvidenceClass == ResourceEvidenceClass.SourceActivity)
-            {
-                if (segments.Any(segment => segment.IsEligibleAsCompleteActivity))
-                {
-                    var sourceMaterial = await App.TeachingSessionService.PromoteCompleteSourceActivityAsync(context.TeachingSessionId! , prepared.Resource.Id, segments);
-                    if (!sourceMaterial.ExerciseSegmentIds.Any())
-                    {
-                        ViewModel.StatusText = App.TeachingLanguage.T("Import.Workflow.SaveError");
-                        return;
-                    }
-                }
-                else
-                {
-                    ViewModel.StatusText = App.TeachingLanguage.T("Import.Workflow.SaveError");
-                    return;
-                }
-            }
-            ViewModel.StatusText = prepared.Resource.EvidenceClass == ResourceEvidenceClass.SourceActivity
-                ? $"{prepared.Resource.OriginalFilename} prepared: {segments.Count(segment => segment.IsEligibleAsCompleteActivity)} explicit exercise pool(s) and {segments.Count(segment => segment.IsProcessClean)} clean method segment(s)."
-                : $"{prepared.Resource.OriginalFilename} prepared: {segments.Count(segment => segment.IsProcessClean)} process-clean segment(s). No complete activity was promoted.";
-            // The Materials scope is selected only after a successful preparation.
-            App.ActiveTeachingContextService.SelectScope(
-                ActiveScopeLevel.Materials,
-                $"{prepared.Resource.OriginalFilename} ready",
-                prepared.Resource.OriginalFilename,
-                "Preparation approved for sequence/tutor use",
-                contextItemId: activityContextItemId);
-        }
-        catch (InvalidOperationException ex)
-        {
-            ViewModel.StatusText = "Preparation rejected and no evidence was saved.";
-            await ShowMessageDialogAsync("Preparation could not be saved", ex.Message);
-        }
     }
 
     /// <summary>

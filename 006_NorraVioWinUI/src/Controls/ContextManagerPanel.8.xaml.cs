@@ -182,6 +182,8 @@ public sealed partial class ContextManagerPanel : UserControl
         }
     }
 
+    private void PrepareSelectedSegments_Click(object sender, RoutedEventArgs e) => PrepareSelectedSegmentsAsync();
+
     private async void PrepareSelectedSegmentsAsync()
     {
         ContextItem? item = ViewModel.SelectedItem;
