@@ -7,22 +7,10 @@ using MsUiXaml = Microsoft.UI.Xaml;
 using WinRT.Interop;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Models.Ai.Runtime;
-using NorraVio.WinUI.Models.Ai.Runtime.AudioTranscription;
-using NorraVio.WinUI.Models.Ai.Runtime.Messages;
-using NorraVio.WinUI.Models.Automation;
-using NorraVio.WinUI.Models.Education;
-using NorraVio.WinUI.Models.Files;
-using NorraVio.WinUI.Models.Resources;
 using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Ai.Runtime;
-using NorraVio.WinUI.Services.Ai.Runtime.AudioTranscription;
-using NorraVio.WinUI.Services.Ai.Runtime.Discovery;
-using NorraVio.WinUI.Services.Ai.Runtime.Messages;
 using NorraVio.WinUI.Services.Ai.Capabilities;
-using NorraVio.WinUI.Services.Automation;
-using NorraVio.WinUI.Services.Optimization;
-using NorraVio.WinUI.Services.Resources;
 using NorraVio.WinUI.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Windows.Storage;
@@ -32,6 +20,17 @@ namespace NorraVio.WinUI.Views;
 
 public sealed partial class SettingsPage : Page
 {
+    private readonly Dictionary<MsUiXaml.Window, string> _setupSourceModes = new();
+    private readonly Dictionary<MsUiXaml.Window, string> _manualTextRuntimePaths = new();
+    private readonly Dictionary<MsUiXaml.Window, string> _manualTextModelRoles = new();
+    private readonly Dictionary<MsUiXaml.Window, string> _manualTextModelPaths = new();
+    private readonly Dictionary<MsUiXaml.Window, string> _manualVisionModelPaths = new();
+    private readonly Dictionary<MsUiXaml.Window, string> _manualVisionProjectorPaths = new();
+    private readonly List<MsUiXaml.Window> _settingsWindows = new();
+    private MsUiXaml.Window? _activeSettingsPickerOwner;
+    private ContentDialog? _activeInstallationManagerDialog;
+    private bool _databaseStorageUiReady;
+
     public SettingsViewModel ViewModel { get; }
 
     public SettingsPage()
@@ -39,6 +38,12 @@ public sealed partial class SettingsPage : Page
         InitializeComponent();
         ViewModel = App.Services.GetRequiredService<SettingsViewModel>();
         DataContext = ViewModel;
+        // The storage scope box reacts to the teacher only after the loaded values are in place.
+        Loaded += async (_, _) =>
+        {
+            await ViewModel.LoadAsync();
+            _databaseStorageUiReady = true;
+        };
     }
 
     private string BuildLlmSetupStatus()

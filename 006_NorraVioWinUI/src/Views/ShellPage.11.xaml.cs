@@ -9,8 +9,6 @@ using Microsoft.UI.Xaml.Navigation;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.DependencyInjection;
 using NorraVio.WinUI.Services;
-using EntityQualityStatus = NorraVio.WinUI.Services.EntityAssignmentCompletionService.EntityQualityStatus;
-using ContinuationOpenResult = NorraVio.WinUI.Services.ContentGenerationContinuationService.ContinuationOpenResult;
 using Windows.ApplicationModel.DataTransfer;
 using WinRT;
 
@@ -517,6 +515,21 @@ public sealed partial class ShellPage
     /// The message is set as plain Content without wrapping, which suits short texts. Use
     /// ShowTextDialogAsync for longer ones.
     /// </summary>
+    /// <summary>
+    /// Hands the message to screen readers without interrupting what they are reading.
+    /// </summary>
+    private Task AnnouncePolitelyAsync(string message)
+    {
+        var peer = Microsoft.UI.Xaml.Automation.Peers.FrameworkElementAutomationPeer.FromElement(this)
+            ?? Microsoft.UI.Xaml.Automation.Peers.FrameworkElementAutomationPeer.CreatePeerForElement(this);
+        peer?.RaiseNotificationEvent(
+            Microsoft.UI.Xaml.Automation.Peers.AutomationNotificationKind.Other,
+            Microsoft.UI.Xaml.Automation.Peers.AutomationNotificationProcessing.All,
+            message,
+            "ShellProgress");
+        return Task.CompletedTask;
+    }
+
     private async Task ShowMessageAsync(string title, string message)
     {
         await new ContentDialog

@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using NorraVio.WinUI.Infrastructure;
-using NorraVio.WinUI.Localization;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Import;
@@ -957,6 +956,19 @@ public sealed partial class ShellPage
         };
 
         return await dialog.ShowAsync() == ContentDialogResult.Primary;
+    }
+
+    /// <summary>
+    /// Dialog text in the app's ink colour instead of the theme's, so it reads on the orange-framed dialogs.
+    /// </summary>
+    private static Microsoft.UI.Xaml.ResourceDictionary CreateAppForegroundResources()
+    {
+        var foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["AppTextBrush"];
+        return new Microsoft.UI.Xaml.ResourceDictionary
+        {
+            ["ContentDialogForeground"] = foreground,
+            ["TextFillColorPrimaryBrush"] = foreground
+        };
     }
 
     private async Task ShowInfoDialogAsync(string title, string message)
