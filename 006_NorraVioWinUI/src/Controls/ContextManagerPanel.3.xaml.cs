@@ -434,94 +434,18 @@ public sealed partial class ContextManagerPanel : UserControl
     }
 
     /// <summary>
-    /// The route depends on the item. Discussion sessions go to Details, audio candidates go to the
-    /// audio dialog, and only the four image types reach crop selection.
+    /// Audio candidates go to the audio dialog; everything else goes to the image area selection,
+    /// which reports in the status when the item is no teacher-context image.
     /// </summary>
     private async Task OpenCropSelectionWindowAsync(ContextItem item)
     {
-        if (item.Type == ModelContextType.DiscussionSession)
-        {
-            ViewModel.StatusText = "Discussion details still use the teacher Details view until the discussion-source review workspace is opened.";
-            OpenSelectedContextItemDetails("Details");
-            return;
-        }
-
         if (NorraVio.WinUI.ViewModels.ContextManagerViewModel.IsTeacherContextAudioCandidate(item))
         {
             await OpenAudioProcessingDialogAsync(item, "ContextMenu:Details");
             return;
         }
 
-        if (item.Type is not (ModelContextType.ClassroomImage or ModelContextType.ScenarioImage or ModelContextType.MaterialImage or ModelContextType.RubricImage))
-        {
-            ViewModel.StatusText = "Double-click is available only for image files.";
-            return;
-        }
-
-        // When no crop session can be created, the status explains why. Classroom images get their
-        // own message first, then items with no manual method, then display-only previews.
-        if (!ViewModel.TryCreateCropSession(item, out var session) || session is null)
-        {
-            if (item.Type is ModelContextType.ClassroomImage)
-            {
-                ViewModel.StatusText =
-                    "Flagged concern regions need manual processing before OCR, and Classroom Image Context contains only Concern Source segments.";
-                return;
-            }
-
-            if (HasNoManualTranscriptProcessingMethods(item))
-            {
-                ViewModel.StatusText = $"No manual transcript processing is available yet for {item.DisplayName}.";
-                return;
-            }
-
-            ViewModel.StatusText = ViewModel.IsDisplayOnlyPreview(item)
-                ? "This file opens in a native Windows 11 viewer. Manual transcript processing is available only for image files."
-                : "Manual transcript processing is currently available only for supported image files.";
-            return;
-        }
-
-        try
-        {
-            var dialog = new ContentDialog
-            {
-                Title = "Crop Selection",
-                PrimaryButtonText = "Save",
-                CloseButtonText = "Cancel",
-                DefaultButton = ContentDialogButton.Close,
-                XamlRoot = XamlRoot,
-                Content = new ManualCropSelectionDialogContent(session),
-                Foreground = (UiBrush)Microsoft.UI.Xaml.Application.Current.Resources["AppTextBrush"],
-                Background = (UiBrush)Microsoft.UI.Xaml.Application.Current.Resources["AppSurfaceBrush"]
-            };
-
-            var dialogResult = await dialog.ShowAsync();
-            if (dialogResult != ContentDialogResult.Primary)
-            {
-                ViewModel.StatusText = "Crop selection canceled.";
-                return;
-            }
-
-            // Saving with no rectangle drawn reports a status and leaves the dialog closed without
-            // processing anything.
-            if (!session.TryBuildProcessedSelection(out var selection) || selection is null)
-            {
-                ViewModel.StatusText = "Draw a crop rectangle before saving one or more transcript areas.";
-                return;
-            }
-
-            await ViewModel.OpenProcessingPreviewAsync(item, selection);
-        }
-        catch (InvalidOperationException ex)
-        {
-            ViewModel.StatusText = "Crop selection could not be opened. Please check that the image still exists and try again.";
-            App.LogicLog.Warning($"[{nameof(ContextManagerPanel)}] Crop selection session creation failed: {ex.Message}");
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException or System.Runtime.InteropServices.COMException)
-        {
-            ViewModel.StatusText = "Crop selection could not be opened. Please check that the image still exists and try again.";
-            App.LogicLog.Warning($"[{nameof(ContextManagerPanel)}] Crop selection session creation failed: {ex.Message}");
-        }
+        await OpenSelectedImageAreaProcessingAsync(item);
     }
 
     /// <summary>
