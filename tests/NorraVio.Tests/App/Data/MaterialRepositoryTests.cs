@@ -1,5 +1,8 @@
+using Microsoft.Data.Sqlite;
 using NorraVio.Models;
+using NorraVio.Persistence.Repositories;
 using NorraVio.Repositories;
+using NorraVio.WinUI.Services.Startup;
 using Xunit;
 
 namespace NorraVio.Tests.App.Data;
@@ -40,5 +43,29 @@ public sealed class MaterialRepositoryTests
         Assert.Throws<RepositoryValidationException>(() => materials.SaveAggregate(unnamed, [], isNew: true));
         materials.Delete(material.Id);
         Assert.Equal(0, db.Count("material_parts"));
+    }
+
+    [Fact]
+    public void FaultBeforeCommit_LeavesNeitherMaterialNorParts()
+    {
+        using var db = new TeachingDatabase();
+        db.AddSubject();
+        var materials = new MaterialRepository(new FaultingConnections(db.Connections, RepositoryStorageFaultPoint.BeforeCommit));
+
+        var error = Assert.Throws<StorageOperationException>(() => materials.SaveAggregate(db.NewMaterial("Reading"), [Part("StudentPage", "Text", 0)], isNew: true));
+        Assert.Equal(StorageFailureKind.IoFailure, error.Kind);
+        Assert.Equal(0, db.Count("materials") + db.Count("material_parts"));
+    }
+
+    private sealed class FaultingConnections(IDatabaseConnectionFactory inner, RepositoryStorageFaultPoint failAt) : IDatabaseConnectionFactory, IRepositoryStorageFaultInjector
+    {
+        public SqliteConnection CreateConnection() => inner.CreateConnection();
+
+        public SqliteConnection OpenConnection() => inner.OpenConnection();
+
+        public void ThrowIfRequested(string operation, RepositoryStorageFaultPoint point)
+        {
+            if (point == failAt) throw new IOException("Injected fault at " + operation);
+        }
     }
 }
