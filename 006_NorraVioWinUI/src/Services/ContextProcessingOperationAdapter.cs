@@ -34,7 +34,7 @@ public static class ContextProcessingOperationAdapter
             DisplayName = item.DisplayName,
             CurrentPhase = item.ProcessingState.ToString(),
             State = state,
-            ProgressKind = totalParts is > 0 ? OperationProgressKind.Determinate : OperationProgressKind.Indeterminate,
+            ProgressKind = totalParts is > 0 ? OperationProgressKind.Items : OperationProgressKind.Indeterminate,
             CompletedUnits = completedParts,
             TotalUnits = totalParts,
             PrimaryStatus = state == OperationExecutionState.Failed ? "Source processing failed." : $"Source processing: {item.ProcessingState}.",

@@ -172,6 +172,37 @@ public sealed partial class DraftRecoveryStore
         }
     }
 
+    /// <summary>
+    /// Reads every stored snapshot, newest first. Files that cannot be read or parsed, or that
+    /// carry another schema version, are skipped so one damaged draft never hides the others.
+    /// </summary>
+    public IReadOnlyList<DraftRecoverySnapshot> LoadAll()
+    {
+        if (!Directory.Exists(_rootPath))
+        {
+            return Array.Empty<DraftRecoverySnapshot>();
+        }
+
+        var snapshots = new List<DraftRecoverySnapshot>();
+        foreach (string path in Directory.EnumerateFiles(_rootPath, "*.json"))
+        {
+            try
+            {
+                DraftRecoverySnapshot? snapshot = JsonSerializer.Deserialize<DraftRecoverySnapshot>(File.ReadAllText(path));
+                if (snapshot is not null && snapshot.SchemaVersion == CurrentSchemaVersion)
+                {
+                    snapshots.Add(snapshot);
+                }
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+            {
+                Trace.TraceWarning("Draft recovery snapshot skipped. ExceptionType={0}", exception.GetType().Name);
+            }
+        }
+
+        return snapshots.OrderByDescending(snapshot => snapshot.UpdatedAtUtc).ToList();
+    }
+
     private string GetSnapshotPath(string draftId)
     {
         // The file name is a hash of the draft id, so any id gives a valid, fixed-length name; the

@@ -134,7 +134,7 @@ public sealed class SessionDraftRegistry
             _appStatusMessageService.ShowWarning(
                 "Your changes are still open, but NorraVio could not update the recovery copy.",
                 "draft-recovery",
-                source: "Recovery");
+                sourceArea: "Recovery");
         }
 
         DraftsChanged?.Invoke(this, EventArgs.Empty);

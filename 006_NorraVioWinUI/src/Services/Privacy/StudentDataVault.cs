@@ -13,7 +13,7 @@ public sealed class StudentDataVault : IStudentDataVault, IStudentVaultAvailabil
     private readonly IStudentDataProtector _protector;
     private readonly string _databasePath;
     private readonly IStudentVaultPersistenceFaultInjector? _faults;
-    public StudentDataVault(IStudentDataProtector protector) : this(protector,GetDefaultDatabasePath(),null) { }
+    public StudentDataVault(IStudentDataProtector protector) : this(protector,GetDefaultDatabasePath(),(IStudentVaultPersistenceFaultInjector?)null) { }
     private readonly object _gate = new();
     private StudentVaultAvailability _availability = new(
         StudentVaultAvailabilityState.Unavailable,"Student Vault initialization has not completed.");

@@ -55,8 +55,8 @@ public sealed class ReportLengthPolicy : IReportLengthPolicy
         // headroom; 300 words gives 856, then raised to the 1,024 floor. The long arithmetic and
         // the int.MaxValue cap keep huge values from overflowing before the clamp.
         var tokenEstimate = constraint.Unit == ReportLengthUnit.Words
-            ? checked((int)Math.Min(int.MaxValue, constraint.Value * 2L + 256L))
-            : checked((int)Math.Min(int.MaxValue, constraint.Value / 2L + 256L));
+            ? checked((int)Math.Min(int.MaxValue, constraint.Value.Value * 2L + 256L))
+            : checked((int)Math.Min(int.MaxValue, constraint.Value.Value / 2L + 256L));
         // The result always lies between 1,024 and 8,192 tokens.
         return Math.Clamp(tokenEstimate, 1_024, 8_192);
     }
