@@ -26,15 +26,15 @@ public sealed class CommercialServerEntitlementProvider
 {
     public EntitlementValidationResult PreviewUnavailable(ActivationCodeClassification classification)
     {
-        if (classification.Family != ActivationCodeFamily.CommercialServerLicense)
+        if (classification.Family != ActivationCodeFamily.OnlineCommercial)
         {
             return EntitlementValidationResult.Failure(
-                EntitlementFailureCategory.FormatInvalid,
+                EntitlementFailureCategory.InvalidCodeFormat,
                 "The activation code format is invalid.");
         }
 
         return EntitlementValidationResult.Failure(
-            EntitlementFailureCategory.OnlineFeatureUnavailable,
+            EntitlementFailureCategory.OnlineActivationUnavailable,
             "Online license activation is not available in this build. You can continue with NorraVio Free or activate a supported offline entitlement.");
     }
 }
@@ -77,7 +77,7 @@ public sealed class EntitlementActivationCoordinator : IEntitlementActivationCoo
             return Failure(classification, classification.FailureCategory);
         }
 
-        if (classification.Family == ActivationCodeFamily.CommercialServerLicense)
+        if (classification.Family == ActivationCodeFamily.OnlineCommercial)
         {
             return new OfflineEntitlementActivationPreview
             {
@@ -106,7 +106,7 @@ public sealed class EntitlementActivationCoordinator : IEntitlementActivationCoo
 
         if (candidates.Count == 0)
         {
-            return Failure(classification, EntitlementFailureCategory.LicenseFileMissing);
+            return Failure(classification, EntitlementFailureCategory.NoMatchingOfflineFile);
         }
 
         // When every candidate fails, the caller sees the failure from the last file tried, not
@@ -137,7 +137,7 @@ public sealed class EntitlementActivationCoordinator : IEntitlementActivationCoo
         {
             Classification = classification,
             Validation = finalFailure ?? EntitlementValidationResult.Failure(
-                EntitlementFailureCategory.LicenseFileMissing,
+                EntitlementFailureCategory.NoMatchingOfflineFile,
                 "No matching offline entitlement file was found.")
         };
     }
@@ -173,7 +173,7 @@ public sealed class EntitlementActivationCoordinator : IEntitlementActivationCoo
     }
 
     /// <summary>
-    /// Only LicenseFileMissing gets the "choose a file or continue with Free" hint; every other
+    /// Only NoMatchingOfflineFile gets the "choose a file or continue with Free" hint; every other
     /// category shares one generic message.
     /// </summary>
     private static OfflineEntitlementActivationPreview Failure(
@@ -185,7 +185,7 @@ public sealed class EntitlementActivationCoordinator : IEntitlementActivationCoo
             Classification = classification,
             Validation = EntitlementValidationResult.Failure(
                 category,
-                category == EntitlementFailureCategory.LicenseFileMissing
+                category == EntitlementFailureCategory.NoMatchingOfflineFile
                 ? "No matching offline entitlement file was found. Choose a license file manually or continue with Free."
                 : "The activation code or entitlement file could not be verified.")
         };
