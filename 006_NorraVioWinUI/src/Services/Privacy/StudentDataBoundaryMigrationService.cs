@@ -177,7 +177,7 @@ public sealed class StudentDataBoundaryMigrationService
         // means activation finished before the journal was closed, so it is only marked Completed.
         if (inspection.State == TeachingDatabaseStartupState.Available)
         {
-            UpdateJournal(pending.Value, "Completed", Models.Startup.RecoveryJournalStatus.Completed);
+            UpdateJournal(pending, "Completed", Models.Startup.RecoveryJournalStatus.Completed);
             return new StudentDataBoundaryMigrationResult(
                 StudentDataBoundaryMigrationState.NotRequired,
                 "A previously activated Student Data Boundary database was verified during startup recovery.");
@@ -188,14 +188,14 @@ public sealed class StudentDataBoundaryMigrationService
             if (!vault.GetStatus().Available)
             {
                 var blocked = Blocked(vault);
-                UpdateJournal(pending.Value, "BlockedByVault", Models.Startup.RecoveryJournalStatus.RequiresUserAction);
+                UpdateJournal(pending, "BlockedByVault", Models.Startup.RecoveryJournalStatus.RequiresUserAction);
                 return blocked;
             }
 
             return Migrate(fullPath, vault);
         }
 
-        UpdateJournal(pending.Value, "FailedRecoverable", Models.Startup.RecoveryJournalStatus.Failed);
+        UpdateJournal(pending, "FailedRecoverable", Models.Startup.RecoveryJournalStatus.Failed);
         return new StudentDataBoundaryMigrationResult(
             StudentDataBoundaryMigrationState.Failed,
             "Boundary migration recovery could not validate the teaching database.");
@@ -208,7 +208,7 @@ public sealed class StudentDataBoundaryMigrationService
         var pending = FindPendingJournal(sourcePath);
         if (pending is not null)
         {
-            var restarted = pending.Value with
+            var restarted = pending with
             {
                 Stage = "InspectingLegacyDatabase",
                 UpdatedUtc = DateTimeOffset.UtcNow,
