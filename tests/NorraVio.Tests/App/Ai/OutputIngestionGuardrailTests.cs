@@ -1,0 +1,84 @@
+using NorraVio.WinUI.Models.Ai;
+using NorraVio.WinUI.Models.Ai.Structured;
+using NorraVio.WinUI.Services.Ai;
+using NorraVio.WinUI.Services.Ai.Validation;
+using Xunit;
+
+namespace NorraVio.Tests.App.Ai;
+
+/// <summary>
+/// J17, J20: a model answer goes through AiOutputIngestionService and then the registered output
+/// guardrails before it becomes material or lesson-plan rows.
+/// </summary>
+public sealed class OutputIngestionGuardrailTests
+{
+    private readonly AiOutputIngestionService _ingestion = new();
+    private readonly AiOutputQualityGuardrailService _guardrails = new([new FillInTheGapOutputQualityGuardrail()]);
+
+    [Fact]
+    public void WellFormedFillInTheGapAnswerIsIngestedAndPassesTheGuardrail()
+    {
+        var ingested = _ingestion.Ingest<AiStructuredMaterialOutput>(
+            "```json\n" + GapFill("1. Der _____ verschaerfte den Wettbewerb.\\n2. Die _____ wuchsen schnell.", "1. Imperialismus\\n2. Kolonien") + "\n```",
+            AiTaskKind.FillInTheGap);
+
+        Assert.True(ingested.Success, ingested.TechnicalError);
+        Assert.True(ingested.WasMarkdownFenced);
+        var result = _guardrails.Validate(ingested.Value!, GapFillRequest(2));
+        Assert.True(result.IsValid, string.Join("; ", result.ReasonCodes));
+        Assert.Contains("FillInTheGap", result.ValidatorsRun);
+    }
+
+    [Fact]
+    public void FillInTheGapAnswerWithoutBlanksIsRejectedByTheGuardrail()
+    {
+        var ingested = _ingestion.Ingest<AiStructuredMaterialOutput>(
+            GapFill("1. Der Imperialismus verschaerfte den Wettbewerb.\\n2. Die Kolonien wuchsen schnell.", "1. Imperialismus\\n2. Kolonien"),
+            AiTaskKind.FillInTheGap);
+
+        Assert.True(ingested.Success, ingested.TechnicalError);
+        var result = _guardrails.Validate(ingested.Value!, GapFillRequest(2));
+        Assert.False(result.IsValid);
+        Assert.NotEmpty(result.BlockingReasonCodes);
+    }
+
+    [Fact]
+    public void TruncatedJsonIsNotAcceptedAsMaterial()
+    {
+        var ingested = _ingestion.Ingest<AiStructuredMaterialOutput>("{\"title\": \"Lueckentext\", \"studentPage\": \"1. Der _____ ver", AiTaskKind.FillInTheGap);
+
+        Assert.False(ingested.Success && !string.IsNullOrWhiteSpace(ingested.Value?.Solution));
+    }
+
+    [Fact]
+    public void WellFormedLessonPlanBecomesTimedRowsAndMalformedOneDoesNot()
+    {
+        const string plan = """
+            {"title":"Rivers","lessonGoal":"Name rivers","estimatedDurationMinutes":25,
+             "phases":[{"phaseType":"Warm-up","durationMinutes":10,"teacherActivity":"Shows a map","studentActivity":"Name rivers"},
+                       {"phaseType":"Practice","durationMinutes":15,"studentActivity":"Label the map"}],
+             "homework":"Find one river near home.","warnings":[]}
+            """;
+        var ingested = _ingestion.Ingest<AiStructuredLessonPlanOutput>(plan, AiTaskKind.LessonPlanDraft);
+        var malformed = _ingestion.Ingest<AiStructuredLessonPlanOutput>("Here is your lesson: warm-up, practice, homework.", AiTaskKind.LessonPlanDraft);
+
+        Assert.True(ingested.Success, ingested.TechnicalError);
+        var rows = new LessonPlanAiOutputMapper().MapStructuredOutput(ingested.Value!, "lesson-1", 0);
+        Assert.Equal(["0-10 min", "10-25 min", ""], rows.Select(row => row.TimeMark));
+        Assert.Equal("Homework", rows[^1].Stage);
+        Assert.False(malformed.Success && malformed.Value?.Phases.Count > 0);
+    }
+
+    private static string GapFill(string studentPage, string solution)
+        => "{\"title\":\"Lueckentext\",\"studentPage\":\"Ergaenze die Luecken.\\n\\n" + studentPage + "\",\"solution\":\"" + solution + "\",\"didacticRemarks\":\"Trains key terms.\",\"teacherNotes\":\"\",\"vocabulary\":[],\"warnings\":[]}";
+
+    private static AiTaskRequest GapFillRequest(int items) => new()
+    {
+        TaskKind = AiTaskKind.FillInTheGap,
+        Subject = "History",
+        RequestedItemCount = items,
+        IncludeStudentPage = true,
+        IncludeSolutions = true,
+        Parameters = { ["MaterialType"] = "Fill-in-the-Gap" }
+    };
+}
