@@ -86,10 +86,10 @@ public sealed class RepositoryRuntimeLaunchSelector
         foreach (var artifact in model.Artifacts)
         {
             var receipt = FindIntactReceipt(inventory, "model", model.PackageId, null, artifact);
-            // When no intact receipt matches, the failure is IntegrityMismatch if any model
+            // When no intact receipt matches, the failure is ModelIntegrityInvalid if any model
             // receipt for this package exists, intact or not, and ModelNotInstalled otherwise. The
             // first failing artifact stops the resolution.
-            if (receipt is null) { failure = inventory.Any(x => x.Receipt.PackageType == "model" && x.Receipt.PackageId == model.PackageId) ? RepositoryRuntimeLaunchFailure.IntegrityMismatch : RepositoryRuntimeLaunchFailure.ModelNotInstalled; detail = "Required model artifact '" + artifact.Role + "' is not installed intact."; return null; }
+            if (receipt is null) { failure = inventory.Any(x => x.Receipt.PackageType == "model" && x.Receipt.PackageId == model.PackageId) ? RepositoryRuntimeLaunchFailure.ModelIntegrityInvalid : RepositoryRuntimeLaunchFailure.ModelNotInstalled; detail = "Required model artifact '" + artifact.Role + "' is not installed intact."; return null; }
             var path = ReceiptPath(receipt.Receipt, artifact.FileName);
             if (path is null) { failure = RepositoryRuntimeLaunchFailure.MissingModelArtifact; detail = "Model artifact '" + artifact.Role + "' is absent from its receipt."; return null; }
             // Roles other than "model" and "mmproj" are still checked for an intact receipt and a
@@ -140,7 +140,7 @@ public sealed class RepositoryRuntimeLaunchSelectionService : IRepositoryRuntime
         if (!acquired.Success || acquired.Snapshot is null) return new RepositoryRuntimeLaunchSelectionResult(null, RepositoryRuntimeLaunchFailure.NoCompatibleRuntime, acquired.Failure?.SafeMessage ?? "A validated repository snapshot is unavailable.", Array.Empty<string>());
         // Hashes are verified here, so IsIntact in the selector reflects the current files on
         // disk.
-        var inventory = await _artifacts.GetInventoryAsync(verifyHashes: true, cancellationToken).ConfigureAwait(false);
+        var inventory = await _artifacts.GetInventoryAsync(verifyIntegrity: true, cancellationToken).ConfigureAwait(false);
         return _selector.Select(acquired.Snapshot, inventory, device);
     }
 }
