@@ -24,7 +24,6 @@ using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Views;
-using SmartReader;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
 using Microsoft.UI.Text;
