@@ -361,7 +361,7 @@ public sealed partial class ContextManagerPanel : UserControl
         var selectedItem = ViewModel.SelectedItem;
         if (selectedItem is null)
         {
-            ViewModel.StatusText = AppLanguageService.Current.T("ContextManager.Status.SelectImageFirst");
+            ViewModel.StatusText = AppLocalizationService.Current.GetString("ContextManager.Status.SelectImageFirst");
             return;
         }
 
@@ -398,7 +398,7 @@ public sealed partial class ContextManagerPanel : UserControl
     {
         if (ViewModel.SelectedItem is null)
         {
-            ViewModel.StatusText = AppLanguageService.Current.T("ContextManager.Status.SelectItemFirst");
+            ViewModel.StatusText = AppLocalizationService.Current.GetString("ContextManager.Status.SelectItemFirst");
             return;
         }
 
@@ -714,7 +714,7 @@ public sealed partial class ContextManagerPanel : UserControl
         var isDirectEvidenceExample = item.Type == ModelContextType.DirectEvidenceExample;
         var dialog = new ContentDialog
         {
-            Title = AppLanguageService.Current.T("ContextManager.Delete.Title"),
+            Title = AppLocalizationService.Current.GetString("ContextManager.Delete.Title"),
             Content = isDirectEvidenceExample
                 ? new StackPanel
                 {
@@ -738,14 +738,14 @@ public sealed partial class ContextManagerPanel : UserControl
                 }
                 : new TextBlock
                 {
-                    Text = AppLanguageService.Current.Format("ContextManager.Delete.Prompt", item.DisplayName),
+                    Text = AppLocalizationService.Current.Format("ContextManager.Delete.Prompt", item.DisplayName),
                     TextWrapping = TextWrapping.WrapWholeWords
                 },
             PrimaryButtonText = isDirectEvidenceExample
                 ? "Delete Normally"
-                : AppLanguageService.Current.T("ContextManager.Action.Delete"),
+                : AppLocalizationService.Current.GetString("ContextManager.Action.Delete"),
             SecondaryButtonText = isDirectEvidenceExample ? "Preserved audit" : null,
-            CloseButtonText = AppLanguageService.Current.T("ContextManager.Action.Cancel"),
+            CloseButtonText = AppLocalizationService.Current.GetString("ContextManager.Action.Cancel"),
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = XamlRoot
         };

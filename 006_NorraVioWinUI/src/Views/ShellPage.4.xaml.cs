@@ -312,7 +312,7 @@ public sealed partial class ShellPage
                 target);
             if (selection is null)
             {
-                ContextManager.StatusText = Loc.Get("Power.ContextRequiredBeforeAdding");
+                ContextManager.StatusText = AppLocalizationService.Current.GetString("Power.ContextRequiredBeforeAdding");
                 return;
             }
 
@@ -322,7 +322,7 @@ public sealed partial class ShellPage
         // Checked again because the catalog selection may still leave no complete active context.
         if (!TryGetActiveContextIds(out _, out _, out _))
         {
-            ContextManager.StatusText = Loc.Get("Power.ContextRequiredBeforeAdding");
+            ContextManager.StatusText = AppLocalizationService.Current.GetString("Power.ContextRequiredBeforeAdding");
             return;
         }
 
@@ -334,7 +334,7 @@ public sealed partial class ShellPage
             return;
         }
 
-        await ShowInfoDialogAsync(Loc.Get("Shell.AddWebsiteToContext"), Loc.Get("Power.InstructionOnlyNotice"));
+        await ShowInfoDialogAsync(AppLocalizationService.Current.GetString("Shell.AddWebsiteToContext"), AppLocalizationService.Current.GetString("Power.InstructionOnlyNotice"));
     }
 
     private async void AddWikipediaToContextMenu_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
@@ -350,7 +350,7 @@ public sealed partial class ShellPage
                 target);
             if (selection is null)
             {
-                ContextManager.StatusText = Loc.Get("Power.ContextRequiredBeforeAdding");
+                ContextManager.StatusText = AppLocalizationService.Current.GetString("Power.ContextRequiredBeforeAdding");
                 return;
             }
 
@@ -359,7 +359,7 @@ public sealed partial class ShellPage
 
         if (!TryGetActiveContextIds(out _, out _, out _))
         {
-            ContextManager.StatusText = Loc.Get("Power.ContextRequiredBeforeAdding");
+            ContextManager.StatusText = AppLocalizationService.Current.GetString("Power.ContextRequiredBeforeAdding");
             return;
         }
 
@@ -371,7 +371,7 @@ public sealed partial class ShellPage
             return;
         }
 
-        await ShowInfoDialogAsync(Loc.Get("Shell.AddWikipediaToContext"), Loc.Get("Power.InstructionOnlyNotice"));
+        await ShowInfoDialogAsync(AppLocalizationService.Current.GetString("Shell.AddWikipediaToContext"), AppLocalizationService.Current.GetString("Power.InstructionOnlyNotice"));
     }
 
     /// <summary>
@@ -452,7 +452,7 @@ public sealed partial class ShellPage
 
             if (selectedTarget is null)
             {
-                ContextManager.StatusText = Loc.Get("Power.ContextRequiredBeforeAdding");
+                ContextManager.StatusText = AppLocalizationService.Current.GetString("Power.ContextRequiredBeforeAdding");
                 return;
             }
 
@@ -461,7 +461,7 @@ public sealed partial class ShellPage
 
         if (!TryGetActiveContextIds(out _, out _, out _))
         {
-            ContextManager.StatusText = Loc.Get("Power.ContextRequiredBeforeAdding");
+            ContextManager.StatusText = AppLocalizationService.Current.GetString("Power.ContextRequiredBeforeAdding");
             return;
         }
 
