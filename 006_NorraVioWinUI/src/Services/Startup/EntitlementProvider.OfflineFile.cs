@@ -37,12 +37,12 @@ public abstract class OfflineFileEntitlementProviderBase : IOfflineFileEntitleme
         IReadOnlyList<ProtectedEntitlementEntry> stored = _store.Enumerate(Family);
         if (stored.Count == 0)
         {
-            return Failure(EntitlementFailureCategory.NoEligibleProvider);
+            return Failure(EntitlementFailureCategory.NoMatchingOfflineFile);
         }
 
-        // Starts as ProtectedStoreUnavailable but is overwritten on every failing entry, so the
+        // Starts as ProtectedStoreFailure but is overwritten on every failing entry, so the
         // result reflects the last entry tried, not the first.
-        EntitlementFailureCategory firstFailure = EntitlementFailureCategory.ProtectedStoreUnavailable;
+        EntitlementFailureCategory firstFailure = EntitlementFailureCategory.ProtectedStoreFailure;
         // Entries are tried in the order the store returns them; the first one that verifies wins
         // and the rest are not read.
         foreach (ProtectedEntitlementEntry entry in stored)
@@ -61,7 +61,7 @@ public abstract class OfflineFileEntitlementProviderBase : IOfflineFileEntitleme
             }
             catch (EntitlementProtectedStoreException)
             {
-                firstFailure = EntitlementFailureCategory.ProtectedStoreUnavailable;
+                firstFailure = EntitlementFailureCategory.ProtectedStoreFailure;
             }
             finally
             {
@@ -91,7 +91,7 @@ public abstract class OfflineFileEntitlementProviderBase : IOfflineFileEntitleme
         }
         catch (FileNotFoundException)
         {
-            return EntitlementValidationResult.Failure(EntitlementFailureCategory.NoEligibleProvider, "No matching offline entitlement file was found.");
+            return EntitlementValidationResult.Failure(EntitlementFailureCategory.NoMatchingOfflineFile, "No matching offline entitlement file was found.");
         }
         catch (IOException)
         {
@@ -111,7 +111,7 @@ public abstract class OfflineFileEntitlementProviderBase : IOfflineFileEntitleme
     {
         if (string.IsNullOrWhiteSpace(request.EntitlementDocumentPath) || string.IsNullOrWhiteSpace(request.ActivationCode))
         {
-            return Failure(EntitlementFailureCategory.MalformedPackage);
+            return Failure(EntitlementFailureCategory.MalformedContainer);
         }
 
         try
@@ -208,7 +208,7 @@ public abstract class OfflineFileEntitlementProviderBase : IOfflineFileEntitleme
 
     /// <summary>
     /// Failure snapshots keep the family's edition but carry an empty feature set.
-    /// NoEligibleProvider maps to Missing, Expired and NotYetValid map to Expired, and every other
+    /// NoMatchingOfflineFile maps to Missing, Expired and NotYetValid map to Expired, and every other
     /// category maps to Invalid.
     /// </summary>
     private EntitlementSnapshot Failure(EntitlementFailureCategory category) => new()
@@ -222,7 +222,7 @@ public abstract class OfflineFileEntitlementProviderBase : IOfflineFileEntitleme
             OfflineEntitlementFamily.Developer => EntitlementEdition.Developer,
             _ => EntitlementEdition.Free
         },
-        Status = category == EntitlementFailureCategory.NoEligibleProvider ? EntitlementStatus.Missing :
+        Status = category == EntitlementFailureCategory.NoMatchingOfflineFile ? EntitlementStatus.Missing :
             category is EntitlementFailureCategory.Expired or EntitlementFailureCategory.NotYetValid ? EntitlementStatus.Expired : EntitlementStatus.Invalid,
         FeatureSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase),
         SafeFailureCategory = category.ToString()

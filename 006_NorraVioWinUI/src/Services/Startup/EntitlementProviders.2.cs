@@ -141,7 +141,7 @@ public sealed class OnlineAccountEntitlementProvider : IEntitlementProvider
             ValidFrom = grant.ValidFromUtc,
             ValidUntil = grant.ValidUntilExclusiveUtc,
             RepositoryUpdatesUntil = grant.ValidUntilExclusiveUtc,
-            RepositoryPortfolio = grant.Edition == EntitlementEdition.Institutional ? RepositoryPortfolioClass.OrganizationApprovedSharedStore : RepositoryPortfolioClass.OwnerControlledOffline,
+            RepositoryPortfolio = grant.Edition == EntitlementEdition.Institutional ? RepositoryPortfolioClass.Institutional : RepositoryPortfolioClass.Pro,
             SafeSubjectIdentity = grant.AccountSubject,
             LastSuccessfulRefresh = context.NowUtc,
             NextRefreshAfter = grant.NextRefreshAfterUtc,
