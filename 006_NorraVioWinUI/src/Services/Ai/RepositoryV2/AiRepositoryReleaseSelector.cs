@@ -11,13 +11,13 @@ public sealed class AiRepositoryReleaseSelector : IAiRepositoryReleaseSelector
     public AiArtifactRelease? SelectPreferred(IEnumerable<AiArtifactRelease> releases, AiLifecycle lifecycle, AiPlatform platform = AiPlatform.Windows, AiArchitecture architecture = AiArchitecture.X64)
     {
         // Ordering keys, in turn: exactness of the platform and architecture match, official
-        // source first, newest version, then package id so that ties still give a stable pick.
+        // (stable) channel first, newest version, then package id so that ties still give a stable pick.
         return releases
             .Where(x => lifecycle.ArtifactState(x.Identity) != AiLifecycleState.Revoked)
             .Where(x => x.Identity.Platform == platform || x.Identity.Platform == AiPlatform.Any)
             .Where(x => x.Identity.Architecture == architecture || x.Identity.Architecture == AiArchitecture.Any)
             .OrderBy(x => Rank(x.Identity, platform, architecture))
-            .ThenBy(x => x.SourceChannel == AiArtifactSourceChannel.OfficialRepository ? 0 : 1)
+            .ThenBy(x => x.SourceChannel == AiRepositoryChannel.Stable ? 0 : 1)
             .ThenByDescending(x => x.Identity.PackageVersion, Comparer<string>.Create(CompareVersions))
             .ThenBy(x => x.Identity.PackageId, StringComparer.Ordinal)
             .FirstOrDefault();
