@@ -77,10 +77,10 @@ public sealed class RealAppShellFacade : IAppShellFacade
             DatabaseInitialized = true,
             RecentArtifactTitles = MapArtifacts(artifacts),
             RecentMaterialTitles = MapMaterials(materials),
-            RecentContexts = _recentTeachingContextRepository.GetRecent(limit: 10)
+            RecentContexts = _recentTeachingContextRepository.GetRecent(count: 10)
                 .Select(MapRecentContext)
                 .ToList(),
-            RecentMaterials = _materialRepository.GetRecent(limit: 3)
+            RecentMaterials = _materialRepository.GetRecent(count: 3)
                 .Select(MapRecentMaterial)
                 .ToList(),
             RecentWorksheets = _teachingWorksheetRepository.GetAll()
@@ -89,7 +89,7 @@ public sealed class RealAppShellFacade : IAppShellFacade
                 .Take(3)
                 .Select(MapRecentWorksheet)
                 .ToList(),
-            RecentEvaluations = _evaluationRepository.GetRecent(limit: 3)
+            RecentEvaluations = _evaluationRepository.GetRecent(count: 3)
                 .Select(MapRecentEvaluation)
                 .ToList()
         });
