@@ -1484,7 +1484,7 @@ public sealed class ControlledLlamaCppProvider : IAiProvider
             _ => AiErrorKind.ServerNotReachable
         };
 
-    private static string MergeSystemPrompt(PromptPackage promptPackage)
+    internal static string MergeSystemPrompt(PromptPackage promptPackage)
         => string.IsNullOrWhiteSpace(promptPackage.DeveloperPrompt)
             ? promptPackage.SystemPrompt
             : promptPackage.SystemPrompt + Environment.NewLine + Environment.NewLine + promptPackage.DeveloperPrompt;
@@ -1496,7 +1496,7 @@ public sealed class ControlledLlamaCppProvider : IAiProvider
         => string.Equals(uri.Scheme, Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase) &&
            string.Equals(uri.Host, "127.0.0.1", StringComparison.OrdinalIgnoreCase);
 
-    private static string? TryGetString(JsonElement element, string propertyName)
+    internal static string? TryGetString(JsonElement element, string propertyName)
         => element.ValueKind == JsonValueKind.Object &&
            element.TryGetProperty(propertyName, out var property) &&
            property.ValueKind == JsonValueKind.String
@@ -1507,7 +1507,7 @@ public sealed class ControlledLlamaCppProvider : IAiProvider
     /// Fractions or numbers that overflow Int32 give null, which sends the caller to its fallback
     /// estimate.
     /// </summary>
-    private static int? TryGetInt(JsonElement element, string propertyName)
+    internal static int? TryGetInt(JsonElement element, string propertyName)
         => element.ValueKind == JsonValueKind.Object &&
            element.TryGetProperty(propertyName, out var property) &&
            property.ValueKind == JsonValueKind.Number &&
@@ -1769,7 +1769,7 @@ public sealed class ControlledLlamaCppProvider : IAiProvider
         return null;
     }
 
-    private static async Task<object> BuildUserContentAsync(PromptPackage promptPackage, CancellationToken cancellationToken)
+    internal static async Task<object> BuildUserContentAsync(PromptPackage promptPackage, CancellationToken cancellationToken)
     {
         // Without attachments, content is a plain string. With attachments, it becomes a list of
         // parts, text first.

@@ -54,8 +54,8 @@ public sealed class LMStudioProvider : IAiProvider
         {
             ["messages"] = new object[]
             {
-                new { role = "system", content = MergeSystemPrompt(promptPackage) },
-                new { role = "user", content = await BuildUserContentAsync(promptPackage, cancellationToken) }
+                new { role = "system", content = ControlledLlamaCppProvider.MergeSystemPrompt(promptPackage) },
+                new { role = "user", content = await ControlledLlamaCppProvider.BuildUserContentAsync(promptPackage, cancellationToken) }
             },
             ["temperature"] = options.Temperature,
             ["max_tokens"] = options.MaxTokens,
@@ -206,14 +206,14 @@ public sealed class LMStudioProvider : IAiProvider
             choices.ValueKind != JsonValueKind.Array ||
             choices.GetArrayLength() == 0 ||
             !choices[0].TryGetProperty("message", out var message) ||
-            string.IsNullOrWhiteSpace(TryGetString(message, "content")))
+            string.IsNullOrWhiteSpace(ControlledLlamaCppProvider.TryGetString(message, "content")))
         {
             var failure = Failure(AiErrorKind.InvalidResponse, AiErrorMessageFormatter.Format(AiErrorKind.InvalidResponse), promptPackage, options, durationMs);
             failure.ProviderDebugDetails += $"; endpoint={endpoint}; message.content=missing";
             return failure;
         }
 
-        var outputText = TryGetString(message, "content")!.Trim();
+        var outputText = ControlledLlamaCppProvider.TryGetString(message, "content")!.Trim();
         if (StudentFeedbackReasoningPolicy.Applies(options))
         {
             outputText = StudentFeedbackReasoningPolicy.FinalOnly(outputText);
@@ -223,10 +223,10 @@ public sealed class LMStudioProvider : IAiProvider
             }
         }
 
-        var finishReason = TryGetString(choices[0], "finish_reason") ?? string.Empty;
+        var finishReason = ControlledLlamaCppProvider.TryGetString(choices[0], "finish_reason") ?? string.Empty;
         var usage = root.TryGetProperty("usage", out var usageElement) ? usageElement : default;
-        var promptTokens = TryGetInt(usage, "prompt_tokens") ?? promptPackage.EstimatedInputTokens;
-        var completionTokens = TryGetInt(usage, "completion_tokens") ?? Math.Max(1, outputText.Length / 4);
+        var promptTokens = ControlledLlamaCppProvider.TryGetInt(usage, "prompt_tokens") ?? promptPackage.EstimatedInputTokens;
+        var completionTokens = ControlledLlamaCppProvider.TryGetInt(usage, "completion_tokens") ?? Math.Max(1, outputText.Length / 4);
         var outputLimitReached = finishReason.Equals("length", StringComparison.OrdinalIgnoreCase) ||
                                  (options.MaxTokens > 0 && completionTokens >= Math.Max(1, options.MaxTokens - 8));
         return new AiTaskResult
@@ -237,7 +237,7 @@ public sealed class LMStudioProvider : IAiProvider
             PromptTokenEstimate = promptTokens,
             OutputTokenEstimate = completionTokens,
             ProviderName = ProviderName,
-            ModelName = TryGetString(root, "model") ?? options.ModelName,
+            ModelName = ControlledLlamaCppProvider.TryGetString(root, "model") ?? options.ModelName,
             ProviderDebugDetails = $"provider={ProviderName}; endpoint={endpoint}; durationMs={durationMs}; promptTokens={promptTokens}; completionTokens={completionTokens}; finishReason={finishReason}; OutputLimitReached={outputLimitReached}" +
                                    StudentFeedbackReasoningPolicy.Diagnostics(options),
             RequestDurationMs = durationMs,
@@ -281,49 +281,4 @@ public sealed class LMStudioProvider : IAiProvider
 
     private static bool IsLocalEndpoint(Uri uri)
         => uri.IsLoopback;
-
-    private static string MergeSystemPrompt(PromptPackage promptPackage)
-        => string.IsNullOrWhiteSpace(promptPackage.DeveloperPrompt)
-            ? promptPackage.SystemPrompt
-            : promptPackage.SystemPrompt + Environment.NewLine + Environment.NewLine + promptPackage.DeveloperPrompt;
-
-    private static async Task<object> BuildUserContentAsync(PromptPackage promptPackage, CancellationToken cancellationToken)
-    {
-        if (promptPackage.Attachments.Count == 0)
-        {
-            return promptPackage.UserPrompt;
-        }
-
-        var content = new List<object> { new { type = "text", text = promptPackage.UserPrompt } };
-        foreach (var attachment in promptPackage.Attachments)
-        {
-            var bytes = await File.ReadAllBytesAsync(attachment.FilePath, cancellationToken);
-            var mimeType = !string.IsNullOrWhiteSpace(attachment.MimeType)
-                ? attachment.MimeType.Trim().ToLowerInvariant()
-                : Path.GetExtension(attachment.FilePath).ToLowerInvariant() switch
-                {
-                    ".jpg" or ".jpeg" => "image/jpeg",
-                    ".webp" => "image/webp",
-                    _ => "image/png"
-                };
-            content.Add(new { type = "image_url", image_url = new { url = "data:" + mimeType + ";base64," + Convert.ToBase64String(bytes) } });
-        }
-
-        return content;
-    }
-
-    private static string? TryGetString(JsonElement element, string propertyName)
-        => element.ValueKind == JsonValueKind.Object &&
-           element.TryGetProperty(propertyName, out var property) &&
-           property.ValueKind == JsonValueKind.String
-            ? property.GetString()
-            : null;
-
-    private static int? TryGetInt(JsonElement element, string propertyName)
-        => element.ValueKind == JsonValueKind.Object &&
-           element.TryGetProperty(propertyName, out var property) &&
-           property.ValueKind == JsonValueKind.Number &&
-           property.TryGetInt32(out var value)
-            ? value
-            : null;
 }
