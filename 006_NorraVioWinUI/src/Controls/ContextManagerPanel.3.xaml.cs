@@ -17,7 +17,7 @@ using NorraVio.WinUI.ViewModels;
 using Windows.Storage;
 using Windows.System;
 using Windows.UI.Text;
-using ModelContextType = NorraVio.WinUI.Models.ContextType;
+using ModelContextType = NorraVio.WinUI.Models.ContextSourceKind;
 using ModelContextScopeKind = NorraVio.WinUI.Models.ContextScopeKind;
 using ModelContextProcessingState = NorraVio.WinUI.Models.ContextProcessingState;
 using UiColor = Windows.UI.Color;
@@ -641,7 +641,7 @@ public sealed partial class ContextManagerPanel : UserControl
     {
         ViewModel.StatusText = message;
         App.LogicLog.Error(
-            $"[{nameof(ContextManagerPanel)}] Audio processing open failed item={item.Id}; type={item.Type}",
+            $"[{nameof(ContextManagerPanel)}] Audio processing open failed item={item.Id}; type={item.SourceKind}",
             new InvalidOperationException(message));
 
         try
@@ -711,7 +711,7 @@ public sealed partial class ContextManagerPanel : UserControl
             return false;
         }
 
-        var isDirectEvidenceExample = item.Type == ModelContextType.DirectEvidenceExample;
+        var isDirectEvidenceExample = item.SourceKind == ModelContextType.DirectEvidenceExample;
         var dialog = new ContentDialog
         {
             Title = AppLocalizationService.Current.GetString("ContextManager.Delete.Title"),

@@ -26,7 +26,6 @@ using NorraVio.WinUI.ViewModels;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using System.Runtime.InteropServices.WindowsRuntime;
-using UtilityClass;
 using NorraVio.WinUI.Models.Ai.Runtime;
 using NorraVio.WinUI.Services.Ai.Runtime;
 
