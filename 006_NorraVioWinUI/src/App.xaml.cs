@@ -132,7 +132,7 @@ public partial class App : Microsoft.UI.Xaml.Application
                 ? "Development"
                 : "Stable",
             version,
-            startupProcessEvidence: startupProcessEvidence);
+            processStartEvidence: startupProcessEvidence);
         WriteStartupStage($"teaching-data-authoritative-preparation-completed-{_startupPreparation.DatabaseState}");
         WriteStartupDecisionDiagnostic(
             _startupPreparation,
@@ -169,8 +169,8 @@ public partial class App : Microsoft.UI.Xaml.Application
                 vault,
                 migration) ?? throw new InvalidOperationException(
                     "The legacy startup profile no longer requires boundary migration.");
-            teachingDatabaseUsable = migrationResult.State is StudentDataBoundaryMigrationState.MigratedVerified
-                or StudentDataBoundaryMigrationState.RecoveredVerified;
+            teachingDatabaseUsable = migrationResult.State is StudentDataBoundaryMigrationState.Completed
+                or StudentDataBoundaryMigrationState.NotRequired;
         }
 
         var studentVaultReady = InitializeFoundationalStorage(teachingDatabaseUsable);

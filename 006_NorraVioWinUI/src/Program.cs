@@ -24,7 +24,7 @@ public static class Program
                 new DispatcherQueueSynchronizationContext(dispatcherQueue));
 
             StartupDiagnostics.Write("app-construction-started");
-            _ = new App();
+            new App();
             StartupDiagnostics.Write("app-construction-completed");
         });
         // Application.Start blocks until the XAML loop ends, so this marks shutdown.

@@ -14,6 +14,7 @@ using NorraVio.WinUI.Services.Ai.RepositoryContracts;
 using NorraVio.WinUI.Services.Ai.RepositoryV1;
 using NorraVio.WinUI.Services.Ai.RepositoryV2;
 using NorraVio.WinUI.Services.Ai.Capabilities;
+using NorraVio.WinUI.Services.Ai.Validation;
 using NorraVio.WinUI.Services.Audio;
 using NorraVio.WinUI.Services.Import;
 using NorraVio.WinUI.Services.Startup;

@@ -562,19 +562,17 @@ public sealed partial class ContextManagerPanel : UserControl
         // starts a second run.
         if (item.ProcessingState == ContextProcessingState.Processing)
         {
-            ViewModel.StatusText = ResourceImportService.IsBackgroundProcessingActive
-                ? "Reading text in the background. You can keep using Context and switching sidebar pages."
-                : item.Media is not null && item.Media.IsAudio
+            ViewModel.StatusText = ContextManagerViewModel.IsTeacherContextAudioCandidate(item)
                 ? "Creating transcript. Fast voice notes may finish quickly; longer recordings can take a moment. Check the details if this stays here."
-                : item.Media is not null && item.Media.IsVideo
+                : item.MimeType?.StartsWith("video/", StringComparison.OrdinalIgnoreCase) == true
                     ? "Preparing video frames. Fast clips may finish quickly; longer videos can take a moment. Check the details if this stays here."
                 : "Processing is already running.";
             return false;
         }
 
-        if (!item.CanReprocess)
+        if (!ContextManagerViewModel.CanReprocessItem(item))
         {
-            ViewModel.StatusText = item.ReprocessDisabledReason ?? "This context item cannot be processed right now.";
+            ViewModel.StatusText = "This context item cannot be processed right now.";
             return false;
         }
 
@@ -592,51 +590,9 @@ public sealed partial class ContextManagerPanel : UserControl
             return false;
         }
 
-        // The state is set to Processing before the first await, so a repeated command hits the
-        // early return above.
-        item.ProcessingState = ContextProcessingState.Processing;
-        item.ErrorSummary = null;
-        ViewModel.StatusText = "Processing " + FileIntakeService.GetDisplayName(filePath) + "…";
-
-        var request = new ImportedResourceRequest
-        {
-            FilePath = filePath,
-            Type = ImportedResourceType.Source,
-            Placement = GetDefaultPlacement(item.PrimaryTargetSummary),
-            Sensitivity = ImportedResourceSensitivity.TeacherMaterial,
-            IncludeMediaAssets = true
-        };
-        string? fallbackMessage = ApplyUnavailablePlacementFallback(request);
-        ApplyActiveContextIds(request);
-
-        ImportedResource imported = await ResourceImportService.ImportAsync(request);
-        // These lowercase strings are the status values passed to ContextProcessingResult.From.
-        // Any unlisted status maps to "Processed".
-        string resultStatus = imported.Status switch
-        {
-            ImportedResourceStatus.Imported => "ready",
-            ImportedResourceStatus.Partial => "partial",
-            ImportedResourceStatus.Failed => "failed",
-            _ => "Processed"
-        };
-
-        string? warning = imported.Warnings.FirstOrDefault();
-        var result = ContextProcessingResult.From(
-            imported.Title,
-            resultStatus,
-            warning,
-            "Text: " + imported.ExtractedText + "\n\nSummary: " + imported.ModelReadySummary);
-
-        string details = BuildProcessingDetails(imported, result, fallbackMessage);
-        item.ApplyProcessingResult(result, summary: result.Summary, details: details);
-
-        ViewModel.StatusText = result.ProcessingState == ContextProcessingState.Ready
-            ? result.DisplayName + " was processed." + (string.IsNullOrWhiteSpace(fallbackMessage) ? string.Empty : " " + fallbackMessage)
-            : result.ProcessingState == ContextProcessingState.ProcessedWithWarnings
-                ? result.DisplayName + " was processed with warnings." + (string.IsNullOrWhiteSpace(fallbackMessage) ? string.Empty : " " + fallbackMessage)
-                : result.DisplayName + " could not be processed.";
-        // The return value reports whether the result can be used, not just whether it succeeded.
-        return result.IsUsable;
+        // The view model runs the processing, moves the item through its processing states and
+        // sets the status; the result tells whether the text can be used.
+        return await ViewModel.ReprocessItemAsync(item, reason: commandSource);
     }
 
     private async Task<bool> EnsureDropTargetReadyAsync(ContextAddTarget target)

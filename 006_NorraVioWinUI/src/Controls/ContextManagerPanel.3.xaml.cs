@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
@@ -356,7 +357,7 @@ public sealed partial class ContextManagerPanel : UserControl
     /// <summary>
     /// The status text here uses the image-first key even though renaming applies to any item.
     /// </summary>
-    private async void RenameContextMenuItem_Click(object sender, RoutedEventArgs e)
+    private void RenameContextMenuItem_Click(object sender, RoutedEventArgs e)
     {
         var selectedItem = ViewModel.SelectedItem;
         if (selectedItem is null)
@@ -365,7 +366,7 @@ public sealed partial class ContextManagerPanel : UserControl
             return;
         }
 
-        await ViewModel.RenameSelectedItemAsync();
+        RenameSelectedMaterialAsync();
     }
 
     private void DetailsContextMenuItem_Click(object sender, RoutedEventArgs e)
@@ -476,7 +477,7 @@ public sealed partial class ContextManagerPanel : UserControl
             return;
         }
 
-        if (!await EnsureSpeechPipelineVerifiedAsync(item))
+        if (!await EnsureAudioPipelineReadyAsync())
         {
             return;
         }
@@ -530,104 +531,6 @@ public sealed partial class ContextManagerPanel : UserControl
     }
 
     /// <summary>
-    /// Returns true only when the pipeline is ready and its files are marked verified, or when
-    /// automatic setup succeeds. Every other path shows a failure dialog and returns false.
-    /// </summary>
-    private async Task<bool> EnsureSpeechPipelineVerifiedAsync(ContextItem item)
-    {
-        var preflight = App.SpeechPipelinePreflightService.Check();
-        if (preflight.IsReady)
-        {
-            if (App.SpeechPipelinePreflightService.MarkConfiguredFilesVerified())
-            {
-                return true;
-            }
-
-            // The preflight reported ready but the verify mark failed, so the result is turned
-            // into a setup-needed state with its own reason.
-            preflight = preflight with
-            {
-                SetupNeeded = true,
-                Reason = "Speech files could not be marked ready. Open settings and select local files."
-            };
-        }
-
-        var blockingReasons = preflight.BlockingIssues
-            .Select(issue => issue.Reason)
-            .Where(reason => !string.IsNullOrWhiteSpace(reason))
-            .ToList();
-        // When there are no blocking issues, the top-level reason is used as the single reason.
-        if (blockingReasons.Count == 0 &&
-            !string.IsNullOrWhiteSpace(preflight.Reason))
-        {
-            blockingReasons.Add(preflight.Reason);
-        }
-
-        // Automatic setup runs only when every reason is a missing or unconfigured file. An empty
-        // reason list also qualifies, because All returns true for an empty sequence.
-        var autoSetupStarted = preflight.SetupNeeded &&
-                               blockingReasons.All(reason =>
-                                   reason.Contains("not configured", StringComparison.OrdinalIgnoreCase) ||
-                                   reason.Contains("file is missing", StringComparison.OrdinalIgnoreCase));
-        try
-        {
-            if (autoSetupStarted)
-            {
-                ViewModel.StatusText = "Opening Settings so you can browse to the required Whisper runtime.";
-                var setupResult = await App.SpeechPipelinePreflightService.EnsureReadyAsync();
-                if (setupResult.IsReady)
-                {
-                    return true;
-                }
-
-                blockingReasons = setupResult.BlockingIssues
-                    .Select(issue => issue.Reason)
-                    .Where(reason => !string.IsNullOrWhiteSpace(reason))
-                    .ToList();
-                if (blockingReasons.Count == 0 &&
-                    !string.IsNullOrWhiteSpace(setupResult.Reason))
-                {
-                    blockingReasons.Add(setupResult.Reason);
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            ViewModel.StatusText = DescribeAutomaticSpeechSetupFailure(ex);
-            blockingReasons =
-            [
-                ex.Message,
-                "Open Settings to configure the runtime, then try again."
-            ];
-        }
-
-        // Reasons are separated by blank lines; with no reasons at all, a generic settings hint is
-        // shown.
-        var reasons = blockingReasons.Count == 0
-            ? "Open Settings to configure your whisper.cpp executable and model file."
-            : string.Join(Environment.NewLine + Environment.NewLine, blockingReasons);
-
-        await ShowAudioProcessingOpenFailureAsync(
-            $"Audio transcription is not ready yet.{Environment.NewLine}{Environment.NewLine}{reasons}{Environment.NewLine}{Environment.NewLine}Readiness is checked again after you update Settings.",
-            item,
-            "SpeechReadinessGate",
-            null,
-            true);
-        return false;
-    }
-
-    private static string DescribeAutomaticSpeechSetupFailure(Exception exception)
-    {
-        return exception switch
-        {
-            FileNotFoundException or DirectoryNotFoundException => "Files not found on this computer. Select the whisper.cpp executable and model file in Settings.",
-            HttpRequestException => "Network error. The required speech files could not be reached. Open settings and select local files.",
-            UnauthorizedAccessException => "Files are not accessible on this computer. Check the file permissions or select different local files in Settings.",
-            _ => "The local Whisper runtime could not be configured or verified. Open Settings and select a whisper.cpp executable and speech model."
-        };
-    }
-
-    /// <summary>
     /// Always sets the status and logs the error, wrapped in an InvalidOperationException. The
     /// dialog is best effort: any failure showing it is swallowed, for example when another
     /// ContentDialog is already open. The exception and fileExists parameters are not used here.
@@ -640,9 +543,10 @@ public sealed partial class ContextManagerPanel : UserControl
         bool fileExists)
     {
         ViewModel.StatusText = message;
-        App.LogicLog.Error(
-            $"[{nameof(ContextManagerPanel)}] Audio processing open failed item={item.Id}; type={item.SourceKind}",
-            new InvalidOperationException(message));
+        ApplicationLifecycleDiagnostics.Write(
+            "audio-processing-open-failed",
+            details: $"[{nameof(ContextManagerPanel)}] item={item.Id}; type={item.SourceKind}",
+            exception: new InvalidOperationException(message));
 
         try
         {
@@ -701,8 +605,8 @@ public sealed partial class ContextManagerPanel : UserControl
 
     /// <summary>
     /// Only Primary leads to a delete. The Secondary "Preserved audit" button, which is offered
-    /// only for direct evidence examples, preserves the item for audit and returns false, so the
-    /// caller does not delete it.
+    /// only for student work (direct evidence examples), keeps the item's row but ignores it for
+    /// normal use, and returns false, so the caller does not delete it.
     /// </summary>
     private async Task<bool> ConfirmDeleteSelectedItemAsync()
     {
@@ -711,7 +615,7 @@ public sealed partial class ContextManagerPanel : UserControl
             return false;
         }
 
-        var isDirectEvidenceExample = item.SourceKind == ModelContextType.DirectEvidenceExample;
+        var isDirectEvidenceExample = item.SourceKind == ModelContextType.StudentWork;
         var dialog = new ContentDialog
         {
             Title = AppLocalizationService.Current.GetString("ContextManager.Delete.Title"),
@@ -753,7 +657,7 @@ public sealed partial class ContextManagerPanel : UserControl
         var result = await dialog.ShowAsync();
         if (result == ContentDialogResult.Secondary)
         {
-            ViewModel.PreserveAudit(item);
+            ViewModel.IgnoreSelectedItem();
             return false;
         }
 

@@ -346,68 +346,10 @@ namespace NorraVio.WinUI.Controls
                     dialog.IsSecondaryButtonEnabled = false;
                     dialog.CloseButtonText = "Cancel";
 
-                    AudioSpeechRuntimeGroundworkResult groundwork;
-                    CancellationTokenSource cts = new();
-                    try
-                    {
-                        NavigationService.ShowLoadingScreen("Preparing automatic speech recognition setup…\nThis becomes ready for opening and closing it.");
-
-                        groundwork = await SpeechRuntimeGroundworkService.PrepareAsync();
-                        // Only ReadyForOpenDownload lets setup continue; every other state reports
-                        // its message and puts the dialog back in its idle state.
-                        if (groundwork.State != AudioSpeechRuntimeGroundworkState.ReadyForOpenDownload)
-                        {
-                            ViewModel.StatusText = groundwork.Message;
-                            busyPanel.Visibility = Visibility.Collapsed;
-                            busyRing.IsActive = false;
-                            dialog.IsPrimaryButtonEnabled = true;
-                            dialog.IsSecondaryButtonEnabled = true;
-                            dialog.CloseButtonText = "Cancel";
-                            return;
-                        }
-
-                        BackgroundTaskSession session = new(
-                            Guid.NewGuid().ToString("N"),
-                            BackgroundTaskKind.OpenSpeechRecognitionAssetDownload,
-                            "Automatic speech recognition setup",
-                            "Preparing open-source setup package…",
-                            cts);
-                        // The download runs unawaited; the loop below polls the session state
-                        // every 500 ms and mirrors its progress text, so this handler stays
-                        // responsive without blocking on the download task.
-                        _ = OpenSpeechRuntimeDownloadService.RunSessionAsync(session);
-                        while (session.State == BackgroundTaskState.Running)
-                        {
-                            busyText.Text = session.ProgressText;
-                            await Task.Delay(500);
-                        }
-
-                        // Any end state other than Succeeded, including cancellation, restores the
-                        // buttons and leaves the dialog open so the user can retry or cancel.
-                        if (session.State != BackgroundTaskState.Succeeded)
-                        {
-                            ViewModel.StatusText =
-                                session.Error?.Message ?? session.ProgressText;
-                            busyPanel.Visibility = Visibility.Collapsed;
-                            busyRing.IsActive = false;
-                            dialog.IsPrimaryButtonEnabled = true;
-                            dialog.IsSecondaryButtonEnabled = true;
-                            dialog.CloseButtonText = "Cancel";
-                            return;
-                        }
-                    }
-                    finally
-                    {
-                        // The loading screen is hidden in this finally so it is cleared on the
-                        // early returns and on exceptions as well as on success.
-                        cts.Dispose();
-                        NavigationService.HideLoadingScreen();
-                    }
-
-                    NorraVio.WinUI.Models.Ai.AudioVerificationResult verification =
-                        await App.Services.GetRequiredService<IPipelineVerificationService>()
-                            .VerifyAudioSpeechAsync();
-                    if (verification.Succeeded)
+                    // The speech files are configured through the Installation Manager (the
+                    // secondary button); this button runs the explicit readiness probe.
+                    var verification = await AudioRuntimeProbeService.ProbeAsync();
+                    if (verification.Success)
                     {
                         verificationSucceeded = true;
                         dialog.Hide();

@@ -188,8 +188,7 @@ using Microsoft.UI.Xaml.Input;
             bool openedFromTranscript = !string.IsNullOrWhiteSpace(item.TranscriptText);
             ApplicationLifecycleDiagnostics.Write(
                 "vision-process-clicked",
-                contextItemId: item.Id,
-                details: $"segments={selections.Count}");
+                details: $"contextItemId={item.Id}; segments={selections.Count}");
 
             // Null above means cancel. An empty list means the user confirmed without drawing any
             // area, so the whole page is processed.
@@ -225,7 +224,7 @@ using Microsoft.UI.Xaml.Input;
                 return;
             }
 
-            if (!item.IsMaterial)
+            if (item.SourceKind != ContextSourceKind.TeacherMaterial)
             {
                 ViewModel.StatusText = "Processing is available only for materials.";
                 return;

@@ -51,8 +51,8 @@ public sealed partial class ContextManagerPanel : UserControl
                     return false;
                 }
                 // The transcript is left as it is; only the pending media is processed.
-                bool imagesProcessed = await ViewModel.ReprocessItemAsync(item, includeTranscript: false);
-                OpenDetailsAfterSuccessfulTranscriptProcessing(item, transcriptProcessed: false, mediaProcessed: true);
+                bool imagesProcessed = await ViewModel.ReprocessItemAsync(item);
+                OpenDetailsAfterSuccessfulTranscriptProcessing(item, hadTranscriptBeforeProcessing: false, openEvenIfTranscriptAlreadyExisted: true);
                 return imagesProcessed;
             }
 
@@ -172,7 +172,7 @@ public sealed partial class ContextManagerPanel : UserControl
         ContextItem? transcribedItem = ViewModel.SelectedItem;
         string? priorTranscript = transcribedItem?.TranscriptText;
         bool transcriptWasAvailable = !string.IsNullOrWhiteSpace(priorTranscript);
-        bool processed = await ViewModel.ReprocessSelectedItemAsync(useAi: true);
+        bool processed = await ViewModel.ReprocessSelectedItemAsync();
         if (processed)
         {
             OpenDetailsAfterSuccessfulTranscriptProcessing(

@@ -78,6 +78,9 @@ public sealed partial class ContextManagerPanel : UserControl
 
     private readonly List<TeacherNoteWindow> _teacherNoteWindows = new();
 
+    private readonly NorraVio.Persistence.Repositories.IDatabaseConnectionFactory _connectionFactory =
+        App.Services.GetRequiredService<NorraVio.Persistence.Repositories.IDatabaseConnectionFactory>();
+
     private double _pendingDragElementOpacity = 1;
 
     public ContextManagerPanel()
@@ -474,7 +477,7 @@ public sealed partial class ContextManagerPanel : UserControl
         var selectedBeforeProcessing = ViewModel.SelectedItem;
         var hadTranscriptBeforeProcessing = !string.IsNullOrWhiteSpace(selectedBeforeProcessing?.TranscriptText);
         await ViewModel.ActivateOrProcessSelectedItemAsync();
-        OpenDetailsAfterSuccessfulTranscriptProcessing(selectedBeforeProcessing, hadTranscriptBeforeProcessing, showDetailsImmediately: false);
+        OpenDetailsAfterSuccessfulTranscriptProcessing(selectedBeforeProcessing, hadTranscriptBeforeProcessing, openEvenIfTranscriptAlreadyExisted: false);
     }
 
     private async void ProcessToolbarButton_Click(object sender, RoutedEventArgs e)
@@ -511,7 +514,7 @@ public sealed partial class ContextManagerPanel : UserControl
                 return;
             }
 
-            await ViewModel.ReprocessSelectedItemAsync(allowTeacherReviewedTranscriptReprocess: true);
+            await ViewModel.ReprocessSelectedItemAsync(teacherReviewedOverwriteConfirmed: true);
             return;
         }
 

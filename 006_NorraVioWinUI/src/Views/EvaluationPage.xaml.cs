@@ -84,8 +84,8 @@ public sealed partial class EvaluationPage : Page
         // The type comes from the view model at click time, while the mode comes from the button
         // that was pressed.
         NavigationService.NavigateToNewEvaluation(
-            evaluationType: ViewModel.ResolveNewEvaluationType(),
-            evaluationMode: evaluationMode);
+            initialEvaluationType: ViewModel.ResolveNewEvaluationType(),
+            initialEvaluationMode: evaluationMode);
     }
 
     private async void Refresh_Click(object sender, RoutedEventArgs e)

@@ -88,9 +88,9 @@ public sealed partial class ExternalFileImportDialog : ContentDialog
     {
         CreateRequest(args);
         var capability = App.Services.GetRequiredService<ContextFileProcessingService>().GetCapability(_filePath);
-        // processingWasSelected is passed as true for the primary button, leaving the final
+        // importAndProcess is passed as true for the primary button, leaving the final
         // decision to the policy and the file's capability.
-        ProcessAfterImport = ExternalFileImportProcessPolicy.ShouldProcessAfterImport(Request, processingWasSelected: true, capability);
+        ProcessAfterImport = ExternalFileImportProcessPolicy.ShouldProcessAfterImport(Request, importAndProcess: true, capability);
     }
 
     private void ContentDialog_SecondaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)

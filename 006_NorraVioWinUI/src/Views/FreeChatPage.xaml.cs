@@ -79,16 +79,16 @@ public sealed partial class FreeChatPage : Microsoft.UI.Xaml.Controls.Page
         // Only assistant messages with generation metadata count as eldeNor output; a user
         // message or an assistant message without metadata is marked as manual.
         AiContentOrigin origin = message.Role == ChatMessageRole.Assistant && !string.IsNullOrWhiteSpace(message.GenerationMetadataJson)
-            ? AiContentOrigin.EldeNor
-            : AiContentOrigin.Manual;
+            ? AiContentOrigin.AiGenerated
+            : AiContentOrigin.Human;
         // A message id that is not a GUID gets a fresh GUID on every copy, so repeated copies of
         // that message carry different source ids.
         var sourceId = System.Guid.TryParse(message.Id, out var key) ? key : System.Guid.NewGuid();
         var provenance = new Services.Provenance.AiContentProvenanceService().CreateProvenance(
             origin,
             "FreeChatMessage",
-            kind: "FreeChat",
-            sourceId: sourceId,
+            sourceCapability: "FreeChat",
+            generationId: sourceId,
             createdAt: new System.DateTimeOffset(message.CreatedAt.ToUniversalTime()));
         App.Services.GetRequiredService<Services.DocumentOutput.ClipboardExportService>().CopyText(message.Content, provenance, out _);
     }
@@ -111,8 +111,8 @@ public sealed partial class FreeChatPage : Microsoft.UI.Xaml.Controls.Page
             : new Services.Provenance.AiContentProvenanceService().CreateProvenance(
                 AiContentOrigin.AiAssisted,
                 "FreeChatConversation",
-                kind: "FreeChat",
-                sourceId: System.Guid.TryParse(sourceMessage.Id, out var key) ? key : System.Guid.NewGuid());
+                sourceCapability: "FreeChat",
+                generationId: System.Guid.TryParse(sourceMessage.Id, out var key) ? key : System.Guid.NewGuid());
         App.Services.GetRequiredService<Services.DocumentOutput.ClipboardExportService>().CopyText(transcript, provenance, out _);
         ViewModel.ReportConversationCopied();
     }
@@ -122,7 +122,7 @@ public sealed partial class FreeChatPage : Microsoft.UI.Xaml.Controls.Page
         // Enter sends; Shift+Enter keeps the default newline behavior.
         if (e.Key == VirtualKey.Enter &&
             !Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Shift)
-                .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down))
+                .HasFlag(global::Windows.UI.Core.CoreVirtualKeyStates.Down))
         {
             // Enter is marked handled even while generating, so it never inserts a newline, and it
             // does not stop the running answer.

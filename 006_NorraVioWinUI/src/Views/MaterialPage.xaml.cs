@@ -262,9 +262,9 @@ public sealed partial class MaterialPage : Page
         // message is shown in the status line instead of crashing the click handler.
         try
         {
-            var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
+            var package = new global::Windows.ApplicationModel.DataTransfer.DataPackage();
             package.SetText(BuilderOutputBox.Text);
-            Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+            global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
             BuilderStatusText.Text = "Prompt copied.";
         }
         catch (Exception ex)

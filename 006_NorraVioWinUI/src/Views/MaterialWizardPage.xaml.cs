@@ -156,8 +156,8 @@ namespace NorraVio.WinUI.Views
                         transform,
                         language,
                         targetLanguage,
-                        FeatureContext: "MaterialWizard",
-                        FieldName: "OutputSelection"), token),
+                        Surface: "MaterialWizard",
+                        FieldId: "OutputSelection"), token),
                 start,
                 length);
         }
@@ -326,7 +326,7 @@ namespace NorraVio.WinUI.Views
             catch (Exception)
             {
                 App.Services.GetRequiredService<IAppStatusMessageService>()
-                    .ShowError("The complete material could not be transformed. The original was preserved.", "structured-artifact-transform", context: "Materials");
+                    .ShowError("The complete material could not be transformed. The original was preserved.", "structured-artifact-transform", sourceArea: "Materials");
             }
         }
 
@@ -356,9 +356,9 @@ namespace NorraVio.WinUI.Views
                         ViewModel.InheritedGradeLevel,
                         $"Material type: {ViewModel.WizardTitle}; topic: {ViewModel.Topic}; learning objective: {ViewModel.LearningObjective}; items tested: {ViewModel.ItemsText}; current instructions: {ViewModel.IdeasText}; material ideas: {ViewModel.MaterialIdeasText}",
                         transform,
-                        FeatureContext: "MaterialsStudio",
-                        FieldName: GetMaterialFieldId(fieldType),
-                        ContextTitle: ViewModel.WizardTitle,
+                        Surface: "MaterialsStudio",
+                        FieldId: GetMaterialFieldId(fieldType),
+                        ArtifactType: ViewModel.WizardTitle,
                         TeachingContext: ViewModel.BuildSparkleTeachingContext()), cancellationToken);
                 });
         }
@@ -556,7 +556,7 @@ namespace NorraVio.WinUI.Views
                 AiContentProvenance? copyProvenance = snapshot is null || snapshot.IsCanceled || string.IsNullOrWhiteSpace(snapshot.ModelName)
                     ? null
                     : new AiContentProvenanceService().CreateProvenance(
-                        AiContentOrigin.Ai,
+                        AiContentOrigin.AiGenerated,
                         "MaterialDraft",
                         snapshot.ModelName,
                         snapshot.TaskKind.ToString());
@@ -567,14 +567,14 @@ namespace NorraVio.WinUI.Views
                 ViewModel.StatusText = "Draft copied.";
                 App.Services
                     .GetRequiredService<IAppStatusMessageService>()
-                    .ShowSuccess("Draft copied.", context: "Materials");
+                    .ShowSuccess("Draft copied.", sourceArea: "Materials");
             }
             catch (Exception ex)
             {
                 ViewModel.StatusText = $"Could not copy draft: {ex.Message}";
                 App.Services
                     .GetRequiredService<IAppStatusMessageService>()
-                    .ShowError("Could not copy draft.", context: "Materials");
+                    .ShowError("Could not copy draft.", sourceArea: "Materials");
             }
         }
 
@@ -849,7 +849,7 @@ namespace NorraVio.WinUI.Views
             var result = await dialog.ShowAsync();
             if (result == ContentDialogResult.Primary)
             {
-                var processed = await ContextManager.ReprocessItemAsync(source, forceRebuild: false, reason: "UserRequested");
+                var processed = await ContextManager.ReprocessItemAsync(source, reason: "UserRequested");
                 // Processing counts as success only if the source became prompt-readable.
                 // Processing that finishes without readable text cancels generation rather than
                 // going on with metadata only.

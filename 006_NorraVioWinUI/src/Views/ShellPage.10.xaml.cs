@@ -36,7 +36,7 @@ public sealed partial class ShellPage : Page
             App.Services.GetRequiredService<IAppStatusMessageService>().ShowInfo(
                 ContextManager.StatusText,
                 "context-import",
-                source: "Shell");
+                sourceArea: "Shell");
             return;
         }
 
@@ -130,14 +130,14 @@ public sealed partial class ShellPage : Page
             App.Services.GetRequiredService<IAppStatusMessageService>().ShowInfo(
                 "Import canceled.",
                 "context-import",
-                source: "Shell");
+                sourceArea: "Shell");
             return;
         }
 
         App.Services.GetRequiredService<IAppStatusMessageService>().ShowSuccess(
             AppMessageVocabulary.ImportedFiles(importedCount),
             "context-import",
-            source: "Shell");
+            sourceArea: "Shell");
     }
 
     private async void OnContextItemsDrop(object sender, DragEventArgs e)
@@ -198,7 +198,7 @@ public sealed partial class ShellPage : Page
             return;
         }
 
-        var items = filePaths.Select(ContextItem.FromPath).ToList();
+        var items = filePaths.Select(path => FileIntakeService.CreateContextItemFromFile(path, rubricTarget)).ToList();
         ContextManager.AddContextItemsToTarget(items, rubricTarget);
     }
 

@@ -124,18 +124,6 @@ public sealed partial class ShellPage
             classroomName.Text = selected.Name;
             subject.Text = subjectRepository.GetById(selected.SubjectId)?.DisplayName ?? selected.SubjectId;
             subject.IsReadOnly = true;
-            // The guard is set before the objective is written so the TextChanged handler ignores
-            // this assignment. The finally block clears it even if composing the objective throws.
-            applyingInheritedObjective = true;
-            try
-            {
-                inheritedLessonObjective = NorraVio.Infrastructure.Intelligence.LearningObjectiveCompositionService.ComposeLessonObjective(selected.GradeLabel, subject.Text, selected.LearningObjectives);
-                // Once the teacher has typed their own objective, selecting another classroom
-                // updates the inherited value but leaves the text box alone.
-                if (!lessonObjectiveWasManuallyEdited)
-                    lessonObjective.Text = inheritedLessonObjective;
-            }
-            finally { applyingInheritedObjective = false; }
         };
         sequenceName.SelectionChanged += (_, _) =>
         {
@@ -187,7 +175,7 @@ public sealed partial class ShellPage
             if (!ActiveClassroomId(classroomRepository, classroomName.Text, out var classroomId))
                 return;
             var title = sequenceName.Text.Trim();
-            var matches = !string.IsNullOrWhiteSpace(title) ? sequenceRepository.FindByClassroomAndStrictTitle(classroomId, title) : null;
+            var matches = !string.IsNullOrWhiteSpace(title) ? SequencesTitled(classroomId, title) : null;
             // Anything but exactly one strict-title match clears the selection. This includes a
             // blank title, zero matches and duplicate titles, so the name is sent without an Id.
             if (matches is { Count: 1 })
@@ -208,8 +196,8 @@ public sealed partial class ShellPage
             // When no sequence is selected, the lesson is looked up under the first active
             // sequence whose title strictly matches the typed text. If none is found, the lesson
             // selection is cleared.
-            var sequenceId = ((sequenceName.SelectedItem as NorraVio.Models.Sequence)?.Id ?? sequenceRepository.FindByClassroomAndStrictTitle(classroomId, sequenceName.Text.Trim())?.FirstOrDefault(item => item.IsActive)?.Id);
-            var matches = !string.IsNullOrWhiteSpace(sequenceId) && !string.IsNullOrWhiteSpace(title) ? lessonRepository.FindBySequenceAndStrictTitle(sequenceId, title) : null;
+            var sequenceId = ((sequenceName.SelectedItem as NorraVio.Models.Sequence)?.Id ?? SequencesTitled(classroomId, sequenceName.Text.Trim()).FirstOrDefault()?.Id);
+            var matches = !string.IsNullOrWhiteSpace(sequenceId) && !string.IsNullOrWhiteSpace(title) ? lessonRepository.GetBySequenceId(sequenceId).Where(item => string.Equals(item.Title, title, StringComparison.Ordinal)).ToList() : null;
             if (matches is { Count: 1 })
             {
                 lessonName.SelectedItem = matches[0];
@@ -235,6 +223,10 @@ public sealed partial class ShellPage
             classroomId = matches.Count == 1 ? matches[0].Id : string.Empty;
             return matches.Count == 1;
         }
+
+        // A strict title match is exact and case-sensitive.
+        List<NorraVio.Models.Sequence> SequencesTitled(string classroomId, string title)
+            => sequenceRepository.GetByClassroom(classroomId).Where(item => string.Equals(item.Title, title, StringComparison.Ordinal)).ToList();
 
         void RefreshSequenceOptions(NorraVio.Models.Classroom classroom)
         {
@@ -298,7 +290,7 @@ public sealed partial class ShellPage
         Microsoft.UI.Xaml.Controls.Grid.SetRow(validation, 6);
         Microsoft.UI.Xaml.Controls.Grid.SetColumnSpan(validation, 2);
         contextLayout.Children.Add(validation);
-        QuickTeachingContextCompletionResult? completion = null;
+        QuickTeachingContextResult? completion = null;
         var dialog = new ContentDialog
         {
             XamlRoot = XamlRoot,
@@ -319,109 +311,35 @@ public sealed partial class ShellPage
             },
         };
 
-        dialog.PrimaryButtonClick += async (_, args) =>
+        // Typed names without a selected item go with a null Id, so the service creates that level.
+        // A failure keeps the dialog open with the service's message so the teacher can correct
+        // the input; the service has already rolled back whatever it created.
+        void CreateOrActivate(ContentDialog _, ContentDialogButtonClickEventArgs args)
         {
-            ContentDialog? progress = null;
-            ContentDialog? recovery = null;
-            try
-            {
-                // The progress callback can be raised off the UI thread. Show() is therefore
-                // marshalled through the DispatcherQueue before touching any controls.
-                completion = await continuationService.CreateOrActivateAsync(new(
-                    classroomName.Text,
-                    (classroomName.SelectedItem as NorraVio.Models.Classroom)?.Id,
-                    subject.Text,
-                    sequenceName.Text,
-                    (sequenceName.SelectedItem as NorraVio.Models.Sequence)?.Id,
-                    sequenceObjective.Text,
-                    lessonName.Text,
-                    (lessonName.SelectedItem as NorraVio.Models.TeachingLesson)?.Id,
-                    lessonObjective.Text),
-                    (stage, message) =>
-                    {
-                        void Show()
-                        {
-                            // A single progress dialog is created on first use and reused. Each
-                            // stage only replaces its content and announces the message to
-                            // assistive technology.
-                            progress ??= new ContentDialog { Title = AppLocalizationService.Current.GetString("Workflow.SettingUp"), Content = new ProgressBar { IsIndeterminate = true }, XamlRoot = Content.XamlRoot };
-                            progress.Content = new StackPanel { Spacing = 10, Children = { new ProgressBar { IsIndeterminate = true, Width = 260 }, new TextBlock { Text = message } } };
-                            progress.CloseButtonText = null;
-                            _ = progress.ShowAsync();
-                            _ = AnnouncePolitelyAsync(message);
-                        }
-
-                        if (DispatcherQueue.HasThreadAccess) Show();
-                        else DispatcherQueue.TryEnqueue(Show);
-                    });
-                if (completion.Success)
-                {
-                    progress?.Hide();
-                }
-                else if (completion.Stage is QuickTeachingContextCompletionStage.GeneralActivation or QuickTeachingContextCompletionStage.RollbackFailed)
-                {
-                    progress?.Hide();
-                    recovery = new ContentDialog { Title = AppLocalizationService.Current.GetString("Workflow.SetupNeedsAttention"), CloseButtonText = AppLocalizationService.Current.GetString("Common.Close"), XamlRoot = Content.XamlRoot, Content = new StackPanel { Spacing = 8, Children = { new TextBlock { Text = completion.Stage == QuickTeachingContextCompletionStage.RollbackFailed ? AppLocalizationService.Current.GetString("Workflow.RollbackUnavailable") : completion.Message, TextWrapping = TextWrapping.Wrap } } } };
-                    // After a failed rollback, the names of whatever was selected are listed so
-                    // the teacher can find those records again.
-                    if (completion.Stage == QuickTeachingContextCompletionStage.RollbackFailed)
-                    {
-                        if (classroomName.SelectedItem is NorraVio.Models.Classroom rc)
-                            ((StackPanel)recovery.Content).Children.Add(new TextBlock { Text = AppLocalizationService.Current.Format("Workflow.ReferenceClassroom", rc.Name), TextWrapping = TextWrapping.Wrap });
-                        if (sequenceName.SelectedItem is NorraVio.Models.Sequence rs)
-                            ((StackPanel)recovery.Content).Children.Add(new TextBlock { Text = AppLocalizationService.Current.Format("Workflow.ReferenceSequence", rs.Title), TextWrapping = TextWrapping.Wrap });
-                        if (lessonName.SelectedItem is NorraVio.Models.TeachingLesson rl)
-                            ((StackPanel)recovery.Content).Children.Add(new TextBlock { Text = AppLocalizationService.Current.Format("Workflow.ReferenceLesson", rl.Title), TextWrapping = TextWrapping.Wrap });
-                    }
-                    await recovery.ShowAsync();
-                }
-                else
-                {
-                    progress?.Hide();
-                    void ShowToast()
-                    {
-                        var message = new TextBlock { Text = completion.Message, TextWrapping = TextWrapping.Wrap };
-                        if (completion.Stage == QuickTeachingContextCompletionStage.ExistingTargetUpdated)
-                        {
-                            message = new TextBlock { TextWrapping = TextWrapping.Wrap };
-                            message.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = "✓ ", Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["TeacherAccentGreenBrush"] });
-                            message.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = AppLocalizationService.Current.GetString("NewContext.ExistingTargetUpdated") });
-                        }
-                        var dialog = new ContentDialog
-                        {
-                            Title = AppLocalizationService.Current.GetString("Context.Title"),
-                            Content = message,
-                            CloseButtonText = AppLocalizationService.Current.GetString("Common.Close"),
-                            XamlRoot = Content.XamlRoot,
-                        };
-                        _ = dialog.ShowAsync();
-                    }
-
-                    // An update to an existing target is reported through a separate, non-awaited
-                    // dialog. Any other unsuccessful result re-shows the context dialog so the
-                    // teacher can correct the input.
-                    if (completion.Stage == QuickTeachingContextCompletionStage.ExistingTargetUpdated)
-                    {
-                        if (DispatcherQueue.HasThreadAccess) ShowToast();
-                        else DispatcherQueue.TryEnqueue(ShowToast);
-                    }
-                    else
-                    {
-                        await dialog.ShowAsync();
-                    }
-                }
-            }
-            finally
-            {
-                // The progress dialog is hidden on every exit path, including exceptions. The
-                // recovery dialog is hidden only once it has been attached to a XamlRoot.
-                progress?.Hide();
-                if (recovery is not null && recovery.XamlRoot is not null) recovery.Hide();
-            }
+            completion = continuationService.CreateOrActivate(new QuickTeachingContextRequest(
+                (classroomName.SelectedItem as NorraVio.Models.Classroom)?.Id,
+                classroomName.Text,
+                subject.Text,
+                (sequenceName.SelectedItem as NorraVio.Models.Sequence)?.Id,
+                sequenceName.Text,
+                sequenceObjective.Text,
+                (lessonName.SelectedItem as NorraVio.Models.TeachingLesson)?.Id,
+                lessonName.Text,
+                lessonObjective.Text));
+            if (completion.Success)
+                return;
+            validation.Text = completion.Error ?? string.Empty;
+            args.Cancel = true;
+        }
+        dialog.PrimaryButtonClick += CreateOrActivate;
+        // Continue creates or activates the same way. It is recorded in the flag as well as in the
+        // dialog result, and either one triggers the continuation step after a successful
+        // activation.
+        dialog.SecondaryButtonClick += (sender, args) =>
+        {
+            CreateOrActivate(sender, args);
+            continueAfterActivation = completion?.Success == true;
         };
-        // The Continue button is recorded in the flag as well as in the dialog result. Either one
-        // triggers the continuation step after a successful activation.
-        dialog.SecondaryButtonClick += (_, args) => continueAfterActivation = true;
         var result = await dialog.ShowAsync();
         // Labels, switch options and continuation are refreshed only after a successful create or
         // activate. Cancelling or failing leaves the shell state untouched.

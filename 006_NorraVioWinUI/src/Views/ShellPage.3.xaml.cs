@@ -312,7 +312,7 @@ public sealed partial class ShellPage : Page
     private void NewLessonContext_Click(object sender, RoutedEventArgs e)
     {
         LessonContextFlyout.Hide();
-        NavigationService.NavigateToNewLesson(activeClassroomId: ViewModel.ActiveClassroomId, activeSequenceId: ViewModel.ActiveSequenceId);
+        NavigationService.NavigateToNewLesson(classroomId: ViewModel.ActiveClassroomId, sequenceId: ViewModel.ActiveSequenceId);
     }
 
     private void OpenAiSettings_Click(object sender, RoutedEventArgs e)
@@ -338,7 +338,7 @@ public sealed partial class ShellPage : Page
                 NavigationService.NavigateToNewSequence(ViewModel.ActiveClassroomId);
                 return;
             case "lesson":
-                NavigationService.NavigateToNewLesson(activeClassroomId: ViewModel.ActiveClassroomId, activeSequenceId: ViewModel.ActiveSequenceId);
+                NavigationService.NavigateToNewLesson(classroomId: ViewModel.ActiveClassroomId, sequenceId: ViewModel.ActiveSequenceId);
                 return;
             case "material":
                 NavigationService.NavigateTo("material", true);
@@ -370,14 +370,14 @@ public sealed partial class ShellPage : Page
 
     private async void PowerGenerateWithAi_Click(object sender, RoutedEventArgs e)
     {
-        // Visible generation controls take priority over page routing, and every visible control
-        // is triggered, not just the first one.
-        var visibleGenerationControls = _generationControls.Where(control => control.IsVisible()).ToArray();
-        if (visibleGenerationControls.Length > 0)
+        // While any source is generating the button shows Stop, so a click stops every busy
+        // source, not just the first one, instead of routing a new generation.
+        var busyGenerationControls = _generationControls.Where(control => control.IsBusy()).ToArray();
+        if (busyGenerationControls.Length > 0)
         {
-            foreach (var control in visibleGenerationControls)
+            foreach (var control in busyGenerationControls)
             {
-                control.Generate();
+                control.Stop();
             }
             return;
         }
@@ -494,28 +494,28 @@ public sealed partial class ShellPage : Page
                 // rather than a dialog, using the view model's ValidationMessage.
                 if (!combinePage.ViewModel.TrySave(out _))
                 {
-                    App.Services.GetRequiredService<IAppStatusMessageService>().ShowWarning(combinePage.ViewModel.ValidationMessage, area: "Reports");
+                    App.Services.GetRequiredService<IAppStatusMessageService>().ShowWarning(combinePage.ViewModel.ValidationMessage, sourceArea: "Reports");
                 }
                 else
                 {
-                    App.Services.GetRequiredService<IAppStatusMessageService>().ShowSuccess("Combine Feedback saved securely.", area: "Reports");
+                    App.Services.GetRequiredService<IAppStatusMessageService>().ShowSuccess("Combine Feedback saved securely.", sourceArea: "Reports");
                 }
                 break;
             case NewReportPage newReportPage:
                 if (!newReportPage.ViewModel.TrySave(out _))
                 {
-                    App.Services.GetRequiredService<IAppStatusMessageService>().ShowWarning(newReportPage.ViewModel.ValidationMessage, area: "Reports");
+                    App.Services.GetRequiredService<IAppStatusMessageService>().ShowWarning(newReportPage.ViewModel.ValidationMessage, sourceArea: "Reports");
                 }
                 else
                 {
-                    App.Services.GetRequiredService<IAppStatusMessageService>().ShowSuccess("Report setup saved securely.", area: "Reports");
+                    App.Services.GetRequiredService<IAppStatusMessageService>().ShowSuccess("Report setup saved securely.", sourceArea: "Reports");
                 }
                 break;
             case ReportReviewPage reportReviewPage:
                 // Report review has no failure path here, so success is always reported after Save
                 // returns.
                 reportReviewPage.ViewModel.Save();
-                App.Services.GetRequiredService<IAppStatusMessageService>().ShowSuccess("Report changes saved securely.", area: "Reports");
+                App.Services.GetRequiredService<IAppStatusMessageService>().ShowSuccess("Report changes saved securely.", sourceArea: "Reports");
                 break;
             case ClassroomEditorPage classroomPage:
                 await classroomPage.ViewModel.SaveAsync();

@@ -348,7 +348,7 @@ public sealed partial class ShellPage : Page
 
     private ContextAddTarget ResolveContextItemDropTarget(Point point)
     {
-        foreach (var element in VisualTreeHelper.FindElementsInHostCoordinates(point, ShellRoot, subtreeOnly: true))
+        foreach (var element in VisualTreeHelper.FindElementsInHostCoordinates(point, ShellRoot))
         {
             // Hit testing also returns the drag preview itself, which sits under the pointer.
             // Skipping it lets the lookup reach the real element beneath.

@@ -91,4 +91,70 @@ public sealed partial class ShellPage : Page
         };
         return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }
+
+    /// <summary>
+    /// Returns null when the user cancels or leaves a required replacement box unticked; otherwise
+    /// the caller gets the replace flag, the divergent-vault flag and whether an export was
+    /// confirmed.
+    /// </summary>
+    private async Task<(bool ReplacesExistingData, bool IsDivergentVault, bool ExportedFirst)?> ConfirmStudentVaultImportAsync(StudentVaultImportPreviewResult preview)
+    {
+        var studentCount = 0;
+        // A summary without a "StudentProfile" entry, or no summary at all, shows zero students
+        // instead of failing.
+        if (preview.Summary is { } summary && summary.PayloadTypeCounts.TryGetValue("StudentProfile", out var count))
+        {
+            studentCount = count;
+        }
+
+        // Any destination status not starting with "Empty" (case-insensitive) counts as replacing
+        // current data, so an unrecognised status still asks for both confirmations.
+        var replacesExistingData = !preview.DestinationStatus.StartsWith("Empty", StringComparison.OrdinalIgnoreCase);
+        var exportedCheck = new CheckBox
+        {
+            Content = "I exported and verified the current Vault first.",
+            Visibility = replacesExistingData ? Visibility.Visible : Visibility.Collapsed
+        };
+        // Shares the export checkbox's visibility so both appear only when current data would be
+        // replaced.
+        var replaceCheck = new CheckBox
+        {
+            Content = "I understand that importing replaces the current protected data.",
+            Visibility = exportedCheck.Visibility
+        };
+
+        var panel = new StackPanel { Spacing = 10 };
+        panel.Children.Add(new TextBlock
+        {
+            Text = $"Backup date: {preview.PackageDateUtc.LocalDateTime:g}\nStudents: {studentCount}\nProtected records: {preview.Summary?.RecordCount ?? 0}\nTeaching database: {preview.BindingStatus}\nDestination: {preview.DestinationStatus}\n\n{preview.Message}",
+            TextWrapping = TextWrapping.Wrap
+        });
+        panel.Children.Add(exportedCheck);
+        panel.Children.Add(replaceCheck);
+
+        var dialog = new ContentDialog
+        {
+            Title = "Choose Student Vault backup",
+            Content = panel,
+            PrimaryButtonText = "Import and rekey",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Close,
+            XamlRoot = XamlRoot
+        };
+
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return null;
+
+        // The checkboxes are only read after Primary, so ticking them does not stop the dialog
+        // from closing; a missing confirmation is reported and treated the same as cancel.
+        if (replacesExistingData && !(exportedCheck.IsChecked == true && replaceCheck.IsChecked == true))
+        {
+            await ShowStudentVaultMessageAsync("Confirmation required", "Export and verify the current Vault first, then confirm replacement.");
+            return null;
+        }
+
+        return (
+            replacesExistingData,
+            preview.Code == "StudentVaultTransfer.DivergentVault",
+            replacesExistingData ? exportedCheck.IsChecked == true : true);
+    }
 }

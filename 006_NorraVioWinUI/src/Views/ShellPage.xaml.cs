@@ -143,7 +143,7 @@ public sealed partial class ShellPage : Page
                 RequiredSteps = [NorraVio.WinUI.Models.Startup.StartupStepKind.EntitlementAttention],
                 MainShellAccess = NorraVio.WinUI.Models.Startup.MainShellAccess.Allowed
             },
-            forceRouteEntry: true);
+            standaloneLicenseChange: true);
         window.Activate();
     }
 
@@ -331,7 +331,7 @@ public sealed partial class ShellPage : Page
             var options = await ConfirmStudentVaultImportAsync(preview);
             if (options is null)
                 return;
-            var result = await service.ImportAsync(new StudentVaultImportRequest(material, options.Value.AllowReplacingExistingData, options.Value.ReplaceExistingData, options.Value.IncludeAttachments), progress: null, System.Threading.CancellationToken.None);
+            var result = await service.ImportAsync(new StudentVaultImportRequest(material, options.Value.ReplacesExistingData, options.Value.IsDivergentVault, options.Value.ExportedFirst), progress: null, System.Threading.CancellationToken.None);
             await ShowStudentVaultMessageAsync(result.Success ? "Student Vault imported" : "Import did not complete", result.Message);
         }
         catch (StudentVaultTransferException exception)
@@ -348,7 +348,6 @@ public sealed partial class ShellPage : Page
     {
         var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
         picker.FileTypeFilter.Add(StudentVaultPackageFormat.FileExtension);
-        picker.FileTypeFilter.Add(StudentVaultPackageFormat.LegacyFileExtension);
         InitializePickerWithCurrentWindow(picker);
         // A cancelled picker returns null, so the caller stops.
         return await picker.PickSingleFileAsync() is global::Windows.Storage.StorageFile file ? file.Path : null;
@@ -430,69 +429,6 @@ public sealed partial class ShellPage : Page
         if (await DialogService.ShowContentAsync(XamlRoot, "Teaching Data package password", panel, "Continue") is not ContentDialogResult.Primary)
             return null;
         return password.Password;
-    }
-
-    async System.Threading.Tasks.Task<(bool AllowReplacingExistingData, bool ReplaceExistingData, bool IncludeAttachments)?> ConfirmStudentVaultImportAsync(NorraVio.WinUI.Services.Privacy.StudentVaultImportPreviewResult preview)
-    {
-        var stack = new StackPanel();
-        stack.Children.Add(new TextBlock { Text = preview.Message, TextWrapping = TextWrapping.Wrap, });
-        stack.Children.Add(new TextBlock
-        {
-            Text = $"Format {preview.Manifest.FormatVersion}, exported {preview.Manifest.ExportedUtc:u}, schema {preview.Manifest.MaximumSchemaVersion}",
-            TextWrapping = TextWrapping.Wrap,
-            Margin = new Thickness(0, 8, 0, 0),
-        });
-        var replace = new CheckBox
-        {
-            Content = "Allow safe import into this empty/new Student Vault",
-            IsChecked = preview.CanImport,
-            IsEnabled = preview.CanImport,
-            Margin = new Thickness(0, 16, 0, 0),
-        };
-        var attachments = new CheckBox
-        {
-            Content = preview.HasAttachments ? "Also add imported attachment files where Windows permits it" : "No attachment files are in this package",
-            IsChecked = false,
-            IsEnabled = preview.HasAttachments && preview.CanImport,
-            Margin = new Thickness(0, 8, 0, 0),
-        };
-        stack.Children.Add(replace);
-        stack.Children.Add(attachments);
-        var replaceExistingData = new CheckBox
-        {
-            Content = "Replace existing Student Vault data with this package after a second confirmation",
-            IsChecked = false,
-            IsEnabled = preview.CanRequestReplacement && preview.CanImport,
-            Margin = new Thickness(0, 8, 0, 0),
-        };
-        stack.Children.Add(replaceExistingData);
-
-        var result = await DialogService.ShowContentAsync(XamlRoot, "Import Student Vault", stack, preview.CanImport ? "Import" : "Close");
-        // When the package cannot be imported, the dialog only offers "Close". A primary result
-        // then returns nothing, so the checkboxes are ignored.
-        if (result is not ContentDialogResult.Primary || !preview.CanImport)
-            return null;
-        // Replacement wins over the plain import option. It needs both the destructive
-        // confirmation and the exact, case-sensitive phrase, and either one refusing cancels the
-        // whole import.
-        if (replaceExistingData.IsChecked == true)
-        {
-            var confirm = await DialogService.ShowConfirmationAsync(
-                XamlRoot,
-                "Replace Student Vault",
-                "A verified backup of your current Student Vault data will be created first. The selected package will replace the current Student Vault.",
-                "Replace Student Vault",
-                isPrimaryDestructive: true);
-            if (!confirm)
-                return null;
-            string phrase = "REPLACE";
-            string? acknowledgement = await StartupTextPromptService.AskAsync(XamlRoot, "Type the acknowledgement", $"Type {phrase} exactly to proceed.", phrase, null, TwoParametersEqual);
-            if (!string.Equals(acknowledgement, phrase, StringComparison.Ordinal))
-                return null;
-            // Replacement always sets the allow flag too, whatever the first checkbox shows.
-            return (true, ReplaceExistingData: true, attachments.IsChecked == true);
-        }
-        return (replace.IsChecked == true, ReplaceExistingData: false, attachments.IsChecked == true);
     }
 
     async System.Threading.Tasks.Task ShowStudentVaultMessageAsync(string title, string message)

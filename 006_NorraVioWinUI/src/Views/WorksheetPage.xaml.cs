@@ -76,7 +76,7 @@ public sealed partial class WorksheetPage : Page
             string.IsNullOrWhiteSpace(ViewModel.ActiveClassroomId) ? null : ViewModel.ActiveClassroomId,
             ViewModel.ResolveNewWorksheetSequenceId(),
             ViewModel.ResolveNewWorksheetLessonId(),
-            type: ViewModel.ResolveNewWorksheetType());
+            initialWorksheetType: ViewModel.ResolveNewWorksheetType());
     }
 
     private async void Refresh_Click(object sender, RoutedEventArgs e)

@@ -26,7 +26,7 @@ namespace NorraVio.WinUI.Views.Windows;
 public sealed partial class ContextItemDetailsWindow : Window, ICloseGuard
 {
     private readonly Models.ContextItem _item;
-    private readonly TranscriptReviewOrigin? _reviewOrigin;
+    private readonly TranscriptReviewOrigin _reviewOrigin;
     private readonly NorraVio.WinUI.Services.Ai.AiMicrointeractionExecutionBoundary _aiBoundary;
     private double _manualImagePercent = 100;
     private ContextImageDisplayMode _imageDisplayMode = ContextImageDisplayMode.Fit;
@@ -114,7 +114,7 @@ public sealed partial class ContextItemDetailsWindow : Window, ICloseGuard
         var result = await _aiBoundary.ExecuteAndApplyAsync(menuItem, TranscriptEditor,
             token => App.Services.GetRequiredService<NorraVio.WinUI.Services.Ai.AiAssistOrchestrator>().ArtifactTransformAsync(
                 new AiArtifactTransformRequest(AiArtifactSemanticType.Transcript, TranscriptEditor.Text, transform, ResolveTranscriptLanguage(TranscriptEditor.Text), targetLanguage,
-                    Surface: "ContextItemDetails", SourceItemId: _item.Id, Sparkle: new SparkleTeachingContext { MaterialTitle = _item.DisplayName, MaterialType = "Transcript" }), token));
+                    Surface: "ContextItemDetails", ArtifactId: _item.Id, TeachingContext: new SparkleTeachingContext { MaterialTitle = _item.DisplayName, MaterialType = "Transcript" }), token));
         // Results that do not replace the text, such as an evaluation, are shown read-only in a
         // dialog instead.
         if (result is { Success: true, ShouldReplaceOriginal: false })
@@ -442,7 +442,7 @@ public sealed partial class ContextItemDetailsWindow : Window, ICloseGuard
         var result = await App.Services.GetRequiredService<WikipediaSourceRefreshService>().CheckAsync(_item);
         // NoChange is checked before the candidate. A missing candidate with any other state
         // leaves the saved copy as it is.
-        if (result.State == WikipediaRefreshState.NoChange)
+        if (result.State == WikipediaRefreshState.UnchangedRevision)
         {
             App.Services.GetRequiredService<ContextManagerViewModel>().StatusText = "No newer Wikipedia revision was found."; return;
         }
@@ -450,16 +450,14 @@ public sealed partial class ContextItemDetailsWindow : Window, ICloseGuard
         {
             App.Services.GetRequiredService<ContextManagerViewModel>().StatusText = "The saved Wikipedia article remains available offline."; return;
         }
-        // Extra source information changed in three cases: the track target changed, the article
-        // moved and changed, or it moved while its text stayed identical. Any of these selects the
-        // page-and-content replacement decision instead of an article-only replacement.
-        bool additionalChange = result.State is WikipediaRefreshState.TrackTargetChanged or WikipediaRefreshState.ArticleMovedAndChanged
-            || result.State == WikipediaRefreshState.ArticleMoved && string.Equals(_item.ExtractedText, result.Candidate.ExtractedText, StringComparison.Ordinal);
+        // Extra source information changed when the article moved, whether or not its text
+        // changed. Both cases replace the text and the page information with Wikipedia's version.
+        bool additionalChange = result.State == WikipediaRefreshState.ArticleMoved;
         var comparison = new TextBox { Text = $"Saved version:\n\n{_item.ExtractedText}\n\nLatest Wikipedia version:\n\n{result.Candidate.ExtractedText}", IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 300 };
         var confirmed = await new ContentDialog { XamlRoot = Root.XamlRoot, Title = additionalChange ? "Wikipedia source information changed" : "Replace Wikipedia source?", Content = comparison,
             PrimaryButtonText = additionalChange ? "Update source information" : "Replace with Wikipedia version", CloseButtonText = "Keep saved version" }.ShowAsync();
         if (confirmed != ContentDialogResult.Primary) return;
-        var decision = additionalChange ? WikipediaRefreshDecision.ReplacePageAndContentSource : WikipediaRefreshDecision.ReplaceArticleSource;
+        var decision = WikipediaRefreshDecision.ReplaceWithWikipediaVersion;
         var applied = App.Services.GetRequiredService<WikipediaSourceRefreshApplyService>().Apply(_item, result, decision);
         ViewModel.Initialize(_item);
         QueueContextImageLayout("selected crop changed");
@@ -631,7 +629,7 @@ public sealed partial class ContextItemDetailsWindow : Window, ICloseGuard
 
         // This follows the same pattern as the image path: reload during processing, then again
         // after completion.
-        var processed = contextManager.ReprocessItemAsync(_item, runAdditionalAnalysis: true);
+        var processed = contextManager.ReprocessItemAsync(_item);
         ViewModel.Initialize(_item);
         if (await processed)
         {

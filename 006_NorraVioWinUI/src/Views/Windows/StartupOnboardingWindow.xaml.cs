@@ -323,7 +323,7 @@ public sealed partial class StartupOnboardingWindow : Window
             var preview = await _entitlementActivation.PreviewAsync(
                 activationCode,
                 string.IsNullOrWhiteSpace(OfflineEntitlementPathBox.Text) ? null : OfflineEntitlementPathBox.Text,
-                new Infrastructure.Entitlements.OfflineEntitlementDiscoveryContext
+                new global::NorraVio.Infrastructure.Entitlements.OfflineEntitlementDiscoveryContext
                 {
                     LastExplicitImportFolder = string.IsNullOrWhiteSpace(OfflineEntitlementPathBox.Text) ? null : Path.GetDirectoryName(OfflineEntitlementPathBox.Text),
                     ConfiguredModelFolder = ApplicationDataPaths.ModelsDirectory
@@ -334,7 +334,7 @@ public sealed partial class StartupOnboardingWindow : Window
                 ShowError(preview.Validation.SafeMessage);
                 // The input is cleared only when the code matches no known family. Other
                 // validation failures keep it so the teacher can correct the file or code.
-                if (preview.Classification.Family == Security.Entitlements.ActivationCodeFamily.NeitherKnownCode)
+                if (preview.Classification.Family == global::NorraVio.Security.Entitlements.ActivationCodeFamily.Invalid)
                     ClearActivationInput();
                 return false;
             }
@@ -351,7 +351,7 @@ public sealed partial class StartupOnboardingWindow : Window
             }
 
             var result = await _entitlementActivation.ConfirmAsync(preview, activationCode, context);
-            if (result.Status is not EntitlementStatus.ValidOnline and not EntitlementStatus.ValidOffline)
+            if (result.Status is not EntitlementStatus.Active and not EntitlementStatus.InternalValidation)
             {
                 ClearActivationInput();
                 ShowError($"The offline entitlement was not accepted ({result.SafeFailureCategory ?? "Invalid"}). NorraVio Free remains available.");
@@ -544,8 +544,8 @@ public sealed partial class StartupOnboardingWindow : Window
 
         _flow = _coordinator.UpdateSelection(
             _flow,
-            defaultModelRoot: ApplicationDataPaths.ModelsDirectory,
-            aiSetupMode: mode);
+            modelFolder: ApplicationDataPaths.ModelsDirectory,
+            setupMode: mode);
         return true;
     }
 
@@ -606,7 +606,7 @@ public sealed partial class StartupOnboardingWindow : Window
             {
                 if (_isClosed) return Task.CompletedTask;
                 _automaticSetupCompleted = true;
-                _ = DispatcherQueue.TryEnqueue(() =>
+                DispatcherQueue.TryEnqueue(() =>
                 {
                     if (_isClosed) return;
                     ClearError();

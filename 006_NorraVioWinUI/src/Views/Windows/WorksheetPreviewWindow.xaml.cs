@@ -23,7 +23,7 @@ public sealed partial class WorksheetPreviewWindow : Window
 
         Title = "Worksheet Preview";
         AppWindow.Title = "Worksheet Preview";
-        SecondaryWorkWindowSizing.Apply(this, expandBounds: true);
+        SecondaryWorkWindowSizing.Apply(this, documentHeavy: true);
         // The returned task is not awaited, so the constructor returns before loading finishes.
         ViewModel.InitializeAsync(parameter);
     }
