@@ -526,8 +526,8 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
                 MarkAsAiGenerated = true,
                 StrictVisualTranscription = false,
             },
-            preserveTeacherReviewedTranscript: false,
-            successMessageIfAdded: "Image description stored as an AI-generated transcript. Review required.");
+            allowProjection: false,
+            successStatus: "Image description stored as an AI-generated transcript. Review required.");
     }
 
     public async Task TranscribeTextFromSelectedTeacherImageAsync(CancellationToken cancellationToken = default)
@@ -549,8 +549,8 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
                 MarkAsAiGenerated = true,
                 StrictVisualTranscription = true,
             },
-            preserveTeacherReviewedTranscript: true,
-            successMessageIfAdded: null);
+            allowProjection: true,
+            successStatus: null);
     }
 
     public async Task ProcessSelectedTeacherImageAreaAsync(ImageCropSelectionResult selection, CancellationToken cancellationToken = default)

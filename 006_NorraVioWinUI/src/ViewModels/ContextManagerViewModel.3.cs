@@ -695,7 +695,7 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
 
         // The material and its part are saved together before the context item is created, so the
         // new item refers to a stored material.
-        _materialRepository.SaveAggregate(material, parts);
+        _materialRepository.SaveAggregate(material, parts, true);
         var item = _contextManagerService.CreateTeacherMaterialItem(material, "Materials");
         item.DescriptionLine2 = ResolveMaterialScopeLabel(material);
         RegisterContextItem(item);

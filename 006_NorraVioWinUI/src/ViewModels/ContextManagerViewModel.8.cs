@@ -325,7 +325,7 @@ namespace NorraVio.WinUI.ViewModels
                     string.Equals(material.LessonId ?? "", currentMaterial.LessonId ?? "", StringComparison.OrdinalIgnoreCase));
         }
 
-        private string CreateUniqueMaterialTitle(string requestedTitle, Material candidate)
+        private string CreateUniqueMaterialTitle(string requestedTitle, Material? candidate = null)
         {
             var baseTitle = string.IsNullOrWhiteSpace(requestedTitle) ? "Untitled material" : requestedTitle.Trim();
             var currentMaterial = candidate ?? new Material

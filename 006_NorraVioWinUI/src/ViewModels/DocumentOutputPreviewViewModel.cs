@@ -315,7 +315,7 @@ public sealed class DocumentOutputPreviewViewModel : ViewModelBase
                 return;
             }
 
-            await _pagedPreviewService.ExportSnapshotPdfAsync(snapshot, savePath);
+            await _pagedPreviewService.ExportSnapshotPdfAsync(snapshot, savePath, CancellationToken.None);
             StatusText = $"PDF exported ({snapshot.PageCount} page{(snapshot.PageCount == 1 ? "" : "s")}).";
         }
         catch

@@ -106,7 +106,7 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
             copyId,
             "Created as review-guided revision draft from " + FirstNonEmpty(original.Title, "Untitled material") + ". Review instructions were placed in Material Wizard Ideas/Instructions.",
             utcNow);
-        _materialRepository.SaveAggregate(copy, copiedParts);
+        _materialRepository.SaveAggregate(copy, copiedParts, true);
         return copyId;
     }
 
@@ -152,7 +152,7 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
             .OrderBy(section => section.SortOrder)
             .Select(section => CloneWorksheetSection(section, copyId, utcNow))
             .ToList();
-        _worksheetRepository.SaveAggregate(copy, copiedSections, Array.Empty<NorraVio.WinUI.Models.WorksheetSourceReference>());
+        _worksheetRepository.SaveAggregate(copy, copiedSections, Array.Empty<NorraVio.WinUI.Models.WorksheetSourceReference>(), true);
         return copyId;
     }
 
@@ -227,7 +227,7 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
             }
         }
 
-        _lessonRepository.SaveAggregate(copy, copiedRows);
+        _lessonRepository.SaveAggregate(copy, copiedRows, true);
         return copyId;
     }
 

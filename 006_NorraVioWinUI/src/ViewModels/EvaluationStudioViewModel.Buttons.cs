@@ -85,11 +85,11 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
             return;
         }
 
-        // Extraction runs without creating a note on failure because this path is a side step of
+        // Extraction runs without status messages because this path is a side step of
         // Privacy Pass. The explicit extract button is the one that passes true.
         if (!HasExtractedStudentWorkText())
         {
-            var extraction = await RunTextExtractionForSelectedStudentWorkAsync(createNoteOnFailure: false);
+            var extraction = await RunTextExtractionForSelectedStudentWorkAsync(updateStatusText: false);
             // Both checks are needed. Extraction can report success and still leave no usable
             // text, and either case must block the pass.
             if (!extraction.Success || !HasExtractedStudentWorkText())
@@ -186,7 +186,7 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
     /// <summary>
     /// Extrait le texte du fichier lié au travail d'élève sélectionné.
     /// </summary>
-    public Task ExtractTextForSelectedStudentWorkAsync() => RunTextExtractionForSelectedStudentWorkAsync(createNoteOnFailure: true);
+    public Task ExtractTextForSelectedStudentWorkAsync() => RunTextExtractionForSelectedStudentWorkAsync(updateStatusText: true);
 
     /// <summary>
     /// Efface le texte filtré sélectionné.
@@ -291,7 +291,7 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
             StatusText = StudentFeedbackStatusText;
             if (!HasExtractedStudentWorkText())
             {
-                var extraction = await RunTextExtractionForSelectedStudentWorkAsync(createNoteOnFailure: false);
+                var extraction = await RunTextExtractionForSelectedStudentWorkAsync(updateStatusText: false);
                 if (!extraction.Success || !HasExtractedStudentWorkText())
                 {
                     StudentFeedbackStatusText = extraction.ErrorMessage ?? "Text could not be extracted from this file.";

@@ -770,7 +770,7 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
     /// <summary>
     /// Compares references, so an equal but different option object still raises a change.
     /// </summary>
-    private void SetSlotProperty(ref EvaluationSelectionOption? field, EvaluationSelectionOption? value, string propertyName)
+    private void SetSlotProperty(ref EvaluationSelectionOption? field, EvaluationSelectionOption? value, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
     {
         if (ReferenceEquals(field, value))
         {

@@ -169,7 +169,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
                 AiGenerationStatusText = StatusText = "The AI revision was incomplete. Copied phases were preserved; please try again.";
                 return;
             }
-            result.DebugSnapshot.ApplyOutputIngestion(ingestionResult, forceFreeTextFallback: true);
+            result.DebugSnapshot.ApplyOutputIngestion(ingestionResult, rawFallbackCreated: true);
             // The raw output becomes a single fallback row at startIndex so the teacher can
             // inspect what the model returned.
             var fallback = _lessonPlanAiOutputMapper.MapFallbackOutput(result.OutputText, LessonId, startIndex);
@@ -417,7 +417,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
 
     private NorraVio.Models.DocumentOutput.DocumentOutputPackage BuildLessonPlanDocumentPackage()
     {
-        var lessonSnapshot = BuildLessonSnapshotForClipboard(includeCurrentState: true);
+        var lessonSnapshot = BuildLessonSnapshotForClipboard(useUntitledFallback: true);
         var package = _documentOutputBuilder.BuildLessonPlanPackage(lessonSnapshot, LessonPlanItems.ToList(), "Documentation");
         ApplyLessonDocumentMetadata(package);
         var debugSnapshot = LastAiDebugSnapshot;

@@ -220,9 +220,9 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             GradeLevel,
             $"Lesson title: {Title}; learning objectives: {LearningObjectives}. For success criteria, provide observable evidence of attainment and do not restate the learning objectives.",
             FieldId: fieldId,
-            SourceContext: "LessonStudio",
-            SubjectContext: "Lesson",
-            SelectedContext: new SparkleTeachingContext
+            Surface: "LessonStudio",
+            ArtifactType: "Lesson",
+            TeachingContext: new SparkleTeachingContext
             {
                 ClassroomName = ClassroomName,
                 Subject = Subject,
@@ -235,7 +235,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
                 ChildArtifacts = BuildChildArtifactDigests()
             },
             Mode: AiAssistMode.FieldAssist,
-            EditorSnapshot: new LessonSparkleEditorSnapshot(BuildLessonSnapshotForClipboard(false), BuildSingleSparklePhaseContext(), LessonAiInstructions));
+            LessonEditorSnapshot: new LessonSparkleEditorSnapshot(BuildLessonSnapshotForClipboard(false), BuildSingleSparklePhaseContext(), LessonAiInstructions));
 
     /// <summary>
     /// Phases are numbered from SortOrder plus one, so an item with SortOrder 0 reads "Phase 1".

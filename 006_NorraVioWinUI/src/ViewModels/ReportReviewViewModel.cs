@@ -150,7 +150,7 @@ public sealed class ReportReviewViewModel : ViewModelBase
     {
         // Returns null after setting StatusText when nothing can be printed, so the preview is
         // only opened for a non-empty package.
-        Models.DocumentOutput.DocumentOutputPackage? package = BuildSelectedStudentReports();
+        NorraVio.Models.DocumentOutput.DocumentOutputPackage? package = BuildSelectedStudentReports();
         if (package is null) return;
         await _print.ShowPrintPreviewAsync(package, PrintOptions());
         StatusText = "Student report print preview opened.";
@@ -180,7 +180,7 @@ public sealed class ReportReviewViewModel : ViewModelBase
         return package;
     }
 
-    private async Task ExportDocxAsync(Models.DocumentOutput.DocumentOutputPackage? package, string suffix)
+    private async Task ExportDocxAsync(NorraVio.Models.DocumentOutput.DocumentOutputPackage? package, string suffix)
     {
         if (package is null) return;
         // An empty or whitespace path from the picker is treated as a cancel.
@@ -190,7 +190,7 @@ public sealed class ReportReviewViewModel : ViewModelBase
         StatusText = result.Success ? "Report DOCX exported." : result.ErrorMessage ?? "Report DOCX could not be exported.";
     }
 
-    private async Task ExportPdfAsync(Models.DocumentOutput.DocumentOutputPackage? package, string suffix)
+    private async Task ExportPdfAsync(NorraVio.Models.DocumentOutput.DocumentOutputPackage? package, string suffix)
     {
         if (package is null) return;
         var path = await _savePicker.PickPdfSavePathAsync(_fileNames.CreatePdfFileName(package.Title, suffix));

@@ -3,6 +3,7 @@ using NorraVio.Repositories;
 using NorraVio.WinUI.Services.Reports;
 
 namespace NorraVio.WinUI.ViewModels;
+using Models = NorraVio.Models;
 
 /// <summary>
 /// Card for one report type; only launchable descriptors are turned into cards.

@@ -18,6 +18,7 @@ public enum AiContentOrigin
     Unknown,
     Human,
     AiAssisted,
+    AiRevised,
     AiGenerated,
     AiSpecific
 }
