@@ -12,7 +12,7 @@ public static class HelpBotArchitectureSmokeChecks
     {
         // The input carries a secret-named value and a path under a user folder, so both removal
         // and masking get exercised.
-        var context=sanitizer.Sanitize(new HelpContext{PageId="settings",RuntimeState="NotConfigured",VisibleErrors=[new HelpVisibleError("MODEL_RUNTIME_NOT_CONFIGURED","error")],AvailableActions=[new HelpAvailableAction("test_runtime","Test runtime",true)],SafeValues=new(){["modelPath"]=@"C:\Users\Private\Models\model.gguf",["password"]="must-disappear"}});
+        var context=sanitizer.Sanitize(new HelpContext{PageId="settings",RuntimeState="NotConfigured",VisibleErrors=[new HelpVisibleError("MODEL_RUNTIME_NOT_CONFIGURED","error")],AvailableActions=[new HelpAvailableAction("test_runtime","Test runtime",true)],SafeValues=new Dictionary<string, string>(){["modelPath"]=@"C:\Users\Private\Models\model.gguf",["password"]="must-disappear"}});
         Require(!context.SafeValues.ContainsKey("password"),"Secrets must be removed.");Require(context.SafeValues["modelPath"].StartsWith(@"<UserProfile>\", StringComparison.Ordinal),"User paths must be masked.");
         // At least 49 articles are expected, and ids must be unique ignoring case.
         var articles=repository.GetArticles();Require(articles.Count>=49,"Per-window documentation coverage is incomplete.");Require(articles.Select(a=>a.Descriptor.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count()==articles.Count,"Article IDs must be unique.");

@@ -25,7 +25,7 @@ public sealed class ShellHelpContextProvider : IHelpContextProvider
         // An uninitialized machine always shows the MODEL_RUNTIME_NOT_CONFIGURED error, the same
         // code the help smoke checks look for.
         var errors = _machine.IsInitialized ? [] : new[] { new HelpVisibleError("MODEL_RUNTIME_NOT_CONFIGURED", "error") };
-        return new HelpContext { PageId = _pageId, ViewId = _pageId, WorkflowState = "visible", CapabilityState = _machine.IsInitialized ? "Configured" : "NotConfigured", RuntimeState = state, RuntimeBackend = _machine.IsInitialized ? _machine.Current.Runtime.Backend.ToString() : string.Empty, VisibleErrors = errors, AvailableActions = actions, SafeValues = new() { ["applicationArea"] = _pageId } };
+        return new HelpContext { PageId = _pageId, ViewId = _pageId, WorkflowState = "visible", CapabilityState = _machine.IsInitialized ? "Configured" : "NotConfigured", RuntimeState = state, RuntimeBackend = _machine.IsInitialized ? _machine.Current.Runtime.Backend.ToString() : string.Empty, VisibleErrors = errors, AvailableActions = actions, SafeValues = new Dictionary<string, string>() { ["applicationArea"] = _pageId } };
     }
     /// <summary>
     /// Unknown page ids, including "home" and "unknown", offer Context and Settings.

@@ -11,4 +11,5 @@ public enum TranscriptReviewOrigin
     Lesson,
     Sequence,
     Evaluation,
+    Unknown,
 }

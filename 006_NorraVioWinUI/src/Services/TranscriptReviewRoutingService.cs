@@ -50,7 +50,7 @@ public sealed class TranscriptReviewRoutingService(
             TranscriptReviewOrigin.Evaluation => "Transcript accepted and available for Evaluation.",
             _ => "Transcript accepted."
         };
-        status.ShowSuccess(message, operation: "Context Details");
+        status.ShowSuccess(message, operationKey: "Context Details");
         // False when no navigation was wanted or the navigation call reported failure.
         return navigated;
     }

@@ -46,7 +46,7 @@ public sealed class DocumentPrintService : IDocumentPrintService
         Log("Windows print requested", selectedPackage, resolvedOptions);
         DocumentOutputPreviewWindow window = new DocumentOutputPreviewWindow([selectedPackage],
             $"{FormatAudienceSuffix(selectedPackage.Audience)} Print Preview — {document.Pages.Count} page{(document.Pages.Count == 1 ? string.Empty : "s")}",
-        showPrint: true);
+        openPrintDialog: true);
         // Holds a reference to each open preview window until it closes.
         _openWindows.Add(window);
         window.Closed += (_, _) => _openWindows.Remove(window);

@@ -41,9 +41,9 @@ public sealed class EvaluationBatchQueueService : IEvaluationBatchQueueService
                 Report(progress, request.BatchId, results.Count, items.Count, item.Operation, blocked.Status);
                 continue;
             }
-            // Processing is reported with the count of finished items, so for the third item of
+            // Running is reported with the count of finished items, so for the third item of
             // ten it reads 2 of 10 before the adapter runs.
-            Report(progress, request.BatchId, results.Count, items.Count, item.Operation, EvaluationBatchItemStatus.Processing);
+            Report(progress, request.BatchId, results.Count, items.Count, item.Operation, EvaluationBatchItemStatus.Running);
             try
             {
                 var adapterResult = await item.ExecuteAsync!(cancellationToken);
@@ -78,7 +78,7 @@ public sealed class EvaluationBatchQueueService : IEvaluationBatchQueueService
         if (item.ExecuteAsync is null) return Block(item, "Batch.AdapterMissing", "The selected operation has no execution adapter.");
         // Both operations that move work out need current Privacy Pass evidence and no sensitive
         // support data; the review rule applies only to export.
-        if (item.Operation is EvaluationBatchOperation.EvidencePackPreparation or EvaluationBatchOperation.QualitativeFeedbackExport)
+        if (item.Operation is EvaluationBatchOperation.CreateFeedbackDraft or EvaluationBatchOperation.ExportReviewedFeedback)
         {
             if (!item.PrivacyPassCurrent)
                 return Block(item, "Batch.PrivacyPassStale", "Current hash-bound Privacy Pass evidence is required.");
@@ -87,7 +87,7 @@ public sealed class EvaluationBatchQueueService : IEvaluationBatchQueueService
         }
         // The && pair binds tighter than ||, so the item is blocked when feedback is unreviewed or
         // its status is neither Accepted nor TeacherEdited (compared case-insensitively).
-        if (item.Operation == EvaluationBatchOperation.QualitativeFeedbackExport &&
+        if (item.Operation == EvaluationBatchOperation.ExportReviewedFeedback &&
             (!item.HasReviewedFeedback ||
              !string.Equals(item.FeedbackReviewStatus, "Accepted", StringComparison.OrdinalIgnoreCase) &&
              !string.Equals(item.FeedbackReviewStatus, "TeacherEdited", StringComparison.OrdinalIgnoreCase)))

@@ -221,7 +221,8 @@ public sealed class StudentWorkFeedbackAiService
             AiOutputCrashFirewall.Mark(
                 result.DebugSnapshot,
                 ex,
-                "StudentWorkFeedbackStructuredOutput");
+                "StudentWorkFeedbackStructuredOutput",
+                rawOutputPreserved: true);
             return new StudentWorkFeedbackAiResult
             {
                 Success = true,

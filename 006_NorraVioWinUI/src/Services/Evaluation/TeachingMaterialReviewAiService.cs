@@ -13,6 +13,7 @@ using NorraVio.WinUI.Models.Evaluation;
 using NorraVio.WinUI.Models.Ai.Structured;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services.Ai;
+using NorraVio.WinUI.Services.Ai.Prompting.Common;
 
 namespace NorraVio.WinUI.Services.Evaluation;
 
@@ -170,7 +171,7 @@ public sealed class TeachingMaterialReviewAiService
             var ingestion = _aiOutputIngestionService.Ingest<AiStructuredTeachingMaterialReviewOutput>(
                 result.OutputText,
                 request.TaskKind);
-            result.DebugSnapshot.ApplyOutputIngestion(ingestion, fallbackUserNotified: false);
+            result.DebugSnapshot.ApplyOutputIngestion(ingestion, rawFallbackCreated: false);
             var structured = ingestion.Value;
             var technical = ingestion.TechnicalError ?? ingestion.SafeUserMessage;
             // Repaired means parsing succeeded only after ingestion applied repair actions; it
@@ -204,7 +205,7 @@ public sealed class TeachingMaterialReviewAiService
 
             // Ingestion is recorded a second time with the fallback flag set, so the debug
             // snapshot reflects that the user got unstructured text.
-            result.DebugSnapshot.ApplyOutputIngestion(ingestion, fallbackUserNotified: true);
+            result.DebugSnapshot.ApplyOutputIngestion(ingestion, rawFallbackCreated: true);
             return new TeachingMaterialReviewAiResult
             {
                 Success = true,
@@ -215,7 +216,7 @@ public sealed class TeachingMaterialReviewAiService
         }
         catch (Exception ex) when (AiOutputCrashFirewall.IsNonFatalAiOutputProcessingException(ex))
         {
-            AiOutputCrashFirewall.Mark(result.DebugSnapshot, ex, "TeachingMaterialReviewStructuredOutput", fallbackUserNotified: true);
+            AiOutputCrashFirewall.Mark(result.DebugSnapshot, ex, "TeachingMaterialReviewStructuredOutput", rawOutputPreserved: true);
             return new TeachingMaterialReviewAiResult
             {
                 Success = true,

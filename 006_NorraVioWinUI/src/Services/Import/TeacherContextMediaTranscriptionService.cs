@@ -79,7 +79,7 @@ public sealed class TeacherContextMediaTranscriptionService : ITeacherContextMed
 
         var options = _optionsFactory.CreateForTeacherContextImageTranscription(
             ResolveVisionKind(request),
-            requestedPreset: null);
+            requestedDetailLevel: null);
         // Quality metadata is written onto the request before the prompt is built. BuildPrompt
         // reads ImageTextQualityHint to add the low-resolution caution.
         var qualityAnalysis = await AnalyzeImageQualityAsync(resource, request, cancellationToken);

@@ -136,7 +136,7 @@ public sealed class MaterialVariationService
             {
                 // Marks the snapshot as fallback before building parts so the debug view matches
                 // what is saved.
-                taskResult.DebugSnapshot.ApplyOutputIngestion(logicalResult, usedFallback: true);
+                taskResult.DebugSnapshot.ApplyOutputIngestion(logicalResult, rawFallbackCreated: true);
                 newParts = _materialPackageBuilder.BuildFallbackParts(taskResult.OutputText, newMaterialId);
             }
         }

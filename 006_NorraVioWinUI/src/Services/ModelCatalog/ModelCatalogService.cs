@@ -71,7 +71,7 @@ public sealed class ModelCatalogService : IModelCatalogService, IInstalledModelS
                 DetectedProfile = WhisperModelProfileDetector.DetectProfile(string.IsNullOrWhiteSpace(match) ? string.Empty : Path.GetFileName(match)),
                 InstallState = string.IsNullOrWhiteSpace(match)
                     ? ModelInstallState.Missing
-                    : ModelInstallState.InstalledLocal,
+                    : ModelInstallState.Installed,
                 IsKnownCatalogEntry = true,
                 IsDownloadImplemented = catalogEntry.IsDownloadImplemented,
                 IsRecommended = catalogEntry.IsRecommended

@@ -674,8 +674,8 @@ internal static class StudentVaultTransferPackage
 
         internal StudentVaultTransferManifest UnlockAndRead(
             string password,
-            Action<StudentVaultTransferRecordMetadata, byte[]>? recordConsumer,
-            IProgress<StudentVaultTransferProgress>? progress)
+            Action<StudentVaultTransferRecordMetadata, byte[]>? recordConsumer = null,
+            IProgress<StudentVaultTransferProgress>? progress = null)
         {
             return TryUnlockAndRead(password, recordConsumer, progress, out var manifest)
                 ? manifest!

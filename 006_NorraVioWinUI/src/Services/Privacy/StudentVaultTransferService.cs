@@ -453,7 +453,7 @@ ORDER BY reference;
             // journal, staging and rollback paths are fixed names shared by every import.
             var recovery = RecoverIncompleteActivation();
             if (!recovery.Success)
-                return new(false, recovery.Code, recovery.Message, rollbackPerformed: recovery.RollbackPerformed);
+                return new(false, recovery.Code, recovery.Message, RollbackPerformed: recovery.RollbackPerformed);
             relockCancellation = LinkProtectedSession(cancellationToken);
             var token = relockCancellation.Token;
             // Removes a staging file left by an earlier run so the schema creation in
@@ -675,7 +675,7 @@ ORDER BY reference;
                 false,
                 "StudentVaultTransfer.Canceled",
                 "Import was canceled. The previously active Vault remains available.",
-                rollbackPerformed: rollbackPerformed);
+                RollbackPerformed: rollbackPerformed);
         }
         catch (StudentVaultTransferException exception)
         {
@@ -687,7 +687,7 @@ ORDER BY reference;
                 rollbackPerformed = recovery.RollbackPerformed;
             }
             RecordResult(exception.Message);
-            return new(false, exception.Code, exception.Message, rollbackPerformed: rollbackPerformed);
+            return new(false, exception.Code, exception.Message, RollbackPerformed: rollbackPerformed);
         }
         catch
         {
@@ -701,7 +701,7 @@ ORDER BY reference;
                 false,
                 "StudentVaultTransfer.UnknownFailure",
                 "The Student Vault import failed. Recovery preserved the previous Vault when activation had begun.",
-                rollbackPerformed: rollbackPerformed);
+                RollbackPerformed: rollbackPerformed);
         }
         finally
         {

@@ -15,7 +15,9 @@ public sealed record AiPackageManifestV1InstallRequest(
     byte[] DetachedManifestSignature,
     string SigningKeyId,
     string SigningAlgorithm,
-    bool ExplicitUserConsent);
+    bool ExplicitUserConsent,
+    AiPackageManifestV1Action Action = AiPackageManifestV1Action.Install,
+    byte[]? ArchiveData = null);
 
 public sealed record AiPackageManifestV1InstallResult(
     AiPackageManifestV1? Manifest,

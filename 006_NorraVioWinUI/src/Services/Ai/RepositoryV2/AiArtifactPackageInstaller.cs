@@ -43,10 +43,9 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
             return Fail(AiRepositoryV2Error.ArtifactAlreadyInstalled, "The artifact is already installed.");
 
         string packageDirectory = AiRepositoryPathSafety.ManagedDirectoryPath(storage, "packages");
-        string targetDirectory = AiRepositoryPathSafety.ManagedDirectoryPath(storage, "installed", request.Artifact.Identity.PackageId, request.Artifact.Identity.PackageVersion);
         string partialFile = AiRepositoryPathSafety.ManagedFilePath(storage, "packages", "partials", $"{request.Artifact.Identity.PackageId}-{request.Artifact.Identity.PackageVersion}.partial");
         string finalFile = AiRepositoryPathSafety.ManagedFilePath(storage, "packages", $"{request.Artifact.Identity.PackageId}-{request.Artifact.Identity.PackageVersion}-{request.Artifact.PackageSha256}.zip");
-        string stagingDirectory = Path.Combine(packageDirectory, "staging", Guid.NewGuid().ToString("N"));
+        string stagingDirectory = Path.Combine(storage.StagingPath, Guid.NewGuid().ToString("N"));
 
         try
         {
@@ -54,15 +53,17 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
             Directory.CreateDirectory(Path.GetDirectoryName(partialFile)!);
             Directory.CreateDirectory(stagingDirectory);
             // An existing install or blob is never overwritten. The IOException maps to
-            // LocalStorageFailed.
-            if (Directory.Exists(targetDirectory))
-                throw new IOException("A target installation already exists for this artifact identity.");
+            // StorageFailure.
             if (File.Exists(finalFile))
                 throw new IOException("A package blob already exists for this artifact digest.");
 
-            var download = await downloader.DownloadAsync(new AiArtifactDownloadRequest(request.Artifact, request.AuthorizationGrant, finalFile, partialFile), new Progress<long>(value => progress?.Report(new AiArtifactInstallProgress("Downloading", value, request.Artifact.PackageSizeBytes))), cancellationToken).ConfigureAwait(false);
+            var download = await downloader.DownloadAsync(request.Artifact.PackagePath, partialFile, request.Artifact.PackageSizeBytes, new Progress<long>(value => progress?.Report(new AiArtifactInstallProgress("Downloading", value, request.Artifact.PackageSizeBytes))), cancellationToken).ConfigureAwait(false);
             if (!download.Success)
+            {
+                TryDelete(partialFile);
                 return new AiArtifactInstallResult(null, download.Failure!);
+            }
+            File.Move(partialFile, finalFile);
 
             // The buffer is one byte larger than the limit, so a manifest whose real stream runs
             // past its declared length still fills that last byte and is rejected below.
@@ -103,12 +104,14 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
             if (manifestRead > MaximumManifestBytes)
                 return Fail(AiRepositoryV2Error.PackageManifestInvalid, "Package manifest is too large.");
             byte[] manifestData = manifestBytes[..manifestRead];
-            var parsed = parser.Parse(Encoding.UTF8.GetString(manifestData));
-            var manifest = parsed.ArtifactPackageManifest;
-            // The manifest must describe exactly the requested artifact. Its publication version
-            // must also equal the identity's package version.
-            if (parsed.Failure != null || manifest == null || manifest.Identity != request.Artifact.Identity || manifest.PublicationVersion != request.Artifact.Identity.PackageVersion || manifest.Files.Count > MaximumEntries)
+            var parsed = parser.ParsePackageManifest(manifestData);
+            var manifest = parsed.Value;
+            // The manifest must describe exactly the requested artifact, package version included.
+            if (parsed.Failure != null || manifest == null || manifest.Identity != request.Artifact.Identity || manifest.Files.Count > MaximumEntries)
                 return Fail(AiRepositoryV2Error.PackageManifestInvalid, "Invalid or incoherent package manifest.");
+            string targetDirectory = storage.ArtifactPath(manifest.InstallCategory, manifest.Identity, request.Artifact.PackageSha256);
+            if (Directory.Exists(targetDirectory))
+                throw new IOException("A target installation already exists for this artifact identity.");
             var dependencyFailure = ValidateDependencies(request, manifest);
             if (dependencyFailure != null) return new AiArtifactInstallResult(null, dependencyFailure);
 
@@ -184,13 +187,34 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
             string manifestFile = Path.Combine(stagingDirectory, "package.json");
             // The exact manifest bytes that were validated are written, not a reserialized copy.
             await File.WriteAllBytesAsync(manifestFile, manifestData, cancellationToken).ConfigureAwait(false);
-            var receipt = new AiInstalledArtifactReceiptV2(request.Artifact.Identity, request.Artifact.PackageSha256, DateTimeOffset.UtcNow, $"packages/installed/{manifest.Identity.PackageId}/{manifest.Identity.PackageVersion}", declared.Values.Select(x => new AiInstalledFileReceipt(x.Path, x.SizeBytes, x.Sha256)).ToArray(), manifest.Exports.Select(x => new AiInstalledExportReceipt(x.ExportId, x.Path, x.Type)).ToArray());
-            await File.WriteAllTextAsync(Path.Combine(stagingDirectory, "install-receipt.json"), JsonSerializer.Serialize(receipt, ReceiptJson), cancellationToken).ConfigureAwait(false);
+            var receipt = new AiInstalledArtifactReceiptV2
+            {
+                ReceiptId = Guid.NewGuid().ToString("N"),
+                RepositoryId = request.Catalog.RepositoryId,
+                PackageId = request.Artifact.Identity.PackageId,
+                PackageVersion = request.Artifact.Identity.PackageVersion,
+                Platform = request.Artifact.Identity.Platform,
+                Architecture = request.Artifact.Identity.Architecture,
+                PackageSha256 = request.Artifact.PackageSha256,
+                PackageSizeBytes = request.Artifact.PackageSizeBytes,
+                InstallCategory = manifest.InstallCategory,
+                InstallationPath = targetDirectory,
+                PackageManifestHash = AiRepositoryPathSafety.Sha256Hex(manifestData),
+                InstalledAtUtc = DateTimeOffset.UtcNow,
+                SourceCatalogRevision = request.Catalog.CatalogRevision,
+                SourceChannel = request.SourceChannel,
+                SourceSnapshotRevision = request.SourceSnapshotRevision,
+                Files = declared.Values.Select(x => new AiInstalledFileReceipt(x.Path, x.SizeBytes, x.Sha256)).ToArray(),
+                Exports = manifest.Exports.Select(x => new AiInstalledExportReceipt(x.ExportId, x.Path, x.Type)).ToArray(),
+            };
+            // The inventory finds installs by this receipt name inside the category folder.
+            await File.WriteAllTextAsync(Path.Combine(stagingDirectory, "installed.json"), JsonSerializer.Serialize(receipt, ReceiptJson), cancellationToken).ConfigureAwait(false);
+            Directory.CreateDirectory(Path.GetDirectoryName(targetDirectory)!);
             // Everything is built in a uniquely named staging folder and then moved in one step,
             // so the target folder only appears once it is complete.
             Directory.Move(stagingDirectory, targetDirectory);
             File.Move(finalFile, Path.Combine(packageDirectory, Path.GetFileName(finalFile)));
-            return new AiArtifactInstallResult(receipt);
+            return new AiArtifactInstallResult(receipt, null);
         }
         catch (OperationCanceledException)
         {
@@ -207,7 +231,7 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
         catch (HttpRequestException)
         {
             TryDelete(stagingDirectory); TryDelete(finalFile);
-            return Fail(AiRepositoryV2Error.NetworkUnavailable, "Artifact retrieval failed.");
+            return Fail(AiRepositoryV2Error.PackageDownloadFailed, "Artifact retrieval failed.");
         }
         catch (InvalidDataException)
         {
@@ -217,7 +241,7 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
         catch (IOException)
         {
             TryDelete(stagingDirectory); TryDelete(finalFile);
-            return Fail(AiRepositoryV2Error.LocalStorageFailed, "Installation storage failed.");
+            return Fail(AiRepositoryV2Error.StorageFailure, "Installation storage failed.");
         }
     }
 
@@ -284,6 +308,18 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
         if (!destination.StartsWith(safeRoot, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Staging escape.");
         return destination;
     }
+    private static void TryDelete(string path)
+    {
+        try
+        {
+            if (Directory.Exists(path)) Directory.Delete(path, true);
+            else if (File.Exists(path)) File.Delete(path);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+
     private static AiArtifactInstallResult Fail(AiRepositoryV2Error code, string message) => new(null, new AiRepositoryV2Failure(code, message));
 }
 

@@ -37,4 +37,6 @@ public enum AiRepositoryV2Error
     SigningKeyUnavailable,
     Cancelled,
     StorageFailure,
+    ArtifactAlreadyInstalled,
+    ArtifactAuthorizationFailed,
 }

@@ -103,8 +103,8 @@ if (textSwitch && hardwarePreference?.Count > 0)
 
     [System.Diagnostics.Conditional("DEBUG"), System.Diagnostics.Conditional("SOLDEREN_VERIFY")] public static void Dump(AiInstallationManagerState state, MachineAiConfiguration config, ContractsInstallationCatalog catalog)
     {
-        foreach (var r in state.CapabilityRows) System.Diagnostics.Debug.WriteLine($"IM ROW {r.Row.Ability}: Enabled={r.CurrentEnabled} Mode={r.CurrentMode}/{r.DraftMode} Toggle={r.ToggleEnabled} Update={r.HasUpdateProblem} Freshness={r.FreshnessLabel} Engine={r.EngineLabel} Runtime={r.RuntimeLabel} Models={r.ModelsLabel}");
+        foreach (var r in state.CapabilityRows) System.Diagnostics.Debug.WriteLine($"IM ROW {r.Capability.Ability}: Enabled={r.Enabled} Mode={r.EffectiveManagementMode}/{r.DesiredManagementMode} Toggle={r.ManagementEnabled} Pending={r.Pending} Engine={r.EngineLabel} EngineHealthy={r.EngineHealthy} Models={r.ModelLabel} ModelHealthy={r.ModelHealthy}");
         // The rank is -1 when a catalog runtime is not among the compatible automatic engines.
-        foreach (var c in catalog.Runtimes) System.Diagnostics.Debug.WriteLine($"CANDIDATE {c.Manifest.RuntimeFamily}/{c.Manifest.Backend}/{c.Manifest.MinimumDriverVersion}/{c.Manifest.MinimumVramBytes} rank={state.CompatibleAutomaticEngines.ToList().FindIndex(x => x.PackageId == c.Manifest.PackageId)}");
+        foreach (var c in catalog.Runtimes) System.Diagnostics.Debug.WriteLine($"CANDIDATE {c.Manifest.RuntimeFamily}/{c.Manifest.Backend}/{c.Manifest.RuntimeVersion} rank={state.CompatibleAutomaticEngines.ToList().FindIndex(x => x.PackageId == c.Manifest.PackageId)}");
     }
 }

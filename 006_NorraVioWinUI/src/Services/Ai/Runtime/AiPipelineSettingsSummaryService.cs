@@ -198,7 +198,7 @@ public sealed class AiPipelineSettingsSummaryService : IAiPipelineSettingsSummar
             Mode = mode,
             DisplayName = "Image/Vision Model",
             InstallState = llamaConfigured ? AiPipelineInstallState.Installed : lmStudioConfigured ? AiPipelineInstallState.ConfiguredExternal : AiPipelineInstallState.NotInstalled,
-            VerificationState = llamaConfigured ? AiPipelineVerificationState.NotVerified : lmStudioConfigured ? AiPipelineVerificationState.Configured : AiPipelineVerificationState.NotVerified,
+            VerificationState = llamaConfigured ? AiPipelineVerificationState.NotVerified : lmStudioConfigured ? AiPipelineVerificationState.NotRequired : AiPipelineVerificationState.NotVerified,
             RuntimeKind = llamaConfigured ? "llama.cpp vision" : "Manual local endpoint",
             ConcreteProviderDisplayName = llamaConfigured ? "Controlled llama.cpp" : lmStudioConfigured ? "LM Studio / Local HTTP API" : "Not configured",
             ProviderSource = "AppPreferences.AiProcessingMode",

@@ -289,7 +289,7 @@ public static class ContextWindowPreflight
 
         // Items marked Pedagogical are kept like required ones regardless of their requirement
         // level.
-        var isRequired = item.RequirementLevel == ContextRequirementLevel.Required ||
+        var isRequired = item.RequirementLevel == SourceRequirementLevel.Required ||
                          string.Equals(item.SourceAuthority, "Pedagogical", StringComparison.OrdinalIgnoreCase);
         var isVisualOrSelected =
             item.ScopeKind == ContextScopeKind.VisualSummary ||

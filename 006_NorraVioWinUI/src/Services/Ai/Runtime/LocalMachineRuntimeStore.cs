@@ -66,12 +66,12 @@ public sealed class LocalMachineRuntimeStore : ILocalMachineRuntimeStore
         if (!_available)
         {
             return new MachineAiConfigurationLoadResult(
-                OpenedSuccessfully: false,
+                Success: false,
                 Found: false,
-                CorruptOrIncompatible: false,
+                IsCorrupt: false,
                 Configuration: null,
-                ExternalHealthState: "MachineConfiguration.StoreUnavailable",
-                UserMessage: "The machine-local runtime store is unavailable.",
+                Code: "MachineConfiguration.StoreUnavailable",
+                Message: "The machine-local runtime store is unavailable.",
                 MigrationCompleted: false);
         }
 
@@ -94,12 +94,12 @@ public sealed class LocalMachineRuntimeStore : ILocalMachineRuntimeStore
                 if (!reader.Read())
                 {
                     return new MachineAiConfigurationLoadResult(
-                        OpenedSuccessfully: true,
+                        Success: true,
                         Found: false,
-                        CorruptOrIncompatible: false,
+                        IsCorrupt: false,
                         Configuration: null,
-                        ExternalHealthState: "MachineConfiguration.NotFound",
-                        UserMessage: "No machine AI configuration has been stored yet.",
+                        Code: "MachineConfiguration.NotFound",
+                        Message: "No machine AI configuration has been stored yet.",
                         MigrationCompleted: false);
                 }
 
@@ -129,12 +129,12 @@ public sealed class LocalMachineRuntimeStore : ILocalMachineRuntimeStore
                         // Not flagged corrupt: the payload parsed fine, only its version is out of
                         // range, which lets callers tell "needs repair" apart from "unreadable".
                         return new MachineAiConfigurationLoadResult(
-                            OpenedSuccessfully: false,
+                            Success: false,
                             Found: true,
-                            CorruptOrIncompatible: false,
+                            IsCorrupt: false,
                             Configuration: null,
-                            ExternalHealthState: "MachineConfiguration.UnsupportedVersion",
-                            UserMessage: "The machine AI configuration version is not supported and setup must repair it.",
+                            Code: "MachineConfiguration.UnsupportedVersion",
+                            Message: "The machine AI configuration version is not supported and setup must repair it.",
                             MigrationCompleted: migrationCompleted);
                     }
 
@@ -143,12 +143,12 @@ public sealed class LocalMachineRuntimeStore : ILocalMachineRuntimeStore
                     if (configuration.Runtime is null || configuration.LlamaCppSettings is null)
                     {
                         return new MachineAiConfigurationLoadResult(
-                            OpenedSuccessfully: false,
+                            Success: false,
                             Found: true,
-                            CorruptOrIncompatible: true,
+                            IsCorrupt: true,
                             Configuration: null,
-                            ExternalHealthState: "MachineConfiguration.StructurallyInvalid",
-                            UserMessage: "The machine AI configuration is incomplete and setup must repair it.",
+                            Code: "MachineConfiguration.StructurallyInvalid",
+                            Message: "The machine AI configuration is incomplete and setup must repair it.",
                             MigrationCompleted: migrationCompleted);
                     }
 
@@ -156,12 +156,12 @@ public sealed class LocalMachineRuntimeStore : ILocalMachineRuntimeStore
                     // SaveMachineAiConfiguration normalizes on the way in, so callers always see
                     // the normalized shape.
                     return new MachineAiConfigurationLoadResult(
-                        OpenedSuccessfully: true,
+                        Success: true,
                         Found: true,
-                        CorruptOrIncompatible: false,
+                        IsCorrupt: false,
                         Configuration: configuration.Normalize(),
-                        ExternalHealthState: "MachineConfiguration.Loaded",
-                        UserMessage: "Machine AI configuration loaded.",
+                        Code: "MachineConfiguration.Loaded",
+                        Message: "Machine AI configuration loaded.",
                         MigrationCompleted: migrationCompleted);
                 }
                 catch (JsonException)
@@ -169,24 +169,24 @@ public sealed class LocalMachineRuntimeStore : ILocalMachineRuntimeStore
                     // The stored row is only reported, never overwritten, here; the message tells
                     // the user it was not replaced.
                     return new MachineAiConfigurationLoadResult(
-                        OpenedSuccessfully: false,
+                        Success: false,
                         Found: true,
-                        CorruptOrIncompatible: true,
+                        IsCorrupt: true,
                         Configuration: null,
-                        ExternalHealthState: "MachineConfiguration.Corrupt",
-                        UserMessage: "The machine AI configuration is corrupt and was not replaced.",
+                        Code: "MachineConfiguration.Corrupt",
+                        Message: "The machine AI configuration is corrupt and was not replaced.",
                         MigrationCompleted: migrationCompleted);
                 }
             }
             catch (Exception ex) when (ex is SqliteException or IOException or UnauthorizedAccessException or InvalidOperationException)
             {
                 return new MachineAiConfigurationLoadResult(
-                    OpenedSuccessfully: false,
+                    Success: false,
                     Found: false,
-                    CorruptOrIncompatible: false,
+                    IsCorrupt: false,
                     Configuration: null,
-                    ExternalHealthState: "MachineConfiguration.LoadFailed",
-                    UserMessage: "The machine AI configuration could not be read.",
+                    Code: "MachineConfiguration.LoadFailed",
+                    Message: "The machine AI configuration could not be read.",
                     MigrationCompleted: false);
             }
         }
@@ -203,9 +203,9 @@ public sealed class LocalMachineRuntimeStore : ILocalMachineRuntimeStore
         if (!_available)
         {
             return new MachineAiConfigurationSaveResult(
-                Succeeded: false,
-                ExternalHealthState: "MachineConfiguration.StoreUnavailable",
-                UserMessage: "The machine-local runtime store is unavailable.");
+                Success: false,
+                Code: "MachineConfiguration.StoreUnavailable",
+                Message: "The machine-local runtime store is unavailable.");
         }
 
         lock (_gate)
@@ -253,16 +253,16 @@ public sealed class LocalMachineRuntimeStore : ILocalMachineRuntimeStore
                 transaction.Commit();
 
                 return new MachineAiConfigurationSaveResult(
-                    Succeeded: true,
-                    ExternalHealthState: "MachineConfiguration.Saved",
-                    UserMessage: "Machine AI configuration saved.");
+                    Success: true,
+                    Code: "MachineConfiguration.Saved",
+                    Message: "Machine AI configuration saved.");
             }
             catch (Exception ex) when (ex is SqliteException or IOException or UnauthorizedAccessException or InvalidOperationException)
             {
                 return new MachineAiConfigurationSaveResult(
-                    Succeeded: false,
-                    ExternalHealthState: "MachineConfiguration.SaveFailed",
-                    UserMessage: "Machine AI configuration could not be saved.");
+                    Success: false,
+                    Code: "MachineConfiguration.SaveFailed",
+                    Message: "Machine AI configuration could not be saved.");
             }
         }
     }

@@ -61,7 +61,7 @@ public sealed class MachineAiConfigurationService : IMachineAiConfigurationServi
                 AiCapabilityManagementAuthority.PersistClassification(_current);
                 if (upgradedV4Authority || resolvedBeforeClassification != JsonSerializer.Serialize(_current.CapabilityManagementModes))
                 {
-                    var saveUpgrade = _store.SaveMachineAiConfiguration(_current, expectedRepositoryGeneration: true);
+                    var saveUpgrade = _store.SaveMachineAiConfiguration(_current, migrationCompleted: true);
                     if (!saveUpgrade.Success)
                     {
                         // If the upgrade cannot be saved, nothing is cached, so IsInitialized
@@ -109,7 +109,7 @@ public sealed class MachineAiConfigurationService : IMachineAiConfigurationServi
             var normalized = configuration.Normalize();
             normalized.Source = "MachineStore";
             normalized.UpdatedAtUtc = DateTimeOffset.UtcNow;
-            var save = _store.SaveMachineAiConfiguration(normalized, expectedRepositoryGeneration: true);
+            var save = _store.SaveMachineAiConfiguration(normalized, migrationCompleted: true);
             if (!save.Success)
             {
                 return save;
@@ -120,7 +120,7 @@ public sealed class MachineAiConfigurationService : IMachineAiConfigurationServi
             if (!readBack.Success || readBack.Configuration is null || !AuthorityEquals(normalized, readBack.Configuration))
             {
                 // Do not cache a value that was not accepted by the same authoritative reader used at startup.
-                if (previous is not null) _store.SaveMachineAiConfiguration(previous, expectedRepositoryGeneration: true);
+                if (previous is not null) _store.SaveMachineAiConfiguration(previous, migrationCompleted: true);
                 return new MachineAiConfigurationSaveResult(false, "MachineConfiguration.ReadBackValidationFailed",
                     "Machine AI configuration could not be validated after saving; the previous authority was restored.");
             }
@@ -159,7 +159,7 @@ public sealed class MachineAiConfigurationService : IMachineAiConfigurationServi
            && JsonSerializer.Serialize(left.ExecutionProfileBindings) == JsonSerializer.Serialize(right.ExecutionProfileBindings);
 
     private static MachineAiConfiguration CreateSetupDraft(string source)
-        => new()
+        => new MachineAiConfiguration()
         {
             Source = source,
             SetupCompletedAtUtc = null,

@@ -32,7 +32,7 @@ public static class StandardAssetOperationProgressAdapter
             CurrentPhase = progress.Phase,
             State = OperationExecutionState.Running,
             ProgressKind = progress.TotalBytes is > 0L
-                ? OperationProgressKind.Determinate
+                ? OperationProgressKind.Bytes
                 : OperationProgressKind.Indeterminate,
             CompletedUnits = progress.BytesReceived,
             TotalUnits = progress.TotalBytes,
@@ -76,7 +76,7 @@ public static class StandardAssetOperationProgressAdapter
             CurrentPhase = record.State.ToString(),
             State = state,
             ProgressKind = record.TotalBytes is > 0
-                ? OperationProgressKind.Determinate
+                ? OperationProgressKind.Bytes
                 : OperationProgressKind.Indeterminate,
             CompletedUnits = record.DownloadedBytes,
             TotalUnits = record.TotalBytes,

@@ -86,7 +86,7 @@ public sealed class SupportConfigurationSnapshotService : ISupportConfigurationS
                 ["bootstrapSchemaVersion"] = bootstrapInitialization.SchemaVersion,
                 ["teachingDataProfileCount"] = dataProfiles.Count,
                 ["defaultTeachingDataAvailability"] = dataProfiles.FirstOrDefault(profile => profile.IsDefault)?.AvailabilityState.ToString() ?? DataProfileAvailabilityState.Missing.ToString(),
-                ["defaultTeachingDataSource"] = dataProfiles.FirstOrDefault(profile => profile.IsDefault)?.SourceKind.ToString() ?? DataProfileSourceKind.None.ToString(),
+                ["defaultTeachingDataSource"] = dataProfiles.FirstOrDefault(profile => profile.IsDefault)?.SourceKind.ToString() ?? "None",
                 ["pendingRecoveryOperationCount"] = pendingRecoveryCount,
                 ["entitlementProvider"] = entitlement.Provider,
                 ["entitlementFamily"] = entitlement.EntitlementFamily,
@@ -325,7 +325,7 @@ public sealed class SupportConfigurationSnapshotService : ISupportConfigurationS
 
     private static Dictionary<string, object?> BuildStandardAssetsSnapshot(LlamaCppSettings settings, IReadOnlyList<AiAssetState> assets)
     {
-        return assets.Where(asset => !string.IsNullOrWhiteSpace(asset.ExpectedRelativeFolder) && asset.AssetKind is AiAssetKind.TextModel or AiAssetKind.VisionModel or AiAssetKind.VisionProjector or AiAssetKind.WhisperModel or AiAssetKind.WhisperExecutable)
+        return assets.Where(asset => !string.IsNullOrWhiteSpace(asset.ExpectedRelativeFolder) && asset.AssetKind is AiAssetKind.TextModel or AiAssetKind.VisionModel or AiAssetKind.VisionProjector or AiAssetKind.WhisperModel or AiAssetKind.RuntimeBinary)
             .ToDictionary(
                 asset => ToCamelCase(asset.AssetId),
                 asset => (object?)new Dictionary<string, object?>
@@ -487,7 +487,7 @@ public sealed class SupportConfigurationSnapshotService : ISupportConfigurationS
 
     private static string ToSupportAssetStatus(AiAssetLocalState state)
     {
-        return state is AiAssetLocalState.Ready or AiAssetLocalState.RuntimeMissing or AiAssetLocalState.ModelDetected
+        return state is AiAssetLocalState.Configured or AiAssetLocalState.VerifiedWhereApplicable or AiAssetLocalState.PresentUnconfigured
             ? "Installed"
             : state == AiAssetLocalState.PlannedUnavailable ? "NotAvailable" : "Missing";
     }

@@ -79,7 +79,9 @@ public enum RuntimeSelectionFailureStage
     ShadowComparison,
     EvidenceFingerprinting,
     EvidencePersistence,
-    ReadinessEvaluation
+    ReadinessEvaluation,
+    PackageInspect,
+    CommandLine
 }
 
 /// <summary>

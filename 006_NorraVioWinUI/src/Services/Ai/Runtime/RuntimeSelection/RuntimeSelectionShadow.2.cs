@@ -126,10 +126,9 @@ public sealed class RuntimeSelectionCoordinator
                     "tai-current-llama-workload",
                     "llama.cpp",
                     "llama.cpp",
-                    Task: "interactive",
-                    ModelPath: settings.DefaultModelPath,
-                    ContextSize: settings.DefaultContextSize,
-                    BatchSize: settings.BatchSize));
+                    ContextTokens: settings.DefaultContextSize,
+                    BatchSize: settings.BatchSize,
+                    LatencyClass: "interactive"));
             stage = RuntimeSelectionFailureStage.Resolver;
             var result = await resolver.ResolveAsync(request, ct);
             stage = RuntimeSelectionFailureStage.ShadowComparison;
@@ -214,19 +213,19 @@ public sealed class RuntimeSelectionShadowModeService
             // and not on their enumeration order.
             var inputs = new RuntimeSelectionInputFingerprints(
                 Hardware: hardwareFingerprint,
-                SelectorAndDriver: RuntimeSelectionInputFingerprints.Hash(string.Join("|",
+                Driver: RuntimeSelectionInputFingerprints.Hash(string.Join("|",
                     run.Hardware.Devices.Select(x => x.DriverVersion).Order())),
-                Catalog: RuntimeSelectionInputFingerprints.Hash(selectorVersion),
+                Selector: RuntimeSelectionInputFingerprints.Hash(selectorVersion),
                 Policy: RuntimeSelectionInputFingerprints.Hash($"{run.PolicyVersions.HardwareCapabilities}|{run.PolicyVersions.RuntimeResolver}|{run.PolicyVersions.RuntimeOverrides}"),
-                Packages: RuntimeSelectionInputFingerprints.Hash(string.Join("|",
+                Inventory: RuntimeSelectionInputFingerprints.Hash(string.Join("|",
                     coverage.Families.SelectMany(x => x.InstalledPackageIds).Order())),
-                VerifiedPackages: RuntimeSelectionInputFingerprints.Hash(string.Join("|",
+                Repository: RuntimeSelectionInputFingerprints.Hash(string.Join("|",
                     coverage.Families.Select(x => $"{x.LogicalFamily}:{x.Status}:{string.Join(",", x.PackageIds)}").Order())),
-                RuntimeExecutable: RuntimeSelectionInputFingerprints.Hash(LocalRuntimeDeviceAdvisor.BuildFileFingerprint(settings.ExecutablePath) ?? string.Empty),
-                DeviceDiagnostics: RuntimeSelectionInputFingerprints.Hash(string.Join("|",
+                Runtime: RuntimeSelectionInputFingerprints.Hash(LocalRuntimeDeviceAdvisor.BuildFileFingerprint(settings.ExecutablePath) ?? string.Empty),
+                Verification: RuntimeSelectionInputFingerprints.Hash(string.Join("|",
                     advisor.GetHealthRecords().Select(x => $"{x.ExecutableFingerprint}:{x.DeviceId}:{x.Result}:{x.LastTestedUtc:O}").Order())),
-                InferenceRequest: RuntimeSelectionInputFingerprints.Hash($"{Path.GetFileName(settings.DefaultModelPath)}|{settings.DefaultContextSize}|{settings.BatchSize}"),
-                ExistingDecision: RuntimeSelectionInputFingerprints.Hash(run.Comparison.Existing.ManualSelection.ToString()));
+                Workload: RuntimeSelectionInputFingerprints.Hash($"{Path.GetFileName(settings.DefaultModelPath)}|{settings.DefaultContextSize}|{settings.BatchSize}"),
+                ManualSelection: RuntimeSelectionInputFingerprints.Hash(run.Comparison.Existing.ManualSelection.ToString()));
             stage = RuntimeSelectionFailureStage.EvidencePersistence;
             var evidence = await evidenceStore.ReadAsync(ct).ConfigureAwait(false);
             // The transition is classified against the newest record by timestamp; with no stored
@@ -253,12 +252,12 @@ public sealed class RuntimeSelectionShadowModeService
                 warnings,
                 Inputs: inputs,
                 Transition: transition,
-                Status: run.Result.Status), ct);
+                ResolverStatus: run.Result.Status), ct);
             stage = RuntimeSelectionFailureStage.ReadinessEvaluation;
             // Evidence is read again after the append so readiness analysis includes this run.
             var readinessEvidence = RuntimeSelectionEvidenceAnalyzer.Analyze(await evidenceStore.ReadAsync(ct).ConfigureAwait(false));
             var readinessResult = readiness.Evaluate(new RuntimeSelectionReadinessInput(
-                run, coverage, readinessEvidence, ShadowOnline: true));
+                run, coverage, readinessEvidence, PolicyLoaded: true, TestsPassed: true));
             await logging.LogRuntimeEventAsync($"runtime-selection-cutover-readiness; integration={readinessResult.IntegrationCutoverReadiness}; machine={readinessResult.CurrentMachineAuthorityEligibility}; blockers={string.Join(",", readinessResult.Blockers)}; warnings={string.Join(",", readinessResult.Warnings)}", ct);
             return new(true);
         }
@@ -287,21 +286,21 @@ public sealed class RuntimeSelectionShadowModeService
                     : ShadowComparisonCategory.Error;
                 await evidenceStore.AppendAsync(new RuntimeSelectionShadowEvidence(
                     Timestamp: DateTimeOffset.UtcNow,
-                    SelectorVersion: typeof(IRuntimeResolverEngine).Assembly.GetName().Version?.ToString() ?? "unknown",
+                    RuntimeSelectorVersion: typeof(IRuntimeResolverEngine).Assembly.GetName().Version?.ToString() ?? "unknown",
                     PolicyVersions: new PolicyVersions(null, "unknown", "unknown", "unknown"),
                     HardwareFingerprint: "unavailable",
                     WorkloadClass: "llama.cpp",
                     Existing: new(null, null, null, null, RuntimeDeviceMappingConfidence.Unmatched, false),
-                    Current: null,
-                    Optimal: null,
-                    Category: failureCategory,
+                    NewCurrent: null,
+                    NewOptimal: null,
+                    Comparison: failureCategory,
                     DeviceMappings: Array.Empty<RuntimeDeviceEvidence>(),
-                    RejectionCodes: new[] { "SHADOW_RUN_FAILED" },
+                    ReasonCodes: new[] { "SHADOW_RUN_FAILED" },
                     Warnings: Array.Empty<string>(),
-                    HardwareSnapshotId: message,
+                    Error: message,
                     Transition: RuntimeSelectionEvidenceTransition.Initial,
                     FailureStage: failureStage.ToString(),
-                    FailureExceptionType: root.GetType().Name), CancellationToken.None);
+                    ExceptionType: root.GetType().Name), CancellationToken.None);
             }
             catch (Exception persistenceException)
             {

@@ -13,8 +13,8 @@ public sealed record RuntimeSelectionCutoverReadinessResult(
 public sealed class RuntimeSelectionCutoverReadinessService
 {
     /// <summary>
-    /// Blockers force the EvidenceOnly state; warnings alone still allow cutover, giving
-    /// EligibleWithAttention instead of Eligible.
+    /// Blockers force the NotReady state; warnings alone still allow cutover, giving
+    /// ReadyWithWarnings instead of Ready.
     /// </summary>
     public RuntimeSelectionAuthorityReadiness Evaluate(RuntimeSelectionReadinessInput input)
     {
@@ -152,8 +152,8 @@ public sealed class RuntimeSelectionCutoverReadinessService
         // Distinct keeps first-seen order and drops codes added by more than one check.
         var blocking = blockers.Distinct().ToArray();
         var advisory = warnings.Distinct().ToArray();
-        var state = blocking.Length > 0 ? RuntimeSelectionCutoverReadiness.EvidenceOnly : advisory.Length == 0 ? RuntimeSelectionCutoverReadiness.Eligible : RuntimeSelectionCutoverReadiness.EligibleWithAttention;
-        return new(state, blocking, advisory);
+        var state = blocking.Length > 0 ? RuntimeSelectionCutoverReadiness.NotReady : advisory.Length == 0 ? RuntimeSelectionCutoverReadiness.Ready : RuntimeSelectionCutoverReadiness.ReadyWithWarnings;
+        return new(state, state, blocking, advisory);
     }
 
     /// <summary>

@@ -7,5 +7,11 @@ namespace NorraVio.WinUI.Services.Ai.Runtime.RuntimeSelection;
 /// </summary>
 public sealed class RuntimeSelectionStageException : Exception
 {
+    public RuntimeSelectionStageException(RuntimeSelectionFailureStage stage, Exception innerException)
+        : base($"Runtime selection failed at stage {stage}.", innerException)
+    {
+        Stage = stage;
+    }
+
     public RuntimeSelectionFailureStage Stage { get; }
 }
