@@ -7,7 +7,7 @@ namespace NorraVio.WinUI.Services.Ai;
 /// as rendered.
 /// </summary>
 public sealed record FillInTheGapStructuredDraftRenderResult(
-    AiStructuredMaterialOutput Output,
+    AiStructuredMaterialOutput? Output,
     int ItemCount,
     int ValidItemCount,
     int InvalidItemCount,
