@@ -162,6 +162,12 @@ public sealed class MaterialsStudioWizardDefinition
     public MaterialContractDescriptor? Contract { get; set; }
 
     /// <summary>
+    /// True when the entry has a route and a contract and its maturity lets the runtime use it.
+    /// </summary>
+    public bool HasApprovedRuntimeMapping =>
+        RouteId is not null && Contract is not null && Maturity is not (MaterialMaturity.Planned or MaterialMaturity.Roadmap or MaterialMaturity.Disabled);
+
+    /// <summary>
     /// MaterialTypeId of the renamed/replacement target. When set, the
     /// selection service resolves this legacy row to that catalog entry.
     /// </summary>

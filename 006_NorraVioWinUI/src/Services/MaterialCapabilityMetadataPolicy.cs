@@ -25,6 +25,79 @@ internal static class MaterialCapabilityMetadataPolicy
         "Image Prompt"
     };
 
+    /// <summary>
+    /// Fills only what the definition left unset: route, skeleton and parent stay when given, and a
+    /// kind or maturity other than the RoadmapItem/Roadmap defaults counts as explicit.
+    /// </summary>
+    public static void Apply(MaterialsStudioWizardDefinition definition)
+    {
+        definition.RouteId ??= ResolveRoute(definition);
+        definition.SkeletonId ??= ResolveSkeleton(definition);
+        definition.ParentGeneratorId ??= ResolveParentGenerator(definition);
+        if (definition.CapabilityKind == MaterialCapabilityKind.RoadmapItem)
+        {
+            definition.CapabilityKind = ResolveKind(definition);
+        }
+
+        if (definition.Maturity == MaterialMaturity.Roadmap)
+        {
+            definition.Maturity = ResolveMaturity(definition);
+        }
+
+        definition.Contract ??= definition.CapabilityKind switch
+        {
+            MaterialCapabilityKind.UtilityTool or MaterialCapabilityKind.MaterialGenerator => BuildRuntimeContract(definition),
+            MaterialCapabilityKind.MaterialPreset => BuildPresetContract(definition),
+            MaterialCapabilityKind.CompatibilityRoute => BuildLegacyContract(definition),
+            _ => null
+        };
+        // Roadmap entries are listed for planning only and never launched.
+        if (definition.CapabilityKind == MaterialCapabilityKind.RoadmapItem)
+        {
+            definition.IsLaunchable = false;
+            definition.IsVisibleInMaterialsStudio = false;
+        }
+    }
+
+    private static MaterialCapabilityKind ResolveKind(MaterialsStudioWizardDefinition definition)
+    {
+        if (UtilityNames.Contains(definition.Name))
+        {
+            return MaterialCapabilityKind.UtilityTool;
+        }
+
+        if (definition.IsLegacy && definition.RouteId is not null)
+        {
+            return MaterialCapabilityKind.CompatibilityRoute;
+        }
+
+        if (definition.Status == WizardImplementationStatus.Planned)
+        {
+            return MaterialCapabilityKind.RoadmapItem;
+        }
+
+        // A definition that is its own parent generator, or has none, is a generator; one that
+        // points at another generator is a preset of it.
+        return definition.ParentGeneratorId is { } parent && !string.Equals(parent.Value, definition.Id, StringComparison.OrdinalIgnoreCase)
+            ? MaterialCapabilityKind.MaterialPreset
+            : MaterialCapabilityKind.MaterialGenerator;
+    }
+
+    private static MaterialMaturity ResolveMaturity(MaterialsStudioWizardDefinition definition)
+    {
+        if (ProductionNames.Contains(definition.Name))
+        {
+            return MaterialMaturity.Production;
+        }
+
+        return definition.CapabilityKind switch
+        {
+            MaterialCapabilityKind.RoadmapItem => MaterialMaturity.Roadmap,
+            MaterialCapabilityKind.CompatibilityRoute => MaterialMaturity.Compatibility,
+            _ => definition.Status == WizardImplementationStatus.Stable ? MaterialMaturity.Beta : MaterialMaturity.Experimental
+        };
+    }
+
     private static MaterialRouteId? ResolveRoute(MaterialsStudioWizardDefinition definition)
     {
         // An explicit live wizard id wins; only the four listed ids fall back to their own id as a
