@@ -8,8 +8,8 @@ using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Ai.Capabilities;
 using NorraVio.WinUI.Services.Ai.Validation;
 using NorraVio.WinUI.Views;
-using RepositoryLocalModelManifest = SoldeRen.Repository.Contracts.Ai.DownloadableLocalModelManifest;
-using RepositoryLocalModelRecord = SoldeRen.Repository.Contracts.Ai.RepositoryModelRecord;
+using RepositoryLocalModelManifest = SoldeRen.Repository.Contracts.Models.ModelManifestV1;
+using RepositoryLocalModelRecord = SoldeRen.Repository.Contracts.Catalog.ModelCatalogEntryV1;
 
 namespace NorraVio.WinUI.ViewModels;
 

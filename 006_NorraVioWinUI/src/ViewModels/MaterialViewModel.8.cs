@@ -4,7 +4,7 @@ using NorraVio.WinUI.Helpers;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Services;
 using NorraVio.Models;
-using SettingsModel = NorraVio.Models.SoldeRenSettings;
+using SettingsModel = NorraVio.Models.AppSettings;
 
 namespace NorraVio.WinUI.ViewModels;
 
