@@ -306,7 +306,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             IsOpenedAsCopy = false;
             SaveStatusText = "Material saved.";
             StatusText = "Material saved.";
-            _appStatusMessageService?.ShowSuccess("Material saved.", area: "Materials");
+            _appStatusMessageService?.ShowSuccess("Material saved.", sourceArea: "Materials");
             CanSave = !string.IsNullOrWhiteSpace(GeneratedDraft);
             IsDraftDirty = false;
 
@@ -322,7 +322,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             _appStatusMessageService?.ShowError(
                 "Material could not be saved.",
                 "material-save",
-                area: "Materials");
+                sourceArea: "Materials");
         }
 
         return Task.FromResult<string?>(null);
@@ -410,7 +410,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             _appStatusMessageService?.ShowError(
                 "Material could not be saved.",
                 "material-save",
-                area: "Materials");
+                sourceArea: "Materials");
         }
 
         return Task.FromResult<string?>(null);
@@ -709,7 +709,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             if (string.IsNullOrWhiteSpace(savePath))
             {
                 StatusText = "DOCX export canceled.";
-                _appStatusMessageService?.ShowInfo("DOCX export canceled.", area: "Materials");
+                _appStatusMessageService?.ShowInfo("DOCX export canceled.", sourceArea: "Materials");
                 return;
             }
 
@@ -719,17 +719,17 @@ public sealed partial class MaterialViewModel : ViewModelBase
             StatusText = result.Success ? successMessage : FirstNonEmpty(result.ErrorMessage, failureMessage);
             if (result.Success)
             {
-                _appStatusMessageService?.ShowSuccess(successMessage, area: "Materials");
+                _appStatusMessageService?.ShowSuccess(successMessage, sourceArea: "Materials");
             }
             else
             {
-                _appStatusMessageService?.ShowError("DOCX could not be exported.", area: "Materials");
+                _appStatusMessageService?.ShowError("DOCX could not be exported.", sourceArea: "Materials");
             }
         }
         catch (Exception)
         {
             StatusText = failureMessage;
-            _appStatusMessageService?.ShowError("DOCX could not be exported.", area: "Materials");
+            _appStatusMessageService?.ShowError("DOCX could not be exported.", sourceArea: "Materials");
         }
     }
 

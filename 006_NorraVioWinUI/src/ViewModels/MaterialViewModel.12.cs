@@ -461,7 +461,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             var material = _materialRepository.GetById(materialId);
             if (material is null)
             {
-                ClearDraft(clearSelectedContext: true);
+                ClearDraft(discardRecovery: true);
                 SaveStatusText = "Saved material could not be found.";
                 StatusText = "Saved material could not be found.";
                 return Task.CompletedTask;
@@ -507,13 +507,13 @@ public sealed partial class MaterialViewModel : ViewModelBase
             {
                 material.Parts = savedParts.ToList();
                 SetMaterialParts(savedParts, "Loaded saved material package.");
-                SetDraftText(GetMaterialPackageBuilder().BuildCombinedOutputText(savedParts), clearSavedMaterial: !openForEdit);
+                SetDraftText(GetMaterialPackageBuilder().BuildCombinedOutputText(savedParts), isDirty: !openForEdit);
             }
             else
             {
                 var fallbackParts = GetMaterialPackageBuilder().BuildFallbackParts(material.Content, string.Empty);
                 SetMaterialParts(fallbackParts, "Loaded legacy material as fallback package.");
-                SetDraftText(material.Content, clearSavedMaterial: !openForEdit);
+                SetDraftText(material.Content, isDirty: !openForEdit);
             }
             HasGeneratedDraft = true;
             SavedMaterialId = openForEdit ? material.Id : null;
@@ -575,7 +575,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
         WizardExampleText = "Generate an improved material from the review instructions and the original material reference.";
         SaveStatusText = "Revision draft prepared. Generate with AI updates this draft only; the original remains unchanged.";
         StatusText = "Revision draft created.";
-        _appStatusMessageService?.ShowInfo("Revision draft created.", "material-revision", source: "Materials");
+        _appStatusMessageService?.ShowInfo("Revision draft created.", "material-revision", sourceArea: "Materials");
         ContextSummaryText = "Original reviewed material will be used as the primary reference for the next Generate with AI action.";
         ContextTokenText = "Review-guided primary reference is prepared.";
     }

@@ -24,8 +24,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
         string Raw,
         string ResolvedTaskType,
         string Reason,
-        bool TrueFalseRulesIncluded,
-        bool QuestionsToTextRulesIncluded);
+        bool SelectedForTrueFalseSkeleton,
+        bool SelectedForShortAnswerSkeleton);
     /// <summary>
     /// Positional record, so two snapshots compare equal only when every field matches. Parts is a
     /// List, which compares by reference and can still be mutated after capture, so the snapshot is

@@ -91,7 +91,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             _generationCancellationTokenSource = cancellationTokenSource;
             IsGeneratingWithEldeNor = true;
             StatusText = "Preparing eldeNor for material generation...";
-            _appStatusMessageService?.ShowProgress("Preparing eldeNor...", operationKey: "material-generation", screenName: "Materials");
+            _appStatusMessageService?.ShowProgress("Preparing eldeNor...", operationKey: "material-generation", sourceArea: "Materials");
             SaveStatusText = "";
             LastStructuredParseStatus = "Structured parse: Pending";
             aiTaskRequest = BuildAiTaskRequest(effectiveTopic);
@@ -138,7 +138,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     true);
                 LastStructuredParseStatus = "Structured parse: Not run";
                 StatusText = "Generation was canceled.";
-                _appStatusMessageService?.ShowCanceled("Generation canceled.", operationKey: "material-generation", screenName: "Materials");
+                _appStatusMessageService?.ShowCanceled("Generation canceled.", operationKey: "material-generation", sourceArea: "Materials");
                 SaveStatusText = "";
                 return;
             }
@@ -147,7 +147,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             {
                 LastStructuredParseStatus = "Structured parse: Not run";
                 StatusText = MapAiErrorMessage(result);
-                _appStatusMessageService?.ShowError("Material could not be generated.", operationKey: "material-generation", screenName: "Materials");
+                _appStatusMessageService?.ShowError("Material could not be generated.", operationKey: "material-generation", sourceArea: "Materials");
                 SaveStatusText = "";
                 return;
             }
@@ -158,7 +158,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             {
                 LastStructuredParseStatus = "Structured parse: Failed";
                 StatusText = AiErrorMessageFormatter.Format(AiErrorKind.InvalidResponse);
-                _appStatusMessageService?.ShowError("Material could not be generated.", operationKey: "material-generation", screenName: "Materials");
+                _appStatusMessageService?.ShowError("Material could not be generated.", operationKey: "material-generation", sourceArea: "Materials");
                 SaveStatusText = "";
                 return;
             }
@@ -181,20 +181,20 @@ public sealed partial class MaterialViewModel : ViewModelBase
                 {
                     var structuredOutput = gapPlanResult.Output;
                     ApplyOutputOptionSuppression(structuredOutput, aiTaskRequest);
-                    AiOutputQualityGuardrailResult? qualityResult = null;
+                    AiOutputQualityGuardrailResult? pipelineQualityResult = null;
                     // Warning-only fallbacks skip the quality validation, so they are applied with
                     // whatever warnings the gap-plan step already attached.
                     if (!gapPlanResult.WarningOnlyFallback)
                     {
-                        qualityResult = ValidateAiOutputQuality(structuredOutput, aiTaskRequest);
+                        pipelineQualityResult = ValidateAiOutputQuality(structuredOutput, aiTaskRequest);
                         UpdateAiOutputQualityDebugSnapshot(
                             gapPlanResult.DebugResult?.DebugSnapshot ?? result.DebugSnapshot,
-                            qualityResult,
+                            pipelineQualityResult,
                             gapPlanResult.RepairAttempted,
                             gapPlanResult.RepairSucceeded);
-                        if (qualityResult is not null)
+                        if (pipelineQualityResult is not null)
                         {
-                            AiOutputQualityGuardrailService.AddWarningsToDraft(structuredOutput, qualityResult, aiTaskRequest);
+                            AiOutputQualityGuardrailService.AddWarningsToDraft(structuredOutput, pipelineQualityResult, aiTaskRequest);
                         }
                     }
 
@@ -255,15 +255,15 @@ public sealed partial class MaterialViewModel : ViewModelBase
                 {
                     var structuredOutput = structuredDraftResult.Output;
                     ApplyOutputOptionSuppression(structuredOutput, aiTaskRequest);
-                    var qualityResult = ValidateAiOutputQuality(structuredOutput, aiTaskRequest);
+                    var pipelineQualityResult = ValidateAiOutputQuality(structuredOutput, aiTaskRequest);
                     UpdateAiOutputQualityDebugSnapshot(
                         structuredDraftResult.DebugResult?.DebugSnapshot ?? result.DebugSnapshot,
-                        qualityResult,
+                        pipelineQualityResult,
                         structuredDraftResult.RepairAttempted,
                         structuredDraftResult.RepairSucceeded);
-                    if (qualityResult is not null)
+                    if (pipelineQualityResult is not null)
                     {
-                        AiOutputQualityGuardrailService.AddWarningsToDraft(structuredOutput, qualityResult, aiTaskRequest);
+                        AiOutputQualityGuardrailService.AddWarningsToDraft(structuredOutput, pipelineQualityResult, aiTaskRequest);
                     }
                     UpdateStructuredOutputDebugSnapshot(
                         structuredDraftResult.DebugResult?.DebugSnapshot ?? result.DebugSnapshot,
@@ -274,7 +274,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
 
                     // A missing quality result counts as valid. Only an explicit failing
                     // validation blocks the direct apply.
-                    if (qualityResult is null || qualityResult.IsValid)
+                    if (pipelineQualityResult is null || pipelineQualityResult.IsValid)
                     {
                         if (TryApplyStructuredMaterialOutput(
                             structuredOutput,
@@ -287,7 +287,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
                                 : "Structured parse: Success";
                             // Severity is compared case-insensitively against "Warning", so
                             // "warning" and "WARNING" both add the quality note.
-                            StatusText = qualityResult is not null && string.Equals(qualityResult.Severity, "Warning", StringComparison.OrdinalIgnoreCase)
+                            StatusText = pipelineQualityResult is not null && string.Equals(pipelineQualityResult.Severity, "Warning", StringComparison.OrdinalIgnoreCase)
                                 ? $"{structuredDraftResult.StatusText} Quality check added warnings."
                                 : structuredDraftResult.StatusText;
                             SaveStatusText = "Material generated.";
@@ -298,11 +298,11 @@ public sealed partial class MaterialViewModel : ViewModelBase
 
                     // Second chance for output that failed quality checks. It is accepted as a
                     // draft with teacher-review warnings instead of being dropped to raw text.
-                    if (qualityResult is not null
+                    if (pipelineQualityResult is not null
                         && TryAcceptUsableFillInTheGapOutputAfterRepair(
                             aiTaskRequest,
                             structuredOutput,
-                            qualityResult,
+                            pipelineQualityResult,
                             null,
                             null,
                             structuredDraftResult.DebugResult?.DebugSnapshot ?? result.DebugSnapshot,
@@ -322,7 +322,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
 
                     ApplyInvalidAiOutputRawOutput(
                         result.OutputText,
-                        qualityResult ?? BuildFillInTheGapStructuredDraftGuardrailResult(
+                        pipelineQualityResult ?? BuildFillInTheGapStructuredDraftGuardrailResult(
                             structuredDraftResult.RenderResult,
                             structuredDraftResult.ParseError),
                         structuredDraftResult.ParseError);
@@ -459,7 +459,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     }
 
                     StatusText = "Generated output was incomplete. Trying one targeted repair...";
-                    _appStatusMessageService?.ShowProgress("Output incomplete. Trying repair...", operationKey: "material-generation", screenName: "Materials");
+                    _appStatusMessageService?.ShowProgress("Output incomplete. Trying repair...", operationKey: "material-generation", sourceArea: "Materials");
 
                     // Only one targeted repair call is made. There is no loop, so a failing repair
                     // goes straight to acceptance or the raw fallback.
@@ -703,14 +703,13 @@ public sealed partial class MaterialViewModel : ViewModelBase
             LastStructuredParseStatus = isOutputTruncated
                 ? "Structured parse: Failed - output truncated by max tokens"
                 : FormatStructuredParseFallbackStatus(parseError);
-            // Output text is included in the debug record only on this failure path, so the raw
-            // text can be inspected.
-            result.DebugSnapshot.ApplyOutputIngestion(ingestion, includeOutputText: true);
+            // Only this failure path marks the debug record as having a raw fallback.
+            result.DebugSnapshot.ApplyOutputIngestion(ingestion, rawFallbackCreated: true);
             UpdateStructuredOutputDebugSnapshot(result.DebugSnapshot, false, jsonRepairPromptAttempted, jsonRepairSucceeded, null, true);
             // The raw text is kept as the draft with fallback parts, and the status says clearly
             // that it is not finished student material.
-            SetDraftText(result.OutputText, preserveMaterialParts: true);
-            SetMaterialParts(GetMaterialPackageBuilder().BuildFallbackParts(result.OutputText), "Raw output was saved as a fallback and not treated as polished student material.");
+            SetDraftText(result.OutputText, isDirty: true);
+            SetMaterialParts(GetMaterialPackageBuilder().BuildFallbackParts(result.OutputText, string.Empty), "Raw output was saved as a fallback and not treated as polished student material.");
             HasGeneratedDraft = true;
             RaisePropertyChanged(nameof(CanVaryMaterial));
             _isEditingSavedMaterialCopy = false;
@@ -777,8 +776,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
 
             if (hasRawOutput)
             {
-                SetDraftText(result!.OutputText, preserveMaterialParts: true);
-                SetMaterialParts(GetMaterialPackageBuilder().BuildFallbackParts(result.OutputText), "Raw output was saved as a fallback and not treated as polished student material.");
+                SetDraftText(result!.OutputText, isDirty: true);
+                SetMaterialParts(GetMaterialPackageBuilder().BuildFallbackParts(result.OutputText, string.Empty), "Raw output was saved as a fallback and not treated as polished student material.");
                 HasGeneratedDraft = true;
                 RaisePropertyChanged(nameof(CanVaryMaterial));
                 _isEditingSavedMaterialCopy = false;

@@ -932,7 +932,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             }
 
             ApplicationLifecycleDiagnostics.Write("preflight-completed", _diagnosticInstanceId, null, null, null);
-            await GenerateWithEldeNorAsync().ConfigureAwait(true);
+            await GenerateWizardMaterialAsync().ConfigureAwait(true);
         }
         finally
         {

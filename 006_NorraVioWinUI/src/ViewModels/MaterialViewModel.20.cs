@@ -8,7 +8,7 @@ namespace NorraVio.WinUI.ViewModels
     /// </summary>
     public sealed partial class MaterialViewModel : ViewModelBase
     {
-        public async Task<string> SaveAsNewMaterialAsync()
+        public async Task<string?> SaveAsync()
         {
             string materialId;
             // Overwrite applies only when overwriting is allowed and a current material id exists;

@@ -203,7 +203,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             ? GenerateFillInTheGapDraft(topic, subject, targetGroup, sourceText, contextUsedText)
             : BuildPackageDraftText(topic, subject, targetGroup, sourceText, contextUsedText);
 
-        SetDraftText(draftText, notifyAiSearchFieldChanged: true);
+        SetDraftText(draftText, isDirty: true);
         SetMaterialParts(GetMaterialPackageBuilder().BuildFallbackParts(draftText, string.Empty), "Created fallback material package.");
         HasGeneratedDraft = true;
         StatusText = "Draft created.";
@@ -280,7 +280,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
         MarkUiCancellationHandled(
             nameof(MaterialViewModel),
             result,
-            auditHandled: true);
+            lateResultIgnored: true);
         LastStructuredParseStatus = "Structured parse: Not run";
         StatusText = "Generation was canceled.";
         SaveStatusText = "";
@@ -357,7 +357,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             Topic = structuredOutput.Title.Trim();
         }
 
-        SetDraftText(draftText, notifyAiSearchFieldChanged: true);
+        SetDraftText(draftText, isDirty: true);
         SetMaterialParts(materialParts, packageStatusText);
         HasGeneratedDraft = true;
         RaisePropertyChanged(nameof(CanVaryMaterial));
@@ -687,14 +687,14 @@ public sealed partial class MaterialViewModel : ViewModelBase
             "```\n" + layout.StudentGrid + "\n```\n\n" +
             string.Join(
                 "\n",
-                layout.Entries.Select(entry => $"{FormatCrosswordEntryNumber(entry)}: {entry.Clue}"));
+                layout.Entries.Select(entry => $"{CrosswordEntryDropdownDisplay(entry)}: {entry.Clue}"));
         // The solution is cleared when solutions were not requested, so the answer grid never
         // reaches the draft.
         output.Solution = request.IncludeSolutions
             ? "```\n" + layout.SolutionGrid + "\n```\n\n" +
               string.Join(
                   "\n",
-                  layout.Entries.Select(entry => $"{FormatCrosswordEntryNumber(entry)}: {entry.Answer}"))
+                  layout.Entries.Select(entry => $"{CrosswordEntryDropdownDisplay(entry)}: {entry.Answer}"))
             : string.Empty;
     }
 

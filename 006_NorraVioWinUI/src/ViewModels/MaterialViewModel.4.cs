@@ -303,7 +303,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
         if (ingestion.Success && ingestion.Value != null)
         {
             FillInTheGapStructuredDraftRenderResult renderResult = FillInTheGapStructuredDraftRenderer.Render(ingestion.Value, request);
-            UpdateFillInTheGapStructuredDraftDebugSnapshot(initialResult.DebugSnapshot, attempted: true, renderResult, fallbackUsed: false);
+            UpdateFillInTheGapStructuredDraftDebugSnapshot(initialResult.DebugSnapshot, parsed: true, renderResult, usedDirectSchemaFallback: false);
             if (renderResult.Output != null)
             {
                 // A request with no positive item count is measured against 8 items. For example,
@@ -322,7 +322,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     }
                 }
 
-                return new FillInTheGapStructuredDraftPipelineResult(renderResult.Output, (renderResult.ValidItemCount < requestedItemCount) ? $"Generated partial Fill-in-the-Gap material from structured draft ({renderResult.ValidItemCount} of {requestedItemCount} requested items)." : "Generated Fill-in-the-Gap material from structured draft.", string.Empty, renderResult, initialResult, usedDraftRepair: false, fallbackUsed: false, jsonRepairAttempted, jsonRepairSucceeded);
+                return new FillInTheGapStructuredDraftPipelineResult(renderResult.Output, (renderResult.ValidItemCount < requestedItemCount) ? $"Generated partial Fill-in-the-Gap material from structured draft ({renderResult.ValidItemCount} of {requestedItemCount} requested items)." : "Generated Fill-in-the-Gap material from structured draft.", string.Empty, renderResult, initialResult, RepairAttempted: false, RepairSucceeded: false, jsonRepairAttempted, jsonRepairSucceeded);
             }
 
             StatusText = "Generated structured Fill-in-the-Gap draft was invalid. Trying one targeted draft repair...";
@@ -338,26 +338,26 @@ public sealed partial class MaterialViewModel : ViewModelBase
                 if (draftGuardrailIngestion.Success && draftGuardrailIngestion.Value != null)
                 {
                     FillInTheGapStructuredDraftRenderResult renderResult2 = FillInTheGapStructuredDraftRenderer.Render(draftGuardrailIngestion.Value, request);
-                    UpdateFillInTheGapStructuredDraftDebugSnapshot(draftGuardrailResult.DebugSnapshot, attempted: true, renderResult2, fallbackUsed: false);
+                    UpdateFillInTheGapStructuredDraftDebugSnapshot(draftGuardrailResult.DebugSnapshot, parsed: true, renderResult2, usedDirectSchemaFallback: false);
                     if (renderResult2.Output != null)
                     {
-                        return new FillInTheGapStructuredDraftPipelineResult(renderResult2.Output, "Generated Fill-in-the-Gap material from repaired structured draft.", string.Empty, renderResult2, draftGuardrailResult, usedDraftRepair: true, fallbackUsed: true, jsonRepairAttempted2, jsonRepairSucceeded2);
+                        return new FillInTheGapStructuredDraftPipelineResult(renderResult2.Output, "Generated Fill-in-the-Gap material from repaired structured draft.", string.Empty, renderResult2, draftGuardrailResult, RepairAttempted: true, RepairSucceeded: true, jsonRepairAttempted2, jsonRepairSucceeded2);
                     }
 
-                    return new FillInTheGapStructuredDraftPipelineResult(null, "Structured Fill-in-the-Gap draft repair rendered no usable items.", string.Join("; ", renderResult2.Warnings), renderResult2, draftGuardrailResult, usedDraftRepair: true, fallbackUsed: false, jsonRepairAttempted2, jsonRepairSucceeded2);
+                    return new FillInTheGapStructuredDraftPipelineResult(null, "Structured Fill-in-the-Gap draft repair rendered no usable items.", string.Join("; ", renderResult2.Warnings), renderResult2, draftGuardrailResult, RepairAttempted: true, RepairSucceeded: false, jsonRepairAttempted2, jsonRepairSucceeded2);
                 }
             }
 
             // Reached when the repair call failed, or its output did not parse or ingest. The
             // result then carries the repair's task result only if that call succeeded, otherwise
             // the initial one, and always the first render's warnings and JSON flags.
-            return new FillInTheGapStructuredDraftPipelineResult(null, "Structured Fill-in-the-Gap draft rendered no usable items.", string.Join("; ", renderResult.Warnings), renderResult, draftGuardrailResult.Success ? draftGuardrailResult : initialResult, usedDraftRepair: true, fallbackUsed: false, jsonRepairAttempted, jsonRepairSucceeded);
+            return new FillInTheGapStructuredDraftPipelineResult(null, "Structured Fill-in-the-Gap draft rendered no usable items.", string.Join("; ", renderResult.Warnings), renderResult, draftGuardrailResult.Success ? draftGuardrailResult : initialResult, RepairAttempted: true, RepairSucceeded: false, jsonRepairAttempted, jsonRepairSucceeded);
         }
 
         // Builds a placeholder render result with no output and zero counts. It lets the parse
         // failure take the same debug and guardrail path as a draft that rendered nothing.
         FillInTheGapStructuredDraftRenderResult renderResult3 = new FillInTheGapStructuredDraftRenderResult(null, 0, 0, 0, new[] { parseError ?? "Structured draft JSON could not be parsed." }, Array.Empty<string>());
-        UpdateFillInTheGapStructuredDraftDebugSnapshot(initialResult.DebugSnapshot, attempted: false, renderResult3, fallbackUsed: false);
+        UpdateFillInTheGapStructuredDraftDebugSnapshot(initialResult.DebugSnapshot, parsed: false, renderResult3, usedDirectSchemaFallback: false);
         StatusText = "Structured Fill-in-the-Gap draft JSON could not be parsed. Trying one compact draft repair...";
         AiTaskResult parseRepairResult = await TryRepairAiOutputAsync(request, options, initialResult.OutputText, BuildFillInTheGapStructuredDraftGuardrailResult(renderResult3, parseError ?? "Structured draft JSON could not be parsed."));
         if (parseRepairResult.Success)
@@ -371,7 +371,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
             if (parseRepairIngestion.Success && parseRepairIngestion.Value != null)
             {
                 FillInTheGapStructuredDraftRenderResult renderResult4 = FillInTheGapStructuredDraftRenderer.Render(parseRepairIngestion.Value, request);
-                UpdateFillInTheGapStructuredDraftDebugSnapshot(parseRepairResult.DebugSnapshot, attempted: true, renderResult4, fallbackUsed: false);
+                UpdateFillInTheGapStructuredDraftDebugSnapshot(parseRepairResult.DebugSnapshot, parsed: true, renderResult4, usedDirectSchemaFallback: false);
                 if (renderResult4.Output != null)
                 {
                     // Same default of 8 as in the first render. Here the short-draft top-up runs
@@ -386,14 +386,14 @@ public sealed partial class MaterialViewModel : ViewModelBase
                         }
                     }
 
-                    return new FillInTheGapStructuredDraftPipelineResult(renderResult4.Output, "Generated Fill-in-the-Gap material from compact repaired structured draft.", string.Empty, renderResult4, parseRepairResult, usedDraftRepair: true, fallbackUsed: true, repairJsonAttempted, repairJsonSucceeded);
+                    return new FillInTheGapStructuredDraftPipelineResult(renderResult4.Output, "Generated Fill-in-the-Gap material from compact repaired structured draft.", string.Empty, renderResult4, parseRepairResult, RepairAttempted: true, RepairSucceeded: true, repairJsonAttempted, repairJsonSucceeded);
                 }
             }
         }
 
         // Reports the JSON repair flags of the first ingestion, not the repair's. The attached
         // task result is the repair result only when the repair call itself succeeded.
-        return new FillInTheGapStructuredDraftPipelineResult(null, "Structured Fill-in-the-Gap draft JSON could not be parsed.", parseError ?? "Structured draft JSON could not be parsed.", renderResult3, parseRepairResult.Success ? parseRepairResult : initialResult, usedDraftRepair: true, fallbackUsed: false, jsonRepairAttempted, jsonRepairSucceeded);
+        return new FillInTheGapStructuredDraftPipelineResult(null, "Structured Fill-in-the-Gap draft JSON could not be parsed.", parseError ?? "Structured draft JSON could not be parsed.", renderResult3, parseRepairResult.Success ? parseRepairResult : initialResult, RepairAttempted: true, RepairSucceeded: false, jsonRepairAttempted, jsonRepairSucceeded);
     }
 
     private async Task<GapFillPlanPipelineResult?> TryBuildFillInTheGapOutputFromPlanAsync(AiTaskRequest request, AiProviderOptions options, AiTaskResult initialResult)
@@ -405,13 +405,13 @@ public sealed partial class MaterialViewModel : ViewModelBase
         string technicalError = ingestion.TechnicalError ?? ingestion.SafeUserMessage;
         if (!ingestion.Success || ingestion.Value == null)
         {
-            return new GapFillPlanPipelineResult(null, "GapPlan JSON could not be parsed.", technicalError ?? "GapPlan JSON could not be parsed.", null, initialResult, usedRepair: false, repairSucceeded: false, jsonRepairAttempted, jsonRepairSucceeded, usedSafeFallback: false);
+            return new GapFillPlanPipelineResult(null, "GapPlan JSON could not be parsed.", technicalError ?? "GapPlan JSON could not be parsed.", null, initialResult, RepairAttempted: false, RepairSucceeded: false, jsonRepairAttempted, jsonRepairSucceeded, WarningOnlyFallback: false);
         }
 
         GapFillPlanValidationResult validation = GapFillPlanValidator.Validate(ingestion.Value, request);
         if (validation.IsValid)
         {
-            return new GapFillPlanPipelineResult(GapFillPlanRenderer.Render(ingestion.Value, request), "Generated Fill-in-the-Gap material from validated GapPlan.", string.Empty, null, initialResult, usedRepair: false, repairSucceeded: false, jsonRepairAttempted, jsonRepairSucceeded, usedSafeFallback: false);
+            return new GapFillPlanPipelineResult(GapFillPlanRenderer.Render(ingestion.Value, request), "Generated Fill-in-the-Gap material from validated GapPlan.", string.Empty, null, initialResult, RepairAttempted: false, RepairSucceeded: false, jsonRepairAttempted, jsonRepairSucceeded, WarningOnlyFallback: false);
         }
 
         StatusText = "Generated GapPlan was invalid. Trying one targeted plan repair...";
@@ -428,18 +428,18 @@ public sealed partial class MaterialViewModel : ViewModelBase
                 GapFillPlanValidationResult repairedValidation = GapFillPlanValidator.Validate(repairedIngestion.Value, request);
                 if (repairedValidation.IsValid)
                 {
-                    return new GapFillPlanPipelineResult(GapFillPlanRenderer.Render(repairedIngestion.Value, request), "Generated Fill-in-the-Gap material from repaired GapPlan.", string.Empty, null, repairResult, usedRepair: true, repairSucceeded: true, jsonRepairAttempted2, jsonRepairSucceeded2, usedSafeFallback: false);
+                    return new GapFillPlanPipelineResult(GapFillPlanRenderer.Render(repairedIngestion.Value, request), "Generated Fill-in-the-Gap material from repaired GapPlan.", string.Empty, null, repairResult, RepairAttempted: true, RepairSucceeded: true, jsonRepairAttempted2, jsonRepairSucceeded2, WarningOnlyFallback: false);
                 }
 
                 // The last argument marks a fallback with zero valid items, so callers can tell an
                 // empty safe fallback from one that kept some items.
-                return new GapFillPlanPipelineResult(GapFillPlanRenderer.RenderSafeFallback(repairedIngestion.Value, repairedValidation, request), "Generated a safe Fill-in-the-Gap fallback from valid GapPlan items.", repairedValidation.ReasonSummary, BuildGapFillPlanGuardrailResult(repairedValidation), repairResult, usedRepair: true, repairSucceeded: false, jsonRepairAttempted2, jsonRepairSucceeded2, repairedValidation.ValidItems.Count == 0);
+                return new GapFillPlanPipelineResult(GapFillPlanRenderer.RenderSafeFallback(repairedIngestion.Value, repairedValidation, request), "Generated a safe Fill-in-the-Gap fallback from valid GapPlan items.", repairedValidation.ReasonSummary, BuildGapFillPlanGuardrailResult(repairedValidation), repairResult, RepairAttempted: true, RepairSucceeded: false, jsonRepairAttempted2, jsonRepairSucceeded2, repairedValidation.ValidItems.Count == 0);
             }
         }
 
         // Reached when the repair call failed or its output did not ingest. The fallback is then
         // rendered from the original plan and its original validation, not from anything the
         // repair returned.
-        return new GapFillPlanPipelineResult(GapFillPlanRenderer.RenderSafeFallback(ingestion.Value, validation, request), "Generated a safe Fill-in-the-Gap fallback from valid GapPlan items.", validation.ReasonSummary, BuildGapFillPlanGuardrailResult(validation), repairResult.Success ? repairResult : initialResult, usedRepair: true, repairSucceeded: false, jsonRepairAttempted, jsonRepairSucceeded, validation.ValidItems.Count == 0);
+        return new GapFillPlanPipelineResult(GapFillPlanRenderer.RenderSafeFallback(ingestion.Value, validation, request), "Generated a safe Fill-in-the-Gap fallback from valid GapPlan items.", validation.ReasonSummary, BuildGapFillPlanGuardrailResult(validation), repairResult.Success ? repairResult : initialResult, RepairAttempted: true, RepairSucceeded: false, jsonRepairAttempted, jsonRepairSucceeded, validation.ValidItems.Count == 0);
     }
 }

@@ -295,6 +295,9 @@ public sealed partial class MaterialViewModel : ViewModelBase
         }
     }
 
+    private static bool IsDedicatedMicroWizardIntent(string? registryMicroWizardId, string? intendedSkeletonId)
+        => ResolveMicroWizardDisplay(registryMicroWizardId, intendedSkeletonId) is not null;
+
     /// <summary>
     /// The registry id takes precedence over the skeleton id. Matching is exact and case-sensitive,
     /// and an unknown id yields null.
@@ -313,8 +316,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Grammar targets",
                     "Enter the grammatical forms to practise.",
                     "Number of grammar items",
-                    usesNumberOfItems: true,
-                    materialType: "Grammar form insertion"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Grammar form insertion"),
 
             "questions-to-text" or "questions-to-text-v1"
                 => new MicroWizardDisplay(
@@ -324,8 +327,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Question focus",
                     "Optional source details or evidence focus.",
                     "Number of questions",
-                    usesNumberOfItems: true,
-                    materialType: "questions-to-text"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "questions-to-text"),
 
             "claim-check-v0" or "claim-check-against-source"
                 => new MicroWizardDisplay(
@@ -335,8 +338,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Claim focus",
                     "Optional facts or sections to test.",
                     "Number of claims",
-                    usesNumberOfItems: true,
-                    materialType: "claim-check-against-source"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "claim-check-against-source"),
 
             "question-cards" or "question-cards-v0"
                 => new MicroWizardDisplay(
@@ -346,8 +349,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Card focus",
                     "Optional concepts or source details.",
                     "Number of cards",
-                    usesNumberOfItems: true,
-                    materialType: "question-cards"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "question-cards"),
 
             "summary-task" or "summary-task-v0"
                 => new MicroWizardDisplay(
@@ -357,8 +360,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Summary focus",
                     "Optional main ideas or guide prompts.",
                     "Summary items",
-                    usesNumberOfItems: false,
-                    materialType: "summary-task"),
+                    UsesNumberOfItems: false,
+                    MaterialType: "summary-task"),
 
             "true-false-not-in-text" or "true-false-not-in-text-v0"
                 => new MicroWizardDisplay(
@@ -368,8 +371,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Statement focus",
                     "Optional: Enter facts, characters, concepts, or source details that should appear in the statements.",
                     "Number of statements",
-                    usesNumberOfItems: true,
-                    materialType: "Text Comprehension"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Text Comprehension"),
 
             "short-answer-questions" or "short-answer-questions-v0"
                 => new MicroWizardDisplay(
@@ -379,8 +382,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Question focus",
                     "Optional: Enter details, themes, facts, or evidence students should answer about.",
                     "Number of questions",
-                    usesNumberOfItems: true,
-                    materialType: "Comprehension questions"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Comprehension questions"),
 
             "open-questions" or "open-questions-v0"
                 => new MicroWizardDisplay(
@@ -390,8 +393,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Question focus",
                     "Optional: Enter themes, perspectives, evidence, or concepts the open questions should address.",
                     "Number of questions",
-                    usesNumberOfItems: true,
-                    materialType: "Comprehension questions"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Comprehension questions"),
 
             "who-says-what" or "who-says-what-v0"
                 => new MicroWizardDisplay(
@@ -401,8 +404,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Speaker/item focus",
                     "Optional: Enter speakers, utterances, or details that should be included.",
                     "Number of speaker items",
-                    usesNumberOfItems: true,
-                    materialType: "Listening Comprehension"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Listening Comprehension"),
 
             "sequencing-v0" or "sequence-put-in-order"
                 => new MicroWizardDisplay(
@@ -412,8 +415,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Event focus",
                     "Optional: Enter events, actions, people, or source details that should be included.",
                     "Number of events",
-                    usesNumberOfItems: true,
-                    materialType: "Listening Comprehension"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Listening Comprehension"),
 
             "note-taking-table" or "note-taking-table-v0"
                 => new MicroWizardDisplay(
@@ -423,8 +426,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Field focus",
                     "Optional: Enter persons, categories, or facts that should be included as completion fields.",
                     "Number of fields/blanks",
-                    usesNumberOfItems: true,
-                    materialType: "Listening Comprehension"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Listening Comprehension"),
 
             "matching" or "matching-v0"
                 => new MicroWizardDisplay(
@@ -434,8 +437,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Terms / concepts",
                     "Optional: Enter terms, definitions, people, actions, or examples to use.",
                     "Number of pairs",
-                    usesNumberOfItems: true,
-                    materialType: "Matching task"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Matching task"),
 
             "multiple-choice-test" or "multiple-choice-test-plain-v0"
                 => new MicroWizardDisplay(
@@ -445,8 +448,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Question focus / tested concepts",
                     "Optional: Enter concepts, facts, misconceptions, or source details to test.",
                     "Number of questions",
-                    usesNumberOfItems: true,
-                    materialType: "Multiple Choice"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Multiple Choice"),
 
             "source-profile" or "source-profile-v0"
                 => new MicroWizardDisplay(
@@ -456,8 +459,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Source details / required fields",
                     "Optional: Enter source details, focus fields, or analysis points that should appear.",
                     "Number of profile fields",
-                    usesNumberOfItems: false,
-                    materialType: "Source Profile"),
+                    UsesNumberOfItems: false,
+                    MaterialType: "Source Profile"),
 
             "cause-effect-chain-v0" or "cause-effect-chain"
                 => new MicroWizardDisplay(
@@ -467,8 +470,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Cause/effect focus",
                     "Optional: Enter events, causes, effects, concepts, or source details that should appear.",
                     "Number of chain links",
-                    usesNumberOfItems: true,
-                    materialType: "Cause-Effect Chain"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Cause-Effect Chain"),
 
             "thesis-evidence-explanation" or "thesis-evidence-explanation-v0"
                 => new MicroWizardDisplay(
@@ -478,8 +481,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Claim / evidence focus",
                     "Optional: Enter the question, thesis focus, source details, or evidence students should use.",
                     "Number of claims",
-                    usesNumberOfItems: true,
-                    materialType: "Thesis-Evidence-Explanation"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Thesis-Evidence-Explanation"),
 
             "explanation-v0" or "explanation"
                 => new MicroWizardDisplay(
@@ -489,8 +492,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Concept / required points",
                     "Optional: Enter key terms, examples, source details, or misconceptions the explanation should address.",
                     "Number of parts",
-                    usesNumberOfItems: false,
-                    materialType: "Explanation"),
+                    UsesNumberOfItems: false,
+                    MaterialType: "Explanation"),
 
             "notebook-entry" or "notebook-entry-v0"
                 => new MicroWizardDisplay(
@@ -500,8 +503,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Key points / terms",
                     "Optional: Enter definitions, rules, examples, or terms that should appear in the notebook entry.",
                     "Number of key points",
-                    usesNumberOfItems: false,
-                    materialType: "Notebook entry"),
+                    UsesNumberOfItems: false,
+                    MaterialType: "Notebook entry"),
 
             "board-plan" or "board-plan-v0"
                 => new MicroWizardDisplay(
@@ -511,8 +514,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Board focus / required elements",
                     "Optional: Enter key terms, lesson question, visual structure, examples, or takeaways to include.",
                     "Number of board elements",
-                    usesNumberOfItems: false,
-                    materialType: "Board plan"),
+                    UsesNumberOfItems: false,
+                    MaterialType: "Board plan"),
 
             "timeline" or "timeline-v0"
                 => new MicroWizardDisplay(
@@ -522,8 +525,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Event focus",
                     "Optional: Enter events, dates, phases, people, or source details that should appear.",
                     "Number of events",
-                    usesNumberOfItems: true,
-                    materialType: "Timeline"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Timeline"),
 
             "comparison-table" or "comparison-table-v0"
                 => new MicroWizardDisplay(
@@ -533,8 +536,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Compared items / criteria",
                     "Optional: Enter the compared items, criteria, source details, or expected comparison focus.",
                     "Number of criteria/rows",
-                    usesNumberOfItems: true,
-                    materialType: "Comparison table"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Comparison table"),
 
             "graduated-hints" or "graduated-hints-v0"
                 => new MicroWizardDisplay(
@@ -544,8 +547,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Task / support focus",
                     "Optional: Enter the task, question, source details, or support need the hints should address.",
                     "Number of hints",
-                    usesNumberOfItems: true,
-                    materialType: "Graduated Hints"),
+                    UsesNumberOfItems: true,
+                    MaterialType: "Graduated Hints"),
 
             "three-level-version-v0" or "three-level-version"
                 => new MicroWizardDisplay(
@@ -555,8 +558,8 @@ public sealed partial class MaterialViewModel : ViewModelBase
                     "Original task / differentiation focus",
                     "Optional: Enter the task, material, source details, support needs, or challenge direction.",
                     "Number of versions",
-                    usesNumberOfItems: false,
-                    materialType: "Three-Level Version"),
+                    UsesNumberOfItems: false,
+                    MaterialType: "Three-Level Version"),
 
             _ => null
         };
@@ -571,7 +574,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
         // the same way.
         PointsPerAnswerInput = double.NaN;
         // This passes false so clearing the text is not recorded as an unsaved change.
-        SetDraftText(string.Empty, registerChange: false);
+        SetDraftText(string.Empty, isDirty: false);
         SetMaterialParts(Array.Empty<MaterialPart>(), "No material package yet.");
         HasGeneratedDraft = false;
         SavedMaterialId = null;
@@ -709,7 +712,7 @@ public sealed partial class MaterialViewModel : ViewModelBase
         }
 
         // This passes true so the restored text counts as an unsaved change again.
-        SetDraftText(snapshot.GeneratedDraft, registerChange: true);
+        SetDraftText(snapshot.GeneratedDraft, isDirty: true);
         // A draft that is only whitespace is treated as no generated draft.
         HasGeneratedDraft = !string.IsNullOrWhiteSpace(snapshot.GeneratedDraft);
         SaveStatusText = "Unsaved material draft restored.";

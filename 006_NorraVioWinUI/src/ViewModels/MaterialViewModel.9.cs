@@ -98,7 +98,7 @@ namespace NorraVio.WinUI.ViewModels
                         ? result.StructuredOutputWasRepaired
                             ? "Structured parse: Repaired"
                             : "Structured parse: Success"
-                        : AiStructuredParseStatus.Fallback();
+                        : AiStructuredParseStatus.Fallback(string.Empty);
                     LastAiDebugSnapshot = result.DebugSnapshot;
                     AiDebugSummaryText = FormatAiDebugSummaryText(result.DebugSnapshot);
                     AiPromptPreviewText = result.DebugSnapshot.PromptPreview;
@@ -196,7 +196,7 @@ namespace NorraVio.WinUI.ViewModels
 
             await GetDocumentOutputPreviewService().ShowPreviewAsync(outputs, "Material Preview");
             StatusText = "Package preview opened.";
-            _appStatusMessageService?.ShowInfo("Preview opened.", area: "Materials");
+            _appStatusMessageService?.ShowInfo("Preview opened.", sourceArea: "Materials");
         }
 
         public Task PrintStudentVersionAsync()
@@ -386,8 +386,8 @@ namespace NorraVio.WinUI.ViewModels
             request.Parameters["TextComprehensionTaskType"] = textComprehensionTaskType.ResolvedTaskType;
             request.Parameters["ResolvedTextComprehensionTaskType"] = textComprehensionTaskType.ResolvedTaskType;
             request.Parameters["TaskTypeResolutionReason"] = textComprehensionTaskType.Reason;
-            request.Parameters["TrueFalseRulesIncluded"] = textComprehensionTaskType.TrueFalseRulesIncluded.ToString();
-            request.Parameters["QuestionsToTextRulesIncluded"] = textComprehensionTaskType.QuestionsToTextRulesIncluded.ToString();
+            request.Parameters["TrueFalseRulesIncluded"] = textComprehensionTaskType.SelectedForTrueFalseSkeleton.ToString();
+            request.Parameters["QuestionsToTextRulesIncluded"] = textComprehensionTaskType.SelectedForShortAnswerSkeleton.ToString();
             request.Parameters["Length"] = Length;
             request.Parameters["MaterialType"] = MaterialType;
             request.Parameters["ResolvedGenerationContract"] = isDirectTextWizard ? "ReadingText" : "StandardMaterial";
@@ -410,8 +410,8 @@ namespace NorraVio.WinUI.ViewModels
             // wanted, since either one makes produceDidacticRemarks true.
             request.Parameters["PromptSlimmedForNoDidacticRemarks"] = (!produceDidacticRemarks).ToString();
             request.Parameters["CompletionTokenSavingsMode"] = produceDidacticRemarks ? string.Empty : "DidacticRemarksOff";
-            request.Parameters["RequiredOutputParts"] = AiOutputPartOptions.FormatParts(includeWorksheet ? "StudentPage" : string.Empty, includeSolutions ? "Solution" : string.Empty);
-            request.Parameters["OptionalOutputParts"] = AiOutputPartOptions.FormatParts(includeFocus ? "Focus" : string.Empty, includeTeacherNotes ? "TeacherNotes" : string.Empty, includeDidacticRemarks ? "DidacticRemarks" : string.Empty);
+            request.Parameters["RequiredOutputParts"] = AiOutputPartOptions.FormatParts(new[] { includeWorksheet ? "StudentPage" : string.Empty, includeSolutions ? "Solution" : string.Empty });
+            request.Parameters["OptionalOutputParts"] = AiOutputPartOptions.FormatParts(new[] { includeFocus ? "Focus" : string.Empty, includeTeacherNotes ? "TeacherNotes" : string.Empty, includeDidacticRemarks ? "DidacticRemarks" : string.Empty });
             // The option-count rule is only sent for multiple choice with a secondary count set.
             // Otherwise it is an empty string.
             request.Parameters["AnswerOptionRule"] = IsMultipleChoiceWizard() && SecondaryNumberOfItems.HasValue
@@ -533,7 +533,7 @@ namespace NorraVio.WinUI.ViewModels
                 || request.TaskKind == AiTaskKind.FillInTheGap
                 || IsExerciseWizard(wizardId)
                 || ContainsAnyTaskSignal(GetParameter(request, "MaterialType") ?? string.Empty, new[] { "comprehension", "multiple", "choice", "fill-in", "gap", "matching", "sequencing", "true/false" });
-            var languagePolicy = GenerationLevelPolicy.Evaluate(request, includeVocabulary: false);
+            var languagePolicy = GenerationLevelPolicy.Evaluate(request, sourceContextPresent: false);
             // Non-foreign-language subjects and non-exercise prompts get no language contract. The
             // reason records which of the two conditions failed, and the reflexive-verb source is
             // still set on both paths.

@@ -361,7 +361,7 @@ public sealed partial class MaterialViewModel
             + "Suppressed reasons: " + FormatSuppressedReasonSummary(validationResult)));
 
         // markDirty is false because this text is generated fallback, not an edit by the teacher.
-        SetDraftText(GetMaterialPackageBuilder().BuildCombinedOutputText(parts), markDirty: false);
+        SetDraftText(GetMaterialPackageBuilder().BuildCombinedOutputText(parts), isDirty: false);
         SetMaterialParts(parts, "Invalid AI output preserved as raw output for review.");
         if (LastAiDebugSnapshot is not null)
         {
@@ -554,8 +554,8 @@ public sealed partial class MaterialViewModel
         bool jsonRepairAttempted,
         bool jsonRepairSucceeded,
         AiStructuredMaterialOutput? output,
-        bool rawJsonDisplayedAsMainContent,
-        bool deterministicSplitRepairApplied)
+        bool rawJsonDisplayedAsMainContent = false,
+        bool deterministicSplitRepairApplied = false)
     {
         if (snapshot is null)
         {

@@ -10,4 +10,5 @@ public sealed class MaterialVariationRequest
     public bool IncludeDidacticRemarks { get; set; }
     public bool PreserveLearningObjective { get; set; }
     public bool PreserveVocabularyItems { get; set; }
+    public string SourceMaterialId { get; set; } = string.Empty;
 }
