@@ -50,6 +50,8 @@ public enum EntitlementStatus
     LastSuccessfulSnapshot,
     Beta,
     Trial,
+    NotRequired,
+    Authorized,
 }
 
 /// <summary>

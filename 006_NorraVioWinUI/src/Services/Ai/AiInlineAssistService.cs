@@ -90,6 +90,48 @@ public sealed partial class AiInlineAssistService
     internal static AiTaskRequest BuildResolvedTaskRequest(AiInlineAssistRequest assist, FieldSemanticSpec spec, string outputLanguage, string prompt, bool repairAttempt, Classroom? classroom, string interfaceLanguage)
     { var request=BuildTaskRequest(assist,spec,outputLanguage,prompt,repairAttempt); if(assist.LessonEditorSnapshot is not null)request.Parameters["GenerationContextSource"]="ArtifactContext"; request.AddressingMode=classroom?.AddressingMode; request.FormalityLevel=classroom?.FormalityLevel; if(classroom is not null){request.YourLanguageCodeOverride=null;AuthoritativeLanguageContractResolver.ResolveAndApply(request,classroom,request.Subject,interfaceLanguage,null,null,null,null);} return request; }
 
+    private static AiTaskRequest BuildTaskRequest(AiInlineAssistRequest assist, FieldSemanticSpec spec, string outputLanguage, string prompt, bool repairAttempt)
+    {
+        var context = assist.TeachingContext;
+        return new AiTaskRequest
+        {
+            TaskKind = AiTaskKind.CreateText,
+            PromptVerbosity = AiPromptVerbosity.Lean,
+            ClassroomId = assist.ClassroomId,
+            SequenceId = assist.SequenceId,
+            LessonId = assist.LessonId,
+            LessonEditorSnapshot = assist.LessonEditorSnapshot,
+            Subject = context?.Subject ?? assist.Subject,
+            GradeLevel = context?.Grade ?? assist.GradeLevel,
+            ClassroomName = context?.ClassroomName,
+            SequenceTitle = context?.SequenceTitle,
+            LessonTitle = context?.LessonTitle,
+            InstructionLanguage = outputLanguage,
+            YourLanguageCodeOverride = outputLanguage,
+            TargetLanguageCodeOverride = assist.TargetLanguage,
+            AllowExternalProvider = false,
+            ContextStateMutationAllowed = false,
+            ProduceDidacticRemarks = false,
+            IncludeDidacticRemarks = false,
+            IncludeSolutions = false,
+            IncludeTeacherNotes = false,
+            UserInstructions = prompt,
+            Parameters = new Dictionary<string, string>
+            {
+                ["InlineAssist"] = bool.TrueString,
+                ["AiAssistMode"] = assist.Mode.ToString(),
+                ["SparkleTransformationRequired"] = assist.Transform.HasValue.ToString(),
+                ["SparkleSurface"] = assist.Surface,
+                ["SparkleFieldId"] = assist.FieldId,
+                ["SparkleAudience"] = spec.Audience.ToString(),
+                ["InlineAssistFieldType"] = spec.FieldType.ToString(),
+                ["InlineAssistOperation"] = assist.Transform?.ToString() ?? "Generate",
+                ["SparkleRepairAttempt"] = repairAttempt.ToString(),
+                ["SparkleTopicAnchors"] = string.Join(",", new[] { context?.Subject ?? assist.Subject, context?.SequenceTitle, context?.LessonTitle }
+                    .Where(value => !string.IsNullOrWhiteSpace(value)).Select(value => value!.Trim()))
+            }
+        };
+    }
     private static void WriteRequestDiagnostic(AiInlineAssistRequest assist, FieldSemanticSpec spec, string language, bool repairAttempt) { var context=assist.TeachingContext; if(assist.Transform.HasValue){ _=TransformSemanticCatalog.Get(assist.Transform.Value).Mode; } }
     /// <summary>
     /// These pass/fail markers are written onto the request after its call has finished. They

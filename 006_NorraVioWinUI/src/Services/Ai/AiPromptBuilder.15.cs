@@ -164,7 +164,6 @@ public sealed partial class AiPromptBuilder
         GrammarMultipleChoiceShape GrammarShape,
         string GrammarShapeSource);
 
-    private sealed record PromptSection(string Name, string Content);
     private sealed record LanguageContract(
         string StudentLanguage,
         string InstructionLanguage,

@@ -66,6 +66,7 @@ public sealed partial class AiPromptBuilder
         VocabularyRecognition,
         GrammarFormRecognition,
         GrammarAnalysis,
+        GrammarConstructionAnalysisPractice,
         TranslationChoice,
         SourceInterpretation,
         Mixed

@@ -586,7 +586,7 @@ public sealed partial class AiPromptBuilder
         // so the JSON output instructions are never appended as well.
         if (isSectionedPlainTextMultipleChoice)
         {
-            AppendSectionedPlainTextMultipleChoiceOutputInstructions(builder, request, outputOptions, compressed: true);
+            AppendSectionedPlainTextMultipleChoiceOutputInstructions(builder, request, outputOptions, includeQualityCheck: false);
             return builder.ToString();
         }
         AppendMaterialJsonOutputInstructionsLean(builder, request);

@@ -363,7 +363,7 @@ public sealed class AiProviderOptionsFactory
         // Standard and description uses Fast.
         var detailLevel = requestedDetailLevel
             ?? (settings.VisionDetailOverrideEnabled
-                ? settings.VisionDetailLevel
+                ? settings.VisionDetailLevel ?? VisionDetailLevel.Standard
                 : visionKind == VisionTaskKind.OcrTranscription
                     ? VisionDetailLevel.Standard
                     : VisionDetailLevel.Fast);

@@ -21,37 +21,19 @@ public sealed partial class AiTaskService : IMaterialGenerationService
         return contextBundle.Items
             .Select(item => new AiDebugContextItem
             {
-                Id = item.Id,
-                Name = item.Name,
                 DisplayName = item.DisplayName,
-                Type = item.Type,
-                Category = item.Category,
-                FileType = item.FileType,
-                IntelligenceStatus = item.IntelligenceStatus.ToString(),
-                Decision = FormatPlannerDecision(item.InclusionDecision),
-                Used = item.Used,
-                Preview = item.Preview,
+                SourceKind = item.SourceType,
+                Area = item.Area,
+                RoleHint = item.RoleHint,
+                PlannerDecision = FormatPlannerDecision(item.InclusionDecision),
+                ContentStatus = FormatContentStatus(contextItemsById.GetValueOrDefault(item.ContextItemId), item.InclusionDecision),
+                TokenEstimate = item.EstimatedTokens,
+                Included = item.InclusionDecision != ContextInclusionDecision.NotIncluded,
+                MetadataOnly = item.InclusionDecision == ContextInclusionDecision.MetadataOnly,
                 Reason = item.Reason,
-                FileExists = item.FileExists,
-                FallbackTextLength = item.FallbackText?.Length ?? 0,
-                ExtractionAttempted = item.ExtractionAttempted,
-                ExtractionSucceeded = item.ExtractionSucceeded,
-                DetectedTitle = item.DetectedTitle,
-                DetectedLearningObjectives = item.DetectedLearningObjectives,
-                DetectedSkills = item.DetectedSkills,
-                DetectedVocabulary = item.DetectedVocabulary,
-                DetectedStructure = item.DetectedStructure,
-                ContentPreviewLength = item.ContentPreviewLength,
-                ContainsLikelyWritingMarkers = item.ContainsLikelyWritingMarkers,
-                IntelligenceError = item.IntelligenceError,
-                DebugDetails = item.DebugDetails,
-                SelectedForAi = contextItemsById.TryGetValue(item.Id, out var contextItem) && contextItem.SelectedForAi,
-                ContentStatus = FormatContentStatus(contextItem, item.InclusionDecision),
-                PlannerDecision = item.InclusionDecision,
-                PlannerScore = item.Score,
-                ExcludedExtension = ExtractDebugValue(item.DebugDetails, "ExcludedExtension"),
-                ExtensionMismatch = ExtractDebugValue(item.DebugDetails, "ExtensionMismatch"),
-                DetectedDocumentLanguage = ExtractDebugValue(item.DebugDetails, "Detected document language")
+                FinalPackingDecision = item.FinalPackingDecision.ToString(),
+                FinalPackingReason = item.FinalPackingReason,
+                FinalEstimatedTokenContribution = item.FinalEstimatedTokens
             })
             .ToList();
     }

@@ -119,18 +119,18 @@ public static class DialogueSpeakerAnalysisService
         string debugSummary = BuildDebugSummary(mode, labels, turnCount, canCreate, intendedSkeletonId, materialInputType);
 
         return new DialogueSpeakerAnalysisResult(
-            HasSpeakerCues: canCreate,
+            HasDialogue: canCreate,
             SpeakerCueMode: mode,
             DetectedSpeakers: labels,
-            DetectedTurnCount: turnCount,
-            SpeakerExamples: BuildExamples(labeledTurns, sourceText, inferred),
-            CanCreateCoachChat: canCreate,
-            UsedInference: inferred || hasGenericSpeakers,
-            SuggestedSpeakerNames: suggestedSpeakerNames,
+            SpeakerTurnCount: turnCount,
+            SpeakerTurnExamples: BuildExamples(labeledTurns, sourceText, inferred),
+            CanCreateWhoSaysWhat: canCreate,
+            NeedsGenericSpeakerLabels: inferred || hasGenericSpeakers,
+            SuggestedSpeakerLabels: suggestedSpeakerNames,
             WhoSaysWhatCandidates: candidates,
-            WhoSaysWhatCandidateCount: candidates.Count,
+            CandidateCount: candidates.Count,
             CanBuildDeterministicWhoSaysWhat: candidates.Count >= 2,
-            InferenceWarning: inferred ? "Speaker labels were inferred from alternating dialogue turns." : null,
+            DeterministicFallbackWarning: inferred ? "Speaker labels were inferred from alternating dialogue turns." : null,
             Warning: warning,
             DebugSummary: debugSummary);
     }

@@ -151,10 +151,10 @@ public sealed class GenerationContextSnapshotResolver
         // above.
         AuthoritativeLanguageContractResolver.ResolveAndApply(
             request, classroom, request.Subject,
-            yourLanguageOverride: request.YourLanguageCodeOverride,
-            studentLanguageOverride: request.StudentInstructionLanguageCodeOverride,
-            targetLanguageOverride: request.TargetLanguageCodeOverride,
-            preferences: _schoolPreferences?.Get());
+            yourOverride: request.YourLanguageCodeOverride,
+            studentInstructionOverride: request.StudentInstructionLanguageCodeOverride,
+            targetOverride: request.TargetLanguageCodeOverride,
+            schoolPreferences: _schoolPreferences?.Get());
         return true;
     }
 

@@ -50,7 +50,9 @@ public static class SectionedMaterialOutputContract
     /// only requested parts are listed.
     /// </summary>
     public static string FormatInstructions(AiOutputPartOptions parts,
-        bool allowSolutions = true)
+        bool allowSolutions = true,
+        bool structuredDraftOutput = false,
+        bool includeEmptyPlaceholders = false)
     {
         var sections = new List<string>
         {
@@ -79,7 +81,12 @@ public static class SectionedMaterialOutputContract
         // missing section.
         sections.Add("# Warnings\nOptional: only real source limitations, conflicts or uncertainty. " +
                       "Omit this section if there is no real warning.");
-        sections.Add("Omit every unrequested section. Do not put explanations outside the sections. " +
+        if (structuredDraftOutput) sections.Add(
+            "Under # Student Page write the items as a plain draft, one item per line; the application lays out the final material.");
+        sections.Add((includeEmptyPlaceholders
+                         ? "Keep every requested heading even when it has no content; write None. under an empty section. "
+                         : string.Empty) +
+                      "Omit every unrequested section. Do not put explanations outside the sections. " +
                       "Keep student and teacher content separate.");
         return string.Join(Environment.NewLine + Environment.NewLine, sections);
     }
@@ -135,7 +142,7 @@ public static class SectionedMaterialOutputContract
         SystemPrompt = spec.SystemPrompt,
         DeveloperPrompt = spec.DeveloperPrompt,
         Sections = spec.Sections,
-        OutputContract = new MaterialOutputContract
+        OutputContract = new Prompting.Profiles.MaterialOutputContract
         {
             Id = "sectioned-material-text-v1",
             Description = "Sectioned model text mapped to existing structured material parts.",

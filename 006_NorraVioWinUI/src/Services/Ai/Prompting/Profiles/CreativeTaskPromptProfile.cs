@@ -1,3 +1,4 @@
+using NorraVio.WinUI.Services.Ai.Parsing;
 using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services.Ai.Prompting.Common;
 
