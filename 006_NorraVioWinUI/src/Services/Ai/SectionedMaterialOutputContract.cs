@@ -136,7 +136,7 @@ public static class SectionedMaterialOutputContract
     /// Copies the spec and replaces only the output and parser contracts; required and optional
     /// parts carry over unchanged.
     /// </summary>
-    public static MaterialPromptSpec WithSectionedContracts(MaterialPromptSpec spec) => new()
+    public static MaterialPromptSpec WithSectionedContracts(this MaterialPromptSpec spec) => new()
     {
         InputContract = spec.InputContract,
         SystemPrompt = spec.SystemPrompt,

@@ -236,13 +236,12 @@ public static partial class MaterialPromptProfileArchitectureSmokeChecks
         var resolvedClassroom = ClassroomLanguageSettingsResolver.ResolveClassroom(
             new Classroom { CountryCode = "DE" },
             subject,
-            "de",
-            classroomCatalogUiLanguageCode: null);
+            "de");
         var resolvedMaterial = ClassroomLanguageSettingsResolver.ResolveMaterial(
             resolvedClassroom,
-            materialLanguageMode: "Inherit from Classroom",
-            materialInstructionLanguageMode: "Inherit from Classroom",
-            materialTeacherGuidanceLanguageMode: "Inherit from Classroom");
+            yourOverride: null,
+            studentInstructionOverride: null,
+            targetOverride: null);
         ClassroomLanguageSettingsResolver.ApplyToRequest(request, resolvedClassroom, resolvedMaterial);
         return request;
     }

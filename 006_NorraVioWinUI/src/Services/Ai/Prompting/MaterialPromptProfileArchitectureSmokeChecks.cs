@@ -155,7 +155,8 @@ public static partial class MaterialPromptProfileArchitectureSmokeChecks
                 PreferredLanguage = "English",
                 DefaultCountryCode = "United Kingdom",
                 DefaultInstitutionType = "Secondary School"
-            });
+            },
+            subjectDisplayName: string.Empty);
         Require(
             inheritedLanguageSettings.YourLanguage == "English"
             && inheritedLanguageSettings.StudentInstructionLanguage == "English"
@@ -374,7 +375,8 @@ public static partial class MaterialPromptProfileArchitectureSmokeChecks
                 PreferredLanguage = "English",
                 DefaultCountryCode = "United Kingdom",
                 DefaultInstitutionType = "Secondary School"
-            });
+            },
+            subjectDisplayName: string.Empty);
         Require(
             freshGerman.YourLanguage == "English"
             && freshGerman.StudentInstructionLanguage == "English"
@@ -471,14 +473,11 @@ public static partial class MaterialPromptProfileArchitectureSmokeChecks
             > ContextWindowPreflight.EstimateExpectedAnswerBudget(noCommentaryRequest),
             "Fill-in-the-Gap answer budget must increase when didactic remarks/focus are requested.");
         var regressionFixture = ContextWindowPreflight.EvaluateEstimates(
-            contextManagerTokens: 534,
-            promptTokens: 1330,
-            answerBudgetTokens: 820,
-            activeContextWindow: 4096,
-            promptTokensAfterSimplification: null,
-            contextManagerTokensAfterSimplification: null,
-            safetyAdjustedTokensAfterSimplification: null,
-            desiredContextWindowAfterSimplification: null);
+            contextBundleEstimate: 534,
+            promptAndSchemaEstimate: 1330,
+            expectedAnswerBudget: 820,
+            currentRequestedContext: 4096,
+            simplifiedContextEstimate: null);
         // 534 + 1330 + 820 = 2684: Context Manager, prompt and answer-budget tokens are summed
         // raw.
         Require(regressionFixture.EstimatedTotalTokens == 2684, "Regression fixture must retain the 2684 raw estimate.");
@@ -492,11 +491,7 @@ public static partial class MaterialPromptProfileArchitectureSmokeChecks
             0,
             500,
             512,
-            4096,
-            null,
-            null,
-            null,
-            null);
+            4096);
         Require(smallRequest.Action == "proceed", "A small request without Context Manager content must proceed.");
         // 0 + 2900 + 513 = 3413, and × 1.2 = 4095.6, which rounds up to exactly 4096. This pins
         // the limit as inclusive: an estimate equal to the active window must still proceed.
@@ -504,11 +499,7 @@ public static partial class MaterialPromptProfileArchitectureSmokeChecks
             0,
             2900,
             513,
-            4096,
-            null,
-            null,
-            null,
-            null);
+            4096);
         Require(justBelowLimit.SafetyAdjustedEstimateTokens == 4096 && justBelowLimit.Action == "proceed",
             "A safe estimate at 4096 must proceed.");
         // 400 + 2900 + 200 = 3500 raw fits 4096, but × 1.2 = 4200 does not. Simplification must be
@@ -518,10 +509,7 @@ public static partial class MaterialPromptProfileArchitectureSmokeChecks
             2900,
             200,
             4096,
-            promptTokensAfterSimplification: 300,
-            contextManagerTokensAfterSimplification: 200,
-            safetyAdjustedTokensAfterSimplification: null,
-            desiredContextWindowAfterSimplification: null);
+            simplifiedContextEstimate: 200);
         Require(exceedsOnlyBecauseOfSafetyMargin.SimplificationAttempted,
             "A request above 4096 must attempt context simplification.");
         // Raw 2000 + 2000 + 1000 = 5000 (6000 safe). After simplification it is 1500 + 1000 + 1000
@@ -531,10 +519,7 @@ public static partial class MaterialPromptProfileArchitectureSmokeChecks
             2000,
             1000,
             4096,
-            promptTokensAfterSimplification: 1500,
-            contextManagerTokensAfterSimplification: 1000,
-            safetyAdjustedTokensAfterSimplification: null,
-            desiredContextWindowAfterSimplification: null);
+            simplifiedContextEstimate: 1000);
         Require(reducedToEightKSafety.DesiredContextWindow == 8192
                 && reducedToEightKSafety.Action == "reload 8192",
             "A simplified request between 4097 and 8192 must reload 8192 and proceed.");
@@ -546,10 +531,7 @@ public static partial class MaterialPromptProfileArchitectureSmokeChecks
             4000,
             1000,
             4096,
-            promptTokensAfterSimplification: 3500,
-            contextManagerTokensAfterSimplification: 1500,
-            safetyAdjustedTokensAfterSimplification: null,
-            desiredContextWindowAfterSimplification: null);
+            simplifiedContextEstimate: 1500);
         Require(exceedsEightKButFitsAfterSimplification.DesiredContextWindow == 8192
                 && exceedsEightKButFitsAfterSimplification.Action == "reload 8192",
             "A request initially above 8192 but aggressively simplified below it must proceed at 8192.");
@@ -558,10 +540,7 @@ public static partial class MaterialPromptProfileArchitectureSmokeChecks
             7000,
             1000,
             4096,
-            promptTokensAfterSimplification: 1000,
-            contextManagerTokensAfterSimplification: 500,
-            safetyAdjustedTokensAfterSimplification: null,
-            desiredContextWindowAfterSimplification: null);
+            simplifiedContextEstimate: 500);
         // Oversize input must map to a bigger window with ShouldReject false. The application
         // never refuses a request on size alone.
         Require(exceedsEightKEvenAfterSimplification.DesiredContextWindow == 16384

@@ -279,10 +279,10 @@ public static class SparkleSemanticContractSmokeChecks
             "The Pilgrims experienced severe hardship during their first winter in the colony.",
             AiTextTransform.MakeEasier,
             "English",
-            surface: "LessonStudio",
-            fieldId: "LearningObjectivesSelection",
-            fieldType: AiAssistFieldType.LearningObjective,
-            grade: "6");
+            GradeLevel: "6",
+            Surface: "LessonStudio",
+            FieldId: "LearningObjectivesSelection",
+            FieldType: AiAssistFieldType.LearningObjective);
         var selectionPrompt = selectionPromptBuilder.Build(selection);
         // The selection prompt must hold the selected text but no sequence description and no
         // Context Manager section. Selection edits receive only audience metadata.
@@ -354,13 +354,13 @@ public static class SparkleSemanticContractSmokeChecks
         // The whole numbered solution is passed in. The prompt must mark it as the complete
         // artifact and repeat the preservation of correctness.
         var artifactPrompt = new ArtifactTransformPromptBuilder().Build(new AiArtifactTransformRequest(
-            AiArtifactSemanticType.GeneratedSolution, "1. The correct answer is B because insects have six legs.", AiTextTransform.Improve, "English", teachingContext: biologyQuestions), solution);
+            AiArtifactSemanticType.GeneratedSolution, "1. The correct answer is B because insects have six legs.", AiTextTransform.Improve, "English", TeachingContext: biologyQuestions), solution);
         Require(artifactPrompt.Contains("semanticRole: generated_solution", StringComparison.Ordinal) &&
             artifactPrompt.Contains("preserve correctness", StringComparison.OrdinalIgnoreCase) &&
             artifactPrompt.Contains("COMPLETE ARTIFACT", StringComparison.Ordinal),
             "Artifact Transform must use the complete artifact and its role-specific invariants.");
         var evaluatePrompt = new ArtifactTransformPromptBuilder().Build(new AiArtifactTransformRequest(
-            AiArtifactSemanticType.GeneratedStudentContent, "Student text", AiTextTransform.Evaluate),
+            AiArtifactSemanticType.GeneratedStudentContent, "Student text", AiTextTransform.Evaluate, "English"),
             ArtifactSemanticCatalog.Get(AiArtifactSemanticType.GeneratedStudentContent));
         Require(evaluatePrompt.Contains("Do not return replacement prose", StringComparison.Ordinal) &&
             evaluatePrompt.Contains("age appropriateness", StringComparison.OrdinalIgnoreCase),
@@ -423,8 +423,8 @@ public static class SparkleSemanticContractSmokeChecks
             AddressingMode = "Whole class/group", FormalityLevel = "Informal"
         };
         var sequenceRephrase = new AiInlineAssistRequest(AiAssistFieldType.TeacherInstruction, "Erkläre das Minimalprinzip.", "English",
-            subject: "Economics", neighboringFields: null, grade: null, contextDetails: null, materialType: null, transform: AiTextTransform.Rephrase,
-            surface: "Sequence", fieldId: "Description");
+            Subject: "Economics", Transform: AiTextTransform.Rephrase,
+            Surface: "Sequence", FieldId: "Description");
         var sequenceFieldSpec = FieldSemanticCatalog.Resolve(sequenceRephrase);
         // The request language is English, but the classroom is German-speaking and the resolved
         // language is German. The final contract must take German, together with the classroom's
@@ -442,7 +442,7 @@ public static class SparkleSemanticContractSmokeChecks
             LanguageEducationMode = "ForeignLanguage", InstructionLanguage = "German", AddressingMode = "Whole class/group", FormalityLevel = "Informal"
         };
         var spanishStudentRequest = new AiInlineAssistRequest(AiAssistFieldType.StudentInstruction, "Responde a las preguntas.", "English",
-            subject: "Spanish", surface: "Material", fieldId: "StudentInstruction");
+            Subject: "Spanish", Surface: "Material", FieldId: "StudentInstruction");
         var spanishFieldSpec = FieldSemanticCatalog.Resolve(spanishStudentRequest);
         var spanishPayload = AiInlineAssistService.BuildResolvedTaskRequest(spanishStudentRequest, spanishFieldSpec, "Spanish",
             promptBuilder.Build(spanishStudentRequest, spanishFieldSpec, "Spanish"), false, spanishClassroom, "English");
@@ -463,7 +463,7 @@ public static class SparkleSemanticContractSmokeChecks
     /// override fields with "with" expressions.
     /// </summary>
     private static AiInlineAssistRequest Request(AiAssistFieldType type, string surface, string fieldId, string? subject, string? grade, string context) =>
-        new(type, string.Empty, "English", subject: subject, grade: grade, contextDetails: context, surface: surface, fieldId: fieldId, artifactType: "TestArtifact");
+        new(type, string.Empty, "English", Subject: subject, GradeLevel: grade, SurroundingContext: context, Surface: surface, FieldId: fieldId, ArtifactType: "TestArtifact");
 
     /// <summary>
     /// The first broken contract throws with its message, which stops the run. Results are
