@@ -3,7 +3,7 @@ using Microsoft.Win32;
 using NorraVio.Models;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Materials;
-using DomainStudentActivity = NorraVio.Models.StudentActivity;
+using DomainStudentActivity = NorraVio.Models.Activity;
 using Microsoft.UI.Xaml.Input;
 using System.Diagnostics;
 using Windows.Storage.Pickers;
