@@ -575,7 +575,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         // Sort orders 1, 2 and 4 are fixed by part kind; 2 is skipped when there is no solution.
         parts.Add(CreateMaterialPart(materialId, "TeacherNotes", "Teacher Notes", "Created from a Worksheet Builder generated custom section.", 4, now));
 
-        _materialRepository.SaveAggregate(material, parts, includeParts: true);
+        _materialRepository.SaveAggregate(material, parts, isNew: true);
         material.Parts = parts;
         // Inserted at the front so the new material is listed first, and so
         // ReferencedMaterialSupportsRequestedSlicing finds it without a repository lookup.

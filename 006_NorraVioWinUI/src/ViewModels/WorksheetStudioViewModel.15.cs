@@ -206,7 +206,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         ReorderSections();
         SelectedWorksheetSection = WorksheetSections[nextIndex];
         StatusText = "Worksheet section moved.";
-        _appStatusMessageService.ShowInfo("Worksheet section moved.", source: "Worksheets");
+        _appStatusMessageService.ShowInfo("Worksheet section moved.", sourceArea: "Worksheets");
     }
 
     /// <summary>

@@ -31,13 +31,13 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
 
     /// <summary>
     /// Enabled unless a stop is already pending. While AI is busy the button acts as Stop, so it
-    /// stays enabled regardless of selection. When idle, the two section-targeting modes (fix and
+    /// stays enabled regardless of selection. When idle, the two section-targeting modes (insert after and
     /// improve) need a selected section, and every other mode is always allowed.
     /// </summary>
     public bool CanGenerateWithEldeNor =>
         !IsCancellationRequested
         && ((IsAiBusy
-                || (SelectedWorksheetAiOperationMode != WorksheetAiOperationMode.FixSelectedSection
+                || (SelectedWorksheetAiOperationMode != WorksheetAiOperationMode.InsertAfterSelectedSection
                     && SelectedWorksheetAiOperationMode != WorksheetAiOperationMode.ImproveSelectedSection))
             || SelectedWorksheetSection is not null);
 
@@ -423,9 +423,9 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         {
             var option = SelectedWorksheetAiOperationModeOption;
             if (option is null) return "";
-            // In fix and improve mode with no selected section, the help text tells the user to
+            // In insert-after and improve mode with no selected section, the help text tells the user to
             // select one. This matches the state in which CanGenerateWithEldeNor is false.
-            return (SelectedWorksheetAiOperationMode is WorksheetAiOperationMode.FixSelectedSection or WorksheetAiOperationMode.ImproveSelectedSection)
+            return (SelectedWorksheetAiOperationMode is WorksheetAiOperationMode.InsertAfterSelectedSection or WorksheetAiOperationMode.ImproveSelectedSection)
                    && SelectedWorksheetSection is null
                 ? $"{option.Description} Select a section first."
                 : option.Description;

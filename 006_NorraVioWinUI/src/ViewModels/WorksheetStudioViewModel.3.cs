@@ -35,9 +35,9 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                 LoadClassroomContext(ClassroomId);
                 ApplyNewDefaults(parameter);
                 LoadSequenceOptions();
-                SelectSequenceOption(ResolveInitialSequenceId(initialContext.SequenceId), restoreDraft: true);
+                SelectSequenceOption(ResolveInitialSequenceId(initialContext.SequenceId), prefillObjectives: true);
                 LoadLessonOptions();
-                SelectLessonOption(initialContext.LessonId, restoreDraft: true);
+                SelectLessonOption(initialContext.LessonId, prefillObjectives: true);
                 LoadAvailableMaterialsAsync();
                 LoadWorksheetSourceOptions();
                 ApplyActiveSelectionContext();
@@ -50,7 +50,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                         : "Ready to create a standalone worksheet.";
                 if (restored)
                 {
-                    _appStatusMessageService.ShowInfo("Unsaved worksheet draft restored.", duration: TimeSpan.FromSeconds(5), source: "Worksheets");
+                    _appStatusMessageService.ShowInfo("Unsaved worksheet draft restored.", duration: TimeSpan.FromSeconds(5), sourceArea: "Worksheets");
                 }
                 return Task.CompletedTask;
             }
@@ -64,9 +64,9 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                 LoadClassroomContext(ClassroomId);
                 ApplyNewDefaults(parameter);
                 LoadSequenceOptions();
-                SelectSequenceOption(ResolveInitialSequenceId(parameter.SequenceId), restoreDraft: true);
+                SelectSequenceOption(ResolveInitialSequenceId(parameter.SequenceId), prefillObjectives: true);
                 LoadLessonOptions();
-                SelectLessonOption(parameter.LessonId, restoreDraft: true);
+                SelectLessonOption(parameter.LessonId, prefillObjectives: true);
                 LoadAvailableMaterialsAsync();
                 StatusText = "Worksheet not found. Return to Worksheet and refresh the list.";
                 return Task.CompletedTask;
@@ -92,9 +92,9 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
             PointsPerAnswerInput = worksheet.PointsPerAnswer ?? double.NaN;
 
             LoadSequenceOptions();
-            SelectSequenceOption(worksheet.SequenceId, restoreDraft: false);
+            SelectSequenceOption(worksheet.SequenceId, prefillObjectives: false);
             LoadLessonOptions();
-            SelectLessonOption(worksheet.LessonId, restoreDraft: false);
+            SelectLessonOption(worksheet.LessonId, prefillObjectives: false);
             foreach (var section in _sectionRepository.GetByWorksheetId(worksheet.Id))
             {
                 RefreshSectionDisplayProperties(section);
@@ -107,7 +107,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
             CapturePersistedEditorSnapshot();
             var restoredChanges = RestoreDraftSnapshotIfAvailable();
             StatusText = restoredChanges ? "Unsaved worksheet draft restored." : "Worksheet loaded.";
-            _appStatusMessageService.ShowInfo(StatusText, source: "Worksheets");
+            _appStatusMessageService.ShowInfo(StatusText, sourceArea: "Worksheets");
             ApplyActiveContext(worksheet);
             return Task.CompletedTask;
         }
@@ -207,7 +207,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         WorksheetSections.Add(section);
         SelectedWorksheetSection = section;
         StatusText = "Worksheet section added.";
-        _appStatusMessageService.ShowInfo("Worksheet section added.", source: "Worksheets");
+        _appStatusMessageService.ShowInfo("Worksheet section added.", sourceArea: "Worksheets");
     }
 
     public void RemoveSelectedSection()
@@ -222,7 +222,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         SelectedWorksheetSection = null;
         ReorderSections();
         StatusText = "Worksheet section removed.";
-        _appStatusMessageService.ShowInfo("Worksheet section removed.", source: "Worksheets");
+        _appStatusMessageService.ShowInfo("Worksheet section removed.", sourceArea: "Worksheets");
     }
 
     public int ClearAllSections()
@@ -237,7 +237,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         WorksheetSections.Clear();
         SelectedWorksheetSection = null;
         StatusText = $"Removed {count} worksheet section(s). Referenced materials were not deleted.";
-        _appStatusMessageService.ShowInfo($"Removed {count} worksheet sections.", source: "Worksheets");
+        _appStatusMessageService.ShowInfo($"Removed {count} worksheet sections.", sourceArea: "Worksheets");
         if (LastAiDebugSnapshot is not null)
         {
             LastAiDebugSnapshot.WorksheetClearAllSectionsUsed = true;
@@ -281,7 +281,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         SelectedWorksheetSection = section;
         RefreshWorksheetContextSlots();
         StatusText = "Material added as a new worksheet section.";
-        _appStatusMessageService.ShowSuccess("Material added to worksheet.", source: "Worksheets");
+        _appStatusMessageService.ShowSuccess("Material added to worksheet.", sourceArea: "Worksheets");
     }
 
     private void ContextManagerService_WorksheetSectionAdded(
@@ -343,7 +343,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         PreserveCurrentWorksheetAsDraft();
         _navigationService.NavigateTo(
             "material",
-            addToBackHistory: true);
+            forceReload: true);
     }
 
     public void SaveSelectedGeneratedSectionAsMaterial()
@@ -354,7 +354,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
             return;
         }
 
-        SaveGeneratedSectionAsMaterial(SelectedWorksheetSection, openAfterSave: true);
+        SaveGeneratedSectionAsMaterial(SelectedWorksheetSection, updateStatus: true);
     }
 
     public Task SaveAsync()
@@ -369,7 +369,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         catch (Exception)
         {
             StatusText = "Worksheet could not be saved. Your changes are still available to retry.";
-            _appStatusMessageService.ShowError("Worksheet could not be saved. Your changes are still available.", source: "Worksheets");
+            _appStatusMessageService.ShowError("Worksheet could not be saved. Your changes are still available.", sourceArea: "Worksheets");
             return Task.CompletedTask;
         }
 
@@ -489,12 +489,12 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         DraftSnapshots.Remove(BuildDraftSnapshotKey());
         _sessionDraftRegistry.Remove(BuildSessionDraftId(_draftInstanceId));
         StatusText = "Worksheet saved.";
-        _appStatusMessageService.ShowSuccess("Worksheet saved.", source: "Worksheets");
+        _appStatusMessageService.ShowSuccess("Worksheet saved.", sourceArea: "Worksheets");
         persistedWorksheet = worksheet;
 
         if (navigateAfterSave)
         {
-            _navigationService.NavigateTo("worksheet", addToBackHistory: true);
+            _navigationService.NavigateTo("worksheet", forceReload: true);
         }
 
         return true;
@@ -503,7 +503,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
     public void Cancel()
     {
         PreserveDraftIfUnsaved();
-        _navigationService.NavigateTo("worksheet", addToBackHistory: false);
+        _navigationService.NavigateTo("worksheet", forceReload: false);
     }
 
     public void GenerateWorksheetPlaceholder()

@@ -68,7 +68,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                     AiGenerationStatusText = errorMessage;
                     GenerationStatusText = errorMessage;
                     StatusText = errorMessage;
-                    _appStatusMessageService.ShowError("Worksheet could not be generated.", "worksheet-generation", category: "Worksheets");
+                    _appStatusMessageService.ShowError("Worksheet could not be generated.", "worksheet-generation", sourceArea: "Worksheets");
                     return;
                 }
 
@@ -79,7 +79,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                     AiGenerationStatusText = errorMessage;
                     GenerationStatusText = errorMessage;
                     StatusText = errorMessage;
-                    _appStatusMessageService.ShowError("Worksheet could not be generated.", "worksheet-generation", category: "Worksheets");
+                    _appStatusMessageService.ShowError("Worksheet could not be generated.", "worksheet-generation", sourceArea: "Worksheets");
                     return;
                 }
 
@@ -95,12 +95,12 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                 var ingestionResult = _aiOutputIngestionService.Ingest<AiStructuredWorksheetOutput>(
                     result.OutputText,
                     request.TaskKind);
-                // The ingestion is recorded first with fallbackUsed false; if the structured path
-                // yields nothing, it is recorded again with fallbackUsed true, and that second
+                // The ingestion is recorded first with rawFallbackCreated false; if the structured path
+                // yields nothing, it is recorded again with rawFallbackCreated true, and that second
                 // record carries the fallback outcome.
                 result.DebugSnapshot.ApplyOutputIngestion(
                     ingestionResult,
-                    fallbackUsed: false);
+                    rawFallbackCreated: false);
                 var output = ingestionResult.Value;
                 var fallbackReason = ingestionResult.TechnicalError ?? ingestionResult.SafeUserMessage;
                 var structuredSuccess = ingestionResult.Success && output is not null;
@@ -154,11 +154,11 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                         // inline status text still lists both.
                         if (!string.IsNullOrWhiteSpace(countWarning) || !string.IsNullOrWhiteSpace(traceabilityWarning))
                         {
-                            _appStatusMessageService.ShowWarning("Worksheet generated with warnings.", "worksheet-generation", category: "Worksheets");
+                            _appStatusMessageService.ShowWarning("Worksheet generated with warnings.", "worksheet-generation", sourceArea: "Worksheets");
                         }
                         else
                         {
-                            _appStatusMessageService.ShowSuccess($"Worksheet generated. Added {totalAppliedCount} sections.", "worksheet-generation", category: "Worksheets");
+                            _appStatusMessageService.ShowSuccess($"Worksheet generated. Added {totalAppliedCount} sections.", "worksheet-generation", sourceArea: "Worksheets");
                         }
 
                         UpdateWorksheetPartialMaterialUsageDebugSnapshot();
@@ -171,7 +171,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                 LastStructuredParseStatus = FormatStructuredParseFallbackStatus(fallbackReason);
                 result.DebugSnapshot.ApplyOutputIngestion(
                     ingestionResult,
-                    fallbackUsed: true);
+                    rawFallbackCreated: true);
                 // The fallback reparses the raw text from scratch, so sections from a partly
                 // successful structured pass are not reused.
                 var parsedSections = WorksheetAiOutputParser.ParseToSections(
@@ -207,7 +207,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                 AiGenerationStatusText = $"Some generated sections were recovered from unstructured output. Review the worksheet before use.{FormatInlineWarning(fallbackCountWarning)}{FormatInlineWarning(fallbackTraceabilityWarning)}";
                 GenerationStatusText = AiGenerationStatusText;
                 StatusText = "Some generated sections were recovered from unstructured output. Review the worksheet before use.";
-                _appStatusMessageService.ShowWarning("Worksheet generated with warnings.", "worksheet-generation", category: "Worksheets");
+                _appStatusMessageService.ShowWarning("Worksheet generated with warnings.", "worksheet-generation", sourceArea: "Worksheets");
                 return;
             }
             catch (TaskCanceledException exception)
@@ -279,7 +279,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                 AiGenerationStatusText = "AI output could not be parsed as structured material. The app handled the error safely. Try again or inspect debug output.";
                 GenerationStatusText = AiGenerationStatusText;
                 StatusText = AiGenerationStatusText;
-                _appStatusMessageService.ShowError("Worksheet could not be generated.", "worksheet-generation", category: "Worksheets");
+                _appStatusMessageService.ShowError("Worksheet could not be generated.", "worksheet-generation", sourceArea: "Worksheets");
                 return;
             }
             catch (Exception)
@@ -288,7 +288,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                 AiGenerationStatusText = errorMessage;
                 GenerationStatusText = errorMessage;
                 StatusText = errorMessage;
-                _appStatusMessageService.ShowError("Worksheet could not be generated.", "worksheet-generation", category: "Worksheets");
+                _appStatusMessageService.ShowError("Worksheet could not be generated.", "worksheet-generation", sourceArea: "Worksheets");
                 return;
             }
             finally
@@ -336,7 +336,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         if (creationMode == WorksheetToLessonPlanCreationMode.Cancelled)
         {
             StatusText = "Lesson plan creation canceled.";
-            _appStatusMessageService.ShowInfo("Lesson plan creation canceled.", "worksheet-create-lesson-plan", category: "Worksheets");
+            _appStatusMessageService.ShowInfo("Lesson plan creation canceled.", "worksheet-create-lesson-plan", sourceArea: "Worksheets");
             return;
         }
 
@@ -357,7 +357,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
 
         // The worksheet must be saved first because the generated lesson plan is persisted against
         // the saved worksheet.
-        if (!TryPersistWorksheet(navigateOnSuccess: false, out var persistedWorksheet) || persistedWorksheet is null)
+        if (!TryPersistWorksheet(navigateAfterSave: false, out var persistedWorksheet) || persistedWorksheet is null)
         {
             return;
         }
@@ -373,7 +373,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
             {
                 IsAiBusy = true;
                 AiGenerationStatusText = "Creating lesson plan...";
-                _appStatusMessageService.ShowProgress("Creating lesson plan...", "worksheet-create-lesson-plan", category: "Worksheets");
+                _appStatusMessageService.ShowProgress("Creating lesson plan...", "worksheet-create-lesson-plan", sourceArea: "Worksheets");
                 GenerationStatusText = AiGenerationStatusText;
                 StatusText = AiGenerationStatusText;
                 LastStructuredParseStatus = "Structured parse: Pending";
@@ -398,7 +398,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                     AiGenerationStatusText = errorMessage;
                     GenerationStatusText = errorMessage;
                     StatusText = errorMessage;
-                    _appStatusMessageService.ShowError("Lesson plan could not be created.", "worksheet-create-lesson-plan", category: "Worksheets");
+                    _appStatusMessageService.ShowError("Lesson plan could not be created.", "worksheet-create-lesson-plan", sourceArea: "Worksheets");
                     return;
                 }
 
@@ -409,7 +409,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                     AiGenerationStatusText = errorMessage;
                     GenerationStatusText = errorMessage;
                     StatusText = errorMessage;
-                    _appStatusMessageService.ShowError("Lesson plan could not be created.", "worksheet-create-lesson-plan", category: "Worksheets");
+                    _appStatusMessageService.ShowError("Lesson plan could not be created.", "worksheet-create-lesson-plan", sourceArea: "Worksheets");
                     return;
                 }
 
@@ -419,7 +419,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                     request.TaskKind);
                 result.DebugSnapshot.ApplyOutputIngestion(
                     ingestionResult,
-                    fallbackUsed: false);
+                    rawFallbackCreated: false);
                 var output = ingestionResult.Value;
                 var fallbackReason = ingestionResult.TechnicalError ?? ingestionResult.SafeUserMessage;
                 var structuredSuccess = ingestionResult.Success && output is not null;
@@ -432,8 +432,8 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                     var mappingResult = _lessonPlanAiOutputMapper.MapStructuredOutputWithDiagnostics(
                         output,
                         ResolveTargetLessonId(creationMode),
-                        sortOrderStart: 0,
-                        targetLessonLengthMinutes: targetLessonLengthMinutes);
+                        startSortOrder: 0,
+                        expectedDurationMinutes: targetLessonLengthMinutes);
                     result.DebugSnapshot.ApplyLessonPlanPhaseMappingDiagnostics(
                         mappingResult.Diagnostics);
                     var phaseVerbosityWarning =
@@ -470,7 +470,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                         _appStatusMessageService.ShowSuccess(
                             "Lesson plan created.",
                             "worksheet-create-lesson-plan",
-                            category: "Worksheets");
+                            sourceArea: "Worksheets");
                         _navigationService.NavigateToEditLesson(lesson.Id);
                         return;
                     }
@@ -481,7 +481,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                 LastStructuredParseStatus = FormatStructuredParseFallbackStatus(fallbackReason);
                 result.DebugSnapshot.ApplyOutputIngestion(
                     ingestionResult,
-                    fallbackUsed: true);
+                    rawFallbackCreated: true);
                 var fallbackRows = new[]
                 {
                     _lessonPlanAiOutputMapper.MapFallbackOutput(
@@ -576,7 +576,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
 
         IsCancellationRequested = true;
         AiGenerationStatusText = "Stopping generation...";
-        _appStatusMessageService.ShowProgress("Stopping generation...", "worksheet-generation", category: "Worksheets");
+        _appStatusMessageService.ShowProgress("Stopping generation...", "worksheet-generation", sourceArea: "Worksheets");
         GenerationStatusText = AiGenerationStatusText;
         StatusText = AiGenerationStatusText;
         // The user stop is recorded against the token before Cancel, so code running on that token
@@ -594,7 +594,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
     {
         LastStructuredParseStatus = "Structured parse: Not run";
         AiGenerationStatusText = "Generation was canceled.";
-        _appStatusMessageService.ShowCanceled("Generation canceled.", "worksheet-generation", category: "Worksheets");
+        _appStatusMessageService.ShowCanceled("Generation canceled.", "worksheet-generation", sourceArea: "Worksheets");
         GenerationStatusText = AiGenerationStatusText;
         StatusText = AiGenerationStatusText;
     }
@@ -607,7 +607,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
     {
         LastStructuredParseStatus = "Structured parse: Not run";
         AiGenerationStatusText = "Generation was canceled.";
-        _appStatusMessageService.ShowCanceled("Generation canceled.", "worksheet-generation", category: "Worksheets");
+        _appStatusMessageService.ShowCanceled("Generation canceled.", "worksheet-generation", sourceArea: "Worksheets");
         GenerationStatusText = AiGenerationStatusText;
         StatusText = AiGenerationStatusText;
     }

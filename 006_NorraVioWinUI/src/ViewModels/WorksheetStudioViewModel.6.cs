@@ -186,7 +186,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         if (debug is not null && !debug.IsCanceled && !string.IsNullOrWhiteSpace(debug.ModelName))
         {
             package.Provenance = new AiContentProvenanceService().CreateProvenance(
-                AiContentOrigin.AiGeneratedUnchanged,
+                AiContentOrigin.AiGenerated,
                 package.Kind,
                 debug.ModelName,
                 debug.TaskKind.ToString(),

@@ -145,11 +145,11 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
 
     private void ApplyDefaultWorksheetAiOperationMode()
     {
-        // An empty worksheet defaults to generating from scratch; one with sections defaults to
-        // editing them.
+        // An empty worksheet defaults to replacing (generating from scratch); one with sections
+        // defaults to adding new sections.
         SelectedWorksheetAiOperationMode = WorksheetSections.Count == 0
-            ? WorksheetAiOperationMode.GenerateNewWorksheet
-            : WorksheetAiOperationMode.EditExistingWorksheet;
+            ? WorksheetAiOperationMode.ReplaceWorksheet
+            : WorksheetAiOperationMode.AppendSections;
     }
 
     private string BuildDraftSnapshotKey()
@@ -269,7 +269,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
 
         CapturePersistedEditorSnapshot();
         StatusText = "Worksheet draft saved.";
-        _appStatusMessageService.ShowSuccess("Worksheet draft saved.", area: "Worksheets");
+        _appStatusMessageService.ShowSuccess("Worksheet draft saved.", sourceArea: "Worksheets");
         return true;
     }
 

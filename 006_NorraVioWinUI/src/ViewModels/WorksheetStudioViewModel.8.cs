@@ -86,7 +86,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         {
             GenerationInstructions,
             Notes
-        }) || (effectiveWorksheetMode == WorksheetAiOperationMode.GenerateStarterWorksheet && requestedIntents.Count == 0);
+        }) || (effectiveWorksheetMode == WorksheetAiOperationMode.ReplaceWorksheet && requestedIntents.Count == 0);
         // A match counts as exact only when it is not marked missing. One real match is enough for
         // this to be true.
         var exactMatchesAvailable = suggestedMatches.Any(match => !match.IsMissing);
@@ -187,8 +187,8 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
                 ["WorksheetExistingSectionCount"] = existingWorksheetSectionCount.ToString(),
                 ["WorksheetSelectedSectionIndex"] = selectedWorksheetSectionIndex.ToString(),
                 ["WorksheetReplaceExistingSections"] = (effectiveWorksheetMode == WorksheetAiOperationMode.ReplaceWorksheet).ToString(),
-                ["WorksheetAppendOnly"] = (effectiveWorksheetMode is WorksheetAiOperationMode.AppendToExistingWorksheet
-                    or WorksheetAiOperationMode.ImproveExistingWorksheet
+                ["WorksheetAppendOnly"] = (effectiveWorksheetMode is WorksheetAiOperationMode.AppendSections
+                    or WorksheetAiOperationMode.InsertAfterSelectedSection
                     or WorksheetAiOperationMode.GenerateActivityFromContext).ToString(),
                 ["WorksheetExistingSectionsSummary"] = BuildExistingWorksheetSectionsPrompt(),
                 ["WorksheetSelectedSectionSummary"] = BuildSelectedWorksheetSectionPrompt(),
