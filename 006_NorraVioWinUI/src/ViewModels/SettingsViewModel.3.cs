@@ -832,4 +832,51 @@ public sealed partial class SettingsViewModel : ViewModelBase
         await RefreshLlamaCppRuntimeStatusAsync();
         await RefreshAiPipelineCardsAsync();
     }
+
+    private bool _isApplyingVisionPreset;
+
+    private static string NormalizeVisionDetailLevelText(string? value)
+        => (ParseVisionDetailLevel(value) ?? VisionDetailLevel.Standard).ToString();
+
+    private static VisionDetailLevel? ParseVisionDetailLevel(string? value)
+        => Enum.TryParse<VisionDetailLevel>(value?.Trim(), ignoreCase: true, out var level) && Enum.IsDefined(level)
+            ? level
+            : null;
+
+    private void ApplyVisionPreset(VisionDetailLevel level)
+    {
+        var preset = VisionRuntimeOptions.ForPreset(level);
+        _isApplyingVisionPreset = true;
+        try
+        {
+            LlamaCppVisionImageMinTokens = preset.ImageMinTokens;
+            LlamaCppVisionImageMaxTokens = preset.ImageMaxTokens;
+            LlamaCppVisionBatchSize = preset.BatchSize;
+            LlamaCppVisionUBatchSize = preset.UBatchSize;
+        }
+        finally
+        {
+            _isApplyingVisionPreset = false;
+        }
+    }
+
+    /// <summary>
+    /// A hand edit that leaves the numbers of the shown preset turns the detail level into Custom.
+    /// </summary>
+    private void MarkVisionPresetCustomIfNeeded()
+    {
+        if (_isApplyingVisionPreset || ParseVisionDetailLevel(LlamaCppVisionDetailLevel) is not { } level || level == VisionDetailLevel.Custom)
+        {
+            return;
+        }
+
+        var preset = VisionRuntimeOptions.ForPreset(level);
+        if (preset.ImageMinTokens != LlamaCppVisionImageMinTokens
+            || preset.ImageMaxTokens != LlamaCppVisionImageMaxTokens
+            || preset.BatchSize != LlamaCppVisionBatchSize
+            || preset.UBatchSize != LlamaCppVisionUBatchSize)
+        {
+            LlamaCppVisionDetailLevel = nameof(VisionDetailLevel.Custom);
+        }
+    }
 }

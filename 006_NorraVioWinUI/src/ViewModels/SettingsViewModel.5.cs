@@ -330,7 +330,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
                 ResolvedContextSize = GetContextForTier(settings, GetSelectedSettingsModelTier()),
                 TaskKind = AiTaskKind.MaterialDraft,
                 Reason = "Settings Test Completion"
-            });
+            }, CancellationToken.None);
             ApplyRuntimeEnsureResult(ensure);
             if (!ensure.Ready)
             {
@@ -440,4 +440,26 @@ public sealed partial class SettingsViewModel : ViewModelBase
             LlamaCppRuntimeLastErrorText = "Status refresh failed.";
         }
     }
+
+    private static readonly HttpClient SharedHttpClient = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+
+    private ModelTier GetSelectedSettingsModelTier(LlamaCppSettings? settings = null)
+    {
+        var tier = settings?.ManualModelTier ?? LlamaCppManualModelTier;
+        if (string.Equals(tier, "Light", StringComparison.OrdinalIgnoreCase))
+        {
+            return ModelTier.Light;
+        }
+
+        return string.Equals(tier, "Performance", StringComparison.OrdinalIgnoreCase)
+            ? ModelTier.Performance
+            : ModelTier.Default;
+    }
+
+    private static int GetContextForTier(LlamaCppSettings settings, ModelTier tier) => tier switch
+    {
+        ModelTier.Light => settings.LightContextSize,
+        ModelTier.Performance => settings.PerformanceContextSize,
+        _ => settings.DefaultContextSize
+    };
 }

@@ -143,7 +143,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
                     ResolvedContextSize = GetContextForTier(settings, GetSelectedSettingsModelTier()),
                     TaskKind = AiTaskKind.MaterialDraft,
                     Reason = "Settings Start / Warm Load Default"
-                });
+                }, CancellationToken.None);
                 ApplyRuntimeEnsureResult(result);
                 StatusText = result.Message;
             }
@@ -160,7 +160,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
             // Any pending startup test is canceled first, so it does not report against a runtime
             // that is being stopped.
             CancelTextAiStartupTest("RuntimeStopRequested");
-            await _modelRuntimeService.StopAsync();
+            await _modelRuntimeService.StopAsync(CancellationToken.None);
             await RefreshLlamaCppRuntimeStatusAsync();
             StatusText = "llama.cpp runtime stopped.";
         }

@@ -83,7 +83,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         // it again on the newly selected device.
         if (deviceChanged)
         {
-            await _modelRuntimeService.StopAsync();
+            await _modelRuntimeService.StopAsync(CancellationToken.None);
             await _runtimeLoggingService.LogRuntimeEventAsync("Device setting saved; incompatible inference host stopped; next request resolves the physical device.");
         }
 
@@ -722,4 +722,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         AvailableAiModels.Clear();
         SelectedAvailableAiModel = null;
     }
+
+    private static bool IsLocalEndpoint(Uri endpoint)
+        => endpoint.IsLoopback;
 }

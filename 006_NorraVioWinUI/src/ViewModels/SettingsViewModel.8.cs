@@ -519,4 +519,15 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
         return "Default";
     }
+
+    private static string AppendDeviceText(string healthText, string deviceBackend, string deviceName)
+    {
+        var device = string.Join(" / ", new[] { deviceBackend, deviceName }.Where(part => !string.IsNullOrWhiteSpace(part)).Distinct(StringComparer.OrdinalIgnoreCase));
+        if (device.Length == 0)
+        {
+            return healthText ?? string.Empty;
+        }
+
+        return string.IsNullOrWhiteSpace(healthText) ? "Device: " + device : $"{healthText} (device: {device})";
+    }
 }

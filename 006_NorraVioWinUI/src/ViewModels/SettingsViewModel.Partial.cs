@@ -48,11 +48,11 @@ public sealed partial class SettingsViewModel : ViewModelBase
             MachineAiConfiguration configuration = _machineAiConfiguration.Current;
             MachineAiRuntimeConfiguration runtime = configuration.Runtime;
             string product = runtime.Product;
-            string backend = runtime.Backend;
-            string mode = runtime.Mode;
+            string backend = runtime.Backend.ToString();
+            string mode = runtime.Mode.ToString();
             string version = ValueOr(runtime.Version, "unknown");
             string path = ValueOr(runtime.EffectiveRuntimePath, "not configured");
-            string state = runtime.State;
+            string state = runtime.State.ToString();
             string validated = FormatTimestamp(runtime.LastValidatedAtUtc);
             AutoManagerRuntimeText =
                 $"{product} / {backend} / {mode}\n" +
@@ -271,7 +271,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
             RefreshAiPipelineCards();
             TryWriteSupportConfigurationSnapshotAsync();
             StatusText = "Settings saved.";
-            _appStatusMessageService.ShowSuccess("Settings saved.", "settings-save", context: "Settings");
+            _appStatusMessageService.ShowSuccess("Settings saved.", "settings-save", sourceArea: "Settings");
             _ = _runtimeLoggingService.LogRuntimeEventAsync(
                 "Settings provider selection saved: " +
                 $"ProviderSelectionSaved=True; " +
@@ -281,7 +281,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         catch (Exception)
         {
             StatusText = "Settings could not be saved.";
-            _appStatusMessageService.ShowError("Settings could not be saved.", "settings-save", context: "Settings");
+            _appStatusMessageService.ShowError("Settings could not be saved.", "settings-save", sourceArea: "Settings");
         }
         finally { IsBusy = false; }
         return Task.CompletedTask;
@@ -298,12 +298,12 @@ public sealed partial class SettingsViewModel : ViewModelBase
             RefreshAiPipelineCards();
             TryWriteSupportConfigurationSnapshotAsync();
             StatusText = "AI settings saved. Unconfigured optional features remain unavailable until their runtime and model are verified.";
-            _appStatusMessageService.ShowSuccess("Settings saved.", "ai-settings-save", context: "AI Settings");
+            _appStatusMessageService.ShowSuccess("Settings saved.", "ai-settings-save", sourceArea: "AI Settings");
         }
         catch (Exception ex)
         {
             StatusText = "AI settings could not be saved.";
-            _appStatusMessageService.ShowError("Settings could not be saved.", "ai-settings-save", context: "AI Settings");
+            _appStatusMessageService.ShowError("Settings could not be saved.", "ai-settings-save", sourceArea: "AI Settings");
             _ = _runtimeLoggingService.LogRuntimeEventAsync("AI settings save failed: " + ex.GetType().Name);
         }
         finally { IsBusy = false; }
@@ -400,7 +400,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
             RefreshAiPipelineCards();
             LocalModelScanStatusText = "Scan complete";
-            _appStatusMessageService.ShowSuccess("Model scan complete.", "settings-model-scan", context: "Settings");
+            _appStatusMessageService.ShowSuccess("Model scan complete.", "settings-model-scan", sourceArea: "Settings");
             TryWriteSupportConfigurationSnapshotAsync();
             _ = _runtimeLoggingService.LogRuntimeEventAsync(
                 $"Settings local model scan: Reason={reason}; TextModels={LocalTextModelCount}; VisionModels={LocalVisionModelCount}; VisionProjectors={LocalVisionProjectorCount}; WhisperModels={LocalWhisperModelCount}; CreativeModels={LocalCreativeModelCount}; SettingsRefreshDidNotResetPreferences=True");
@@ -410,7 +410,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
             // The scan only reads folders and writes counts, so on failure the stored preferences
             // are left untouched.
             LocalModelScanStatusText = "Could not scan the model folder. Your selected provider and model settings were not changed.";
-            _appStatusMessageService.ShowError("Model scan could not be completed.", "settings-model-scan", context: "Settings");
+            _appStatusMessageService.ShowError("Model scan could not be completed.", "settings-model-scan", sourceArea: "Settings");
             _ = _runtimeLoggingService.LogRuntimeEventAsync($"Settings local model scan failed: Reason={reason}; Error={ex.Message}");
         }
         finally

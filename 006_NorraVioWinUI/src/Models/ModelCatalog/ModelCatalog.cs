@@ -21,4 +21,8 @@ public enum ModelInstallState
     UnknownLocalModel,
     CustomPath,
     MissingFile,
+    Invalid,
+    IncompleteDownload,
+    LegacyInstalled,
+    InstalledReady = Installed,
 }

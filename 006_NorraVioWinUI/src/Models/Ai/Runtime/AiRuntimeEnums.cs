@@ -169,6 +169,8 @@ public enum LlamaCppRuntimeState
     NotImplemented,
     Busy,
     Faulted,
+    Unhealthy,
+    DegradedFallback,
 }
 
 /// <summary>
