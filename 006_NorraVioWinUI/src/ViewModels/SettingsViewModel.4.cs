@@ -339,6 +339,23 @@ public sealed partial class SettingsViewModel : ViewModelBase
         StatusText = "Expected local model folders are ready.";
     }
 
+    public LocalHardwareRecommendation? LatestHardwareRecommendation { get; private set; }
+
+    public EldeNorAutoConfigurationResult? EldeNorAutoConfigurationResult { get; private set; }
+
+    /// <summary>
+    /// Loads the page state once, then builds a fresh text recommendation for guided setup.
+    /// </summary>
+    public async Task EnsureInitializedAsync(CancellationToken cancellationToken = default)
+    {
+        if (!PreferencesLoaded)
+        {
+            await LoadAsync();
+        }
+
+        EldeNorAutoConfigurationResult = await _eldeNorAutoConfigurator.BuildTextRecommendationAsync(ToPreferences(), cancellationToken);
+    }
+
     public Task<EldeNorAutoConfigurationResult> BuildTextAutoConfigurationRecommendationAsync()
         => _eldeNorAutoConfigurator.BuildTextRecommendationAsync(ToPreferences());
 

@@ -389,6 +389,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
             try
             {
                 LocalHardwareSummary hardware = await _localHardwareSummaryService.GetSummaryAsync(cancellationToken);
+                LatestHardwareRecommendation = hardware.Recommendation;
                 HardwareRecommendationText = hardware.Recommendation.HasRecommendation
                     ? $"Recommendation: use {hardware.Recommendation.RecommendedDeviceId} {hardware.Recommendation.RecommendedDeviceName} for llama.cpp."
                     : "No hardware recommendation available yet.";
