@@ -46,8 +46,71 @@ namespace NorraVio.WinUI.Views;
 
 public sealed partial class SettingsPage : Page
 {
+    /// <summary>
+    /// Opens module management: the model library card and the module cards, built by one
+    /// rebuild that the library card's buttons run again after each change.
+    /// </summary>
+    private async Task ShowModuleManagementDialogAsync(AiPipelineKind? focusKind = null)
+    {
+        DiagnosticsFocusModuleKind = focusKind is null ? null : ToModuleKind(focusKind.Value);
+        var management = new ow { jmf = this, libraryPanel = new StackPanel { Spacing = 12 }, cardsPanel = new StackPanel { Spacing = 12 }, lastScanSummary = diagnosticsScanSummary };
+        management.dialog = new ContentDialog
+        {
+            Title = "AI modules",
+            Content = new ScrollViewer
+            {
+                Content = new StackPanel { Spacing = 12, Children = { management.libraryPanel, management.cardsPanel } },
+                MaxHeight = 600,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+            },
+            CloseButtonText = "Close",
+            XamlRoot = XamlRoot
+        };
+        await management.jmh();
+        await management.dialog.ShowAsync();
+    }
+
+    private async Task RefreshLocalModelScanAsync(LocalModelScanReason reason)
+    {
+        await ViewModel.RefreshLocalModelScanAsync(reason);
+        if (libraryPanel is null || cardsPanel is null)
+        {
+            return;
+        }
+
+        await new ow { jmf = this, libraryPanel = libraryPanel, cardsPanel = cardsPanel, lastScanSummary = diagnosticsScanSummary, dialog = diagnosticsDialog }.jmh();
+    }
+
     private sealed partial class ow
     {
+        public SettingsPage jmf = null!;
+        public StackPanel libraryPanel = null!;
+        public StackPanel cardsPanel = null!;
+        public string lastScanSummary = string.Empty;
+        public ContentDialog? dialog;
+
+        internal async Task jmi()
+        {
+            var folder = await PickFolderAsync();
+            if (folder is not null)
+            {
+                await jmf.ViewModel.SetModelLibraryFolderAsync(folder);
+                await jmh();
+            }
+        }
+
+        internal Task jmj()
+        {
+            jmf.OpenExistingPath(jmf.ViewModel.LlamaCppModelFolder, "The selected Standard model folder does not exist.");
+            return Task.CompletedTask;
+        }
+
+        internal async Task jmk()
+        {
+            await jmf.ViewModel.CreateMissingModelLibraryFoldersAsync();
+            await jmh();
+        }
+
         /// <summary>
         /// Rebuilds the library panel and the module cards from a fresh scan, so calling it again
         /// after a change replaces every card rather than adding to them. It passes itself to the
@@ -56,7 +119,7 @@ public sealed partial class SettingsPage : Page
         internal async Task jmh()
         {
             libraryPanel.Children.Clear();
-            libraryPanel.Children.Add(jmf.CreateModelLibraryManagementCard(jmh, jmi, jmj, jmk));
+            libraryPanel.Children.Add(jmf.CreateModelLibraryManagementCard(jmi, jmj, jmk, jmh));
             libraryPanel.Children.Add(jmf.CreateFolderGuidePanel());
             libraryPanel.Children.Add(jmf.CreateDetectedConfiguredVerifiedPanel());
             // The scan result block appears only once a scan has left a non-blank summary.
@@ -171,7 +234,7 @@ public sealed partial class SettingsPage : Page
         }
     }
 
-    private sealed partial class pe
+    private sealed partial class TextAiSetupWindow
     {
         public WindowLifetimeGuard windowGuard;
         public bool closed;

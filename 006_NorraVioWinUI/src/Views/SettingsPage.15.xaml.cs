@@ -44,7 +44,7 @@ public sealed partial class SettingsPage
         diagnosticsDialog = null;
         // The scan runs before the dialog exists and fills libraryPanel and cardsPanel, so both
         // panels must be attached to content first.
-        await RefreshLocalModelScanAsync(LocalModelScanReason.SettingsPageLoaded);
+        await RefreshLocalModelScanAsync(LocalModelScanReason.SettingsOpened);
         content.Children.Add(CreateDisabledPerformanceTestPanel());
 
         diagnosticsDialog = new ContentDialog

@@ -30,6 +30,14 @@ public sealed partial class SettingsPage : Page
     private MsUiXaml.Window? _activeSettingsPickerOwner;
     private ContentDialog? _activeInstallationManagerDialog;
     private bool _databaseStorageUiReady;
+    private static WindowLifetimeGuard? _textAiSetupLifetime;
+    private StackPanel? libraryPanel;
+    private StackPanel? cardsPanel;
+    private ContentDialog? diagnosticsDialog;
+    private string diagnosticsScanSummary = string.Empty;
+    private AiModuleKind? DiagnosticsFocusModuleKind;
+    private TextBlock? audioTestStatus;
+    private AudioRuntimeProbeResult? failedAudioProbe;
 
     public SettingsViewModel ViewModel { get; }
 

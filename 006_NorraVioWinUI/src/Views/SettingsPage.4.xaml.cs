@@ -208,7 +208,7 @@ public sealed partial class SettingsPage : Page
     /// All page bindings go through here. Path is a property name on the DataContext, usually
     /// written with nameof so renames stay in step.
     /// </summary>
-    private static Binding CreateBinding(string path, BindingMode mode, UpdateSourceTrigger trigger) => new()
+    private static Binding CreateBinding(string path, BindingMode mode = BindingMode.OneWay, UpdateSourceTrigger trigger = UpdateSourceTrigger.Default) => new()
     {
         Path = new PropertyPath(path),
         Mode = mode,

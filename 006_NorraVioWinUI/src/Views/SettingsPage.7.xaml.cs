@@ -196,7 +196,7 @@ namespace NorraVio.WinUI.Views
         /// A blank title drops the heading line entirely; otherwise the title and body are joined
         /// with a newline and share one font weight.
         /// </summary>
-        private static TextBlock CreateTextBlock(string title, string body, bool emphasizedTitle)
+        private static TextBlock CreateTextBlock(string title, string body, bool emphasizedTitle = false, bool selectable = false)
         {
             var heading = string.IsNullOrWhiteSpace(title) ? "" : title + "\n";
             return new TextBlock
@@ -204,6 +204,7 @@ namespace NorraVio.WinUI.Views
                 Text = heading + body,
                 FontWeight = emphasizedTitle ? FontWeights.SemiBold : FontWeights.Normal,
                 TextWrapping = TextWrapping.Wrap,
+                IsTextSelectionEnabled = selectable,
             };
         }
 

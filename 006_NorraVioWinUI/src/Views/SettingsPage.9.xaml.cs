@@ -221,7 +221,7 @@ public sealed partial class SettingsPage : Page
     /// <summary>
     /// Logging failures are swallowed so a diagnostics error never breaks a settings action.
     /// </summary>
-    private static void LogModelLibraryEvent(string eventName, string detail, int queryCount = 1)
+    private static void LogModelLibraryEvent(string eventName, string detail = "", int queryCount = 1)
     {
         try
         {

@@ -30,7 +30,7 @@ public sealed partial class SettingsPage : Page
     {
         if (filter == AiModuleKind.LargeLanguageModel)
         {
-            ShowTextAiSetupWindow(refresh: false);
+            ShowTextAiSetupWindow(preserveDetection: false);
             return;
         }
 
