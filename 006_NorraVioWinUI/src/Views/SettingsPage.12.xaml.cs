@@ -96,14 +96,14 @@ namespace NorraVio.WinUI.Views
 
             // The password is asked for only after a file is chosen. Cancelling here returns
             // without a result, but the picked file may already exist.
-            var password = await PromptTransferPasswordAsync("Create transfer password", requireConfirmation: true);
+            var password = await PromptTransferPasswordAsync("Create transfer password", confirmationRequired: true);
             if (password is null) return;
 
             try
             {
                 StudentVaultTransferStatusText.Text = "Exporting and verifying encrypted Student Vault...";
                 var result = await App.Services.GetRequiredService<IStudentVaultTransferExportService>()
-                    .ExportAsync(new StudentVaultExportRequest(file.Path, password.Value.Password, password.Value.Confirmation), new Progress<StudentVaultTransferProgress>(value => StudentVaultTransferStatusText.Text = value.Message), System.Threading.CancellationToken.None);
+                    .ExportAsync(new StudentVaultExportRequest(file.Path, password.Value.Password, password.Value.Password), new Progress<StudentVaultTransferProgress>(value => StudentVaultTransferStatusText.Text = value.Message), System.Threading.CancellationToken.None);
                 // Only a failed export removes the file the picker returned, so a successful
                 // export keeps it.
                 if (!result.Success) DeleteEmptyExportPlaceholder(file.Path);
@@ -112,6 +112,26 @@ namespace NorraVio.WinUI.Views
                 ViewModel.RefreshStudentVaultReminder();
             }
             finally { password = null; }
+        }
+
+        private void RefreshStudentVaultTransferStatus(string message) => StudentVaultTransferStatusText.Text = message;
+
+        /// <summary>
+        /// The save picker may leave an empty file behind; only such an empty file is removed.
+        /// </summary>
+        private static void DeleteEmptyExportPlaceholder(string path)
+        {
+            try
+            {
+                var file = new FileInfo(path);
+                if (file.Exists && file.Length == 0) file.Delete();
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
         }
 
         private async void LocalModelTechnicalSettings_Click(object sender, RoutedEventArgs e)

@@ -211,6 +211,8 @@ public sealed partial class SettingsPage : Page
     }
 
 
+    private Task ShowHardwareCheckDialogAsync() => ShowHardwareCheckButton_Click(this, new RoutedEventArgs());
+
     /// <summary>Handles the ShowHardwareCheckButton_Click event.</summary>
     /// <param name="sender">The object that raised the event.</param>
     /// <param name="e">The event data.</param>
