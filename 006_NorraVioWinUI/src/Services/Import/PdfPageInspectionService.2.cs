@@ -1,5 +1,6 @@
 using NorraVio.Models.PdfProcessing;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Exceptions;
 
 namespace NorraVio.WinUI.Services.Import;
