@@ -171,7 +171,7 @@ public sealed partial class SettingsPage : Page
                         async () =>
                         {
                             dialog?.Hide();
-                            await jmf.ShowModuleDiagnosticsAsync(module);
+                            await jmf.ShowFailedScanDiagnosticsAsync(module);
                         }));
                 }
             }

@@ -158,4 +158,32 @@ public sealed partial class SettingsPage
             UserMessage = "The automatic repair could not verify the Audio/Speech pipeline."
         }, requiredGeneratorFiles: false);
     }
+
+    /// <summary>
+    /// Offers the repairs for a failed Audio/Speech verification. Missing Whisper files are looked
+    /// for again in the model folder; with the files present the retry runs in CPU safe mode.
+    /// </summary>
+    private async Task ShowAudioVerificationFailureAsync(AudioRuntimeProbeResult probe, bool requiredGeneratorFiles = false, bool isFocusRecovery = false)
+    {
+        var action = await ShowInstalledAudioFailureDialogAsync(
+            BlankToDefault(probe.UserMessage, "The Audio/Speech pipeline could not be verified."),
+            BuildAudioRuntimeFailureText(probe));
+        switch (action)
+        {
+            case AudioVerificationFailureAction.AutomaticRepair:
+                await ExecuteAudioVerificationRepairAsync(probe.WhisperExecutableExists && probe.WhisperModelExists
+                    ? AudioVerificationRepairKind.RetryCpuSafeMode
+                    : AudioVerificationRepairKind.DiscoverInstalledFiles);
+                break;
+            case AudioVerificationFailureAction.AskAi:
+                CopyAudioDiagnostics_Click(this, new RoutedEventArgs());
+                break;
+            case AudioVerificationFailureAction.ManualSetup:
+                ShowAudioSetupAssistantWindow();
+                break;
+        }
+    }
+
+    private static string BuildAudioRuntimeFailureText(AudioRuntimeProbeResult probe)
+        => $"{BlankToDefault(probe.UserMessage, "The Audio/Speech pipeline could not be verified.")}\n\nReason: {BlankToDefault(probe.FailureReason, "Not reported.")}\nCategory: {BlankToDefault(probe.FailureCategory, "unknown")}";
 }

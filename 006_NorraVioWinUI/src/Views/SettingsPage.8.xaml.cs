@@ -135,8 +135,11 @@ public sealed partial class SettingsPage : Page
 
     private static async Task<string?> PickFolderForWindowAsync(Window? owner)
     {
-        return await WindowFilePickerService.PickFolderAsync(owner);
+        return owner is null ? await PickFolderAsync() : await PickFolderAsync(owner);
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool IsWindow(nint hWnd);
 
     private static bool InitializePicker(object picker)
     {

@@ -53,46 +53,6 @@ public sealed partial class SettingsPage : Page
         await ShowHardwareCheckDialogAsync().ConfigureAwait(true);
     }
 
-    private async void LlmSetupAssistantApplyHardwareRecommendation_ClickOLD(object sender, RoutedEventArgs e)
-    {
-        // Returns before any dialog when there is no recommendation or it cannot be applied to
-        // llama.cpp settings.
-        LocalHardwareRecommendation? applyRecommendation = ViewModel.LatestHardwareRecommendation;
-        if (applyRecommendation is null || !applyRecommendation.CanApplyToLlamaCppSettings)
-        {
-            ViewModel.SetStatus("No applicable Hardware Check recommendation is available.");
-            return;
-        }
-
-        ContentDialog applyDialog = new()
-        {
-            Title = "Apply hardware recommendation?",
-            Content = new TextBlock
-            {
-                Text = $"""
-                Use {applyRecommendation.RecommendedDeviceId} {applyRecommendation.RecommendedDeviceName} for controlled llama.cpp?
-
-                NorraVio will use this device when starting controlled llama.cpp. You can change it later in llama.cpp settings.
-                """,
-                TextWrapping = TextWrapping.Wrap
-            },
-            PrimaryButtonText = "Apply recommendation",
-            CloseButtonText = "Cancel",
-            XamlRoot = XamlRoot
-        };
-
-        ContentDialogResult applyResult = await applyDialog.ShowAsync();
-        // The recommendation is applied and logged only on the primary button; Cancel or
-        // dismissing the dialog changes nothing.
-        if (applyResult == ContentDialogResult.Primary)
-        {
-            await ViewModel.ApplyHardwareRecommendationAsync(applyRecommendation).ConfigureAwait(true);
-            ViewModel.LogLlmSetupAssistantEvent(
-                "LlmSetupAssistantHardwareRecommendationApplied",
-                $"DeviceId={applyRecommendation.RecommendedDeviceId}");
-        }
-    }
-
     private async void ModelLibraryChangeFolder_Click(object sender, RoutedEventArgs e)
     {
         string? folder = await PickFolderAsync();

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Models.Ai.Runtime;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Ai.Runtime;
@@ -62,7 +63,7 @@ public sealed partial class SettingsPage : Page
                 "C" => StandardAiAssetId.TextModelDefault,
                 _ => StandardAiAssetId.TextModelLight
             };
-            AiAssetState? recommendedAsset = assets.FirstOrDefault(asset => asset.AssetId == recommendedAssetId);
+            AiAssetState? recommendedAsset = assets.FirstOrDefault(asset => asset.StandardAssetId == recommendedAssetId);
             // The recommendation block appears only when the filtered asset list contains the
             // recommended asset.
             if (recommendedAsset is not null)
@@ -72,40 +73,17 @@ public sealed partial class SettingsPage : Page
                 recommendation.Children.Add(new TextBlock { Text = $"{hardware.CapabilityProfile.DisplayName}: {recommendedAsset.DisplayName}. {BlankToDefault(hardware.HardwareWarning, "The model tier matches the detected local hardware.")}", TextWrapping = TextWrapping.Wrap });
                 // The button stays disabled once the model is Ready, so a Ready model cannot be
                 // reinstalled from here.
-                var install = new Button { Content = recommendedAsset.StandardInstallState == AiStandardInstallState.Ready ? "Recommended model is installed" : "Install recommended model", IsEnabled = recommendedAsset.CanInstall && recommendedAsset.StandardInstallState != AiStandardInstallState.Ready };
+                var install = new Button { Content = recommendedAsset.StandardInstallState == StandardAiAssetInstallState.Installed ? "Recommended model is installed" : "Install recommended model", IsEnabled = recommendedAsset.CanInstall && recommendedAsset.StandardInstallState != StandardAiAssetInstallState.Installed };
                 install.Click += async (_, _) =>
                 {
-                    // The runtime path is read once before any download. The second File.Exists
-                    // call checks this same old value, not the newly saved path, so after a fresh
-                    // runtime install the handler returns early.
-                    string? runtimePath = await LocalInferencePreferencesService.TextRuntimeExecutablePathAsync();
-                    if (!File.Exists(runtimePath))
-                    {
-                        // The runtime is downloaded first, then its path is saved, then its
-                        // license is acknowledged.
-                        await ViewModel.DownloadAssetByIdAsync(STextRuntimePendingInstallation.ModuleId, STextRuntimePendingInstallation.AssetId);
-                        await LocalInferencePreferencesService.SaveTextRuntimeExecutablePathAsync(STextRuntimePendingInstallation.RuntimePath);
-                        await ViewModel.AcknowledgeLicenseAsync(STextRuntimePendingInstallation.ModuleId, STextRuntimePendingInstallation.AssetId);
-                    }
-                    await ViewModel.RefreshAsync();
-                    if (!File.Exists(runtimePath))
+                    // The install dialog downloads, verifies and assigns the model; the text
+                    // configuration is reloaded afterwards so generation uses it.
+                    if (!await InstallRecommendedAssetAsync(recommendedAssetId, "Install recommended model", replaceExisting: false))
                         return;
-                    ILocalTextModelCatalogService catalog = App.Services.GetRequiredService<ILocalTextModelCatalogService>();
-                    LocalTextModelModelCollection installedModels = await catalog.GetInstalledModelsAsync(CancellationToken.None);
-                    LocalTextModelSelection? selection = await LocalInferencePreferencesService.TextModelSelectionAsync();
-                    // When models are installed and the saved selection is missing or points to a
-                    // file that is no longer present, the first installed model and its
-                    // recommended settings are selected. Paths are compared without regard to
-                    // case.
-                    if (installedModels.Models.Count > 0 && (selection is null || !installedModels.Models.Any(model => model.File.FullName.Equals(selection.ModelPath, StringComparison.OrdinalIgnoreCase))))
-                        await LocalInferencePreferencesService.SaveTextModelSelectionAsync(new(ModelPath: installedModels.Models[0].File.FullName, ContextSize: installedModels.Models[0].RecommendedContextSize, MaxOutputTokens: installedModels.Models[0].MaxOutputTokens, Temperature: installedModels.Models[0].RecommendedTemperature));
-                    // The generation runtime is reloaded so it picks up the new selection. This
-                    // relies on the registered service being the WinUI implementation; the cast
-                    // throws otherwise.
-                    await ((WinUILocalInferenceRuntimeServices)App.Services.GetRequiredService<ILocalInferenceRuntimeServices>()).RefreshGenerationRuntimeConfigurationAsync();
-                    await ViewModel.RefreshAsync();
-                    await ShowMessageAsync("Text AI selected", $"{STextRuntimePendingInstallation.AssetInfo.DisplayName} was downloaded, selected, and refreshed without discarding the verified text-generation runtime.");
+                    await ViewModel.ReloadTextAiConfigurationAsync($"{recommendedAsset.DisplayName} was installed and selected.");
+                    await ViewModel.RefreshLocalModelScanAsync(LocalModelScanReason.ReturnedFromInstallationManager);
                     CloseInstallationManager();
+                    await ShowMessageAsync("Text AI selected", $"{recommendedAsset.DisplayName} was downloaded, selected, and refreshed without discarding the verified text-generation runtime.");
                 };
                 recommendation.Children.Add(install);
                 panel.Children.Add(CreateStepBorder(recommendation));
@@ -126,7 +104,7 @@ public sealed partial class SettingsPage : Page
             audioTestStatus = new TextBlock { Text = "Ready when both files show Selected.", TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Microsoft.UI.Colors.DimGray) };
             panel.Children.Add(audioTestStatus);
         }
-        TranscriptionPipelineProbeResult? failedAudioProbe = null;
+        AudioRuntimeProbeResult? failedAudioProbe = null;
         ContentDialog dialog = new()
         {
             Title = "Installation Manager",
@@ -142,35 +120,19 @@ public sealed partial class SettingsPage : Page
                 // Cancelling keeps ContentDialog from closing on its own; the handler closes it
                 // with Hide only after the probe result is recorded.
                 args.Cancel = true;
-                LocalHardwareSummary hardware = await App.Services.GetRequiredService<ILocalHardwareSummaryService>().GetSummaryAsync(CancellationToken.None);
-                SWhisperRuntimeRecommendation recommendation = AiSetupViewModel.CreateWhisperRecommendation(hardware.CapabilityProfile);
-                AiModuleScanResult? audio = ViewModel.Modules.FirstOrDefault(module => string.Equals(module.ModuleId, LocalInferenceArtifactCatalog.WhisperModuleId, StringComparison.OrdinalIgnoreCase));
-                AiAssetState? selectedRuntime = audio?.Assets.FirstOrDefault(asset => asset.AssetId == recommendation.RuntimeAssetId);
-                TranscriptionPipelineProbeResult probe = await AudioTranscriptionService.ProbeCurrentSelectionAsync();
-                bool runtimeCompatible = probe.WhisperCommandPath is not null
-                    && (await App.Services.GetRequiredService<IWhisperCompatibilityProofService>().GetProofAsync(probe.WhisperCommandPath)).IsCurrentFor(probe.WhisperCommandPath);
-                bool readyUsingRecommendedRuntime = probe.IsReady && probe.StatusCode == TranscriptionPipelineStatusCode.Ready && runtimeCompatible;
-                string expectedSha = selectedRuntime?.ExpectedFiles.FirstOrDefault()?.Sha256 ?? string.Empty;
-                // The executable's hash must match the first expected file of the recommended
-                // runtime asset. When that asset is not found the expected hash is empty, so this
-                // check is false and the probe is reported as failed. The hash is awaited
-                // synchronously here, which blocks the UI thread while the file is read.
-                bool actualSha = probe.WhisperCommandPath is not null && File.Exists(probe.WhisperCommandPath) && string.Equals(Convert.ToHexString(ModelFileVerificationService.ComputeSha256Async(probe.WhisperCommandPath).GetAwaiter().GetResult()), expectedSha, StringComparison.OrdinalIgnoreCase);
-                // A null result means the probe passed. Any failure is rewritten as a
-                // missing-runtime result, whatever the original status was, and the original probe
-                // is kept in the details.
-                failedAudioProbe = readyUsingRecommendedRuntime && actualSha
+                var probe = await ViewModel.TestAudioRuntimeAsync();
+                ViewModel.RefreshAiPipelineCards();
+                // A null result means the probe passed. A missing result or an unaccepted
+                // synthetic probe counts as a failure, as on the Settings page.
+                failedAudioProbe = probe is not null && probe.AudioSupported && probe.SyntheticProbeAccepted
                     ? null
-                    : probe with
+                    : probe ?? new AudioRuntimeProbeResult
                     {
-                        StatusCode = TranscriptionPipelineStatusCode.MissingWhisperRuntime,
-                        IsReady = false,
-                        Summary = "Verified audio transcription runtime is missing or incompatible.",
-                        Details = ["The active Whisper.cpp executable hash or compatibility proof does not match the hardware-recommended layered-acceleration runtime.", DiagnosticDetailFormatter.FormatResult(probe)]
+                        FailureCategory = "audio-runtime-test-no-result",
+                        FailureReason = "The local runtime test did not return a result.",
+                        UserMessage = "The Audio/Speech pipeline could not be verified."
                     };
-                // This shows the raw probe status, not the rewritten one, so the text can read
-                // Ready even when the hash or proof check failed.
-                audioTestStatus!.Text = probe.StatusCode.ToString();
+                audioTestStatus!.Text = failedAudioProbe is null ? "Pipeline verified. Audio transcription is ready." : BlankToDefault(failedAudioProbe.UserMessage, "The Audio/Speech pipeline could not be verified.");
                 dialog.Hide();
             };
         }
@@ -188,6 +150,34 @@ public sealed partial class SettingsPage : Page
         // ContentDialog to be open at a time.
         if (failedAudioProbe is not null) await ShowAudioVerificationFailureAsync(failedAudioProbe, isFocusRecovery: true);
     }
+    private void CloseInstallationManager() => _activeInstallationManagerDialog?.Hide();
+
+    /// <summary>
+    /// One module's standard assets with their local state; assets that can be installed get an
+    /// install button.
+    /// </summary>
+    private Border CreateInstallationManagerGroup(AiModuleKind module, IReadOnlyList<AiAssetState> assets)
+    {
+        var panel = new StackPanel { Spacing = 8 };
+        panel.Children.Add(new TextBlock { Text = module.ToString(), FontWeight = FontWeights.SemiBold, FontSize = 16 });
+        foreach (var asset in assets)
+        {
+            panel.Children.Add(new TextBlock { Text = $"{asset.DisplayName}: {FormatAssetState(asset.LocalState)}\n{BuildAssetTeacherHint(asset)}", TextWrapping = TextWrapping.Wrap });
+            if (asset.CanInstall && asset.StandardAssetId is { } assetId)
+            {
+                var install = new Button { Content = "Install " + asset.DisplayName };
+                install.Click += async (_, _) =>
+                {
+                    if (await InstallRecommendedAssetAsync(assetId, "Install " + asset.DisplayName))
+                        await ViewModel.RefreshLocalModelScanAsync(LocalModelScanReason.ReturnedFromInstallationManager);
+                };
+                panel.Children.Add(install);
+            }
+        }
+
+        return CreateStepBorder(panel);
+    }
+
     private async Task ShowMessageAsync(string title, string message) => await new ContentDialog
     {
         Title = title,

@@ -194,6 +194,12 @@ public sealed partial class SettingsPage : Page
 
     private async void TestEldeNorConnection_Click(object sender, RoutedEventArgs e) => await ViewModel.TestEldeNorConnectionAsync();
 
+    private async void RefreshEldeNorModels_Click(object sender, RoutedEventArgs e) => await ViewModel.RefreshEldeNorModelsAsync();
+
+    private void ApplySelectedAiModel_Click(object sender, RoutedEventArgs e) => ViewModel.ApplySelectedAiModel();
+
+    private void RestoreEldeNorDefaults_Click(object sender, RoutedEventArgs e) => ViewModel.RestoreEldeNorDefaults();
+
     private void PipelineMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
         => ViewModel.SetStatus("Pipeline mode changed. Click Save to apply.");
 
@@ -325,7 +331,7 @@ public sealed partial class SettingsPage : Page
             return;
         }
 
-        OpenSetupAssistant(card.Kind);
+        OpenSetupAssistantForModule(ToModuleKind(card.Kind));
     }
 
     private async void LocalModelAdvanced_Click(object sender, RoutedEventArgs e)
@@ -730,6 +736,15 @@ public sealed partial class SettingsPage : Page
         if (file is not null)
         {
             ViewModel.LlamaCppAudioModelPath = file;
+        }
+    }
+
+    private async void BrowseLlamaCppAudioAdapter_Click(object sender, RoutedEventArgs e)
+    {
+        var file = await PickFileAsync(new[] { ".gguf" });
+        if (file is not null)
+        {
+            ViewModel.LlamaCppAudioAdapterPath = file;
         }
     }
 
