@@ -92,7 +92,7 @@ public sealed partial class SettingsPage : Page
             TextWrapping = TextWrapping.Wrap
         });
         panel.Children.Add(CreateButtonRow(
-            ("Run Hardware Check", async (_, _) => await RunHardwareCheckFromSetupAsync()),
+            ("Run Hardware Check", async (_, _) => await ShowHardwareCheckDialogAsync()),
             ("Apply recommendation", (_, _) =>
             {
                 // The pattern "is true" treats both a null recommendation and a false flag as "do
@@ -103,7 +103,7 @@ public sealed partial class SettingsPage : Page
                     // This call is not awaited, so the log entry on the next line is written
                     // before the apply has finished. Any exception from the returned task is not
                     // observed here.
-                    _ = ViewModel.ApplyRecommendedLlamaCppDeviceAsync(recommendation);
+                    _ = ViewModel.ApplyHardwareRecommendationAsync(recommendation);
                     ViewModel.LogLlmSetupAssistantEvent("LlmSetupAssistantHardwareRecommendationApplied", $"Device={recommendation.RecommendedDeviceId}");
                 }
             }),

@@ -168,9 +168,9 @@ public sealed partial class SettingsPage : Page
         }
         else
         {
-            actions.Insert(1, ("Edit...", (_, _) => { owner.Content = RebuildVisionSetupWindowContent(owner); }));
+            actions.Insert(1, ("Edit...", (_, _) => { owner.Content = BuildVisionSetupWindowContent(owner); }));
             // Inserted at index 1 after "Edit...", so this button lands before it.
-            actions.Insert(1, ("Choose files manually...", (_, _) => { SetSetupSourceMode(owner, "manual"); owner.Content = RebuildVisionSetupWindowContent(owner); }));
+            actions.Insert(1, ("Choose files manually...", (_, _) => { SetSetupSourceMode(owner, "manual"); owner.Content = BuildVisionSetupWindowContent(owner); }));
         }
         if (!recommendation.IsComplete && recommendation.Module != EldeNorModuleKind.Audio)
         {
@@ -182,7 +182,7 @@ public sealed partial class SettingsPage : Page
             // The probe uses the saved Whisper paths, which are dereferenced with "!". Any
             // exception, including a missing path, is reported as the status message instead of
             // propagating.
-            actions.Insert(1, ("Test audio runtime", async (_, _) => { await ViewModel.SaveAsync(); try { await new LocalWhisperProbe().ProbeAsync(ViewModel.WhisperCppExecutablePath!, ViewModel.WhisperCppModelPath!); ViewModel.SetStatus("Audio/Speech runtime verified for the selected Audio executable and model."); } catch (Exception ex) { ViewModel.SetStatus("Audio/Speech verification not completed: " + ex.Message); } }));
+            actions.Insert(1, ("Test audio runtime", async (_, _) => { await ViewModel.SaveAsync(); try { var result = await ViewModel.TestAudioRuntimeAsync(); ViewModel.SetStatus(result?.AudioSupported == true && result.SyntheticProbeAccepted ? "Audio/Speech runtime verified for the selected Audio executable and model." : "Audio/Speech verification not completed: " + (result?.UserMessage ?? "no result.")); } catch (Exception ex) { ViewModel.SetStatus("Audio/Speech verification not completed: " + ex.Message); } }));
         }
 
         panel.Children.Add(CreateButtonRow(actions.ToArray()));
@@ -298,9 +298,9 @@ public sealed partial class SettingsPage : Page
             var row = new StackPanel { Spacing = 6 };
             row.Children.Add(new TextBlock { Text = $"{model.FileName}\nSize: {model.SizeText}\nHint: {model.SizeHint} / {model.QuantHint}\nSuggested profile: {model.SuggestedProfile}", TextWrapping = TextWrapping.Wrap });
             row.Children.Add(CreateButtonRow(
-                ("Assign to Light", async (_, _) => await AssignDetectedModelAsync(model, "Light")),
-                ("Assign to Default", async (_, _) => await AssignDetectedModelAsync(model, "Default")),
-                ("Assign to Performance", async (_, _) => await AssignDetectedModelAsync(model, "Performance"))));
+                ("Assign to Light", async (_, _) => await AssignTextAiModelProfileAsync(model, "Light")),
+                ("Assign to Default", async (_, _) => await AssignTextAiModelProfileAsync(model, "Default")),
+                ("Assign to Performance", async (_, _) => await AssignTextAiModelProfileAsync(model, "Performance"))));
             panel.Children.Add(CreateStepBorder(row));
         }
 

@@ -177,7 +177,7 @@ public sealed partial class SettingsPage : Page
         {
             stack.Children.Add(new TextBlock
             {
-                Text = "Expected subfolders:\n" + string.Join("\n", ExpectedModelLibrarySubfolders.Select(item => $"{(Directory.Exists(Path.Combine(folder!, item.Folder.Replace('/', Path.DirectorySeparatorChar))) ? "OK" : "Missing")}  {item.Label}{(string.IsNullOrWhiteSpace(item.Notes) ? string.Empty : $"       {item.Notes}")}")),
+                Text = "Expected subfolders:\n" + string.Join("\n", ExpectedModelLibrarySubfolders.Select(item => $"{(Directory.Exists(Path.Combine(folder!, item.Directory.Replace('/', Path.DirectorySeparatorChar))) ? "OK" : "Missing")}  {item.Name}{(string.IsNullOrWhiteSpace(item.Label) ? string.Empty : $"       {item.Label}")}")),
                 FontSize = 13,
                 TextWrapping = TextWrapping.Wrap,
             });

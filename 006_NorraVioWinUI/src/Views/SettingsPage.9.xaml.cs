@@ -23,11 +23,11 @@ namespace NorraVio.WinUI.Views;
 public sealed partial class SettingsPage : Page
 {
     /// <summary>
-    /// Any module other than LargeLanguage or Vision falls through to the audio settings window.
+    /// Any module other than Text or Vision falls through to the audio settings window.
     /// </summary>
     private async Task ShowLlmSetupAssistantFollowUpSettingsAsync(RuntimeLlmModuleKind module)
     {
-        if (module == RuntimeLlmModuleKind.LargeLanguage)
+        if (module == RuntimeLlmModuleKind.Text)
         {
             await ShowLargeLanguageModelSettingsWindowAsync();
         }

@@ -47,7 +47,7 @@ public sealed partial class SettingsPage : Page
                 {
                     new TextBlock { Text = "Standard model folder:", FontWeight = FontWeights.SemiBold },
                     new TextBlock { Text = BlankToDefault(ViewModel.LlamaCppModelFolder, "No Standard model folder selected."), TextWrapping = TextWrapping.Wrap },
-                    CreateButtonRow(("Change folder...", async (_, _) => await ChangeStandardAiModelFolderAsync()), ("Open folder", async (_, _) => await ViewModel.OpenStandardAiModelFolderAsync()))
+                    CreateButtonRow(("Change folder...", async (_, _) => await ChangeStandardAiModelFolderAsync()), ("Open folder", OpenStandardModelFolder_Click))
                 }
             }));
         }

@@ -312,7 +312,7 @@ public sealed partial class SettingsPage : Page
         // empty model path. Only installed states count as detected.
         List<InstalledModelInfo> detectedFiles = ViewModel.InstalledWhisperModels
             .Where(model => !string.IsNullOrWhiteSpace(model.FilePath) &&
-                            model.InstallState is ModelInstallState.InstalledManagedOwned or ModelInstallState.InstalledManagedExternallyModified or ModelInstallState.InstalledExternal)
+                            model.InstallState is ModelInstallState.Installed or ModelInstallState.LegacyInstalled or ModelInstallState.CustomPath)
             .ToList();
         // These count events fire on every build of this panel, including rebuilds after refresh
         // or backend changes.

@@ -1,0 +1,6 @@
+namespace NorraVio.WinUI.Views;
+
+public enum LlamaCppManagedComponent
+{
+    LlmModelLibrary
+}
