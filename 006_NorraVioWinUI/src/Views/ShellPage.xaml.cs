@@ -246,6 +246,13 @@ public sealed partial class ShellPage : Page
         }
     }
 
+    /// <summary>
+    /// Only a password problem is worth another attempt; every other export failure ends the
+    /// export.
+    /// </summary>
+    private static bool IsRecoverableTransferCode(string code)
+        => code is TeachingDataTransferCodes.PasswordRequired or TeachingDataTransferCodes.WrongPassword;
+
     private static bool TwoParametersEqual(string typed, string expected)
         => string.Equals(typed, expected, StringComparison.Ordinal);
 
@@ -429,6 +436,69 @@ public sealed partial class ShellPage : Page
         if (await DialogService.ShowContentAsync(XamlRoot, "Teaching Data package password", panel, "Continue") is not ContentDialogResult.Primary)
             return null;
         return password.Password;
+    }
+
+    async System.Threading.Tasks.Task<(bool AllowReplacingExistingData, bool ReplaceExistingData, bool IncludeAttachments)?> ConfirmTeachingDataImportAsync(TeachingDataImportPreviewResult preview)
+    {
+        var stack = new StackPanel();
+        stack.Children.Add(new TextBlock { Text = preview.Message, TextWrapping = TextWrapping.Wrap, });
+        stack.Children.Add(new TextBlock
+        {
+            Text = $"Format {preview.Manifest?.FormatVersion}, exported {preview.Manifest?.ExportedUtc:u}, schema {preview.Manifest?.MaximumSchemaVersion}",
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 8, 0, 0),
+        });
+        var replace = new CheckBox
+        {
+            Content = "Allow safe import into this empty/new Teaching Data location",
+            IsChecked = preview.CanImport,
+            IsEnabled = preview.CanImport,
+            Margin = new Thickness(0, 16, 0, 0),
+        };
+        var attachments = new CheckBox
+        {
+            Content = preview.HasAttachments ? "Also add imported attachment files where Windows permits it" : "No attachment files are in this package",
+            IsChecked = false,
+            IsEnabled = preview.HasAttachments && preview.CanImport,
+            Margin = new Thickness(0, 8, 0, 0),
+        };
+        stack.Children.Add(replace);
+        stack.Children.Add(attachments);
+        var replaceExistingData = new CheckBox
+        {
+            Content = "Replace existing Teaching Data with this package after a second confirmation",
+            IsChecked = false,
+            IsEnabled = preview.CanRequestReplacement && preview.CanImport,
+            Margin = new Thickness(0, 8, 0, 0),
+        };
+        stack.Children.Add(replaceExistingData);
+
+        var result = await DialogService.ShowContentAsync(XamlRoot, "Import Teaching Data", stack, preview.CanImport ? "Import" : "Close");
+        // When the package cannot be imported, the dialog only offers "Close". A primary result
+        // then returns nothing, so the checkboxes are ignored.
+        if (result is not ContentDialogResult.Primary || !preview.CanImport)
+            return null;
+        // Replacement wins over the plain import option. It needs both the destructive
+        // confirmation and the exact, case-sensitive phrase, and either one refusing cancels the
+        // whole import.
+        if (replaceExistingData.IsChecked == true)
+        {
+            var confirm = await DialogService.ShowConfirmationAsync(
+                XamlRoot,
+                "Replace Teaching Data",
+                "A verified backup of your current Teaching Data will be created first. The selected package will replace the current Teaching Data.",
+                "Replace Teaching Data",
+                isPrimaryDestructive: true);
+            if (!confirm)
+                return null;
+            string phrase = "REPLACE";
+            string? acknowledgement = await StartupTextPromptService.AskAsync(XamlRoot, "Type the acknowledgement", $"Type {phrase} exactly to proceed.", phrase, null, TwoParametersEqual);
+            if (!string.Equals(acknowledgement, phrase, StringComparison.Ordinal))
+                return null;
+            // Replacement always sets the allow flag too, whatever the first checkbox shows.
+            return (true, ReplaceExistingData: true, attachments.IsChecked == true);
+        }
+        return (replace.IsChecked == true, ReplaceExistingData: false, attachments.IsChecked == true);
     }
 
     async System.Threading.Tasks.Task ShowStudentVaultMessageAsync(string title, string message)
