@@ -1,0 +1,104 @@
+using Microsoft.Extensions.DependencyInjection;
+using NorraVio.Repositories;
+using NorraVio.Tests.App.Data;
+using NorraVio.WinUI.Composition;
+using NorraVio.WinUI.Models;
+using NorraVio.WinUI.Services.Startup;
+using NorraVio.WinUI.ViewModels;
+using Xunit;
+
+namespace NorraVio.Tests.App.ViewModels;
+
+/// <summary>
+/// The classroom, sequence and lesson editors as the container WinUIServiceRegistry builds
+/// resolves them, on a teaching database in a temporary folder.
+/// </summary>
+public sealed class PlanningEditorTests : IDisposable
+{
+    private readonly TeachingDatabase _db = new();
+    private readonly ServiceProvider _services;
+
+    public PlanningEditorTests()
+    {
+        var bootstrap = new ApplicationBootstrapStore(Path.Combine(Path.GetDirectoryName(_db.DatabasePath)!, "bootstrap.json"));
+        _services = new ServiceCollection().AddSoldeRenServices(_db.DatabasePath, bootstrap).BuildServiceProvider();
+    }
+
+    public void Dispose()
+    {
+        _services.Dispose();
+        _db.Dispose();
+    }
+
+    private T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+
+    [Fact]
+    public async Task ClassroomEditor_SavesANewClassroomAndReloadsIt()
+    {
+        var editor = Get<ClassroomEditorViewModel>();
+        await editor.InitializeAsync(new ClassroomEditorNavigationParameter());
+        editor.Subject = "Mathematics";
+        editor.Name = "7b Maths";
+        editor.AvailableSoldeRends = "Whiteboard, Projector";
+
+        Assert.True(await editor.SaveAsync());
+
+        var reloaded = Get<ClassroomEditorViewModel>();
+        await reloaded.InitializeAsync(new ClassroomEditorNavigationParameter { ClassroomId = editor.ClassroomId });
+        Assert.False(reloaded.IsNew);
+        Assert.Equal(("7b Maths", "Mathematics", "Whiteboard, Projector"), (reloaded.Name, reloaded.Subject, reloaded.AvailableSoldeRends));
+    }
+
+    [Fact]
+    public async Task SequenceEditor_AddsMovesRemovesRowsAndCreatesTheMissingLessonDrafts()
+    {
+        var classroomId = _db.AddClassroom();
+        var editor = Get<SequenceEditorViewModel>();
+        await editor.InitializeAsync(new SequenceEditorNavigationParameter { ClassroomId = classroomId });
+        editor.Name = "Fractions";
+        foreach (var name in new[] { "Halves", "Quarters", "Scrap", "" })
+        {
+            editor.AddPlanRow();
+            editor.PlanRows[^1].LessonName = name;
+        }
+
+        editor.MovePlanRowUp(editor.PlanRows[1]);
+        editor.RemovePlanRow(editor.PlanRows[2]);
+        await editor.CreateMissingLessonDraftsAsync();
+
+        var lessons = Get<LessonRepository>().GetBySequenceId(editor.SequenceId);
+        Assert.Equal(["Halves", "Quarters"], lessons.Select(lesson => lesson.Title).Order());
+        Assert.All(lessons, lesson => Assert.Equal(classroomId, lesson.ClassroomId));
+        var rows = await Get<SequencePlanRowRepository>().GetBySequenceIdAsync(editor.SequenceId);
+        Assert.Equal(["Quarters", "Halves"], rows.OrderBy(row => row.SortOrder).Select(row => row.LessonName));
+        Assert.All(rows, row => Assert.Contains(lessons, lesson => lesson.Id == row.LessonId));
+    }
+
+    [Fact]
+    public async Task LessonStudio_AddsOrdersAndAttachesPhasesAndSavesThem()
+    {
+        var classroomId = _db.AddClassroom();
+        var material = _db.NewMaterial("Fraction cards");
+        material.ClassroomId = classroomId;
+        Get<MaterialRepository>().Insert(material);
+        var studio = Get<LessonStudioViewModel>();
+        await studio.InitializeAsync(new LessonStudioNavigationParameter { ClassroomId = classroomId });
+        studio.Title = "Halves";
+        foreach (var stage in new[] { "Warm-up", "Practice", "Closure" })
+        {
+            studio.AddPlanItem();
+            studio.LessonPlanItems[^1].Stage = stage;
+        }
+
+        studio.SelectedLessonPlanItem = studio.LessonPlanItems[2];
+        studio.MoveSelectedPlanItemUp();
+        Assert.True(studio.AttachMaterialToPlanItem(studio.LessonPlanItems[1], material.Id));
+        Assert.False(studio.AttachMaterialToPlanItem(studio.LessonPlanItems[1], material.Id));
+        await studio.SaveAsync();
+
+        var reloaded = Get<LessonStudioViewModel>();
+        await reloaded.InitializeAsync(new LessonStudioNavigationParameter { LessonId = studio.LessonId });
+        Assert.Equal(["Warm-up", "Closure", "Practice"], reloaded.LessonPlanItems.Select(item => item.Stage));
+        Assert.Equal("Fraction cards", reloaded.LessonPlanItems[1].PrimaryAttachmentTitle);
+    }
+}
