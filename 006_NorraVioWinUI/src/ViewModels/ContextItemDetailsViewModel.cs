@@ -1032,7 +1032,7 @@ public sealed class ContextItemDetailsViewModel : ViewModelBase
 
             Process.Start(startInfo);
             StatusText = "Original file opened.";
-            _appStatusMessageService.ShowInfo("Original file opened.", source: "Context Details");
+            _appStatusMessageService.ShowInfo("Original file opened.", sourceArea: "Context Details");
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or System.ComponentModel.Win32Exception)
         {
@@ -1054,7 +1054,7 @@ public sealed class ContextItemDetailsViewModel : ViewModelBase
             }
 
             StatusText = "Original file could not be opened. Check the file location and permissions.";
-            _appStatusMessageService.ShowError("Original file could not be opened.", source: "Context Details");
+            _appStatusMessageService.ShowError("Original file could not be opened.", sourceArea: "Context Details");
         }
     }
 
@@ -1063,8 +1063,8 @@ public sealed class ContextItemDetailsViewModel : ViewModelBase
         StatusText = "Reprocessing complete. Review recommended.";
         _appStatusMessageService.ShowWarning(
             "Reprocessing complete. Review recommended.",
-            status: "context-reprocess",
-            source: "Context Details");
+            operationKey: "context-reprocess",
+            sourceArea: "Context Details");
     }
 
     private void CopyText(string text, string successMessage)

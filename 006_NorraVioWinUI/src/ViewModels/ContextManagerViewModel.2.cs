@@ -73,7 +73,7 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
         if (items.Count == 0)
         {
             StatusText = "Import canceled.";
-            _appStatusMessageService.ShowInfo("Import canceled.", sourceKey: "context-import", sourceLabel: "Context Manager");
+            _appStatusMessageService.ShowInfo("Import canceled.", operationKey: "context-import", sourceArea: "Context Manager");
             return;
         }
 
@@ -100,7 +100,7 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
         SelectItem(items[0]);
         IsOpen = true;
         StatusText = items.Count == 1 ? "File added to " + target.DisplayName + "." : $"{items.Count} files added to {target.DisplayName}.";
-        _appStatusMessageService.ShowSuccess(AppMessageVocabulary.ImportedFiles(items.Count), sourceKey: "context-import", sourceLabel: "Context Manager");
+        _appStatusMessageService.ShowSuccess(AppMessageVocabulary.ImportedFiles(items.Count), operationKey: "context-import", sourceArea: "Context Manager");
         NotifyContextChanged();
     }
 
@@ -172,7 +172,7 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
         if (filesToImport.Count == 0)
         {
             StatusText = "File is already in Workspace.";
-            _appStatusMessageService.ShowInfo("File is already in Workspace.", sourceKey: "context-import", lifetime: TimeSpan.FromSeconds(5), sourceLabel: "Context Manager");
+            _appStatusMessageService.ShowInfo("File is already in Workspace.", operationKey: "context-import", duration: TimeSpan.FromSeconds(5), sourceArea: "Context Manager");
             IsOpen = true;
             return;
         }
@@ -190,7 +190,7 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
         SelectItem(items[0]);
         IsOpen = true;
         StatusText = items.Count == 1 ? "Added file to Workspace." : $"Added {items.Count} files to Workspace.";
-        _appStatusMessageService.ShowSuccess(AppMessageVocabulary.ImportedFiles(items.Count), sourceKey: "context-import", sourceLabel: "Context Manager");
+        _appStatusMessageService.ShowSuccess(AppMessageVocabulary.ImportedFiles(items.Count), operationKey: "context-import", sourceArea: "Context Manager");
         NotifyContextChanged();
     }
 
@@ -483,7 +483,7 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
             StatusText = succeeded ? "Reprocessing complete. Review recommended." : FirstNonEmpty(item.ProcessingMessage, "Reprocess did not complete.");
             if (succeeded)
             {
-                _appStatusMessageService.ShowWarning("Reprocessing complete. Review recommended.", sourceKey: "context-reprocess", sourceLabel: "Context Manager");
+                _appStatusMessageService.ShowWarning("Reprocessing complete. Review recommended.", operationKey: "context-reprocess", sourceArea: "Context Manager");
             }
             return succeeded;
         }
@@ -495,11 +495,11 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
             StatusText = ex is OperationCanceledException ? "Reprocess canceled." : "Reprocess failed.";
             if (ex is OperationCanceledException)
             {
-                _appStatusMessageService.ShowCanceled("Reprocessing canceled.", sourceKey: "context-reprocess", sourceLabel: "Context Manager");
+                _appStatusMessageService.ShowCanceled("Reprocessing canceled.", operationKey: "context-reprocess", sourceArea: "Context Manager");
             }
             else
             {
-                _appStatusMessageService.ShowError("Reprocessing could not be completed.", sourceKey: "context-reprocess", sourceLabel: "Context Manager");
+                _appStatusMessageService.ShowError("Reprocessing could not be completed.", operationKey: "context-reprocess", sourceArea: "Context Manager");
             }
             RaiseSelectionPropertiesChanged();
             NotifyContextChanged();

@@ -527,7 +527,7 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
         IsOpen = true;
         // Navigation may fail, for example because of the cooldown, but the availability changes
         // above have already been persisted by then.
-        var opened = _navigationService.NavigateTo("material", bypassCooldown: false);
+        var opened = _navigationService.NavigateTo("material", forceReload: false);
         StatusText = opened
             ? pausedCompetingSources == 0
                 ? "Materials opened. This source is active for material creation."

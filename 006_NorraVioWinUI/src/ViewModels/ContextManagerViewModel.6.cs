@@ -461,9 +461,9 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
             return;
         }
 
-        await _appStatusMessageService.ShowMessageAsync(
-            item.DisplayName + " could not be opened",
-            failureReason);
+        _appStatusMessageService.ShowError(
+            item.DisplayName + " could not be opened: " + failureReason,
+            sourceArea: "Context Manager");
         StatusText = "File could not be opened.";
     }
 

@@ -364,7 +364,7 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
             {
                 StudentFeedbackStatusText = result.ErrorMessage ?? "The local model did not return usable feedback.";
                 StatusText = StudentFeedbackStatusText;
-                _appStatusMessageService.ShowError(result.ErrorMessage ?? "Feedback generation failed.", "evaluation-feedback-generation", context: "Evaluation");
+                _appStatusMessageService.ShowError(result.ErrorMessage ?? "Feedback generation failed.", "evaluation-feedback-generation", sourceArea: "Evaluation");
                 return;
             }
 
@@ -379,7 +379,7 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
                 ? "New feedback draft generated. Existing reviewed feedback was kept. No grade or score was generated."
                 : "Feedback draft generated locally. Teacher review required. No grade or score was generated.";
             StatusText = StudentFeedbackStatusText;
-            _appStatusMessageService.ShowSuccess("Feedback draft generated.", "evaluation-feedback-generation", context: "Evaluation");
+            _appStatusMessageService.ShowSuccess("Feedback draft generated.", "evaluation-feedback-generation", sourceArea: "Evaluation");
             var createdAt = DateTime.UtcNow;
             _studentFeedbackCreatedAt = createdAt;
             SyncCurrentStudentWorkItemFromFields();
@@ -403,7 +403,7 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
             StudentFeedbackDiagnosticText = $"classification=UNKNOWN_FAILURE; error={ex.GetType().Name}";
             StudentFeedbackStatusText = "Feedback generation could not complete. Please try again.";
             StatusText = StudentFeedbackStatusText;
-            _appStatusMessageService.ShowError(StudentFeedbackStatusText, "evaluation-feedback-generation", context: "Evaluation");
+            _appStatusMessageService.ShowError(StudentFeedbackStatusText, "evaluation-feedback-generation", sourceArea: "Evaluation");
         }
         finally
         {
@@ -806,7 +806,7 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
             {
                 TeachingMaterialFeedbackStatusText = result.ErrorMessage ?? "The local model did not return usable feedback.";
                 StatusText = TeachingMaterialFeedbackStatusText;
-                _appStatusMessageService.ShowError("Material review could not be generated.", "teaching-material-review", context: "Evaluation");
+                _appStatusMessageService.ShowError("Material review could not be generated.", "teaching-material-review", sourceArea: "Evaluation");
                 return;
             }
 
@@ -822,7 +822,7 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
                 ? "Feedback generated. Structured parsing was not available."
                 : "Didactic feedback generated with eldeNor.";
             StatusText = TeachingMaterialFeedbackStatusText;
-            _appStatusMessageService.ShowSuccess("Material review generated.", "teaching-material-review", context: "Evaluation");
+            _appStatusMessageService.ShowSuccess("Material review generated.", "teaching-material-review", sourceArea: "Evaluation");
             var createdAt = DateTime.UtcNow;
             // The loaded evaluation is updated only in memory. This method does not persist it.
             if (_loadedEvaluation is not null)

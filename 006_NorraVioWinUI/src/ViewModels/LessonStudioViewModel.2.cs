@@ -408,7 +408,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             UpdatedAt = DateTime.UtcNow
         });
         StatusText = "Lesson phase added.";
-        _appStatusMessageService.ShowInfo("Lesson phase added.", feature: "Lessons");
+        _appStatusMessageService.ShowInfo("Lesson phase added.", sourceArea: "Lessons");
     }
 
     public void RemovePlanItem(LessonPlanItem? item)
@@ -423,7 +423,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
         // Removal leaves a gap in SortOrder, so the remaining phases are renumbered.
         ReorderPlanItems();
         StatusText = "Lesson phase removed.";
-        _appStatusMessageService.ShowInfo("Lesson phase removed.", feature: "Lessons");
+        _appStatusMessageService.ShowInfo("Lesson phase removed.", sourceArea: "Lessons");
     }
 
     public int ClearPlan()
@@ -440,7 +440,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
         LessonPlanItems.Clear();
         SelectedLessonPlanItem = null;
         StatusText = $"Removed {removedCount} lesson plan phase(s). Referenced materials were not deleted.";
-        _appStatusMessageService.ShowInfo($"Removed {removedCount} lesson phases.", feature: "Lessons");
+        _appStatusMessageService.ShowInfo($"Removed {removedCount} lesson phases.", sourceArea: "Lessons");
         return removedCount;
     }
 
@@ -511,7 +511,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             _activeTeachingContextService.SetActiveLesson(LessonId);
         }
 
-        _navigationService.NavigateTo("material", isBottomItem: false);
+        _navigationService.NavigateTo("material", forceReload: false);
     }
 
     public void CreateMaterialForPlanRow(LessonPlanItem? row)
@@ -605,7 +605,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
         LessonPlanItems.Add(item);
         SelectedLessonPlanItem = item;
         StatusText = "Material added as a new lesson phase.";
-        _appStatusMessageService.ShowSuccess("Material added as a new lesson phase.", feature: "Lessons");
+        _appStatusMessageService.ShowSuccess("Material added as a new lesson phase.", sourceArea: "Lessons");
     }
 
     private void AddMaterialToPlanRow(LessonPlanItem row, LessonMaterialSummary material)
@@ -638,7 +638,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
         catch (Exception)
         {
             StatusText = "Lesson could not be saved. Your changes are still available to retry.";
-            _appStatusMessageService.ShowError("Lesson could not be saved. Your changes are still available.", feature: "Lessons");
+            _appStatusMessageService.ShowError("Lesson could not be saved. Your changes are still available.", sourceArea: "Lessons");
             return Task.CompletedTask;
         }
     }
@@ -716,7 +716,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
         // so the editor reads as not dirty.
         CapturePersistedEditorSnapshot();
         StatusText = "Changes saved.";
-        _appStatusMessageService.ShowSuccess("Changes saved.", feature: "Lessons");
+        _appStatusMessageService.ShowSuccess("Changes saved.", sourceArea: "Lessons");
         return Task.CompletedTask;
     }
 
@@ -748,7 +748,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
 
     public void Cancel()
     {
-        _navigationService.NavigateTo("lesson", isBottomItem: false);
+        _navigationService.NavigateTo("lesson", forceReload: false);
     }
 
     public void GenerateLessonPlanPlaceholder()

@@ -66,7 +66,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
                 LastStructuredParseStatus = "Structured parse: Not run";
                 AiGenerationStatusText = message;
                 StatusText = message;
-                _appStatusMessageService.ShowError("Lesson plan could not be generated.", "lesson-generation", operationArea: "Lessons");
+                _appStatusMessageService.ShowError("Lesson plan could not be generated.", "lesson-generation", sourceArea: "Lessons");
                 return;
             }
 
@@ -76,7 +76,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
                 LastStructuredParseStatus = "Structured parse: Failed";
                 AiGenerationStatusText = message;
                 StatusText = message;
-                _appStatusMessageService.ShowError("Lesson plan could not be generated.", "lesson-generation", operationArea: "Lessons");
+                _appStatusMessageService.ShowError("Lesson plan could not be generated.", "lesson-generation", sourceArea: "Lessons");
                 return;
             }
             // A non-empty stage is what lets the filtered catch below handle output-processing
@@ -147,11 +147,11 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
                         mappingResult.Diagnostics);
                     if (soldeRendWarnings.Count > 0 || !string.IsNullOrWhiteSpace(verbosityWarning) || mappingResult.Diagnostics.IncompleteWarning || !string.IsNullOrWhiteSpace(mappingResult.Diagnostics.PhaseMappingWarning))
                     {
-                        _appStatusMessageService.ShowWarning("Lesson plan generated with warnings.", "lesson-generation", operationArea: "Lessons");
+                        _appStatusMessageService.ShowWarning("Lesson plan generated with warnings.", "lesson-generation", sourceArea: "Lessons");
                     }
                     else
                     {
-                        _appStatusMessageService.ShowSuccess($"Lesson plan generated. Added {generatedLessonPlanItems.Count} phases.", "lesson-generation", operationArea: "Lessons");
+                        _appStatusMessageService.ShowSuccess($"Lesson plan generated. Added {generatedLessonPlanItems.Count} phases.", "lesson-generation", sourceArea: "Lessons");
                     }
                     return;
                 }
@@ -181,7 +181,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
                 "AI output could not be parsed as structured lesson JSON. Raw output fallback was added for inspection.",
                 fallbackSoldeRendWarnings);
             StatusText = AiGenerationStatusText;
-            _appStatusMessageService.ShowWarning("Lesson plan generated with warnings.", "lesson-generation", operationArea: "Lessons");
+            _appStatusMessageService.ShowWarning("Lesson plan generated with warnings.", "lesson-generation", sourceArea: "Lessons");
         }
         catch (OperationCanceledException ex)
         {
@@ -217,14 +217,14 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             }
             AiGenerationStatusText = "AI output could not be parsed as structured material. The app handled the error safely. Try again or inspect debug output.";
             StatusText = AiGenerationStatusText;
-            _appStatusMessageService.ShowError("Lesson plan could not be generated.", "lesson-generation", operationArea: "Lessons");
+            _appStatusMessageService.ShowError("Lesson plan could not be generated.", "lesson-generation", sourceArea: "Lessons");
         }
         catch (Exception)
         {
             var message = AiErrorMessageFormatter.Format(AiErrorKind.Unknown);
             AiGenerationStatusText = message;
             StatusText = message;
-            _appStatusMessageService.ShowError("Lesson plan could not be generated.", "lesson-generation", operationArea: "Lessons");
+            _appStatusMessageService.ShowError("Lesson plan could not be generated.", "lesson-generation", sourceArea: "Lessons");
         }
         finally
         {
@@ -316,11 +316,11 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
                 : FirstNonEmpty(result.ErrorMessage, "Could not export lesson plan PDF.");
             if (result.Success)
             {
-                _appStatusMessageService.ShowSuccess("Lesson plan PDF exported.", operationArea: "Lessons");
+                _appStatusMessageService.ShowSuccess("Lesson plan PDF exported.", sourceArea: "Lessons");
             }
             else
             {
-                _appStatusMessageService.ShowError("PDF could not be exported.", operationArea: "Lessons");
+                _appStatusMessageService.ShowError("PDF could not be exported.", sourceArea: "Lessons");
             }
         }
         catch (OperationCanceledException)
@@ -330,7 +330,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
         catch (Exception)
         {
             StatusText = "Could not export lesson plan PDF.";
-            _appStatusMessageService.ShowError("PDF could not be exported.", operationArea: "Lessons");
+            _appStatusMessageService.ShowError("PDF could not be exported.", sourceArea: "Lessons");
         }
     }
 
@@ -370,7 +370,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             if (string.IsNullOrWhiteSpace(path))
             {
                 StatusText = "DOCX export canceled.";
-                _appStatusMessageService.ShowInfo("DOCX export canceled.", operationArea: "Lessons");
+                _appStatusMessageService.ShowInfo("DOCX export canceled.", sourceArea: "Lessons");
                 return;
             }
 
@@ -380,17 +380,17 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
                 : FirstNonEmpty(result.ErrorMessage, "Could not export lesson plan DOCX.");
             if (result.Success)
             {
-                _appStatusMessageService.ShowSuccess("Lesson plan DOCX exported.", operationArea: "Lessons");
+                _appStatusMessageService.ShowSuccess("Lesson plan DOCX exported.", sourceArea: "Lessons");
             }
             else
             {
-                _appStatusMessageService.ShowError("DOCX could not be exported.", operationArea: "Lessons");
+                _appStatusMessageService.ShowError("DOCX could not be exported.", sourceArea: "Lessons");
             }
         }
         catch (Exception)
         {
             StatusText = "Could not export lesson plan DOCX.";
-            _appStatusMessageService.ShowError("DOCX could not be exported.", operationArea: "Lessons");
+            _appStatusMessageService.ShowError("DOCX could not be exported.", sourceArea: "Lessons");
         }
     }
 
@@ -407,7 +407,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
 
             await _documentOutputPreviewService.ShowPreviewAsync(new[] { package }, "Lesson Plan Preview");
             StatusText = "Lesson plan preview opened.";
-            _appStatusMessageService.ShowInfo("Lesson plan preview opened.", operationArea: "Lessons");
+            _appStatusMessageService.ShowInfo("Lesson plan preview opened.", sourceArea: "Lessons");
         }
         catch (Exception)
         {
@@ -509,9 +509,9 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
         }
 
         StatusText = "Lesson deleted.";
-        _appStatusMessageService.ShowSuccess("Lesson deleted.", operationArea: "Lessons");
-        // History is replaced so Back cannot return to the deleted lesson.
-        _navigationService.NavigateTo("lesson", replaceHistory: true);
+        _appStatusMessageService.ShowSuccess("Lesson deleted.", sourceArea: "Lessons");
+        // A fresh lesson list is built, so the deleted lesson no longer shows.
+        _navigationService.NavigateTo("lesson", forceReload: true);
         return Task.CompletedTask;
     }
 

@@ -449,7 +449,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
         // Reselects by the new index so the moved phase stays selected.
         SelectedLessonPlanItem = LessonPlanItems[nextIndex];
         StatusText = "Lesson phase moved.";
-        _appStatusMessageService.ShowInfo("Lesson phase moved.", area: "Lessons");
+        _appStatusMessageService.ShowInfo("Lesson phase moved.", sourceArea: "Lessons");
     }
 
     private string BuildClassroomContextText(Classroom classroom)
