@@ -101,4 +101,29 @@ public sealed class PlanningEditorTests : IDisposable
         Assert.Equal(["Warm-up", "Closure", "Practice"], reloaded.LessonPlanItems.Select(item => item.Stage));
         Assert.Equal("Fraction cards", reloaded.LessonPlanItems[1].PrimaryAttachmentTitle);
     }
+
+    [Fact]
+    public async Task LessonStudio_CreatesAWorksheetFromTheStudentMaterialsOfASavedLessonOnly()
+    {
+        var classroomId = _db.AddClassroom();
+        var material = _db.NewMaterial("Fraction cards");
+        material.ClassroomId = classroomId;
+        Get<MaterialRepository>().Insert(material);
+        var studio = Get<LessonStudioViewModel>();
+        await studio.InitializeAsync(new LessonStudioNavigationParameter { ClassroomId = classroomId });
+        studio.Title = "Halves";
+        studio.AddPlanItem();
+        studio.AttachMaterialToPlanItem(studio.LessonPlanItems[0], material.Id, "Worksheet");
+
+        await studio.CreateWorksheetFromLessonPlanAsync();
+        Assert.Contains("Save the lesson", studio.PendingWorksheetCreationDialogMessage);
+        Assert.Empty(Get<TeachingWorksheetRepository>().GetAll());
+
+        await studio.SaveAsync();
+        await studio.CreateWorksheetFromLessonPlanAsync();
+        Assert.Null(studio.PendingWorksheetCreationDialogMessage);
+        var worksheet = Assert.Single(Get<TeachingWorksheetRepository>().GetAll());
+        Assert.Equal(studio.LessonId, worksheet.LessonId);
+        Assert.Equal(material.Id, Assert.Single(Get<WorksheetSectionRepository>().GetByWorksheetId(worksheet.Id)).MaterialId);
+    }
 }
