@@ -218,7 +218,7 @@ public sealed partial class SettingsPage : Page
 
     private async void PipelinePrimaryAction_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not FrameworkElement { Tag: string kindText })
+        if (sender is not FrameworkElement { Tag: { } tag } || tag.ToString() is not string kindText)
         {
             return;
         }
@@ -336,7 +336,7 @@ public sealed partial class SettingsPage : Page
 
     private async void LocalModelAdvanced_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is FrameworkElement { Tag: string kindText })
+        if (sender is FrameworkElement { Tag: { } tag } && tag.ToString() is string kindText)
         {
             var kind = Enum.Parse<AiPipelineKind>(kindText);
             // Pending text-role edits are committed first so module management opens on the saved
