@@ -114,6 +114,23 @@ namespace NorraVio.WinUI.Views
             finally { password = null; }
         }
 
+        /// <summary>
+        /// Navigating here with StudentVaultExport starts the export once the page is loaded, since
+        /// the unlock dialog and the picker need its XamlRoot.
+        /// </summary>
+        protected override void OnNavigatedTo(NavigationEventArgs e)
+        {
+            base.OnNavigatedTo(e);
+            if (e.Parameter is not SettingsNavigationTarget.StudentVaultExport) return;
+            void StartExport(object sender, RoutedEventArgs args)
+            {
+                Loaded -= StartExport;
+                ExportStudentVaultAsync();
+            }
+
+            Loaded += StartExport;
+        }
+
         private void RefreshStudentVaultTransferStatus(string message) => StudentVaultTransferStatusText.Text = message;
 
         /// <summary>
