@@ -213,7 +213,7 @@ public sealed partial class SettingsPage
 
         var main = new StackPanel { Spacing = 10, Padding = new Thickness(18) };
         main.Children.Add(new TextBlock { Text = "Guided setup", Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["TitleTextBlockStyle"] });
-        main.Children.Add(new TextBlock { Text = recommendation?.Reason ?? "No recommendation has been calculated yet.", TextWrapping = TextWrapping.WrapWholeWords });
+        main.Children.Add(new TextBlock { Text = recommendation?.Summary ?? "No recommendation has been calculated yet.", TextWrapping = TextWrapping.WrapWholeWords });
         main.Children.Add(continueButton);
         main.Children.Add(advancedButton);
         main.Children.Add(audioButton);
