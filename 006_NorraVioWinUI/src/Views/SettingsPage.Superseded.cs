@@ -25,8 +25,8 @@ namespace NorraVio.WinUI.Views;
 
 /// <summary>
 /// Earlier copies of members the page keeps elsewhere (InstallRecommendedAssetAsync,
-/// LlmSetupAssistantApplyHardwareRecommendation_Click, RefreshModelLibraryPanelAsync); kept out
-/// of the build.
+/// LlmSetupAssistantApplyHardwareRecommendation_Click, RefreshModelLibraryPanelAsync,
+/// PromptStudentVaultImportAsync); kept out of the build.
 /// </summary>
 public sealed partial class SettingsPage
 {
@@ -282,5 +282,83 @@ public sealed partial class SettingsPage
         {
             ModelLibraryCardsPanel.Children.Add(CreateModelLibraryItemCard(item));
         }
+    }
+
+    private async Task<(bool Accepted, bool ReplacePersonalData, bool AcceptLossyImport)?> ConfirmVaultImportAsync(
+        StudentVaultImportPreviewResult preview)
+    {
+        var personalDataWillBeReplaced = preview.PersonalDataModuleInstalled;
+        var compatibility = preview.CompatibilityRequired
+            ? "Compatibility architecture changes are required, so each unsupported artifact will require specific confirmation."
+            : "No compatibility architecture change was identified.";
+        var module = preview.PersonalDataModuleInstalled
+            ? "Personal database protection is installed on this computer."
+            : "Personal database protection is not installed here. Only non-destructive content can be restored.";
+        var classProfiles = preview.ClassCount == 0
+            ? "The archive contains no class scope; application and unscoped evaluation settings will be preserved."
+            : $"The archive contains {preview.ClassCount} class scope(s) and {preview.PersonalClassProfileCount} classroom profile(s).";
+        // ReplacesPersonalPageData decides whether rows are replaced; PersonalDataModuleInstalled
+        // only picks which "not replaced" explanation is shown.
+        var personalDataMessage = preview.ReplacesPersonalPageData
+            ? "Personal database rows and vault state will be replaced atomically after staging succeeds."
+            : (personalDataWillBeReplaced
+                ? "The archive contains no personal rows, so this computer's personal database rows will be preserved."
+                : "Personal rows will not be restored until this computer has the matching local database encryption support.");
+        var panel = new StackPanel
+        {
+            Width = 500,
+            Spacing = 10
+        };
+        panel.Children.Add(new TextBlock { Text = $"Schema compatibility v{preview.MinimumReaderSchemaVersion} and writer v{preview.WriterSchemaVersion}.", TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = compatibility, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = module, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = classProfiles, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = personalDataMessage, TextWrapping = TextWrapping.Wrap });
+        var acceptLossyImportCheckBox = preview.CompatibilityRequired
+            ? new CheckBox
+            {
+                Content = "I understand that unsupported artifacts will be marked offline/inactive and no private row data or executable capability will be altered.",
+                IsChecked = false
+            }
+            : null;
+        if (acceptLossyImportCheckBox is not null) panel.Children.Add(acceptLossyImportCheckBox);
+        var replacePersonalDataCheckBox = preview.ReplacesPersonalPageData
+            ? new CheckBox
+            {
+                Content = "I understand that current personal rows and the affected class Evaluation Workflow config will be replaced from this archive.",
+                IsChecked = false
+            }
+            : null;
+        if (replacePersonalDataCheckBox is not null) panel.Children.Add(replacePersonalDataCheckBox);
+
+        var dialog = new ContentDialog
+        {
+            Title = "Confirm protected-vault import",
+            Content = panel,
+            PrimaryButtonText = "Import",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Close,
+            XamlRoot = XamlRoot
+        };
+        // Import starts disabled and is re-evaluated on every Checked/Unchecked event, so it can
+        // only be pressed once each shown acknowledgement is ticked.
+        dialog.IsPrimaryButtonEnabled = false;
+        void ValidateImportConfirmation()
+        {
+            // A missing checkbox counts as accepted, so Import is gated only on the
+            // acknowledgements that apply to this preview; with neither present it enables at
+            // once.
+            dialog.IsPrimaryButtonEnabled = (replacePersonalDataCheckBox?.IsChecked ?? true)
+                && (acceptLossyImportCheckBox?.IsChecked ?? true);
+        }
+        if (replacePersonalDataCheckBox is not null) replacePersonalDataCheckBox.Checked += (_, _) => ValidateImportConfirmation();
+        if (replacePersonalDataCheckBox is not null) replacePersonalDataCheckBox.Unchecked += (_, _) => ValidateImportConfirmation();
+        if (acceptLossyImportCheckBox is not null) acceptLossyImportCheckBox.Checked += (_, _) => ValidateImportConfirmation();
+        if (acceptLossyImportCheckBox is not null) acceptLossyImportCheckBox.Unchecked += (_, _) => ValidateImportConfirmation();
+        // The returned flags are read from the checkboxes at close time; an absent checkbox gives
+        // false, so a caller never sees consent that was not offered.
+        return (await dialog.ShowAsync()) == ContentDialogResult.Primary
+            ? (true, replacePersonalDataCheckBox?.IsChecked == true, acceptLossyImportCheckBox?.IsChecked == true)
+            : null;
     }
 }
