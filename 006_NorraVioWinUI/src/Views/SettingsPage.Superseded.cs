@@ -25,7 +25,8 @@ namespace NorraVio.WinUI.Views;
 
 /// <summary>
 /// Earlier copies of members the page keeps elsewhere (InstallRecommendedAssetAsync,
-/// LlmSetupAssistantApplyHardwareRecommendation_Click); kept out of the build.
+/// LlmSetupAssistantApplyHardwareRecommendation_Click, RefreshModelLibraryPanelAsync,
+/// PromptStudentVaultImportAsync); kept out of the build.
 /// </summary>
 public sealed partial class SettingsPage
 {
@@ -168,5 +169,196 @@ public sealed partial class SettingsPage
                 "LlmSetupAssistantHardwareRecommendationApplied",
                 $"DeviceId={applyRecommendation.RecommendedDeviceId}");
         }
+    }
+
+    private async Task RefreshModelLibraryPanelAsync()
+    {
+        IReadOnlyList<AiModuleScanResult> modules = await _modelLibraryStateService.ScanAsync();
+        IReadOnlyList<AiAssetState> assets = await _assetManifestService.LoadAssetsAsync();
+
+        // Both scans have already run, so returning here when the panel is not built skips only
+        // the UI work.
+        if (ModelLibraryCardsPanel is null)
+        {
+            return;
+        }
+
+        await EnsureModelFolderInventoryLoadedAsync().ConfigureAwait(true);
+
+        // The folder policy panel is always the first child; the next-steps panel and then the
+        // item cards or the empty state follow it in that order.
+        ModelLibraryCardsPanel.Children.Clear();
+        ModelLibraryCardsPanel.Children.Add(CreateModelLibraryFolderPolicyPanel());
+
+        // The scanning flag is cleared in the finally block, so an exception from DescribeItem
+        // never leaves the panel marked as scanning.
+        _backingFields.ModelLibraryLayoutRefreshCounterField.ModelLibraryFolderScanning = _isScanningModelFolder;
+        _backingFields.LastModelLibraryFolderScanUtcDateField = _lastModelFolderScanUtc;
+        try
+        {
+            int categoriseCount = assets.Count;
+            // A zero count yields an empty array, so the Where filter below still has a non-null
+            // source.
+            ModelLibraryItemDescriptor[] categoriseDescriptors = categoriseCount <= 0 ? [] : new ModelLibraryItemDescriptor[categoriseCount];
+            for (int categoriseItemIndex = 0; categoriseItemIndex < categoriseCount; categoriseItemIndex++)
+            {
+                AiAssetState asset = assets[categoriseItemIndex];
+                categoriseDescriptors[categoriseItemIndex] = _modelLibraryStateService.DescribeItem(asset, _modelLibraryState.NormalizedFolder);
+            }
+
+            _backingFields.ModelLibraryLayoutRefreshCounterField.ModelLibraryCategoriseDescriptors = categoriseDescriptors;
+        }
+        finally
+        {
+            _backingFields.ModelLibraryLayoutRefreshCounterField.ModelLibraryFolderScanning = false;
+        }
+
+        List<ModelLibraryItemDescriptor> visibleItems = [];
+
+        foreach (AiModuleScanResult module in modules)
+        {
+            visibleItems.AddRange(_modelLibraryStateService.DescribeModule(module, _modelLibraryState.NormalizedFolder));
+        }
+
+        // Only model items must be hardware compatible and have a selectable path to show; other
+        // item kinds from the asset manifest are always kept.
+        visibleItems.AddRange(_backingFields.ModelLibraryLayoutRefreshCounterField.ModelLibraryCategoriseDescriptors
+            .Where(item => !string.Equals(item.ItemKind, ModelLibraryItemKinds.Model, StringComparison.OrdinalIgnoreCase)
+                || (item.IsHardwareCompatible && HasSelectableModelPathInVisibleModelLibrary(item))));
+        // The visible list is capped before specialist maps and reconciliation use it, so items
+        // past the limit can never become the selected model.
+        visibleItems = LimitModelLibraryDescriptorsForVisibleUi(visibleItems);
+
+        IEnumerable<SpecialistAssistantMap> specialistAssistantMaps = SpecialistAssistantMap.BuildForMissingModels(visibleItems);
+
+        // Reconciliation runs once per scan summary: the signature is set to the current summary
+        // below, so later refreshes with an unchanged summary skip reselecting the model path and
+        // rewriting runtime settings.
+        if (!string.Equals(_backingFields.LastModelLibraryReconciledSignatureField, _backingFields.LastModelLibraryFolderScanSummary, StringComparison.Ordinal))
+        {
+            IEnumerable<ModelLibraryItemDescriptor> selectableItems = visibleItems.Where(item =>
+                string.Equals(item.ItemKind, ModelLibraryItemKinds.Model, StringComparison.OrdinalIgnoreCase)
+                && item.IsHardwareCompatible
+                && HasSelectableModelPathInVisibleModelLibrary(item));
+
+            _backingFields.ModelLibraryLayoutRefreshCounterField.ReconcileSelectedModelPath(selectableItems);
+            _backingFields.SelectableModelPathReconciled(modules);
+            _backingFields.LastModelLibraryReconciledSignatureField = _backingFields.LastModelLibraryFolderScanSummary;
+
+            // The model folder is set only when none is configured and at least one selectable
+            // model exists, so a folder the user chose is never overwritten here.
+            if (string.IsNullOrWhiteSpace(_backingFields.LlamaCppModelFolder) && selectableItems.Any())
+            {
+                LlmRuntimeSettings runtimeSettings = await _settingsService.UpdateRuntimeSettingsAsync(settings =>
+                {
+                    settings.LlamaCppModelFolder = _modelLibraryState.NormalizedFolder;
+                });
+
+                ApplyAppliedRuntimeSettingsInUi(runtimeSettings);
+            }
+
+            // Called with null runtime settings on every reconcile, including when the settings
+            // update above did not run.
+            await EnsureSelectableModelPathAdvertisedAsync(modules, runtimeSettings: null);
+        }
+
+        // The first ready flag compares module kinds by their names, ignoring case, because the
+        // scan results and LlmModuleKind are separate enum types.
+        ModelLibraryCardsPanel.Children.Add(_modelLibraryWorkflowRenderer.BuildNextStepsPanel(new BuildModelLibraryWorkflowRendererBuildNextStepsPanelArgsRunRuntimeState(_backingFields.ModelLibraryLayoutRefreshCounterField.ModelLibraryFolderState, _backingFields.ModelLibraryLayoutRefreshCounterField.ModelLibraryFolderRootExists, _backingFields.ModelLibraryLayoutRefreshCounterField.LastModelLibraryFolderScanSummary, modules.Any(m => String.Equals(m.Kind.ToString(), LlmModuleKind.LargeLanguage.ToString(), StringComparison.OrdinalIgnoreCase)
+                    ? m.Status == AiModuleStatus.Ok
+                    : false), AreAllApplicableLlmModelsReady(modules, out _), _backingFields.ModelLibraryLayoutRefreshCounterField.LastModelLibraryFolderScanSummary, assistant => _assistantPresentationService.BuildSpecialistAssistantActions(new AssistantPresentationServiceBuildSpecialistAssistantActionsArgsWorkflowState(assistant.AssistantKind == TeacherAssistantKind.VisionAssistant
+                    ? LlmModuleKind.Vision
+                    : LlmModuleKind.Audio, _backingFields.ModelLibraryLayoutRefreshCounterField.AudioSpeechModelPath, _backingFields.ModelLibraryLayoutRefreshCounterField.LlamaCppModelPath, _backingFields.ModelLibraryLayoutRefreshCounterField.LlamaCppModelFolder, _backingFields.ModelLibraryLayoutRefreshCounterField.RunVisionScan, _backingFields.ModelLibraryLayoutRefreshCounterField.RunAudioScan, modules)), specialistAssistantMaps)));
+
+        // The next-steps panel is already added, so an empty library still shows its guidance
+        // above the empty state.
+        if (visibleItems.Count == 0)
+        {
+            ModelLibraryCardsPanel.Children.Add(CreateModelLibraryEmptyState());
+            return;
+        }
+
+        foreach (ModelLibraryItemDescriptor item in visibleItems)
+        {
+            ModelLibraryCardsPanel.Children.Add(CreateModelLibraryItemCard(item));
+        }
+    }
+
+    private async Task<(bool Accepted, bool ReplacePersonalData, bool AcceptLossyImport)?> ConfirmVaultImportAsync(
+        StudentVaultImportPreviewResult preview)
+    {
+        var personalDataWillBeReplaced = preview.PersonalDataModuleInstalled;
+        var compatibility = preview.CompatibilityRequired
+            ? "Compatibility architecture changes are required, so each unsupported artifact will require specific confirmation."
+            : "No compatibility architecture change was identified.";
+        var module = preview.PersonalDataModuleInstalled
+            ? "Personal database protection is installed on this computer."
+            : "Personal database protection is not installed here. Only non-destructive content can be restored.";
+        var classProfiles = preview.ClassCount == 0
+            ? "The archive contains no class scope; application and unscoped evaluation settings will be preserved."
+            : $"The archive contains {preview.ClassCount} class scope(s) and {preview.PersonalClassProfileCount} classroom profile(s).";
+        // ReplacesPersonalPageData decides whether rows are replaced; PersonalDataModuleInstalled
+        // only picks which "not replaced" explanation is shown.
+        var personalDataMessage = preview.ReplacesPersonalPageData
+            ? "Personal database rows and vault state will be replaced atomically after staging succeeds."
+            : (personalDataWillBeReplaced
+                ? "The archive contains no personal rows, so this computer's personal database rows will be preserved."
+                : "Personal rows will not be restored until this computer has the matching local database encryption support.");
+        var panel = new StackPanel
+        {
+            Width = 500,
+            Spacing = 10
+        };
+        panel.Children.Add(new TextBlock { Text = $"Schema compatibility v{preview.MinimumReaderSchemaVersion} and writer v{preview.WriterSchemaVersion}.", TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = compatibility, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = module, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = classProfiles, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = personalDataMessage, TextWrapping = TextWrapping.Wrap });
+        var acceptLossyImportCheckBox = preview.CompatibilityRequired
+            ? new CheckBox
+            {
+                Content = "I understand that unsupported artifacts will be marked offline/inactive and no private row data or executable capability will be altered.",
+                IsChecked = false
+            }
+            : null;
+        if (acceptLossyImportCheckBox is not null) panel.Children.Add(acceptLossyImportCheckBox);
+        var replacePersonalDataCheckBox = preview.ReplacesPersonalPageData
+            ? new CheckBox
+            {
+                Content = "I understand that current personal rows and the affected class Evaluation Workflow config will be replaced from this archive.",
+                IsChecked = false
+            }
+            : null;
+        if (replacePersonalDataCheckBox is not null) panel.Children.Add(replacePersonalDataCheckBox);
+
+        var dialog = new ContentDialog
+        {
+            Title = "Confirm protected-vault import",
+            Content = panel,
+            PrimaryButtonText = "Import",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Close,
+            XamlRoot = XamlRoot
+        };
+        // Import starts disabled and is re-evaluated on every Checked/Unchecked event, so it can
+        // only be pressed once each shown acknowledgement is ticked.
+        dialog.IsPrimaryButtonEnabled = false;
+        void ValidateImportConfirmation()
+        {
+            // A missing checkbox counts as accepted, so Import is gated only on the
+            // acknowledgements that apply to this preview; with neither present it enables at
+            // once.
+            dialog.IsPrimaryButtonEnabled = (replacePersonalDataCheckBox?.IsChecked ?? true)
+                && (acceptLossyImportCheckBox?.IsChecked ?? true);
+        }
+        if (replacePersonalDataCheckBox is not null) replacePersonalDataCheckBox.Checked += (_, _) => ValidateImportConfirmation();
+        if (replacePersonalDataCheckBox is not null) replacePersonalDataCheckBox.Unchecked += (_, _) => ValidateImportConfirmation();
+        if (acceptLossyImportCheckBox is not null) acceptLossyImportCheckBox.Checked += (_, _) => ValidateImportConfirmation();
+        if (acceptLossyImportCheckBox is not null) acceptLossyImportCheckBox.Unchecked += (_, _) => ValidateImportConfirmation();
+        // The returned flags are read from the checkboxes at close time; an absent checkbox gives
+        // false, so a caller never sees consent that was not offered.
+        return (await dialog.ShowAsync()) == ContentDialogResult.Primary
+            ? (true, replacePersonalDataCheckBox?.IsChecked == true, acceptLossyImportCheckBox?.IsChecked == true)
+            : null;
     }
 }
