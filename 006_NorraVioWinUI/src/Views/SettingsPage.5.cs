@@ -131,25 +131,4 @@ public sealed partial class SettingsPage : Page
             await ViewModel.SetModelLibraryFolderAsync(path);
         }
     }
-
-    private void RebuildAiToolPanel(AiModuleKind? filter = null)
-    {
-        // Clearing first keeps repeated rebuilds from stacking duplicate rows.
-        AiToolPanel.Children.Clear();
-
-        // Rows with a blank expected folder are skipped. A null filter keeps all three allowed
-        // module kinds.
-        var rows = AiRuntimeDiagnosticModels.BuildCanonicalRows()
-            .Where(asset => !string.IsNullOrWhiteSpace(asset.ExpectedRelativeFolder)
-                && (filter is null || asset.ModuleKind == filter.Value)
-                && asset.ModuleKind is AiModuleKind.LlmText or AiModuleKind.Spiritual or AiModuleKind.Classroom);
-
-        foreach (var row in rows)
-        {
-            AiToolPanel.Children.Add(CreateAiToolRow(
-                row.Module,
-                row.Dependency,
-                ViewModel.AiHubPage.EvaluateDependencyAvailability(row.Dependency)));
-        }
-    }
 }

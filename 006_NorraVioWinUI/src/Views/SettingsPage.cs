@@ -263,7 +263,7 @@ public sealed partial class SettingsPage : Page
             var kind = Enum.Parse<AiPipelineKind>(kindText);
             // Pending text-role edits are committed first so module management opens on the saved
             // state.
-            await ViewModel.CommitPendingTextLlmRoleDraftAsync();
+            await ViewModel.PersistMachineAiDraftAsync();
             await ShowModuleManagementDialogAsync(kind);
         }
     }
