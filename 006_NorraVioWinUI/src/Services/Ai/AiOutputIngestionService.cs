@@ -180,6 +180,7 @@ public sealed class AiOutputIngestionService : IAiOutputIngestionService
             else
             {
                 result.InitialParseError = initialError;
+                result.RepairActions.AddRange(coercionActions);
                 ApplyCaughtParserException(result, initialExceptionType);
                 AddParseError(result, initialError);
             }

@@ -74,7 +74,7 @@ public sealed partial class AiTaskService : IMaterialGenerationService
         // value of 0 with no parameter is therefore treated as too low. The flag can also arrive
         // already set from the request, and for any task kind it then stays set.
         var materialOutputBudgetLikelyTooLow = GetBooleanParameter(request, "MaterialOutputBudgetLikelyTooLow")
-            || (request.TaskKind == AiTaskKind.MaterialDraftGeneration
+            || (request.TaskKind is (AiTaskKind.MaterialDraft or AiTaskKind.MaterialDraftGeneration)
                 && (GetIntParameter(request, "EffectiveMaxOutputTokens") ?? options.MaxTokens) < MinimumUsefulMaterialDraftOutputTokens);
 
         var snapshot = new AiDebugSnapshot

@@ -10,12 +10,13 @@ public sealed class CreativeTaskPromptProfile : IMaterialTaskPromptProfile
     public string Id => "creative-task-prompt-profile-v1";
 
     /// <summary>
-    /// Matches a CreateText request when a wizard-id key equals "creative-task" or the generated
+    /// Matches a CreateText or MaterialDraft request (the wizard sends MaterialDraft) when a
+    /// wizard-id key equals "creative-task" or the generated
     /// material type is "Creative learning task", both compared ignoring case and after trimming.
     /// </summary>
     public bool CanHandle(AiTaskRequest request, PromptBuildContext context)
     {
-        if (request.TaskKind != AiTaskKind.CreateText)
+        if (request.TaskKind is not (AiTaskKind.CreateText or AiTaskKind.MaterialDraft))
             return false;
 
         return IsCreativeTask(request, "WizardId")

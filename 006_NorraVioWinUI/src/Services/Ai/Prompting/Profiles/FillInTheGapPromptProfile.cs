@@ -18,7 +18,7 @@ public sealed class FillInTheGapPromptProfile : IMaterialTaskPromptProfile
         // The feature flag is checked first. While it is off, this profile never claims a request,
         // whatever the task kind.
         if (!AiPromptArchitectureOptions.EnableFillInTheGapPromptProfile ||
-            (request.TaskKind is not AiTaskKind.Material and not AiTaskKind.FillInTheGap))
+            (request.TaskKind is not AiTaskKind.Material and not AiTaskKind.MaterialDraft and not AiTaskKind.FillInTheGap))
         {
             return false;
         }

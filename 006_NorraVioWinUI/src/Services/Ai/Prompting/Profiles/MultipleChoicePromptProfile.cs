@@ -20,7 +20,7 @@ public sealed class MultipleChoicePromptProfile : IMaterialTaskPromptProfile
         // When the feature flag is off, or the task is not a material draft, the profile never
         // claims the request, whatever the text says.
         if (!AiPromptArchitectureOptions.EnableMultipleChoicePromptProfile
-            || request.TaskKind != AiTaskKind.MaterialDraftGeneration)
+            || request.TaskKind is not (AiTaskKind.MaterialDraft or AiTaskKind.MaterialDraftGeneration))
         {
             return false;
         }

@@ -26,7 +26,7 @@ public sealed class QuestionsToTextPromptProfile : IMaterialTaskPromptProfile
     /// </summary>
     public bool CanHandle(AiTaskRequest request, PromptBuildContext context)
         => AiPromptArchitectureOptions.EnableQuestionsToTextPromptProfile
-           && request.TaskKind == AiTaskKind.MaterialDraftGeneration
+           && request.TaskKind is (AiTaskKind.MaterialDraft or AiTaskKind.MaterialDraftGeneration)
            && TryResolveIdentity(request, out _, out _);
 
     public MaterialPromptSpec BuildPromptSpec(AiTaskRequest request, PromptBuildContext context)

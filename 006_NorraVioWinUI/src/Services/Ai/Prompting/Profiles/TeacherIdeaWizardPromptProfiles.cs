@@ -16,11 +16,12 @@ public abstract class TeacherIdeaWizardPromptProfile : IMaterialTaskPromptProfil
     protected abstract string Diversity { get; }
 
     /// <summary>
-    /// Matches only CreateText requests where one of three wizard-id parameters equals this
+    /// Matches CreateText or MaterialDraft requests (the wizard sends MaterialDraft) where one of
+    /// three wizard-id parameters equals this
     /// profile's WizardId, ignoring case. Any one of the three keys is enough.
     /// </summary>
     public bool CanHandle(AiTaskRequest request, PromptBuildContext context)
-        => request.TaskKind == AiTaskKind.CreateText
+        => request.TaskKind is (AiTaskKind.CreateText or AiTaskKind.MaterialDraft)
             && (IsWizard(request, "WizardId") || IsWizard(request, "LiveWizardId") || IsWizard(request, "SourceRegistryMicroWizardId"));
 
     public MaterialPromptSpec BuildPromptSpec(AiTaskRequest request, PromptBuildContext context)
