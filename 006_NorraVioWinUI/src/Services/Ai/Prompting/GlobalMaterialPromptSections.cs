@@ -67,11 +67,14 @@ public static class GlobalMaterialPromptSections
     {
         var lines = new List<string>
         {
-            "focusItems: the main target words, forms or concepts the material practises.",
-            context is null || context.OutputParts.ShouldProduceDidacticRemarks
-                ? "didacticRemarks: short teacher-facing remarks on what this material trains and how to use it."
-                : "didacticRemarks: keep empty; didactic remarks were not requested.",
-            "itemNotes: only for special cases, such as an item that is deliberately unusual; otherwise return []."
+            "focusItems: the concrete forms, concepts, words, or skills trained by the items.",
+            "didacticRemarks: 1-2 concise teacher-facing sentences on what this material trains and how to use it."
+                + (context is null || context.OutputParts.IncludeDidacticRemarks
+                    ? " Ground didacticRemarks in teacher request, learning objective, context, task type, focusItems, audience/level, and typical difficulty."
+                    : " Leave it empty: didactic remarks were not requested."),
+            "itemNotes: only for special cases, such as an item that is deliberately unusual; otherwise return [].",
+            "DIDACTIC TASK: choose the targets on purpose and know why these targets fit the task and level.",
+            "Didactic remarks must refer to the actual task and its items. Be concrete, not generic."
         };
         return new PromptSection("DIDACTIC CONTRACT", string.Join(Environment.NewLine, lines));
     }
@@ -84,16 +87,29 @@ public static class GlobalMaterialPromptSections
             return new PromptSection("FOCUS CONTRACT", "No Focus items were given. Choose focusItems from the teacher request and the learning objective.");
         }
 
-        var items = focus.Split(new[] { ',', ';', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         return new PromptSection("FOCUS CONTRACT",
-            "Every Focus item is mandatory and must be tested or used centrally:" + Environment.NewLine
-            + string.Join(Environment.NewLine, items.Select(item => "- " + item)) + Environment.NewLine
+            "Teacher focus/items: " + focus.Trim() + Environment.NewLine
+            + "Every Focus item is mandatory and must be tested or used centrally." + Environment.NewLine
             + (context.OutputParts.FocusVisibleToStudents ? "Focus items may be shown to students." : "Do not list the Focus items on the student page."));
     }
 
     public static PromptSection BuildCompactTeacherLanguageSection(PromptBuildContext context)
-        => new("TEACHER LANGUAGE",
-            $"Write teacher-facing fields (didacticRemarks, itemNotes, teacherNotes, warnings) in {context.TeacherFacingLanguage}. Write student-facing text in {context.StudentTaskLanguage}.");
+    {
+        var lines = new List<string>
+        {
+            $"Write every output field idiomatically in its required language: student-facing text in {context.StudentTaskLanguage}, teacher-facing fields (didacticRemarks, itemNotes, teacherNotes, warnings) in {context.TeacherFacingLanguage}.",
+            "Do not translate literally from English."
+        };
+        if (IsGerman(context.StudentTaskLanguage) || IsGerman(context.TeacherFacingLanguage))
+        {
+            lines.Add("German output must be idiomatic German: correct case, gender, number, word order, and natural compound nouns.");
+        }
+
+        return new PromptSection("TEACHER LANGUAGE", string.Join(Environment.NewLine, lines));
+    }
+
+    private static bool IsGerman(string language)
+        => language.StartsWith("German", StringComparison.OrdinalIgnoreCase) || language.StartsWith("Deutsch", StringComparison.OrdinalIgnoreCase);
 
     private static bool IsArea(ContextBundleItem item, string area)
         => string.Equals(item.Area, area, StringComparison.OrdinalIgnoreCase);
