@@ -40,7 +40,7 @@ public sealed class TeachingDatabaseRelocationServiceTests : IDisposable
         var result = _service.Relocate(_profile, TeachingDatabaseStorageScope.Custom, _target);
 
         Assert.True(result.Success, result.SafeMessage);
-        var moved = Path.Combine(_target, "teaching.db");
+        var moved = Path.Combine(_target, TeachingDatabaseLocationPolicy.DatabaseFileName);
         Assert.Equal("kept", Scalar(moved, "SELECT value FROM probe;"));
         Assert.False(File.Exists(_profile.DatabasePath));
         Assert.Equal(moved, _store.GetDataProfiles().Single().DatabasePath, ignoreCase: true);
@@ -51,7 +51,7 @@ public sealed class TeachingDatabaseRelocationServiceTests : IDisposable
     public void Relocate_RefusesADestinationHoldingAnotherDatabase()
     {
         Directory.CreateDirectory(_target);
-        Execute(Path.Combine(_target, "teaching.db"), "CREATE TABLE user_profiles(id TEXT PRIMARY KEY, created_at TEXT NOT NULL); INSERT INTO user_profiles VALUES ('db-2', '2026-01-01');");
+        Execute(Path.Combine(_target, TeachingDatabaseLocationPolicy.DatabaseFileName), "CREATE TABLE user_profiles(id TEXT PRIMARY KEY, created_at TEXT NOT NULL); INSERT INTO user_profiles VALUES ('db-2', '2026-01-01');");
 
         var result = _service.Relocate(_profile, TeachingDatabaseStorageScope.Custom, _target);
 
@@ -72,7 +72,7 @@ public sealed class TeachingDatabaseRelocationServiceTests : IDisposable
         TeachingDatabaseRelocationService.RecoverPending(_store);
 
         var live = _store.GetDataProfiles().Single().DatabasePath;
-        Assert.Equal(endsAtDestination ? Path.Combine(_target, "teaching.db") : _profile.DatabasePath, live, ignoreCase: true);
+        Assert.Equal(endsAtDestination ? Path.Combine(_target, TeachingDatabaseLocationPolicy.DatabaseFileName) : _profile.DatabasePath, live, ignoreCase: true);
         Assert.Equal("kept", Scalar(live, "SELECT value FROM probe;"));
         Assert.Equal(endsAtDestination, !File.Exists(_profile.DatabasePath));
         Assert.Empty(_store.GetPendingRecoveryEntries());
