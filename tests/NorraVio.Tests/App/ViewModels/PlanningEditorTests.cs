@@ -20,13 +20,16 @@ public sealed class PlanningEditorTests : IDisposable
 
     public PlanningEditorTests()
     {
-        var bootstrap = new ApplicationBootstrapStore(Path.Combine(Path.GetDirectoryName(_db.DatabasePath)!, "bootstrap.json"));
+        var root = Path.GetDirectoryName(_db.DatabasePath)!;
+        AppContext.SetData("NorraVio.IsolatedTestDataRoot", root);
+        var bootstrap = new ApplicationBootstrapStore(Path.Combine(root, "application_state.sqlite"));
         _services = new ServiceCollection().AddSoldeRenServices(_db.DatabasePath, bootstrap).BuildServiceProvider();
     }
 
     public void Dispose()
     {
         _services.Dispose();
+        AppContext.SetData("NorraVio.IsolatedTestDataRoot", null);
         _db.Dispose();
     }
 
