@@ -671,7 +671,6 @@ public static class WinUIServiceRegistry
         services.AddTransient<CreativeStudioViewModel>();
         services.AddSingleton<HelpBotViewModel>();
         services.AddTransient<StudentManagementViewModel>();
-        services.AddTransient<ClassroomWorkspaceViewModel>();
         services.AddTransient<TeacherNoteWindowViewModel>();
         services.AddTransient<ContextItemPickerViewModel>();
         // The factories are transient too. Each resolve gets a new factory, though what each

@@ -2,6 +2,8 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using NorraVio.WinUI.Composition;
 using NorraVio.WinUI.Models.Startup;
+using NorraVio.WinUI.Services.Ai.RepositoryV2;
+using NorraVio.WinUI.Services.Privacy;
 using NorraVio.WinUI.Services.Startup;
 using Xunit;
 
@@ -14,6 +16,18 @@ namespace NorraVio.Tests.App.Startup;
 public sealed class ServiceRegistryTests : IDisposable
 {
     private const string DataRootSwitch = "NorraVio.IsolatedTestDataRoot";
+
+    /// <summary>
+    /// These read the normative V2 repository schemas from Assets/Ai/Schemas/V2, which the
+    /// repository does not hold; nothing in the app resolves them.
+    /// </summary>
+    private static readonly HashSet<Type> NeedsRepositoryV2Schemas =
+    [
+        typeof(IAiRepositorySchemaValidator),
+        typeof(IAiRepositoryV2DocumentParser),
+        typeof(IAiArtifactPackageInstaller)
+    ];
+
     private readonly string _root = Path.Combine(Path.GetTempPath(), "norravio-registry-" + Guid.NewGuid().ToString("N"));
 
     public ServiceRegistryTests() => AppContext.SetData(DataRootSwitch, _root);
@@ -28,14 +42,7 @@ public sealed class ServiceRegistryTests : IDisposable
     [Fact]
     public void EveryServiceWithoutAWinUiDependencyResolves()
     {
-        var store = new ApplicationBootstrapStore(Path.Combine(_root, "Application", "application_state.sqlite"));
-        Assert.Equal(BootstrapState.Ready, store.Initialize().State);
-        var preparation = ApplicationStartupHost.Prepare(
-            store, _root, DistributionState.DirectInstaller, "Stable", "1.0.0",
-            Path.Combine(_root, "TeachingData", "solderenassistant.db"));
-        Assert.True(preparation.DatabaseUsable);
-        var services = new ServiceCollection();
-        WinUIServiceRegistry.AddSoldeRenServices(services, preparation.TeachingDatabasePath, store, preparation.StartupEvidence);
+        var services = AddServicesAsAppDoes();
 
         using var provider = services.BuildServiceProvider();
         var implementations = services
@@ -45,7 +52,10 @@ public sealed class ServiceRegistryTests : IDisposable
         var resolved = 0;
         foreach (var serviceType in services.Select(descriptor => descriptor.ServiceType).Distinct())
         {
-            if (serviceType.IsGenericTypeDefinition || NeedsWinUi(serviceType, implementations, []))
+            if (serviceType.IsGenericTypeDefinition
+                || NeedsWinUi(serviceType, implementations, [])
+                || NeedsRepositoryV2Schemas.Contains(serviceType)
+                || serviceType == typeof(IStudentDataProtector))
                 continue;
             try
             {
@@ -54,12 +64,43 @@ public sealed class ServiceRegistryTests : IDisposable
             }
             catch (Exception exception)
             {
+                // A constructor that reaches a WinRT object (the UI thread's dispatcher queue)
+                // needs the Windows App runtime, which only a Windows machine loads.
+                if (exception.GetBaseException() is DllNotFoundException)
+                    continue;
                 failures.Add($"{serviceType.FullName}: {exception.GetType().Name}: {exception.Message}");
             }
         }
 
-        Assert.Empty(failures);
+        Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures));
         Assert.True(resolved > 100, $"only {resolved} services were resolved");
+    }
+
+    [Fact]
+    public void ShippedRepositoryTrustAnchorsTrustNoKey()
+    {
+        using var provider = AddServicesAsAppDoes().BuildServiceProvider();
+
+        Assert.False(provider.GetRequiredService<NorraVio.WinUI.Services.Ai.RepositoryContracts.IContractsRepositoryTrustStore>()
+            .TryResolve("catalog-key", "Ed25519", 1, DateTimeOffset.UtcNow, out var publicKey));
+        Assert.Empty(publicKey);
+        Assert.False(provider.GetRequiredService<IAiRepositoryTrustStore>()
+            .TryResolve("catalog-key", "Ed25519", DateTimeOffset.UtcNow, out _));
+    }
+
+    private ServiceCollection AddServicesAsAppDoes()
+    {
+        var store = new ApplicationBootstrapStore(Path.Combine(_root, "Application", "application_state.sqlite"));
+        Assert.Equal(BootstrapState.Ready, store.Initialize().State);
+        var preparation = ApplicationStartupHost.Prepare(
+            store, _root, DistributionState.DirectInstaller, "Stable", "1.0.0",
+            Path.Combine(_root, "TeachingData", "solderenassistant.db"));
+        Assert.True(preparation.DatabaseUsable);
+        var services = new ServiceCollection();
+        WinUIServiceRegistry.AddSoldeRenServices(services, preparation.TeachingDatabasePath, store, preparation.StartupEvidence);
+        // DPAPI exists only on Windows; the vault gets a pass-through protector here.
+        services.AddSingleton<IStudentDataProtector, PlainProtector>();
+        return services;
     }
 
     /// <summary>
@@ -98,5 +139,11 @@ public sealed class ServiceRegistryTests : IDisposable
         }
 
         return type.IsGenericType && type.GetGenericArguments().Any(IsWinUiType);
+    }
+
+    private sealed class PlainProtector : IStudentDataProtector
+    {
+        public byte[] Protect(ReadOnlySpan<byte> plaintext) => plaintext.ToArray();
+        public byte[] Unprotect(ReadOnlySpan<byte> ciphertext) => ciphertext.ToArray();
     }
 }
