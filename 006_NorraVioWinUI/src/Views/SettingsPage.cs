@@ -147,6 +147,7 @@ public sealed partial class SettingsPage : Page
 
         // Tag must hold an AiPipelineKind member name; any other text throws from Enum.Parse
         // inside this async void handler.
+#if false
         var kind = Enum.Parse<AiPipelineKind>(kindText);
         var module = ViewModel.PreferredModuleForPipelineKind(kind);
         // Cloud providers and kinds with no preferred module go to the AI settings dialog instead
@@ -186,6 +187,7 @@ public sealed partial class SettingsPage : Page
         {
             ViewModel.SetStatus("Installation selection failed: " + error.Message);
         }
+#endif
     }
 
     private async void PipelineSettings_Click(object sender, RoutedEventArgs e) => await ShowAiSettingsAsync();
