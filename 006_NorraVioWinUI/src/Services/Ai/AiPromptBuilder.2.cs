@@ -454,7 +454,8 @@ private static string BuildUserPrompt(AiTaskRequest request, ContextBundle conte
 
     private static bool IsCompactMaterialPrompt(AiTaskRequest request)
     {
-        return request.TaskKind is AiTaskKind.TextComprehension or AiTaskKind.FillInTheGap or AiTaskKind.MultipleChoice or AiTaskKind.EvaluationDraft;
+        return request.TaskKind is AiTaskKind.TextComprehension or AiTaskKind.FillInTheGap or AiTaskKind.MultipleChoice or AiTaskKind.EvaluationDraft
+            || IsSectionedPlainTextMultipleChoiceRequest(request);
     }
 
     private static IReadOnlyList<string> BuildCompactMaterialPromptFragments(

@@ -39,12 +39,11 @@ public sealed partial class AiPromptBuilder
             lines.Add($"Follow the {dedicatedSkeleton.Id} task format below.");
         }
 
-        lines.Add(outputMode switch
-        {
-            MaterialOutputMode.PlainText => "Return sectioned plain text only.",
-            MaterialOutputMode.GapPlanJson => "Return the GapPlan JSON only; the application renders the student page.",
-            _ => "Return one valid JSON object only."
-        });
+        lines.Add(IsPlainTextOutput(request, outputMode)
+            ? "Return sectioned plain text only."
+            : outputMode == MaterialOutputMode.GapPlanJson
+                ? "Return the GapPlan JSON only; the application renders the student page."
+                : "Return one valid JSON object only.");
         if (outputMode != MaterialOutputMode.GapPlanJson && AiOutputPartOptions.FromRequest(request).IncludeStudentPage)
         {
             lines.Add(CompleteStudentActivityInstruction);
@@ -68,14 +67,25 @@ public sealed partial class AiPromptBuilder
         AddPlainLine(lines, BuildAudienceLine(request));
         AddLine(lines, "Performance level", request.PerformanceLevel);
         AddLine(lines, "Difficulty", request.DifficultyLevel);
+        request.Parameters["LearningYearIncluded"] = bool.FalseString;
+        request.Parameters["LearningYearOmittedReason"] = "NotRelevantForTask";
         return string.Join(Environment.NewLine, lines);
     }
 
+    /// <summary>
+    /// Only a concrete profile (Easier, Harder, ...) is worth a section; the default Normal/Mixed
+    /// category is an internal label and stays out of the prompt.
+    /// </summary>
     private static bool HasCompactDifferentiationInfo(AiTaskRequest request)
-        => !string.IsNullOrWhiteSpace(GetParameter(request, "ResolvedDifferentiationProfile"));
+    {
+        var profile = GetParameter(request, "ResolvedDifferentiationProfile");
+        return !string.IsNullOrWhiteSpace(profile)
+               && !ContainsAnySignal(profile, "Normal", "Mixed", "Standard", "Default");
+    }
 
     private static string BuildDifferentiationSection(AiTaskRequest request)
     {
+        request.Parameters["DifferentiationBlockIncluded"] = HasCompactDifferentiationInfo(request).ToString();
         if (!HasCompactDifferentiationInfo(request))
         {
             return string.Empty;
@@ -90,13 +100,16 @@ public sealed partial class AiPromptBuilder
     {
         var lines = new List<string>
         {
-            $"Student-facing material language: {languageContract.StudentLanguage}.",
+            $"Your language: {languageContract.TeacherLanguage}.",
             $"Student instruction language: {languageContract.InstructionLanguage}.",
-            $"Teacher-facing language (didacticRemarks, teacherNotes, warnings): {languageContract.TeacherLanguage}.",
+            $"Target language: {languageContract.StudentLanguage}.",
+            "Write teacher-facing parts (didactic remarks, teacher notes, warnings) in Your language, student instructions in the student instruction language, and the exercise content in the target language.",
             "Do not mix languages inside one field unless the teacher explicitly asks for a bilingual task."
         };
         AddLine(lines, "Addressing", request.AddressingMode);
         AddLine(lines, "Formality", request.FormalityLevel);
+        request.Parameters["NeedsDetailedLanguageContract"] = bool.TrueString;
+        request.Parameters["LanguageContractRoleBased"] = bool.TrueString;
         return string.Join(Environment.NewLine, lines);
     }
 
@@ -134,13 +147,13 @@ public sealed partial class AiPromptBuilder
     {
         var builder = new StringBuilder();
         var parts = AiOutputPartOptions.FromRequest(request);
-        if (outputMode == MaterialOutputMode.GapPlanJson)
+        if (IsSectionedPlainTextMultipleChoiceRequest(request))
+        {
+            AppendSectionedPlainTextMultipleChoiceOutputInstructions(builder, request, parts);
+        }
+        else if (outputMode == MaterialOutputMode.GapPlanJson)
         {
             AppendGapFillPlanJsonOutputInstructions(builder, request);
-        }
-        else if (outputMode == MaterialOutputMode.PlainText && IsSectionedPlainTextMultipleChoiceRequest(request))
-        {
-            AppendSectionedPlainTextMultipleChoiceOutputInstructions(builder, request, parts, includeQualityCheck: false);
         }
         else if (outputMode == MaterialOutputMode.PlainText)
         {
@@ -159,13 +172,13 @@ public sealed partial class AiPromptBuilder
         var builder = new StringBuilder();
         var parts = AiOutputPartOptions.FromRequest(request);
         AppendFocusRulesLean(builder, request, parts);
-        if (dedicatedSkeleton is not null)
-        {
-            AppendDedicatedOutputSkeletonRules(builder, request, contextBundle, dedicatedSkeleton);
-        }
-        else if (IsSectionedPlainTextMultipleChoiceRequest(request))
+        if (IsSectionedPlainTextMultipleChoiceRequest(request))
         {
             builder.AppendLine(BuildSectionedPlainTextMultipleChoiceContentRulesSection(request, parts));
+        }
+        else if (dedicatedSkeleton is not null)
+        {
+            AppendDedicatedOutputSkeletonRules(builder, request, contextBundle, dedicatedSkeleton);
         }
         else if (IsFillInTheGapRequest(request) && outputMode == MaterialOutputMode.GapPlanJson)
         {
@@ -207,7 +220,7 @@ public sealed partial class AiPromptBuilder
             "- Every numbered item has its matching numbered solution when solutions are requested.",
             "- Student content and answer key are kept separate."
         };
-        lines.Add(outputMode == MaterialOutputMode.PlainText
+        lines.Add(IsPlainTextOutput(request, outputMode)
             ? "- Every required section heading is present exactly once."
             : "- The output is one valid JSON object with every schema field.");
         return string.Join(Environment.NewLine, lines);
@@ -215,7 +228,7 @@ public sealed partial class AiPromptBuilder
 
     private static string BuildRepairTaskSection(AiTaskRequest request, MaterialOutputMode outputMode)
     {
-        var format = outputMode == MaterialOutputMode.PlainText ? "sectioned plain text" : "JSON";
+        var format = IsPlainTextOutput(request, outputMode) ? "sectioned plain text" : "JSON";
         return $"Repair the previous {FirstNonEmpty(GetParameter(request, "MaterialType") ?? string.Empty, request.TaskKind.ToString())} output. Return the complete corrected material as {format}, not a patch. Keep valid content, numbering and language.";
     }
 
@@ -232,13 +245,16 @@ public sealed partial class AiPromptBuilder
     {
         var builder = new StringBuilder();
         var instruction = GetParameter(request, "TextComprehensionRepairInstruction") ?? GetParameter(request, "FillInTheGapRepairInstruction");
-        AppendLineIfPresent(builder, "- Targeted repair", outputMode == MaterialOutputMode.PlainText && instruction is not null
+        AppendLineIfPresent(builder, "- Targeted repair", IsPlainTextOutput(request, outputMode) && instruction is not null
             ? SectionedMaterialOutputContract.RepairInstruction(instruction)
             : instruction);
         AppendPatchRepairInstructionsLean(builder, request);
         builder.AppendLine("- Fix every listed repair reason. Do not introduce new problems.");
         return builder.ToString();
     }
+
+    private static bool IsPlainTextOutput(AiTaskRequest request, MaterialOutputMode outputMode)
+        => outputMode == MaterialOutputMode.PlainText || IsSectionedPlainTextMultipleChoiceRequest(request);
 
     private static bool IsReadingTextRequest(AiTaskRequest request)
         => request.TaskKind == AiTaskKind.CreateText
