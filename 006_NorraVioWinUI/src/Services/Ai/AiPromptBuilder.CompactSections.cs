@@ -73,22 +73,31 @@ public sealed partial class AiPromptBuilder
     }
 
     /// <summary>
-    /// Only a concrete profile (Easier, Harder, ...) is worth a section; the default Normal/Mixed
-    /// category is an internal label and stays out of the prompt.
+    /// Only a concrete instruction or profile (Easier, Harder, ...) is worth a section; default
+    /// categories, profile counts and learner summaries are internal labels and stay out.
     /// </summary>
     private static bool HasCompactDifferentiationInfo(AiTaskRequest request)
     {
         var profile = GetParameter(request, "ResolvedDifferentiationProfile");
-        return !string.IsNullOrWhiteSpace(profile)
-               && !ContainsAnySignal(profile, "Normal", "Mixed", "Standard", "Default");
+        return !string.IsNullOrWhiteSpace(GetParameter(request, "ConcreteDifferentiationInstruction"))
+               || (!string.IsNullOrWhiteSpace(profile) && !ContainsAnySignal(profile, "Normal", "Mixed", "Standard", "Default"));
     }
 
     private static string BuildDifferentiationSection(AiTaskRequest request)
     {
-        request.Parameters["DifferentiationBlockIncluded"] = HasCompactDifferentiationInfo(request).ToString();
-        if (!HasCompactDifferentiationInfo(request))
+        var included = HasCompactDifferentiationInfo(request);
+        request.Parameters["DifferentiationBlockIncluded"] = included.ToString();
+        request.Parameters["DifferentiationBlockReason"] = included ? "ConcreteInstructions" : "OmittedNoConcreteInstructions";
+        request.Parameters["DifferentiationInternalLabelsSuppressed"] = bool.TrueString;
+        if (!included)
         {
             return string.Empty;
+        }
+
+        var instruction = GetParameter(request, "ConcreteDifferentiationInstruction");
+        if (!string.IsNullOrWhiteSpace(instruction))
+        {
+            return string.Join(Environment.NewLine, instruction.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(part => "- " + part));
         }
 
         var builder = new StringBuilder();
@@ -100,12 +109,18 @@ public sealed partial class AiPromptBuilder
     {
         var lines = new List<string>
         {
+            "LANGUAGE SETTINGS",
             $"Your language: {languageContract.TeacherLanguage}.",
             $"Student instruction language: {languageContract.InstructionLanguage}.",
             $"Target language: {languageContract.StudentLanguage}.",
             "Write teacher-facing parts (didactic remarks, teacher notes, warnings) in Your language, student instructions in the student instruction language, and the exercise content in the target language.",
             "Do not mix languages inside one field unless the teacher explicitly asks for a bilingual task."
         };
+        if (IsSectionedPlainTextMultipleChoiceRequest(request))
+        {
+            lines.Add("# Didactic Remarks and real # Warnings use Your language.");
+        }
+
         AddLine(lines, "Addressing", request.AddressingMode);
         AddLine(lines, "Formality", request.FormalityLevel);
         request.Parameters["NeedsDetailedLanguageContract"] = bool.TrueString;
@@ -223,6 +238,8 @@ public sealed partial class AiPromptBuilder
         lines.Add(IsPlainTextOutput(request, outputMode)
             ? "- Every required section heading is present exactly once."
             : "- The output is one valid JSON object with every schema field.");
+        request.Parameters["QualityCheckSectionCount"] = "1";
+        request.Parameters["RepeatedRuleSuppressionApplied"] = bool.TrueString;
         return string.Join(Environment.NewLine, lines);
     }
 
