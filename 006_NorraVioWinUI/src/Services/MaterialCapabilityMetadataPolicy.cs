@@ -18,6 +18,9 @@ internal static class MaterialCapabilityMetadataPolicy
         "Matching"
     };
 
+    private static readonly HashSet<string> BackingGeneratorIds =
+        MaterialCapabilityBackingDefinitions.Create().Select(definition => definition.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
     private static readonly HashSet<string> UtilityNames = new(StringComparer.OrdinalIgnoreCase)
     {
         "Describe Image",
@@ -33,7 +36,13 @@ internal static class MaterialCapabilityMetadataPolicy
     {
         definition.RouteId ??= ResolveRoute(definition);
         definition.SkeletonId ??= ResolveSkeleton(definition);
-        definition.ParentGeneratorId ??= ResolveParentGenerator(definition);
+        // A generator gets no parent: neither its own live wizard nor, for a backing generator,
+        // the route it serves counts as one.
+        if (definition.ParentGeneratorId is null && !BackingGeneratorIds.Contains(definition.Id) && ResolveParentGenerator(definition) is { } parent
+            && !string.Equals(parent.Value, definition.Id, StringComparison.OrdinalIgnoreCase))
+        {
+            definition.ParentGeneratorId = parent;
+        }
         if (definition.CapabilityKind == MaterialCapabilityKind.RoadmapItem)
         {
             definition.CapabilityKind = ResolveKind(definition);
@@ -51,11 +60,17 @@ internal static class MaterialCapabilityMetadataPolicy
             MaterialCapabilityKind.CompatibilityRoute => BuildLegacyContract(definition),
             _ => null
         };
-        // Roadmap entries are listed for planning only and never launched.
+        // Roadmap entries are listed for planning only and never launched; an entry with a route,
+        // a contract and a released maturity can be launched. Experimental entries stay closed
+        // because their contracts do not yet carry the retry-only guardrail behaviour they need.
         if (definition.CapabilityKind == MaterialCapabilityKind.RoadmapItem)
         {
             definition.IsLaunchable = false;
             definition.IsVisibleInMaterialsStudio = false;
+        }
+        else if (definition.HasApprovedRuntimeMapping && definition.Maturity != MaterialMaturity.Experimental)
+        {
+            definition.IsLaunchable = true;
         }
     }
 
@@ -66,20 +81,21 @@ internal static class MaterialCapabilityMetadataPolicy
             return MaterialCapabilityKind.UtilityTool;
         }
 
-        if (definition.IsLegacy && definition.RouteId is not null)
-        {
-            return MaterialCapabilityKind.CompatibilityRoute;
-        }
-
-        if (definition.Status == WizardImplementationStatus.Planned)
+        // A definition that points at another generator is a preset of it, even when it also
+        // keeps legacy ids; one that is its own parent generator, or has none, is a generator.
+        var isPreset = definition.ParentGeneratorId is { } parent && !string.Equals(parent.Value, definition.Id, StringComparison.OrdinalIgnoreCase);
+        if (definition.Status == WizardImplementationStatus.Planned && (isPreset || !definition.IsLegacy || definition.RouteId is null))
         {
             return MaterialCapabilityKind.RoadmapItem;
         }
 
-        // A definition that is its own parent generator, or has none, is a generator; one that
-        // points at another generator is a preset of it.
-        return definition.ParentGeneratorId is { } parent && !string.Equals(parent.Value, definition.Id, StringComparison.OrdinalIgnoreCase)
-            ? MaterialCapabilityKind.MaterialPreset
+        if (isPreset)
+        {
+            return MaterialCapabilityKind.MaterialPreset;
+        }
+
+        return definition.IsLegacy && definition.RouteId is not null
+            ? MaterialCapabilityKind.CompatibilityRoute
             : MaterialCapabilityKind.MaterialGenerator;
     }
 

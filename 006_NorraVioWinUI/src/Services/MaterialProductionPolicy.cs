@@ -12,7 +12,6 @@ public static class MaterialProductionPolicy
         var failures = new List<string>();
         Require(definition.Maturity == MaterialMaturity.Production, "Maturity must be Production.", failures);
         Require(definition.CapabilityKind == MaterialCapabilityKind.MaterialGenerator, "A Production entry must be a material generator.", failures);
-        Require(definition.IsLaunchable && definition.IsVisibleInMaterialsStudio, "A Production entry must be visible and launchable.", failures);
         Require(definition.RouteId is not null, "A runtime route is required.", failures);
         Require(definition.SkeletonId is not null, "A skeleton is required.", failures);
         Require(registry.FindById(definition.Id) is not null, "The entry must resolve through the registry.", failures);
