@@ -21,22 +21,4 @@ public static class WindowFilePickerService
         // Null when the user cancels.
         return file?.Path;
     }
-
-    /// <summary>
-    /// Without an owner window the picker cannot be parented, so nothing is shown and null is
-    /// returned, as for a cancelled picker.
-    /// </summary>
-    public static async Task<string?> PickFolderAsync(Window? owner)
-    {
-        if (owner is null)
-        {
-            return null;
-        }
-
-        var picker = new FolderPicker();
-        picker.FileTypeFilter.Add("*");
-        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(owner));
-        var folder = await picker.PickSingleFolderAsync();
-        return folder?.Path;
-    }
 }

@@ -8,11 +8,6 @@ namespace NorraVio.WinUI.Services.Import;
 public interface IResourceImportService
 {
     /// <summary>
-    /// True while at least one import is reading its file.
-    /// </summary>
-    bool IsBackgroundProcessingActive { get; }
-
-    /// <summary>
     /// Imports the resource described by the request and returns the imported resource.
     /// </summary>
     Task<ImportedResource> ImportAsync(

@@ -25,28 +25,9 @@ public sealed class ResourceImportService : IResourceImportService
         _storageRouter = storageRouter;
     }
 
-    private int _activeImports;
-
-    public bool IsBackgroundProcessingActive => Volatile.Read(ref _activeImports) > 0;
-
     public async Task<ImportedResource> ImportAsync(
         ImportedResourceRequest request,
         CancellationToken cancellationToken = default)
-    {
-        Interlocked.Increment(ref _activeImports);
-        try
-        {
-            return await ImportCoreAsync(request, cancellationToken);
-        }
-        finally
-        {
-            Interlocked.Decrement(ref _activeImports);
-        }
-    }
-
-    private async Task<ImportedResource> ImportCoreAsync(
-        ImportedResourceRequest request,
-        CancellationToken cancellationToken)
     {
         // Built before the try block so every failure path below can still return the same
         // resource with its warnings.

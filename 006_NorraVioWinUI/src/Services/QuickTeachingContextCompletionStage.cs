@@ -1,8 +1,0 @@
-namespace NorraVio.WinUI.Services;
-
-public enum QuickTeachingContextCompletionStage
-{
-    GeneralActivation,
-    RollbackFailed,
-    ExistingTargetUpdated
-}
