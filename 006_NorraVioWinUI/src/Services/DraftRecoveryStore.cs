@@ -214,7 +214,9 @@ public sealed partial class DraftRecoveryStore
     private static void Validate(DraftRecoverySnapshot snapshot)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
-        if (snapshot.Kind is not SessionDraftKind.Lesson
+        if (snapshot.Kind is not SessionDraftKind.Material
+            and not SessionDraftKind.Worksheet
+            and not SessionDraftKind.Lesson
             and not SessionDraftKind.Resource
             and not SessionDraftKind.Chat)
         {

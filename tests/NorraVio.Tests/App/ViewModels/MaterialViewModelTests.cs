@@ -1,7 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
 using NorraVio.Repositories;
+using NorraVio.Tests.App.Ai;
 using NorraVio.Tests.App.Data;
 using NorraVio.WinUI.Composition;
+using NorraVio.WinUI.Services.Privacy;
 using NorraVio.WinUI.ViewModels;
 using Xunit;
 
@@ -13,8 +15,11 @@ public sealed class MaterialViewModelTests
     [Fact]
     public async Task SavingADraftAndSavingACopy_StoresTwoMaterialsThatReload()
     {
+        TestMachineAiConfiguration.IsolateDataRoot();
         using var db = new TeachingDatabase();
-        var services = new ServiceCollection().AddSoldeRenServices(db.DatabasePath).BuildServiceProvider();
+        var collection = new ServiceCollection().AddSoldeRenServices(db.DatabasePath);
+        collection.AddSingleton<IStudentDataProtector>(new PlainProtector());
+        using var services = collection.BuildServiceProvider();
         var viewModel = services.GetRequiredService<MaterialViewModel>();
         viewModel.Subject = "Mathematics";
         viewModel.Topic = "Fractions";
@@ -34,5 +39,13 @@ public sealed class MaterialViewModelTests
         Assert.Contains("Half of 8", saved.Content);
         Assert.Contains("Half of 8", copy.Content);
         Assert.NotEqual(saved.Title, copy.Title);
+    }
+
+    /// <summary>DPAPI exists only on Windows; the vault gets a pass-through protector.</summary>
+    private sealed class PlainProtector : IStudentDataProtector
+    {
+        public byte[] Protect(ReadOnlySpan<byte> plaintext) => plaintext.ToArray();
+
+        public byte[] Unprotect(ReadOnlySpan<byte> ciphertext) => ciphertext.ToArray();
     }
 }
