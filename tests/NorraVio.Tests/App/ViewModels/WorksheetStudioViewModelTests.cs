@@ -2,6 +2,8 @@ using Microsoft.Extensions.DependencyInjection;
 using NorraVio.Tests.App.Data;
 using NorraVio.WinUI.Composition;
 using NorraVio.WinUI.Models;
+using NorraVio.WinUI.Services.Privacy;
+using NorraVio.WinUI.Services.Startup;
 using NorraVio.WinUI.ViewModels;
 using Xunit;
 
@@ -9,12 +11,32 @@ namespace NorraVio.Tests.App.ViewModels;
 
 /// <summary>
 /// The worksheet studio as WinUIServiceRegistry wires it, on a teaching database in a temp folder.
+/// DPAPI exists only on Windows, so the student vault gets a pass-through protector.
 /// </summary>
-public sealed class WorksheetStudioViewModelTests
+public sealed class WorksheetStudioViewModelTests : IDisposable
 {
-    private static async Task<WorksheetStudioViewModel> OpenAsync(ServiceProvider services, string? worksheetId = null)
+    private readonly TeachingDatabase _db = new();
+    private readonly ServiceProvider _services;
+
+    public WorksheetStudioViewModelTests()
     {
-        var studio = services.GetRequiredService<WorksheetStudioViewModel>();
+        var root = Path.GetDirectoryName(_db.DatabasePath)!;
+        AppContext.SetData("NorraVio.IsolatedTestDataRoot", root);
+        var bootstrap = new ApplicationBootstrapStore(Path.Combine(root, "application_state.sqlite"));
+        _services = new ServiceCollection().AddSoldeRenServices(_db.DatabasePath, bootstrap)
+            .AddSingleton<IStudentDataProtector, PlainProtector>().BuildServiceProvider();
+    }
+
+    public void Dispose()
+    {
+        _services.Dispose();
+        AppContext.SetData("NorraVio.IsolatedTestDataRoot", null);
+        _db.Dispose();
+    }
+
+    private async Task<WorksheetStudioViewModel> OpenAsync(string? worksheetId = null)
+    {
+        var studio = _services.GetRequiredService<WorksheetStudioViewModel>();
         await studio.InitializeAsync(new WorksheetStudioNavigationParameter { WorksheetId = worksheetId });
         return studio;
     }
@@ -22,9 +44,7 @@ public sealed class WorksheetStudioViewModelTests
     [Fact]
     public async Task SectionsWithPoints_AreSummedSavedAndReloaded()
     {
-        using var db = new TeachingDatabase();
-        using var services = new ServiceCollection().AddSoldeRenServices(db.DatabasePath).BuildServiceProvider();
-        var studio = await OpenAsync(services);
+        var studio = await OpenAsync();
         studio.Title = "Fractions";
         studio.AddSection();
         studio.ApplySectionEdit(studio.SelectedWorksheetSection!, "Exercise", "Halves", "Shade one half.", 3, null, null);
@@ -35,7 +55,7 @@ public sealed class WorksheetStudioViewModelTests
         await studio.SaveAsync();
         Assert.Equal("Worksheet saved.", studio.StatusText);
 
-        var reloaded = await OpenAsync(services, studio.WorksheetId);
+        var reloaded = await OpenAsync(studio.WorksheetId);
         Assert.Equal("Fractions", reloaded.Title);
         Assert.Equal([("Halves", 3), ("New section", 4)], reloaded.WorksheetSections.Select(section => (section.Title, section.Points ?? 0)));
     }
@@ -47,9 +67,7 @@ public sealed class WorksheetStudioViewModelTests
     [InlineData("", "", null)]
     public async Task InlinePoints_AreClampedAndInvalidTextKeepsThePreviousValue(string text, string shown, int? stored)
     {
-        using var db = new TeachingDatabase();
-        using var services = new ServiceCollection().AddSoldeRenServices(db.DatabasePath).BuildServiceProvider();
-        var studio = await OpenAsync(services);
+        var studio = await OpenAsync();
         studio.AddSection();
         var section = studio.SelectedWorksheetSection!;
         studio.ApplyInlineSectionPointsText(section, "2");
@@ -61,14 +79,18 @@ public sealed class WorksheetStudioViewModelTests
     [Fact]
     public async Task Save_WithoutTitle_StoresNothing()
     {
-        using var db = new TeachingDatabase();
-        using var services = new ServiceCollection().AddSoldeRenServices(db.DatabasePath).BuildServiceProvider();
-        var studio = await OpenAsync(services);
+        var studio = await OpenAsync();
         studio.AddSection();
 
         await studio.SaveAsync();
 
         Assert.Equal("Enter a worksheet title before saving.", studio.StatusText);
-        Assert.Equal(0, db.Count("teaching_worksheets"));
+        Assert.Equal(0, _db.Count("teaching_worksheets"));
+    }
+
+    private sealed class PlainProtector : IStudentDataProtector
+    {
+        public byte[] Protect(ReadOnlySpan<byte> plaintext) => plaintext.ToArray();
+        public byte[] Unprotect(ReadOnlySpan<byte> ciphertext) => ciphertext.ToArray();
     }
 }
