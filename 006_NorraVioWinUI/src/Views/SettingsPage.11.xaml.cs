@@ -79,7 +79,7 @@ public sealed partial class SettingsPage : Page
             operation = cancel; status.Text = "Checking the service…";
             try
             {
-                IReadOnlyList<string> models = Array.Empty<string>();
+                IReadOnlyList<string> models = await service.GetEndpointModelsAsync(draft.Endpoint, cancel.Token);
                 available.ItemsSource = models;
                 // An empty list still counts as a successful connection, and the status message
                 // says so.
