@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using NorraVio.WinUI.Composition;
@@ -64,10 +65,6 @@ public sealed class ServiceRegistryTests : IDisposable
             }
             catch (Exception exception)
             {
-                // A constructor that reaches a WinRT object (the UI thread's dispatcher queue)
-                // needs the Windows App runtime, which only a Windows machine loads.
-                if (exception.GetBaseException() is DllNotFoundException)
-                    continue;
                 failures.Add($"{serviceType.FullName}: {exception.GetType().Name}: {exception.Message}");
             }
         }
@@ -122,8 +119,37 @@ public sealed class ServiceRegistryTests : IDisposable
             if (candidate.IsInterface || candidate.IsAbstract)
                 continue;
             var constructor = candidate.GetConstructors().OrderByDescending(c => c.GetParameters().Length).FirstOrDefault();
-            if (constructor?.GetParameters().Any(parameter => NeedsWinUi(parameter.ParameterType, implementations, visiting)) == true)
+            if (constructor is not null
+                && (CallsWinUi(constructor) || constructor.GetParameters().Any(parameter => NeedsWinUi(parameter.ParameterType, implementations, visiting))))
                 return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Looks for a call or object creation of a WinUI or WinRT member in the constructor's own
+    /// body, such as asking for the UI thread's dispatcher queue. Touching WinRT here loads a
+    /// runtime module whose finalizer fails off Windows.
+    /// </summary>
+    private static bool CallsWinUi(ConstructorInfo constructor)
+    {
+        var il = constructor.GetMethodBody()?.GetILAsByteArray() ?? [];
+        var typeArguments = constructor.DeclaringType?.GetGenericArguments();
+        for (var i = 0; i + 4 < il.Length; i++)
+        {
+            // call, callvirt and newobj take a four-byte member token.
+            if (il[i] is not (0x28 or 0x6F or 0x73))
+                continue;
+            try
+            {
+                if (constructor.Module.ResolveMember(BitConverter.ToInt32(il, i + 1), typeArguments, null)?.DeclaringType is { } type
+                    && IsWinUiType(type))
+                    return true;
+            }
+            catch (Exception exception) when (exception is ArgumentException or BadImageFormatException)
+            {
+            }
         }
 
         return false;
