@@ -1,10 +1,14 @@
 using System.Reflection;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using NorraVio.Models;
+using NorraVio.Repositories;
 using NorraVio.WinUI.Composition;
+using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Models.Startup;
 using NorraVio.WinUI.Services.Ai.RepositoryV2;
 using NorraVio.WinUI.Services.Privacy;
+using NorraVio.WinUI.ViewModels;
 using NorraVio.WinUI.Services.Startup;
 using Xunit;
 
@@ -83,6 +87,22 @@ public sealed class ServiceRegistryTests : IDisposable
         Assert.Empty(publicKey);
         Assert.False(provider.GetRequiredService<IAiRepositoryTrustStore>()
             .TryResolve("catalog-key", "Ed25519", DateTimeOffset.UtcNow, out _));
+    }
+
+    [Fact]
+    public void QuickTeachingContext_CreatesTheTypedLevelsAndTheShellShowsThem()
+    {
+        using var provider = AddServicesAsAppDoes().BuildServiceProvider();
+        provider.GetRequiredService<UserProfileRepository>().Insert(
+            new UserProfile { Id = "teacher", DisplayName = "Teacher", CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow });
+
+        var result = provider.GetRequiredService<QuickTeachingContextService>().CreateOrActivate(
+            new QuickTeachingContextRequest(null, "7b", "History", null, "Romans", "The republic", null, "The senate", null));
+
+        Assert.True(result.Success, result.Error);
+        var shell = provider.GetRequiredService<ShellViewModel>();
+        shell.RefreshContextLabels();
+        Assert.Equal(("7b", "Romans", "The senate"), (shell.ClassroomContextLabel, shell.SequenceContextLabel, shell.LessonContextLabel));
     }
 
     private ServiceCollection AddServicesAsAppDoes()
