@@ -290,7 +290,7 @@ public sealed partial class ShellPage
         Microsoft.UI.Xaml.Controls.Grid.SetRow(validation, 6);
         Microsoft.UI.Xaml.Controls.Grid.SetColumnSpan(validation, 2);
         contextLayout.Children.Add(validation);
-        QuickTeachingContextResult? completion = null;
+        QuickTeachingContextCompletionResult? completion = null;
         var dialog = new ContentDialog
         {
             XamlRoot = XamlRoot,
@@ -312,38 +312,44 @@ public sealed partial class ShellPage
         };
 
         // Typed names without a selected item go with a null Id, so the service creates that level.
-        // A failure keeps the dialog open with the service's message so the teacher can correct
-        // the input; the service has already rolled back whatever it created.
-        void CreateOrActivate(ContentDialog _, ContentDialogButtonClickEventArgs args)
+        // The deferral keeps the dialog open until the service answers; a failure keeps it open
+        // with the reason so the teacher can correct the input. Activating items that all existed
+        // already counts as done.
+        async void CreateOrActivate(ContentDialog _, ContentDialogButtonClickEventArgs args)
         {
-            completion = continuationService.CreateOrActivate(new QuickTeachingContextRequest(
-                (classroomName.SelectedItem as NorraVio.Models.Classroom)?.Id,
-                classroomName.Text,
-                subject.Text,
-                (sequenceName.SelectedItem as NorraVio.Models.Sequence)?.Id,
-                sequenceName.Text,
-                sequenceObjective.Text,
-                (lessonName.SelectedItem as NorraVio.Models.TeachingLesson)?.Id,
-                lessonName.Text,
-                lessonObjective.Text));
-            if (completion.Success)
-                return;
-            validation.Text = completion.Error ?? string.Empty;
-            args.Cancel = true;
+            var deferral = args.GetDeferral();
+            try
+            {
+                completion = await continuationService.CreateOrActivateAsync(new QuickTeachingContextRequest(
+                    (classroomName.SelectedItem as NorraVio.Models.Classroom)?.Id,
+                    classroomName.Text,
+                    subject.Text,
+                    (sequenceName.SelectedItem as NorraVio.Models.Sequence)?.Id,
+                    sequenceName.Text,
+                    sequenceObjective.Text,
+                    (lessonName.SelectedItem as NorraVio.Models.TeachingLesson)?.Id,
+                    lessonName.Text,
+                    lessonObjective.Text));
+                if (completion.Context.Success)
+                    return;
+                validation.Text = completion.Stage == QuickTeachingContextCompletionStage.RollbackFailed
+                    ? "The teaching context could not be completed, and items created for it could not all be removed again. Check the classroom, sequence and lesson lists."
+                    : completion.Message;
+                args.Cancel = true;
+            }
+            finally
+            {
+                deferral.Complete();
+            }
         }
         dialog.PrimaryButtonClick += CreateOrActivate;
-        // Continue creates or activates the same way. It is recorded in the flag as well as in the
-        // dialog result, and either one triggers the continuation step after a successful
-        // activation.
-        dialog.SecondaryButtonClick += (sender, args) =>
-        {
-            CreateOrActivate(sender, args);
-            continueAfterActivation = completion?.Success == true;
-        };
+        // Continue creates or activates the same way; its dialog result then triggers the
+        // continuation step after a successful activation.
+        dialog.SecondaryButtonClick += CreateOrActivate;
         var result = await dialog.ShowAsync();
         // Labels, switch options and continuation are refreshed only after a successful create or
         // activate. Cancelling or failing leaves the shell state untouched.
-        if (completion?.Success == true)
+        if (completion?.Context.Success == true)
         {
             ViewModel.RefreshContextLabels();
             await ViewModel.LoadContextSwitchOptionsAsync();

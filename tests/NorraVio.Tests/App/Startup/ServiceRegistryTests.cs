@@ -90,16 +90,16 @@ public sealed class ServiceRegistryTests : IDisposable
     }
 
     [Fact]
-    public void QuickTeachingContext_CreatesTheTypedLevelsAndTheShellShowsThem()
+    public async Task QuickTeachingContext_CreatesTheTypedLevelsAndTheShellShowsThem()
     {
         using var provider = AddServicesAsAppDoes().BuildServiceProvider();
         provider.GetRequiredService<UserProfileRepository>().Insert(
             new UserProfile { Id = "teacher", DisplayName = "Teacher", CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow });
 
-        var result = provider.GetRequiredService<QuickTeachingContextService>().CreateOrActivate(
+        var completion = await provider.GetRequiredService<QuickTeachingContextService>().CreateOrActivateAsync(
             new QuickTeachingContextRequest(null, "7b", "History", null, "Romans", "The republic", null, "The senate", null));
 
-        Assert.True(result.Success, result.Error);
+        Assert.True(completion.Context.Success, completion.Message);
         var shell = provider.GetRequiredService<ShellViewModel>();
         shell.RefreshContextLabels();
         Assert.Equal(("7b", "Romans", "The senate"), (shell.ClassroomContextLabel, shell.SequenceContextLabel, shell.LessonContextLabel));
