@@ -31,6 +31,49 @@ public sealed class QuickTeachingContextService
         _activeContext = activeContext;
     }
 
+    private readonly object _completionGate = new();
+    private bool _rollbackFailed;
+
+    /// <summary>
+    /// Runs CreateOrActivate off the calling thread, one request at a time. Invalid input gives no
+    /// stage; a failure after writing gives GeneralActivation, or RollbackFailed when removing the
+    /// items created in this call failed too. Activating items that all existed already is
+    /// reported as ExistingTargetUpdated rather than as a new setup.
+    /// </summary>
+    public Task<QuickTeachingContextCompletionResult> CreateOrActivateAsync(
+        QuickTeachingContextRequest request,
+        Action<QuickTeachingContextCompletionStage, string>? progress = null,
+        CancellationToken cancellationToken = default) =>
+        Task.Run(() =>
+        {
+            lock (_completionGate)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                if (string.IsNullOrWhiteSpace(request.ClassroomName) || string.IsNullOrWhiteSpace(request.SequenceName) || string.IsNullOrWhiteSpace(request.LessonName)
+                    || !TryValidateSelectedIds(request, out _))
+                {
+                    var invalid = CreateOrActivate(request);
+                    return new QuickTeachingContextCompletionResult(false, null, invalid.Error ?? string.Empty, invalid);
+                }
+
+                progress?.Invoke(QuickTeachingContextCompletionStage.GeneralActivation, "Setting up the classroom, sequence and lesson...");
+                _rollbackFailed = false;
+                var result = CreateOrActivate(request);
+                if (!result.Success)
+                {
+                    return new QuickTeachingContextCompletionResult(
+                        false,
+                        _rollbackFailed ? QuickTeachingContextCompletionStage.RollbackFailed : QuickTeachingContextCompletionStage.GeneralActivation,
+                        result.Error ?? "The teaching context could not be activated.",
+                        result);
+                }
+
+                return result.ClassroomCreated || result.SequenceCreated || result.LessonCreated
+                    ? new QuickTeachingContextCompletionResult(true, null, "The teaching context is ready.", result)
+                    : new QuickTeachingContextCompletionResult(false, QuickTeachingContextCompletionStage.ExistingTargetUpdated, "The existing teaching context is now active.", result);
+            }
+        }, cancellationToken);
+
     /// <summary>
     /// Names are required even when ids are given, because each level may need to be created from
     /// them.
@@ -247,9 +290,9 @@ public sealed class QuickTeachingContextService
     /// </summary>
     private void RollBack(bool lessonCreated, TeachingLesson? lesson, bool sequenceCreated, Sequence? sequence, bool classroomCreated, Classroom? classroom)
     {
-        try { if (lessonCreated && lesson is not null) _lessons.Delete(lesson.Id); } catch { /* best-effort rollback */ }
-        try { if (sequenceCreated && sequence is not null) _sequences.Delete(sequence.Id); } catch { /* best-effort rollback */ }
-        try { if (classroomCreated && classroom is not null) _classrooms.Delete(classroom.Id); } catch { /* best-effort rollback */ }
+        try { if (lessonCreated && lesson is not null) _lessons.Delete(lesson.Id); } catch { _rollbackFailed = true; /* best-effort rollback */ }
+        try { if (sequenceCreated && sequence is not null) _sequences.Delete(sequence.Id); } catch { _rollbackFailed = true; /* best-effort rollback */ }
+        try { if (classroomCreated && classroom is not null) _classrooms.Delete(classroom.Id); } catch { _rollbackFailed = true; /* best-effort rollback */ }
     }
 
     private static string? EmptyToNull(string? value) =>

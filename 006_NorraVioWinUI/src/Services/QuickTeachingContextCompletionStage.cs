@@ -1,0 +1,8 @@
+namespace NorraVio.WinUI.Services;
+
+public enum QuickTeachingContextCompletionStage
+{
+    GeneralActivation,
+    RollbackFailed,
+    ExistingTargetUpdated
+}
