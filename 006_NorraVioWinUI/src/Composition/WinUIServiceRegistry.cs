@@ -284,6 +284,7 @@ public static class WinUIServiceRegistry
         services.AddSingleton<DocumentOutputPreviewService>();
         services.AddSingleton<IDocumentPrintService, DocumentPrintService>();
         services.AddSingleton<ISoldeRenExchangeService, SoldeRenExchangeService>();
+        services.AddSingleton<ITeachingDataPortabilityService, TeachingDataPortabilityService>();
         services.AddSingleton<WorksheetExportTextFormatter>();
         services.AddSingleton<LMStudioProvider>();
         services.AddSingleton<ControlledLlamaCppProvider>();
