@@ -67,8 +67,21 @@ public sealed partial class AiPromptBuilder
         AddPlainLine(lines, BuildAudienceLine(request));
         AddLine(lines, "Performance level", request.PerformanceLevel);
         AddLine(lines, "Difficulty", request.DifficultyLevel);
-        request.Parameters["LearningYearIncluded"] = bool.FalseString;
-        request.Parameters["LearningYearOmittedReason"] = "NotRelevantForTask";
+        var contract = request.FinalResolvedLanguageContract;
+        var beginnerForeignLanguage = int.TryParse(GetParameter(request, "LearningYear"), out var year) && year is 1 or 2
+            && contract is not null
+            && !string.Equals(contract.MaterialContentLanguage, contract.TeacherFacingLanguage, StringComparison.OrdinalIgnoreCase);
+        if (beginnerForeignLanguage)
+        {
+            lines.Add("LEARNER LEVEL");
+            lines.Add($"The students are {(year == 1 ? "first" : "second")}-year learners of {contract!.MaterialContentLanguage}.");
+            lines.Add("Use high-frequency vocabulary and short, clear sentences.");
+            lines.Add("Avoid advanced question forms or complex syntax unless explicitly requested.");
+        }
+
+        request.Parameters["LearnerStagePromptIncluded"] = beginnerForeignLanguage.ToString();
+        request.Parameters["LearningYearIncluded"] = beginnerForeignLanguage.ToString();
+        request.Parameters["LearningYearOmittedReason"] = beginnerForeignLanguage ? string.Empty : "NotRelevantForTask";
         return string.Join(Environment.NewLine, lines);
     }
 
