@@ -40,7 +40,7 @@ public sealed class AiTaskServiceChainTests : IDisposable
         });
         var services = new ServiceCollection().AddSoldeRenServices(_database.DatabasePath);
         services.AddSingleton<IMachineAiConfigurationService>(_configuration);
-        services.AddSingleton<IStudentDataProtector>(new PlainProtector());
+        services.AddSingleton<IStudentDataProtector>(new PassThroughStudentDataProtector());
         _services = services.BuildServiceProvider();
     }
 
@@ -75,16 +75,6 @@ public sealed class AiTaskServiceChainTests : IDisposable
         Assert.False(result.Success);
         Assert.Equal(AiErrorKind.SafetyBlocked, result.ErrorKind);
         Assert.Contains("not local", result.ErrorMessage);
-    }
-
-    /// <summary>
-    /// DPAPI exists only on Windows; the vault gets a pass-through protector.
-    /// </summary>
-    private sealed class PlainProtector : IStudentDataProtector
-    {
-        public byte[] Protect(ReadOnlySpan<byte> plaintext) => plaintext.ToArray();
-
-        public byte[] Unprotect(ReadOnlySpan<byte> ciphertext) => ciphertext.ToArray();
     }
 
     public void Dispose()

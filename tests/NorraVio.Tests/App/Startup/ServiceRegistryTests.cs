@@ -1,3 +1,4 @@
+using NorraVio.Tests.Support;
 using System.Reflection;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
@@ -116,7 +117,7 @@ public sealed class ServiceRegistryTests : IDisposable
         var services = new ServiceCollection();
         WinUIServiceRegistry.AddSoldeRenServices(services, preparation.TeachingDatabasePath, store, preparation.StartupEvidence);
         // DPAPI exists only on Windows; the vault gets a pass-through protector here.
-        services.AddSingleton<IStudentDataProtector, PlainProtector>();
+        services.AddSingleton<IStudentDataProtector, PassThroughStudentDataProtector>();
         return services;
     }
 
@@ -185,11 +186,5 @@ public sealed class ServiceRegistryTests : IDisposable
         }
 
         return type.IsGenericType && type.GetGenericArguments().Any(IsWinUiType);
-    }
-
-    private sealed class PlainProtector : IStudentDataProtector
-    {
-        public byte[] Protect(ReadOnlySpan<byte> plaintext) => plaintext.ToArray();
-        public byte[] Unprotect(ReadOnlySpan<byte> ciphertext) => ciphertext.ToArray();
     }
 }

@@ -1,3 +1,4 @@
+using NorraVio.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
 using NorraVio.Repositories;
 using NorraVio.Tests.App.Ai;
@@ -18,7 +19,7 @@ public sealed class MaterialViewModelTests
         TestMachineAiConfiguration.IsolateDataRoot();
         using var db = new TeachingDatabase();
         var collection = new ServiceCollection().AddSoldeRenServices(db.DatabasePath);
-        collection.AddSingleton<IStudentDataProtector>(new PlainProtector());
+        collection.AddSingleton<IStudentDataProtector>(new PassThroughStudentDataProtector());
         using var services = collection.BuildServiceProvider();
         var viewModel = services.GetRequiredService<MaterialViewModel>();
         viewModel.Subject = "Mathematics";
@@ -39,13 +40,5 @@ public sealed class MaterialViewModelTests
         Assert.Contains("Half of 8", saved.Content);
         Assert.Contains("Half of 8", copy.Content);
         Assert.NotEqual(saved.Title, copy.Title);
-    }
-
-    /// <summary>DPAPI exists only on Windows; the vault gets a pass-through protector.</summary>
-    private sealed class PlainProtector : IStudentDataProtector
-    {
-        public byte[] Protect(ReadOnlySpan<byte> plaintext) => plaintext.ToArray();
-
-        public byte[] Unprotect(ReadOnlySpan<byte> ciphertext) => ciphertext.ToArray();
     }
 }

@@ -1,3 +1,4 @@
+using NorraVio.Tests.Support;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using NorraVio.Repositories;
@@ -27,8 +28,7 @@ public sealed class PlanningEditorTests : IDisposable
         AppContext.SetData("NorraVio.IsolatedTestDataRoot", root);
         var bootstrap = new ApplicationBootstrapStore(Path.Combine(root, "application_state.sqlite"));
         var services = new ServiceCollection().AddSoldeRenServices(_db.DatabasePath, bootstrap);
-        services.AddSingleton<IStudentDataProtector, PlainProtector>();
-        services.AddSingleton(new InstitutionSuggestionService(CreateEmptyInstitutionCatalog(root)));
+        services.AddSingleton<IStudentDataProtector, PassThroughStudentDataProtector>();
         _services = services.BuildServiceProvider();
     }
 
@@ -37,32 +37,6 @@ public sealed class PlanningEditorTests : IDisposable
         _services.Dispose();
         AppContext.SetData("NorraVio.IsolatedTestDataRoot", null);
         _db.Dispose();
-    }
-
-    /// <summary>DPAPI exists only on Windows; the vault gets a pass-through protector.</summary>
-    private sealed class PlainProtector : IStudentDataProtector
-    {
-        public byte[] Protect(ReadOnlySpan<byte> plaintext) => plaintext.ToArray();
-
-        public byte[] Unprotect(ReadOnlySpan<byte> ciphertext) => ciphertext.ToArray();
-    }
-
-    /// <summary>
-    /// The app reads its institution catalog from Assets/World, which the repository does not ship;
-    /// an empty catalog with the same tables stands in.
-    /// </summary>
-    private static string CreateEmptyInstitutionCatalog(string folder)
-    {
-        var path = Path.Combine(folder, "institution-catalog.sqlite");
-        using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "CREATE TABLE country_catalog (country_code TEXT, country_name_en TEXT);"
-            + "CREATE TABLE geography (country_code TEXT, subdivision_code TEXT, local_name TEXT);"
-            + "CREATE TABLE school_types (school_type_id TEXT, country_code TEXT, subdivision_code TEXT, local_name TEXT);"
-            + "CREATE TABLE subjects (school_type_id TEXT, country_code TEXT, subdivision_code TEXT, local_name TEXT);";
-        command.ExecuteNonQuery();
-        return path;
     }
 
     private T Get<T>() where T : notnull => _services.GetRequiredService<T>();

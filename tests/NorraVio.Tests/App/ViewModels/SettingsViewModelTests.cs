@@ -1,3 +1,4 @@
+using NorraVio.Tests.Support;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using NorraVio.Repositories;
@@ -34,21 +35,9 @@ public sealed class SettingsViewModelTests : IDisposable
     private async Task<ServiceProvider> BuildServicesAsync(TeachingDatabase db)
     {
         Directory.CreateDirectory(_root);
-        var catalog = Path.Combine(_root, "catalog.sqlite");
-        using (var connection = new SqliteConnection($"Data Source={catalog};Pooling=False"))
-        {
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = "CREATE TABLE country_catalog (country_code TEXT, country_name_en TEXT);"
-                + "CREATE TABLE geography (country_code TEXT, subdivision_code TEXT, local_name TEXT);"
-                + "CREATE TABLE school_types (school_type_id TEXT, country_code TEXT, subdivision_code TEXT, local_name TEXT);";
-            command.ExecuteNonQuery();
-        }
-
         var provider = new ServiceCollection()
             .AddSoldeRenServices(db.DatabasePath)
-            .AddSingleton<IStudentDataProtector, PlainProtector>()
-            .AddSingleton(new InstitutionSuggestionService(catalog))
+            .AddSingleton<IStudentDataProtector, PassThroughStudentDataProtector>()
             .BuildServiceProvider();
         await provider.GetRequiredService<IMachineAiConfigurationService>().InitializeAsync();
         return provider;
@@ -92,11 +81,5 @@ public sealed class SettingsViewModelTests : IDisposable
 
         settings.LlamaCppVisionImageMaxTokens = 3000;
         Assert.Equal(("Custom", 3000), (settings.LlamaCppVisionDetailLevel, settings.LlamaCppVisionImageMaxTokens));
-    }
-
-    private sealed class PlainProtector : IStudentDataProtector
-    {
-        public byte[] Protect(ReadOnlySpan<byte> plaintext) => plaintext.ToArray();
-        public byte[] Unprotect(ReadOnlySpan<byte> ciphertext) => ciphertext.ToArray();
     }
 }

@@ -1,3 +1,4 @@
+using NorraVio.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
 using NorraVio.Tests.App.Data;
 using NorraVio.WinUI.Composition;
@@ -24,7 +25,7 @@ public sealed class WorksheetStudioViewModelTests : IDisposable
         AppContext.SetData("NorraVio.IsolatedTestDataRoot", root);
         var bootstrap = new ApplicationBootstrapStore(Path.Combine(root, "application_state.sqlite"));
         _services = new ServiceCollection().AddSoldeRenServices(_db.DatabasePath, bootstrap)
-            .AddSingleton<IStudentDataProtector, PlainProtector>().BuildServiceProvider();
+            .AddSingleton<IStudentDataProtector, PassThroughStudentDataProtector>().BuildServiceProvider();
     }
 
     public void Dispose()
@@ -86,11 +87,5 @@ public sealed class WorksheetStudioViewModelTests : IDisposable
 
         Assert.Equal("Enter a worksheet title before saving.", studio.StatusText);
         Assert.Equal(0, _db.Count("teaching_worksheets"));
-    }
-
-    private sealed class PlainProtector : IStudentDataProtector
-    {
-        public byte[] Protect(ReadOnlySpan<byte> plaintext) => plaintext.ToArray();
-        public byte[] Unprotect(ReadOnlySpan<byte> ciphertext) => ciphertext.ToArray();
     }
 }

@@ -1,3 +1,4 @@
+using NorraVio.Tests.Support;
 using NorraVio.Application.Ai;
 using NorraVio.Models;
 using NorraVio.Repositories;
@@ -24,7 +25,7 @@ public sealed class ReportGenerationServiceTests : IDisposable
 
     public ReportGenerationServiceTests()
     {
-        _vault = new StudentDataVault(new PlainProtector(), Path.Combine(Path.GetDirectoryName(_db.DatabasePath)!, "vault.sqlite"));
+        _vault = new StudentDataVault(new PassThroughStudentDataProtector(), Path.Combine(Path.GetDirectoryName(_db.DatabasePath)!, "vault.sqlite"));
         var students = new StudentProfileRepository(_db.Connections, _vault);
         _projects = new ReportProjectRepository(_db.Connections, _vault);
         _classroomId = _db.AddClassroom();
@@ -114,11 +115,5 @@ public sealed class ReportGenerationServiceTests : IDisposable
         public string InitializationCode => string.Empty;
         public Task<MachineAiConfigurationInitializationResult> InitializeAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task<MachineAiConfigurationSaveResult> UpdateAsync(MachineAiConfiguration configuration, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-    }
-
-    private sealed class PlainProtector : IStudentDataProtector
-    {
-        public byte[] Protect(ReadOnlySpan<byte> plaintext) => plaintext.ToArray();
-        public byte[] Unprotect(ReadOnlySpan<byte> ciphertext) => ciphertext.ToArray();
     }
 }
