@@ -138,58 +138,6 @@ public sealed partial class SettingsPage : Page
         }
     }
 
-    private async void PipelinePrimaryAction_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is not FrameworkElement { Tag: { } tag } || tag.ToString() is not string kindText)
-        {
-            return;
-        }
-
-        // Tag must hold an AiPipelineKind member name; any other text throws from Enum.Parse
-        // inside this async void handler.
-#if false
-        var kind = Enum.Parse<AiPipelineKind>(kindText);
-        var module = ViewModel.PreferredModuleForPipelineKind(kind);
-        // Cloud providers and kinds with no preferred module go to the AI settings dialog instead
-        // of selecting a local installation.
-        if (module is null || ViewModel.UsesCloudProvider(kind))
-        {
-            await ShowAiSettingsAsync();
-            return;
-        }
-
-        var candidate = GetInstalledCandidate(module);
-        // With no installed candidate, module management opens so the user can install one.
-        if (candidate is null)
-        {
-            await ShowModuleManagementDialogAsync(kind);
-            return;
-        }
-
-        try
-        {
-            if (module.CommunicationContract == AiConnectorCommunicationContract.OpenAiCompatibleHttp)
-            {
-                // Only OpenAI-compatible HTTP modules carry a llama.cpp default device; when the
-                // store drops a device that does not fit the candidate, the view model's copy is
-                // cleared to match.
-                var changed = await NorraVio.WinUI.Services.Ai.LlamaCpp.LlamaCppManagedRuntimeStore
-                    .DiscardWrongModelDefaultDeviceForCandidateAsync(candidate, ViewModel.LlamaCppDefaultDevice, default);
-                if (changed) ViewModel.ClearLlamaCppDefaultDevice();
-            }
-            // The candidate is selected before the reload so that the reloaded text configuration
-            // picks up the new version.
-            NorraVio.WinUI.Services.Ai.Runtime.AiInstalledModuleRegistry.SelectPreferredCandidateForModule(
-                module.Kind, candidate.ModuleVersion);
-            await ViewModel.ReloadTextAiConfigurationAsync();
-        }
-        catch (Exception error)
-        {
-            ViewModel.SetStatus("Installation selection failed: " + error.Message);
-        }
-#endif
-    }
-
     private async void PipelineSettings_Click(object sender, RoutedEventArgs e) => await ShowAiSettingsAsync();
 
     private void PipelineSetupAssistant_Click(object sender, RoutedEventArgs e)
