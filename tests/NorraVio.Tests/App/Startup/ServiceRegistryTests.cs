@@ -23,17 +23,6 @@ public sealed class ServiceRegistryTests : IDisposable
 {
     private const string DataRootSwitch = "NorraVio.IsolatedTestDataRoot";
 
-    /// <summary>
-    /// These read the normative V2 repository schemas from Assets/Ai/Schemas/V2, which the
-    /// repository does not hold; nothing in the app resolves them.
-    /// </summary>
-    private static readonly HashSet<Type> NeedsRepositoryV2Schemas =
-    [
-        typeof(IAiRepositorySchemaValidator),
-        typeof(IAiRepositoryV2DocumentParser),
-        typeof(IAiArtifactPackageInstaller)
-    ];
-
     private readonly string _root = Path.Combine(Path.GetTempPath(), "norravio-registry-" + Guid.NewGuid().ToString("N"));
 
     public ServiceRegistryTests() => AppContext.SetData(DataRootSwitch, _root);
@@ -60,7 +49,6 @@ public sealed class ServiceRegistryTests : IDisposable
         {
             if (serviceType.IsGenericTypeDefinition
                 || NeedsWinUi(serviceType, implementations, [])
-                || NeedsRepositoryV2Schemas.Contains(serviceType)
                 || serviceType == typeof(IStudentDataProtector))
                 continue;
             try
