@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using NorraVio.WinUI.Services.Ai;
 
 namespace NorraVio.WinUI.Services.Audio;
 
@@ -22,50 +22,21 @@ public sealed partial class AudioChunkingService
             return Array.Empty<TimeSpan>();
         }
 
-        var startInfo = new ProcessStartInfo
+        var run = await CliProcess.RunAsync(
+            ffmpegPath,
+            new[] { "-hide_banner", "-nostdin", "-i", sourceFilePath, "-vn", "-af", "silencedetect=noise=-35dB:d=0.4", "-f", "null", "-" },
+            QuietPointDetectionTimeout,
+            cancellationToken);
+        if (run.TimedOut)
         {
-            FileName = ffmpegPath,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true
-        };
-        foreach (var argument in new[] { "-hide_banner", "-nostdin", "-i", sourceFilePath, "-vn", "-af", "silencedetect=noise=-35dB:d=0.4", "-f", "null", "-" })
-        {
-            startInfo.ArgumentList.Add(argument);
-        }
-
-        using var process = Process.Start(startInfo);
-        if (process is null)
-        {
-            return Array.Empty<TimeSpan>();
-        }
-
-        try
-        {
-            using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            timeoutCts.CancelAfter(QuietPointDetectionTimeout);
-            // silencedetect writes its findings to stderr; stdout is drained so neither pipe blocks.
-            var outputTask = process.StandardOutput.ReadToEndAsync(timeoutCts.Token);
-            var errorTask = process.StandardError.ReadToEndAsync(timeoutCts.Token);
-            await process.WaitForExitAsync(timeoutCts.Token);
-            await outputTask;
-            var error = await errorTask;
-            return process.ExitCode == 0 ? ParseSilenceMidpoints(error) : Array.Empty<TimeSpan>();
-        }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
-        {
-            await AudioChildProcessTerminator.KillAsync(process, "ffmpeg-silencedetect");
             await AudioProcessTraceLogger.TraceAsync(attemptId, "audio-external-process-timeout", new Dictionary<string, string?>
             {
                 ["tool"] = "ffmpeg-silencedetect"
             }, CancellationToken.None);
             return Array.Empty<TimeSpan>();
         }
-        catch (OperationCanceledException)
-        {
-            await AudioChildProcessTerminator.KillAsync(process, "ffmpeg-silencedetect");
-            throw;
-        }
+
+        // silencedetect writes its findings to stderr.
+        return run.ExitCode == 0 ? ParseSilenceMidpoints(run.Stderr) : Array.Empty<TimeSpan>();
     }
 }
