@@ -16,7 +16,7 @@ public sealed class TeachingDatabaseBackupServiceTests : IDisposable
     {
         Directory.CreateDirectory(_folder);
         var databasePath = Path.Combine(_folder, "teaching.db");
-        Execute(databasePath, "CREATE TABLE user_profiles(id TEXT PRIMARY KEY, created_at TEXT NOT NULL); INSERT INTO user_profiles VALUES ('db-1', '2026-01-01'); CREATE TABLE backup_probe(value TEXT); INSERT INTO backup_probe VALUES ('kept');");
+        TestDatabase.Execute(databasePath, "CREATE TABLE user_profiles(id TEXT PRIMARY KEY, created_at TEXT NOT NULL); INSERT INTO user_profiles VALUES ('db-1', '2026-01-01'); CREATE TABLE backup_probe(value TEXT); INSERT INTO backup_probe VALUES ('kept');");
         _store = new ApplicationBootstrapStore(Path.Combine(_folder, "application_state.sqlite"));
         _store.Initialize();
         _store.SaveBackupSettings(_store.GetBackupSettings() with { LocalBackupRepositoryPath = Path.Combine(_folder, "Backups") });
@@ -41,7 +41,7 @@ public sealed class TeachingDatabaseBackupServiceTests : IDisposable
         var restoredPath = Path.Combine(_folder, "restored", "teaching.db");
         _backups.Restore(backup, _profile with { DatabasePath = restoredPath });
 
-        Assert.Equal("kept", Scalar(restoredPath, "SELECT value FROM backup_probe;"));
+        Assert.Equal("kept", TestDatabase.Scalar(restoredPath, "SELECT value FROM backup_probe;"));
     }
 
     [Fact]
@@ -50,23 +50,5 @@ public sealed class TeachingDatabaseBackupServiceTests : IDisposable
         var backup = _backups.CreateBackup(_profile, TeachingDatabaseBackupType.Manual);
 
         Assert.Throws<InvalidDataException>(() => _backups.Restore(backup, _profile with { LogicalDatabaseId = "other", DatabasePath = Path.Combine(_folder, "x", "teaching.db") }));
-    }
-
-    private static void Execute(string path, string sql)
-    {
-        using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-    }
-
-    private static object? Scalar(string path, string sql)
-    {
-        using var connection = new SqliteConnection($"Data Source={path};Pooling=False;Mode=ReadOnly");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        return command.ExecuteScalar();
     }
 }

@@ -18,7 +18,7 @@ public sealed class TeachingDatabaseRelocationServiceTests : IDisposable
     {
         var source = Path.Combine(_folder, "old", "teaching.db");
         Directory.CreateDirectory(Path.GetDirectoryName(source)!);
-        Execute(source, "CREATE TABLE user_profiles(id TEXT PRIMARY KEY, created_at TEXT NOT NULL); INSERT INTO user_profiles VALUES ('db-1', '2026-01-01'); CREATE TABLE probe(value TEXT); INSERT INTO probe VALUES ('kept');");
+        TestDatabase.Execute(source, "CREATE TABLE user_profiles(id TEXT PRIMARY KEY, created_at TEXT NOT NULL); INSERT INTO user_profiles VALUES ('db-1', '2026-01-01'); CREATE TABLE probe(value TEXT); INSERT INTO probe VALUES ('kept');");
         _store = new ApplicationBootstrapStore(Path.Combine(_folder, "application_state.sqlite"));
         _store.Initialize();
         _store.SaveBackupSettings(_store.GetBackupSettings() with { LocalBackupRepositoryPath = Path.Combine(_folder, "Backups") });
@@ -41,7 +41,7 @@ public sealed class TeachingDatabaseRelocationServiceTests : IDisposable
 
         Assert.True(result.Success, result.SafeMessage);
         var moved = Path.Combine(_target, TeachingDatabaseLocationPolicy.DatabaseFileName);
-        Assert.Equal("kept", Scalar(moved, "SELECT value FROM probe;"));
+        Assert.Equal("kept", TestDatabase.Scalar(moved, "SELECT value FROM probe;"));
         Assert.False(File.Exists(_profile.DatabasePath));
         Assert.Equal(moved, _store.GetDataProfiles().Single().DatabasePath, ignoreCase: true);
         Assert.Empty(_store.GetPendingRecoveryEntries());
@@ -51,7 +51,7 @@ public sealed class TeachingDatabaseRelocationServiceTests : IDisposable
     public void Relocate_RefusesADestinationHoldingAnotherDatabase()
     {
         Directory.CreateDirectory(_target);
-        Execute(Path.Combine(_target, TeachingDatabaseLocationPolicy.DatabaseFileName), "CREATE TABLE user_profiles(id TEXT PRIMARY KEY, created_at TEXT NOT NULL); INSERT INTO user_profiles VALUES ('db-2', '2026-01-01');");
+        TestDatabase.Execute(Path.Combine(_target, TeachingDatabaseLocationPolicy.DatabaseFileName), "CREATE TABLE user_profiles(id TEXT PRIMARY KEY, created_at TEXT NOT NULL); INSERT INTO user_profiles VALUES ('db-2', '2026-01-01');");
 
         var result = _service.Relocate(_profile, TeachingDatabaseStorageScope.Custom, _target);
 
@@ -73,26 +73,8 @@ public sealed class TeachingDatabaseRelocationServiceTests : IDisposable
 
         var live = _store.GetDataProfiles().Single().DatabasePath;
         Assert.Equal(endsAtDestination ? Path.Combine(_target, TeachingDatabaseLocationPolicy.DatabaseFileName) : _profile.DatabasePath, live, ignoreCase: true);
-        Assert.Equal("kept", Scalar(live, "SELECT value FROM probe;"));
+        Assert.Equal("kept", TestDatabase.Scalar(live, "SELECT value FROM probe;"));
         Assert.Equal(endsAtDestination, !File.Exists(_profile.DatabasePath));
         Assert.Empty(_store.GetPendingRecoveryEntries());
-    }
-
-    private static void Execute(string path, string sql)
-    {
-        using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-    }
-
-    private static object? Scalar(string path, string sql)
-    {
-        using var connection = new SqliteConnection($"Data Source={path};Pooling=False;Mode=ReadOnly");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        return command.ExecuteScalar();
     }
 }
