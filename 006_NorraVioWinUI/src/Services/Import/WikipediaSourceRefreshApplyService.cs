@@ -2,7 +2,7 @@ namespace NorraVio.WinUI.Services.Import;
 using NorraVio.WinUI.Models;
 using NorraVio.Repositories;
 
-public sealed class ContextItemRepositoryWriter : IContextItemWriter { private readonly ContextItemRepository _repository; public ContextItemRepositoryWriter(ContextItemRepository repository) { _repository = repository; } public void UpdateOrInsert(ContextItem item) => _repository.UpdateOrInsert(item); }
+public sealed class ContextItemRepositoryWriter : IContextItemWriter { private readonly ContextManagerService _contextManagerService; public ContextItemRepositoryWriter(ContextManagerService contextManagerService) { _contextManagerService = contextManagerService; } public void UpdateOrInsert(ContextItem item) => _contextManagerService.PersistUpdatedItemWithData(item); }
 public sealed class WikipediaSourceRefreshApplyService
 {
     private readonly IContextItemWriter _writer;

@@ -511,7 +511,7 @@ public sealed partial class ContextItemDetailsWindow : Window, ICloseGuard
         _item.FilePath = result.Resource.OriginalFilePath;
         _item.MetadataJson = WebPageMetadata.MergeRefresh(_item.MetadataJson, result.Resource.WebPage, DateTime.UtcNow, webPageWasEdited);
         _item.UpdatedAt = DateTime.UtcNow;
-        App.Services.GetRequiredService<NorraVio.Repositories.ContextItemRepository>().UpdateOrInsert(_item);
+        App.Services.GetRequiredService<ContextManagerService>().PersistUpdatedItemWithData(_item);
         ViewModel.Initialize(_item);
         App.Services.GetRequiredService<ContextManagerViewModel>().StatusText = "Website source refreshed.";
     }
