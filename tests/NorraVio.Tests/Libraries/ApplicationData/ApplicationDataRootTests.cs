@@ -5,13 +5,21 @@ namespace NorraVio.Tests.Libraries.ApplicationData;
 
 public sealed class ApplicationDataRootTests
 {
-    [Fact]
-    public void GetPath_JoinsSegmentsUnderTheDataRoot()
-    {
-        var expectedRoot = AppContext.GetData("NorraVio.IsolatedTestDataRoot") as string
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorraVio");
+    private const string DataRootSwitch = "NorraVio.IsolatedTestDataRoot";
 
-        Assert.Equal(expectedRoot, ApplicationDataRoot.GetPath());
-        Assert.Equal(Path.Combine(expectedRoot, "Entitlements", "beta.key.dpapi"), ApplicationDataRoot.GetPath("Entitlements", "beta.key.dpapi"));
+    [Fact]
+    public void TheIsolationSwitchReplacesTheDataRootUnderWhichSegmentsAreJoined()
+    {
+        var previous = AppContext.GetData(DataRootSwitch);
+        AppContext.SetData(DataRootSwitch, "isolated-root");
+        try
+        {
+            Assert.Equal("isolated-root", ApplicationDataRoot.GetPath());
+            Assert.Equal("isolated-root/Entitlements/beta.key.dpapi".Replace('/', Path.DirectorySeparatorChar), ApplicationDataRoot.GetPath("Entitlements", "beta.key.dpapi"));
+        }
+        finally
+        {
+            AppContext.SetData(DataRootSwitch, previous);
+        }
     }
 }

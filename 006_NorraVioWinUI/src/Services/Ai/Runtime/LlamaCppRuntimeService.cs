@@ -57,8 +57,8 @@ public sealed partial class LlamaCppRuntimeService : ILlamaCppRuntimeService, ID
             return devices;
         }
 
-        var output = await RunToCompletionAsync(executable, ["--list-devices"], TimeSpan.FromSeconds(30), ct);
-        foreach (var line in output.Split('\n'))
+        var run = await CliProcess.RunAsync(executable, ["--list-devices"], TimeSpan.FromSeconds(30), ct);
+        foreach (var line in (run.Stdout + "\n" + run.Stderr).Split('\n'))
         {
             var match = DeviceLinePattern().Match(line);
             if (!match.Success)
@@ -731,47 +731,23 @@ public sealed partial class LlamaCppRuntimeService : ILlamaCppRuntimeService, ID
         }
     }
 
-    private static async Task<string> RunToCompletionAsync(string executable, IReadOnlyList<string> arguments, TimeSpan timeout, CancellationToken ct)
+    private static LlamaCppRuntimeStatus CopyStatus(LlamaCppRuntimeStatus status) => new()
     {
-        using var process = new Process
-        {
-            StartInfo = new ProcessStartInfo
-            {
-                FileName = executable,
-                WorkingDirectory = Path.GetDirectoryName(executable) ?? string.Empty,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                CreateNoWindow = true
-            }
-        };
-        foreach (var argument in arguments)
-        {
-            process.StartInfo.ArgumentList.Add(argument);
-        }
-
-        try
-        {
-            process.Start();
-            var stdout = process.StandardOutput.ReadToEndAsync(ct);
-            var stderr = process.StandardError.ReadToEndAsync(ct);
-            using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            timeoutCts.CancelAfter(timeout);
-            await process.WaitForExitAsync(timeoutCts.Token);
-            return await stdout + "\n" + await stderr;
-        }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or OperationCanceledException)
-        {
-            try { if (!process.HasExited) process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-            ct.ThrowIfCancellationRequested();
-            return string.Empty;
-        }
-    }
-
-    private static LlamaCppRuntimeStatus CopyStatus(LlamaCppRuntimeStatus status)
-        => (LlamaCppRuntimeStatus)typeof(LlamaCppRuntimeStatus)
-            .GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-            .Invoke(status, null)!;
+        State = status.State, Port = status.Port, ExecutablePath = status.ExecutablePath,
+        ModelPath = status.ModelPath, ModelTier = status.ModelTier, ContextSize = status.ContextSize,
+        ProcessId = status.ProcessId, ProcessStartTimeUtcTicks = status.ProcessStartTimeUtcTicks,
+        IsOwnedProcess = status.IsOwnedProcess, IsRepositoryPlanAuthorized = status.IsRepositoryPlanAuthorized,
+        RequestedDeviceId = status.RequestedDeviceId, RuntimeInstanceId = status.RuntimeInstanceId,
+        LoadDurationMs = status.LoadDurationMs, HealthCheckResult = status.HealthCheckResult,
+        Message = status.Message, DeviceId = status.DeviceId, DeviceBackend = status.DeviceBackend,
+        DeviceName = status.DeviceName, DeviceWarning = status.DeviceWarning,
+        MmprojOffloadDisabled = status.MmprojOffloadDisabled, Modality = status.Modality,
+        MmprojPath = status.MmprojPath, VisionDetailLevel = status.VisionDetailLevel,
+        VisionImageMinTokens = status.VisionImageMinTokens, VisionImageMaxTokens = status.VisionImageMaxTokens,
+        VisionBatchSize = status.VisionBatchSize, VisionUBatchSize = status.VisionUBatchSize,
+        ExitCode = status.ExitCode, LastStdoutLines = status.LastStdoutLines,
+        LastStderrLines = status.LastStderrLines
+    };
 
     [GeneratedRegex(@"^\s*(?<id>[A-Za-z]+\d+):\s*(?<name>.+?)\s*\((?<total>\d+)\s*MiB,\s*(?<free>\d+)\s*MiB free\)", RegexOptions.CultureInvariant)]
     private static partial Regex DeviceLinePattern();
