@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using NorraVio.Application.CostEstimation;
 using NorraVio.Models;
 using NorraVio.WinUI.Controls;
 using NorraVio.WinUI.Helpers;
@@ -14,7 +15,9 @@ using NorraVio.WinUI.Models.Ai;
 using NorraVio.WinUI.Services.Ai;
 using NorraVio.WinUI.Services.Ai.Runtime;
 using NorraVio.WinUI.Services.Materials;
+using NorraVio.WinUI.Services.WebSources;
 using NorraVio.WinUI.Views;
+using CoreRuntime = NorraVio.Application.Ai.Runtime;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
@@ -35,6 +38,51 @@ namespace NorraVio.WinUI.Controls;
 public sealed partial class ContextManagerPanel : UserControl
 {
     private bool _pendingRemovalSnapshotVisible;
+
+    private async void UndoPendingRemoval_Click(object sender, RoutedEventArgs e)
+    {
+        // The snapshot is only checked for presence; the restore call below can still yield null,
+        // which gets the same message.
+        if (ViewModel.PendingRemoval is not { } snapshot)
+        {
+            ViewModel.StatusText = "There is no recently removed file to restore.";
+            return;
+        }
+
+        var restored = ViewModel.RestorePendingRemoval();
+        if (restored is null)
+        {
+            ViewModel.StatusText = "There is no recently removed file to restore.";
+            return;
+        }
+
+        // Source folders get a re-validation notice, and every other item type is reported as
+        // republished; the item type is compared without regard to case.
+        PendingRemovalText.Text =
+            string.Equals(restored.ItemType, "Source Folder", StringComparison.OrdinalIgnoreCase)
+                ? $"Restored {restored.DisplayName}. StudyPilot will re-validate the folder before using it."
+                : $"Restored {restored.DisplayName}. I republished it automatically to reconcile the filtered contexts and RAG index. Always verify the current context state before using it for decisions.";
+        // The flag keeps the restored notice visible through the refresh; the transient display
+        // may then hide it again.
+        _pendingRemovalSnapshotVisible = true;
+        RefreshPendingRemovalUi();
+        await ShowTransientPendingRemovalIfApplicableAsync();
+    }
+
+    private async void AddNoteToSectionButton_Click(object sender, RoutedEventArgs e)
+        => await AddResourceToSectionAsync(ContextAddResourceKind.Note);
+
+    private async void AddFileToSectionButton_Click(object sender, RoutedEventArgs e)
+        => await AddResourceToSectionAsync(ContextAddResourceKind.File);
+
+    private async void AddScanToSectionButton_Click(object sender, RoutedEventArgs e)
+        => await AddResourceToSectionAsync(ContextAddResourceKind.Scan);
+
+    private async void AddWebsiteToSectionButton_Click(object sender, RoutedEventArgs e)
+        => await AddResourceToSectionAsync(ContextAddResourceKind.Website);
+
+    private async void AddWikipediaToSectionButton_Click(object sender, RoutedEventArgs e)
+        => await AddResourceToSectionAsync(ContextAddResourceKind.Wikipedia);
 
     private async Task AddResourceToSectionAsync(ContextAddResourceKind kind)
     {
@@ -223,6 +271,13 @@ public sealed partial class ContextManagerPanel : UserControl
         return await ShowCreateOrQueueDialogAsync(draft, style, targetLabel);
     }
 
+    private async void UndoButton_Click(object sender, RoutedEventArgs e)
+    {
+        var result = await ViewModel.UndoLastOperationAsync();
+        ViewModel.StatusText = result.StatusMessage;
+        await PublishShellChangedAsync();
+    }
+
     private async Task ShowContextDetailsDialogAsync(ContextResourceViewModel resource)
     {
         if (XamlRoot is null)
@@ -376,6 +431,16 @@ public sealed partial class ContextManagerPanel : UserControl
         await PublishShellChangedAsync();
     }
 
+    private async void CopyToContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (!PrepareCopyDestinationPlanningIfAllowed() || sender is not MenuFlyoutItem { Tag: ContextAddResourceViewModel resource })
+        {
+            return;
+        }
+
+        await ShowDuplicateContextDialogAsync(resource);
+    }
+
     private async Task ShowDuplicateContextDialogAsync(ContextAddResourceViewModel resource)
     {
         if (XamlRoot is null)
@@ -463,6 +528,64 @@ public sealed partial class ContextManagerPanel : UserControl
 
         // The rebuild is queued unless the teacher picked "Copy, defer rebuild".
         var result = await ViewModel.CopyResourceAsync(resource, plan, queueRebuild: response != ContentDialogResult.Secondary);
+        ViewModel.StatusText = result.StatusMessage;
+        await PublishShellChangedAsync();
+    }
+
+    private async void RenameContextMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        // Metadata editing is checked before the sender, and nothing happens when the panel is not
+        // attached to a XAML tree.
+        if (!PrepareMetadataEditingIfAllowed() || sender is not MenuFlyoutItem { Tag: ContextAddResourceViewModel resource } || XamlRoot is null)
+        {
+            return;
+        }
+
+        var input = new TextBox
+        {
+            Text = resource.EditableTitle,
+            PlaceholderText = "Active context title"
+        };
+        var panel = new StackPanel
+        {
+            Spacing = 10,
+            Children =
+            {
+                new TextBlock
+                {
+                    Text = $"Type: {resource.TypeBadge}",
+                    Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["CaptionTextBlockStyle"],
+                    Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"]
+                },
+                new TextBlock
+                {
+                    Text = "The source URL, file path, and stored content will stay unchanged.",
+                    Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["CaptionTextBlockStyle"],
+                    Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"],
+                    TextWrapping = TextWrapping.WrapWholeWords
+                },
+                input
+            }
+        };
+
+        var dialog = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            Title = "Rename context",
+            Content = panel,
+            PrimaryButtonText = "Save",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary
+        };
+
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary)
+        {
+            return;
+        }
+
+        // The text is passed as typed, including empty or whitespace; any validation happens in
+        // the view model.
+        var result = await ViewModel.RenameResourceAsync(resource, input.Text);
         ViewModel.StatusText = result.StatusMessage;
         await PublishShellChangedAsync();
     }

@@ -26,7 +26,9 @@ namespace NorraVio.WinUI.Views;
 /// <summary>
 /// Earlier copies of members the page keeps elsewhere (InstallRecommendedAssetAsync,
 /// LlmSetupAssistantApplyHardwareRecommendation_Click, RefreshModelLibraryPanelAsync,
-/// PromptStudentVaultImportAsync); kept out of the build.
+/// PromptStudentVaultImportAsync, ConfirmDatabaseMoveAsync, ManageBackups_Click with "Verify
+/// selected" and "Validate/restore into another empty folder", OpenExistingPath, the text setup
+/// draft, the file and folder pickers, an empty LogModelLibraryEvent); kept out of the build.
 /// </summary>
 public sealed partial class SettingsPage
 {
@@ -360,5 +362,369 @@ public sealed partial class SettingsPage
         return (await dialog.ShowAsync()) == ContentDialogResult.Primary
             ? (true, replacePersonalDataCheckBox?.IsChecked == true, acceptLossyImportCheckBox?.IsChecked == true)
             : null;
+    }
+
+    private static void LogModelLibraryEvent(string eventName, string metadata = "")
+    {
+    }
+
+    private void OpenExistingPath(string path, string missingMessage)
+    {
+        // Accepts a file or a directory; a missing path shows a message instead of starting a
+        // process.
+        if (!Directory.Exists(path) && !File.Exists(path))
+        {
+            // The dialog task is discarded because this method is synchronous; a failure when
+            // showing it is not observed.
+            _ = ShowMessageDialogAsync("Local Model Folder", missingMessage);
+            return;
+        }
+
+        try
+        {
+            // UseShellExecute opens the path with its associated shell handler, such as Explorer
+            // for folders; on .NET 8 it defaults to false.
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = path,
+                UseShellExecute = true
+            });
+        }
+        catch (Exception ex)
+        {
+            _ = ShowMessageDialogAsync("Local Model Folder", ex.Message);
+        }
+    }
+
+    private async Task<bool> ConfirmDatabaseMoveAsync(string newLocation)
+    {
+        // wasLocked is also set by the inline button handler below, so the second dialog's own
+        // lock button appears only when no lock has happened yet.
+        var wasLocked = false;
+        // Only an active disclosure state needs a lock first; a lock that cannot be authorized
+        // blocks the move entirely.
+        if (ViewModel.EvaluationDisclosureState == RerunDisclosureState.Active)
+        {
+            var lockDialog = new ContentDialog
+            {
+                Title = "Lock protected personal data before moving?",
+                Content = "The move will proceed with no grace period. New and subsequent rows will be protected only if the current personal-data setup remains usable; data the operating system copies before that point remains outside the application's ability to delete.",
+                PrimaryButtonText = "Lock and continue",
+                CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Primary,
+                XamlRoot = XamlRoot
+            };
+            if (await lockDialog.ShowAsync() != ContentDialogResult.Primary)
+            {
+                return false;
+            }
+
+            // A null password means the reveal prompt was cancelled, which cancels the move.
+            var lockPassword = await PromptForReveal.Forget(XamlRoot);
+            if (lockPassword is null) return false;
+            if (await App.Services.GetRequiredService<SoldeRen.Repository.Contracts.IEvaluationTransparencyRepository>()
+                    .ForgetPeriodAsync(lockPassword))
+            {
+                ViewModel.ClearEvaluationDisclosure();
+                wasLocked = true;
+            }
+            else
+            {
+                var passwordDialog = new ContentDialog
+                {
+                    Title = "Personal data was not locked",
+                    Content = "The password did not authorize locking this roster.",
+                    PrimaryButtonText = "OK",
+                    DefaultButton = ContentDialogButton.Primary,
+                    XamlRoot = XamlRoot
+                };
+                await passwordDialog.ShowAsync();
+                return false;
+            }
+        }
+
+        var oldLocation = ViewModel.CurrentDatabaseLocation;
+        var actions = new StackPanel { Spacing = 10 };
+        if (!wasLocked)
+        {
+            actions.Children.Add(new Button
+            {
+                Content = "Lock personal data for this move",
+                HorizontalAlignment = HorizontalAlignment.Stretch
+            });
+        }
+
+        var dialog = new ContentDialog
+        {
+            Title = "Move NorraVio database?",
+            Content = new StackPanel
+            {
+                Spacing = 12,
+                Children =
+                {
+                    new TextBlock
+                    {
+                        Text = $"NorraVio will close the original database, copy it to {newLocation}, and reconnect there only after verification. No data is deleted from the old location.",
+                        TextWrapping = TextWrapping.Wrap
+                    },
+                    actions
+                }
+            },
+            PrimaryButtonText = "Move and restart",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = XamlRoot
+        };
+        if (!wasLocked)
+        {
+            // The button is added above only when !wasLocked, so Single() always finds exactly one
+            // button here.
+            actions.Children.OfType<Button>().Single().Click += async (_, _) =>
+            {
+                var password = await PromptForReveal.Forget(XamlRoot);
+                if (password is null) return;
+                if (await App.Services.GetRequiredService<SoldeRen.Repository.Contracts.IEvaluationTransparencyRepository>().ForgetPeriodAsync(password))
+                {
+                    ViewModel.ClearEvaluationDisclosure();
+                    wasLocked = true;
+                    // A successful lock hides the move dialog, and ShowAsync then returns None
+                    // rather than Primary, so the user has to start the move again with the data
+                    // now locked.
+                    if (dialog.XamlRoot is not null) dialog.Hide();
+                }
+                else
+                {
+                    var passwordDialog = new ContentDialog
+                    {
+                        Title = "Personal data was not locked",
+                        Content = "The password did not authorize locking this roster.",
+                        PrimaryButtonText = "OK",
+                        DefaultButton = ContentDialogButton.Primary,
+                        XamlRoot = XamlRoot
+                    };
+                    await passwordDialog.ShowAsync();
+                }
+            };
+        }
+        // Only the primary button confirms the move; closing or hiding the dialog means no
+        // relocation.
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
+    }
+
+    private async void ManageBackups_Click(object sender, RoutedEventArgs e)
+    {
+        var panel = new StackPanel { Spacing = 8 };
+        panel.Children.Add(new TextBlock
+        {
+            Text = "Choose an archive, then verify it or validate/restore it to a different empty folder. Restoration never overwrites NorraVio.db.",
+            TextWrapping = TextWrapping.Wrap
+        });
+        // The list is bound to a copy so the placeholder row can be added without altering
+        // ViewModel.BackupItems.
+        var backups = new ObservableCollection<MaintenanceBackup>(ViewModel.BackupItems);
+        var list = new ListView
+        {
+            ItemsSource = backups,
+            SelectionMode = ListViewSelectionMode.Single,
+            Height = 260,
+            BorderBrush = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["CardStrokeColorDefaultBrush"],
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8)
+        };
+        if (backups.Count > 0)
+        {
+            list.SelectedIndex = 0;
+        }
+        else
+        {
+            // An explicit empty item avoids leaving the modal list focused with no visible guidance.
+            backups.Add(new MaintenanceBackup(
+                "No validated backups were found in the selected repository.",
+                string.Empty,
+                DateTimeOffset.MinValue.ToUniversalTime().ToString("O"),
+                DateTimeOffset.MinValue.ToUniversalTime().ToString("O"),
+                0));
+            list.SelectedIndex = 0;
+        }
+        panel.Children.Add(list);
+        // A separate explicit button avoids overloading the default button with
+        // two destructive operations whose trusted-target scopes differ.
+        var otherFolderButton = new Button { Content = "Validate/restore into another empty folder…", HorizontalAlignment = HorizontalAlignment.Stretch };
+        panel.Children.Add(otherFolderButton);
+        var dialog = new ContentDialog
+        {
+            Title = "Manage NorraVio backups",
+            Content = panel,
+            PrimaryButtonText = "Verify selected",
+            CloseButtonText = "Close",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = XamlRoot
+        };
+        dialog.PrimaryButtonClick += async (_, args) =>
+        {
+            // When the repository has no backups, the list holds only the placeholder row, so
+            // indexing BackupItems would fail; the click is swallowed and the dialog stays open.
+            if (ViewModel.BackupItems.Count == 0)
+            {
+                args.Cancel = true;
+                return;
+            }
+            // Cancel is set before any await so the dialog stays open while verification runs;
+            // ContentDialog only reads the flag synchronously, so setting it after an await would
+            // let the dialog close. Results and errors are shown in follow-up dialogs instead.
+            args.Cancel = true;
+            // BackupItems and the bound list share order because the list was seeded from
+            // BackupItems. A negative SelectedIndex (nothing selected) falls back to the first
+            // archive.
+            var selected = ViewModel.BackupItems[list.SelectedIndex < 0 ? 0 : list.SelectedIndex];
+            var unlockConfirmed = await App.Services.GetRequiredService<ProtectedContentUnlockDialogService>()
+                .EnsureUnlockedAsync(XamlRoot, "Verify backup", selected.IsEncrypted
+                    ? "This archive is encrypted. Unlocking opens it for read-only verification only; it neither restores nor changes the live database."
+                    : null);
+            if (!unlockConfirmed) return;
+            try
+            {
+                int studentRows;
+                int teacherRows;
+                if (selected.IsEncrypted)
+                {
+                    var password = await PromptForPasswordAsync(
+                        "Verify encrypted backup",
+                        "Enter this encrypted archive's password. The password is not remembered or stored as supplied; byte-for-byte verification and a read-only snapshot check run first.");
+                    if (password is null) return;
+                    (studentRows, teacherRows) = ViewModel.VerifyEncryptedBackup(selected, password);
+                }
+                else
+                {
+                    (studentRows, teacherRows) = ViewModel.VerifyBackup(selected);
+                }
+                var titlePrefix = selected.IsEncrypted ? "Encrypted backup verified" : "Backup verified";
+                var status = selected.IsEncrypted
+                    ? "Encrypted backup verified without writing to the live database."
+                    : "Backup verified without writing to the live database.";
+                ViewModel.SetStatus(status);
+                await ShowMessageDialogAsync(titlePrefix,
+                    $"The archive matches its recorded SHA-256 hash and contains a complete verified database snapshot with {studentRows} students, {teacherRows} teachers, and {ViewModel.ClassCount} classes.");
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                await ShowMessageDialogAsync("Backup could not be decrypted", ex.Message);
+            }
+            catch (InvalidDataException ex)
+            {
+                // Distinguish wrong password from tampered/incomplete archives for locked zips
+                string reason = string.Equals(
+                    Path.GetExtension(selected.Path), ".zip", StringComparison.OrdinalIgnoreCase)
+                    && ex.Message.Contains("encrypted", StringComparison.OrdinalIgnoreCase)
+                    ? "The encrypted archive could not be decrypted. Check the password and try again."
+                    : $"Backup failed verification: {ex.Message}";
+                await ShowMessageDialogAsync("Backup not verified", reason);
+            }
+            catch (Exception ex) when (ex is IOException or InvalidOperationException)
+            {
+                await ShowMessageDialogAsync("Backup could not be verified", ex.Message);
+            }
+        };
+        otherFolderButton.Click += async (_, _) =>
+        {
+            // Same guard as verification: with no real backups the only selectable row is the
+            // placeholder, which has no path.
+            if (ViewModel.BackupItems.Count == 0)
+            {
+                return;
+            }
+            var selected = ViewModel.BackupItems[list.SelectedIndex < 0 ? 0 : list.SelectedIndex];
+            // Password-based restore stays available without device unlock because the
+            // archive itself carries a password wrap. Plaintext restore needs a Protected
+            // Content session because it would surface encrypted-at-rest rows in the flat
+            // SQLite file.
+            if (!selected.IsEncrypted && !await EnsureVaultTransferUnlockedAsync("Restore backup"))
+            {
+                return;
+            }
+            string? restorePassword = null;
+            // Any .zip archive is handled as a protected-vault transfer and goes through
+            // RestoreVaultTransferAsync, whatever IsEncrypted says; other files use
+            // RestoreBackupAsync.
+            if (String.Equals(System.IO.Path.GetExtension(selected.Path), ".zip", StringComparison.OrdinalIgnoreCase))
+            {
+                var transfer = await PromptTransferPasswordAsync(
+                    "Restore a protected-vault archive",
+                    confirmationRequired: false);
+                if (transfer is null)
+                {
+                    return;
+                }
+                restorePassword = transfer.Value.Password;
+            }
+            var confirmation = new ContentDialog
+            {
+                Title = "Restore to a new validated copy?",
+                Content = "Select an empty folder. NorraVio will stage a fully validated database copy and only switch AppState after both the staged database and destination database verify successfully. Invalid database artifacts are never copied.",
+                PrimaryButtonText = "Choose empty folder",
+                CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Primary,
+                XamlRoot = XamlRoot
+            };
+            if (await confirmation.ShowAsync()!=ContentDialogResult.Primary)
+            {
+                return;
+            }
+            var destination = await PickFolderAsync();
+            if (string.IsNullOrWhiteSpace(destination))
+            {
+                return;
+            }
+            try
+            {
+                    // The vault path returns straight away without the success dialog, so any
+                    // feedback for that route comes from RestoreVaultTransferAsync itself.
+                    if (restorePassword is not null)
+                    {
+                        // overwriteLiveDatabase is false, so the vault archive is restored only
+                        // into the chosen folder, matching the dialog's promise that the live
+                        // database is not overwritten.
+                        await ViewModel.RestoreVaultTransferAsync(selected.Path, restorePassword, overwriteLiveDatabase: false, destination);
+                        return;
+                    }
+                var restored = await ViewModel.RestoreBackupAsync(selected, destination);
+                await ShowMessageDialogAsync("Another copy restored",
+                    $"A validated copy was verified at {restored}. No live database file was overwritten.");
+            }
+            catch (Exception ex) when (ex is InvalidDataException or IOException or InvalidOperationException)
+            {
+                await ShowMessageDialogAsync("Another copy was not restored", ex.Message);
+            }
+        };
+        await dialog.ShowAsync();
+    }
+
+    private sealed class TextSetupDraft
+    {
+        /// <summary>
+        /// Setup starts in manual mode with a local endpoint filled in, while runtime, folder and
+        /// model stay empty until the user picks them.
+        /// </summary>
+        public string Route = "Manual";
+        public string Runtime = string.Empty;
+        public string Folder = string.Empty;
+        public string Endpoint = "http://localhost:1234/v1";
+        public string Model = string.Empty;
+        public List<TextAiModelAssignment> Models = new();
+    }
+
+    /// <summary>
+    /// Sizes and hints are kept as display text, not numbers.
+    /// </summary>
+    private sealed record DetectedLlmModel(string FilePath, string FileName, string SizeText, string SizeHint, string QuantHint, string SuggestedProfile);
+
+    private static async Task<string?> PickFileAsync(params string[] extensions)
+    {
+        return await WindowFilePickerService.PickFileAsync(extensions);
+    }
+
+    private static async Task<string?> PickFolderAsync()
+    {
+        return await PickFolderForWindowAsync(App.CurrentWindow);
     }
 }
