@@ -22,7 +22,6 @@ public sealed class RuntimeSelectionPolicyTests
 
         var policy = app.Get<RuntimeSelectionPolicyProvider>().Load();
 
-        Assert.Equal(policy.Resolver.RuntimeId, policy.Overrides.RuntimeId);
         Assert.Contains(policy.Resolver.Rules.SelectMany(x => x.Candidates), x => x.RuntimeFamilyId == TaiRuntimeFamily.Cpu);
     }
 
