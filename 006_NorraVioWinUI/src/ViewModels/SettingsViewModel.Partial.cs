@@ -255,16 +255,16 @@ public sealed partial class SettingsViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// This method runs synchronously and returns a completed task. Any failure while saving shows
-    /// an error message and is not rethrown.
+    /// Any failure while saving shows an error message and is not rethrown. The AI settings go to
+    /// the machine AI configuration, which LoadAsync lays over the stored preferences.
     /// </summary>
-    public Task SaveAsync()
+    public async Task SaveAsync()
     {
-        if (!ValidateGeneralSettings()) return Task.CompletedTask;
+        if (!ValidateGeneralSettings()) return;
         IsBusy = true;
         try
         {
-            _preferencesRepository.Save(ToPreferences());
+            await SavePreferencesWithMachineAiConfigurationAsync();
             // When cloud backup is off, null is passed as the cloud folder instead of the folder
             // last entered.
             SaveBackupSettings(BackupRepositoryPath, CloudBackupEnabled ? CloudBackupFolder : null);
@@ -284,7 +284,6 @@ public sealed partial class SettingsViewModel : ViewModelBase
             _appStatusMessageService.ShowError("Settings could not be saved.", "settings-save", sourceArea: "Settings");
         }
         finally { IsBusy = false; }
-        return Task.CompletedTask;
     }
 
     public Task SaveAiSettingsAsync()
