@@ -44,6 +44,8 @@ namespace NorraVio.WinUI.ViewModels
         private readonly ICloudBackupService _cloudBackups;
         private readonly ICloudSyncProviderDiscoveryService _cloudDiscovery;
         private readonly IStudentVaultExportReminderService _vaultExportReminder;
+        private readonly IProtectedContentAccessService _protectedContentAccess;
+        private readonly IProtectedContentSessionService _protectedContentSession;
         private bool _localHttpApiSupportsImageUnderstanding;
         private double _localHttpRepeatPenalty;
         private bool _llamaCppEnabled;
@@ -366,7 +368,9 @@ namespace NorraVio.WinUI.ViewModels
             ITeachingDatabaseRelocationService databaseRelocation,
             ICloudBackupService cloudBackups,
             ICloudSyncProviderDiscoveryService cloudDiscovery,
-            IStudentVaultExportReminderService vaultExportReminder)
+            IStudentVaultExportReminderService vaultExportReminder,
+            IProtectedContentAccessService protectedContentAccess,
+            IProtectedContentSessionService protectedContentSession)
         {
             _preferencesRepository = preferencesRepository;
             _machineAiConfiguration = machineAiConfiguration;
@@ -397,6 +401,8 @@ namespace NorraVio.WinUI.ViewModels
             _cloudBackups = cloudBackups;
             _cloudDiscovery = cloudDiscovery;
             _vaultExportReminder = vaultExportReminder;
+            _protectedContentAccess = protectedContentAccess;
+            _protectedContentSession = protectedContentSession;
             // The option lists are filled before the pipeline cards are built. Both steps run at
             // construction, before any preferences are read, so the screen has choices to bind to
             // even while the stored values are still at their field defaults.

@@ -1,5 +1,6 @@
 using NorraVio.Tests.Support;
 using NorraVio.Repositories;
+using NorraVio.WinUI.Services.Privacy;
 using NorraVio.WinUI.ViewModels;
 using Xunit;
 
@@ -43,6 +44,27 @@ public sealed class SettingsViewModelTests : IDisposable
 
         Assert.Equal(("", "System", 45), (reloaded.PreferredName, reloaded.PreferredTheme, reloaded.DefaultLessonLengthMinutes));
         Assert.Equal("Ms Berg", _app.Get<AppPreferencesRepository>().Get().PreferredName);
+    }
+
+    [Fact]
+    public async Task ProtectedContentPassword_LocksTheSessionAndIsThenNeededToUnlock()
+    {
+        var settings = _app.Get<SettingsViewModel>();
+        var session = _app.Get<IProtectedContentSessionService>();
+        var unlock = _app.Get<ProtectedContentUnlockDialogService>();
+        Assert.True(await unlock.EnsureUnlockedAsync(null, "Students"));
+
+        Assert.True((await settings.SetProtectedContentPasswordAsync("", "chalk-42")).Success);
+
+        Assert.Equal(ProtectedContentSessionState.Locked, session.CurrentState);
+        Assert.False(await unlock.EnsureUnlockedAsync(null, "Students"));
+        Assert.False((await session.UnlockAsync("chalk-41")).Success);
+        Assert.Equal("The current password was not correct.", (await settings.SetProtectedContentPasswordAsync("chalk-41", "other")).Message);
+        Assert.True((await session.UnlockAsync("chalk-42")).Success);
+        Assert.True(await unlock.EnsureUnlockedAsync(null, "Students"));
+
+        Assert.True((await settings.RemoveProtectedContentPasswordAsync("chalk-42")).Success);
+        Assert.Equal(ProtectedContentSessionState.PasswordNotConfigured, session.CurrentState);
     }
 
     [Fact]
