@@ -351,7 +351,7 @@ public sealed partial class StartupOnboardingWindow : Window
             }
 
             var result = await _entitlementActivation.ConfirmAsync(preview, activationCode, context);
-            if (result.Status is not EntitlementStatus.Active and not EntitlementStatus.InternalValidation)
+            if (!IsAcceptedActivation(result))
             {
                 ClearActivationInput();
                 ShowError($"The offline entitlement was not accepted ({result.SafeFailureCategory ?? "Invalid"}). NorraVio Free remains available.");
@@ -393,6 +393,12 @@ public sealed partial class StartupOnboardingWindow : Window
             .FirstOrDefault();
         return row?.Edition ?? EntitlementEdition.Free;
     }
+
+    /// <summary>
+    /// Active is the status the online and offline entitlement providers give a valid entitlement;
+    /// every other status is refused.
+    /// </summary>
+    public static bool IsAcceptedActivation(EntitlementSnapshot result) => result.Status == EntitlementStatus.Active;
 
     private static bool IsFreeBoundaryChange(EntitlementEdition previous, EntitlementEdition current)
         => (previous == EntitlementEdition.Free) != (current == EntitlementEdition.Free);
