@@ -65,7 +65,10 @@ public sealed class EldeNorCapabilityReadinessService : IEldeNorCapabilityReadin
 
         return capability switch
         {
-            EldeNorCapability.TextGeneration => controlledTextProvider
+            EldeNorCapability.TextGeneration or
+            EldeNorCapability.DraftGeneration or
+            EldeNorCapability.HelpBot or
+            EldeNorCapability.Generation => controlledTextProvider
                 ? AssessControlledText(machine, settings)
                 : _providerCapabilities.Supports(AiProviderCapability.TextGeneration)
                     ? EldeNorCapabilityAssessment.Ready("The selected local text route will verify model readiness during preparation/execution.")
