@@ -284,7 +284,10 @@ public sealed class EldeNorCapabilityBroker : IEldeNorCapabilityBroker
     {
         return capability switch
         {
-            EldeNorCapability.TextGeneration => EldeNorWorkloadKind.TextGeneration,
+            EldeNorCapability.TextGeneration or
+            EldeNorCapability.DraftGeneration or
+            EldeNorCapability.HelpBot or
+            EldeNorCapability.Generation => EldeNorWorkloadKind.TextGeneration,
             EldeNorCapability.SpeechTranscription => EldeNorWorkloadKind.SpeechTranscription,
             _ => EldeNorWorkloadKind.VisionUnderstanding
         };
