@@ -8,7 +8,7 @@ namespace NorraVio.WinUI.Models.Startup;
 /// <param name="CloudBackupEnabled">Future prerelease toggle for post-boundary uploads.</param>
 /// <param name="CloudProviderType">Selected prospective provider family (stored only in V1.0.1).</param>
 /// <param name="CloudDestinationPath">Opaque provider folder path or logical endpoint name.</param>
-/// <param name="LastSuccessfulLocalBackupUtc">Timestamp from verified automatic local backup.</param>
+/// <param name="LastSuccessfulLocalBackupUtc">Timestamp of the latest verified local backup, automatic or not.</param>
 /// <param name="LastSuccessfulCloudCopyUtc">Timestamp from verified future cloud copy.</param>
 public sealed record BackupSettingsProjection
 {

@@ -69,6 +69,11 @@ public sealed class TeachingDatabaseBackupService : ITeachingDatabaseBackupServi
             Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(backupPath))).ToLowerInvariant()
         };
         _store.SaveTeachingDatabaseBackup(backup);
+        if (backup.IsValidated)
+        {
+            _store.SaveBackupSettings(_store.GetBackupSettings() with { LastSuccessfulLocalBackupUtc = at });
+        }
+
         return backup;
     }
 
@@ -80,7 +85,8 @@ public sealed class TeachingDatabaseBackupService : ITeachingDatabaseBackupServi
 
     /// <summary>
     /// The backup must still inspect as Available and belong to the target's logical database
-    /// before it replaces the target's content.
+    /// before it replaces the target's content. A usable target is first kept as a safety copy,
+    /// which the restore dialog promises.
     /// </summary>
     public void Restore(
         TeachingDatabaseBackupDescriptor backup,
@@ -93,6 +99,11 @@ public sealed class TeachingDatabaseBackupService : ITeachingDatabaseBackupServi
             || !string.Equals(backup.LogicalDatabaseId, targetProfile.LogicalDatabaseId, StringComparison.Ordinal))
         {
             throw new InvalidDataException("The backup is not a validated copy of this teaching database.");
+        }
+
+        if (TeachingDatabaseInspector.Inspect(targetProfile.DatabasePath).State == TeachingDatabaseStartupState.Available)
+        {
+            CreateBackup(targetProfile, TeachingDatabaseBackupType.Manual);
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetProfile.DatabasePath))!);
