@@ -595,7 +595,9 @@ ORDER BY reference;
                 // File.Replace moves the verified staging file over the live Vault and keeps the
                 // previous live file as the rollback copy in one step. The journal was already
                 // advanced to RollbackPrepared, so a crash after this line is seen by recovery as
-                // a stage at or past RollbackPrepared with a rollback file present.
+                // a stage at or past RollbackPrepared with a rollback file present. Where no live
+                // Vault exists yet, an empty file stands in for it, since the replace needs one.
+                if (!File.Exists(_vault.DatabasePath)) File.WriteAllBytes(_vault.DatabasePath, []);
                 File.Replace(_stagingPath, _vault.DatabasePath, _rollbackPath, true);
                 journal.RollbackVaultFingerprint = FingerprintFile(_rollbackPath);
                 Advance(journal, ActivationStage.VaultActivated);
@@ -616,6 +618,8 @@ ORDER BY reference;
                     // crash before this point leaves the binding at OldBindingId. Recovery
                     // restores that id explicitly in every case.
                     UpdateBinding(destinationVaultId);
+                    // The Vault judged at start whether its file matches the binding; both changed since.
+                    _vault.ReinitializeForTeachingDatabase(_teachingDatabase);
                     Advance(journal, ActivationStage.TeachingBindingUpdated);
                     _faults.ThrowIfRequested(nameof(ActivationStage.TeachingBindingUpdated));
                     progress?.Report(new(
@@ -1631,6 +1635,7 @@ UPDATE student_vault_binding SET expected_student_vault_id=$id,updated_at_utc=$n
         else
             File.Move(_rollbackPath, _vault.DatabasePath);
         UpdateBinding(journal.OldBindingId);
+        _vault.ReinitializeForTeachingDatabase(_teachingDatabase);
         journal.Stage = ActivationStage.Completed;
         journal.SafeFailureCode = "StudentVaultTransfer.ActivationFailed";
         journal.UpdatedAtUtc = DateTimeOffset.UtcNow;

@@ -1,0 +1,56 @@
+using NorraVio.Models;
+using NorraVio.Repositories;
+using NorraVio.Tests.Support;
+using NorraVio.WinUI.Services.Privacy;
+using Xunit;
+
+namespace NorraVio.Tests.App.Services.Privacy;
+
+/// <summary>
+/// J58 fast start: on another computer the teaching package is imported first, the app restarts and
+/// the startup prompt restores the Student Vault package.
+/// </summary>
+public sealed class StudentVaultFastStartRestoreTests : IDisposable
+{
+    private const string Password = "correct horse battery";
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "norravio-tests", Guid.NewGuid().ToString("N"));
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    /// <summary>Without a started vault (<paramref name="vaultFileExisted"/> false) no vault file exists when the package is restored.</summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task VaultPackage_RestoredAfterTheTeachingPackage_MakesTheStudentsReadable(bool vaultFileExisted)
+    {
+        Directory.CreateDirectory(_folder);
+        var teachingPackage = Path.Combine(_folder, "teaching" + TeachingDataPackageFormat.FileExtension);
+        var vaultPackage = Path.Combine(_folder, "students.taivault");
+        string classroomId;
+        using (var source = new AppServices())
+        {
+            classroomId = TeachingRows.AddClassroomWithLesson(source).ClassroomId;
+            var students = source.Get<StudentProfileRepository>();
+            students.Insert(new StudentProfile { ClassroomId = classroomId, DisplayName = "Ada" });
+            students.Insert(new StudentProfile { ClassroomId = classroomId, DisplayName = "Ben" });
+            var vaultExport = await source.Get<IStudentVaultTransferExportService>().ExportAsync(new(vaultPackage, Password, Password, 250_000), null, default);
+            Assert.True(vaultExport.Success, vaultExport.Message);
+            var teaching = source.Get<ITeachingDataPortabilityService>();
+            using var material = await teaching.CreateSourceMaterialAsync(string.Empty);
+            Assert.True((await teaching.ExportAsync(new(new(teaching.ManagedDatabasePath, material.DatabaseKeyHex, material.PersistedPasswordSalt, material.PersistedPasswordVersion), teachingPackage, Password))).Success);
+        }
+
+        using var target = new AppServices();
+        if (vaultFileExisted) Assert.True(target.Get<IStudentVaultTransferService>().EnsureStartupBinding().Success);
+        var portability = target.Get<ITeachingDataPortabilityService>();
+        using (var unlock = await portability.CreateSourceMaterialAsync(teachingPackage))
+            Assert.True((await portability.ImportAsync(new(new(teachingPackage, Password, unlock.SourcePasswordSalt, unlock.SourcePasswordVersion), false, false, false))).Success);
+        target.Restart();
+        Assert.Equal("Missing or mismatched", target.Get<IStudentVaultTransferService>().GetStatus().TeachingBinding);
+
+        var restore = await target.Get<IStudentVaultTransferImportService>().ImportAsync(new(new(vaultPackage, Password)), null, default);
+
+        Assert.True(restore.Success, restore.Code + ": " + restore.Message);
+        Assert.Equal(["Ada", "Ben"], target.Get<StudentProfileRepository>().GetByClassroomId(classroomId).Select(student => student.DisplayName));
+    }
+}
