@@ -15,14 +15,15 @@ namespace NorraVio.Tests.Support;
 /// machine AI configuration initialized as at launch. DPAPI exists only on Windows, so the student
 /// vault gets a pass-through protector. With <c>withLlamaServer</c> the machine configuration
 /// selects the controlled llama.cpp runtime and points it at the llama-server stand-in on a free
-/// loopback port; the app starts it on first use.
+/// loopback port; the app starts it on first use. With <c>withWhisperCli</c> the speech settings
+/// name the whisper-cli stand-in and an empty model file, which it only checks for.
 /// </summary>
 internal sealed class AppServices : IDisposable
 {
     private const string DataRootSwitch = "NorraVio.IsolatedTestDataRoot";
     private readonly Action<IServiceCollection>? _configure;
 
-    public AppServices(bool withLlamaServer = false, Action<IServiceCollection>? configure = null)
+    public AppServices(bool withLlamaServer = false, Action<IServiceCollection>? configure = null, bool withWhisperCli = false)
     {
         _configure = configure;
         Root = Path.Combine(Path.GetTempPath(), "norravio-app-" + Guid.NewGuid().ToString("N"));
@@ -37,6 +38,16 @@ internal sealed class AppServices : IDisposable
             current.LlamaCppSettings.ExecutablePath = LlamaServerStandInProcess.ExecutablePath;
             current.LlamaCppSettings.DefaultModelPath = LlamaServerStandInProcess.CreateModelFile(Path.Combine(Root, "Models"));
             current.LlamaCppSettings.Port = LlamaServerStandInProcess.ReserveLoopbackPort();
+            var saved = configuration.UpdateAsync(current).GetAwaiter().GetResult();
+            if (!saved.Success) throw new InvalidOperationException(saved.Message);
+        }
+
+        if (withWhisperCli)
+        {
+            var configuration = Get<IMachineAiConfigurationService>();
+            var current = configuration.Current;
+            current.LlamaCppSettings.WhisperExecutablePath = StandInExecutable.Find("WhisperCliStandIn");
+            current.LlamaCppSettings.WhisperModelPath = LlamaServerStandInProcess.CreateModelFile(Path.Combine(Root, "Models", "Speech"), "ggml-base.bin");
             var saved = configuration.UpdateAsync(current).GetAwaiter().GetResult();
             if (!saved.Success) throw new InvalidOperationException(saved.Message);
         }

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Text;
 
 namespace NorraVio.Tests.Support;
@@ -57,27 +56,7 @@ public sealed class LlamaServerStandInProcess : IDisposable
     /// <summary>
     /// The stand-in's executable (apphost), the path to put into the app's llama-server settings.
     /// </summary>
-    public static string ExecutablePath
-    {
-        get
-        {
-            var dll = FindStandInDll();
-            var executable = Path.Combine(Path.GetDirectoryName(dll)!, OperatingSystem.IsWindows() ? StandInName + ".exe" : StandInName);
-            if (!File.Exists(executable))
-            {
-                throw new FileNotFoundException("The llama-server stand-in has no executable next to " + dll, executable);
-            }
-
-            // The apphost finds the .NET runtime through DOTNET_ROOT when it is not in the default
-            // place; the app's own launches inherit this process's environment.
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DOTNET_ROOT")))
-            {
-                Environment.SetEnvironmentVariable("DOTNET_ROOT", Path.GetFullPath(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "..", "..", "..")));
-            }
-
-            return executable;
-        }
-    }
+    public static string ExecutablePath => StandInExecutable.Find(StandInName);
 
     public static async Task<LlamaServerStandInProcess> StartAsync(int contextSize = 8192, IEnumerable<string>? extraArguments = null, CancellationToken cancellationToken = default)
     {
@@ -212,24 +191,5 @@ public sealed class LlamaServerStandInProcess : IDisposable
         {
             _output.AppendLine(line);
         }
-    }
-
-    /// <summary>
-    /// The newest build of the stand-in under stubs/LlamaServerStandIn/bin, found from the test
-    /// assembly's folder upwards to the folder holding NorraVio.sln.
-    /// </summary>
-    private static string FindStandInDll()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "NorraVio.sln")))
-        {
-            directory = directory.Parent;
-        }
-
-        var bin = directory is null ? null : Path.Combine(directory.FullName, "stubs", StandInName, "bin");
-        var dll = bin is not null && Directory.Exists(bin)
-            ? Directory.EnumerateFiles(bin, StandInName + ".dll", SearchOption.AllDirectories).Select(path => new FileInfo(path)).OrderByDescending(file => file.LastWriteTimeUtc).FirstOrDefault()
-            : null;
-        return dll?.FullName ?? throw new FileNotFoundException("The llama-server stand-in is not built; build tests/NorraVio.Tests (it builds stubs/LlamaServerStandIn).");
     }
 }
