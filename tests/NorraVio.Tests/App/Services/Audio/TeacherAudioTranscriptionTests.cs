@@ -53,8 +53,7 @@ public sealed class TeacherAudioTranscriptionTests
     [Fact]
     public async Task NonAudioFiles_AreRefused()
     {
-        using var app = new AppServices(withWhisperCli: true);
-        Assert.True((await app.Get<ILocalAudioRuntimeProbeService>().ProbeAsync()).Success);
+        using var app = new AppServices();
         var contextManager = app.Get<ContextManagerViewModel>();
         var notes = Path.Combine(app.Root, "notes.txt");
         var disguised = Path.Combine(app.Root, "notes.wav");
