@@ -9,13 +9,15 @@ namespace LlamaServerStandIn;
 /// <summary>
 /// Builds the answer from the request alone. A request that asks for JSON (a schema, json_object
 /// or a grammar) gets a minimal instance of the schema whose strings are words of the last user
-/// message; any other request gets a short text made of that message's words. Nothing is canned.
+/// message; one whose prompt shows the shape it wants (PromptShape) gets that shape filled with
+/// such words; any other request gets a short text made of that message's words. Nothing is canned.
 /// </summary>
 public static partial class AnswerBuilder
 {
     private const int MaxTextWords = 24;
     private const int WordsPerString = 3;
     private const int MaxDepth = 24;
+    private const int SectionWords = 8;
 
     [GeneratedRegex(@"[\p{L}\p{N}][\p{L}\p{M}\p{N}'’-]*")]
     private static partial Regex WordPattern();
@@ -56,11 +58,48 @@ public static partial class AnswerBuilder
     /// </summary>
     public static Answer BuildJson(string lastUserMessage, JsonNode? schema)
     {
-        var words = Words(lastUserMessage);
-        var source = new WordSource(words.Count == 0 ? ["text"] : words);
+        var source = SourceOf(lastUserMessage);
         var instance = schema is null
             ? new JsonObject { ["answer"] = source.Take(MaxTextWords) }
             : new InstanceWriter(schema, source).Write(schema, 0);
+        return JsonAnswer(instance);
+    }
+
+    /// <summary>
+    /// An instance of a JSON example from the prompt: keys and nesting kept, one item per example
+    /// array, numbers, booleans and nulls kept, strings made of words of the last user message.
+    /// </summary>
+    public static Answer BuildFromExample(string lastUserMessage, JsonObject example)
+        => JsonAnswer(Instance(example, SourceOf(lastUserMessage)));
+
+    /// <summary>
+    /// Exactly the requested headings, each followed by one line of words of the last user message.
+    /// </summary>
+    public static Answer BuildSectioned(string lastUserMessage, IReadOnlyList<string> headings)
+    {
+        var source = SourceOf(lastUserMessage);
+        var content = string.Join("\n\n", headings.Select(heading => $"# {heading}\n{Sentence(source.Take(SectionWords))}"));
+        return new Answer(content, Chunk(content, 16), Math.Max(1, EstimateTokens(content)), false);
+    }
+
+    private static WordSource SourceOf(string lastUserMessage)
+    {
+        var words = Words(lastUserMessage);
+        return new WordSource(words.Count == 0 ? ["text"] : words);
+    }
+
+    private static string Sentence(string words) => char.ToUpper(words[0], CultureInfo.InvariantCulture) + words[1..] + ".";
+
+    private static JsonNode? Instance(JsonNode? example, WordSource words) => example switch
+    {
+        JsonObject node => new JsonObject(node.Select(property => KeyValuePair.Create(property.Key, Instance(property.Value, words)))),
+        JsonArray items => items.Count == 0 ? new JsonArray() : new JsonArray(Instance(items[0], words)),
+        JsonValue value when value.GetValueKind() == JsonValueKind.String => JsonValue.Create(words.Take(WordsPerString)),
+        _ => example?.DeepClone()
+    };
+
+    private static Answer JsonAnswer(JsonNode? instance)
+    {
         var content = instance?.ToJsonString(new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }) ?? "null";
         var pieces = Chunk(content, 16);
         return new Answer(content, pieces, Math.Max(1, EstimateTokens(content)), false);

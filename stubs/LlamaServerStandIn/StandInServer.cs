@@ -141,6 +141,10 @@ public sealed class StandInServer
 
         var answer = parsed.WantsJson
             ? AnswerBuilder.BuildJson(parsed.LastUserMessage, parsed.Schema)
+            : PromptShape.Headings(parsed.AllText) is { Count: > 0 } headings
+            ? AnswerBuilder.BuildSectioned(parsed.LastUserMessage, headings)
+            : PromptShape.JsonExample(parsed.AllText) is { } example
+            ? AnswerBuilder.BuildFromExample(parsed.LastUserMessage, example)
             : AnswerBuilder.BuildText(parsed.LastUserMessage, parsed.MaxTokens);
         var elapsedMs = Math.Max(0.001, stopwatch.Elapsed.TotalMilliseconds);
         var timings = BuildTimings(promptTokens, answer.CompletionTokens, elapsedMs);
