@@ -60,7 +60,7 @@ public sealed class AiTaskServiceChainTests : IDisposable
         var result = await _services.GetRequiredService<AiTaskService>().RunAsync(CreateTextRequest(), options);
 
         Assert.True(result.Success, result.ErrorMessage);
-        Assert.Contains("Danube", result.OutputText);
+        Assert.StartsWith("# Student Page", result.OutputText);
         Assert.Equal($"http://127.0.0.1:{_configuration.Current.LlamaCppSettings.Port}/v1", options.BaseUrl);
     }
 
