@@ -14,6 +14,7 @@ public sealed class ActiveTeachingContextService
     private readonly ClassroomRepository _classroomRepository;
     private readonly SequenceRepository _sequenceRepository;
     private readonly LessonRepository _lessonRepository;
+    private readonly RecentTeachingContextRepository _recentTeachingContextRepository;
 
     private string? _activeClassroomId;
     private string? _activeSequenceId;
@@ -27,12 +28,14 @@ public sealed class ActiveTeachingContextService
         UserProfileRepository userProfileRepository,
         ClassroomRepository classroomRepository,
         SequenceRepository sequenceRepository,
-        LessonRepository lessonRepository)
+        LessonRepository lessonRepository,
+        RecentTeachingContextRepository recentTeachingContextRepository)
     {
         _userProfileRepository = userProfileRepository;
         _classroomRepository = classroomRepository;
         _sequenceRepository = sequenceRepository;
         _lessonRepository = lessonRepository;
+        _recentTeachingContextRepository = recentTeachingContextRepository;
         LoadPersistedTeachingContext();
     }
 
@@ -280,6 +283,7 @@ public sealed class ActiveTeachingContextService
         // profile row already held these ids.
         var changed = ApplyFields(classroomId, sequenceId, lessonId);
         Persist(classroomId, sequenceId, lessonId);
+        RememberRecent(classroomId, sequenceId, lessonId);
         RaiseChanged(changed);
     }
 
@@ -312,6 +316,24 @@ public sealed class ActiveTeachingContextService
         if (classroomId is null) profile.LastSubjectId = null;
         profile.UpdatedAt = DateTime.UtcNow;
         _userProfileRepository.Update(profile);
+    }
+
+    /// <summary>Records the applied path on Home's recent list; a path with no Classroom is not stored.</summary>
+    private void RememberRecent(string? classroomId, string? sequenceId, string? lessonId)
+    {
+        var classroom = classroomId is null ? null : _classroomRepository.GetById(classroomId);
+        if (classroom is null) return;
+        _recentTeachingContextRepository.UpsertCurrentContext(new RecentTeachingContext
+        {
+            ClassroomId = classroom.Id,
+            ClassroomName = classroom.Name,
+            Subject = classroom.SubjectId,
+            GradeLevel = classroom.GradeLevel,
+            SequenceId = sequenceId,
+            SequenceTitle = sequenceId is null ? null : _sequenceRepository.GetById(sequenceId)?.Title,
+            LessonId = lessonId,
+            LessonTitle = lessonId is null ? null : _lessonRepository.GetById(lessonId)?.Title
+        });
     }
 
     /// <summary>Returns true when both IDs are non-empty and the lesson belongs to that Classroom and Sequence.</summary>

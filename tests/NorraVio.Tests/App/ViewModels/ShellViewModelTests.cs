@@ -40,7 +40,8 @@ public sealed class ShellViewModelTests
         new UserProfileRepository(db.Connections),
         new ClassroomRepository(db.Connections),
         new SequenceRepository(db.Connections),
-        new LessonRepository(db.Connections));
+        new LessonRepository(db.Connections),
+        new RecentTeachingContextRepository(db.Connections));
 
     private static string AddSecondClassroom(TeachingDatabase db, string name)
     {
