@@ -77,4 +77,18 @@ public sealed class MaterialWizardNavigationParameter
     public bool OpenAsCopy { get; set; } = true;
 
     public bool OpenForEdit { get; set; }
+
+    /// <summary>
+    /// What every opener of a saved material passes: the text wizard's route, without which the
+    /// wizard page marks the material type unknown and refuses to generate, and the material
+    /// opened in place or as a copy.
+    /// </summary>
+    public static MaterialWizardNavigationParameter ForSavedMaterial(string materialId, bool openAsCopy) => new()
+    {
+        RouteId = MaterialRouteIds.CreateText,
+        WizardId = MaterialRouteIds.CreateText.Value,
+        MaterialId = materialId,
+        OpenAsCopy = openAsCopy,
+        OpenForEdit = !openAsCopy
+    };
 }

@@ -120,19 +120,11 @@ public sealed class ShellNavigationService
     }
 
     /// <summary>
-    /// Opens an existing material for editing in the text wizard. The context ids are left empty,
-    /// so the fallback in NavigateToMaterialWizard fills them from the active context.
+    /// Opens a saved material in the text wizard, for editing or as a copy.
     /// </summary>
-    public bool NavigateToMaterialWizardForMaterial(string materialId)
+    public bool NavigateToMaterialWizardForMaterial(string materialId, bool openAsCopy = false)
     {
-        return NavigateToMaterialWizard(new MaterialWizardNavigationParameter
-        {
-            RouteId = MaterialRouteIds.CreateText,
-            WizardId = MaterialRouteIds.CreateText.Value,
-            MaterialId = materialId,
-            OpenAsCopy = false,
-            OpenForEdit = true
-        });
+        return NavigateToMaterialWizard(MaterialWizardNavigationParameter.ForSavedMaterial(materialId, openAsCopy));
     }
 
     public bool NavigateToMaterialWizard(MaterialWizardNavigationParameter parameter)

@@ -436,6 +436,8 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
         RestoreActiveTeachingContext(material);
         var navigated = _navigationService.NavigateToMaterialWizard(new MaterialWizardNavigationParameter
         {
+            RouteId = MaterialRouteIds.CreateText,
+            WizardId = MaterialRouteIds.CreateText.Value,
             MaterialId = material.Id,
             ClassroomId = material.ClassroomId,
             SequenceId = material.SequenceId,

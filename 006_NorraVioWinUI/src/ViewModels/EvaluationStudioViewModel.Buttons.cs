@@ -912,6 +912,8 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
                 case "Material":
                     _navigationService.NavigateToMaterialWizard(new MaterialWizardNavigationParameter
                     {
+                        RouteId = MaterialRouteIds.CreateText,
+                        WizardId = MaterialRouteIds.CreateText.Value,
                         MaterialId = copyId,
                         OpenAsCopy = false,
                         OpenForEdit = true,

@@ -571,11 +571,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             return;
         }
 
-        _navigationService.NavigateToMaterialWizard(new MaterialWizardNavigationParameter
-        {
-            MaterialId = SelectedLessonMaterial.Id,
-            OpenAsCopy = true
-        });
+        _navigationService.NavigateToMaterialWizardForMaterial(SelectedLessonMaterial.Id, openAsCopy: true);
     }
 
     public void AddSelectedMaterialToPlanRow()

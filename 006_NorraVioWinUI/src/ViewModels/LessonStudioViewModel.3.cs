@@ -665,10 +665,6 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             return;
         }
 
-        _navigationService.NavigateToMaterialWizard(new MaterialWizardNavigationParameter
-        {
-            MaterialId = attachment.MaterialId,
-            OpenAsCopy = true
-        });
+        _navigationService.NavigateToMaterialWizardForMaterial(attachment.MaterialId, openAsCopy: true);
     }
 }

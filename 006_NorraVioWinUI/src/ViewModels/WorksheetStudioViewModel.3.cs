@@ -311,12 +311,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
 
         PreserveDraftIfUnsaved();
 
-        _navigationService.NavigateToMaterialWizard(
-            new MaterialWizardNavigationParameter
-            {
-                MaterialId = SelectedAvailableMaterial.Id,
-                OpenAsCopy = true
-            });
+        _navigationService.NavigateToMaterialWizardForMaterial(SelectedAvailableMaterial.Id, openAsCopy: true);
     }
 
     public void OpenSelectedSectionMaterialAsCopy()
@@ -330,12 +325,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
 
         PreserveDraftIfUnsaved();
 
-        _navigationService.NavigateToMaterialWizard(
-            new MaterialWizardNavigationParameter
-            {
-                MaterialId = materialId,
-                OpenAsCopy = true
-            });
+        _navigationService.NavigateToMaterialWizardForMaterial(materialId, openAsCopy: true);
     }
 
     public void CreateMaterialForWorksheet()

@@ -44,23 +44,11 @@ public sealed partial class MaterialPage : Page
         // the dialog, or any result with a blank selected id, navigates nowhere.
         if (result == ContentDialogResult.Primary && !string.IsNullOrWhiteSpace(dialog.SelectedMaterialId))
         {
-            NavigationService.NavigateToMaterialWizard(
-                new MaterialWizardNavigationParameter
-                {
-                    MaterialId = dialog.SelectedMaterialId,
-                    OpenAsCopy = false,
-                    OpenForEdit = true,
-                });
+            NavigationService.NavigateToMaterialWizardForMaterial(dialog.SelectedMaterialId);
         }
         else if (result == ContentDialogResult.Secondary && !string.IsNullOrWhiteSpace(dialog.SelectedMaterialId))
         {
-            NavigationService.NavigateToMaterialWizard(
-                new MaterialWizardNavigationParameter
-                {
-                    MaterialId = dialog.SelectedMaterialId,
-                    OpenAsCopy = true,
-                    OpenForEdit = false,
-                });
+            NavigationService.NavigateToMaterialWizardForMaterial(dialog.SelectedMaterialId, openAsCopy: true);
         }
     }
 

@@ -4,6 +4,8 @@ using NorraVio.Repositories;
 using NorraVio.Tests.App.Ai;
 using NorraVio.Tests.App.Data;
 using NorraVio.WinUI.Composition;
+using NorraVio.WinUI.Models;
+using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Privacy;
 using NorraVio.WinUI.ViewModels;
 using Xunit;
@@ -40,5 +42,30 @@ public sealed class MaterialViewModelTests
         Assert.Contains("Half of 8", saved.Content);
         Assert.Contains("Half of 8", copy.Content);
         Assert.NotEqual(saved.Title, copy.Title);
+    }
+
+    [Fact]
+    public async Task AMaterialOpenedFromTheLibrary_ResolvesItsWizardAndGenerates()
+    {
+        using var app = new AppServices(withLlamaServer: true);
+        var author = app.Get<MaterialViewModel>();
+        author.Subject = "Mathematics";
+        author.Topic = "Fractions";
+        author.GeneratedDraft = "1. Half of 8 is _____.";
+        var parameter = MaterialWizardNavigationParameter.ForSavedMaterial((await author.SaveMaterialAsync())!, openAsCopy: false);
+        var viewModel = app.Get<MaterialViewModel>();
+
+        // What MaterialWizardPage does with the parameter on navigation and on load.
+        Assert.True(MaterialRouteId.TryCreate(parameter.RouteId?.Value ?? parameter.LiveWizardId ?? parameter.WizardId, out var route));
+        Assert.True(app.Get<IMaterialCapabilityRegistry>().TryResolveRoute(route, out var wizard));
+        viewModel.ApplyNavigationParameter(parameter);
+        viewModel.InitializeWizard(wizard);
+        await viewModel.LoadContextAsync(parameter);
+        await viewModel.LoadSavedMaterialAsync(parameter.MaterialId, parameter.OpenForEdit && !parameter.OpenAsCopy);
+        Assert.Equal(parameter.MaterialId, viewModel.SavedMaterialId);
+        await viewModel.GenerateMaterialCommand.ExecuteAsync();
+
+        Assert.True(viewModel.IsMaterialCapabilityResolved);
+        Assert.Contains("Create material for the topic Fractions", viewModel.GeneratedDraft);
     }
 }
