@@ -83,8 +83,8 @@ public sealed class MaterialHubViewModel : ViewModelBase
         _sequenceRepository = sequenceRepository;
         _lessonRepository = lessonRepository;
         // DispatcherQueue is normally available on the WinUI UI thread. Tests and
-        // non-UI contexts keep the existing immediate fallback.
-        var dispatcherQueue = DispatcherQueue.GetForCurrentThread();
+        // non-UI contexts keep the existing immediate fallback; off Windows there is no WinRT to ask.
+        var dispatcherQueue = OperatingSystem.IsWindows() ? DispatcherQueue.GetForCurrentThread() : null;
         // The timer is only created when the constructor runs on a thread with a dispatcher queue;
         // its Tick fires on that thread, which keeps the collection updates there.
         if (dispatcherQueue is not null)

@@ -83,8 +83,8 @@ public sealed partial class MaterialPage : Page
 
     private void MaterialCategory_Click(object sender, RoutedEventArgs e)
     {
-        // The category id comes from the button's Tag string. A sender without a string Tag leaves
-        // the filter unchanged.
+        // The category name comes from the button's Tag string. A sender without a string Tag
+        // leaves the filter unchanged.
         if (sender is FrameworkElement element && element.Tag is string categoryId)
         {
             ViewModel.SelectedCategoryFilter = categoryId;
