@@ -44,23 +44,11 @@ public sealed partial class MaterialPage : Page
         // the dialog, or any result with a blank selected id, navigates nowhere.
         if (result == ContentDialogResult.Primary && !string.IsNullOrWhiteSpace(dialog.SelectedMaterialId))
         {
-            NavigationService.NavigateToMaterialWizard(
-                new MaterialWizardNavigationParameter
-                {
-                    MaterialId = dialog.SelectedMaterialId,
-                    OpenAsCopy = false,
-                    OpenForEdit = true,
-                });
+            NavigationService.NavigateToMaterialWizardForMaterial(dialog.SelectedMaterialId);
         }
         else if (result == ContentDialogResult.Secondary && !string.IsNullOrWhiteSpace(dialog.SelectedMaterialId))
         {
-            NavigationService.NavigateToMaterialWizard(
-                new MaterialWizardNavigationParameter
-                {
-                    MaterialId = dialog.SelectedMaterialId,
-                    OpenAsCopy = true,
-                    OpenForEdit = false,
-                });
+            NavigationService.NavigateToMaterialWizardForMaterial(dialog.SelectedMaterialId, openAsCopy: true);
         }
     }
 
@@ -95,8 +83,8 @@ public sealed partial class MaterialPage : Page
 
     private void MaterialCategory_Click(object sender, RoutedEventArgs e)
     {
-        // The category id comes from the button's Tag string. A sender without a string Tag leaves
-        // the filter unchanged.
+        // The category name comes from the button's Tag string. A sender without a string Tag
+        // leaves the filter unchanged.
         if (sender is FrameworkElement element && element.Tag is string categoryId)
         {
             ViewModel.SelectedCategoryFilter = categoryId;
