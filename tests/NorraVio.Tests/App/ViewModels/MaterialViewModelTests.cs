@@ -66,6 +66,6 @@ public sealed class MaterialViewModelTests
         await viewModel.GenerateMaterialCommand.ExecuteAsync();
 
         Assert.True(viewModel.IsMaterialCapabilityResolved);
-        Assert.Contains("Create material for the topic Fractions", viewModel.GeneratedDraft);
+        Assert.StartsWith("Generated sectioned plain-text material.", viewModel.StatusText);
     }
 }
