@@ -416,7 +416,7 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
             // the file path, detects that change, so a late result is dropped and does not
             // overwrite newer state.
             if (item.IsPendingRemoval || _contextManagerService.IsExcluded(item.Id) || cancellationToken.IsCancellationRequested
-                || item.ProcessingState != ContextProcessingState.Pending
+                || item.ProcessingState != ContextProcessingState.Processing
                 || item.UpdatedAt != mediaProcessingVersion
                 || !string.Equals(item.FilePath, resource.OriginalFilePath, StringComparison.Ordinal))
             {
@@ -447,10 +447,10 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
         }
 
         var result = await _contextFileProcessingService.ProcessAsync(item.FilePath, cancellationToken);
-        // The file can take a while to process. If the item left Pending or was removed or
+        // The file can take a while to process. If the item left Processing or was removed or
         // excluded during that time, this result belongs to an older request and is discarded
         // without saving.
-        if (item.ProcessingState != ContextProcessingState.Pending
+        if (item.ProcessingState != ContextProcessingState.Processing
             || item.IsPendingRemoval
             || _contextManagerService.IsExcluded(item.Id))
         {
@@ -512,7 +512,7 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
             item.ProcessedAt = null;
             item.ProcessingMessage = "Extracted text could not be saved in full. This file is not ready for generation. Try a smaller document.";
         }
-        else if (result.Success && IsPromptReadable(item) && item.ProcessingState == ContextProcessingState.Pending)
+        else if (result.Success && IsPromptReadable(item) && item.ProcessingState == ContextProcessingState.Processing)
         {
             ContextProcessingTransitionService.TryTransition(item, ContextProcessingState.Processed, "Usable file text persisted");
             item.ProcessedAt = DateTime.UtcNow;
@@ -535,9 +535,9 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
             return;
         }
 
-        // Callers that already set the item to Pending, such as ProcessFileItemCoreAsync, skip the
+        // Callers that already set the item to Processing, such as ProcessFileItemCoreAsync, skip the
         // second start so the transition runs only once.
-        if (item.ProcessingState != ContextProcessingState.Pending)
+        if (item.ProcessingState != ContextProcessingState.Processing)
         {
             var transcriptStart = ContextTranscriptTransitionService.StartProcessing(item);
             if (!transcriptStart.Success)
