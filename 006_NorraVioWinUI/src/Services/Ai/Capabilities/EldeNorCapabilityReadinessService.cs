@@ -72,6 +72,9 @@ public sealed class EldeNorCapabilityReadinessService : IEldeNorCapabilityReadin
                     : NotConfigured("LocalTextNotConfigured", "No local text-generation route is configured."),
             EldeNorCapability.ImageUnderstanding or
             EldeNorCapability.ImageTextExtraction or
+            EldeNorCapability.ImageDescription or
+            EldeNorCapability.ImageOcrTranscription or
+            EldeNorCapability.PdfPageVisionTranscription or
             EldeNorCapability.TextRewriting =>
                 controlledTextProvider && machine.Runtime.State != MachineAiComponentState.Ready
                     ? NotVerified(
