@@ -300,7 +300,9 @@ public sealed class TeacherContextMediaTranscriptionService : ITeacherContextMed
     {
         cancellationToken.ThrowIfCancellationRequested();
 
-        if (string.IsNullOrWhiteSpace(resource.OriginalFilePath) || !File.Exists(resource.OriginalFilePath))
+        // The Windows imaging decoder exists only on Windows; elsewhere the quality stays unknown, as
+        // for a file that cannot be read.
+        if (!OperatingSystem.IsWindows() || string.IsNullOrWhiteSpace(resource.OriginalFilePath) || !File.Exists(resource.OriginalFilePath))
         {
             return ImageQualityAnalysis.Unknown;
         }
