@@ -296,11 +296,11 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or SqliteException or OperationCanceledException)
         {
             // An exception can be thrown after the item already reached Processed, for example
-            // when saving fails. The item goes back to Pending first so the failure transition
+            // when saving fails. The item goes back to Processing first so the failure transition
             // that follows starts from a state it can move out of.
             if (item.ProcessingState == ContextProcessingState.Processed)
             {
-                ContextProcessingTransitionService.TryTransition(item, ContextProcessingState.Pending, "Completion persistence failed");
+                ContextProcessingTransitionService.TryTransition(item, ContextProcessingState.Processing, "Completion persistence failed");
             }
 
             ContextTranscriptTransitionService.MarkProcessingFailed(item, DateTimeOffset.UtcNow);
@@ -558,10 +558,10 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or SqliteException or OperationCanceledException)
         {
             // This follows the same rule as the file path above. A Processed state that could not
-            // be saved is reset to Pending before the item is marked failed.
+            // be saved is reset to Processing before the item is marked failed.
             if (item.ProcessingState == ContextProcessingState.Processed)
             {
-                ContextProcessingTransitionService.TryTransition(item, ContextProcessingState.Pending, "Image completion failed");
+                ContextProcessingTransitionService.TryTransition(item, ContextProcessingState.Processing, "Image completion failed");
             }
 
             ContextTranscriptTransitionService.MarkProcessingFailed(item, DateTimeOffset.UtcNow);
