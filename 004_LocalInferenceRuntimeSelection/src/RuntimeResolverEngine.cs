@@ -138,7 +138,7 @@ public sealed class RuntimeResolverEngine : IRuntimeResolverEngine
                             // OverflowException instead of wrapping to a high-ranking negative.
                             // Reassigning `candidate` lets later actions in this override see the
                             // new priority.
-                            candidate.Reasons.Add(reason); candidate.Explanations.Add($"Demoted by override '{ov.Id}'."); candidate = candidate with { EffectivePriority = checked(candidate.EffectivePriority + (action.PriorityDelta ?? 1000)) }; Replace(candidates, candidate); break;
+                            candidate.Reasons.Add(reason); candidate.Explanations.Add($"Demoted by override '{ov.Id}'."); var demoted = candidate with { EffectivePriority = checked(candidate.EffectivePriority + (action.PriorityDelta ?? 1000)) }; Replace(candidates, candidate, demoted); candidate = demoted; break;
                         case "requireGate":
                             if (action.Gate is not null) { candidate.Gates.Add(action.Gate); candidate.Reasons.Add(reason); }
                             break;
@@ -218,10 +218,10 @@ public sealed class RuntimeResolverEngine : IRuntimeResolverEngine
         return value is double v && v > max.Value.GetDouble();
     }
     /// <summary>
-    /// Only the first entry with a matching Key is replaced. Nothing happens if the candidate has
-    /// already been removed.
+    /// The entry that is this very candidate is replaced, so a duplicate with the same Key keeps
+    /// its own entry. Nothing happens if the candidate has already been removed.
     /// </summary>
-    private static void Replace(List<Candidate> list, Candidate value) { var i = list.FindIndex(x => x.Key == value.Key); if (i >= 0) list[i] = value; }
+    private static void Replace(List<Candidate> list, Candidate old, Candidate value) { var i = list.FindIndex(x => ReferenceEquals(x, old)); if (i >= 0) list[i] = value; }
     private static bool Same(SelectionChoice a, SelectionChoice b) => a.CandidateId == b.CandidateId && a.DeviceId == b.DeviceId && a.RuntimeFamilyRequirement == b.RuntimeFamilyRequirement;
     /// <summary>
     /// A definition with no confidence reports "low". Reasons are de-duplicated because gates and
