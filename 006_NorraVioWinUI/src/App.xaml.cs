@@ -694,9 +694,9 @@ public partial class App : Microsoft.UI.Xaml.Application
             var latestDraftFlush = Task.Run(() => Services!.GetRequiredService<DraftRecoveryStore>().FlushAsync());
             // Wait at most RuntimeShutdownTimeout (3 s) for the draft flush so a hung flush cannot
             // block closing. A faulted flush is observed here and otherwise ignored.
-            if (latestDraftFlush.Wait(RuntimeShutdownTimeout))
+            if (Task.WhenAny(latestDraftFlush, Task.Delay(RuntimeShutdownTimeout)).GetAwaiter().GetResult() == latestDraftFlush)
             {
-                _ = latestDraftFlush.IsFaulted;
+                _ = latestDraftFlush.Exception;
             }
             // The draft flush and runtime shutdown share one 3-second budget. If the flush took
             // 1.2 s, the runtime gets 1.8 s. If the flush used it all, remaining is clamped to
