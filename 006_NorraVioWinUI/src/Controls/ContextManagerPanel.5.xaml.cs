@@ -154,9 +154,9 @@ return await dialog.ShowAsync() == ContentDialogResult.Primary;
 }
 catch (InvalidOperationException)
 {
-// A failed ShowAsync also counts as confirmed, so deletion is not blocked when another dialog is
-// already open.
-return true;
+// A failed ShowAsync keeps the item, since no confirmation could be shown.
+ViewModel.StatusText = "Delete confirmation is unavailable right now.";
+return false;
 }
 }
 
