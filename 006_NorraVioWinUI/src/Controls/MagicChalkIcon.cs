@@ -9,7 +9,7 @@ namespace NorraVio.WinUI.Controls;
 /// Lightweight magic-AI / chalk-stroke glyph that matches the app theme.
 /// Draws a small <c>✦</c> sparkle above and to the right of a rotated chalk stick.
 /// The icon reads its <see cref="Control.Foreground"/> from the nearest
-/// ancestor <see cref="Button"/> after it is loaded, so button
+/// ancestor <see cref="ContentPresenter"/> inside a button after it is loaded, so button
 /// style setters and templates still drive the final colour as usual.
 /// </summary>
 public sealed class MagicChalkIcon : UserControl
@@ -76,24 +76,24 @@ public sealed class MagicChalkIcon : UserControl
 
     private void OnLoaded(object? sender, RoutedEventArgs e)
     {
-        // Walk up to the nearest Button so the chalk icon inherits the
-        // button's effective Foreground without hardcoding any colour here.
+        // Walk up to the button's ContentPresenter so the chalk icon inherits the
+        // button's effective content Foreground without hardcoding any colour here.
         var parent = VisualTreeHelper.GetParent(this);
-        // Stops at a Button or a SplitButton, whichever is closer. If neither is an ancestor, the
-        // walk ends at null and the icon keeps its inherited Foreground.
-        while (parent is not null && parent is not Button && parent is not SplitButton)
+        // Stops at a ContentPresenter, a Button or a SplitButton, whichever is closer. If no
+        // ContentPresenter is found first, the icon keeps its inherited Foreground.
+        while (parent is not null && parent is not ContentPresenter && parent is not Button && parent is not SplitButton)
             parent = VisualTreeHelper.GetParent(parent);
 
-        if (parent is not Control control)
+        if (parent is not ContentPresenter presenter)
             return;
 
-        // A binding rather than a one-time copy, so later changes to the button's Foreground, such
+        // A binding rather than a one-time copy, so later changes to the presenter's Foreground, such
         // as from visual states, still reach the glyphs.
         SetBinding(
             Control.ForegroundProperty,
             new Microsoft.UI.Xaml.Data.Binding
             {
-                Source = control,
+                Source = presenter,
                 Path = new Microsoft.UI.Xaml.PropertyPath("Foreground")
             });
     }
