@@ -181,8 +181,8 @@ public sealed class MainPageHero : UserControl
     private static bool TryParseColor(string value, out Color color)
     {
         color = Microsoft.UI.Colors.White;
-        // A null AccentColor throws here, because Trim is called on it.
-        var hex = value.Trim().TrimStart('#');
+        // A null AccentColor is read as empty, so it returns false below.
+        var hex = (value ?? string.Empty).Trim().TrimStart('#');
         // Accepts 6 hex digits (RRGGBB, alpha forced to 255) or 8 (AARRGGBB); a leading '#' and
         // surrounding spaces are ignored. Any other length or a non-hex pair returns false with
         // color left White.
