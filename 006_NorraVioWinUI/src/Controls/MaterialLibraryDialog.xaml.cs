@@ -43,6 +43,7 @@ public sealed partial class MaterialLibraryDialog : ContentDialog
 
     private void MaterialLibraryDialog_PrimaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
     {
+        OpenAsCopy = false;
         SelectedMaterialId = ViewModel.GetSelectedMaterialId();
         // Without a selected material the dialog stays open instead of closing with nothing to
         // open.
@@ -52,8 +53,8 @@ public sealed partial class MaterialLibraryDialog : ContentDialog
 
     private void MaterialLibraryDialog_SecondaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
     {
-        // Set before the check; when it cancels, the dialog stays open and the next Opened resets
-        // it anyway.
+        // Set before the check; when it cancels, the dialog stays open and the primary button
+        // resets it.
         OpenAsCopy = true;
         SelectedMaterialId = ViewModel.GetSelectedMaterialId();
         if (string.IsNullOrWhiteSpace(SelectedMaterialId))
