@@ -121,8 +121,8 @@ public static class ContextTranscriptReviewMetadata
             }
         }
 
-        // The pre-reprocess snapshot is preferred, then the original, then the edited transcript.
-        var previousTranscript = TryReadString(root, "activeTranscriptBeforeReprocess", "originalTranscript", "editedTranscript");
+        // The pre-reprocess snapshot is preferred, then the edited, then the original transcript.
+        var previousTranscript = TryReadString(root, "activeTranscriptBeforeReprocess", "editedTranscript", "originalTranscript");
         if (!string.IsNullOrWhiteSpace(previousTranscript))
         {
             if (string.Equals(status, Rejected, StringComparison.OrdinalIgnoreCase))
@@ -245,7 +245,8 @@ public static class ContextTranscriptReviewMetadata
         root["reviewStatus"] = ReprocessRequested;
         root["ReviewStatus"] = ReprocessRequested;
         root["reprocessRequestedAtUtc"] = requestedAtUtc.UtcDateTime.ToString("O");
-        if (!string.IsNullOrWhiteSpace(currentStatus))
+        if (!string.IsNullOrWhiteSpace(currentStatus)
+            && !string.Equals(currentStatus, ReprocessRequested, StringComparison.OrdinalIgnoreCase))
         {
             root["previousReviewStatus"] = currentStatus;
         }
