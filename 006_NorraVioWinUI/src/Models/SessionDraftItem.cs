@@ -84,9 +84,9 @@ public sealed class SessionDraftItem : ViewModelBase
         {
             if (SetProperty(ref _status, value))
             {
-                // StatusText changes with Status; DirtyVisibility is not notified here, so
-                // bindings to it do not refresh on a status change.
+                // StatusText and DirtyVisibility change with Status.
                 RaisePropertyChanged(nameof(StatusText));
+                RaisePropertyChanged(nameof(DirtyVisibility));
             }
         }
     }
