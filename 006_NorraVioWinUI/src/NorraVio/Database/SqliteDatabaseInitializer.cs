@@ -879,11 +879,12 @@ public static class SqliteDatabaseInitializer
             Execute(connection, statement, transaction);
         }
 
-        // This runs on every start and removes context items that match both values exactly.
+        // This runs on every start and removes context items that match both values exactly and
+        // have no row in context_source_links, whose RESTRICT rule would block their delete.
         // Running it again is harmless, because rows already removed are not matched a second
         // time. It has to run after the table statements, so that context_items exists even on a
         // new file.
-        Execute(connection, "DELETE FROM context_items WHERE source_kind = 'Lesson' AND description_line1 = 'Lesson reference';", transaction);
+        Execute(connection, "DELETE FROM context_items WHERE source_kind = 'Lesson' AND description_line1 = 'Lesson reference' AND NOT EXISTS (SELECT 1 FROM context_source_links WHERE context_source_links.context_item_id = context_items.id);", transaction);
         // Each call adds the column only when the table lacks it, so the whole list can run on
         // every start. A new database already has most of these columns from its CREATE TABLE, and
         // those calls do nothing.
