@@ -36,13 +36,13 @@ public sealed class LessonPlanItemRepository : RepositoryBase
     }
 
     /// <summary>
-    /// Passes false, so the attachments removed by the first delete are not written back.
+    /// Passes true, so the attachments removed by the first delete are written back from each item.
     /// </summary>
     public void ReplaceForLesson(string lessonId, IReadOnlyList<LessonPlanItem> items)
     {
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
-        ReplaceForLesson(connection, transaction, lessonId, items, false);
+        ReplaceForLesson(connection, transaction, lessonId, items, true);
         transaction.Commit();
     }
 
