@@ -131,6 +131,7 @@ public sealed class StudentProfileRepository : RepositoryBase
             // Reference rows for the classroom are removed first but their vault entries are kept
             // until every new profile is stored, so a failure part way leaves the old payloads
             // intact.
+            using var transaction = connection.BeginTransaction();
             var oldReferences = StudentVaultReferenceStore.Delete(connection, OwnerKind, scopeAId: normalized);
             var newReferences = new List<string>();
             try
@@ -145,11 +146,12 @@ public sealed class StudentProfileRepository : RepositoryBase
                     newReferences.Add(reference);
                     StudentVaultReferenceStore.Upsert(connection, OwnerKind, student.Id, reference, normalized, null);
                 }
+                transaction.Commit();
             }
             catch
             {
-                // Only entries created in this call are undone; rows already upserted for them are
-                // left pointing at deleted vault entries.
+                // Only entries created in this call are undone; the uncommitted row changes are
+                // rolled back when the transaction is disposed.
                 foreach (var reference in newReferences) _vault.Delete(reference);
                 throw;
             }
