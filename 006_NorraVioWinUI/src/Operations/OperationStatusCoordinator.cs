@@ -41,6 +41,7 @@ public sealed class OperationStatusCoordinator : IOperationStatusCoordinator, IO
         ICommand? cancelCommand = null,
         CancellationTokenSource? cancellationSource = null)
     {
+        int token;
         lock (_gate)
         {
             // When queueing is allowed, the new operation replaces the active one instead of
@@ -55,6 +56,7 @@ public sealed class OperationStatusCoordinator : IOperationStatusCoordinator, IO
             // instance. For example, the third begin overall with category "Export" gets the id
             // "Export-3".
             _nextToken++;
+            token = _nextToken;
             _pauseCommand = pauseCommand;
             _resumeCommand = resumeCommand;
             _cancelCommand = cancelCommand;
@@ -82,7 +84,7 @@ public sealed class OperationStatusCoordinator : IOperationStatusCoordinator, IO
         // Publishing happens after the lock is released, so event handlers never run while _gate
         // is held.
         PublishSnapshot();
-        return new OperationScope(this, _nextToken);
+        return new OperationScope(this, token);
     }
 
     public void RegisterOperationControls(
