@@ -155,7 +155,7 @@ public static class AiLanguageCatalog
             // Longer aliases are tried first, but only within one language. Which language wins
             // still depends on the order of Languages, not on where the phrase appears in the
             // text.
-            foreach (var alias in language.Aliases.Prepend(language.Name).OrderByDescending(item => item.Length))
+            foreach (var alias in language.Aliases.Prepend(language.Name).Where(item => item.Length > 2).OrderByDescending(item => item.Length))
             {
                 var normalizedAlias = Normalize(alias);
                 // Markers and aliases are normalized on every comparison, so each call costs
