@@ -71,7 +71,7 @@ public sealed partial class AiPromptBuilder
         var dialogueLikeLines = text
             .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Count(line => Regex.IsMatch(line, @"^\s*(?:-\s+|[""']|[A-Z]\s*[\.\)]\s+)\S.{4,}$"));
-        var quotedTurns = Regex.Matches(text, @"[""'][^""']{4,}[""']").Count;
+        var quotedTurns = Regex.Matches(text, @"""[^""]{4,}""|(?<!\p{L})'[^']{4,}'(?!\p{L})").Count;
         // Four dialogue-like lines or four quoted spans of four or more characters count as
         // alternating turns.
         return dialogueLikeLines >= 4 || quotedTurns >= 4;
