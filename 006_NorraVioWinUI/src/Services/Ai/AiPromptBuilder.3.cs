@@ -54,7 +54,7 @@ public sealed partial class AiPromptBuilder
         rules.Add(string.Empty);
         rules.Add("OPTION QUALITY RULES");
         rules.Add("- Avoid duplicate or near-duplicate answer options within the same question.");
-        rules.Add("- Vary the correct option position across A, B, C, and D.");
+        rules.Add($"- Vary the correct option position across {string.Join(", ", Enumerable.Range(0, optionCount).Select(i => (char)('A' + i)))}.");
         rules.Add("- Distractors must be plausible but clearly wrong.");
         rules.Add("- Distractors should not all follow the same obvious pattern.");
         rules.Add("- For grammar tasks, the correct answer must be a real, idiomatic form. Distractors should be plausible learner errors, not invented impossible forms.");
