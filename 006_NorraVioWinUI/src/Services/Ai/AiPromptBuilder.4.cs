@@ -87,7 +87,7 @@ public sealed partial class AiPromptBuilder
 
         // Explicit teacher text wins over everything else; the checks run in a fixed order, so a
         // request mentioning both "mixed" and "grammar" resolves to Mixed, and one mentioning
-        // "word" and "tense" resolves to Vocabulary.
+        // "word" and "tense" resolves to Grammar.
         var explicitSignals = NormalizeGapFillSearchText(string.Join(" ", new[]
         {
             request.UserInstructions,
@@ -99,15 +99,18 @@ public sealed partial class AiPromptBuilder
         {
             return GapFillFocus.Mixed;
         }
-        // "word" and "words" are broad signals, so almost any instruction text that mentions words
-        // lands here before the grammar and content checks get a chance.
-        if (ContainsAnySignal(explicitSignals, "vocabulary", "vocabulaire", "vokabel", "wortschatz", "lexique", "words", "word", "vocab"))
+        // "word" and "words" are broad signals, so they are checked only after the grammar check.
+        if (ContainsAnySignal(explicitSignals, "vocabulary", "vocabulaire", "vokabel", "wortschatz", "lexique", "vocab"))
         {
             return GapFillFocus.Vocabulary;
         }
         if (ContainsAnySignal(explicitSignals, "grammar", "grammatik", "conjugation", "conjugaison", "konjugation", "tense", "zeitform", "articles", "artikel", "prepositions", "präposition", "praeposition", "verb form", "verbformen"))
         {
             return GapFillFocus.Grammar;
+        }
+        if (ContainsAnySignal(explicitSignals, "words", "word"))
+        {
+            return GapFillFocus.Vocabulary;
         }
         if (ContainsAnySignal(explicitSignals, "content", "inhalt", "history", "geschichte", "causes", "effects", "events", "ereignisse", "battles", "schlachten", "topic", "thema"))
         {
@@ -365,8 +368,7 @@ public sealed partial class AiPromptBuilder
             return "German";
         }
 
-        // A subject name of history is mapped to German as well, so LooksLikeLanguageSubject
-        // treats "History" as a language subject.
+        // A subject name of history is mapped to German as well.
         if (normalized.Equals("history", StringComparison.OrdinalIgnoreCase)
             || normalized.Equals("geschichte", StringComparison.OrdinalIgnoreCase))
         {
@@ -509,9 +511,9 @@ public sealed partial class AiPromptBuilder
             return false;
         }
 
-        var normalized = ResolveReadableLanguageName(subject);
-        // Exact comparison against the readable names the resolver returns; unrecognised subjects
-        // fall back to German and therefore count as a language subject.
+        var normalized = AiLanguageCatalog.ResolveDisplayName(subject.Trim(), string.Empty);
+        // Exact comparison against the readable names the catalog returns; unrecognised subjects
+        // get no fallback language and therefore do not count as a language subject.
         return normalized == "German"
             || normalized == "English"
             || normalized == "French"
