@@ -414,7 +414,10 @@ public static class AuthoritativeLanguageContractResolver
         // Separators are tried from most to least specific, splitting at the last occurrence. A
         // language must be named on both sides, and both must differ, so "German to German" is
         // rejected. An index of 0 is skipped because the left side would be empty.
-        foreach (var separator in new[] { " into ", " to ", " ins ", " in " })
+        // The bare " to " and " in " split only a translation request, as a topic language named
+        // before "in English" is no source language.
+        var translation = text.Contains("translat", StringComparison.Ordinal) || text.Contains("bersetz", StringComparison.Ordinal);
+        foreach (var separator in translation ? new[] { " into ", " to ", " ins ", " in " } : new[] { " into ", " ins " })
         {
             var index = text.LastIndexOf(separator, StringComparison.Ordinal);
             if (index <= 0)
