@@ -53,7 +53,8 @@ public static class ClassroomLanguageSettingsResolver
         // The school's default country is consulted only when the classroom yields no country
         // language at all.
         var countryLanguage = ResolveCountryLanguageCode(classroom?.Country, classroom?.CountryCode)
-            ?? ResolveCountryLanguageCode(null, schoolPreferences?.DefaultCountryCode);
+            ?? ResolveCountryLanguageCode(null, schoolPreferences?.DefaultCountryCode)
+            ?? NormalizeOverrideCode(appLanguageCode);
         var classroomInstruction = NormalizeOverrideCode(classroom?.InstructionLanguage);
         // This sentinel must be cleared after normalizing, because the two-letter fallback would
         // otherwise turn it into "sa".
@@ -313,8 +314,8 @@ public static class ClassroomLanguageSettingsResolver
     private static string? ResolveCountryLanguageCode(string? country, string? countryCode)
     {
         // The country code wins over the country name. An unlisted value falls back to
-        // NormalizeCode on the name only, so "Netherlands" gives "ne", and an unlisted code with
-        // no name gives null.
+        // NormalizeCode on the name only, keeping only a known language, so "Netherlands" gives
+        // null, as does an unlisted code with no name.
         var normalized = FirstNonEmpty(countryCode, country).Trim().ToUpperInvariant();
         return normalized switch
         {
@@ -325,7 +326,7 @@ public static class ClassroomLanguageSettingsResolver
             "IT" or "ITA" or "ITALY" => "it",
             "PL" or "POL" or "POLAND" => "pl",
             "" => null,
-            _ => NormalizeCode(country)
+            _ => NormalizeCode(country) is { } code && LanguageLabels.Contains(ToDisplayName(code)) ? code : null
         };
     }
 
