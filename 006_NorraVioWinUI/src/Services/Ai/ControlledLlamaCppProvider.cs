@@ -83,6 +83,12 @@ public sealed class ControlledLlamaCppProvider : IAiProvider
             await TraceRequestAsync("request-end", options, cancellationToken, outcome: result.ErrorKind.ToString());
             return result;
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            await TraceRequestAsync("request-end", options, cancellationToken, outcome: "UserStop");
+            var canceledSettings = _machineConfiguration.Current.LlamaCppSettings.Normalize();
+            return CreateCanceledResult(promptPackage, options, canceledSettings, "UserStop", "Generation was canceled.");
+        }
         catch (Exception ex)
         {
             await TraceRequestAsync("request-end-exception", options, cancellationToken, exception: ex);
