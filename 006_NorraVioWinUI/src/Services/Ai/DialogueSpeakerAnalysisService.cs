@@ -83,7 +83,7 @@ public static class DialogueSpeakerAnalysisService
             .ToList();
 
         int alternatingUtterances = CountAlternatingDialogueLines(sourceText);
-        int quotedLines = Regex.Matches(sourceText, "[\"'][^\"']{4,}[\"']").Count;
+        int quotedLines = Regex.Matches(sourceText, "\"[^\"]{4,}\"|(?<!\\p{L})'[^']{4,}'(?!\\p{L})").Count;
         // Inference applies only when fewer than two labels were found; four dash or quoted lines
         // are required so that one or two quotes in prose do not count as dialogue.
         bool inferred = labels.Count < 2 && Math.Max(alternatingUtterances, quotedLines) >= 4;
