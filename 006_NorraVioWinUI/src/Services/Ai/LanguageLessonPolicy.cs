@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using NorraVio.WinUI.Models.Ai;
 
 namespace NorraVio.WinUI.Services.Ai;
@@ -206,7 +207,7 @@ public static class GenerationLevelPolicy
     private static int CountBeginnerSignals(string text)
     {
         var score = 0;
-        if (ContainsAny(text, "1 lernjahr", "1. lernjahr", "erstes lernjahr", "first year", "year 1", "learning year 1"))
+        if (ContainsAny(text, "1 lernjahr", "1. lernjahr", "erstes lernjahr", "first year") || Regex.IsMatch(text, @"year 1(?!\d)"))
         {
             score += 3;
         }
