@@ -199,9 +199,10 @@ public static class LanguageSubjectProfileResolver
             return new ModeResolution(LanguageEducationMode.BilingualContent, "InferredFallback");
         }
 
-        // Matching is a case-insensitive substring test, so short tokens like "ESL" or "DaF" also
-        // match inside longer words.
-        if (ContainsAny(modeText, "ESL", "EAL", "additional language", "DaZ", "Deutsch als Zweitsprache", "DaF", "Deutsch als Fremdsprache", "German A1"))
+        // Short tokens like "ESL" or "DaF" must stand as whole words. The longer phrases use a
+        // case-insensitive substring test.
+        if (Regex.IsMatch(modeText, @"\b(?:ESL|EAL|DaZ|DaF)\b", RegexOptions.IgnoreCase)
+            || ContainsAny(modeText, "additional language", "Deutsch als Zweitsprache", "Deutsch als Fremdsprache", "German A1"))
         {
             return new ModeResolution(LanguageEducationMode.AdditionalLanguage, "InferredFallback");
         }
