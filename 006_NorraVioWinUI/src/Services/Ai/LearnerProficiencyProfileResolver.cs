@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using NorraVio.WinUI.Models;
 using NorraVio.WinUI.Models.Ai;
 
@@ -277,8 +278,8 @@ public static class LearnerProficiencyProfileResolver
     private static string ExtractLearningYear(AiTaskRequest request)
     {
         string text = Normalize(Join(request.TargetGroup, request.GradeLevel, request.LearningObjective, request.UserInstructions, request.ItemsText));
-        // "year 1" is a substring of "year 10" and "year 12", so those also read as year 1.
-        if (ContainsAny(text, "1 lernjahr", "1. lernjahr", "erstes lernjahr", "first year", "year 1", "learning year 1"))
+        // "year 1" is matched as a whole number, so "year 10" and "year 12" do not read as year 1.
+        if (ContainsAny(text, "1 lernjahr", "1. lernjahr", "erstes lernjahr", "first year") || Regex.IsMatch(text, @"\byear 1\b"))
         {
             return "1";
         }
@@ -299,23 +300,26 @@ public static class LearnerProficiencyProfileResolver
     {
         string text = Normalize(Join(learningYear, request.UserInstructions, request.TargetGroup, request.ItemsText));
         return learningYear.Trim().Equals("1", StringComparison.OrdinalIgnoreCase) ||
-               ContainsAny(text, "first year", "year 1", "1 lernjahr", "1. lernjahr", "erstes lernjahr");
+               ContainsAny(text, "first year", "1 lernjahr", "1. lernjahr", "erstes lernjahr") ||
+               Regex.IsMatch(text, @"\byear 1\b");
     }
 
     private static bool LooksEasier(string value)
     {
-        return ContainsAny(Normalize(value), "easier", "easy", "einfach", "leicht", "support", "foundation", "weak");
+        return ContainsAny(Normalize(value), "easier", "easy", "einfach", "leicht", "support", "foundation", "weak") ||
+               (value ?? string.Empty).Normalize(NormalizationForm.FormC).Contains("förder", StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool LooksHarder(string value)
     {
-        return ContainsAny(Normalize(value), "harder", "challenge", "advanced", "difficult", "schwer", "forder", "vertiefung");
+        return ContainsAny(Normalize(value), "harder", "challenge", "advanced", "difficult", "schwer", "vertiefung") ||
+               (value ?? string.Empty).Normalize(NormalizationForm.FormC).Contains("forder", StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool LooksWeak(string value)
     {
         // "foerder" covers the "oe" spelling, and "forderung" covers "Förderung" once the umlaut
-        // is stripped. That same stripped stem also appears in LooksHarder's "forder".
+        // is stripped. LooksHarder matches "forder" only on the text before umlauts are stripped.
         return ContainsAny(Normalize(value), "weak", "lower", "support", "foundation", "schwach", "foerder", "forderung", "unterstutz", "niedrig");
     }
 
