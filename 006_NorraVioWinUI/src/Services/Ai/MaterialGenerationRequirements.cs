@@ -32,7 +32,8 @@ public static class MaterialGenerationRequirementsResolver
             "question", "questions", "frage", "fragen", "aufgabe", "tasks");
         bool explicitlyNoTasks = ContainsAny(
             string.Join(" ", request.UserInstructions, request.MustNotHave, GetParameter(request, "QuestionPolicy")),
-            "no questions", "without questions", "keine fragen", "ohne fragen", "no questions/tasks");
+            "no questions", "without questions", "keine fragen", "ohne fragen", "no questions/tasks",
+            "no tasks", "without tasks", "keine aufgaben", "ohne aufgaben");
         // A reading text with no task intent, or with an explicit "no questions" anywhere in the
         // instructions, must-not-have text or question policy, produces nothing for students,
         // whatever the output part options say.
