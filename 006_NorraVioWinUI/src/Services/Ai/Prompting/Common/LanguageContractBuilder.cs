@@ -176,7 +176,6 @@ public sealed class LanguageContractBuilder
             "es" or "spanish" or "spanisch" => "Spanish",
             "it" or "italian" or "italienisch" => "Italian",
             "la" or "latin" or "latein" => "Latin",
-            "history" or "geschichte" => "German",
             _ => cleaned
         };
     }
