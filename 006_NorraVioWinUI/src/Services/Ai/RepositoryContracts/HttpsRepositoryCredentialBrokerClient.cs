@@ -189,7 +189,7 @@ public sealed class HttpsRepositoryCredentialBrokerClient : IRepositoryCredentia
     {
         // Tokens must have three dot-separated parts with the prefix tai1; only the middle payload
         // is decoded and read, capped at 8192 characters before decoding.
-        var parts=token!.Split('.'); if(parts.Length!=3||parts[0]!="tai1"||parts[1].Length>8192||!TryB64Url(parts[1],out var bytes)) return null;
+        if(token is null) return null; var parts=token.Split('.'); if(parts.Length!=3||parts[0]!="tai1"||parts[1].Length>8192||!TryB64Url(parts[1],out var bytes)) return null;
         using var doc=JsonDocument.Parse(bytes); var r=doc.RootElement; if(!r.TryGetProperty("iss",out var issuer)||!r.TryGetProperty("sub",out var subject)||!r.TryGetProperty("aud",out var audience)||!r.TryGetProperty("iat",out var issuedAtElement)||!r.TryGetProperty("exp",out var expiresAtElement)||!r.TryGetProperty("jti",out var jti)||!r.TryGetProperty("scopes",out var scopesElement)||scopesElement.ValueKind!=JsonValueKind.Array) return null;
         // Blank or non-string scope entries are dropped; matching is ordinal and case-sensitive.
         var scopes=scopesElement.EnumerateArray().Select(x=>x.GetString()).Where(x=>!string.IsNullOrWhiteSpace(x)).Cast<string>().ToHashSet(StringComparer.Ordinal);
@@ -205,7 +205,7 @@ public sealed class HttpsRepositoryCredentialBrokerClient : IRepositoryCredentia
     /// ChallengeRejected. Without a readable code, client errors map to BrokerProtocolError and 5xx
     /// to BrokerUnavailable.
     /// </summary>
-    private static string ReadErrorCode(byte[] bytes,System.Net.HttpStatusCode status) { try { using var doc=JsonDocument.Parse(bytes); if(doc.RootElement.TryGetProperty("error",out var error)&&error.TryGetProperty("code",out var code)&&code.GetString() is {Length:>0} s) return s switch{"online_entitlement_unavailable"=>"OnlineEntitlementUnavailable","RepositorySeatLimitReached"=>"RepositorySeatLimitReached","repository_access_revoked"=>"EntitlementRevoked","unknown_challenge" or "invalid_challenge" or "challenge_already_consumed"=>"ChallengeExpired",_=>"ChallengeRejected"}; } catch(JsonException) {} return (int)status<500?"BrokerProtocolError":"BrokerUnavailable"; }
+    private static string ReadErrorCode(byte[] bytes,System.Net.HttpStatusCode status) { try { using var doc=JsonDocument.Parse(bytes); if(doc.RootElement.TryGetProperty("error",out var error)&&error.TryGetProperty("code",out var code)&&code.GetString() is {Length:>0} s) return s switch{"online_entitlement_unavailable"=>"OnlineEntitlementUnavailable","RepositorySeatLimitReached"=>"RepositorySeatLimitReached","repository_access_revoked"=>"EntitlementRevoked","unknown_challenge" or "invalid_challenge" or "challenge_already_consumed"=>"ChallengeExpired",_=>"ChallengeRejected"}; } catch(Exception ex) when(ex is JsonException or InvalidOperationException) {} return (int)status<500?"BrokerProtocolError":"BrokerUnavailable"; }
     /// <summary>
     /// Lowercase hex SHA-256 of the SPKI public key bytes; must equal the thumbprint the broker
     /// embeds in the challenge.
