@@ -15,6 +15,11 @@ public sealed record RepositoryRuntimeDeviceEvidence(
     /// </summary>
     public bool Supports(string? backend)
     {
+        if (backend is null)
+        {
+            return false;
+        }
+
         if (backend.Equals("cpu", StringComparison.OrdinalIgnoreCase))
         {
             return CpuAvailable;
