@@ -37,7 +37,8 @@ public sealed class AiPackageManifestV1Reader : IAiPackageManifestV1Reader
             // schema fails here rather than on a field this reader doesn't know.
             var schema = RequiredInt(root, "schemaVersion"); if (schema is not 1) return Fail("Only package manifest schemaVersion 1 is supported.", "schemaVersion");
             var type = PackageType(RequiredString(root, "packageType"));
-            var files = Required(root,"files").EnumerateArray().Select(ParseFile).ToArray();
+            var filesElement = Required(root,"files"); if (filesElement.ValueKind != JsonValueKind.Array) return Fail("files must be an array.", "files");
+            var files = filesElement.EnumerateArray().Select(ParseFile).ToArray();
             // Paths are compared ignoring case, so "model.gguf" and "Model.GGUF" count as
             // duplicates. An empty file list is rejected too.
             if (files.Length == 0 || files.Select(f=>f.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count() != files.Length) return Fail("files must contain unique entries.", "files");
@@ -88,6 +89,7 @@ public sealed class AiPackageManifestV1Reader : IAiPackageManifestV1Reader
     private static AiPackageFileV1 ParseFile(JsonElement e)
     {
         // Each file entry allows only these four keys.
+        if (e.ValueKind != JsonValueKind.Object) throw Invalid("A file entry must be an object.", "files");
         EnsureOnly(e, ["path","role","sizeBytes","sha256"]);
         var path = RequiredString(e, "path");
         // Path safety failures get their own error code rather than SchemaInvalid.
@@ -124,16 +126,16 @@ public sealed class AiPackageManifestV1Reader : IAiPackageManifestV1Reader
     /// With the default bounds, any value that fits in Int32 is accepted. Fractions or out-of-range
     /// numbers fail TryGetInt32 and are reported as invalid.
     /// </summary>
-    private static int RequiredInt(JsonElement e,string n,int min=int.MinValue,int max=int.MaxValue){var v=Required(e,n); if(!v.TryGetInt32(out var i)||i<min||i>max)throw Invalid("An integer value is invalid.",n); return i;}
+    private static int RequiredInt(JsonElement e,string n,int min=int.MinValue,int max=int.MaxValue){var v=Required(e,n); if(v.ValueKind!=JsonValueKind.Number||!v.TryGetInt32(out var i)||i<min||i>max)throw Invalid("An integer value is invalid.",n); return i;}
     /// <summary>
     /// Callers pass 0 as the minimum, which matches the fixed "non-negative" message.
     /// </summary>
-    private static long RequiredInt64(JsonElement e,string n,long min){var v=Required(e,n); if(!v.TryGetInt64(out var i)||i<min)throw Invalid("A non-negative integer value is required.",n); return i;}
+    private static long RequiredInt64(JsonElement e,string n,long min){var v=Required(e,n); if(v.ValueKind!=JsonValueKind.Number||!v.TryGetInt64(out var i)||i<min)throw Invalid("A non-negative integer value is required.",n); return i;}
     private static long? OptionalInt64(JsonElement e,string n,long min)=>e.TryGetProperty(n,out var v)&&v.ValueKind!=JsonValueKind.Null?RequiredInt64(e,n,min):null;
     /// <summary>
     /// An absent or null flag reads as false.
     /// </summary>
-    private static bool OptionalBool(JsonElement e,string n)=>e.TryGetProperty(n,out var v)&&v.ValueKind!=JsonValueKind.Null&&v.GetBoolean();
+    private static bool OptionalBool(JsonElement e,string n)=>e.TryGetProperty(n,out var v)&&v.ValueKind!=JsonValueKind.Null&&(v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : throw Invalid("A boolean value is required.",n));
     private static T? OptionalEnum<T>(JsonElement e,string n,Func<string,T> parse)where T:struct=>e.TryGetProperty(n,out var _)&&e.GetProperty(n).ValueKind!=JsonValueKind.Null?parse(RequiredString(e,n)):null;
     /// <summary>
     /// Non-string elements are rejected. Duplicates are dropped after mapping, so ["llm","llm"]
