@@ -101,8 +101,8 @@ public sealed class AiRepositoryIndexV1Parser : IAiRepositoryIndexV1Parser
             // With no index location supplied, relative links resolve against the official index
             // URL.
             var baseUri = indexUri ?? AiRepositoryV1Contract.IndexUri;
-            // A missing or non-array "releases" makes EnumerateArray throw
-            // InvalidOperationException, which is not among the caught exceptions.
+            // A missing or non-array "releases" makes this throw, and the exception is reported
+            // as a schema error.
             var releases = Required(root, "releases").EnumerateArray()
                 .Select(item => Release(item, baseUri)).ToArray();
 
@@ -126,7 +126,7 @@ public sealed class AiRepositoryIndexV1Parser : IAiRepositoryIndexV1Parser
                 "The repository index is not valid JSON.");
         }
         catch (Exception exception) when (exception is InvalidDataException or
-            FormatException or OverflowException)
+            FormatException or OverflowException or InvalidOperationException)
         {
             return Fail("The repository index does not match schemaVersion 1.");
         }
