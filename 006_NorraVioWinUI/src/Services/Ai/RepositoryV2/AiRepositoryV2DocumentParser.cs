@@ -77,7 +77,7 @@ public sealed class AiRepositoryV2DocumentParser : IAiRepositoryV2DocumentParser
                 ParsePolicy(root.GetProperty("installRecommendationPolicy")),
                 ParseLifecycle(root.GetProperty("lifecycle"))));
         }
-        catch (Exception exception) when (exception is JsonException or InvalidOperationException or FormatException)
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException or FormatException or ArgumentException)
         {
             return AiRepositoryV2Result<AiChannelSnapshotV2>.Fail(AiRepositoryV2Error.SnapshotSchemaInvalid, "The V2 snapshot could not be mapped after schema validation.");
         }
@@ -258,9 +258,9 @@ public sealed class AiRepositoryV2DocumentParser : IAiRepositoryV2DocumentParser
     {
         IReadOnlyList<AiArtifactLifecycleEntry> artifacts = item.GetProperty("artifactReleases").EnumerateArray().Select(ParseArtifactLifecycle).ToArray();
         IReadOnlyList<AiProfileLifecycleEntry> profiles = item.GetProperty("executionProfiles").EnumerateArray().Select(ParseProfileLifecycle).ToArray();
-        // ToDictionary throws ArgumentException on a duplicate identity, which is not one of the
-        // caught types, so two lifecycle entries for the same release or profile escape
-        // ParseSnapshot as an exception.
+        // ToDictionary throws ArgumentException on a duplicate identity, which ParseSnapshot
+        // catches, so two lifecycle entries for the same release or profile are reported as a
+        // schema failure.
         return new AiLifecycle(artifacts.ToDictionary(x => x.Identity), profiles.ToDictionary(x => x.Identity));
     }
 
