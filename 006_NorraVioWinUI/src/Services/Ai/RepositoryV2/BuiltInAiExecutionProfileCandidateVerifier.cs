@@ -121,7 +121,7 @@ public sealed class BuiltInAiExecutionProfileCandidateVerifier : IAiExecutionPro
                 ? new AiProfileCandidateVerificationResult(true, true, "builtin-llama-v1", [])
                 : new AiProfileCandidateVerificationResult(true, false, "builtin-llama-v1", ["CapabilityInvocationFailed"]);
         }
-        catch (Exception exception) when (exception is IOException or InvalidOperationException or System.ComponentModel.Win32Exception or HttpRequestException)
+        catch (Exception exception) when (exception is IOException or InvalidOperationException or System.ComponentModel.Win32Exception or HttpRequestException || (exception is TaskCanceledException && !cancellationToken.IsCancellationRequested))
         {
             return Failure("CapabilityProbeFailed");
         }
@@ -209,11 +209,15 @@ public sealed class BuiltInAiExecutionProfileCandidateVerifier : IAiExecutionPro
             await process.WaitForExitAsync(timeoutCts.Token).ConfigureAwait(false);
             return process.ExitCode == 0;
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
             if (!process.HasExited)
             {
                 process.Kill(entireProcessTree: true);
+            }
+            if (cancellationToken.IsCancellationRequested)
+            {
+                throw;
             }
             return false;
         }
