@@ -236,10 +236,10 @@ public sealed class LocalVisionRuntimeVerificationService : ILocalVisionRuntimeV
 
     private static byte[] CreateProbePng()
     {
-        const int width = 360;
+        const int width = 668;
         const int height = 96;
         // Each row is one filter byte (0 means none) followed by 3 RGB bytes per pixel:
-        // (360*3+1)*96 = 103,776 bytes.
+        // (668*3+1)*96 = 192,480 bytes.
         var raw = new byte[(width * 3 + 1) * height];
         for (var y = 0; y < height; y++)
         {
@@ -290,16 +290,16 @@ public sealed class LocalVisionRuntimeVerificationService : ILocalVisionRuntimeV
                 }
             }
             // The advance is 6 cells, which is the 5-cell glyph plus a 1-cell gap: 48 pixels.
-            // Thirteen glyphs and one space end at x=10+13*48+24=658, which is wider than 360, so
-            // drawing relies on px staying inside the buffer.
+            // Twelve glyphs and two spaces end at x=10+12*48+2*24=634, which fits inside the
+            // 668-pixel width.
             x0 += 8 * 6;
         }
 
         using var output = new MemoryStream();
         output.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-        // The header bytes encode width 360 (1*256+104), height 96, bit depth 8 and colour type 2
+        // The header bytes encode width 668 (2*256+156), height 96, bit depth 8 and colour type 2
         // (RGB); they must match the constants above.
-        WriteChunk(output, "IHDR", new byte[] { 0, 0, 1, 104, 0, 0, 0, 96, 8, 2, 0, 0, 0 });
+        WriteChunk(output, "IHDR", new byte[] { 0, 0, 2, 156, 0, 0, 0, 96, 8, 2, 0, 0, 0 });
         using var compressed = new MemoryStream();
         using (var zlib = new ZLibStream(compressed, CompressionLevel.SmallestSize, leaveOpen: true)) zlib.Write(raw);
         WriteChunk(output, "IDAT", compressed.ToArray());
