@@ -89,6 +89,7 @@ public sealed class MachineAiConfigurationService : IMachineAiConfigurationServi
         }
         catch (Exception exception) when (exception is InvalidOperationException or IOException or UnauthorizedAccessException)
         {
+            _current = null;
             _initializationCode = "MachineConfiguration.InitializationFailed";
             return new MachineAiConfigurationInitializationResult(false, null, _initializationCode, "Machine-eldeNor configuration could not be initialized.", false);
         }
