@@ -147,7 +147,7 @@ public sealed class ModelRuntimeService : IModelRuntimeService
 
             // The health probe runs only when identity, modality and context already fit, so an
             // unsuitable server is never probed.
-            var healthy = runtimeIdentityMatches &&
+            var healthy = runtimeIdentityMatches && sameModel &&
                 current.Modality == profile.Modality &&
                 current.ContextSize >= profile.ContextSize;
             if (healthy)
