@@ -209,9 +209,9 @@ public static class StandardAiAssetCatalog
         var fileName = Path.GetFileName(path).ToLowerInvariant();
         var score = 100;
 
-        // "2b" is also a substring of names like "12b", so a 12B file gets the same light-model
-        // bonus as a 2B file. Only the tie-break by file name separates them.
-        if (id == StandardAiAssetId.TextModelLight && (fileName.Contains("e2b") || fileName.Contains("2b"))) score -= 50;
+        // "2b" is also a substring of names like "12b", so names containing "12b" do not get the
+        // light-model bonus.
+        if (id == StandardAiAssetId.TextModelLight && (fileName.Contains("e2b") || (fileName.Contains("2b") && !fileName.Contains("12b")))) score -= 50;
         if (id == StandardAiAssetId.TextModelDefault && (fileName.Contains("e4b") || fileName.Contains("4b"))) score -= 50;
         // Substring checks are loose: "9b" and "8b" match anywhere in the lower-cased name. Any of
         // the three sizes earns the same 50-point bonus, so they are not ranked against each
