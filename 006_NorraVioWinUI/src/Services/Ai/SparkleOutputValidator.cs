@@ -367,7 +367,8 @@ public sealed class SparkleOutputValidator
         // from "biology class". A subject such as "Fach Mathematik" therefore maps to the
         // mathematics family.
         var expectedFamily = domainFamilies.FirstOrDefault(family =>
-            family.Signals.Any(signal => subject.Contains(signal.Split(' ')[^1], StringComparison.OrdinalIgnoreCase)) ||
+            family.Signals.Any(signal => signal.Split(' ')[^1] is var word && word is not ("class" or "lesson") &&
+                subject.Contains(word, StringComparison.OrdinalIgnoreCase)) ||
             subject.Contains(family.Id, StringComparison.OrdinalIgnoreCase));
         // A default tuple has null Signals. When no family matches the subject, this check and the
         // topic check below are both skipped.
