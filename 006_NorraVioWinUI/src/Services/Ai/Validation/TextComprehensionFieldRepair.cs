@@ -46,11 +46,13 @@ public static class TextComprehensionFieldRepair
             .Select(pair => pair.Number + ". " + pair.Answer.Trim())
             .ToList();
 
-        // A short instruction-only page is kept as the intro; any longer page is replaced with a
-        // generic instruction, dropping its content.
+        // A short instruction-only page is kept as the intro; any longer page keeps its content and
+        // gets a generic instruction appended; an empty page gets only the generic instruction.
         var intro = LooksLikeInstructionOnly(draft.StudentPage)
             ? draft.StudentPage.Trim()
-            : "Answer the questions about the text.";
+            : string.IsNullOrWhiteSpace(draft.StudentPage)
+                ? "Answer the questions about the text."
+                : draft.StudentPage.Trim() + Environment.NewLine + Environment.NewLine + "Answer the questions about the text.";
 
         draft.StudentPage = string.IsNullOrWhiteSpace(intro)
             ? string.Join(Environment.NewLine, questionLines)
