@@ -359,6 +359,7 @@ namespace NorraVio.WinUI.Services.Ai.Validation
                    || teacherText.Contains("English questions", StringComparison.OrdinalIgnoreCase)
                    || teacherText.Contains("translation", StringComparison.OrdinalIgnoreCase)
                    || teacherText.Contains("translate", StringComparison.OrdinalIgnoreCase)
+                   || teacherText.Contains("übersetzung", StringComparison.OrdinalIgnoreCase)
                    || teacherText.Contains("Ã¼bersetzung", StringComparison.OrdinalIgnoreCase)
                    || teacherText.Contains("uebersetzung", StringComparison.OrdinalIgnoreCase)
                    || teacherText.Contains("mediation", StringComparison.OrdinalIgnoreCase)
