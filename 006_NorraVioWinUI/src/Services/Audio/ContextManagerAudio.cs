@@ -735,33 +735,50 @@ public sealed class AudioWaveformService
             _ = process.StandardError.ReadToEndAsync(cancellationToken);
 
             var buffer = new byte[16_384];
-            while (true)
+            var carry = 0;
+            try
             {
-                var read = await process.StandardOutput.BaseStream
-                    .ReadAsync(buffer.AsMemory(), cancellationToken);
-                if (read <= 0)
+                while (true)
                 {
-                    break;
+                    var read = await process.StandardOutput.BaseStream
+                        .ReadAsync(buffer.AsMemory(carry), cancellationToken);
+                    if (read <= 0)
+                    {
+                        break;
+                    }
+
+                    read += carry;
+
+                    // Stepping two bytes at a time needs both bytes together. If a read ends on
+                    // an odd byte, that byte is moved to the start of the buffer and completed by
+                    // the next read.
+                    for (var index = 0; index + 1 < read; index += 2)
+                    {
+                        var sample = BinaryPrimitives.ReadInt16LittleEndian(buffer.AsSpan(index, 2));
+                        var position = sampleIndex++;
+                        // Each sample's bucket is its position scaled by expected samples over bucket
+                        // count. With 10 s at 8,000 Hz and 800 buckets, sample 40,000 lands in bucket
+                        // 400. The clamp keeps samples past the expected count, for example from a
+                        // slightly longer real duration, in the last bucket.
+                        var bucket = Math.Clamp((int)(position / expectedSamples * bucketCount), 0, bucketCount - 1);
+                        minimums[bucket] = Math.Min(minimums[bucket], sample);
+                        maximums[bucket] = Math.Max(maximums[bucket], sample);
+                    }
+
+                    carry = read % 2;
+                    if (carry == 1)
+                    {
+                        buffer[0] = buffer[read - 1];
+                    }
                 }
 
-                // Stepping two bytes at a time needs both bytes in the same read. If a read ends
-                // on an odd byte, that byte is dropped, and every later sample after it is decoded
-                // off by one byte.
-                for (var index = 0; index + 1 < read; index += 2)
-                {
-                    var sample = BinaryPrimitives.ReadInt16LittleEndian(buffer.AsSpan(index, 2));
-                    var position = sampleIndex++;
-                    // Each sample's bucket is its position scaled by expected samples over bucket
-                    // count. With 10 s at 8,000 Hz and 800 buckets, sample 40,000 lands in bucket
-                    // 400. The clamp keeps samples past the expected count, for example from a
-                    // slightly longer real duration, in the last bucket.
-                    var bucket = Math.Clamp((int)(position / expectedSamples * bucketCount), 0, bucketCount - 1);
-                    minimums[bucket] = Math.Min(minimums[bucket], sample);
-                    maximums[bucket] = Math.Max(maximums[bucket], sample);
-                }
+                await process.WaitForExitAsync(cancellationToken);
             }
-
-            await process.WaitForExitAsync(cancellationToken);
+            catch (Exception ex) when (ex is OperationCanceledException or IOException)
+            {
+                await AudioChildProcessTerminator.KillAsync(process, "audio waveform");
+                throw;
+            }
 
             if (process.ExitCode != 0)
             {
