@@ -71,11 +71,11 @@ public sealed class DocumentPaginationService
                     // Markdown separator rows such as |---|---| are dropped rather than drawn as
                     // data rows.
                     if (MarkdownTableSeparator.IsMatch(rawLine)) continue;
-                    // Column width comes from the raw count of pipes plus one, with 8 pt of
-                    // padding taken off each cell. For a row with leading and trailing pipes, this
-                    // gives one more column than the number of cells.
-                    var cells = rawLine.Trim().Trim('|').Split('|')
-                        .Select(cell => WrapText(DocumentStructuredRenderer.CleanForDisplay(cell.Trim()), contentWidth / Math.Max(1, rawLine.Count(character => character == '|') + 1) - 8, profile.BodyFontSize))
+                    // Column width comes from the number of cells, with 8 pt of padding taken off
+                    // each cell.
+                    var rawCells = rawLine.Trim().Trim('|').Split('|');
+                    var cells = rawCells
+                        .Select(cell => WrapText(DocumentStructuredRenderer.CleanForDisplay(cell.Trim()), contentWidth / Math.Max(1, rawCells.Length) - 8, profile.BodyFontSize))
                         .ToList();
                     // Row height follows the tallest cell, and is never less than one line plus
                     // padding.
