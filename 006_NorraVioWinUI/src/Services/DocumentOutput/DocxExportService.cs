@@ -1260,7 +1260,7 @@ public sealed class DocxExportService
     /// <summary>
     /// Tabs become four spaces. Characters that XmlConvert rejects are dropped, because XmlWriter
     /// would otherwise throw on them and fail the export. A lone surrogate half is also dropped,
-    /// since IsXmlChar is checked per UTF-16 unit.
+    /// while a valid surrogate pair is kept whole.
     /// </summary>
     private static string SanitizeTextForOpenXml(string? value)
     {
@@ -1270,8 +1270,9 @@ public sealed class DocxExportService
         }
 
         var sanitized = new StringBuilder(value.Length);
-        foreach (var character in value)
+        for (var index = 0; index < value.Length; index++)
         {
+            var character = value[index];
             if (character == '\t')
             {
                 sanitized.Append("    ");
@@ -1281,6 +1282,11 @@ public sealed class DocxExportService
             if (XmlConvert.IsXmlChar(character))
             {
                 sanitized.Append(character);
+            }
+            else if (index + 1 < value.Length && XmlConvert.IsXmlSurrogatePair(value[index + 1], character))
+            {
+                sanitized.Append(character).Append(value[index + 1]);
+                index++;
             }
         }
 
