@@ -64,7 +64,7 @@ public sealed class EvaluationBatchQueueService : IEvaluationBatchQueueService
                 AppendCanceled(items, index + 1, results);
                 return Complete(request.BatchId, results, true);
             }
-            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException)
+            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException or OperationCanceledException)
             {
                 results.Add(new EvaluationBatchItemResult(item.ItemId, item.Operation, EvaluationBatchItemStatus.Failed, "Batch.AdapterException." + exception.GetType().Name, "Item failed without affecting other selected items."));
                 Report(progress, request.BatchId, results.Count, items.Count, item.Operation, EvaluationBatchItemStatus.Failed);
