@@ -9,7 +9,7 @@ public sealed class HelpContextSanitizer : IHelpContextSanitizer
     /// Matches a drive-letter Users folder plus the next segment, so only the user name part of the
     /// path is hidden.
     /// </summary>
-    private static readonly Regex WindowsPath = new(@"(?i)[A-Z]:\\Users\\[^\\\s]+\\", RegexOptions.Compiled);
+    private static readonly Regex WindowsPath = new(@"(?i)[A-Z]:\\Users\\[^\\]+(?=\\|$)", RegexOptions.Compiled);
     private static readonly string[] BlockedKeys = ["student", "password", "secret", "token", "license", "connection", "document", "content", "prompt"];
     public HelpContext Sanitize(HelpContext context)
     {
@@ -29,7 +29,7 @@ public sealed class HelpContextSanitizer : IHelpContextSanitizer
     /// A null value becomes empty; masking runs before the length cut so a path is never cut
     /// mid-pattern.
     /// </summary>
-    private static string MaskAndLimit(string value,int maximum) => Limit(WindowsPath.Replace(value ?? string.Empty,@"<UserProfile>\"), maximum);
+    private static string MaskAndLimit(string value,int maximum) => Limit(WindowsPath.Replace(value ?? string.Empty,@"<UserProfile>"), maximum);
     /// <summary>
     /// Trims, turns null into empty, and keeps at most the first maximum characters.
     /// </summary>
