@@ -50,10 +50,10 @@ public sealed class ImageCropArtifactService
         // Clamping keeps the origin inside the decoded image, so a selection measured against a
         // larger preview still yields a valid rectangle; e.g. X 1200 on a 1000-pixel-wide image
         // becomes 999, leaving width 1.
-        var x = Math.Min(selection.X, decoder.PixelWidth - 1);
-        var y = Math.Min(selection.Y, decoder.PixelHeight - 1);
-        var width = Math.Min(selection.Width, decoder.PixelWidth - x);
-        var height = Math.Min(selection.Height, decoder.PixelHeight - y);
+        var x = Math.Min(selection.X, decoder.OrientedPixelWidth - 1);
+        var y = Math.Min(selection.Y, decoder.OrientedPixelHeight - 1);
+        var width = Math.Min(selection.Width, decoder.OrientedPixelWidth - x);
+        var height = Math.Min(selection.Height, decoder.OrientedPixelHeight - y);
 
         // Checked again after clamping because a selection that passed the first size check can
         // shrink below 10 pixels once cut to the image edges.

@@ -89,8 +89,8 @@ public sealed partial class ImageCropSelectionWindow : Window
             var file = await global::Windows.Storage.StorageFile.GetFileFromPathAsync(_filePath);
             using var stream = await file.OpenReadAsync();
             var decoder = await global::Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
-            _pixelWidth = decoder.PixelWidth;
-            _pixelHeight = decoder.PixelHeight;
+            _pixelWidth = decoder.OrientedPixelWidth;
+            _pixelHeight = decoder.OrientedPixelHeight;
             SourceImage.Source = new BitmapImage(new Uri(_filePath));
             StatusTextBlock.Text = "No areas selected. The whole image will be processed.";
             RestoreSavedAreas();
