@@ -11,7 +11,7 @@ namespace NorraVio.WinUI.Services.Import;
 public sealed class ImportedActivityStructureDetector : IImportedActivityStructureDetector
 {
     private static readonly Regex MarkdownHeadingRegex = new(@"^\s{0,3}#{1,6}\s+(?<text>.+?)\s*$", RegexOptions.Compiled);
-    private static readonly Regex SurroundingSeparatorRegex = new(@"^\s*[=\-_*]{2,}\s*(?<text>.+?)\s*[=\-_*]{2,}\s*$", RegexOptions.Compiled);
+    private static readonly Regex SurroundingSeparatorRegex = new(@"^\s*[=\-_*]{2,}\s*(?<text>(?=.*[^\s=\-_*]).+?)\s*[=\-_*]{2,}\s*$", RegexOptions.Compiled);
     private static readonly Regex TrailingColonRegex = new(@"^\s*(?<text>[^:]{2,80}):\s*$", RegexOptions.Compiled);
 
     /// <summary>
