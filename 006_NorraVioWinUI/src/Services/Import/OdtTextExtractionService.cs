@@ -99,14 +99,14 @@ public sealed class OdtTextExtractionService : ITextExtractionService
 
     private static void AddBlocks(XElement parent, List<string> blocks)
     {
-        // Paragraphs and headings are taken whole, with nested spans flattened through Value;
+        // Paragraphs and headings are taken whole, with nested spans flattened through GetText;
         // tables get their own layout; any other container is recursed into so lists and sections
         // still yield text.
         foreach (var element in parent.Elements())
         {
             if (element.Name == Text + "p" || element.Name == Text + "h")
             {
-                var text = Normalize(element.Value);
+                var text = Normalize(GetText(element));
                 if (text.Length > 0) blocks.Add(text);
             }
             else if (element.Name == Table + "table")
@@ -127,7 +127,7 @@ public sealed class OdtTextExtractionService : ITextExtractionService
         // header row.
         var rows = table.Descendants(Table + "table-row").Select(row =>
             row.Elements(Table + "table-cell")
-                .Select(cell => Normalize(string.Join(" ", cell.Descendants(Text + "p").Select(p => p.Value))))
+                .Select(cell => Normalize(string.Join(" ", cell.Descendants(Text + "p").Select(GetText))))
                 .ToList())
             .Where(row => row.Any(cell => cell.Length > 0))
             .ToList();
@@ -147,6 +147,19 @@ public sealed class OdtTextExtractionService : ITextExtractionService
         // Pipes inside cells are escaped so cell text cannot split a Markdown table column.
         builder.Append("| ").Append(string.Join(" | ", cells
             .Select(cell => cell.Replace("|", "\\|", StringComparison.Ordinal)))).AppendLine(" |");
+    }
+
+    private static string GetText(XElement element)
+    {
+        // Line breaks and tabs are read as spaces so the words on either side stay apart.
+        var builder = new StringBuilder();
+        foreach (var node in element.DescendantNodes())
+        {
+            if (node is XText text) builder.Append(text.Value);
+            else if (node is XElement child && (child.Name == Text + "line-break" || child.Name == Text + "tab"))
+                builder.Append(' ');
+        }
+        return builder.ToString();
     }
 
     private static string Normalize(string value)
