@@ -122,6 +122,13 @@ public sealed class ResourceImportService : IResourceImportService
             resource.ProcessedAt = DateTime.UtcNow;
             return resource;
         }
+        catch (InvalidDataException)
+        {
+            resource.Status = ImportedResourceStatus.Failed;
+            resource.Warnings.Add("File could not be read.");
+            resource.ProcessedAt = DateTime.UtcNow;
+            return resource;
+        }
         catch (ArgumentException)
         {
             resource.Status = ImportedResourceStatus.Failed;
