@@ -114,12 +114,46 @@ public sealed class RtfTextExtractionService : ITextExtractionService
                     byte.TryParse(rtf.Substring(index + 2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out var decodedByte) &&
                     ignoredDepth == 0)
                 {
-                    builder.Append(Encoding.Latin1.GetString(new[] { decodedByte }));
+                    if (skipNextFallbackChars > 0)
+                    {
+                        skipNextFallbackChars--;
+                    }
+                    else
+                    {
+                        builder.Append(Encoding.Latin1.GetString(new[] { decodedByte }));
+                    }
                 }
 
                 // Skips the quote and both hex digits, never past the end; e.g. \'e9 moves index
                 // forward by 3 and appends é.
                 index += Math.Min(3, rtf.Length - index - 1);
+                continue;
+            }
+
+            // Control symbols are a backslash followed by one non-letter character.
+            if (!char.IsLetter(next))
+            {
+                if (ignoredDepth == 0)
+                {
+                    if (next == '*')
+                    {
+                        ignoredDepth = groupDepth;
+                    }
+                    else if (next == '~')
+                    {
+                        builder.Append(' ');
+                    }
+                    else if (next == '_')
+                    {
+                        builder.Append('-');
+                    }
+                    else if (next is '\r' or '\n')
+                    {
+                        builder.AppendLine();
+                    }
+                }
+
+                index++;
                 continue;
             }
 
