@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 
 namespace NorraVio.WinUI.Services.Import;
 
@@ -26,7 +27,16 @@ public sealed class WebPageFetcher : IWebPageFetcher
     /// Redirects are followed by hand so every hop is validated and resolved again; cookies and
     /// default credentials are off so nothing from the user's session is sent to the page.
     /// </summary>
-    public WebPageFetcher(IWebFetchSecurityPolicy policy) { _policy=policy; _client=new(new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false,UseDefaultCredentials=false,Credentials=null}){Timeout=TimeSpan.FromSeconds(20)}; _client.DefaultRequestHeaders.UserAgent.ParseAdd("NorraVio/1.0 (website source import)"); }
+    public WebPageFetcher(IWebFetchSecurityPolicy policy) { _policy=policy; _client=new(new SocketsHttpHandler{AllowAutoRedirect=false,UseCookies=false,Credentials=null,ConnectCallback=ConnectCheckedAsync}){Timeout=TimeSpan.FromSeconds(20)}; _client.DefaultRequestHeaders.UserAgent.ParseAdd("NorraVio/1.0 (website source import)"); }
+    // The connection to the page's host is made only to addresses checked in the same resolution; a proxy's own address is not checked.
+    private static async ValueTask<Stream> ConnectCheckedAsync(SocketsHttpConnectionContext context,CancellationToken cancellationToken)
+    {
+        var addresses=await Dns.GetHostAddressesAsync(context.DnsEndPoint.Host,cancellationToken);
+        if(string.Equals(context.DnsEndPoint.Host,context.InitialRequestMessage.RequestUri?.IdnHost,StringComparison.OrdinalIgnoreCase) && (addresses.Length==0 || Array.Exists(addresses,WebFetchSecurityPolicy.IsBlocked))) throw new HttpRequestException("This website address points to a local or private network and cannot be imported.");
+        var socket=new Socket(SocketType.Stream,ProtocolType.Tcp){NoDelay=true};
+        try { await socket.ConnectAsync(addresses,context.DnsEndPoint.Port,cancellationToken); return new NetworkStream(socket,ownsSocket:true); }
+        catch { socket.Dispose(); throw; }
+    }
     public async Task<WebFetchResult> FetchAsync(string address,CancellationToken cancellationToken=default)
     {
         if(!Uri.TryCreate(address.Trim(),UriKind.Absolute,out var uri)) return Fail(WebImportErrorCategory.InvalidUrl,"Enter a valid website address.");
