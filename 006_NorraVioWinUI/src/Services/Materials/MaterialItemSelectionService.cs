@@ -16,6 +16,8 @@ public static class MaterialItemSelectionService
         @"^\s*(?<number>\d{1,3})(?:[.)]|(?:\s*[-:])|\s+)(?<text>.*)$",
         RegexOptions.Compiled);
 
+    private const int MaxItemNumber = 999;
+
     /// <summary>
     /// Accepts comma-separated numbers or "a-b" ranges with optional spaces. Anything else,
     /// including trailing commas, fails.
@@ -226,7 +228,8 @@ public static class MaterialItemSelectionService
                 (rangeStart, rangeEnd) = (rangeEnd, rangeStart);
             }
 
-            // A very wide range expands to one number per value with no upper bound.
+            // A range expands to one number per value, up to the highest three-digit item number.
+            rangeEnd = Math.Min(rangeEnd, MaxItemNumber);
             for (var number = rangeStart; number <= rangeEnd; number++)
             {
                 yield return number;
