@@ -98,13 +98,13 @@ public static class MaterialOutputTextNormalizer
             text,
             @"\$\s*(?:\\?Rightarrow|Rightarrow)\s*\$",
             "⇒",
-            RegexOptions.IgnoreCase);
+            RegexOptions.None);
         text = Regex.Replace(
             text,
             @"\$\s*(?:\\?rightarrow|rightarrow|ightarrow)\s*\$",
             "→",
             RegexOptions.IgnoreCase);
-        text = Regex.Replace(text, @"\\Rightarrow\b", "⇒", RegexOptions.IgnoreCase);
+        text = Regex.Replace(text, @"\\Rightarrow\b", "⇒", RegexOptions.None);
         text = Regex.Replace(text, @"\\rightarrow\b", "→", RegexOptions.IgnoreCase);
         // Bare words are replaced only when no letter comes before or after them, so a word like
         // "Rightarrows" stays as it is. "ightarrow" is handled as well, which covers text whose
@@ -113,7 +113,7 @@ public static class MaterialOutputTextNormalizer
             text,
             @"(?<![\p{L}])Rightarrow(?![\p{L}])",
             "⇒",
-            RegexOptions.IgnoreCase);
+            RegexOptions.None);
         text = Regex.Replace(
             text,
             @"(?<![\p{L}])(?:rightarrow|ightarrow)(?![\p{L}])",
@@ -173,7 +173,7 @@ public static class MaterialOutputTextNormalizer
                 }
             }
 
-            return builder.ToString().TrimEnd();
+            return builder.ToString().TrimEnd() + (match.Value.EndsWith('\n') ? Environment.NewLine : string.Empty);
         });
     }
 
