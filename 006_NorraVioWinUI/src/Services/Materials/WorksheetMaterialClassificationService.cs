@@ -135,7 +135,7 @@ public sealed class WorksheetMaterialClassificationService
         foreach (var value in values.Where(value => !string.IsNullOrWhiteSpace(value)))
         {
             var normalized = NormalizeForSearch(value);
-            foreach (var mapping in SkeletonKindMap)
+            foreach (var mapping in SkeletonKindMap.OrderByDescending(mapping => mapping.Key.Length))
             {
                 if (normalized.Contains(NormalizeForSearch(mapping.Key), StringComparison.OrdinalIgnoreCase))
                     return mapping.Value;
@@ -704,7 +704,8 @@ public sealed class WorksheetMaterialClassificationService
 
     /// <summary>
     /// Lookups through ResolveKindFromMetadata normalize each key and test containment. A new key
-    /// therefore also matches any value that contains it, which can override a more specific key.
+    /// therefore also matches any value that contains it. Longer keys are tried first, so a more
+    /// specific key wins over a shorter key that it contains.
     /// </summary>
     private static readonly IReadOnlyDictionary<string, string> SkeletonKindMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
     {
