@@ -52,7 +52,7 @@ public static class WorksheetPointCalculator
         var numbered = Numbered.Matches(text).Cast<Match>().ToList();
         // A Blank match alone does not make a section a gap task when its type names multiple
         // choice or true/false. A type naming cloze or gap always does.
-        var gap = Contains(type, "cloze", "gap", "lücke", "fill") || Blank.IsMatch(text) && !Contains(type, "multiple choice", "true/false");
+        var gap = Contains(type, "cloze", "gap", "lücke", "fill") || Blank.IsMatch(text) && !Contains(type, "multiple choice", "multiple-choice", "multiplechoice", "true/false", "true false", "truefalse");
         if (numbered.Count == 0)
         {
             // Unnumbered gap text is counted by blanks only when neither a selection nor a limit
@@ -63,8 +63,8 @@ public static class WorksheetPointCalculator
 
         // Without a type hint, multiple choice needs at least two A-D option lines per numbered
         // item, e.g. 3 items need 6 options.
-        var mc = Contains(type, "multiple choice", "multiple-choice", "mc") || Option.Matches(text).Count >= numbered.Count * 2;
-        var tf = Contains(type, "true/false", "true false", "wahr/falsch", "vrai/faux")
+        var mc = Contains(type, "multiple choice", "multiple-choice", "multiplechoice", "mc") || Option.Matches(text).Count >= numbered.Count * 2;
+        var tf = Contains(type, "true/false", "true false", "truefalse", "wahr/falsch", "vrai/faux")
                  || Contains(text, "true/false", "wahr/falsch", "vrai/faux");
         // Every numbered item has to match OpenTask; a single non-matching item turns this off.
         var open = OpenTask.Matches(text).Count == numbered.Count;
