@@ -53,9 +53,9 @@ public sealed class BetaSignoffEvidenceService : IBetaSignoffEvidenceService
         if (evidence.CompletedAtUtc < evidence.StartedAtUtc) throw new ArgumentException("Completion time cannot precede start time.", nameof(evidence));
         lock (_gate)
         {
-            // Read takes the same lock again, which works because Monitor locks are re-entrant on
-            // the same thread. The whole file is rewritten on every add.
-            var items = Read().ToList();
+            // The file is read directly here, so an existing file that cannot be read or parsed
+            // stops the add and is kept as it is. The whole file is rewritten on every add.
+            var items = File.Exists(EvidencePath) ? JsonSerializer.Deserialize<List<BetaSignoffEvidence>>(File.ReadAllText(EvidencePath)) ?? new List<BetaSignoffEvidence>() : new List<BetaSignoffEvidence>();
             items.Add(evidence);
             Directory.CreateDirectory(Path.GetDirectoryName(EvidencePath)!);
             // The unique temp name sits in the same folder, so the Move replaces the old file in
