@@ -97,7 +97,7 @@ public sealed class ProtectedContentSessionService : IProtectedContentSessionSer
         if (_metadata.LastFailedAttemptUtc is { } last && now - last > TimeSpan.FromMinutes(30))
         {
             _metadata.FailedAttemptCount = 0;
-            if (_metadata.CooldownUntilUtc is { } expired && expired <= now) _metadata.CooldownUntilUtc = null;
+            if (_metadata.CooldownUntilUtc is { } expired && expired <= now) { _metadata.CooldownUntilUtc = null; if (_state == ProtectedContentSessionState.Cooldown) SetState(ProtectedContentSessionState.Locked, null, "ProtectedContent.Locked"); }
             Save();
         }
         if (_metadata.CooldownUntilUtc is { } future && future > now + TimeSpan.FromMinutes(5))
