@@ -453,14 +453,28 @@ internal static class StudentVaultTransferPackage
             // WriteInt32, which skip the hash, because the trailer carries the digest of
             // everything before it.
             var digest = _payloadHash.GetHashAndReset();
-            var trailer = new StudentVaultTransferTrailer
+            // The count covers every chunk before the final one, including any chunk boundary
+            // that the trailer frame itself crosses. Its length depends on the count, so the
+            // count is recomputed until it is stable.
+            var dataChunkCount = 0;
+            byte[] trailerBytes;
+            while (true)
             {
-                Marker = "TAIVAULT-END",
-                RecordCount = _recordCount,
-                DataChunkCount = _chunkIndex + (_pendingChunk is null ? 0 : 1),
-                PayloadSha256 = Convert.ToBase64String(digest),
-            };
-            var trailerBytes = JsonSerializer.SerializeToUtf8Bytes(trailer, JsonOptions);
+                var trailer = new StudentVaultTransferTrailer
+                {
+                    Marker = "TAIVAULT-END",
+                    RecordCount = _recordCount,
+                    DataChunkCount = dataChunkCount,
+                    PayloadSha256 = Convert.ToBase64String(digest),
+                };
+                trailerBytes = JsonSerializer.SerializeToUtf8Bytes(trailer, JsonOptions);
+                // The trailer frame adds one marker byte and a 4-byte length.
+                var count = (int)((_payloadBytes + 5 + trailerBytes.Length - 1) / ChunkSize);
+                if (count == dataChunkCount)
+                    break;
+                CryptographicOperations.ZeroMemory(trailerBytes);
+                dataChunkCount = count;
+            }
             WriteByte(0x54); // T
             WriteInt32(trailerBytes.Length);
             WriteRaw(trailerBytes);
