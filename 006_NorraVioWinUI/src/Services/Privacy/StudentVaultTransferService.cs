@@ -270,6 +270,7 @@ ORDER BY reference;
         }
         finally
         {
+            relockCancellation?.Cancel();
             relockCancellation?.Dispose();
             DeleteFileBestEffort(temporaryPath);
             _operation.Release();
@@ -364,6 +365,7 @@ ORDER BY reference;
         }
         finally
         {
+            relockCancellation?.Cancel();
             relockCancellation?.Dispose();
             _operation.Release();
         }
@@ -709,6 +711,7 @@ ORDER BY reference;
         }
         finally
         {
+            relockCancellation?.Cancel();
             relockCancellation?.Dispose();
             if (destinationVmk is not null) CryptographicOperations.ZeroMemory(destinationVmk);
             // Runs on every exit. After a successful activation the staging file has already been
@@ -792,10 +795,12 @@ ORDER BY reference;
         {
             try
             {
-                // Stages before VaultActivated never touched the live Vault, so recovery only
-                // discards the staging file. RollbackPrepared also lands here even though the
-                // replace may already have run; the enum order decides this branch.
-                if (journal.Stage < ActivationStage.VaultActivated)
+                // Stages before RollbackPrepared never touched the live Vault, so recovery only
+                // discards the staging file. RollbackPrepared lands here only while the live file
+                // is not the staged one, meaning the replace has not run.
+                if (journal.Stage < ActivationStage.RollbackPrepared
+                    || (journal.Stage == ActivationStage.RollbackPrepared
+                        && !string.Equals(FingerprintFile(_vault.DatabasePath), journal.StagedVaultFingerprint, StringComparison.Ordinal)))
                 {
                     DeleteFileBestEffort(_stagingPath);
                     journal.Stage = ActivationStage.Completed;
@@ -806,7 +811,7 @@ ORDER BY reference;
                 // Without the rollback copy the previous Vault cannot be restored, so the journal
                 // is pinned at RecoveryRequired instead of guessing which file is authoritative.
                 // That state then blocks later imports and exports.
-                if (!File.Exists(_rollbackPath))
+                if (!File.Exists(_rollbackPath) || journal.OperationId.Length == 0)
                 {
                     journal.Stage = ActivationStage.RecoveryRequired;
                     journal.SafeFailureCode = "StudentVaultTransfer.RecoveryRequired";
@@ -1377,7 +1382,8 @@ FROM encrypted_student_payloads ORDER BY reference;
 
     /// <summary>
     /// Any failure reads as an empty, unidentified Vault. The policy below then treats an
-    /// unreadable destination as empty.
+    /// unreadable destination as a non-empty Vault that needs confirmation; an absent file is
+    /// empty and keeps the fingerprint of no records.
     /// </summary>
     private DestinationState ReadDestinationState()
     {
@@ -1396,7 +1402,7 @@ FROM encrypted_student_payloads ORDER BY reference;
             }
             catch
             {
-                return new("", 0, "", "Local Vault unavailable");
+                return new("", 0, File.Exists(_vault.DatabasePath) ? "" : DescriptorFingerprint([]), "Local Vault unavailable");
             }
         }
     }
@@ -1410,7 +1416,7 @@ FROM encrypted_student_payloads ORDER BY reference;
         StudentVaultTransferManifest manifest,
         DestinationState destination)
     {
-        if (destination.RecordCount == 0)
+        if (destination.RecordCount == 0 && destination.DescriptorFingerprint.Length > 0)
             return new(
                 "",
                 "Import into the empty local Vault.",
