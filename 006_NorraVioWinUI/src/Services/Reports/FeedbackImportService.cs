@@ -277,7 +277,7 @@ public sealed class FeedbackImportService : IFeedbackImportService
 
     private static string ComputeHash(string filePath)
     {
-        using var stream = File.OpenRead(filePath);
+        using var stream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         return Convert.ToHexString(SHA256.HashData(stream));
     }
 
@@ -435,8 +435,10 @@ public sealed class FeedbackImportService : IFeedbackImportService
                 .Select(row => row.Elements()
                     .Where(element => element.Name.LocalName == "tc")
                     .Select(cell => NormalizeText(string.Join(" ",
-                        cell.Descendants().Where(element => element.Name.LocalName == "t")
-                            .Select(element => element.Value))))
+                        cell.Descendants().Where(element => element.Name.LocalName == "p")
+                            .Select(paragraph => string.Concat(paragraph.Descendants()
+                                .Where(element => element.Name.LocalName is "t" or "tab" or "br" or "cr")
+                                .Select(element => element.Name.LocalName == "t" ? element.Value : " "))))))
                     .ToList())
                 .ToList();
             parts.Add(new TabularPart($"docx:table:{tableNumber}", $"Table {tableNumber}",
