@@ -97,7 +97,7 @@ public sealed class CloudBackupService : ICloudBackupService
             copy.CloudCopySucceeded
                 ? "Validated backup created and copied to the synchronized backup folder."
                 : "Validated local backup created. " + copy.SafeMessage,
-            backup);
+            copy.Backup ?? backup);
     }
 
     public CloudBackupOperationResult CopyBackup(
@@ -320,9 +320,12 @@ public sealed class CloudBackupService : ICloudBackupService
                     SafeSegment(backup.LogicalDatabaseId),
                     Path.GetFileName(backup.BackupPath));
                 Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
-                // Overwrite is off, so an existing file of the same name in the new root makes the
-                // relocation throw.
-                File.Copy(backup.BackupPath, destination, overwrite: false);
+                // An existing file of the same name in the new root is kept and must validate like
+                // a fresh copy, so a mismatched file makes the relocation throw.
+                if (!File.Exists(destination))
+                {
+                    File.Copy(backup.BackupPath, destination, overwrite: false);
+                }
                 if (new FileInfo(destination).Length != backup.FileSizeBytes
                     || !string.Equals(
                         backup.Sha256 ?? Hash(backup.BackupPath),
