@@ -68,6 +68,8 @@ public sealed class TeachingDatabaseRelocationService : ITeachingDatabaseRelocat
         // destination name.
         var staged = destination + ".relocating-" + journalId;
         var sourceRemoved = false;
+        var activated = false;
+        var profileSwitched = false;
 
         try
         {
@@ -103,6 +105,7 @@ public sealed class TeachingDatabaseRelocationService : ITeachingDatabaseRelocat
             // The staged file becomes the destination only after it passed inspection and the
             // identity check, so an unverified copy never sits under the real name.
             File.Move(staged, destination);
+            activated = true;
             journal = Advance(journal, "DestinationActivated");
             SaveJournal(journalId, journal, RecoveryJournalStatus.InProgress);
             checkpoint?.Invoke(TeachingDatabaseRelocationCheckpoint.AfterDestinationActivation);
@@ -118,6 +121,7 @@ public sealed class TeachingDatabaseRelocationService : ITeachingDatabaseRelocat
             // its final name; a crash before this point leaves the profile on the untouched
             // source.
             _store.SaveDataProfile(updated);
+            profileSwitched = true;
             _connectionFactory?.Reconfigure(destination);
             journal = Advance(journal, "ProfileUpdated");
             SaveJournal(journalId, journal, RecoveryJournalStatus.InProgress);
@@ -173,6 +177,12 @@ public sealed class TeachingDatabaseRelocationService : ITeachingDatabaseRelocat
             if (File.Exists(staged))
             {
                 try { File.Delete(staged); }
+                catch { }
+            }
+
+            if (activated && !profileSwitched && File.Exists(destination))
+            {
+                try { File.Delete(destination); }
                 catch { }
             }
 
