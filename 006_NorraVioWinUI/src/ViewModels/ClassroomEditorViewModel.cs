@@ -1084,5 +1084,6 @@ public sealed class ClassroomEditorViewModel : ViewModelBase
         RaisePropertyChanged(nameof(IsNew));
         RaisePropertyChanged(nameof(PageTitle));
         RaisePropertyChanged(nameof(DeleteButtonVisibility));
+        RaisePropertyChanged(nameof(ArchiveSchoolYearVisibility));
     }
 }
