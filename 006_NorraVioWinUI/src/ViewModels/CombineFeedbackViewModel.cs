@@ -219,11 +219,12 @@ public sealed class CombineFeedbackViewModel : ViewModelBase
         foreach (var student in StudentEntries)
         {
             var bundle = _bundles.Build(project, student.StudentId);
+            var hadItems = student.ItemCount > 0;
             student.SourceCount = bundle.SourceCount;
             student.ItemCount = bundle.ItemCount;
-            // A new project selects every student that has feedback. An opened project keeps the
+            // A new project selects a student when they first gain feedback. An opened project keeps the
             // saved selection and only deselects students whose item count dropped to zero.
-            if (student.ItemCount == 0) student.IsSelected = false; else if (_openedProject == null && !student.IsSelected) student.IsSelected = true;
+            if (student.ItemCount == 0) student.IsSelected = false; else if (_openedProject == null && !hadItems) student.IsSelected = true;
             student.RefreshCoverage();
         }
         RaisePropertyChanged(nameof(MatchSummary)); RaisePropertyChanged(nameof(ProjectWarnings)); RaisePropertyChanged(nameof(HasSources)); RaisePropertyChanged(nameof(HasUnresolved));
