@@ -632,11 +632,11 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
             return false;
         }
 
-        // The transcript is used only while the item still requires teacher review; the extracted
+        // The transcript is used only once the item no longer requires teacher review; the extracted
         // text, preview and summary follow in that order.
         var bodyText = FirstNonEmpty(
             sourceItem.ExtractedText,
-            sourceItem.RequiresTeacherReview ? sourceItem.TranscriptText : null,
+            !sourceItem.RequiresTeacherReview ? sourceItem.TranscriptText : null,
             sourceItem.ExtractedPreview,
             sourceItem.Summary);
         var metadataOnly = string.IsNullOrWhiteSpace(bodyText);
