@@ -75,11 +75,11 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
         }
         else
         {
-            // A transcript is used only when the item is flagged for teacher review, and extracted
+            // A transcript is used only when the item is not flagged for teacher review, and extracted
             // text takes priority over it. When every source here is blank, the add is refused.
             var content = FirstNonEmpty(
                 SelectedItem.ExtractedText,
-                SelectedItem.RequiresTeacherReview ? SelectedItem.TranscriptText : null,
+                !SelectedItem.RequiresTeacherReview ? SelectedItem.TranscriptText : null,
                 SelectedItem.ExtractedPreview,
                 SelectedItem.Summary);
             if (string.IsNullOrWhiteSpace(content))
