@@ -197,7 +197,7 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
 
         foreach (var item in _contextManagerService.GetPersistedItemsByScope(ContextScopeKind.Workspace, null))
         {
-            // Workspace and classroom items survive RemoveContextOwnedItems, so a linear Id check
+            // Workspace items survive RemoveContextOwnedItems, so a linear Id check
             // keeps them from being added twice.
             if (_items.All(existing => existing.Id != item.Id))
             {
@@ -301,9 +301,9 @@ public sealed partial class ContextManagerViewModel : ViewModelBase
     private bool RemoveContextOwnedItems()
     {
         var selectedItem = SelectedItem;
-        // Keeps only workspace and classroom items; everything scoped to a sequence, lesson,
+        // Keeps only workspace items; everything scoped to a classroom, sequence, lesson,
         // material, worksheet or evaluation is reloaded for the new context.
-        _items.RemoveAll(item => !IsWorkspaceSectionItem(item));
+        _items.RemoveAll(item => item.ScopeKind != ContextScopeKind.Workspace);
         // Returns true only when the previously selected item was removed, which lets the caller
         // report that the selection was cleared.
         if (selectedItem is not null && _items.All(item => item.Id != selectedItem.Id))
