@@ -171,6 +171,7 @@ public sealed class DocumentOutputPreviewViewModel : ViewModelBase
         Packages.Clear();
         PackageOptions.Clear();
         VisibleSections.Clear();
+        SelectedPackage = null;
 
         WindowTitle = string.IsNullOrWhiteSpace(windowTitle) ? "Document Preview" : windowTitle.Trim();
 
