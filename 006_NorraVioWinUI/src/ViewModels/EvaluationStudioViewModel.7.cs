@@ -345,10 +345,18 @@ namespace NorraVio.WinUI.ViewModels
             {
                 // A missing EvaluationId is passed as an empty string, never null. The token is
                 // the generation cancellation token when one exists.
+                var requestedItem = SelectedStudentWorkItem;
                 var result = await _textExtractionService.ExtractForStudentWorkItemAsync(
                     string.IsNullOrWhiteSpace(EvaluationId) ? "" : EvaluationId,
-                    SelectedStudentWorkItem,
+                    requestedItem,
                     _generationCancellation?.Token ?? CancellationToken.None);
+
+                // The selection may have changed while waiting; the result belongs to the item it
+                // was requested for, so it is not applied to a different selection.
+                if (!ReferenceEquals(SelectedStudentWorkItem, requestedItem))
+                {
+                    return result;
+                }
 
                 // The old text must be read here, before ExtractedText is overwritten below.
                 // Otherwise the comparison would see the new text on both sides and never detect a
