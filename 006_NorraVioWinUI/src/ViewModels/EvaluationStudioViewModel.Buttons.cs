@@ -816,9 +816,8 @@ public sealed partial class EvaluationStudioViewModel : ViewModelBase
             _reviewResultTargetKey = BuildReviewTargetKey();
             RaisePropertyChanged(nameof(ReviewResultMatchesCurrentTarget));
             RaiseTeachingMaterialFeedbackStateChanged();
-            // This dereferences StructuredParseStatus without a null check, unlike the
-            // null-tolerant check a few lines above.
-            TeachingMaterialFeedbackStatusText = result.StructuredParseStatus.StartsWith("Structured parse: Fallback", StringComparison.OrdinalIgnoreCase)
+            // A null StructuredParseStatus is tolerated here, as in the check a few lines above.
+            TeachingMaterialFeedbackStatusText = result.StructuredParseStatus?.StartsWith("Structured parse: Fallback", StringComparison.OrdinalIgnoreCase) == true
                 ? "Feedback generated. Structured parsing was not available."
                 : "Didactic feedback generated with eldeNor.";
             StatusText = TeachingMaterialFeedbackStatusText;
