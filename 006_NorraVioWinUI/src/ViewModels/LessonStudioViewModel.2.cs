@@ -344,9 +344,9 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             SaveAsync = async () =>
             {
                 await SaveAsync();
-                // Reports success only if the save produced a loaded lesson. Validation failures
-                // leave _loadedLesson null for new lessons.
-                return _loadedLesson is not null;
+                // Reports success only if the save produced a loaded lesson and left the editor
+                // clean. Validation or write failures keep the editor dirty.
+                return _loadedLesson is not null && !IsDirty;
             },
             DiscardAsync = () =>
             {
