@@ -743,8 +743,8 @@ public sealed class MaterialHubViewModel : ViewModelBase
 
         var primaryCategory = ResolvePrimaryCategory(definition);
         // Only the first three material inputs give hints, and several inputs can format to the
-        // same label, so there may be fewer than three. For example, ExistingText and
-        // ExistingDocument both yield "Audio", which leaves one hint.
+        // same label, so there may be fewer than three. For example, ExistingText and any
+        // unlisted input type both yield "Text", which leaves one hint.
         var cardOutputHints = definition.MaterialInputs
             .Take(3)
             .Select(FormatTeacherFacingInput)
@@ -789,9 +789,9 @@ public sealed class MaterialHubViewModel : ViewModelBase
     /// </summary>
     private static string FormatTeacherFacingInput(MaterialInputType input) => input switch
     {
-        MaterialInputType.ExistingText
-            or MaterialInputType.ExistingDocument
-            or MaterialInputType.VisualInput => "Audio",
+        MaterialInputType.ExistingText => "Text",
+        MaterialInputType.ExistingDocument => "Document",
+        MaterialInputType.VisualInput => "Image",
         MaterialInputType.ExistingMaterial => "Source-based",
         MaterialInputType.TopicOnly => "Topic",
         _ => "Text"
