@@ -192,7 +192,11 @@ public sealed partial class MaterialViewModel : ViewModelBase
         out string statusText)
     {
         statusText = string.Empty;
-        validationResult.WhoSaysWhatFailureReasonsBeforeFallback = validationResult.BlockingReasonSummary;
+        if (validationResult is not null)
+        {
+            validationResult.WhoSaysWhatFailureReasonsBeforeFallback = validationResult.BlockingReasonSummary;
+        }
+
         // Three gates must all pass: the request is a who-says-what skeleton, the validation
         // result warrants a fallback, and the request explicitly marks a deterministic fallback as
         // buildable (case-insensitive "True").
@@ -384,8 +388,9 @@ public sealed partial class MaterialViewModel : ViewModelBase
         ];
         // Any blocking reason triggers the fallback, even one not on the list. The listed codes
         // add non-blocking cases.
-        return validationResult.ReasonCodes.Any(reason => triggerReasons.Contains(reason, StringComparer.OrdinalIgnoreCase))
-            || validationResult.BlockingReasonCodes.Count > 0;
+        return validationResult is not null
+            && (validationResult.ReasonCodes.Any(reason => triggerReasons.Contains(reason, StringComparer.OrdinalIgnoreCase))
+                || validationResult.BlockingReasonCodes.Count > 0);
     }
 
     /// <summary>
