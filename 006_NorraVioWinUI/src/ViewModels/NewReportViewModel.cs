@@ -293,6 +293,7 @@ public sealed class NewReportViewModel : ViewModelBase
     {
         // Captured before clearing so edits survive a reload of the same classroom.
         var selectedByStudent = StudentEntries.ToDictionary(row => row.StudentId, StringComparer.Ordinal);
+        var previousReviewId = _selectedReviewBasis?.EvaluationId;
         // Detach handlers from the old rows before replacing them.
         foreach (var oldRow in StudentEntries)
         {
@@ -302,7 +303,8 @@ public sealed class NewReportViewModel : ViewModelBase
         StudentEntries.Clear();
         ReviewBasisOptions.Clear();
         // Cleared so no option from the previous classroom stays selected.
-        SelectedReviewBasis = null;
+        _selectedReviewBasis = null;
+        RaisePropertyChanged(nameof(SelectedReviewBasis));
 
         if (string.IsNullOrWhiteSpace(classroomId))
         {
@@ -340,7 +342,9 @@ public sealed class NewReportViewModel : ViewModelBase
                 DisplayName = $"{evaluation.Title} ({evaluation.EvaluationDate:yyyy-MM-dd})"
             });
         }
-        SelectedReviewBasis = ReviewBasisOptions.FirstOrDefault();
+        var restored = ReviewBasisOptions.FirstOrDefault(option => string.Equals(option.EvaluationId, previousReviewId, StringComparison.Ordinal));
+        if (restored is not null) { _selectedReviewBasis = restored; RaisePropertyChanged(nameof(SelectedReviewBasis)); }
+        else SelectedReviewBasis = ReviewBasisOptions.FirstOrDefault();
         Validate();
     }
 
@@ -370,7 +374,7 @@ public sealed class NewReportViewModel : ViewModelBase
 
         var message = failures.Count == 0 ? "Ready to save the report setup and generate with AI." : string.Join(" ", failures);
         if (updateMessage) ValidationMessage = message;
-        RaisePropertyChanged(nameof(CanSave));
+        if (updateMessage) RaisePropertyChanged(nameof(CanSave));
         return failures.Count == 0 ? string.Empty : message;
     }
 
