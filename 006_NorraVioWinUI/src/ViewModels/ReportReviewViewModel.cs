@@ -104,6 +104,8 @@ public sealed class ReportReviewViewModel : ViewModelBase
         foreach (var entry in _project.StudentEntries)
             Entries.Add(new ReportReviewEntryViewModel(entry, _students.GetById(entry.StudentId)?.DisplayName ?? entry.StudentId));
         RaisePropertyChanged(nameof(Title));
+        RaisePropertyChanged(nameof(ClassroomId));
+        RaisePropertyChanged(nameof(ReportType));
         StatusText = "Report project loaded securely.";
     }
 
