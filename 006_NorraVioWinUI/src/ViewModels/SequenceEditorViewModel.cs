@@ -684,6 +684,11 @@ public sealed class SequenceEditorViewModel : ViewModelBase
 
             StatusText = BuildCreateMissingLessonDraftsSummary(createdCount, linkedCount, emptyCount, brokenCount);
         }
+        catch (Exception exception) when (
+            exception is StorageOperationException or InvalidOperationException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            StatusText = "The lesson drafts could not be saved. Please retry. " + exception.Message;
+        }
         finally
         {
             SetCreateMissingLessonDraftsBusy(false);
