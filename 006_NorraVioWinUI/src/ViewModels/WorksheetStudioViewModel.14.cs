@@ -468,12 +468,13 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
            : sectionType;
 
     /// <summary>
-    /// Test is returned in canonical case. Exam and Exam source are returned as passed in.
+    /// Test, Exam and Exam source are returned in canonical case.
     /// Everything else, including null, becomes Worksheet.
     /// </summary>
     private static string NormalizeWorksheetType(string? worksheetType)
         => string.Equals(worksheetType, "Test", StringComparison.OrdinalIgnoreCase) ? "Test"
-           : string.Equals(worksheetType, "Exam", StringComparison.OrdinalIgnoreCase) || string.Equals(worksheetType, "Exam source", StringComparison.OrdinalIgnoreCase) ? worksheetType
+           : string.Equals(worksheetType, "Exam", StringComparison.OrdinalIgnoreCase) ? "Exam"
+           : string.Equals(worksheetType, "Exam source", StringComparison.OrdinalIgnoreCase) ? "Exam source"
            : "Worksheet";
 
     private void RefreshSection(WorksheetSection section)
