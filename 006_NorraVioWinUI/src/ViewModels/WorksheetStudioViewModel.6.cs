@@ -161,6 +161,7 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
             var availability = availabilityById.TryGetValue(source.SourceId, out var value)
                 ? value
                 : new SourceRepresentationAvailability();
+            source.Availability = availability;
             SourceExportPolicy.NormalizeExportSelection(source, availability, null);
             source.ValidationMessage = _sourceRepresentationResolver.ValidateConfiguration(source, source.Availability) ?? "";
         }
