@@ -176,7 +176,8 @@ public sealed partial class WorksheetStudioViewModel : ViewModelBase
         foreach (var key in DraftSnapshots
                      .Where(entry =>
                          string.Equals(entry.Value.SourceWorksheetId, worksheetId, StringComparison.OrdinalIgnoreCase) ||
-                         (string.Equals(entry.Value.ClassroomId, classroomId, StringComparison.Ordinal) &&
+                         (string.IsNullOrWhiteSpace(entry.Value.SourceWorksheetId) &&
+                          string.Equals(entry.Value.ClassroomId, classroomId, StringComparison.Ordinal) &&
                           string.Equals(entry.Value.SequenceId, sequenceId, StringComparison.Ordinal) &&
                           string.Equals(entry.Value.LessonId, lessonId, StringComparison.Ordinal)))
                      .Select(entry => entry.Key)
