@@ -822,6 +822,8 @@ public sealed class WorksheetViewModel : ViewModelBase
     /// </summary>
     private void ReplaceFilterOptions<T>(ObservableCollection<T> target, IReadOnlyList<T> items)
     {
+        var sequenceFilterId = _selectedSequenceFilterId;
+        var lessonFilterId = _selectedLessonFilterId;
         _isRefreshingFilterOptions = true;
         try
         {
@@ -831,6 +833,8 @@ public sealed class WorksheetViewModel : ViewModelBase
         }
         finally
         {
+            _selectedSequenceFilterId = sequenceFilterId;
+            _selectedLessonFilterId = lessonFilterId;
             _isRefreshingFilterOptions = false;
         }
     }
