@@ -31,8 +31,8 @@ public sealed partial class EvaluationStudioPage : Page
         _aiBoundary = new AiMicrointeractionExecutionBoundary(
             App.Services.GetRequiredService<IAppStatusMessageService>(),
             "Evaluation");
-        // The page subscribes here in the constructor but unsubscribes in Unloaded, and Loaded
-        // does not re-subscribe. A page that is unloaded and then loaded again stops reacting to
+        // The page subscribes here in the constructor, unsubscribes in Unloaded, and re-subscribes
+        // in Loaded. A page that is unloaded and then loaded again keeps reacting to
         // lock changes.
         _protectedSession.StateChanged += ProtectedSession_StateChanged;
         DataContext = ViewModel;
@@ -69,6 +69,8 @@ public sealed partial class EvaluationStudioPage : Page
         // does not keep raising drops into a page that is off screen. The pair must stay
         // symmetric, or a reload adds a second handler and each drop is handled twice.
         _contextItemDragService.DragCompleted += ContextItemDragService_DragCompleted;
+        _protectedSession.StateChanged -= ProtectedSession_StateChanged;
+        _protectedSession.StateChanged += ProtectedSession_StateChanged;
     }
 
     private void EvaluationStudioPage_Unloaded(object sender, RoutedEventArgs e)
