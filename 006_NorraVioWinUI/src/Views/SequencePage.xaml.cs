@@ -194,7 +194,7 @@ public sealed partial class SequencePage : Page
         var toIndex = dropIndex > fromIndex ? dropIndex - 1 : dropIndex;
         // A drop after the last item yields Count, which becomes Count - 1 here; the clamp keeps
         // the target inside the list.
-        toIndex = Math.Clamp(toIndex, 0, ViewModel.SequenceCards.Count - 1);
+        toIndex = Math.Clamp(toIndex, 0, Math.Max(0, ViewModel.SequenceCards.Count - 1));
 
         // fromIndex is -1 if the item left SequenceCards during the drag (for example after a
         // reload), and then nothing moves.
