@@ -111,6 +111,12 @@ namespace NorraVio.WinUI.Views
                 RefreshStudentVaultTransferStatus(result.Message);
                 ViewModel.RefreshStudentVaultReminder();
             }
+            catch (Exception ex)
+            {
+                DeleteEmptyExportPlaceholder(file.Path);
+                await ShowVaultTransferMessageAsync("Export did not complete", ex.Message);
+                RefreshStudentVaultTransferStatus(ex.Message);
+            }
             finally { password = null; }
         }
 
