@@ -147,13 +147,23 @@ public sealed partial class SettingsPage : Page
                 HorizontalAlignment.Left
         };
 
-        // Each click looks the folder path up again. An exception thrown here escapes the handler,
-        // because it is outside the try block below.
+        // Each click looks the folder path up again. A missing or inaccessible folder is reported
+        // as a status message.
         openButton.Click += async (_, _) =>
         {
-            await Launcher.LaunchFolderAsync(
-                await StorageFolder.GetFolderFromPathAsync(
-                    ViewModel.GetBackupsFolder()));
+            try
+            {
+                await Launcher.LaunchFolderAsync(
+                    await StorageFolder.GetFolderFromPathAsync(
+                        ViewModel.GetBackupsFolder()));
+            }
+            catch (Exception exception) when (
+                exception is IOException ||
+                exception is UnauthorizedAccessException)
+            {
+                ViewModel.SetStatus(
+                    exception.Message);
+            }
         };
 
         var content = new StackPanel
