@@ -90,6 +90,10 @@ public sealed partial class SettingsPage : Page
                         {
                             audioTestStatus.Text = "Pipeline verified. Audio transcription is ready.";
                         }
+
+                        // Cancel above stops the button from closing the dialog, so a passing retry
+                        // has to hide it here.
+                        dialog.Hide();
                     }
                     else
                     {
@@ -99,9 +103,8 @@ public sealed partial class SettingsPage : Page
                             FailureReason = "The local runtime test did not return a result.",
                             UserMessage = "The Audio/Speech pipeline could not be verified."
                         };
-                        // Cancel above stops the button from closing the dialog, so a failed retry
-                        // has to hide it here.
-                        dialog.Hide();
+                        // A failed retry keeps the dialog open and shows the latest failure text.
+                        dialog.Content = BuildAudioRuntimeFailureText(failedAudioProbe);
                     }
                 }
                 finally
