@@ -80,6 +80,12 @@ public sealed partial class SettingsPage
         };
         dialog.Closing += (_, args) =>
         {
+            // The install already runs from Opened, so Install keeps the dialog open while it runs.
+            if (installResult is null && args.Result == ContentDialogResult.Primary)
+            {
+                args.Cancel = true;
+                return;
+            }
             // Closing fires for every way out, including Install, Close, Cancel and the Hide call
             // after success. Cancelling only while no result exists stops a finished install from
             // being cancelled and leaves the user's cancel effective while work runs.
@@ -147,8 +153,13 @@ public sealed partial class SettingsPage
         var continueButton = new Button { Content = "Continue" };
         continueButton.Click += async (_, _) =>
         {
-            // recommendation is read after EnsureInitializedAsync and taken as non-null here,
-            // although the reason text below still falls back when it is null.
+            // recommendation is read after EnsureInitializedAsync and may be null, as the
+            // reason text below also allows.
+            if (recommendation is null)
+            {
+                ViewModel.SetStatus("No recommendation has been calculated yet.");
+                return;
+            }
             if (!recommendation!.IsComplete)
             {
                 ViewModel.SetStatus(recommendation.Module == EldeNorModuleKind.Audio
@@ -206,7 +217,15 @@ public sealed partial class SettingsPage
         };
 
         var managerButton = new Button { Content = "Open Installation Manager" };
-        managerButton.Click += async (_, _) => await ShowInstallationManagerAsync(ToModuleKind(recommendation!.Module));
+        managerButton.Click += async (_, _) =>
+        {
+            if (recommendation is null)
+            {
+                ViewModel.SetStatus("No recommendation has been calculated yet.");
+                return;
+            }
+            await ShowInstallationManagerAsync(ToModuleKind(recommendation.Module));
+        };
 
         var testAudioButton = new Button { Content = "Test audio runtime" };
         testAudioButton.Click += async (_, _) => await ViewModel.TestAudioRuntimeAsync();
