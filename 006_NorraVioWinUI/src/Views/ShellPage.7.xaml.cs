@@ -66,13 +66,16 @@ public sealed partial class ShellPage : Page
             lessonName.DisplayMemberPath = "Title";
             var current = lessonName.SelectedItem as TeachingLesson;
             // With no lesson, or a lesson outside the new sequence, the objective becomes editable
-            // again and resumes following the sequence goal.
+            // again; a dropped lesson's lock is released so it resumes following the sequence goal.
             if (current == null || items.All(item => item.Id != current.Id))
             {
                 lessonName.SelectedItem = null;
                 lessonName.Text = string.Empty;
                 lessonObjective.IsReadOnly = false;
-                lessonObjectiveWasManuallyEdited = false;
+                if (current != null)
+                {
+                    lessonObjectiveWasManuallyEdited = false;
+                }
             }
         }
 
