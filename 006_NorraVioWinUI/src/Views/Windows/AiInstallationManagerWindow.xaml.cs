@@ -805,6 +805,14 @@ public sealed partial class AiInstallationManagerWindow : Window
             if (result.Success && _lifetime.IsOpen)
                 await RefreshAsync();
         }
+        catch (OperationCanceledException)
+        {
+            if (_lifetime.IsOpen) _status.Text = "Restore cancelled. The previous configuration is unchanged.";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            if (_lifetime.IsOpen) _status.Text = "Restore failed. " + SafeStageFailure(ex);
+        }
         finally
         {
             if (ReferenceEquals(_operation, operation)) _operation = null;
