@@ -377,7 +377,7 @@ public static partial class RepositoryContractValidator
         {
             // The decoded length must be exactly 64 bytes, the raw Ed25519 signature size. Padding
             // or extra bytes fail the check.
-            var signature = Convert.FromBase64String(value.Signature);
+            var signature = Convert.FromBase64String(value.Signature ?? string.Empty);
             if (signature.Length != 64)
             {
                 Add(errors, "$.signature", "signature.length", "Ed25519 signature must decode to 64 bytes.");
@@ -816,6 +816,7 @@ public static partial class RepositoryContractValidator
         if (string.IsNullOrWhiteSpace(value) ||
             value.StartsWith('/') ||
             value.Contains('\\') ||
+            value.Contains(':') ||
             value.Contains('?') ||
             value.Contains('#'))
         {
