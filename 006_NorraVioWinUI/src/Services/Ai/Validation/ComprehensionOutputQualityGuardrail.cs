@@ -1939,7 +1939,7 @@ public sealed class ComprehensionOutputQualityGuardrail : IAiOutputQualityGuardr
         var lines = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var alternatingTurns = lines.Count(static line =>
             Regex.IsMatch(line, @"^\s*(?:-\s+|[""']|[A-Z]\s*[\.\)]\s+)\S.{4,}$"));
-        var quotedTurns = Regex.Matches(text, @"[""'][^""']{4,}[""']").Count;
+        var quotedTurns = Regex.Matches(text, @"""[^""]{4,}""|(?<!\p{L})'[^']{4,}'(?!\p{L})").Count;
         // Four unlabelled dash, quote or letter-led lines, or four quoted passages, are enough to
         // treat the text as dialogue.
         return alternatingTurns >= 4 || quotedTurns >= 4;
