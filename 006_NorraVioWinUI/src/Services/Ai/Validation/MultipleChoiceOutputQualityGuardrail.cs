@@ -331,7 +331,7 @@ public sealed class MultipleChoiceOutputQualityGuardrail : IAiOutputQualityGuard
             || levelText.Contains("einfach", StringComparison.OrdinalIgnoreCase)
             || levelText.Contains("leicht", StringComparison.OrdinalIgnoreCase)
             || levelText.Contains("foundation", StringComparison.OrdinalIgnoreCase)
-            || levelText.Contains("year 1", StringComparison.OrdinalIgnoreCase)
+            || Regex.IsMatch(levelText, @"year 1(?!\d)", RegexOptions.IgnoreCase)
             || levelText.Contains("1. lernjahr", StringComparison.OrdinalIgnoreCase);
     }
 
