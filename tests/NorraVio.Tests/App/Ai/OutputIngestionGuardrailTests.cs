@@ -69,6 +69,30 @@ public sealed class OutputIngestionGuardrailTests
         Assert.False(malformed.Success && malformed.Value?.Phases.Count > 0);
     }
 
+    [Fact]
+    public void TextComprehensionQuestionsMovedOutOfTheSolutionKeepTheReadingText()
+    {
+        const string reading = "The Danube rises in the Black Forest and flows east through ten countries. Vienna, Budapest and Belgrade lie on its banks, and ships carry grain and steel along the river. Near the Black Sea it splits into a wide delta where many birds live.";
+        var ingested = _ingestion.Ingest<AiStructuredMaterialOutput>(
+            "{\"title\":\"The Danube\",\"studentPage\":\"" + reading + "\",\"solution\":\"1. Where does the Danube rise? In the Black Forest.\\n2. Which cities lie on its banks? Vienna, Budapest and Belgrade.\",\"didacticRemarks\":\"\",\"teacherNotes\":\"\",\"vocabulary\":[],\"warnings\":[]}",
+            AiTaskKind.TextComprehension);
+        var request = new AiTaskRequest
+        {
+            TaskKind = AiTaskKind.TextComprehension,
+            Subject = "Geography",
+            RequestedItemCount = 2,
+            IncludeStudentPage = true,
+            IncludeSolutions = true,
+            Parameters = { ["MaterialType"] = "Text Comprehension" }
+        };
+
+        Assert.True(ingested.Success, ingested.TechnicalError);
+        Assert.True(TextComprehensionFieldRepair.TrySplitQuestionsFromSolution(ingested.Value!, request));
+        Assert.Contains(reading, ingested.Value!.StudentPage);
+        Assert.Contains("2. Which cities lie on its banks?", ingested.Value.StudentPage);
+        Assert.DoesNotContain("Budapest and Belgrade.", ingested.Value.StudentPage);
+    }
+
     private static string GapFill(string studentPage, string solution)
         => "{\"title\":\"Lueckentext\",\"studentPage\":\"Ergaenze die Luecken.\\n\\n" + studentPage + "\",\"solution\":\"" + solution + "\",\"didacticRemarks\":\"Trains key terms.\",\"teacherNotes\":\"\",\"vocabulary\":[],\"warnings\":[]}";
 
