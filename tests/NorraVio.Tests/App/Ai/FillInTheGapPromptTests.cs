@@ -44,6 +44,17 @@ public sealed class FillInTheGapPromptTests
     }
 
     [Fact]
+    public void LanguageNamedAsTopicDoesNotBecomeTheContentLanguage()
+    {
+        var request = WizardRequest();
+        request.UserInstructions = "Gap fill about French rivers in English";
+
+        new AiPromptBuilder().BuildPrompt(request, new ContextBundle());
+
+        Assert.Equal("English", request.FinalResolvedLanguageContract!.MaterialContentLanguage);
+    }
+
+    [Fact]
     public void MetadataOnlyContextIsNotPassedOffAsSourceText()
     {
         var bundle = new ContextBundle
