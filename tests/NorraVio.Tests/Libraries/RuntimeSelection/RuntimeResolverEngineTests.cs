@@ -37,6 +37,21 @@ public sealed class RuntimeResolverEngineTests
     }
 
     [Fact]
+    public async Task Resolve_DemoteOverride_DemotesTheCandidateOfEveryRuleThatEmitsIt()
+    {
+        // A second device rule emits the CUDA candidate again, so it exists twice until dedup.
+        var again = new RuntimeResolverRule("nvidia-again", "device", 10, Leaf("device.vendor", "NVIDIA"),
+            [new RuntimeCandidateDefinition("cuda", "currentDevice", "cuda12", "llama-cuda", 10, "supported", "allowed")]);
+        var demote = new RuntimeOverride("demote-cuda", 0, Leaf("host.processArchitecture", "x64"), [new RuntimeOverrideAction("demoteCandidate", BackendFamily: "cuda12")]);
+        var overrides = new RuntimeOverridesDocument(1, "overrides", "llm", "1", "active", null, [], [demote]);
+        var snapshot = new HardwareSnapshot(1, "snapshot", DateTimeOffset.UnixEpoch, Host, [Device("nvidia", "cuda")]);
+
+        var result = await Engine(true).ResolveAsync(new RuntimeResolutionRequest(snapshot, Capabilities(), Resolver("allowGenericRules", again), overrides));
+
+        Assert.Equal("cpu", result.OptimalSelection?.CandidateId);
+    }
+
+    [Fact]
     public async Task Resolve_UnsupportedSchemaVersion_Throws()
     {
         var snapshot = new HardwareSnapshot(2, "s", DateTimeOffset.UnixEpoch, Host, []);
