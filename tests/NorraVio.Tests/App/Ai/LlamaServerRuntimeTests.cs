@@ -30,6 +30,8 @@ public sealed class LlamaServerRuntimeTests : IDisposable
                 Enabled = true,
                 ExecutablePath = LlamaServerStandInProcess.ExecutablePath,
                 DefaultModelPath = LlamaServerStandInProcess.CreateModelFile(_folder),
+                LightModelPath = LlamaServerStandInProcess.CreateModelFile(_folder, "light-model.gguf"),
+                LightContextSize = 2048,
                 Port = LlamaServerStandInProcess.ReserveLoopbackPort(),
                 DefaultContextSize = 2048
             }
@@ -84,6 +86,37 @@ public sealed class LlamaServerRuntimeTests : IDisposable
         var missing = await _runtime.StartAsync(new LlamaCppModelProfile { ModelPath = Path.Combine(_folder, "absent.gguf") }, CancellationToken.None);
         Assert.Equal(LlamaCppRuntimeState.ModelMissing, missing.State);
         Assert.False(missing.Started);
+    }
+
+    [Fact]
+    public async Task AnotherTierRequested_ReloadsTheServerWithThatTiersModel()
+    {
+        var settings = _configuration.Current.LlamaCppSettings;
+        var modelRuntime = new ModelRuntimeService(_configuration, _runtime, _logging, new AiRuntimeStatusService());
+        var light = await modelRuntime.EnsureModelAsync(new ModelRequirement { ModelTier = ModelTier.Light, ResolvedModelTier = ModelTier.Light }, CancellationToken.None);
+        Assert.True(light.Ready, light.Message);
+
+        var standard = await modelRuntime.EnsureModelAsync(new ModelRequirement { ModelTier = ModelTier.Default, ResolvedModelTier = ModelTier.Default }, CancellationToken.None);
+
+        Assert.True(standard.Ready, standard.Message);
+        Assert.Equal(settings.DefaultModelPath, standard.ModelPath);
+        Assert.Equal(settings.DefaultModelPath, (await _runtime.GetStatusAsync()).ModelPath);
+    }
+
+    [Fact]
+    public async Task GenerationCanceledBeforeTheServerIsReady_IsReportedAsAUserStop()
+    {
+        var modelRuntime = new ModelRuntimeService(_configuration, _runtime, _logging, new AiRuntimeStatusService());
+        var controlled = new ControlledLlamaCppProvider(_configuration, modelRuntime, _runtime, _logging, new AiRuntimeStatusService(),
+            new EldeNorWorkloadOrchestrator(_configuration, modelRuntime, new EldeNorWorkloadStatusService()));
+        using var cancel = new CancellationTokenSource();
+        cancel.Cancel();
+
+        var result = await controlled.GenerateAsync(new PromptPackage { UserPrompt = "Name three rivers that cross Europe." },
+            new AiProviderOptions { MaxTokens = 64, Timeout = TimeSpan.FromSeconds(30) }, cancel.Token);
+
+        Assert.Equal(AiErrorKind.UserStopped, result.ErrorKind);
+        Assert.True(result.IsCanceled);
     }
 
     [Fact]
