@@ -16,7 +16,7 @@ public sealed class FileImportTests : IDisposable
     {
         Directory.CreateDirectory(_folder);
         var router = new ImportedResourceStorageRouter();
-        _import = new ResourceImportService(new ImportedResourceFileTypeDetector(), [new PlainTextExtractionService(), new DocxTextExtractionService()], router);
+        _import = new ResourceImportService(new ImportedResourceFileTypeDetector(), [new PlainTextExtractionService(), new DocxTextExtractionService(), new OdtTextExtractionService(), new RtfTextExtractionService()], router);
         _mapper = new ImportedResourceContextItemMapper(router);
     }
 
@@ -57,6 +57,43 @@ public sealed class FileImportTests : IDisposable
 
         Assert.True(string.IsNullOrEmpty(resource.ExtractedText));
         Assert.Contains(resource.Warnings, warning => warning.Contains("could not be opened", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task DocxWithWrongContent_AndMediaAssets_FailsWithoutThrowing()
+    {
+        var path = Path.Combine(_folder, "fake.docx");
+        await File.WriteAllTextAsync(path, "not a zip archive");
+
+        var resource = await _import.ImportAsync(new ImportedResourceRequest { FilePath = path, IncludeMediaAssets = true });
+
+        Assert.Equal(ImportedResourceStatus.Failed, resource.Status);
+    }
+
+    [Fact]
+    public async Task RtfFile_KeepsUmlautsWithTheirFallbackByteAndHidesTheGenerator()
+    {
+        var path = Path.Combine(_folder, "aufgabe.rtf");
+        await File.WriteAllTextAsync(path, @"{\rtf1\ansi\ansicpg1252{\fonttbl{\f0 Calibri;}}{\*\generator Riched20 10.0.22621}\pard\f0 Beantworte die Fragen f\u252\'fcr morgen.\par}");
+
+        var item = await ImportAsContextItem(path);
+
+        Assert.Equal("Beantworte die Fragen für morgen.", item.ExtractedText?.Trim());
+    }
+
+    [Fact]
+    public async Task OdtFile_KeepsWordsApartAcrossLineBreaksAndTabs()
+    {
+        var path = Path.Combine(_folder, "aufgabe.odt");
+        using (var archive = ZipFile.Open(path, ZipArchiveMode.Create))
+        {
+            Write(archive, "mimetype", "application/vnd.oasis.opendocument.text");
+            Write(archive, "content.xml", """<?xml version="1.0" encoding="UTF-8"?><office:document-content xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0" xmlns:text="urn:oasis:names:tc:opendocument:xmlns:text:1.0"><office:body><office:text><text:p>Lies den Text.<text:line-break/>Beantworte<text:tab/>die Fragen.</text:p></office:text></office:body></office:document-content>""");
+        }
+
+        var item = await ImportAsContextItem(path);
+
+        Assert.Equal("Lies den Text. Beantworte die Fragen.", item.ExtractedText);
     }
 
     private async Task<ContextItem> ImportAsContextItem(string path)
