@@ -65,6 +65,18 @@ public sealed class DocumentExportTests : IDisposable
     }
 
     [Fact]
+    public async Task Material_Docx_KeepsEmojiInTheText()
+    {
+        var material = new Material { Id = "m1", Title = "Obst", Content = "" };
+        var parts = new List<MaterialPart> { new() { Id = "p1", MaterialId = "m1", PartKind = "StudentPage", Title = "Aufgabe 1", Content = "Zähle die Äpfel 🍎🍎 und die Birnen 🍐.", SortOrder = 1 } };
+
+        var result = await new DocxExportService().ExportAsync(_builder.BuildMaterialPackage(material, parts, "Student"), Path.Combine(_folder, "obst.docx"));
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Contains("Zähle die Äpfel 🍎🍎 und die Birnen 🍐.", ReadDocx(result.FilePath!).Text);
+    }
+
+    [Fact]
     public async Task Export_WithoutPackageOrPath_FailsWithoutWriting()
     {
         var exporter = new DocxExportService();
