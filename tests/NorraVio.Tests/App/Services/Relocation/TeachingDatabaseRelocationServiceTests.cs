@@ -62,7 +62,8 @@ public sealed class TeachingDatabaseRelocationServiceTests : IDisposable
 
     [Theory]
     [InlineData(TeachingDatabaseRelocationCheckpoint.AfterDestinationCopy, false)]
-    [InlineData(TeachingDatabaseRelocationCheckpoint.AfterDestinationActivation, true)]
+    [InlineData(TeachingDatabaseRelocationCheckpoint.AfterDestinationActivation, false)]
+    [InlineData(TeachingDatabaseRelocationCheckpoint.AfterProfileUpdate, true)]
     public void RecoverPending_SettlesAnInterruptedMove(TeachingDatabaseRelocationCheckpoint crashPoint, bool endsAtDestination)
     {
         Assert.ThrowsAny<Exception>(() => _service.Relocate(_profile, TeachingDatabaseStorageScope.Custom, _target,
