@@ -1,3 +1,4 @@
+using NorraVio.Database;
 using NorraVio.Repositories;
 using NorraVio.WinUI.Models;
 using Xunit;
@@ -36,6 +37,21 @@ public sealed class ContextItemRepositoryTests
         var stack = representations.GetByContextItemId("i1");
         Assert.Equal([edited.RepresentationId, extraction.RepresentationId], stack.Select(representation => representation.RepresentationId));
         Assert.Equal(extraction.RepresentationId, stack[0].ParentRepresentationId);
+    }
+
+    [Fact]
+    public void LinkedLessonReference_DoesNotStopTheNextStart()
+    {
+        using var db = new TeachingDatabase();
+        var item = Item("i1");
+        item.SourceKind = ContextSourceKind.Lesson;
+        item.DescriptionLine1 = "Lesson reference";
+        new ContextItemRepository(db.Connections).UpsertAggregate(item, null);
+        new ContextSourceLinkRepository(db.Connections).Add(new ContextSourceLink { ContextItemId = "i1", TargetId = "lesson-1", LinkKind = ContextSourceLinkKind.Lesson });
+
+        SqliteDatabaseInitializer.EnsureCreated(db.DatabasePath);
+
+        Assert.Equal(1, db.Count("context_items"));
     }
 
     [Fact]
