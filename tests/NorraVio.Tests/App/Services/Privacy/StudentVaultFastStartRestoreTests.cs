@@ -53,4 +53,44 @@ public sealed class StudentVaultFastStartRestoreTests : IDisposable
         Assert.True(restore.Success, restore.Code + ": " + restore.Message);
         Assert.Equal(["Ada", "Ben"], target.Get<StudentProfileRepository>().GetByClassroomId(classroomId).Select(student => student.DisplayName));
     }
+
+    /// <summary>The package trailer, about 130 bytes, is sized to end 50 bytes into the second 1 MiB chunk.</summary>
+    [Fact]
+    public async Task VaultPackage_WhoseTrailerCrossesAChunkBoundary_ExportsAndVerifies()
+    {
+        const int chunkSize = 1024 * 1024;
+        Directory.CreateDirectory(_folder);
+        using var source = new AppServices();
+        var students = source.Get<StudentProfileRepository>();
+        var student = new StudentProfile { ClassroomId = TeachingRows.AddClassroomWithLesson(source).ClassroomId, DisplayName = "Ada", Notes = "x" };
+        students.Insert(student);
+        var export = source.Get<IStudentVaultTransferExportService>();
+        var probe = Path.Combine(_folder, "probe.taivault");
+        Assert.True((await export.ExportAsync(new(probe, Password, Password, 250_000), null, default)).Success);
+        student.Notes = new string('x', 1 + chunkSize + 50 - (int)PayloadLength(probe));
+        students.Update(student);
+
+        var package = Path.Combine(_folder, "students.taivault");
+        var result = await export.ExportAsync(new(package, Password, Password, 250_000), null, default);
+
+        Assert.True(result.Success, result.Code + ": " + result.Message);
+        Assert.InRange(PayloadLength(package) % chunkSize, 1, 100);
+    }
+
+    /// <summary>Sums the plaintext lengths of the package's chunks: magic, version and header, then per chunk index, final flag, length, nonce, ciphertext and tag.</summary>
+    private static long PayloadLength(string package)
+    {
+        using var reader = new BinaryReader(File.OpenRead(package));
+        reader.ReadBytes(12);
+        reader.ReadBytes(reader.ReadInt32());
+        long total = 0;
+        while (reader.BaseStream.Position < reader.BaseStream.Length)
+        {
+            reader.ReadBytes(5);
+            var length = reader.ReadInt32();
+            total += length;
+            reader.BaseStream.Seek(12 + length + 16, SeekOrigin.Current);
+        }
+        return total;
+    }
 }
