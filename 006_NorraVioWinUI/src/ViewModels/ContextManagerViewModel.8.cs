@@ -377,12 +377,12 @@ namespace NorraVio.WinUI.ViewModels
             }
 
             // Teacher materials and notes qualify even with no extracted text. Other sources need
-            // some text. A transcript counts only when the item requires teacher review.
+            // some text. A transcript counts only when the item does not require teacher review.
             return item.SourceKind is ContextSourceKind.TeacherMaterial
                 or ContextSourceKind.Note
                 || !string.IsNullOrWhiteSpace(FirstNonEmpty(
                     item.ExtractedText,
-                    item.RequiresTeacherReview ? item.TranscriptText : null,
+                    !item.RequiresTeacherReview ? item.TranscriptText : null,
                     item.ExtractedPreview,
                     item.Summary));
         }
