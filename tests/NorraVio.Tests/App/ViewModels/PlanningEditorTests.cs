@@ -84,6 +84,28 @@ public sealed class PlanningEditorTests : IDisposable
     }
 
     [Fact]
+    public async Task SequenceEditor_ReportsLessonDraftsThatCouldNotBeSavedInsteadOfThrowing()
+    {
+        var classroomId = _db.AddClassroom();
+        var editor = Get<SequenceEditorViewModel>();
+        await editor.InitializeAsync(new SequenceEditorNavigationParameter { ClassroomId = classroomId });
+        editor.Name = "Fractions";
+        editor.AddPlanRow();
+        editor.PlanRows[^1].LessonName = "Halves";
+        // The database refuses new lessons, as it does when the disk is full.
+        using (var connection = _db.Connections.OpenConnection())
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "CREATE TRIGGER refuse_lessons BEFORE INSERT ON teaching_lessons BEGIN SELECT RAISE(ABORT, 'database or disk is full'); END;";
+            command.ExecuteNonQuery();
+        }
+
+        await editor.CreateMissingLessonDraftsAsync();
+
+        Assert.StartsWith("The lesson drafts could not be saved.", editor.StatusText);
+    }
+
+    [Fact]
     public async Task LessonStudio_AddsOrdersAndAttachesPhasesAndSavesThem()
     {
         var classroomId = _db.AddClassroom();
