@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using NorraVio.Tests.App.Data;
 using NorraVio.WinUI.Composition;
 using NorraVio.WinUI.Models;
+using NorraVio.WinUI.Services;
 using NorraVio.WinUI.Services.Privacy;
 using NorraVio.WinUI.Services.Startup;
 using NorraVio.WinUI.ViewModels;
@@ -87,5 +88,25 @@ public sealed class WorksheetStudioViewModelTests : IDisposable
 
         Assert.Equal("Enter a worksheet title before saving.", studio.StatusText);
         Assert.Equal(0, _db.Count("teaching_worksheets"));
+    }
+
+    [Fact]
+    public async Task Delete_KeepsTheUnsavedDraftOfAnotherWorksheet()
+    {
+        var halves = await OpenAsync();
+        halves.Title = "Halves";
+        await halves.SaveAsync();
+        var quarters = await OpenAsync();
+        quarters.Title = "Quarters";
+        await quarters.SaveAsync();
+        var edited = await OpenAsync(quarters.WorksheetId);
+        edited.Title = "Quarters and eighths";
+        edited.PreserveDraftIfUnsaved();
+
+        await (await OpenAsync(halves.WorksheetId)).DeleteAsync();
+
+        var registry = _services.GetRequiredService<SessionDraftRegistry>();
+        Assert.True(await registry.SaveAsync(Assert.Single(registry.Drafts)));
+        Assert.Equal("Quarters and eighths", (await OpenAsync(quarters.WorksheetId)).Title);
     }
 }
