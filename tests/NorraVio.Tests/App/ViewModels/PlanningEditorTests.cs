@@ -134,6 +134,21 @@ public sealed class PlanningEditorTests : IDisposable
     }
 
     [Fact]
+    public async Task LessonStudio_DraftOfASavedLessonThatFailsToSave_StaysListed()
+    {
+        var studio = Get<LessonStudioViewModel>();
+        await studio.InitializeAsync(new LessonStudioNavigationParameter { ClassroomId = _db.AddClassroom() });
+        studio.Title = "Halves";
+        await studio.SaveAsync();
+        studio.LengthMinutes = "45 min";
+        studio.PreserveDraftIfUnsaved();
+
+        var registry = Get<SessionDraftRegistry>();
+        Assert.False(await registry.SaveAsync(Assert.Single(registry.Drafts)));
+        Assert.Single(registry.Drafts);
+    }
+
+    [Fact]
     public async Task LessonStudio_CreatesAWorksheetFromTheStudentMaterialsOfASavedLessonOnly()
     {
         var classroomId = _db.AddClassroom();
