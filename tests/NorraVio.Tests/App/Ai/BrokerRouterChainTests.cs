@@ -10,7 +10,7 @@ using Xunit;
 namespace NorraVio.Tests.App.Ai;
 
 /// <summary>
-/// J49 then J20's chain: TextAiSetupService verifies the stand-in llama-server and a model and
+/// Manual text AI setup, then a generation: TextAiSetupService verifies the stand-in llama-server and a model and
 /// makes them the machine's text AI; a generation then goes through the capability broker, the
 /// provider router and the controlled llama.cpp provider, which starts the server on the port
 /// from the settings.

@@ -6,7 +6,7 @@ using Xunit;
 namespace NorraVio.Tests.App.Ai;
 
 /// <summary>
-/// J20's structured path: the model returns marked-target candidates, the app ingests them and
+/// The Material Wizard's structured fill-in-the-gap path: the model returns marked-target candidates, the app ingests them and
 /// renders the student page and solution itself before the guardrails see them.
 /// </summary>
 public sealed class FillInTheGapDraftRenderingTests

@@ -6,7 +6,7 @@ using Xunit;
 namespace NorraVio.Tests.App.Ai;
 
 /// <summary>
-/// J20: the Material Wizard's fill-in-the-gap request turned into a prompt by AiPromptBuilder
+/// The Material Wizard's fill-in-the-gap request turned into a prompt by AiPromptBuilder
 /// from the context bundle.
 /// </summary>
 public sealed class FillInTheGapPromptTests

@@ -5,7 +5,7 @@ using Xunit;
 namespace NorraVio.Tests.App.Ai;
 
 /// <summary>
-/// J52: the recommendation the hardware check shows for a summary of the machine's GPUs.
+/// The recommendation the hardware check shows for a summary of the machine's GPUs.
 /// </summary>
 public sealed class HardwareRecommendationTests
 {

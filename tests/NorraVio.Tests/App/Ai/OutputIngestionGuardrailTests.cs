@@ -7,7 +7,7 @@ using Xunit;
 namespace NorraVio.Tests.App.Ai;
 
 /// <summary>
-/// J17, J20: a model answer goes through AiOutputIngestionService and then the registered output
+/// A model answer goes through AiOutputIngestionService and then the registered output
 /// guardrails before it becomes material or lesson-plan rows.
 /// </summary>
 public sealed class OutputIngestionGuardrailTests

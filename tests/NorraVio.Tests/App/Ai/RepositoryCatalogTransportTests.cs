@@ -12,7 +12,7 @@ using Xunit;
 namespace NorraVio.Tests.App.Ai;
 
 /// <summary>
-/// J48: the catalog comes through ContractsRepositoryTransport over an in-process HTTPS handler
+/// The catalog comes through ContractsRepositoryTransport over an in-process HTTPS handler
 /// and must carry a signature by a trusted key before anything in it is used.
 /// </summary>
 public sealed class RepositoryCatalogTransportTests : IDisposable

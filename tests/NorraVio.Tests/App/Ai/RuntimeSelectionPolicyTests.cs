@@ -8,7 +8,7 @@ using Xunit;
 namespace NorraVio.Tests.App.Ai;
 
 /// <summary>
-/// J05, J06, J48: the built-in runtime-selection policy files beside the app, read by the shadow
+/// The built-in runtime-selection policy files beside the app, read by the shadow
 /// run, the headless Evidence command and the install recommendation. The Windows hardware probe
 /// cannot run here, so the machine's facts come as the app's own hardware snapshot of an x64
 /// Windows PC without a GPU.

@@ -13,7 +13,7 @@ using Xunit;
 namespace NorraVio.Tests.App.Ai;
 
 /// <summary>
-/// J42 and J46 through the app's registrations, with the llama-server stand-in as the machine's
+/// Report generation and the help bot through the app's registrations, with the llama-server stand-in as the machine's
 /// text AI; every request body sent to it is kept.
 /// </summary>
 public sealed class TextAiJobsTests : IDisposable

@@ -4,7 +4,7 @@ using Xunit;
 namespace NorraVio.Tests.App.AiRepository;
 
 /// <summary>
-/// J48: the installation manager acquires the signed catalog through the contracts transport and
+/// The installation manager acquires the signed catalog through the contracts transport and
 /// installs a model from it; an unsigned or wrongly signed catalog must never be taken.
 /// </summary>
 public sealed class ContractsRepositoryAcquisitionTests : IDisposable

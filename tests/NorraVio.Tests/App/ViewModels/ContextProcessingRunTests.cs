@@ -10,7 +10,7 @@ using Xunit;
 namespace NorraVio.Tests.App.ViewModels;
 
 /// <summary>
-/// J31, J36, J41: files and images taken into the Context Manager as the shell and the Evaluation
+/// Files and images taken into the Context Manager as the shell and the Evaluation
 /// page take them in, then processed as the panel runs it, reach their text.
 /// </summary>
 public sealed class ContextProcessingRunTests

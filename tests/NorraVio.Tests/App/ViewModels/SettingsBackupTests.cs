@@ -7,7 +7,7 @@ using Xunit;
 
 namespace NorraVio.Tests.App.ViewModels;
 
-/// <summary>J54 and J55: "Back up now" and "Manage backups" in Settings, on the app's own services.</summary>
+/// <summary>"Back up now" and "Manage backups" in Settings, on the app's own services.</summary>
 public sealed class SettingsBackupTests
 {
     [Fact]

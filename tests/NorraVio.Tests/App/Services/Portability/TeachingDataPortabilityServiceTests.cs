@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NorraVio.Tests.App.Services.Portability;
 
-/// <summary>J57: the teaching data leaves as a password package and comes back only with that password.</summary>
+/// <summary>The teaching data leaves as a password package and comes back only with that password.</summary>
 public sealed class TeachingDataPortabilityServiceTests : IDisposable
 {
     private readonly TeachingDatabase _source = new();

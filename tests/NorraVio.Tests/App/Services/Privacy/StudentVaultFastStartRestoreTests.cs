@@ -7,7 +7,7 @@ using Xunit;
 namespace NorraVio.Tests.App.Services.Privacy;
 
 /// <summary>
-/// J58 fast start: on another computer the teaching package is imported first, the app restarts and
+/// Student Vault fast start: on another computer the teaching package is imported first, the app restarts and
 /// the startup prompt restores the Student Vault package.
 /// </summary>
 public sealed class StudentVaultFastStartRestoreTests : IDisposable

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace NorraVio.Tests.App.Services.Relocation;
 
-/// <summary>J56: the teaching database moves to a custom folder, and a move interrupted part-way is settled at the next start.</summary>
+/// <summary>The teaching database moves to a custom folder, and a move interrupted part-way is settled at the next start.</summary>
 public sealed class TeachingDatabaseRelocationServiceTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "norravio-tests", Guid.NewGuid().ToString("N"));

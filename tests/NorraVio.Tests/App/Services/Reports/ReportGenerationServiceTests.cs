@@ -13,7 +13,7 @@ using Xunit;
 
 namespace NorraVio.Tests.App.Services.Reports;
 
-/// <summary>J42: a report is generated from the student's evidence, with the student's name kept out of the prompt.</summary>
+/// <summary>A report is generated from the student's evidence, with the student's name kept out of the prompt.</summary>
 public sealed class ReportGenerationServiceTests : IDisposable
 {
     private readonly TeachingDatabase _db = new();
