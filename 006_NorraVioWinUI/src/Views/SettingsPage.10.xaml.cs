@@ -53,7 +53,7 @@ public sealed partial class SettingsPage : Page
     private async Task ShowModuleManagementDialogAsync(AiPipelineKind? focusKind = null)
     {
         DiagnosticsFocusModuleKind = focusKind is null ? null : ToModuleKind(focusKind.Value);
-        var management = new ow { jmf = this, libraryPanel = new StackPanel { Spacing = 12 }, cardsPanel = new StackPanel { Spacing = 12 }, lastScanSummary = diagnosticsScanSummary };
+        var management = new ModuleManagementContent { page = this, libraryPanel = new StackPanel { Spacing = 12 }, cardsPanel = new StackPanel { Spacing = 12 }, lastScanSummary = diagnosticsScanSummary };
         management.dialog = new ContentDialog
         {
             Title = "AI modules",
@@ -66,7 +66,7 @@ public sealed partial class SettingsPage : Page
             CloseButtonText = "Close",
             XamlRoot = XamlRoot
         };
-        await management.jmh();
+        await management.RebuildAsync();
         await management.dialog.ShowAsync();
     }
 
@@ -78,37 +78,37 @@ public sealed partial class SettingsPage : Page
             return;
         }
 
-        await new ow { jmf = this, libraryPanel = libraryPanel, cardsPanel = cardsPanel, lastScanSummary = diagnosticsScanSummary, dialog = diagnosticsDialog }.jmh();
+        await new ModuleManagementContent { page = this, libraryPanel = libraryPanel, cardsPanel = cardsPanel, lastScanSummary = diagnosticsScanSummary, dialog = diagnosticsDialog }.RebuildAsync();
     }
 
-    private sealed partial class ow
+    private sealed partial class ModuleManagementContent
     {
-        public SettingsPage jmf = null!;
+        public SettingsPage page = null!;
         public StackPanel libraryPanel = null!;
         public StackPanel cardsPanel = null!;
         public string lastScanSummary = string.Empty;
         public ContentDialog? dialog;
 
-        internal async Task jmi()
+        internal async Task ChooseLibraryFolderAsync()
         {
             var folder = await PickFolderAsync();
             if (folder is not null)
             {
-                await jmf.ViewModel.SetModelLibraryFolderAsync(folder);
-                await jmh();
+                await page.ViewModel.SetModelLibraryFolderAsync(folder);
+                await RebuildAsync();
             }
         }
 
-        internal Task jmj()
+        internal Task OpenLibraryFolderAsync()
         {
-            jmf.OpenExistingPath(jmf.ViewModel.LlamaCppModelFolder, "The selected Standard model folder does not exist.");
+            page.OpenExistingPath(page.ViewModel.LlamaCppModelFolder, "The selected Standard model folder does not exist.");
             return Task.CompletedTask;
         }
 
-        internal async Task jmk()
+        internal async Task CreateMissingFoldersAsync()
         {
-            await jmf.ViewModel.CreateMissingModelLibraryFoldersAsync();
-            await jmh();
+            await page.ViewModel.CreateMissingModelLibraryFoldersAsync();
+            await RebuildAsync();
         }
 
         /// <summary>
@@ -116,12 +116,12 @@ public sealed partial class SettingsPage : Page
         /// after a change replaces every card rather than adding to them. It passes itself to the
         /// library card, which lets that card trigger the same rebuild.
         /// </summary>
-        internal async Task jmh()
+        internal async Task RebuildAsync()
         {
             libraryPanel.Children.Clear();
-            libraryPanel.Children.Add(jmf.CreateModelLibraryManagementCard(jmi, jmj, jmk, jmh));
-            libraryPanel.Children.Add(jmf.CreateFolderGuidePanel());
-            libraryPanel.Children.Add(jmf.CreateDetectedConfiguredVerifiedPanel());
+            libraryPanel.Children.Add(page.CreateModelLibraryManagementCard(ChooseLibraryFolderAsync, OpenLibraryFolderAsync, CreateMissingFoldersAsync, RebuildAsync));
+            libraryPanel.Children.Add(page.CreateFolderGuidePanel());
+            libraryPanel.Children.Add(page.CreateDetectedConfiguredVerifiedPanel());
             // The scan result block appears only once a scan has left a non-blank summary.
             if (!string.IsNullOrWhiteSpace(lastScanSummary))
             {
@@ -131,13 +131,13 @@ public sealed partial class SettingsPage : Page
             cardsPanel.Children.Clear();
             // Planned modules are dropped. The rest are sorted by status group order and then by
             // kind, so modules of the same status sit together for the grouping below.
-            IReadOnlyList<AiModuleScanResult> scan = await jmf.ViewModel.ScanAiModulesAsync();
+            IReadOnlyList<AiModuleScanResult> scan = await page.ViewModel.ScanAiModulesAsync();
             List<AiModuleScanResult> modules = scan
                 .Where(module => !module.IsPlanned)
                 .OrderBy(module => StatusGroupOrder(module.StatusGroup))
                 .ThenBy(module => module.Kind)
                 .ToList();
-            IReadOnlyList<AiAssetState> assets = await jmf.ViewModel.GetAiAssetStatesAsync();
+            IReadOnlyList<AiAssetState> assets = await page.ViewModel.GetAiAssetStatesAsync();
             Dictionary<AiModuleKind, List<AiAssetState>> assetsByModule = assets
                 .GroupBy(asset => asset.ModuleKind)
                 .ToDictionary(group => group.Key, group => group.ToList());
@@ -155,7 +155,7 @@ public sealed partial class SettingsPage : Page
                 foreach (AiModuleScanResult module in group)
                 {
                     // A module with no asset states gets an empty list instead of a missing entry.
-                    cardsPanel.Children.Add(jmf.CreateModuleManagementCard(
+                    cardsPanel.Children.Add(page.CreateModuleManagementCard(
                         module,
                         assetsByModule.TryGetValue(module.Kind, out List<AiAssetState>? states) ? states : [],
                         async () =>
@@ -164,14 +164,14 @@ public sealed partial class SettingsPage : Page
                             // open, because those open their own views. The dialog may be null
                             // here, so the call is conditional.
                             dialog?.Hide();
-                            await jmf.OpenTechnicalSettingsAsync(ToPipelineKind(module.Kind));
+                            await page.OpenTechnicalSettingsAsync(ToPipelineKind(module.Kind));
                         },
-                        async () => await jmf.VerifyModuleFromManagementAsync(module),
-                        async () => await jmf.OpenModuleFolderAsync(module),
+                        async () => await page.VerifyModuleFromManagementAsync(module),
+                        async () => await page.OpenModuleFolderAsync(module),
                         async () =>
                         {
                             dialog?.Hide();
-                            await jmf.ShowFailedScanDiagnosticsAsync(module);
+                            await page.ShowFailedScanDiagnosticsAsync(module);
                         }));
                 }
             }
@@ -189,7 +189,7 @@ public sealed partial class SettingsPage : Page
         /// This is async void because it is an event handler, so exceptions from the awaited calls
         /// are not returned to the caller.
         /// </summary>
-        internal async void OnApplyRecommendationClick(object a, RoutedEventArgs b)
+        internal async void OnApplyRecommendationClick(object sender, RoutedEventArgs e)
         {
             // The hardware dialog is hidden first so the confirmation dialog can be shown in its
             // place.
@@ -217,13 +217,13 @@ public sealed partial class SettingsPage : Page
             }
         }
 
-        internal async void OnOpenLlamaSettingsClick(object a, RoutedEventArgs b)
+        internal async void OnOpenLlamaSettingsClick(object sender, RoutedEventArgs e)
         {
             hardwareDialog?.Hide();
             await page.OpenTechnicalSettingsAsync(AiPipelineKind.LargeLanguageModel);
         }
 
-        internal void OnCopyDiagnosticsClick(object a, RoutedEventArgs b)
+        internal void OnCopyDiagnosticsClick(object sender, RoutedEventArgs e)
         {
             var package = new DataPackage();
             package.SetText(summary.DiagnosticsSummary);
@@ -263,7 +263,7 @@ public sealed partial class SettingsPage : Page
         /// cleared only if it still points to this window's guard, so a newer setup window is left
         /// alone.
         /// </summary>
-        internal void OnAppWindowClosing(Microsoft.UI.Windowing.AppWindow a, Microsoft.UI.Windowing.AppWindowClosingEventArgs b)
+        internal void OnAppWindowClosing(Microsoft.UI.Windowing.AppWindow sender, Microsoft.UI.Windowing.AppWindowClosingEventArgs args)
         {
             windowGuard.BeginClose();
             closed = true;

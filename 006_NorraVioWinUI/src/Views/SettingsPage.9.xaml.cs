@@ -81,7 +81,7 @@ public sealed partial class SettingsPage : Page
         ModelLibraryCardsPanel.Children.Clear();
         ModelLibraryCardsPanel.Children.Add(library);
         ModelLibraryCardsPanel.Children.Add(cards);
-        await new ow { jmf = this, libraryPanel = library, cardsPanel = cards, lastScanSummary = diagnosticsScanSummary }.jmh();
+        await new ModuleManagementContent { page = this, libraryPanel = library, cardsPanel = cards, lastScanSummary = diagnosticsScanSummary }.RebuildAsync();
     }
 
     /// <summary>
