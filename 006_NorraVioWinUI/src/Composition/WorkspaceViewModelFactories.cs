@@ -39,7 +39,7 @@ public MaterialViewModelFactory(IMaterialFacade materialFacade){ _materialFacade
 /// The material view model is always built with no generation service; the cast picks the
 /// constructor overload that takes one.
 /// </summary>
-public MaterialViewModel Create(string materialId) => new(_materialFacade,materialId,(IMaterialGenerationService?)null);
+public MaterialViewModel Create(string materialId) => new(_materialFacade,materialId,null);
 }
 public sealed class ShellViewModelFactory
 {

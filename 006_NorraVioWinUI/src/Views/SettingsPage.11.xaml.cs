@@ -56,7 +56,7 @@ public sealed partial class SettingsPage : Page
             draft.Route = key;
             // Only footer buttons tagged "continue" are relabelled. The Automatic route opens the
             // installation manager instead of moving to the next step.
-            foreach (Button button in ((Panel)footer).Children.OfType<Button>().Where(x => x.Tag as string == "continue")) button.Content = key == "Automatic" ? "Open Automatic Installation Manager" : "Next";
+            foreach (Button button in footer.Children.OfType<Button>().Where(x => x.Tag as string == "continue")) button.Content = key == "Automatic" ? "Open Automatic Installation Manager" : "Next";
         }
         void UseLmStudioEndpoint(TextBox endpoint) => endpoint.Text = "http://localhost:1234/v1";
         void UseOllamaEndpoint(TextBox endpoint) => endpoint.Text = "http://localhost:11434/v1";

@@ -107,7 +107,7 @@ public sealed partial class ShellPage
         var sequenceObjective = new TextBox { Header = "Learning objective", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 72, HorizontalAlignment = HorizontalAlignment.Stretch };
         var lessonName = EditableCombo("Lesson name");
         var lessonObjective = new TextBox { Header = "Learning objective", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 72, HorizontalAlignment = HorizontalAlignment.Stretch };
-        var validation = new TextBlock { Foreground = (Microsoft.UI.Xaml.Media.Brush)new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Firebrick), TextWrapping = TextWrapping.Wrap };
+        var validation = new TextBlock { Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Firebrick), TextWrapping = TextWrapping.Wrap };
         // These three locals make the lesson objective follow the classroom until the teacher
         // edits it. A manual edit sets the flag and is never undone. Programmatic writes are
         // guarded so they do not count as edits.

@@ -642,7 +642,7 @@ public static partial class MaterialPromptProfileArchitectureSmokeChecks
         // Supporting generated material without a summary is left out and counted, so its raw
         // student page never reaches the prompt.
         ContextBundle foundationSupportOnlyContext = BuildSectionedSupportingMaterialContext(
-            ("old-generated-no-summary", "Old Open Questions", "Old generated student page must not leak. 1. What happened? A) copied", (string?)null));
+            ("old-generated-no-summary", "Old Open Questions", "Old generated student page must not leak. 1. What happened? A) copied", null));
         string foundationSupportPrompt = new AiPromptBuilder()
             .BuildPrompt(foundationSupportRequest, foundationSupportOnlyContext)
             .FullPromptPreview;

@@ -55,7 +55,7 @@ public sealed class OfficialAiRepositoryTransport : IAiRepositoryTransport
                 if (count == 0) break;
                 // The limit is checked before each write, so the buffer never holds more than
                 // maximumBytes even if the declared length was wrong.
-                if ((long)output.Length + count > maximumBytes)
+                if (output.Length + count > maximumBytes)
                     return new AiRepositoryTransportResult(null, new AiRepositoryV2Failure(AiRepositoryV2Error.ResponseTooLarge, "The repository response exceeds its permitted size.", null));
                 await output.WriteAsync(buffer.AsMemory(0, count), cancellationToken).ConfigureAwait(false);
             }
