@@ -117,8 +117,7 @@ public sealed partial class SettingsPage
         }
 
         panel.Children.Add(actions);
-        Border border = new() { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(12), Child = panel };
-        return border;
+        return new Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(12), Child = panel };
     }
 
     private Border CreateModuleFileStatePanel(AiModuleScanResult module, IReadOnlyList<AiAssetState> assets)
