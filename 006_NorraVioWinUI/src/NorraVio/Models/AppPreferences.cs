@@ -70,13 +70,9 @@ public sealed class AppPreferences
     public bool ClearWorkspaceOnExit { get; set; } = true;
     public string PreferredExportFormat { get; set; } = "Clipboard";
     public string WordExportFormattingPreset { get; set; } = WordExportPresetStandard;
-    /// <summary>
-    /// These three start at literal values that equal the DefaultWordExport constants, so changing
-    /// a constant does not change them.
-    /// </summary>
-    public double WordExportBodyFontSize { get; set; } = 11;
-    public double WordExportHeadingFontSize { get; set; } = 14;
-    public double WordExportLineSpacing { get; set; } = 1.15;
+    public double WordExportBodyFontSize { get; set; } = DefaultWordExportBodyFontSize;
+    public double WordExportHeadingFontSize { get; set; } = DefaultWordExportHeadingFontSize;
+    public double WordExportLineSpacing { get; set; } = DefaultWordExportLineSpacing;
     public string PreferredLessonPlanDetailLevel { get; set; } = DefaultLessonPlanDetailLevel;
     public string AiProvider { get; set; } = DefaultAiProvider;
     public string AiBaseUrl { get; set; } = DefaultAiBaseUrl;
