@@ -272,8 +272,7 @@ public static class DialogueSpeakerAnalysisService
 
     private static string NormalizeSpeakerLabel(string speaker)
     {
-        string normalized = Regex.Replace(speaker.Trim(), @"\s+", " ");
-        return normalized;
+        return Regex.Replace(speaker.Trim(), @"\s+", " ");
     }
 
     private static bool IsPlausibleSpeakerLabel(string speaker)
