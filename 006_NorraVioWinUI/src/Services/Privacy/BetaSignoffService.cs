@@ -39,10 +39,12 @@ public sealed class BetaSignoffEvidenceService : IBetaSignoffEvidenceService
         {
             // A missing, unreadable or malformed file reads as an empty list, so one bad file
             // gives no entries instead of an error.
-            try { return JsonSerializer.Deserialize<List<BetaSignoffEvidence>>(File.ReadAllText(EvidencePath)) ?? []; }
+            try { return ReadFile(); }
             catch { return []; }
         }
     }
+
+    private List<BetaSignoffEvidence> ReadFile() => File.Exists(EvidencePath) ? JsonSerializer.Deserialize<List<BetaSignoffEvidence>>(File.ReadAllText(EvidencePath)) ?? [] : [];
 
     public void Record(BetaSignoffEvidence evidence, bool teacherConfirmed)
     {
@@ -53,9 +55,9 @@ public sealed class BetaSignoffEvidenceService : IBetaSignoffEvidenceService
         if (evidence.CompletedAtUtc < evidence.StartedAtUtc) throw new ArgumentException("Completion time cannot precede start time.", nameof(evidence));
         lock (_gate)
         {
-            // The file is read directly here, so an existing file that cannot be read or parsed
+            // ReadFile has none of Read's fallback, so an existing file that cannot be read or parsed
             // stops the add and is kept as it is. The whole file is rewritten on every add.
-            var items = File.Exists(EvidencePath) ? JsonSerializer.Deserialize<List<BetaSignoffEvidence>>(File.ReadAllText(EvidencePath)) ?? new List<BetaSignoffEvidence>() : new List<BetaSignoffEvidence>();
+            var items = ReadFile();
             items.Add(evidence);
             Directory.CreateDirectory(Path.GetDirectoryName(EvidencePath)!);
             // The unique temp name sits in the same folder, so the Move replaces the old file in
