@@ -8,7 +8,7 @@ using Xunit;
 namespace NorraVio.Tests.App.ViewModels;
 
 /// <summary>
-/// J38: the Context Manager holds the items of the active teaching context, and a change of
+/// The Context Manager holds the items of the active teaching context, and a change of
 /// context reloads them as the shell's context change does.
 /// </summary>
 public sealed class ContextManagerScopeTests
