@@ -1,3 +1,4 @@
+using Nito.AsyncEx;
 using NorraVio.Models;
 using NorraVio.Repositories;
 using NorraVio.Tests.Support;
@@ -9,12 +10,13 @@ namespace NorraVio.Tests.App.ViewModels;
 
 /// <summary>
 /// The Context Manager holds the items of the active teaching context, and a change of
-/// context reloads them as the shell's context change does.
+/// context reloads them as the shell's context change does. The test runs on one thread, as
+/// the app's UI thread runs the reload that the context change starts.
 /// </summary>
 public sealed class ContextManagerScopeTests
 {
     [Fact]
-    public async Task ClassroomNote_IsNotKeptAfterSwitchingToAnotherClassroom()
+    public void ClassroomNote_IsNotKeptAfterSwitchingToAnotherClassroom() => AsyncContext.Run(async () =>
     {
         using var app = new AppServices();
         var (classroom7b, _) = TeachingRows.AddClassroomWithLesson(app);
@@ -33,5 +35,5 @@ public sealed class ContextManagerScopeTests
         context.SetActiveClassroom(classroom7b);
         await contextManager.ReloadForActiveContextAsync();
         Assert.Contains(contextManager.GetCurrentItems(), item => item.Id == note.Id);
-    }
+    });
 }
