@@ -625,6 +625,8 @@ public sealed partial class ContextManagerPanel : UserControl
 
     private async void Panel_Drop(object sender, DragEventArgs e)
     {
+        // Marked handled before the await so the drop does not also bubble to the shell's drop.
+        e.Handled = true;
         // The deferral keeps DataView valid across the await. Complete sits in finally so a failed
         // import still ends the drop operation.
         var deferral = e.GetDeferral();
@@ -638,8 +640,6 @@ public sealed partial class ContextManagerPanel : UserControl
         {
             deferral.Complete();
         }
-
-        e.Handled = true;
     }
 
     private void Rubric_DragOver(object sender, DragEventArgs e)
@@ -663,6 +663,7 @@ public sealed partial class ContextManagerPanel : UserControl
             return;
         }
 
+        e.Handled = true;
         var deferral = e.GetDeferral();
         try
         {
@@ -672,8 +673,6 @@ public sealed partial class ContextManagerPanel : UserControl
         {
             deferral.Complete();
         }
-
-        e.Handled = true;
     }
 
     private async void Section_Drop(object sender, DragEventArgs e)
@@ -683,6 +682,7 @@ public sealed partial class ContextManagerPanel : UserControl
             return;
         }
 
+        e.Handled = true;
         var deferral = e.GetDeferral();
         try
         {
@@ -692,8 +692,6 @@ public sealed partial class ContextManagerPanel : UserControl
         {
             deferral.Complete();
         }
-
-        e.Handled = true;
     }
 
     /// <summary>
