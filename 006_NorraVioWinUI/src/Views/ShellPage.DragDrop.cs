@@ -71,55 +71,61 @@ public sealed partial class ShellPage : Page
 
     private async void ShellRoot_Drop(object sender, DragEventArgs e)
     {
-        // The target is resolved before any await, while the drop's original source is still
-        // current.
-        var target = GetRubricFromDrop(e) is { } rubric
-            ? ContextManager.GetAddTargetForRubric(rubric.Key)
-            : ContextManager.GetDefaultAddTarget();
-
-        if (HasContextItemId(e.DataView))
+        // Marked handled before any await so the drop does not bubble on, and the deferral keeps
+        // DataView valid while a sequence or lesson prompt is open; Complete sits in finally so
+        // every path ends the drop.
+        e.Handled = true;
+        var deferral = e.GetDeferral();
+        try
         {
-            // The target's scope is confirmed before the item id is read, so cancelling the
-            // sequence or session prompt leaves the item where it was.
-            if (!await EnsureContextDropTargetReadyAsync(target))
+            // The target is resolved before any await, while the drop's original source is still
+            // current.
+            var target = GetRubricFromDrop(e) is { } rubric
+                ? ContextManager.GetAddTargetForRubric(rubric.Key)
+                : ContextManager.GetDefaultAddTarget();
+
+            if (HasContextItemId(e.DataView))
             {
-                e.Handled = true;
+                // The target's scope is confirmed before the item id is read, so cancelling the
+                // sequence or session prompt leaves the item where it was.
+                if (!await EnsureContextDropTargetReadyAsync(target))
+                {
+                    return;
+                }
+
+                // The item id is carried as the package's text. A blank id means nothing is
+                // moved, but the drop is still marked handled.
+                var itemId = await e.DataView.GetTextAsync();
+                if (!string.IsNullOrWhiteSpace(itemId))
+                {
+                    ContextManager.MoveItemToTarget(itemId, target);
+                }
                 return;
             }
 
-            // The item id is carried as the package's text. A blank id means nothing is moved, but
-            // the drop is still marked handled.
-            var itemId = await e.DataView.GetTextAsync();
-            if (!string.IsNullOrWhiteSpace(itemId))
+            if (!HasStorageItems(e.DataView))
             {
-                ContextManager.MoveItemToTarget(itemId, target);
+                return;
             }
-            e.Handled = true;
-            return;
-        }
 
-        if (!HasStorageItems(e.DataView))
+            // Files are imported only after the target's sequence or session is confirmed, so a
+            // cancelled prompt leaves nothing imported.
+            if (!await EnsureContextDropTargetReadyAsync(target))
+            {
+                return;
+            }
+
+            var paths = await GetDroppedFilePathsAsync(e);
+            if (paths.Count > 0)
+            {
+                var importedItems = await FileIntakeService.ImportPathsAsync(paths, target);
+                ContextManager.AddContextItemsToTarget(importedItems, target);
+            }
+        }
+        finally
         {
-            e.Handled = true;
-            return;
+            deferral.Complete();
         }
-
-        // Files are imported only after the target's sequence or session is confirmed, so a
-        // cancelled prompt leaves nothing imported.
-        if (!await EnsureContextDropTargetReadyAsync(target))
-        {
-            e.Handled = true;
-            return;
-        }
-
-        var paths = await GetDroppedFilePathsAsync(e);
-        if (paths.Count > 0)
-        {
-            var importedItems = await FileIntakeService.ImportPathsAsync(paths, target);
-            ContextManager.AddContextItemsToTarget(importedItems, target);
-        }
-
-        e.Handled = true;
     }
 
     private async void AddFileToTarget_Click(object sender, RoutedEventArgs e)
