@@ -464,15 +464,15 @@ public sealed partial class ShellPage
         {
             Content = "Replace existing Student Vault data with this package after a second confirmation",
             IsChecked = false,
-            IsEnabled = preview.CanRequestReplacement && preview.CanImport,
+            IsEnabled = preview.CanRequestReplacement,
             Margin = new Thickness(0, 8, 0, 0),
         };
         stack.Children.Add(replaceExistingData);
 
-        var result = await DialogService.ShowContentAsync(XamlRoot, "Import Student Vault", stack, preview.CanImport ? "Import" : "Close");
-        // When the package cannot be imported, the dialog only offers "Close". A primary result
-        // then returns nothing, so the checkboxes are ignored.
-        if (result is not ContentDialogResult.Primary || !preview.CanImport)
+        var result = await DialogService.ShowContentAsync(XamlRoot, "Import Student Vault", stack, preview.CanImport || preview.CanRequestReplacement ? "Import" : "Close");
+        // When the package can neither be imported nor replace the existing data, the dialog only
+        // offers "Close". A primary result then returns nothing, so the checkboxes are ignored.
+        if (result is not ContentDialogResult.Primary || !(preview.CanImport || preview.CanRequestReplacement))
             return null;
         // Replacement wins over the plain import option. It needs both the destructive
         // confirmation and the exact, case-sensitive phrase, and either one refusing cancels the
