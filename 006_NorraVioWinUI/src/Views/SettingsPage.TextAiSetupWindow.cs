@@ -279,7 +279,17 @@ public sealed partial class SettingsPage
                 {
                     if (draft.Route == "Automatic")
                     {
-                        AiInstallationManagerWindowHost.Show(AiPipelineKind.LargeLanguageModel, page.ViewModel.ReloadTextAiConfigurationAsync, () =>
+                        AiInstallationManagerWindowHost.Show(AiPipelineKind.LargeLanguageModel, async message =>
+                        {
+                            await page.ViewModel.ReloadTextAiConfigurationAsync(message);
+                            // The installed runtime and models replace the draft, so review and
+                            // Verify & Use see them rather than the files read when this window
+                            // opened.
+                            current = service.Current;
+                            settings = MachineAiConfiguration.CloneLlamaSettings(current.LlamaCppSettings);
+                            draft = TextSetupDraft.From(current);
+                            RenderDialog();
+                        }, () =>
                         {
                             // If the setup window was closed while installing, a new one is opened
                             // instead of reusing this closed one.
