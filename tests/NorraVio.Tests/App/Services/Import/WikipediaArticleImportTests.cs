@@ -37,6 +37,26 @@ public sealed class WikipediaArticleImportTests
     }
 
     [Fact]
+    public void ReferencesList_WithoutReflistWrapper_IsLeftOutOfTheText()
+    {
+        var article = WikipediaRestArticleParser.Parse("""{"key":"X","title":"X","html":"<p>Pflanzen nutzen Licht, um Zucker aufzubauen.</p><div class=\"mw-references-wrap\"><ol class=\"mw-references references\"><li>Lehrbuch Biologie</li></ol></div>"}""");
+
+        var result = WikipediaImportCandidateFactory.Create(WikipediaLanguage.Catalog.Single(language => language.Code == "de"), article);
+
+        Assert.Equal("Pflanzen nutzen Licht, um Zucker aufzubauen.", result.Resource!.ExtractedText);
+    }
+
+    [Fact]
+    public void NestedListsAndQuotedParagraphs_AreImportedOnce()
+    {
+        var article = WikipediaRestArticleParser.Parse("""{"key":"X","title":"X","html":"<blockquote><p>Licht ist Leben.</p></blockquote><ul><li>Pflanzen<ul><li>Algen</li></ul></li></ul>"}""");
+
+        var result = WikipediaImportCandidateFactory.Create(WikipediaLanguage.Catalog.Single(language => language.Code == "de"), article);
+
+        Assert.Equal("Licht ist Leben.\nPflanzen\nAlgen", result.Resource!.ExtractedText);
+    }
+
+    [Fact]
     public void RestAnswer_WithoutRevisionOrLicence_KeepsWarnings()
     {
         var article = WikipediaRestArticleParser.Parse("""{"key":"X","title":"X","html":"<p>Ein kurzer, aber lesbarer Artikeltext.</p>"}""");
