@@ -46,7 +46,8 @@ public sealed class WikimediaCommonsService : IWikimediaCommonsService {
    // A query with fewer than two characters after trimming is refused before any request is sent.
    if (string.IsNullOrWhiteSpace(request.Query) || request.Query.Trim().Length < 2) return new WikimediaCommonsSearchResult { Error = WikimediaCommonsError.InvalidQuery, Message = "Enter at least two characters to search Wikimedia Commons." };
    try {
-    var encoded = Uri.EscapeDataString(request.Query.Trim());
+    // The chosen media kind is added as a search keyword, so Commons returns only files of that kind.
+    var encoded = Uri.EscapeDataString(request.Query.Trim() + request.Filter switch { WikimediaCommonsMediaFilter.Images => " filetype:bitmap", WikimediaCommonsMediaFilter.Audio => " filetype:audio", WikimediaCommonsMediaFilter.Video => " filetype:video", WikimediaCommonsMediaFilter.PdfDocuments => " filemime:application/pdf", _ => "" });
     // The limit is clamped to between 1 and 20; namespace 6 restricts results to file pages.
     var url = $"https://commons.wikimedia.org/w/api.php?action=query&format=json&list=search&srnamespace=6&srlimit={Math.Clamp(request.Limit,1,20)}&srsearch={encoded}";
     using var response = await _client.GetAsync(url, cancellationToken);

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text;
 using NorraVio.WinUI.Services.Import;
 using Xunit;
 
@@ -57,11 +59,34 @@ public sealed class WikipediaArticleImportTests
     }
 
     [Fact]
+    public async Task CommonsSearch_WithAudioFilter_AsksForAudioFilesOnly()
+    {
+        var handler = new CommonsHandler();
+        var service = new WikimediaCommonsService(new HttpClient(handler));
+
+        var result = await service.SearchAsync(new WikimediaCommonsSearchRequest("Vogelstimmen", WikimediaCommonsMediaFilter.Audio));
+
+        Assert.Null(result.Error);
+        Assert.Contains("srsearch=Vogelstimmen filetype:audio", Uri.UnescapeDataString(handler.RequestUri!.Query));
+    }
+
+    [Fact]
     public void RestAnswer_WithoutRevisionOrLicence_KeepsWarnings()
     {
         var article = WikipediaRestArticleParser.Parse("""{"key":"X","title":"X","html":"<p>Ein kurzer, aber lesbarer Artikeltext.</p>"}""");
 
         Assert.Null(article.RevisionId);
         Assert.Equal(2, article.Warnings.Count);
+    }
+
+    private sealed class CommonsHandler : HttpMessageHandler
+    {
+        public Uri? RequestUri { get; private set; }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            RequestUri = request.RequestUri;
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("""{"query":{"search":[]}}""", Encoding.UTF8, "application/json") });
+        }
     }
 }
