@@ -26,7 +26,7 @@ public sealed class AiMicrointeractionExecutionBoundary
     /// Only the most recent original is kept per text box. A second insertion overwrites the first,
     /// so Ctrl+Z goes back only one step.
     /// </summary>
-    private readonly Dictionary<TextBox, string> _undo = [];
+    private readonly Dictionary<TextBox, (string Original, string Inserted)> _undo = [];
 
     public AiMicrointeractionExecutionBoundary(IAppStatusMessageService status, string sourceArea)
     {
@@ -88,9 +88,6 @@ public sealed class AiMicrointeractionExecutionBoundary
                 return null;
             }
 
-            // The undo entry is recorded before the text is changed, so Ctrl+Z restores what the
-            // box held before the insertion.
-            _undo[target] = original;
             // A selection is replaced only if it has a positive length and lies within the
             // original text. For example, start 5 and length 3 on a 10-character text is valid.
             // Otherwise the whole text is replaced.
@@ -104,6 +101,9 @@ public sealed class AiMicrointeractionExecutionBoundary
                 target.Text = result.Text;
                 target.Select(target.Text.Length, 0);
             }
+            // The undo entry keeps what the box held before the insertion and what it holds after
+            // it, so Ctrl+Z restores the former only while the box still holds the latter.
+            _undo[target] = (original, target.Text);
             target.Focus(FocusState.Programmatic);
             _status.ShowInfo("AI suggestion inserted. Press Ctrl+Z to restore the prior text.", "ai-microinteraction", sourceArea: _sourceArea);
             return result;
@@ -173,7 +173,6 @@ public sealed class AiMicrointeractionExecutionBoundary
             _status.ShowWarning("The text changed while the suggestion was being reviewed, so it was not inserted.", "ai-microinteraction", sourceArea: _sourceArea);
             return false;
         }
-        _undo[target] = original;
         if (selectionStart is int start && selectionLength is int length && start >= 0 && length > 0 && start + length <= original.Length)
         {
             target.Text = original.Remove(start, length).Insert(start, replacement);
@@ -184,6 +183,7 @@ public sealed class AiMicrointeractionExecutionBoundary
             target.Text = replacement;
             target.Select(replacement.Length, 0);
         }
+        _undo[target] = (original, target.Text);
         target.Focus(FocusState.Programmatic);
         _status.ShowInfo("AI suggestion applied for teacher review. Press Ctrl+Z to restore the prior text.", "ai-microinteraction", sourceArea: _sourceArea);
         return true;
@@ -191,15 +191,19 @@ public sealed class AiMicrointeractionExecutionBoundary
 
     public bool TryUndo(TextBox target, KeyRoutedEventArgs e)
     {
-        // Returns false, leaving Ctrl+Z to the text box's own undo, unless Ctrl is held and this
-        // box has a saved original. Remove consumes the entry, so it can be restored only once.
+        // Returns false, leaving Ctrl+Z to the text box's own undo, unless Ctrl is held, this box
+        // has a saved original and it still holds exactly the inserted text, so edits typed after
+        // the insertion are never discarded. Remove consumes the entry, so it can be restored
+        // only once.
         if (e.Key != VirtualKey.Z
             || !InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Control).HasFlag(CoreVirtualKeyStates.Down)
-            || !_undo.Remove(target, out var previous))
+            || !_undo.TryGetValue(target, out var entry)
+            || !string.Equals(target.Text, entry.Inserted, StringComparison.Ordinal))
         {
             return false;
         }
-        target.Text = previous;
+        _undo.Remove(target);
+        target.Text = entry.Original;
         e.Handled = true;
         return true;
     }
