@@ -287,7 +287,8 @@ public sealed class EldeNorCapabilityBroker : IEldeNorCapabilityBroker
             EldeNorCapability.TextGeneration or
             EldeNorCapability.DraftGeneration or
             EldeNorCapability.HelpBot or
-            EldeNorCapability.Generation => EldeNorWorkloadKind.TextGeneration,
+            EldeNorCapability.Generation or
+            EldeNorCapability.TextRewriting => EldeNorWorkloadKind.TextGeneration,
             EldeNorCapability.SpeechTranscription => EldeNorWorkloadKind.SpeechTranscription,
             _ => EldeNorWorkloadKind.VisionUnderstanding
         };
