@@ -94,6 +94,31 @@ public sealed class BrokerRouterChainTests : IDisposable
         Assert.False(executed);
     }
 
+    [Fact]
+    public async Task TextRewritingRunsAsTextGenerationOnAVerifiedTextModelWithoutVision()
+    {
+        var setup = new TextAiSetupService(_configuration, new LlamaRuntimeProbeService(), new LMStudioProvider(_http, _logging));
+        var verified = await setup.VerifyAndUseLocalAsync(
+            LlamaServerStandInProcess.ExecutablePath,
+            [new TextAiModelAssignment("Standard", LlamaServerStandInProcess.CreateModelFile(_folder))],
+            MachineAiRuntimeMode.Manual);
+        Assert.True(verified.Success, verified.Message);
+        var orchestrator = new EldeNorWorkloadOrchestrator(_configuration, new ModelRuntimeService(_configuration, _runtime, _logging, new AiRuntimeStatusService()), new EldeNorWorkloadStatusService());
+        var broker = new EldeNorCapabilityBroker(
+            new EldeNorCapabilityReadinessService(new AiProviderCapabilityService(_configuration, new AiProcessingPolicyService()), null!, null!, _configuration),
+            orchestrator);
+        var runningKind = EldeNorWorkloadKind.None;
+
+        var execution = await broker.ExecuteAsync(EldeNorCapability.TextRewriting, new EldeNorCapabilityRequestContext
+        {
+            Purpose = "Chain test",
+            ExecuteOperationAsync = _ => { runningKind = orchestrator.ActiveWorkloadKind; return Task.FromResult(new object()); }
+        });
+
+        Assert.True(execution.Success, execution.Code + ": " + execution.Message);
+        Assert.Equal(EldeNorWorkloadKind.TextGeneration, runningKind);
+    }
+
     public void Dispose()
     {
         _runtime.StopAsync(CancellationToken.None).GetAwaiter().GetResult();

@@ -68,7 +68,8 @@ public sealed class EldeNorCapabilityReadinessService : IEldeNorCapabilityReadin
             EldeNorCapability.TextGeneration or
             EldeNorCapability.DraftGeneration or
             EldeNorCapability.HelpBot or
-            EldeNorCapability.Generation => controlledTextProvider
+            EldeNorCapability.Generation or
+            EldeNorCapability.TextRewriting => controlledTextProvider
                 ? AssessControlledText(machine, settings)
                 : _providerCapabilities.Supports(AiProviderCapability.TextGeneration)
                     ? EldeNorCapabilityAssessment.Ready("The selected local text route will verify model readiness during preparation/execution.")
@@ -77,8 +78,7 @@ public sealed class EldeNorCapabilityReadinessService : IEldeNorCapabilityReadin
             EldeNorCapability.ImageTextExtraction or
             EldeNorCapability.ImageDescription or
             EldeNorCapability.ImageOcrTranscription or
-            EldeNorCapability.PdfPageVisionTranscription or
-            EldeNorCapability.TextRewriting =>
+            EldeNorCapability.PdfPageVisionTranscription =>
                 controlledTextProvider && machine.Runtime.State != MachineAiComponentState.Ready
                     ? NotVerified(
                         "RuntimeNotReady",
