@@ -119,6 +119,28 @@ public sealed class BrokerRouterChainTests : IDisposable
         Assert.Equal(EldeNorWorkloadKind.TextGeneration, runningKind);
     }
 
+    [Fact]
+    public async Task LeaseOfTheSameKindInsideABrokerWorkloadDoesNotWaitForTheBrokersLease()
+    {
+        var orchestrator = new EldeNorWorkloadOrchestrator(_configuration, new ModelRuntimeService(_configuration, _runtime, _logging, new AiRuntimeStatusService()), new EldeNorWorkloadStatusService());
+        var broker = new EldeNorCapabilityBroker(
+            new EldeNorCapabilityReadinessService(new AiProviderCapabilityService(_configuration, new AiProcessingPolicyService()), null!, null!, _configuration),
+            orchestrator);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+
+        var execution = await broker.ExecuteAsync(EldeNorCapability.TextGeneration, new EldeNorCapabilityRequestContext
+        {
+            Purpose = "Chain test",
+            ExecuteOperationAsync = async token =>
+            {
+                using var nested = await orchestrator.BeginWorkloadAsync(EldeNorWorkloadKind.TextGeneration, "Provider text generation", token);
+                return new object();
+            }
+        }, timeout.Token);
+
+        Assert.True(execution.Success, execution.Code + ": " + execution.Message);
+    }
+
     public void Dispose()
     {
         _runtime.StopAsync(CancellationToken.None).GetAwaiter().GetResult();

@@ -33,7 +33,16 @@ public sealed class EldeNorWorkloadOrchestrator : IEldeNorWorkloadOrchestrator
 
     public EldeNorWorkloadKind ActiveWorkloadKind => _activeKind;
 
-    public async Task<IDisposable> BeginWorkloadAsync(EldeNorWorkloadKind kind, string reason, CancellationToken cancellationToken)
+    public Task<IDisposable> BeginWorkloadAsync(EldeNorWorkloadKind kind, string reason, CancellationToken cancellationToken)
+    {
+        var lease = BeginGatedWorkloadAsync(kind, reason, cancellationToken);
+        // The kind is made ambient here, in the caller's flow before it awaits the lease: a value
+        // set inside the async method does not flow back to its caller.
+        AmbientWorkloadKind.Value = kind;
+        return lease;
+    }
+
+    private async Task<IDisposable> BeginGatedWorkloadAsync(EldeNorWorkloadKind kind, string reason, CancellationToken cancellationToken)
     {
         // A nested call receives a lease that does nothing on dispose, so only the outer lease
         // releases the gate.
