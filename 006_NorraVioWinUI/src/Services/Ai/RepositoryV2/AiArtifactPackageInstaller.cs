@@ -115,9 +115,13 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
             var dependencyFailure = ValidateDependencies(request, manifest);
             if (dependencyFailure != null) return new AiArtifactInstallResult(null, dependencyFailure);
 
-            // ToDictionary throws on duplicate normalized paths. That exception is not one of the
-            // caught types, so it leaves this method.
-            var declared = manifest.Files.ToDictionary(x => NormalizeManifestPath(x.Path), StringComparer.Ordinal);
+            // Two declared paths that normalize to the same key make the manifest ambiguous. The
+            // InvalidDataException is turned into PackageManifestInvalid by the catch below. Each
+            // declared file keeps its normalized path, which is the one matched, extracted and
+            // recorded below.
+            if (manifest.Files.Select(x => NormalizeManifestPath(x.Path)).Distinct(StringComparer.Ordinal).Count() != manifest.Files.Count)
+                throw new InvalidDataException("Ambiguous declared path.");
+            var declared = manifest.Files.ToDictionary(x => NormalizeManifestPath(x.Path), x => x with { Path = NormalizeManifestPath(x.Path) }, StringComparer.Ordinal);
             if (declared.Any(x => !AiRepositoryPathSafety.IsSafeRelativePath(x.Key)))
                 return Fail(AiRepositoryV2Error.PackageManifestInvalid, "Unsafe declared path.");
             if (!ValidateExportsAndLicense(manifest, declared))
@@ -170,6 +174,7 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
                 }
             }
 
+            List<AiPackageFile> directories = [];
             foreach (var file in declared.Values)
             {
                 // This check is repeated at the filesystem level. It throws InvalidDataException,
@@ -178,7 +183,10 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
                 Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                 using var input = File.OpenRead(finalFile);
                 using var archive = new ZipArchive(input, ZipArchiveMode.Read);
-                using var source = archive.Entries.Single(x => NormalizeArchivePath(x.FullName) == file.Path).Open();
+                var entry = archive.Entries.Single(x => NormalizeArchivePath(x.FullName) == file.Path);
+                // A directory entry carries no content, so it becomes a folder, not an empty file.
+                if (IsDirectory(entry)) { Directory.CreateDirectory(destination); directories.Add(file); continue; }
+                using var source = entry.Open();
                 // CreateNew makes a second write to the same staging file throw IOException
                 // instead of overwriting it.
                 using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None);
@@ -204,8 +212,10 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
                 SourceCatalogRevision = request.Catalog.CatalogRevision,
                 SourceChannel = request.SourceChannel,
                 SourceSnapshotRevision = request.SourceSnapshotRevision,
-                Files = declared.Values.Select(x => new AiInstalledFileReceipt(x.Path, x.SizeBytes, x.Sha256)).ToArray(),
-                Exports = manifest.Exports.Select(x => new AiInstalledExportReceipt(x.ExportId, x.Path, x.Type)).ToArray(),
+                // The inventory checks each listed file against a lowercase digest, so folders and
+                // package.json, whose digest the manifest cannot hold, are not listed.
+                Files = declared.Values.Except(directories).Where(x => !x.Path.Equals("package.json", StringComparison.OrdinalIgnoreCase)).Select(x => new AiInstalledFileReceipt(x.Path, x.SizeBytes, x.Sha256.ToLowerInvariant())).ToArray(),
+                Exports = manifest.Exports.Select(x => new AiInstalledExportReceipt(x.ExportId, NormalizeManifestPath(x.Path), x.Type)).ToArray(),
             };
             // The inventory finds installs by this receipt name inside the category folder.
             await File.WriteAllTextAsync(Path.Combine(stagingDirectory, "installed.json"), JsonSerializer.Serialize(receipt, ReceiptJson), cancellationToken).ConfigureAwait(false);
