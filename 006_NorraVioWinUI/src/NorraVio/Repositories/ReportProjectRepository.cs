@@ -70,14 +70,6 @@ public sealed class ReportProjectRepository : RepositoryBase
             command.Parameters.AddWithValue("$created", project.CreatedAt.ToString("O"));
             command.Parameters.AddWithValue("$updated", project.UpdatedAt.ToString("O"));
             command.ExecuteNonQuery();
-
-            // The old vault entry is dropped only after the row points at the new one; if the
-            // vault reuses a reference for the same id, nothing is deleted.
-            if (!string.IsNullOrWhiteSpace(previousReference)
-                && !string.Equals(previousReference, reference, StringComparison.Ordinal))
-            {
-                _vault.Delete(previousReference);
-            }
         }
         catch
         {
@@ -85,6 +77,15 @@ public sealed class ReportProjectRepository : RepositoryBase
             // entry is left without a row.
             _vault.Delete(reference);
             throw;
+        }
+
+        // The old vault entry is dropped only after the row points at the new one, outside the
+        // try, so a failure here never removes the payload the row now points at; if the vault
+        // reuses a reference for the same id, nothing is deleted.
+        if (!string.IsNullOrWhiteSpace(previousReference)
+            && !string.Equals(previousReference, reference, StringComparison.Ordinal))
+        {
+            _vault.Delete(previousReference);
         }
     }
 

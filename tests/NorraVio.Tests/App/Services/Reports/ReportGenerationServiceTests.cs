@@ -69,6 +69,17 @@ public sealed class ReportGenerationServiceTests : IDisposable
         Assert.Equal("PrivacyBlocked", entry.ErrorCategory);
     }
 
+    [Fact]
+    public void SavedProject_IsKept_WhenItsPreviousVaultEntryCannotBeDeleted()
+    {
+        var project = NewProject("Mia reads fluently.");
+        project.Title = "Coaching 7b, second term";
+
+        Record.Exception(() => new ReportProjectRepository(_db.Connections, new FirstDeleteFailingVault(_vault)).Save(project));
+
+        Assert.Equal("Coaching 7b, second term", _projects.GetById(project.Id)?.Title);
+    }
+
     private ReportProject NewProject(string teacherNotes)
     {
         var project = new ReportProject
@@ -106,6 +117,26 @@ public sealed class ReportGenerationServiceTests : IDisposable
         public Task<EldeNorCapabilityPreparationResult> PrepareAsync(EldeNorCapability capability, EldeNorCapabilityRequestContext requestContext, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public bool Cancel(string workloadId) => false;
         public EldeNorCapabilityStatus GetStatus(EldeNorCapability capability) => throw new NotSupportedException();
+    }
+
+    private sealed class FirstDeleteFailingVault(IStudentDataVault inner) : IStudentDataVault
+    {
+        private bool _failed;
+
+        public bool Delete(string reference)
+        {
+            if (!_failed)
+            {
+                _failed = true;
+                throw new IOException("The vault file is locked.");
+            }
+            return inner.Delete(reference);
+        }
+
+        public string Store(string ownerKind, string ownerId, ReadOnlySpan<byte> plaintext) => inner.Store(ownerKind, ownerId, plaintext);
+        public byte[] Read(string reference) => inner.Read(reference);
+        public StudentDataVaultStatus GetStatus() => inner.GetStatus();
+        public IReadOnlyList<StudentDataVaultRecordMetadata> GetRecordMetadata() => inner.GetRecordMetadata();
     }
 
     private sealed class UnconfiguredMachine : IMachineAiConfigurationService
