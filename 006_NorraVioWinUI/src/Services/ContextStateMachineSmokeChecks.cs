@@ -64,9 +64,9 @@ public static class ContextStateMachineSmokeChecks
         ContextTranscriptTransitionService.CompleteGenerated(rejected, "Reject me", now, "Image", "Auto", null);
         Require(ContextTranscriptTransitionService.Reject(rejected, now).Success,
             "GeneratedNeedsReview -> Rejected must be allowed.");
-        // A rejected transcript can only be accepted again after a new processing round.
-        Require(!ContextTranscriptTransitionService.Accept(rejected, "Reject me", now, false, "ReviewedPlainText").Success,
-            "Rejected -> Accepted without reprocess must be rejected.");
+        // The teacher may still accept a rejected transcript without a new processing round.
+        Require(ContextTranscriptTransitionService.Accept(rejected, "Reject me", now, false, "ReviewedPlainText").Success,
+            "Rejected -> Accepted must be allowed.");
         // An empty generated transcript is refused even on a fresh item.
         Require(!ContextTranscriptTransitionService.CompleteGenerated(NewItem(), "", now, "Image", "Auto", null).Success,
             "Empty generated transcript must be rejected.");
@@ -87,9 +87,9 @@ public static class ContextStateMachineSmokeChecks
         unreviewed.RequiresTeacherReview = true;
         unreviewed.ProcessingState = ContextProcessingState.Ready;
         var unreviewedResult = ContextPromptReadinessResolver.Resolve(unreviewed, "MaterialDraft");
-        // AI text that has not been reviewed stays readable, but the reason must flag that review
-        // is required rather than block it.
-        Require(unreviewedResult.IsPromptReadable && unreviewedResult.Reason == ContextPromptReadinessReason.TranscriptReviewRequired, "Unreviewed teacher-context AI transcript must remain readable with a structured review warning.");
+        // AI text that has not been reviewed stays a candidate but is not readable until the teacher
+        // accepts it, and the reason must say that review is required.
+        Require(!unreviewedResult.IsPromptReadable && unreviewedResult.Reason == ContextPromptReadinessReason.TranscriptReviewRequired, "Unreviewed teacher-context AI transcript must wait for teacher review.");
 
         var reviewed = NewItem();
         ContextTranscriptTransitionService.StartProcessing(reviewed);

@@ -1,4 +1,5 @@
 using NorraVio.Domain.Context;
+using NorraVio.WinUI.Services;
 using Xunit;
 using R = NorraVio.Domain.Context.PromptReadinessReason;
 using S = NorraVio.WinUI.Models.ContextProcessingState;
@@ -58,4 +59,8 @@ public sealed class ContextRulesTests
     [InlineData(T.Unprocessed, K.ProcessingFailed, false)]
     public void Transcript_Transitions(T source, K transition, bool allowed) =>
         Assert.Equal(allowed, TranscriptLifecycleRules.CanTransition(source, transition));
+
+    [Fact]
+    public void AppStateMachineSmokeChecks_AgreeWithTheseRules() =>
+        Assert.Equal(2, ContextStateMachineSmokeChecks.Run().Count);
 }
