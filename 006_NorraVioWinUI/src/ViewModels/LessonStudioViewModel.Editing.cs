@@ -180,9 +180,16 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             RaisePropertyChanged(nameof(ImprovedCopyHintVisibility));
             RaisePropertyChanged(nameof(NormalSaveContinueVisibility));
 
-            if (parameter.IsNew)
+            // A lesson that was never saved has no row; continuing its draft passes its id, and it
+            // opens as a new lesson under that id so the draft kept for it is restored below.
+            var draftLessonId = parameter.LessonId?.Trim() ?? "";
+            var continuesUnsavedDraft = !parameter.IsNew
+                && _lessonRepository.GetById(draftLessonId) is null
+                && (DraftSnapshots.ContainsKey(draftLessonId)
+                    || _sessionDraftRegistry.TryReadRecoveryPayload<LessonDraftSnapshot>($"lesson:{draftLessonId}", out _));
+            if (parameter.IsNew || continuesUnsavedDraft)
             {
-                LessonId = Guid.NewGuid().ToString("N");
+                LessonId = continuesUnsavedDraft ? draftLessonId : Guid.NewGuid().ToString("N");
                 var launchClassroomId = ResolveInitialClassroomId(parameter.ClassroomId);
                 // An explicit classroom id in the parameter wins. Only when none is given and a
                 // sequence is, the sequence's own classroom replaces the resolved default, so a
@@ -335,7 +342,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             {
                 _navigationService.NavigateToLessonStudio(new LessonStudioNavigationParameter
                 {
-                    LessonId = _loadedLesson is null ? null : LessonId,
+                    LessonId = LessonId,
                     ClassroomId = EmptyToNull(ClassroomId),
                     SequenceId = EmptyToNull(SequenceId)
                 });

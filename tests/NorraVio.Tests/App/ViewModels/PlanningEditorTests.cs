@@ -149,6 +149,20 @@ public sealed class PlanningEditorTests : IDisposable
     }
 
     [Fact]
+    public async Task LessonStudio_ContinuingTheDraftOfANeverSavedLesson_RestoresIt()
+    {
+        var studio = Get<LessonStudioViewModel>();
+        await studio.InitializeAsync(new LessonStudioNavigationParameter { ClassroomId = _db.AddClassroom() });
+        studio.Title = "Halves";
+        studio.PreserveDraftIfUnsaved();
+
+        var reopened = Get<LessonStudioViewModel>();
+        await reopened.InitializeAsync(new LessonStudioNavigationParameter { LessonId = Assert.Single(Get<SessionDraftRegistry>().Drafts).RecoveryNavigationId });
+
+        Assert.Equal(("Halves", "Unsaved lesson draft restored."), (reopened.Title, reopened.StatusText));
+    }
+
+    [Fact]
     public async Task LessonStudio_CreatesAWorksheetFromTheStudentMaterialsOfASavedLessonOnly()
     {
         var classroomId = _db.AddClassroom();
