@@ -363,12 +363,12 @@ public sealed partial class SettingsViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Saves a fresh snapshot of all current fields, not just the status, so unsaved edits are
-    /// persisted along with it.
+    /// Saves the stored preferences with only the status changed, so unsaved edits stay unsaved
+    /// until the teacher saves them together with the machine configuration.
     /// </summary>
     private void PersistAiConnectionStatus(string status)
     {
-        var preferences = ToPreferences();
+        var preferences = _preferencesRepository.Get();
         preferences.AiConnectionStatus = status;
         _preferencesRepository.Save(preferences);
     }

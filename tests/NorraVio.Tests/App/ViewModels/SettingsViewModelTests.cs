@@ -47,6 +47,20 @@ public sealed class SettingsViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task RefreshingTheModelList_LeavesUnsavedEditsUnsaved()
+    {
+        var settings = _app.Get<SettingsViewModel>();
+        await settings.LoadAsync();
+        var stored = _app.Get<AppPreferencesRepository>();
+        var temperature = stored.Get().AiTemperature;
+        settings.AiTemperature = 0.3;
+
+        await settings.RefreshEldeNorModelsAsync();
+
+        Assert.Equal(temperature, stored.Get().AiTemperature);
+    }
+
+    [Fact]
     public async Task ProtectedContentPassword_LocksTheSessionAndIsThenNeededToUnlock()
     {
         var settings = _app.Get<SettingsViewModel>();
