@@ -119,9 +119,10 @@ public sealed partial class AiArtifactPackageInstaller : IAiArtifactPackageInsta
             // InvalidDataException is turned into PackageManifestInvalid by the catch below. Each
             // declared file keeps its normalized path, which is the one matched, extracted and
             // recorded below.
-            if (manifest.Files.Select(x => NormalizeManifestPath(x.Path)).Distinct(StringComparer.Ordinal).Count() != manifest.Files.Count)
+            var normalizedFiles = manifest.Files.Select(x => x with { Path = NormalizeManifestPath(x.Path) }).ToList();
+            if (normalizedFiles.DistinctBy(x => x.Path, StringComparer.Ordinal).Count() != normalizedFiles.Count)
                 throw new InvalidDataException("Ambiguous declared path.");
-            var declared = manifest.Files.ToDictionary(x => NormalizeManifestPath(x.Path), x => x with { Path = NormalizeManifestPath(x.Path) }, StringComparer.Ordinal);
+            var declared = normalizedFiles.ToDictionary(x => x.Path, StringComparer.Ordinal);
             if (declared.Any(x => !AiRepositoryPathSafety.IsSafeRelativePath(x.Key)))
                 return Fail(AiRepositoryV2Error.PackageManifestInvalid, "Unsafe declared path.");
             if (!ValidateExportsAndLicense(manifest, declared))
