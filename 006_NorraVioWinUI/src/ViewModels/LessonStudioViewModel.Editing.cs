@@ -183,8 +183,9 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             // A lesson that was never saved has no row; continuing its draft passes its id, and it
             // opens as a new lesson under that id so the draft kept for it is restored below.
             var draftLessonId = parameter.LessonId?.Trim() ?? "";
+            var storedLesson = parameter.IsNew ? null : _lessonRepository.GetById(draftLessonId);
             var continuesUnsavedDraft = !parameter.IsNew
-                && _lessonRepository.GetById(draftLessonId) is null
+                && storedLesson is null
                 && (DraftSnapshots.ContainsKey(draftLessonId)
                     || _sessionDraftRegistry.TryReadRecoveryPayload<LessonDraftSnapshot>($"lesson:{draftLessonId}", out _));
             if (parameter.IsNew || continuesUnsavedDraft)
@@ -233,7 +234,7 @@ public sealed partial class LessonStudioViewModel : ViewModelBase
             // When IsNew is false, a LessonId must be present. A null id throws here, and the
             // finally block still clears _isInitializing.
             LessonId = parameter.LessonId!.Trim();
-            var lesson = _lessonRepository.GetById(LessonId);
+            var lesson = storedLesson;
             if (lesson is null)
             {
                 // A missing lesson is remembered. Saving and draft preservation both refuse to act
