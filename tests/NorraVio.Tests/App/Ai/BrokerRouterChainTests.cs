@@ -37,12 +37,7 @@ public sealed class BrokerRouterChainTests : IDisposable
     [Fact]
     public async Task VerifiedSetupAnswersThroughBrokerRouterAndControlledProvider()
     {
-        var setup = new TextAiSetupService(_configuration, new LlamaRuntimeProbeService(), new LMStudioProvider(_http, _logging));
-        var verified = await setup.VerifyAndUseLocalAsync(
-            LlamaServerStandInProcess.ExecutablePath,
-            [new TextAiModelAssignment("Standard", LlamaServerStandInProcess.CreateModelFile(_folder))],
-            MachineAiRuntimeMode.Manual);
-        Assert.True(verified.Success, verified.Message);
+        await VerifyStandInTextSetupAsync();
         Assert.Equal("ControlledLlamaCppServer", _configuration.Current.SelectedProvider);
         Assert.True(TextAiSetupService.HasCurrentEvidence(_configuration.Current.LlamaCppSettings));
 
@@ -54,9 +49,7 @@ public sealed class BrokerRouterChainTests : IDisposable
             new AiProcessingPolicyService(),
             _configuration,
             _logging);
-        var broker = new EldeNorCapabilityBroker(
-            new EldeNorCapabilityReadinessService(new AiProviderCapabilityService(_configuration, new AiProcessingPolicyService()), null!, null!, _configuration),
-            orchestrator);
+        var broker = NewBroker(orchestrator);
         var prompt = new PromptPackage { SystemPrompt = "You write teaching material.", UserPrompt = "Write one sentence about the Danube river." };
         var options = new AiProviderOptions { MaxTokens = 64, Timeout = TimeSpan.FromSeconds(30), WorkloadLeaseOwnedByCapabilityBroker = true };
 
@@ -77,9 +70,7 @@ public sealed class BrokerRouterChainTests : IDisposable
     [Fact]
     public async Task BrokerRefusesAWorkloadThatAllowsAnExternalProvider()
     {
-        var broker = new EldeNorCapabilityBroker(
-            new EldeNorCapabilityReadinessService(new AiProviderCapabilityService(_configuration, new AiProcessingPolicyService()), null!, null!, _configuration),
-            new EldeNorWorkloadOrchestrator(_configuration, new ModelRuntimeService(_configuration, _runtime, _logging, new AiRuntimeStatusService()), new EldeNorWorkloadStatusService()));
+        var broker = NewBroker(NewOrchestrator());
         var executed = false;
 
         var execution = await broker.ExecuteAsync(EldeNorCapability.TextGeneration, new EldeNorCapabilityRequestContext
@@ -97,16 +88,9 @@ public sealed class BrokerRouterChainTests : IDisposable
     [Fact]
     public async Task TextRewritingRunsAsTextGenerationOnAVerifiedTextModelWithoutVision()
     {
-        var setup = new TextAiSetupService(_configuration, new LlamaRuntimeProbeService(), new LMStudioProvider(_http, _logging));
-        var verified = await setup.VerifyAndUseLocalAsync(
-            LlamaServerStandInProcess.ExecutablePath,
-            [new TextAiModelAssignment("Standard", LlamaServerStandInProcess.CreateModelFile(_folder))],
-            MachineAiRuntimeMode.Manual);
-        Assert.True(verified.Success, verified.Message);
-        var orchestrator = new EldeNorWorkloadOrchestrator(_configuration, new ModelRuntimeService(_configuration, _runtime, _logging, new AiRuntimeStatusService()), new EldeNorWorkloadStatusService());
-        var broker = new EldeNorCapabilityBroker(
-            new EldeNorCapabilityReadinessService(new AiProviderCapabilityService(_configuration, new AiProcessingPolicyService()), null!, null!, _configuration),
-            orchestrator);
+        await VerifyStandInTextSetupAsync();
+        var orchestrator = NewOrchestrator();
+        var broker = NewBroker(orchestrator);
         var runningKind = EldeNorWorkloadKind.None;
 
         var execution = await broker.ExecuteAsync(EldeNorCapability.TextRewriting, new EldeNorCapabilityRequestContext
@@ -122,10 +106,8 @@ public sealed class BrokerRouterChainTests : IDisposable
     [Fact]
     public async Task LeaseOfTheSameKindInsideABrokerWorkloadDoesNotWaitForTheBrokersLease()
     {
-        var orchestrator = new EldeNorWorkloadOrchestrator(_configuration, new ModelRuntimeService(_configuration, _runtime, _logging, new AiRuntimeStatusService()), new EldeNorWorkloadStatusService());
-        var broker = new EldeNorCapabilityBroker(
-            new EldeNorCapabilityReadinessService(new AiProviderCapabilityService(_configuration, new AiProcessingPolicyService()), null!, null!, _configuration),
-            orchestrator);
+        var orchestrator = NewOrchestrator();
+        var broker = NewBroker(orchestrator);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
 
         var execution = await broker.ExecuteAsync(EldeNorCapability.TextGeneration, new EldeNorCapabilityRequestContext
@@ -140,6 +122,24 @@ public sealed class BrokerRouterChainTests : IDisposable
 
         Assert.True(execution.Success, execution.Code + ": " + execution.Message);
     }
+
+    /// <summary>The stand-in llama-server and a model become the machine's verified text AI.</summary>
+    private async Task VerifyStandInTextSetupAsync()
+    {
+        var setup = new TextAiSetupService(_configuration, new LlamaRuntimeProbeService(), new LMStudioProvider(_http, _logging));
+        var verified = await setup.VerifyAndUseLocalAsync(
+            LlamaServerStandInProcess.ExecutablePath,
+            [new TextAiModelAssignment("Standard", LlamaServerStandInProcess.CreateModelFile(_folder))],
+            MachineAiRuntimeMode.Manual);
+        Assert.True(verified.Success, verified.Message);
+    }
+
+    private EldeNorWorkloadOrchestrator NewOrchestrator() =>
+        new(_configuration, new ModelRuntimeService(_configuration, _runtime, _logging, new AiRuntimeStatusService()), new EldeNorWorkloadStatusService());
+
+    private EldeNorCapabilityBroker NewBroker(EldeNorWorkloadOrchestrator orchestrator) => new(
+        new EldeNorCapabilityReadinessService(new AiProviderCapabilityService(_configuration, new AiProcessingPolicyService()), null!, null!, _configuration),
+        orchestrator);
 
     public void Dispose()
     {
